@@ -1,0 +1,4 @@
+namespace Telronex.Core.Mailbox
+{
+    public sealed record MailSuggestion(string Name, string Email, string Sub);
+}

@@ -1,0 +1,9 @@
+using Telronex.Core.Common;
+using Telronex.Core.Models;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Telronex.Core.Connectors
+{
+    internal sealed record N8nConnectOut([property: JsonPropertyName("site_info")] JsonElement? SiteInfo);
+}

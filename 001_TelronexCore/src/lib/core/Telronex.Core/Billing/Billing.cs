@@ -1,0 +1,26 @@
+using System.Security.Cryptography;
+using System.IO.Compression;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Telronex.Core.Billing;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(BillStatus))]
+[JsonSerializable(typeof(BillUsage))]
+[JsonSerializable(typeof(InvoicesOut))]
+[JsonSerializable(typeof(PayMethods))]
+[JsonSerializable(typeof(Plans))]
+[JsonSerializable(typeof(Packs))]
+[JsonSerializable(typeof(PayOptionsOut))]
+[JsonSerializable(typeof(Quote))]
+[JsonSerializable(typeof(CheckoutOut))]
+[JsonSerializable(typeof(OrderStatusOut))]
+[JsonSerializable(typeof(CancelOut))]
+[JsonSerializable(typeof(ProfileBillingOut))]
+[JsonSerializable(typeof(Statement))]
+[JsonSerializable(typeof(RefundCheck))]
+[JsonSerializable(typeof(RefundResult))]
+[JsonSerializable(typeof(JsonElement))]
+internal sealed partial class BillJson : JsonSerializerContext;

@@ -1,0 +1,30 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Telronex.Core.Voice
+{
+    /// <summary>Abstraction over the audio output.</summary>
+    public interface IVoiceOutput
+    {
+        void PlayPcm(byte[] pcm, int rate);
+        void Clear();
+        bool Playing { get; }
+        Task PlayMp3Async(byte[] mp3, CancellationToken ct);
+    }
+
+    public enum VoiceState
+    {
+        Idle, Connecting, Listening, Hearing, Thinking, Speaking, Paused, MicBlocked, Error
+    }
+}
+
+namespace Telronex.Core.Session
+{
+    public enum ThemeChoice { System, Light, Dark }
+
+    public enum SettingsSection
+    {
+        Account, Appearance, Shortcuts, Startup, Notifications, Nano, ThisPc,
+        Browser, Privacy, About
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using Gtk;
+using Telronex.Core.Crm;
+using static Telronex.Linux.Views.ActivityAUi;
+
+namespace Telronex.Linux.Views
+{
+    internal sealed class ActivityLeads : IActivitySection
+    {
+        private readonly ActivityALeads _page;
+        public ActivityLeads(Action<string, string> openPage) => _page = new ActivityALeads(openPage, false);
+        public Widget Widget => _page.Widget;
+        public void Open(string rest) => _page.Open(rest);
+    }
+}

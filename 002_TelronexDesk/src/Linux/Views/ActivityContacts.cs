@@ -1,0 +1,17 @@
+using Gtk;
+using Telronex.Core.Crm;
+using Telronex.Core.Modules;
+
+namespace Telronex.Linux.Views;
+
+/// <summary>Mission B · CRM. The contacts section, shown through the leads page.</summary>
+internal sealed class ActivityContacts : IActivitySection
+{
+    private readonly ActivityALeads _page;
+
+    public Widget Widget => _page.Widget;
+
+    public ActivityContacts(System.Action<string, string> openPage) => _page = new ActivityALeads(openPage, true);
+
+    public void Open(string rest) => _page.Open(rest);
+}

@@ -1,0 +1,744 @@
+using Adw;
+using Gdk;
+using GLib;
+using Gtk;
+using Telronex.Core.Api;
+using Telronex.Core.Connectors;
+using Telronex.Core.I18n;
+using Telronex.Core.Panel;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Switch = Gtk.Switch;
+using Task = System.Threading.Tasks.Task;
+
+namespace Telronex.Linux.Views;
+
+internal sealed partial class ConnectorsPage : IPanelPage
+{
+    // ---- widget -----------------------------------------------------
+
+    private Box WidgetSection(ConnectorDetail d)
+    {
+        var left = PanelKit.VBox(14);
+        var right = Help("widget", "integ_ch_howto_title");
+        right.InsertChildAfter(Tips(), right.GetFirstChild());
+        _ = WidgetAsync(left, d.Connected);
+        return PanelKit.Section("\uF1E6", T("integ_detail_connection"),
+            PanelKit.Columns(left, right));
+    }
+
+    private static Box Tips()
+    {
+        var lg = L is Lang.Pt or Lang.PtPt ? "pt" : Strings.Code(L);
+        var t = PanelKit.VBox(10);
+
+        t.Append(PanelKit.Rich(
+            T("integ_ch_web_tip_plugins") + " " +
+            string.Join(" · ", new[]
+            {
+                ("wordpress", "WordPress"), ("woocommerce", "WooCommerce"),
+                ("shopify", "Shopify"), ("nuvemshop", "Nuvemshop"),
+            }.Select(p => Link(
+                "https://app.telronex.example/" + lg + "/integrations/" + p.Item1, p.Item2))) + ".",
+            "ory-cmb-text"));
+        t.Append(PanelKit.Rich(T("") + " " + Link("https://mcp.telronex.example", "MCP") + ".",
+            "ory-cmb-text"));
+        t.Append(PanelKit.Rich(
+            T("integ_ch_web_tip_ai") + " " +
+            Link("https://app.telronex.example/" + lg + "/profile",
+                T("integ_ch_web_tip_ai_link")) + ".", "ory-cmb-text"));
+        t.Append(PanelKit.Rich(T("integ_ch_web_tip_drag"), "ory-cmb-text"));
+
+        return PanelKit.Box("\uF0EB", T("integ_ch_web_tips_title"), t,
+            "ory-cmb-accent", "regular");
+    }
+
+    private async Task WidgetAsync(Box left, bool live)
+    {
+        left.Append(PanelKit.Status(live, T(live
+            ? "integ_detail_connected" : "integ_detail_not_connected")));
+
+        string token;
+        WidgetStyle style;
+        VisitorCollect collect;
+        try
+        {
+            token = await _svc.WidgetTokenAsync();
+            style = await _svc.WidgetStyleAsync();
+            collect = await _svc.CollectAsync();
+        }
+        catch (ApiException e)
+        {
+            Console.Error.WriteLine("widget: " + e.Message);
+            left.Append(Ui.Label(T("integ_ch_error"), "ory-cmb-danger", alignStart: false));
+            return;
+        }
+
+        var code = PanelKit.VBox(10);
+        code.SetVisible(!live);
+        code.Append(PanelKit.Rich(T("integ_ch_web_help"), "ory-cmb-text"));
+        var snippet = ConnectorsService.Snippet(token);
+        var code2 = Ui.Label(snippet, "ory-cmb-code", alignStart: true);
+        code2.SetWrapMode(Pango.WrapMode.Char);
+        code2.SetSelectable(true);
+        code.Append(code2);
+
+        Button copy = PanelKit.Primary(T("integ_ch_copy"), "\uF0C5", "regular");
+        copy.OnClicked += (_, _) =>
+        {
+            PanelKit.Copy(_page, snippet);
+            Toast(T("n8n_copied"));
+        };
+        Button regen = PanelKit.Secondary(T("integ_ch_regen"), "\uF2F1");
+        regen.OnClicked += async (_, _) =>
+        {
+            try
+            {
+                snippet = ConnectorsService.Snippet(await _svc.WidgetTokenAsync(resetSite: true));
+                code2.SetText(snippet);
+                Toast(T("integ_ch_web_regen_done"));
+            }
+            catch (ApiException e)
+            {
+                Toast(T(e.ErrorCode == "rate_limited"
+                    ? "integ_ch_web_regen_wait" : "integ_ch_error"));
+            }
+        };
+        code.Append(PanelKit.Row(10, copy, regen));
+
+        if (live)
+        {
+            var show = Button.NewWithLabel(T("x_wg_show"));
+            show.AddCssClass("ory-cmb-linkbtn");
+            show.SetHalign(Align.Start);
+            show.OnClicked += (_, _) => code.SetVisible(!code.IsVisible());
+            left.Append(show);
+        }
+
+        left.Append(code);                   // the snippet reads before the settings
+
+        var look = PanelKit.VBox(12);
+        look.AddCssClass("ory-cmb-topline");
+        var saved = Ui.Label("✓ " + T("integ_ch_web_saved"), "ory-cmb-saved", false);
+        saved.SetVisible(false);
+        look.Append(PanelKit.Row(10, Ui.Label(T("x_wg_look"), "ory-cmb-row-title", false),
+            saved));
+        look.Append(PanelKit.Muted(T("x_wg_look_sub")));
+
+        var side = DropDown.NewFromStrings(new[] { T("integ_ch_web_right"), T("integ_ch_web_left") });
+        side.SetSelected(style.Position == "left" ? 1u : 0u);
+        var theme = DropDown.NewFromStrings(new[] { T("integ_ch_web_light"), T("integ_ch_web_dark") });
+        theme.SetSelected(style.Theme == "dark" ? 1u : 0u);
+        string accent = style.Accent;
+        var colors = ColorDialogButton.New(Gtk.ColorDialog.New());
+        var rgba = new RGBA();
+        rgba.Parse(accent);
+        colors.SetRgba(rgba);
+        colors.SetTooltipText(T("integ_ch_web_accent"));
+        var drag = CheckButton.NewWithLabel(T("integ_ch_web_drag"));
+        drag.SetActive(style.Drag);
+        var bubble = CheckButton.NewWithLabel(T("x_wg_bubble"));
+        bubble.SetActive(style.Launcher == "bubble");
+        Button reset = PanelKit.Secondary(T("integ_ch_web_reset"));
+
+        var row = Wrap.New();
+        row.SetChildSpacing(18);
+        row.SetLineSpacing(10);
+        row.SetAlign(0);
+        row.Append(PanelKit.Row(8, new Widget[] { Ui.Label(T("integ_ch_web_side"),
+            "ory-cmb-text", false), side }));
+        row.Append(PanelKit.Row(8, new Widget[] { Ui.Label(T("integ_ch_web_theme"),
+            "ory-cmb-text", false), theme }));
+        row.Append(PanelKit.Row(8, new Widget[] { Ui.Label(T("integ_ch_web_accent"),
+            "ory-cmb-text", false), colors }));
+        row.Append(drag);
+        row.Append(bubble);
+        row.Append(reset);
+        look.Append(row);
+
+        var (preview, paint) = WidgetPreview(token);
+        paint(style);
+        look.Append(preview);
+
+        bool quiet = false;
+        uint timer = 0;
+
+        WidgetStyle Current() => new WidgetStyle
+        {
+            Position = side.GetSelected() == 1 ? "left" : "right",
+            Theme = theme.GetSelected() == 1 ? "dark" : "light",
+            Accent = accent,
+            Drag = drag.GetActive(),
+            Launcher = bubble.GetActive() ? "bubble" : "tab",
+        };
+
+        async Task Saved(WidgetStyle style)
+        {
+            try
+            {
+                var s = await _svc.WidgetStyleSaveAsync(style);
+                paint(s);
+                saved.SetVisible(true);
+                GLib.Timeout.Add(2500, () => { saved.SetVisible(false); return false; });
+            }
+            catch (ApiException e) { Toast(e.Detail ?? T("integ_ch_error")); }
+        }
+
+        colors.OnNotify += (_, a) =>
+        {
+            if (a.Pspec.GetName() != "rgba" || quiet) return;
+            var r = colors.GetRgba();
+            accent = $"#{(int)(r.Red * 255):X2}{(int)(r.Green * 255):X2}{(int)(r.Blue * 255):X2}";
+            paint(Current());
+            GLib.Source.Remove(timer);
+            timer = GLib.Timeout.Add(600, () => { _ = Saved(Current()); return false; });
+        };
+        side.OnNotify += (_, a) =>
+        {
+            if (a.Pspec.GetName() != "selected" || quiet) return;
+            _ = Saved(Current());
+        };
+        theme.OnNotify += (_, a) =>
+        {
+            if (a.Pspec.GetName() != "selected" || quiet) return;
+            _ = Saved(Current());
+        };
+        drag.OnToggled += (_, _) => { if (!quiet) _ = Saved(Current()); };
+        bubble.OnToggled += (_, _) =>
+        {
+            if (quiet) return;
+            _ = Saved(Current());
+        };
+        reset.OnClicked += (_, _) =>
+        {
+            var fresh = new WidgetStyle();
+            quiet = true;
+            side.SetSelected(0);
+            theme.SetSelected(0);
+            accent = fresh.Accent;
+            var tint = new RGBA();
+            tint.Parse(accent);
+            colors.SetRgba(tint);
+            drag.SetActive(true);
+            bubble.SetActive(false);
+            quiet = false;
+            _ = Saved(fresh);
+        };
+
+        left.Append(look);
+
+        var claim = PanelKit.VBox(8);
+        claim.AddCssClass("ory-cmb-box");
+        var csaved = Ui.Label("✓ " + T("integ_ch_web_saved"), "ory-cmb-saved", false);
+        csaved.SetVisible(false);
+        claim.Append(PanelKit.Row(10, Ui.Label(T(""), "ory-cmb-row-title", false),
+            csaved));
+        claim.Append(PanelKit.Muted(T("")));
+
+        var cn = CheckButton.NewWithLabel(T("x_wgc_name"));
+        cn.SetActive(collect.Name);
+        var ce = CheckButton.NewWithLabel(T("x_wgc_email"));
+        ce.SetActive(collect.Email);
+        var cp = CheckButton.NewWithLabel(T("x_wgc_phone"));
+        cp.SetActive(collect.Phone);
+        async void Persist()
+        {
+            try
+            {
+                await _svc.SaveCollectAsync(cn.GetActive(), ce.GetActive(), cp.GetActive());
+                csaved.SetVisible(true);
+                GLib.Timeout.Add(2500, () => { csaved.SetVisible(false); return false; });
+            }
+            catch (ApiException e) { Toast(e.Detail ?? T("integ_ch_error")); }
+        }
+        foreach (var c in new[] { cn, ce, cp })
+        {
+            c.OnToggled += (_, _) => Persist();
+        }
+        claim.Append(PanelKit.Row(22, cn, ce, cp));
+        left.Append(claim);
+
+        left.Append(PanelKit.Rich(T("integ_ch_web_dev") +
+            " <a href=\"https://developer.telronex.example\">developer.telronex.example</a>",
+            "ory-cmb-muted"));
+    }
+
+    // ---- what Telronex does with your messages ------------------------
+
+    private Box RulesSection(bool whatsapp)
+    {
+        var col = PanelKit.VBox(12);
+        _ = RulesAsync(col, whatsapp);
+        return PanelKit.Section("\uF1DE", T("wr_title"), col);
+    }
+
+    private async Task RulesAsync(Box col, bool whatsapp)
+    {
+        ChannelRules rules;
+        try
+        {
+            rules = await _svc.RulesAsync();
+        }
+        catch (ApiException e)
+        {
+            Console.Error.WriteLine("rules: " + e.Message);
+            return;
+        }
+
+        SmartSilenceInfo? silence = null;
+        try { silence = await _panel.SmartSilenceAsync(); } catch (ApiException) { }
+
+        Switch RuleSwitch(string key, bool on, string label) =>
+            PanelKit.Switch(on, label, v => RuleSetAsync(key, v, label));
+
+        var card = PanelKit.VBox(0);
+
+        var pauses = Wrap.New();
+        pauses.SetChildSpacing(6);
+        pauses.SetLineSpacing(6);
+        pauses.SetAlign(0);
+        var chips = new List<(Button Btn, int M)>();
+        foreach (var min in ConnectorsService.RulePauses)
+        {
+            var btn = PanelKit.Chip(min + " min", min == (rules.PauseMinutes ?? 30));
+            chips.Add((btn, min));
+            var mm = min;
+            btn.OnClicked += (_, _) => RulePauseClick(mm, chips);
+            pauses.Append(btn);
+        }
+        pauses.Widget.SetMarginTop(8);
+        card.Append(PanelKit.ToggleRow(T("wr_takeover"), T("wr_takeover_d"),
+            RuleSwitch("controle_ativo", rules.TakeOver ?? false, T("wr_takeover")),
+            pauses));
+
+        if (silence?.Available ?? true)
+        {
+            var sw = PanelKit.Switch(rules.SmartSilence ?? false, T("wr_silence"),
+                async on =>
+                {
+                    if (!on)
+                    {
+                        return await RuleSetAsync(RuleCheck.SmartSilence, false, T("wr_silence"));
+                    }
+                    return await SilenceConfirmAsync() &&
+                        await RuleSetAsync(RuleCheck.SmartSilence, true, T("wr_silence"));
+                });
+            card.Append(PanelKit.Line());
+            card.Append(PanelKit.ToggleRow(T("wr_silence"), T("wr_silence_d"), sw));
+        }
+        card.Append(PanelKit.Line());
+
+        var paceLabel = Ui.Label("", "ory-cmb-accent-text", alignStart: false);
+        var scale = Gtk.Scale.NewWithRange(Orientation.Horizontal, 0, 4, 1);
+        scale.SetDrawValue(false);
+        scale.SetRoundDigits(0);
+        for (int i = 0; i < 5; i++)
+        {
+            scale.AddMark(i, PositionType.Bottom, PanelService.Paces[i] + "s");
+        }
+        scale.SetValue(PanelService.PaceIndex(rules.PaceSeconds ?? 10));
+        scale.SetHexpand(true);
+        void RefreshPace() => paceLabel.SetText($"{PanelService.Paces[(int)scale.GetValue()]} s");
+        RefreshPace();
+        uint settle = 0;
+        scale.OnValueChanged += (_, _) =>
+        {
+            RefreshPace();
+            Source.Remove(settle);
+            settle = GLib.Timeout.Add(600, () =>
+            {
+                _ = RuleSetAsync(RuleCheck.Pace,
+                    PanelService.Paces[(int)scale.GetValue()], T("wr_pace"));
+                return false;
+            });
+        };
+        var paceHead = PanelKit.Row(10, Ui.Label(T("wr_pace"), "ory-cmb-row-title", false), paceLabel);
+        paceHead.GetFirstChild()!.SetHexpand(true);
+        var pace = PanelKit.VBox(4);
+        pace.Append(paceHead);
+        pace.Append(scale);
+        Ui.Margins(pace, 10, 0, 4, 0);
+        card.Append(pace);
+        col.Append(PanelKit.Box("\uF1DE", null, card));
+
+        var ai = PanelKit.VBox(0);
+
+        var modes = Wrap.New();
+        modes.SetChildSpacing(6);
+        modes.SetLineSpacing(6);
+        modes.SetAlign(0);
+        var modeChips = new List<(Button Btn, string M)>();
+        var tr = RuleSwitch("auto_transcribe", rules.AutoTranscribe ?? false, T("wr_transcribe"));
+        foreach (var mode in new[] { "received", "sent", "both" })
+        {
+            var btn = PanelKit.Chip(T("wr_m_" + mode),
+                mode == (rules.TranscribeMode ?? "received"));
+            modeChips.Add((btn, mode));
+            var mm = mode;
+            btn.OnClicked += (_, _) => ModeClick(mm, modeChips, tr);
+            modes.Append(btn);
+        }
+        modes.Widget.SetMarginTop(8);
+        ai.Append(PanelKit.ToggleRow(T("wr_transcribe"), T("wr_transcribe_d"), tr, modes));
+
+        if (whatsapp)
+        {
+            ai.Append(PanelKit.Line());
+            ai.Append(PanelKit.ToggleRow(T("wr_reject"), T("wr_reject_d"),
+                RuleSwitch("rejeitar_chamadas", rules.RejectCalls ?? false, T("wr_reject"))));
+            ai.Append(PanelKit.Line());
+            ai.Append(PanelKit.ToggleRow(T("wr_imp"), T("wr_imp_d"),
+                RuleSwitch("import_wa_history", rules.ImportHistory ?? false, T("wr_imp"))));
+        }
+
+        ai.Append(PanelKit.Line());
+        var limit = SpinButton.NewWithRange(3, 500, 1);
+        limit.SetValue(rules.SpamGuardLimit ?? 15);
+        limit.SetTooltipText(T(""));
+        async void FireLimit()
+        {
+            await RuleSetAsync(RuleCheck.SpamGuardLimit, (int)limit.GetValue(), "");
+        }
+        limit.OnValueChanged += (_, _) => FireLimit();
+        var guardArea = PanelKit.VBox(6);
+        guardArea.SetMarginTop(8);
+        guardArea.Append(PanelKit.Row(8, PanelKit.Muted(T("")),
+            limit, PanelKit.Muted(T("wr_sg_unit"))));
+        guardArea.Append(PanelKit.Muted(T("wr_sg_foot")));
+        ai.Append(PanelKit.ToggleRow(T(""), T(""),
+            RuleSwitch("spam_guard_on", rules.SpamGuard != false, T("")),
+            guardArea));
+
+        col.Append(PanelKit.Box("\uF013", T("wr_ai"), ai));
+    }
+
+    private Task<bool> SilenceConfirmAsync()
+    {
+        var done = new TaskCompletionSource<bool>();
+        var body = PanelKit.VBox(10);
+        for (int i = 0; Strings.Has(L, "dash.sil.p" + i); i++)
+        {
+            body.Append(PanelKit.Muted(Strings.Get(L, "dash.sil.p" + i), "ory-cmb-text"));
+        }
+
+        var dlg = Adw.AlertDialog.New(Strings.Get(L, "dash.sil.title"), null);
+        dlg.SetExtraChild(body);
+        dlg.AddResponse("no", Strings.Get(L, "dash.sil.no"));
+        dlg.AddResponse("yes", Strings.Get(L, "dash.sil.yes"));
+        dlg.SetResponseAppearance("yes", Adw.ResponseAppearance.Destructive);
+        dlg.SetCloseResponse("no");
+        dlg.SetDefaultResponse("no");
+        dlg.OnResponse += (_, e) => done.TrySetResult(e.Response == "yes");
+        dlg.Present(_page);
+        return done.Task;
+    }
+
+    // ---- extra settings sections ------------------------------------
+
+    private IEnumerable<Widget> Tail(string slug)
+    {
+        if (slug is not ("gmail" or "outlook"))
+        {
+            yield return MultiAccAnySection(slug);
+        }
+        if (slug is "facebook" or "instagram")
+        {
+            yield return MetaPagesSection();
+        }
+        var cf = ConnectorsService.CollectFields(slug);
+        if (cf != null)
+        {
+            yield return CollectSection(slug, cf);
+        }
+        if (ConnectorsService.NotifConnectors.Contains(slug))
+        {
+            yield return NotifSection(slug);
+        }
+    }
+
+    // ---- shared pieces ----------------------------------------------
+
+    private static Box Extra(string glyph, string font, string iconCss,
+        string title, string desc, Widget content)
+    {
+        var box = PanelKit.VBox(6);
+        box.AddCssClass("ory-cmb-box");
+        box.Append(PanelKit.Row(8, PanelKit.Icon(glyph, 13, iconCss, font),
+            Ui.Label(title, "ory-cmb-row-title", false)));
+        box.Append(PanelKit.Muted(desc));
+        box.Append(content);
+        return box;
+    }
+
+    private static Box ListRow(Widget lead, Widget middle, Widget right)
+    {
+        middle.SetHexpand(true);
+        lead.SetValign(Align.Center);
+        right.SetValign(Align.Center);
+        var box = PanelKit.Row(10, lead, middle, right);
+        box.AddCssClass("ory-cmb-topline");
+        return box;
+    }
+
+    private static Gtk.Label Dot(bool on, bool warn = false) =>
+        Ui.Label("●", warn ? "ory-cmb-dot-warn" : on ? "ory-cmb-dot-on" : "ory-cmb-dot-off", false);
+
+    private static Widget Flow(params Widget[] items)
+    {
+        var w = Wrap.New();
+        w.SetChildSpacing(10);
+        w.SetLineSpacing(6);
+        w.SetAlign(0);
+        foreach (var i in items) w.Append(i);
+        return w;
+    }
+
+    private Box LabelInput(string kind, string id, string? custom, string fallback)
+    {
+        var saved = custom ?? "";
+        var box = PanelKit.Entry(string.IsNullOrEmpty(fallback) ? T("") : fallback, saved);
+        box.SetMaxLength(60);
+        box.SetTooltipText(T(""));
+        var saidLabel = Ui.Label("", "ory-cmb-saved", alignStart: false);
+
+        async void Save()
+        {
+            var text = box.GetText().Trim();
+            if (text == saved)
+            {
+                return;
+            }
+
+            try
+            {
+                await _svc.LabelSetAsync(kind, id, text);
+                saved = text;
+                saidLabel.SetText(T("wm_saved"));
+                GLib.Timeout.Add(1600, () =>
+                {
+                    saidLabel.SetText("");
+                    return false;
+                });
+            }
+            catch (ApiException e)
+            {
+                Toast(e.Detail ?? T("integ_ch_error"));
+            }
+        }
+        box.OnActivate += (_, _) => Save();
+        var focus = EventControllerFocus.New();
+        focus.OnLeave += (_, _) => Save();
+        box.AddController(focus);
+
+        return PanelKit.Row(6, PanelKit.Icon("\uF02B", 11, "ory-cmb-muted", "solid"), box, saidLabel);
+    }
+
+    /// <summary>
+    /// A saved secret: a field of its own, behind an eye and one copy, and
+    /// absent until the key is really there.  The copy can be pressed
+    /// straight away — it reveals the key itself if the eye hasn't been.
+    /// </summary>
+    private Box SavedSecretRow(string slug, string label)
+    {
+        var box = PanelKit.VBox(6);
+        box.SetVisible(false);
+        string? field = ConnectorsService.SavedOwn(slug);
+        if (field == null)
+        {
+            return box;
+        }
+        box.Append(Ui.Label(label, "ory-cmb-label", false));
+        // Only ever shown on the eye — it must never trail in a
+        // screenshot of the page.
+        var value = PanelKit.Entry("", "••••••••••••••••••••••••");
+        value.SetEditable(false);
+        value.AddCssClass("ory-cmb-mono");
+        value.SetSizeRequest(320, -1);
+        string? shown = null;
+
+        Button eye = PanelKit.Secondary("", "\uF06E", "regular");
+        eye.SetTooltipText(T("n8n_okey_show"));
+        Button copy = PanelKit.Secondary("", "\uF0C5", "regular");
+        copy.SetTooltipText(T("n8n_copy"));
+
+        eye.OnClicked += async (_, _) =>
+        {
+            if (shown != null)
+            {
+                shown = null;
+                value.SetText("••••••••••••••••••••••••");
+                return;
+            }
+
+            try
+            {
+                shown = await _svc.RevealAsync(slug, field);
+                value.SetText(shown);
+            }
+            catch (ApiException e)
+            {
+                Toast(e.Detail ?? T("n8n_err_failed"));
+            }
+        };
+        copy.OnClicked += async (_, _) =>
+        {
+            try
+            {
+                string key = shown ?? await _svc.RevealAsync(slug, field);
+                if (key.Length == 0) return;   // nothing saved → nothing on the clipboard
+                PanelKit.Copy(_page, key);
+                Toast(T("n8n_copied"));
+            }
+            catch (ApiException e)
+            {
+                Toast(e.Detail ?? T("n8n_err_failed"));
+            }
+        };
+        box.Append(PanelKit.Row(6, value, copy, eye));
+        _ = ShowSavedAsync(box, slug, field);
+        return box;
+    }
+
+    private async Task ShowSavedAsync(Widget row, string slug, string field)
+    {
+        try
+        {
+            if ((await _svc.SavedAsync(slug)).Saved.Contains(field))
+            {
+                row.SetVisible(true);
+            }
+        }
+        catch (ApiException e) { Console.Error.WriteLine("saved " + slug + ": " + e.Message); }
+    }
+
+    // ---- WhatsApp Business numbers ----------------------------------
+
+    private Box WaMoreBox()
+    {
+        var box = PanelKit.VBox(0);
+        _ = WaMoreAsync(box);
+        return box;
+    }
+
+    private async Task WaMoreAsync(Box host)
+    {
+        WaNumbers info;
+        try
+        {
+            info = await _svc.WaNumbersAsync();
+        }
+        catch (ApiException e)
+        {
+            Console.Error.WriteLine("wa numbers: " + e.Message);
+            return;
+        }
+
+        PanelKit.Clear(host);
+        if (!info.Allowed)
+        {
+            return;
+        }
+
+        var list = PanelKit.VBox(0);
+        var qr = PanelKit.VBox(10);
+        qr.SetHalign(Align.Center);
+        qr.SetVisible(false);
+        _wmQrBox = qr;
+
+        foreach (var n in info.Numbers ?? new())
+        {
+            string state = n.State == "open" ? T("wm_on")
+                : n.State == "connecting" ? T("wm_wait") : T("wm_off");
+            var name = Gtk.Label.New("");
+            name.SetMarkup(
+                $"<b>{PanelKit.Esc(string.IsNullOrEmpty(n.Phone) ? "#" + n.N : "+" + n.Phone)}</b>" +
+                $" <small>· {PanelKit.Esc(state)}</small>");
+            name.AddCssClass("ory-cmb-text");
+
+            var actions = PanelKit.Row(6);
+            string inst = n.Instance;
+            if (n.State != "open")
+            {
+                Button link = PanelKit.Secondary("", "\uF029", "solid");
+                link.SetTooltipText("QR");
+                link.OnClicked += async (_, _) =>
+                {
+                    try
+                    {
+                        var r = await _svc.WaNumberQrAsync(inst);
+                        WaMoreQr(host, qr, inst, r.Qr);
+                    }
+                    catch (ApiException e)
+                    {
+                        Console.Error.WriteLine("wa number qr: " + e.Message);
+                    }
+                };
+                actions.Append(link);
+            }
+
+            Button rm = PanelKit.Danger(T(""), null, "solid");
+            rm.OnClicked += async (_, _) =>
+            {
+                if (!await AskAsync(T("wm_conf"), T("")))
+                {
+                    return;
+                }
+
+                try
+                {
+                    await _svc.WaNumberRemoveAsync(inst);
+                    _wmPoll?.Cancel();
+                    Toast(T("wm_del"));
+                    _ = WaMoreAsync(host);
+                }
+                catch (ApiException e)
+                {
+                    Toast(e.Detail ?? T("integ_ch_error"));
+                }
+            };
+            actions.Append(rm);
+
+            list.Append(ListRow(Dot(n.State == "open", n.State == "connecting"),
+                Flow(name, LabelInput("whatsapp", inst, n.LabelCustom, n.LabelDefault)),
+                actions));
+        }
+
+        var body = PanelKit.VBox(10);
+        body.Append(list);
+
+        if ((info.Numbers?.Count ?? 0) < (info.Max ?? 5))
+        {
+            Button add = PanelKit.Primary(T("wm_add"), "+", "solid");
+            add.SetHalign(Align.Start);
+            add.OnClicked += async (_, _) =>
+            {
+                add.SetSensitive(false);
+                try
+                {
+                    var r = await _svc.WaNumberAddAsync();
+                    await WaMoreAsync(host);
+                    if (_wmQrBox != null)
+                    {
+                        WaMoreQr(host, _wmQrBox, r.Instance ?? "", r.Qr);
+                    }
+                }
+                catch (ApiException e)
+                {
+                    Toast(e.Detail ?? T("integ_ch_error"));
+                    add.SetSensitive(true);
+                }
+            };
+            body.Append(add);
+        }
+        else
+        {
+            body.Append(PanelKit.Muted(T("wm_max")));
+        }
+
+        body.Append(qr);
+        host.Append(Extra("\uF232", "brands", "ory-cmb-ok", T("wm_t"),
+            T("wm_d"), body));
+    }
+}
