@@ -5,29 +5,6 @@ using Telronex.Core.Api;
 
 namespace Telronex.Core.Dm;
 
-/// <summary>Private conversation between two players. The server enforces that.</summary>
-public sealed record DmThread(
-    [property: JsonPropertyName("id")]           string         Id,
-    [property: JsonPropertyName("peer")]         int            Peer,
-    [property: JsonPropertyName("handle")]       string         Handle,
-    [property: JsonPropertyName("incoming")]     bool           Incoming,
-    [property: JsonPropertyName("outgoing")]     bool           Outgoing,
-    [property: JsonPropertyName("blocked_by_me")] bool          BlockedByMe,
-    [property: JsonPropertyName("last")]         DmLast?        Last,
-    [property: JsonPropertyName("unread")]       int            Unread,
-    [property: JsonPropertyName("updated_at")]   DateTimeOffset UpdatedAt);
-
-/// <summary>The last message, without the thread's id. The parent has it; spelling it out was pointless.</summary>
-public sealed record DmLast(
-    [property: JsonPropertyName("mine")]       bool           Mine,
-    [property: JsonPropertyName("text")]       string         Text,
-    [property: JsonPropertyName("created_at")] DateTimeOffset CreatedAt);
-
-public sealed record DmMessage(
-    [property: JsonPropertyName("mine")]       bool           Mine,
-    [property: JsonPropertyName("text")]       string         Text,
-    [property: JsonPropertyName("created_at")] DateTimeOffset CreatedAt);
-
 public sealed record DmPage(
     [property: JsonPropertyName("thread")]   DmThread         Thread,
     [property: JsonPropertyName("messages")] List<DmMessage> Messages);

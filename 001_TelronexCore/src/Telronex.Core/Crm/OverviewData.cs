@@ -3,19 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace Telronex.Core.Crm;
 
-public sealed record OvKpi(
-    [property: JsonPropertyName("leads")] int Leads,
-    [property: JsonPropertyName("contacts")] int Contacts,
-    [property: JsonPropertyName("invoiced")] double Invoiced,
-    [property: JsonPropertyName("paid")] double Paid,
-    [property: JsonPropertyName("open_tasks")] int OpenTasks,
-    [property: JsonPropertyName("messages_7d")] long Messages7d);
-
-public sealed record OvMonth(
-    [property: JsonPropertyName("month")] string Month,
-    [property: JsonPropertyName("invoiced")] double Invoiced,
-    [property: JsonPropertyName("paid")] double Paid);
-
 public sealed record OvUpcoming(
     [property: JsonPropertyName("date")] string Date,
     [property: JsonPropertyName("time")] string Time,
