@@ -14,5 +14,11 @@ public sealed record AiGoogleState(
     public bool NeedsVerify => Connected && Verify;
 }
 
-sealed record ScreenOut([property: JsonPropertyName("screen")] string Screen);
+sealed record ScreenOut(
+    [property: JsonPropertyName("screen")] string Screen,
+    [property: JsonPropertyName("tunnel")] JsonElement? Tunnel = null,
+    [property: JsonPropertyName("busy")] bool Busy = false)
+{
+    public static implicit operator AiGoogleOpen(ScreenOut o) => o.Busy ? AiGoogleOpen.Busy : AiGoogleOpen.Ready;
+}
 sealed record ExtractOut([property: JsonPropertyName("created")] JsonElement? Created);

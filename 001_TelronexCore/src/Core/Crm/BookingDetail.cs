@@ -65,7 +65,7 @@ public static class BookingDetail
         var lang = new List<CampaignLine>();
         lang.Add(new CampaignLine((code == "partner_outreach"
             ? t.W("crm_bk_camp_partner") : t.W("crm_bk_camp_prospect"))
-            + (S(raw, "campaign").Length > 0 ? ": " + S(raw, "campaign") : ""), Mark: true));
+            + (S(raw, "campaign").Length > 0 ? ": " + S(raw, "campaign") : ""), Bold: true));
         string who = Con(S(raw, "company"), S(raw, "to"));
         if (who.Length > 0) lang.Add(new CampaignLine(who));
         string where = Con(S(raw, "site"), S(raw, "city"));
@@ -81,7 +81,7 @@ public static class BookingDetail
                     + (opens > 1 ? " · " + t.W("crm_bk_camp_opens") + ": " + opens.ToString(System.Globalization.CultureInfo.InvariantCulture) : "")
                     + " · " + t.W("crm_bk_camp_clicks") + ": " + (ActivityBData.Int(raw, "clicks") ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 bool auto = tl.TryGetValue("opened", out var ope) && ActivityBData.Bool(ope, "auto");
-                lang.Add(new CampaignLine(line, Hint: auto ? t.W("crm_bk_camp_auto") : null));
+                lang.Add(new CampaignLine(line, Note: auto ? t.W("crm_bk_camp_auto") : null));
             }
             else lang.Add(new CampaignLine(t.W("crm_bk_camp_not_opened")));
         }
@@ -92,24 +92,24 @@ public static class BookingDetail
         if (S(raw, "followup_at").Length > 0)
             lang.Add(new CampaignLine($"{t.W("crm_bk_camp_follow")} " + When(S(raw, "followup_at"))));
         if (S(raw, "booked_at").Length > 0)
-            lang.Add(new CampaignLine($"{t.W("crm_bk_camp_booked")} " + When(S(raw, "booked_at")) + Gap1("booked", tl, t), Mark: true));
+            lang.Add(new CampaignLine($"{t.W("crm_bk_camp_booked")} " + When(S(raw, "booked_at")) + Gap1("booked", tl, t), Bold: true));
 
         var texts = new List<CampaignMessage>();
         texts.Add(new CampaignMessage(t.W("crm_bk_camp_msg"),
             S(raw, "subject").Length > 0 ? t.W("crm_bk_camp_subject") + ": " + S(raw, "subject") : "",
-            S(raw, "text"), Outbound: true));
+            S(raw, "text"), HeadingBold: true));
         if (S(raw, "followup_text").Length > 0)
             texts.Add(new CampaignMessage(t.W("crm_bk_camp_follow") + " " + When(S(raw, "followup_at"))
                 + (S(raw, "followup_subject").Length > 0 ? " · " + S(raw, "followup_subject") : ""), "",
-                S(raw, "followup_text"), Outbound: false));
+                S(raw, "followup_text"), HeadingBold: false));
         foreach (var rep in ActivityBData.Objects(raw["replies"]))
             texts.Add(new CampaignMessage(t.W("crm_bk_camp_reply")
                 + (S(rep, "at").Length > 0 ? " · " + When(S(rep, "at")) : ""),
                 S(rep, "from").Length > 0
                     ? S(rep, "from") + (S(rep, "subject").Length > 0 ? " · " + S(rep, "subject") : "")
-                    : "", S(rep, "text"), Outbound: true));
+                    : "", S(rep, "text"), HeadingBold: true));
         if (S(raw, "call_summary").Length > 0)
-            texts.Add(new CampaignMessage(t.W("crm_bk_camp_call"), "", S(raw, "call_summary"), Outbound: true));
+            texts.Add(new CampaignMessage(t.W("crm_bk_camp_call"), "", S(raw, "call_summary"), HeadingBold: true));
 
         return new BookingCampaign(lang, texts);
     }

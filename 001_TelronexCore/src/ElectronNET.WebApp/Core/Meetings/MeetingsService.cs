@@ -56,6 +56,8 @@ public sealed record MeetCreated(
     [property: JsonPropertyName("meet_link")]      string Link,
     [property: JsonPropertyName("invited")]        int    Invited,
     [property: JsonPropertyName("calendar_link")]  string CalendarLink,
-    [property: JsonPropertyName("need_google")]    bool   NeedGoogle);
+    [property: JsonPropertyName("need_google")]    bool   NeedGoogle,
+    [property: JsonPropertyName("id")]             long?  Id = null,
+    [property: JsonPropertyName("meeting_id")]     long?  MeetingId = null);
 
 internal sealed record OkOut([property: JsonPropertyName("ok")] bool Ok);
