@@ -1,5 +1,3 @@
-using Telronex.Core.Common;
-using Telronex.Core.Models;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

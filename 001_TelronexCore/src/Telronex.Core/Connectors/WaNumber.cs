@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Net.Http;
-using Telronex.Core.Models;
-using Telronex.Core.Helpers;
 using System.Text.Encodings;
 
 namespace Telronex.Core.Connectors;

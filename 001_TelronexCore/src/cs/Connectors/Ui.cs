@@ -1,7 +1,5 @@
 using System.Text.Json.Serialization;
-using Telronex.Core.Database;
-using Telronex.Core.Handlers;
-using static Telronex.Core.I18n;
+using Telronex.Core.I18n;
 
 namespace Telronex.Core.Connectors;
 
