@@ -59,7 +59,7 @@ public static class KitWidgets
             bool any = false;
             foreach (JsonNode? it in list)
             {
-                var ictx = new KitExprContext(state, now, r, state.Helpers) { Vars = new() { ["item"] = it } };
+                var ictx = new KitExprContext(state, now, r, state.Helpers) { Vars = new Dictionary<string, JsonNode?> { ["item"] = it } };
                 if (where != null && !KitExpr.Truthy(KitExpr.Eval(where, ictx))) continue;
                 DateTime? d0;
                 if (itemsExpr != null || !dateField.All(c => char.IsLetterOrDigit(c) || c == '_'))

@@ -129,6 +129,7 @@ public sealed class KitSync
 
     private async Task<KitSaveResult> SendAsync(string collection, CancellationToken ct)
     {
+        var mergedIn = false;
         for (var attempt = 0; attempt < 5; attempt++)
         {
             try
@@ -138,7 +139,7 @@ public sealed class KitSync
                 State.Collections[collection] = (JsonArray)res.DeepClone();
                 _pending.Remove(collection);
                 WriteQueue();
-                return KitSaveResult.Saved;
+                return mergedIn ? KitSaveResult.Merged : KitSaveResult.Saved;
             }
             catch (KitConflictException c)
             {
@@ -148,6 +149,7 @@ public sealed class KitSync
                 _pending[collection] = (JsonArray)merged.DeepClone();
                 _base[collection] = (JsonArray)c.Theirs.DeepClone();
                 State.Collections[collection] = (JsonArray)merged.DeepClone();
+                mergedIn = true;
             }
             catch (Telronex.Core.Api.ApiException)
             {
@@ -166,6 +168,7 @@ public sealed class KitSync
 
     private async Task<KitSaveResult> SendObjectAsync(string name, CancellationToken ct)
     {
+        var mergedIn = false;
         for (var attempt = 0; attempt < 5; attempt++)
         {
             try
@@ -175,7 +178,7 @@ public sealed class KitSync
                 _pendingObj.Remove(name);
                 WriteQueue();
                 State.Objects[name] = (JsonObject)res.DeepClone();
-                return KitSaveResult.Saved;
+                return mergedIn ? KitSaveResult.Merged : KitSaveResult.Saved;
             }
             catch (KitConflictException c)
             {
@@ -183,6 +186,7 @@ public sealed class KitSync
                 var merged = MergeObject(_baseObj.GetValueOrDefault(name) ?? new JsonObject(), _pendingObj[name], theirs);
                 _pendingObj[name] = (JsonObject)merged.DeepClone();
                 _baseObj[name] = (JsonObject)theirs.DeepClone();
+                mergedIn = true;
             }
             catch (Telronex.Core.Api.ApiException)
             {
@@ -318,4 +322,10 @@ public enum KitSaveResult
 
     /// <summary>Hub unreachable; kept for the next save and shown locally.</summary>
     Queued,
+
+    /// <summary>The dashboard's name for <see cref="Queued"/>.</summary>
+    Pending = Queued,
+
+    /// <summary>Persisted on the hub after another writer's changes were merged in.</summary>
+    Merged,
 }

@@ -5,5 +5,5 @@ public sealed record ConnectorField(
     string Id,
     string Label,
     string Placeholder,
-    bool Secret,
+    bool Secret = true,
     bool Url = false);

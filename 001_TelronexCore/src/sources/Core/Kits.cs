@@ -15,7 +15,7 @@ public sealed record KitWriteResult(
 {
     public IReadOnlyDictionary<string, string> ErrorVars { get; init; } =
         new Dictionary<string, string>();
-    public IReadOnlyList<string> Marked { get; init; } = Array.Empty<string>();
+    public IReadOnlyCollection<string> Marked { get; init; } = Array.Empty<string>();
     public string? Toast { get; init; }
 
     public static KitWriteResult Refused(string key,

@@ -1,7 +1,7 @@
 namespace Telronex.Core.Kits;
 
 public sealed record KitColumn(string Key, string LabelKey, string Type, string Enum,
-    string RefCollection, string RefField, int Priority, string RefKey = "id")
+    string RefCollection, string RefField, int Priority = 1, string RefKey = "id")
 {
     public string? Expr { get; init; }
     public int? Dec { get; init; }

@@ -33,6 +33,10 @@ public sealed class WpSite
 
     public string? Network { get; set; }
 
+    public string? Site { get; set; }
+
+    public bool Woo { get; set; }
+
 }
 
 public sealed record ConnectorDetail(
@@ -70,5 +74,27 @@ public sealed record ConnectorDetail(
     public string? Email { get; set; }
 
     public string? SiteChecked { get; set; }
+
+    /// <summary>The calendars the email connector manages (each one triples the inbox check cost).</summary>
+    [JsonPropertyName("managed_calendars")] public List<JsonElement> ManagedCalendars { get; init; } = [];
+
+    /// <summary>Whether a switch of a settings group (<c>permissions</c>, <c>ai_usage</c>) is on.</summary>
+    public bool Flag(string group, string key) => ConnectorsService.IsOn(group switch
+    {
+        "permissions" => Permissions,
+        "ai_usage" => AiUsage,
+        _ => null,
+    }, key);
+
+    /// <summary>A text or number field of a JSON object (<c>site_info</c>, …); null when absent.</summary>
+    public static string? Str(JsonElement? obj, string key)
+        => obj is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty(key, out var v)
+            ? v.ValueKind switch
+            {
+                JsonValueKind.String => v.GetString(),
+                JsonValueKind.Number => v.GetRawText(),
+                _ => null,
+            }
+            : null;
 
 }
