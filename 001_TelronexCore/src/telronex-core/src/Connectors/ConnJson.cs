@@ -76,7 +76,8 @@ public sealed record ConnectorDetail(
     public string? SiteChecked { get; set; }
 
     /// <summary>The calendars the email connector manages (each one triples the inbox check cost).</summary>
-    [JsonPropertyName("managed_calendars")] public List<JsonElement> ManagedCalendars { get; init; } = [];
+    [JsonPropertyName("managed_calendars")] public List<JsonElement> ManagedCalendars { get => _managedCalendars; init => _managedCalendars = value ?? []; }
+    private readonly List<JsonElement> _managedCalendars = [];
 
     /// <summary>Whether a switch of a settings group (<c>permissions</c>, <c>ai_usage</c>) is on.</summary>
     public bool Flag(string group, string key) => ConnectorsService.IsOn(group switch
