@@ -51,6 +51,7 @@ namespace Telronex.Core;
 [JsonSerializable(typeof(Panel.SmartSilenceInfo))]
 [JsonSerializable(typeof(Panel.PaceIn))]
 [JsonSerializable(typeof(Panel.NotifSummary))]
+[JsonSerializable(typeof(Panel.NotifItem))]
 [JsonSerializable(typeof(Panel.AiProfileMe))]
 [JsonSerializable(typeof(Panel.AgentInfo))]
 [JsonSerializable(typeof(Panel.Handles))]
