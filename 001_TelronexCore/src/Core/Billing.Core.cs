@@ -2,8 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using Telronex.Core.I18n;
-using Telronex.Core.Http;
-using Telronex.Core.Plans;
 
 namespace Telronex.Core.Billing;
 
