@@ -114,7 +114,7 @@ public static partial class MailHtml
                         !runs.Any(r => r.Text.Trim().Length > 0))
                         Flush();
                     // An inline logo belongs to the line it's on; anything bigger is its own block.
-                    blocks.Add(new("img", link == null ? [] : [new MailRun("", Link: link)], ImageUrl: src, ImageW: w ?? 0, ImageH: h ?? 0, Depth: quote));
+                    blocks.Add(new("img", link == null ? [] : [new MailRun("", Link: link)], Src: src, Width: w ?? 0, Height: h ?? 0, Depth: quote));
                     break;
                 }
 

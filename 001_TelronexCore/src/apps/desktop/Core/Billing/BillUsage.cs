@@ -25,11 +25,11 @@ public sealed record BillUsage(
                 DateTimeStyles.AssumeUniversal, out var at))
         {
             // Day and month name in the language's culture, local time.
-            var (tag, pattern) = lang switch
+            var (tag, pattern) = lang.Code switch
             {
-                Lang.En => ("en-GB", "d MMMM"),
-                Lang.Es => ("es-ES", "d 'de' MMMM"),
-                Lang.Br => ("pt-BR", "d 'de' MMMM"),
+                "en" => ("en-GB", "d MMMM"),
+                "es" => ("es-ES", "d 'de' MMMM"),
+                "br" => ("pt-BR", "d 'de' MMMM"),
                 _ => ("pt-PT", "d 'de' MMMM"),
             };
             return S(lang, "on").Replace("{d}", at.ToLocalTime().ToString(pattern, new CultureInfo(tag)));
