@@ -72,8 +72,8 @@ public static class AppSettings
         Math.Round(zoom * 100).ToString(CultureInfo.InvariantCulture) + "%";
 
     /// <summary>Abre escondido na bandeja só quando pedido e permitido.</summary>
-    public static bool StartHidden(bool trayArg, bool startupTask, bool startInTray) =>
-        (trayArg || startupTask) && startInTray;
+    public static bool StartHidden(bool trayArg, bool autostart, bool trayOn) =>
+        (trayArg || autostart) && trayOn;
 
     public static Uri PrivacyUri(Lang lang)
     {

@@ -33,6 +33,9 @@ public sealed class Session
 
     public bool HasToken => !string.IsNullOrEmpty(_token);
 
+    /// <summary>Há uma sessão guardada (ainda por confirmar na API).</summary>
+    public bool IsSignedIn => HasToken;
+
     public Me? Me { get; private set; }
 
     public void SignIn(string token)
