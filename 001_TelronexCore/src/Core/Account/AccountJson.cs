@@ -28,5 +28,8 @@ namespace Telronex.Core.Account;
 [JsonSerializable(typeof(TeamInviteOut))]
 [JsonSerializable(typeof(TeamReport))]
 [JsonSerializable(typeof(TeamOverview))]
+[JsonSerializable(typeof(ComputerStatus))]
+[JsonSerializable(typeof(ComputerLive))]
+[JsonSerializable(typeof(McpServers))]
 [JsonSerializable(typeof(JsonElement))]
 internal sealed partial class AccountJson : JsonSerializerContext;
