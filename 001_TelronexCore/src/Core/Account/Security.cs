@@ -8,9 +8,6 @@ public sealed record SigninMethods(
     [property: JsonPropertyName("can_unlink")] Dictionary<string, bool>? CanUnlink,
     [property: JsonPropertyName("has_password")] bool HasPassword);
 
-/// <summary>A URL to open in the browser (link ticket, checkout).</summary>
-public sealed record UrlOut([property: JsonPropertyName("url")] string? Url);
-
 public sealed record TwoFaStatus([property: JsonPropertyName("enabled")] bool Enabled);
 
 /// <summary><c>POST auth/2fa/setup</c>: the TOTP secret and its QR as a <c>data:image/png;base64,</c> URI.</summary>
