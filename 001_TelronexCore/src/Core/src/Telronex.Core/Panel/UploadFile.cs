@@ -1,4 +1,4 @@
 namespace Telronex.Core.Panel;
 
-/// <summary>A file to send in a multipart upload: its name, content and MIME type.</summary>
+/// <summary>One file sent in a multipart upload: its name, bytes and MIME type.</summary>
 public sealed record UploadFile(string Name, byte[] Bytes, string Mime);
