@@ -28,7 +28,7 @@ public static class PanelView
 {
     /// GET api/ui/panel-view → a renderable card.
     public static async Task<PvCard> CardAsync(TelronexApi api, Lang lang,
-        string page, string? intro, CancellationToken ct = default)
+        string page, string? intro = null, CancellationToken ct = default)
     {
         var v = await api.GetAsync("api/ui/panel-view?page=" + Uri.EscapeDataString(page)
                 + "&lang=" + Strings.Code(lang), CoreJson.Default.JsonElement, ct)
