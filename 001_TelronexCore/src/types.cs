@@ -24,7 +24,7 @@ namespace Telronex.Core.Session
 
     public enum SettingsSection
     {
-        Account, Appearance, Shortcuts, Startup, Notifications, Nano, ThisPc,
+        Account, Appearance, Shortcuts, General, Notifications, LocalAi, ThisPc,
         Browser, Privacy, About
     }
 }
