@@ -21,9 +21,9 @@ public static class AppSettings
         SettingsSection.Account => "set.account",
         SettingsSection.Appearance => "set.appearance",
         SettingsSection.Shortcuts => "set.shortcuts",
-        SettingsSection.Startup => "set.startup",
+        SettingsSection.General => "set.startup",
         SettingsSection.Notifications => "set.notifications",
-        SettingsSection.Nano => "set.nano",
+        SettingsSection.LocalAi => "set.nano",
         SettingsSection.ThisPc => "set.thispc",
         SettingsSection.Browser => "set.browser",
         SettingsSection.Privacy => "set.privacy",
@@ -72,8 +72,8 @@ public static class AppSettings
         Math.Round(zoom * 100).ToString(CultureInfo.InvariantCulture) + "%";
 
     /// <summary>Abre escondido na bandeja só quando pedido e permitido.</summary>
-    public static bool StartHidden(bool trayArg, bool startupTask, bool startInTray) =>
-        (trayArg || startupTask) && startInTray;
+    public static bool StartHidden(bool trayArg, bool autostart, bool trayOn) =>
+        (trayArg || autostart) && trayOn;
 
     public static Uri PrivacyUri(Lang lang)
     {
