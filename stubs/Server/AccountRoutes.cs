@@ -21,12 +21,12 @@ public static class AccountRoutes
     static JsonObject Signin(Req r)
     {
         var linked = r.Doc("signin_linked");
-        var on = Social.Count(p => linked[p]?.GetValue<bool>() == true) + (r.Acc.Password.Length > 0 ? 1 : 0);
+        var on = Social.Count(p => Req.True(linked[p])) + (r.Acc.Password.Length > 0 ? 1 : 0);
         return new JsonObject
         {
             ["has_password"] = r.Acc.Password.Length > 0, ["email"] = r.Acc.Email,
-            ["linked"] = new JsonObject(Social.Select(p => KeyValuePair.Create(p, (JsonNode?)(linked[p]?.GetValue<bool>() == true)))),
-            ["can_unlink"] = new JsonObject(Social.Select(p => KeyValuePair.Create(p, (JsonNode?)(linked[p]?.GetValue<bool>() == true && on > 1)))),
+            ["linked"] = new JsonObject(Social.Select(p => KeyValuePair.Create(p, (JsonNode?)(Req.True(linked[p]))))),
+            ["can_unlink"] = new JsonObject(Social.Select(p => KeyValuePair.Create(p, (JsonNode?)(Req.True(linked[p]) && on > 1)))),
         };
     }
 
@@ -149,11 +149,11 @@ public static class AccountRoutes
         Post("auth/social/unlink", r =>
         {
             var s = Signin(r);
-            if (s["can_unlink"]?[r.S("provider")]?.GetValue<bool>() != true) throw new ApiError(400, "last_method");
+            if (!Req.True(s["can_unlink"]?[r.S("provider")])) throw new ApiError(400, "last_method");
             r.SetDoc("signin_linked", new JsonObject { [r.S("provider")] = false });
             return Signin(r);
         });
-        Get("auth/2fa/status", r => new { enabled = r.Doc("2fa")["enabled"]?.GetValue<bool>() ?? false });
+        Get("auth/2fa/status", r => new { enabled = Req.True(r.Doc("2fa")["enabled"]) });
         Post("auth/2fa/setup", r =>
         {
             var secret = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(10)).TrimEnd('=').ToUpperInvariant();

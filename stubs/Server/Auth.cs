@@ -39,7 +39,7 @@ public static class Auth
             ["ai_avatar_url"] = S("ai_avatar_url") is { Length: > 0 } u ? u : "static/telronex_avatar.png",
             ["lang"] = a.Lang, ["pacote"] = a.Plan,
             ["needs_profile"] = S("real_name").Length == 0,
-            ["onboarding_done"] = p["onboarding_done"]?.GetValue<bool>() ?? false,
+            ["onboarding_done"] = Req.True(p["onboarding_done"], false),
             ["is_relay_email"] = a.Email.EndsWith("privaterelay.appleid.com"),
             ["terms_accepted_at"] = S("terms_accepted_at"),
             ["formats"] = new JsonObject { ["country"] = S("pais"), ["prefs"] = a.Docs.TryGetValue("formats", out var f) ? f.DeepClone() : new JsonObject() },

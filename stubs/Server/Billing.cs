@@ -105,7 +105,7 @@ public static class Billing
                 pacote = r.Acc.Plan, email = r.Acc.Email, stripe_status = r.Acc.Plan == "free" ? "" : "active",
                 trial_end = (string?)null, trial_ends_at = (string?)null,
                 current_period_end = r.Acc.Plan == "free" ? null : PeriodStart.AddMonths(1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
-                cancel_at_period_end = sub["cancel_at_period_end"]?.GetValue<bool>() ?? false,
+                cancel_at_period_end = Req.True(sub["cancel_at_period_end"], false),
                 provider = paid is null ? null : Req.Str(paid["provider"]),
             };
         });

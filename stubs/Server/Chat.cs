@@ -79,14 +79,14 @@ public static class Chat
             var a = r.Acc;
             var name = Req.Str(a.Profile["real_name"]) is { Length: > 0 } n ? n : a.Email.Split('@')[0];
             var open = r.Col("tasks").Count(t => Req.Str(t["status"]) is not ("done" or "completed"));
-            var unread = r.Col("notifications").Count(x => x["dismissed"]?.GetValue<bool>() != true);
+            var unread = r.Col("notifications").Count(x => !Req.True(x["dismissed"]));
             var page = r.Q("page", "/dashboard");
             var text = $"Hello {name}. {open} open task(s), {unread} new notification(s), {r.Col("leads").Count} lead(s).";
             var last = r.Col("chats").OrderByDescending(c => Req.Str(c["updated_at"])).FirstOrDefault();
             return new JsonObject
             {
                 ["text"] = text, ["text_plain"] = text, ["h1"] = $"Hello {name}", ["sub"] = $"{page.Trim('/')}: {open} open task(s), {unread} notification(s)",
-                ["chips"] = new JsonArray(r.Col("conversations").Where(c => c["needs"]?.GetValue<bool>() == true).Take(3)
+                ["chips"] = new JsonArray(r.Col("conversations").Where(c => Req.True(c["needs"])).Take(3)
                     .Select(c => (JsonNode?)new JsonObject { ["label"] = c["name"]?.DeepClone(), ["kind"] = "conversation", ["phone"] = c["phone"]?.DeepClone() }).ToArray()),
                 ["history"] = (last?["messages"] as JsonArray)?.DeepClone() ?? new JsonArray(),
             };
@@ -94,8 +94,8 @@ public static class Chat
 
         Get("assistant/conversations", r => new JsonObject
         {
-            ["conversations"] = new JsonArray(r.Col("chats").Where(c => c["archived"]?.GetValue<bool>() != true)
-                .OrderByDescending(c => c["pinned"]?.GetValue<bool>() == true).ThenByDescending(c => Req.Str(c["updated_at"]))
+            ["conversations"] = new JsonArray(r.Col("chats").Where(c => !Req.True(c["archived"]))
+                .OrderByDescending(c => Req.True(c["pinned"])).ThenByDescending(c => Req.Str(c["updated_at"]))
                 .Take(r.QI("limit", 60)).Select(c => (JsonNode?)Summary(c)).ToArray()),
         });
         Post("assistant/conversations", r =>
@@ -109,7 +109,7 @@ public static class Chat
             }
             c["messages"] = r.B["messages"]?.DeepClone() ?? new JsonArray();
             c["updated_at"] = Store.Now();
-            if (c["named"]?.GetValue<bool>() != true)
+            if (!Req.True(c["named"]))
                 c["title"] = r.S("title_auto") is { Length: > 0 } t ? t : Req.Str(c["title"]) is { Length: > 0 } old ? old : Ai.Title(FirstUserLine(c));
             return new { id = Req.Str(c["id"]) };
         });
@@ -122,7 +122,7 @@ public static class Chat
         {
             var c = r.Item("chats", r["id"]);
             var auto = r.Bool("auto");
-            if (r.B["title"] is not null && !(auto && c["named"]?.GetValue<bool>() == true)) { c["title"] = r.S("title"); c["named"] = !auto; }
+            if (r.B["title"] is not null && !(auto && Req.True(c["named"]))) { c["title"] = r.S("title"); c["named"] = !auto; }
             if (r.B["project"] is not null) c["project"] = r.S("project");
             if (r.B["pinned"] is not null) c["pinned"] = r.Bool("pinned");
             return Summary(c);
@@ -146,7 +146,7 @@ public static class Chat
         Post("assistant/conversations/retitle", r =>
         {
             var n = 0;
-            foreach (var c in r.Col("chats").Where(c => c["named"]?.GetValue<bool>() != true && FirstUserLine(c).Length > 0))
+            foreach (var c in r.Col("chats").Where(c => !Req.True(c["named"]) && FirstUserLine(c).Length > 0))
             {
                 var t = Ai.Title(FirstUserLine(c));
                 if (Req.Str(c["title"]) != t) { c["title"] = t; n++; }
@@ -181,7 +181,7 @@ public static class Chat
         Get("assistant/nudge", r =>
         {
             var first = r.Col("chats").Count == 0;
-            var needs = r.Col("conversations").Where(c => c["needs"]?.GetValue<bool>() == true).ToList();
+            var needs = r.Col("conversations").Where(c => Req.True(c["needs"])).ToList();
             return new
             {
                 message = first ? $"{r.Col("leads").Count} lead(s) and {r.Col("tasks").Count} task(s) in your account." : $"{needs.Count} conversation(s) wait for you.",
@@ -217,7 +217,7 @@ public static class Chat
         Del("api/media/{id}", r => { r.Remove("media", r["id"]); return null; });
     }
 
-    static IEnumerable<string> Clouds(Req r) => r.Col("integrations").Where(i => i["connected"]?.GetValue<bool>() == true)
+    static IEnumerable<string> Clouds(Req r) => r.Col("integrations").Where(i => Req.True(i["connected"]))
         .Select(i => Req.Str(i["slug"]) ?? "").Where(s => s is "google-drive" or "onedrive" or "dropbox");
 
     public static string KeepDataUrl(Req r, string dataUrl, string folder)

@@ -33,6 +33,8 @@ public sealed class Req
     public int QI(string n, int d) => int.TryParse(Q(n), out var i) ? i : d;
     public string S(string n, string d = "") => Str(B[n]) ?? d;
     public bool Bool(string n, bool d = false) => B[n] is JsonValue v ? (v.TryGetValue<bool>(out var b) ? b : v.ToString() is "1" or "true" or "on") : d;
+    /// <summary>A flag as stored: true, 1, "1", "true" or "on".</summary>
+    public static bool True(JsonNode? n, bool d = false) => n is JsonValue v ? (v.TryGetValue<bool>(out var b) ? b : v.ToString() is "1" or "true" or "on") : d;
     public static string? Str(JsonNode? n) => n is null ? null : n is JsonValue v && v.TryGetValue<string>(out var s) ? s : n.ToJsonString();
 
     // ---- the generic collection verbs -------------------------------------------------------
