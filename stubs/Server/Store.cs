@@ -37,7 +37,7 @@ public static class Store
     static readonly HashSet<string> StringIds = new()
     {
         "chats", "dm_threads", "kit_rows", "n8n_flows", "wa_numbers", "tg_bots", "mcp_links", "conn_accounts",
-        "newsletters", "notifications", "brain_links", "brain_slots", "brain_forms", "tickets", "code_chats",
+        "newsletters", "notifications", "brain_links", "brain_slots", "brain_forms", "tickets",
     };
 
     public static string Token() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
