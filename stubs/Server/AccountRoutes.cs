@@ -76,14 +76,14 @@ public static class AccountRoutes
         {
             var f = r.Files.FirstOrDefault() ?? throw new ApiError(400, "file_required");
             var fotos = r.Acc.Profile["fotos"] as JsonArray ?? (JsonArray)(r.Acc.Profile["fotos"] = new JsonArray());
-            var url = r.Keep(f, "fotos");
-            fotos.Add(url);
+            var url = r.Keep(f, "");
+            fotos.Add(url[(url.LastIndexOf('/') + 1)..]);
             return new { ok = true, url, fotos = fotos.DeepClone() };
         });
         Del("profile/fotos/{id}", r =>
         {
             if (r.Acc.Profile["fotos"] is JsonArray fotos)
-                foreach (var n in fotos.Where(n => n!.ToString() == r["id"] || n.ToString().EndsWith("/" + r["id"]) || fotos.IndexOf(n).ToString() == r["id"]).ToList()) fotos.Remove(n);
+                foreach (var n in fotos.Where(n => n!.ToString() == r["id"]).ToList()) fotos.Remove(n);
             return null;
         });
         Get("api/ui/lang", r => new { lang = r.Acc.Lang });

@@ -18,7 +18,13 @@ public static class Chat
         Billing.Use(a, "app", "chat", Ai.Cut(message, 80));
         var text = Ai.Reply(a, message, history);
         if (files.Count > 0) text += $" You sent {files.Count} attachment(s): " + string.Join(", ", files.Select(f => Req.Str(f?["name"]) is { Length: > 0 } n ? n : Req.Str(f?["type"]))) + ".";
-        return Reply(text, history == 0 ? Ai.Title(message) : null, a);
+        var reply = Reply(text, history == 0 ? Ai.Title(message) : null, a);
+        if (Misc.RemoteFor(a, message) is { } remote)
+        {
+            reply["remote"] = remote;
+            reply["reply"] = text + $" Task {remote["task_id"]} started on {Req.Str(remote["device"])}.";
+        }
+        return reply;
     }
 
     static JsonObject Reply(string text, string? title, Account a, bool noCredits = false) => new()

@@ -106,7 +106,7 @@ public sealed class Req
     /// <summary>Keeps an uploaded file so its URL answers with its bytes; returns the URL path.</summary>
     public string Keep(Upload f, string folder)
     {
-        var path = $"uploads/{Acc.Id}/{folder}/{Store.Token()[..8]}-{Safe(f.Name)}";
+        var path = $"uploads/{Acc.Id}/{(folder.Length > 0 ? folder + "/" : "")}{Store.Token()[..8]}-{Safe(f.Name)}";
         lock (Blobs) Blobs[path] = new Raw(f.Data, f.Type);
         return path;
     }

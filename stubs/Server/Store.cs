@@ -40,6 +40,8 @@ public static class Store
         "newsletters", "notifications", "brain_links", "brain_slots", "brain_forms", "tickets",
     };
 
+    /// <summary>A short public id for a session token (the sessions list never shows the token itself).</summary>
+    public static string TokenId(string token) => Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(token)))[..12].ToLowerInvariant();
     public static string Token() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
     public static string SixDigits() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
     public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
