@@ -292,7 +292,19 @@ public static class Crm
             var items = r.Col("leads").Where(l => saved == "" || (Req.True(l["is_contact"])) == (saved == "1"))
                 .Where(l => Req.Is(l, "stage", r.Q("stage")) && Req.Is(l, "source", r.Q("source")) && Req.Is(l, "category", r.Q("category")))
                 .Where(l => Req.Has(l, r.Q("q")) && InPeriod(l, r.Q("period")));
-            return r.Page(items, 25);
+            var page = r.Page(items, 25);
+            var all = r.Col("leads");
+            var counts = Count(all.Where(l => !Req.True(l["is_contact"])), l => S(l, "stage"));
+            counts["all"] = all.Count(l => !Req.True(l["is_contact"]));
+            counts["open"] = all.Count(l => !Req.True(l["is_contact"]) && S(l, "stage") is not ("won" or "lost" or "client"));
+            counts["client"] = all.Count(l => S(l, "stage") == "client");
+            var contacts = all.Where(l => Req.True(l["is_contact"])).ToList();
+            var types = Count(contacts.Where(l => S(l, "category").Length > 0), l => S(l, "category"));
+            types["all"] = contacts.Count;
+            types["none"] = contacts.Count(l => S(l, "category").Length == 0);
+            page["counts"] = counts;
+            page["types"] = types;
+            return page;
         });
         Post("api/crm/leads", r =>
         {
@@ -490,7 +502,8 @@ public static class Crm
         Post("api/ui/activity/consent", r => r.SetDoc("activity", new JsonObject { ["consent"] = r.Bool("enabled") }));
         Get("api/ui/conversation", r =>
         {
-            var c = Conv(r, r.Q("phone")) ?? throw new ApiError(404, "not_found");
+            var c = Conv(r, r.Q("phone"));
+            if (c is null) return new JsonObject { ["messages"] = new JsonArray(), ["phone_display"] = r.Q("phone"), ["visitor"] = new JsonObject() };
             c["needs"] = false;
             var msgs = (c["messages"] as JsonArray ?? new JsonArray()).DeepClone().AsArray();
             foreach (var m in msgs.OfType<JsonObject>()) m.Remove("data");
