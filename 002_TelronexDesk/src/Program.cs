@@ -6,6 +6,8 @@ using Telronex.Desk;
 
 internal class Program
 {
+    private static int Main(string[] args) => Run(args);
+
     private static int Run(string[] args)
     {
         Strings.Start(

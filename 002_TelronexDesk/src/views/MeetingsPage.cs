@@ -13,7 +13,7 @@ using Telronex.Core.Api;
 using Telronex.Core.I18n;
 using Telronex.Core.IO;
 using Telronex.Core.Meetings;
-using static Telronex.Desk.Ui;
+using static Telronex.Desk.Views.Ui;
 using static Telronex.Core.I18n.Strings;
 using Label = Gtk.Label;
 using Task = System.Threading.Tasks.Task;

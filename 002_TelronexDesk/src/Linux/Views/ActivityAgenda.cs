@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Telronex.Core.Api;
 using Telronex.Core.Crm;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>
 /// The expanded Activity section.

@@ -5,7 +5,7 @@ using Telronex.Core.Api;
 using Telronex.Core.Crm;
 using Pango;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>Mission B · CRM / Agenda. A month, week and day calendar over the CRM
 /// calendar feed: an entry with a time sits on the hour grid, one without sits in the

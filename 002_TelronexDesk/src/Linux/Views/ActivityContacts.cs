@@ -2,7 +2,7 @@ using Gtk;
 using Telronex.Core.Crm;
 using Telronex.Core.Modules;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>Mission B · CRM. The contacts section, shown through the leads page.</summary>
 internal sealed class ActivityContacts : IActivitySection

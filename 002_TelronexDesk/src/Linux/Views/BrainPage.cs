@@ -16,7 +16,7 @@ using Box = Gtk.Box;
 using Button = Gtk.Button;
 using Media = Gtk.Video;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 // IA - Base de Conhecimento: knowledge base, links, documents, availability slots, products, form fields
 internal sealed class BrainPage : IPanelPage

@@ -6,7 +6,7 @@ using Telronex.Core.Billing;
 using Telronex.Core.Connectors;
 using Telronex.Core.I18n;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// Canais — catálogo de integrações.
 internal sealed partial class ConnectorsPage : IPanelPage

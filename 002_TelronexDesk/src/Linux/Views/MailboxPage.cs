@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using Telronex.Core.I18n;
 using Telronex.Core.Mailbox;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>
 /// The mailbox page: the folders, the message list, a reading view and

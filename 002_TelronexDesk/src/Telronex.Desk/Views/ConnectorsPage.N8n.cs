@@ -4,10 +4,8 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Gtk;
-using Adw = Adw;
 using Telronex.Core.Api;
 using Telronex.Core.Connectors;
-using Telronex.Core.Ui;
 
 namespace Telronex.Desk.Views;
 

@@ -5,7 +5,7 @@ using Gio;
 using Gtk;
 using Telronex.Core.Api;
 using Telronex.Core.Meetings;
-using static Telronex.Desk.Ui;
+using static Telronex.Desk.Views.Ui;
 
 namespace Telronex.Desk.Views;
 

@@ -2,7 +2,7 @@ using Telronex.Core.Api;
 using Telronex.Core.Crm;
 using Telronex.Core.I18n;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>The CRM widget kit.</summary>
 internal static class ActivityAUi

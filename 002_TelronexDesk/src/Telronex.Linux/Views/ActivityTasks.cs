@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 using Label = Gtk.Label;
 using Task = System.Threading.Tasks.Task;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>
 /// The tasks section: a quick add, the filter pills, the open tasks grouped by due date,

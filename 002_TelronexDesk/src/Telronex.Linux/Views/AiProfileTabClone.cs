@@ -4,7 +4,7 @@ using Gtk;
 using Telronex.Core.Panel;
 using Telronex.Core.Voice;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>“Clone the voice” — the Profile's creation flow: up to three samples of at most
 /// one minute, recorded live as WAV or uploaded as audio files (10 MB per file). The cloned

@@ -3,7 +3,7 @@ using Gtk;
 using Telronex.Core.I18n;
 using Telronex.Core.Panel;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>The Profile's ORY ID card: the copyable ORY ID with its short-ID help, the
 /// read-only notification email with an inbox shortcut, the public page, identity and

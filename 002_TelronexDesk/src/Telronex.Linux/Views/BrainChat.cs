@@ -3,7 +3,7 @@ using Gtk;
 using Telronex.Core.Brain;
 using System.Threading.Tasks;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>Chat de prueba de BRAIN (cabecera + mensajes + entrada + pie). Una burbuja por mensaje. Con <c>close</c> se muestra un botón de cierre en la cabecera.</summary>
 sealed class BrainChat

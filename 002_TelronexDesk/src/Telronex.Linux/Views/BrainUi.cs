@@ -6,7 +6,7 @@ using Telronex.Core.I18n;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>Piezas de UI de BRAIN. Las clases CSS son `.ory-bk-*`.</summary>
 static class BrainUi
@@ -254,5 +254,5 @@ static class BrainUi
 
 	/// <summary>Cliente HTTP de BRAIN: token de sesión del usuario (<see cref="Services.Session.Token"/>), plataforma y versión.</summary>
 	public static Telronex.Core.Brain.BrainHttp Http { get; } =
-		new(() => Telronex.Linux.Services.Session.Token, "linux", "2.1.6");
+		new(() => Telronex.Desk.Services.Session.Token, "linux", "2.1.6");
 }

@@ -4,7 +4,7 @@ using Gtk;
 using Telronex.Core.Chat;
 using Telronex.Core.I18n;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>Assistant cards — bespoke GTK widgets, never HTML, over
 /// the same validated model web and Android draw. <see cref="Build"/>

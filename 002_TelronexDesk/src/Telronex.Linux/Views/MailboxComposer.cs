@@ -9,7 +9,7 @@ using Pango;
 using GObject;
 using Window = Gtk.Window;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>The mail composer: recipients, subject, a formatted body,
 /// attachments, the signature and an AI draft. A reply or forward is

@@ -1,6 +1,6 @@
 using Gtk;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>First-run welcome. A centred Adw.Dialog with a gradient band and
 /// the avatar over it, above the wordmark, tagline and a button that closes

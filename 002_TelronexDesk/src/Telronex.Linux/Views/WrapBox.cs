@@ -1,6 +1,6 @@
 using Gtk;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>
 /// A wrapping row of widgets: Adw.WrapBox where libadwaita has it (1.7+),

@@ -1,7 +1,7 @@
 using GdkPixbuf;
 using Gtk;
 using Telronex.Core.I18n;
-using Telronex.Desk.Services;
+using static Telronex.Desk.Services;
 
 namespace Telronex.Desk.Views;
 

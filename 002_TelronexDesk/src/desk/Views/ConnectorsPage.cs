@@ -8,7 +8,6 @@ using Telronex.Core.Api;
 using Telronex.Core.I18n;
 using Telronex.Core.Panel;
 using Telronex.Core.Connectors;
-using Telronex.Desk.Style;
 
 namespace Telronex.Desk.Views;
 

@@ -7,135 +7,13 @@ using Telronex.Core.Connectors;
 using Telronex.Core.I18n;
 using Pango;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 sealed partial class ConnectorsPage : IPanelPage
 {
     // ---- helpers d'assemblage ------------------------------------------------
 
-    /// <summary>Fiches « title / valeur » empilées.</summary>
-    private static Box Facts(params (string Title, string Value)[] facts)
-    {
-        var f = PanelKit.VBox(8);
-        foreach (var (title, value) in facts.Where(x => x.Value.Length > 0))
-        {
-            var cell = PanelKit.VBox(2);
-            cell.Append(Ui.Label(title, "ory-cmb-th"));
-            var v = Ui.Label(value, "ory-cmb-text", true);
-            v.SetSelectable(true);
-            cell.Append(v);
-            f.Append(cell);
-        }
-        return f;
-    }
-
     // ---- Modèles -------------------------------------------------------------
-
-    private Widget N8nTemplates()
-    {
-        var tpl = _n8.Tpl;
-        if (tpl is null) return Loading();
-        var page = PanelKit.VBox(12);
-        page.Append(PanelKit.Muted(N8("tpl_lead"), "ory-cmb-muted"));
-
-        // recherche + catégories → un Flow à retour à la ligne + des puces en PanelKit.Chip
-        var search = SearchEntry.New();
-        search.SetText(_n8.Tq);
-        search.SetProperty("placeholder-text", new GObject.Value(N8("search_tpl")));
-        search.SetSizeRequest(240, -1);
-        var gallery = PanelKit.VBox();
-        var chipList = new List<Button>();
-        search.OnSearchChanged += (_, _) =>
-        {
-            _n8.Tq = search.GetText();
-            PanelKit.AtIdle(Apply); // rendu en idle (relayout d'abord, clavier intouché)
-        };
-        var cats = PanelKit.Row(6);
-        foreach (var (v, k) in new[] { ("", "all"), ("content", "cat_content"), ("sales", "cat_sales"),
-                                       ("support", "cat_support"), ("reports", "cat_reports") })
-        {
-            var c = PanelKit.Chip(N8(k), _n8.Cat == v);
-            chipList.Add(c);
-            c.OnClicked += (_, _) =>
-            {
-                _n8.Cat = v;
-                foreach (var b in chipList) b.RemoveCssClass("active");
-                c.AddCssClass("active");
-                Apply();
-            };
-            cats.Append(c);
-        }
-        page.Append(Flow(search, cats));
-        page.Append(gallery);
-
-        // « Le plus demandé » en tête quand la recherche est vide
-        void Bottom()
-        {
-            var sug = _n8.Suggest;
-            if (sug is not { Slugs.Count: > 0 } || _n8.Tq.Trim().Length > 0) return;
-            var known = sug.Slugs.Select(s => tpl
-                .FirstOrDefault(x => string.Equals(x.Slug, s, StringComparison.Ordinal))).OfType<N8nTemplate>().ToList();
-            if (known.Count == 0) return;
-            gallery.Append(Ui.Label(N8("gallery_suggest"), "ory-cmb-label"));
-            gallery.Append(Flow([.. known.Select(TemplateCard)]));
-        }
-        void Cards()
-        {
-            var list = tpl.Where(x =>
-                (_n8.Cat.Length == 0 || x.Cat == _n8.Cat)
-                && (_n8.Tq.Trim().Length == 0
-                    || (x.Name ?? x.Slug).Contains(_n8.Tq, StringComparison.OrdinalIgnoreCase)
-                    || (x.Description ?? "").Contains(_n8.Tq, StringComparison.OrdinalIgnoreCase))).ToList();
-            if (list.Count == 0) { gallery.Append(PanelKit.Muted(N8("no_tpl"), "ory-cmb-muted")); return; }
-            gallery.Append(Flow([.. list.Select(TemplateCard)]));
-        }
-        void Apply()
-        {
-            while (gallery.GetFirstChild() is { } w) gallery.Remove(w);
-            Bottom();
-            Cards();
-        }
-        Apply();
-        return page;
-    }
-
-    /// <summary>Carte de modèle : icône, titre, description sur 4 lignes, étiquettes.</summary>
-    private Button TemplateCard(N8nTemplate x)
-    {
-        var (glyph, tint, _) = ConnectorsService.N8nTemplateLook(x.Slug);
-        var col = PanelKit.VBox(8);
-        col.SetSizeRequest(250, -1);
-        var ic = PanelKit.Icon(glyph, 16, "ory-cmb-accent", tint);
-        ic.SetSizeRequest(40, 40);
-        ic.AddCssClass("ory-cmb-logo");
-        ic.SetHalign(Align.Start);
-        col.Append(ic);
-        col.Append(Ui.Label(x.Name ?? x.Slug, "ory-cmb-row-title", true));
-        var desc = PanelKit.Muted(x.Description ?? "");
-        desc.SetLines(4);
-        desc.SetEllipsize(EllipsizeMode.End);
-        desc.SetMaxWidthChars(34);
-        col.Append(desc);
-        var tags = PanelKit.Row(6);
-        if (!string.IsNullOrEmpty(x.Cost))
-        {
-            var t = Tag(x.Cost, "");
-            t.SetWrap(true);  // coût long, jamais perdu
-            t.SetMaxWidthChars(30);
-            tags.Append(t);
-        }
-        if (x.Miss is not null)
-            tags.Append(Tag(N8("miss_" + x.Miss), "warn"));
-        else if (x.Approval) tags.Append(Tag(N8("tag_approval"), "accent"));
-        else if (x.NeedsN8nCredentials) tags.Append(Tag(N8("tag_accounts"), "accent"));
-        col.Append(tags);
-        var card = Button.New();
-        card.SetChild(col);
-        card.AddCssClass("ory-cmb-tpl");
-        card.SetTooltipText(x.Name ?? x.Slug);
-        card.OnClicked += (_, _) => TemplatePanel(x);
-        return card;
-    }
 
     /// <summary>Tiroir du modèle : fiche, champs à remplir, création du workflow.</summary>
     private void TemplatePanel(N8nTemplate t)

@@ -117,8 +117,6 @@ internal sealed partial class ChatPage
         return row;
     }
 
-    private sealed record SecItem(string Glyph, string Label, string Key, int? Count);
-
     // Collect the visible text of a (possibly nested) widget: labels, editables and text
     // views; only the visible page of a stack; password entries are skipped.
     private static void SecCollect(Widget? w, ref SecAcc acc)

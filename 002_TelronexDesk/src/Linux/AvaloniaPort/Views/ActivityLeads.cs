@@ -1,9 +1,9 @@
 using System;
 using Gtk;
 using Telronex.Core.Crm;
-using static Telronex.Linux.Views.ActivityAUi;
+using static Telronex.Desk.Views.ActivityAUi;
 
-namespace Telronex.Linux.Views
+namespace Telronex.Desk.Views
 {
     internal sealed class ActivityLeads : IActivitySection
     {

@@ -8,9 +8,9 @@ using Gtk;
 using Telronex.Core.Api;
 using Telronex.Core.Crm;
 using Pango;
-using static Telronex.Linux.Views.ActivityAUi;
+using static Telronex.Desk.Views.ActivityAUi;
 
-namespace Telronex.Linux.Views
+namespace Telronex.Desk.Views
 {
     // Back-office overview: 30-day KPI (sales/pipeline/leads/contacts/tasks/agenda), "upcoming" list,
     // recent conversations, suggested tasks, 3 charts. Each KPI tile and each card header opens the

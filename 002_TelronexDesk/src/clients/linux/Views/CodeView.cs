@@ -1,7 +1,7 @@
 using System.Web;
 using Telronex.Core.I18n;
 using Telronex.Core.Code.Local;
-using UI = Telronex.Linux.Ui;
+using UI = Telronex.Desk.Views.Ui;
 using Telronex.Core;
 using Telronex.Core.Api;
 using Telronex.Core.Mailbox;
@@ -12,7 +12,7 @@ using Gdk;
 using Gtk;
 using Pango;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>
 /// TELRONEX Code — the coding assistant.

@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
-using Adw = Adw;
-using GLib = GLib;
-using Gtk = Gtk;
 using Telronex.Core;
 using Telronex.Core.Api;
 using Telronex.Core.Cfg;

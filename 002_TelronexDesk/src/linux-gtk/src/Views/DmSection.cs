@@ -10,7 +10,7 @@ using Telronex.Core.I18n;
 using Action = System.Action;
 using Uri = System.Uri;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>
 /// 私信列表与会话面板。

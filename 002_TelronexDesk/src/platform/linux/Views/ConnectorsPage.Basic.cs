@@ -9,7 +9,7 @@ using Telronex.Core.Api;
 using Telronex.Core.Connectors;
 using Telronex.Core.I18n;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 internal sealed partial class ConnectorsPage : IPanelPage
 {

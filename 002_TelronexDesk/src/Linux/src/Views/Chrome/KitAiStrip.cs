@@ -3,7 +3,7 @@ using Telronex.Core.Api;
 using Telronex.Core.I18n;
 using Telronex.Core.Panel;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>
 /// The AI front door, inside every kit — one component, used by all six kits (寿元

@@ -2,9 +2,9 @@ using System.Globalization;
 using Adw;
 using Gtk;
 
-using static Telronex.Linux.Views.Ui;
+using static Telronex.Desk.Views.Ui;
 
-namespace Telronex.Linux.Views;
+namespace Telronex.Desk.Views;
 
 /// <summary>Shared scaffolding for the Activity-B screens.</summary>
 internal static class ActivityBUi

@@ -6,7 +6,6 @@ using Telronex.Core.Api;
 using Telronex.Core.Chat;
 using Telronex.Core.Crm;
 using Telronex.Core.I18n;
-using Telronex.Core.Theming;
 
 namespace Telronex.Desk.Views;
 

@@ -4,7 +4,7 @@ using Gtk;
 using Telronex.Core.Api;
 using Telronex.Core.Chat;
 using Telronex.Core.I18n;
-using Telronex.Desk.Services;
+using static Telronex.Desk.Services;
 
 namespace Telronex.Desk.Views;
 

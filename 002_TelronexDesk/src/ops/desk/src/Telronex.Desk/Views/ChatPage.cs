@@ -5,7 +5,6 @@ using Telronex.Core.Api;
 using Telronex.Core.Chat;
 using Telronex.Core.I18n;
 using Telronex.Core.Auth;
-using Telronex.Desk.Update;
 using Telronex.Core.Panel;
 using Telronex.Core.Session;
 using Pango;

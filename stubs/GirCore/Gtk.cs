@@ -1,0 +1,1 @@
+namespace Gtk { public class Widget { } }
