@@ -17,6 +17,7 @@ using Gtk;
 using Application = Gio.Application;
 using GWidget = Gtk.Widget;
 using GApp = Gtk.Application;
+using DateTime = System.DateTime;
 using Telronex.Core.Panel;
 using Telronex.Core.Session;
 using Telronex.Core.Chat;
@@ -157,7 +158,7 @@ static class TelronexApp
         AddAction(app, "show", () => _main?.Window.Present());
         // a desktop notification — straight to it, not just the app window; its link is in the drawer
         var openNotif = SimpleAction.New("open-notif", GLib.VariantType.New("s"));
-        openNotif.OnActivate += (_, e) => {
+        openNotif.OnActivate += (__, e) => {
             _main?.Window.Present();
             if (e.Parameter?.GetString(out _) is { } id && Shown.TryGetValue(id, out var n))
                 _main?.OpenNotification(n);

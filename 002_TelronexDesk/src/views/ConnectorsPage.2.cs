@@ -250,7 +250,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             {
                 var (g, accent) = Icon(it.Logo);
                 var chip = Button.New();
-                chip.SetChild(PanelKit.Row(7, PanelKit.Icon(g, 12, "ory-cmb-ok", accent), Label.New(it.Name ?? it.Slug)));
+                chip.SetChild(PanelKit.Row(7, PanelKit.Icon(g, 12, "ory-cmb-ok", accent), Gtk.Label.New(it.Name ?? it.Slug)));
                 chip.AddCssClass("ory-cmb-active-tag");
                 var slug = it.Slug;
                 chip.OnClicked += (_, _) => _ = ShowDetailAsync(slug);

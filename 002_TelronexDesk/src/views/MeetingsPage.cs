@@ -339,7 +339,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         sum.AddCssClass("ory-cmb-tr");
         sum.SetSizeRequest(-1, 90);
         uint settle = 0;
-        sum.GetBuffer().OnChanged += (buf, _) =>
+        sum.GetBuffer().OnChanged += (buf, __) =>
         {
             if (settle != 0) GLib.Functions.SourceRemove(settle);
             settle = GLib.Functions.TimeoutAdd(0, 1200, () =>

@@ -29,7 +29,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         area.SetContentHeight(230);
         area.SetHexpand(true);
         int every = labels.Count <= 7 ? 1 : (int)Math.Ceiling(labels.Count / 8.0);
-        area.SetDrawFunc((_, cr, w, h) =>
+        area.SetDrawFunc((__, cr, w, h) =>
         {
             if (labels.Count == 0) return;
             int bottom = h - 22;

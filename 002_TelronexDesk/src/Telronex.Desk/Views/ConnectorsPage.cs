@@ -337,7 +337,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         var titleCol = PanelKit.VBox(4);
         titleCol.Hexpand = true;
         titleCol.Append(Ui.Label("n8n", "ory-cmb-h1"));
-        var sub = Label.New("");
+        var sub = Gtk.Label.New("");
         sub.SetMarkup(PanelKit.Esc(api ? N8("on") + " " : N8("off"))
                       + (api ? "<b>" + PanelKit.Esc(host) + "</b>" : ""));
         sub.AddCssClass("ory-cmb-muted");
@@ -378,7 +378,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         {
             int count = key == "automations" ? _n8.Ov?.Workflows?.Count ?? 0
                       : key == "templates" ? _n8.Tpl?.Count ?? 0 : 0;
-            var inner = PanelKit.Row(7, Ui.Fa(glyphs[key], 11, false), Label.New(N8("tab_" + key)));
+            var inner = PanelKit.Row(7, Ui.Fa(glyphs[key], 11, false), Gtk.Label.New(N8("tab_" + key)));
             if (count > 0)
                 inner.Append(PanelKit.Pill(count.ToString(CultureInfo.InvariantCulture)));
             var b = Button.New();

@@ -12,6 +12,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Label = Gtk.Label;
 using Task = System.Threading.Tasks.Task;
+using DateTime = System.DateTime;
 
 namespace Telronex.Desk.Views;
 
@@ -266,7 +267,7 @@ internal sealed class ActivityTasks : IActivitySection
 
         var sel = ActivityBUi.Combo(Tx.TaskStatus, st, null, Tx.W("crm_col_status"));
         sel.AddCssClass("ory-b-td-s");
-        sel.OnNotify += (_, e) =>
+        sel.OnNotify += (__, e) =>
         {
             if (e.Pspec.GetName() != "selected") return;
             var k = ActivityBUi.ComboKey(sel, Tx.TaskStatus);

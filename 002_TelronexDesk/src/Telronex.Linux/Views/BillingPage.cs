@@ -151,7 +151,7 @@ internal sealed class BillingPage : IPanelPage
                 Cur.Length > 0 ? Cur : "EUR")));
             drop.SetTooltipText(T("cur"));
             drop.SetValign(Align.Start);
-            drop.OnNotify += (_, e) =>
+            drop.OnNotify += (__, e) =>
             {
                 if (e.Pspec.GetName() != "selected") return;
                 _currency = BillingService.Currencies[(int)drop.GetSelected()];
@@ -855,7 +855,7 @@ internal sealed class BillingPage : IPanelPage
         dialog.SetResponseAppearance("save", ResponseAppearance.Suggested);
         dialog.SetCloseResponse("close");
         dialog.SetDefaultResponse("save");
-        dialog.OnResponse += async (_, e) =>
+        dialog.OnResponse += async (__, e) =>
         {
             if (e.Response != "save") return;
             try

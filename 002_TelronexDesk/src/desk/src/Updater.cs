@@ -5,6 +5,7 @@ using Telronex.Core.I18n;
 using Telronex.Core.Update;
 using Telronex.Desk.Views;
 using GObject;
+using Window = Gtk.Window;
 
 namespace Telronex.Desk;
 

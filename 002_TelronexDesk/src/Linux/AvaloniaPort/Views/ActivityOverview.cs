@@ -20,11 +20,11 @@ namespace Telronex.Desk.Views
         private readonly Action<string, string> _openPage;
         private readonly CrmA _crm = new CrmA(Services.Api, () => Services.Session.Token);
         private readonly Adw.ToastOverlay _root;
-        private readonly Box _kpi = Box.New(Orientation.Horizontal, 10);
-        private readonly Box _lists = Box.New(Orientation.Horizontal, 12);
-        private readonly Box _charts = Box.New(Orientation.Horizontal, 12);
-        private readonly Box _conv = Box.New(Orientation.Vertical, 0);
-        private readonly Box _sug = Box.New(Orientation.Vertical, 0);
+        private readonly Box _kpi = Gtk.Box.New(Orientation.Horizontal, 10);
+        private readonly Box _lists = Gtk.Box.New(Orientation.Horizontal, 12);
+        private readonly Box _charts = Gtk.Box.New(Orientation.Horizontal, 12);
+        private readonly Box _conv = Gtk.Box.New(Orientation.Vertical, 0);
+        private readonly Box _sug = Gtk.Box.New(Orientation.Vertical, 0);
 
         public Widget Widget => _root;
 
@@ -90,8 +90,8 @@ namespace Telronex.Desk.Views
             Clear(_kpi);
             foreach (var (v, sub, sec, s) in tiles)
             {
-                var inner = Box.New(Orientation.Vertical, 1);
-                var head = Box.New(Orientation.Horizontal, 6);
+                var inner = Gtk.Box.New(Orientation.Vertical, 1);
+                var head = Gtk.Box.New(Orientation.Horizontal, 6);
                 head.Append(Label(v, "ory-aa-kpi-v"));
                 var chev = Ui.Fa("\uF054", 9.6);
                 chev.AddCssClass("ory-aa-tiny");
@@ -113,11 +113,11 @@ namespace Telronex.Desk.Views
 
             // Card order: upcoming, recent conversations, suggested.
             var upcoming = d.Upcoming ?? new List<OvUpcoming>();
-            var ups = Box.New(Orientation.Vertical, 0);
+            var ups = Gtk.Box.New(Orientation.Vertical, 0);
             if (upcoming.Count == 0) ups.Append(Empty(T("act.lead.upcoming_empty")));
             foreach (var u in upcoming)
             {
-                var row = Box.New(Orientation.Horizontal, 6);
+                var row = Gtk.Box.New(Orientation.Horizontal, 6);
                 var icon = Label(W.Kind(u.Kind), "ory-aa-kind");
                 icon.AddCssClass(u.Kind is "booking" or "meeting" or "task" or "followup" ? u.Kind : "event");
                 icon.SetValign(Align.Start);
@@ -179,8 +179,8 @@ namespace Telronex.Desk.Views
         /// <summary>A titled block whose button header opens the section.</summary>
         private Box Card(string sec, string glyph, string title, Widget inner)
         {
-            var col = Box.New(Orientation.Vertical, 8);
-            var h = Box.New(Orientation.Horizontal, 8);
+            var col = Gtk.Box.New(Orientation.Vertical, 8);
+            var h = Gtk.Box.New(Orientation.Horizontal, 8);
             var g = Ui.Fa(glyph, 13);
             g.AddCssClass("ory-aa-cyan");
             h.Append(g);
@@ -204,7 +204,7 @@ namespace Telronex.Desk.Views
 
         private static Button Line(Widget left, string right, Action open, bool warn = false)
         {
-            var row = Box.New(Orientation.Horizontal, 10);
+            var row = Gtk.Box.New(Orientation.Horizontal, 10);
             left.SetHexpand(true);
             row.Append(left);
             var at = Label(right, warn ? "ory-aa-warn" : "ory-aa-muted-s");
@@ -227,11 +227,11 @@ namespace Telronex.Desk.Views
                 if (items.Count == 0) _conv.Append(Empty(T("act.ov.no_conv")));
                 foreach (var it in items)
                 {
-                    var col = Box.New(Orientation.Vertical, 0);
+                    var col = Gtk.Box.New(Orientation.Vertical, 0);
                     var name = Label(it.Name ?? "", "ory-aa-bold");
                     name.SetEllipsize(EllipsizeMode.End);
                     col.Append(name);
-                    var sub = Box.New(Orientation.Horizontal, 5);
+                    var sub = Gtk.Box.New(Orientation.Horizontal, 5);
                     var dot = Icon(CrmWords.ChannelIcon(it.Channel), 11);
                     dot.AddCssClass("ory-aa-muted");
                     sub.Append(dot);

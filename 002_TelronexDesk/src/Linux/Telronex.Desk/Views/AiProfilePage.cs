@@ -348,7 +348,7 @@ internal sealed class AiProfilePage : ISectionedPage
         sw.SetValign(Align.Start); // com descrição alta, a chave ancora no topo do texto
         sw.SetTooltipText(title);
         var filling = false;
-        sw.OnStateSet += (_, e) =>
+        sw.OnStateSet += (__, e) =>
         {
             if (filling) return false;
             var want = e.State;
@@ -743,7 +743,7 @@ internal sealed class AiProfilePage : ISectionedPage
         }
         search.OnSearchChanged += (_, _) => Refill();
         search.OnActivate += (_, _) => { if (shown.Count > 0) _ = Pick(shown[0]); };
-        list.OnRowActivated += (_, e) =>
+        list.OnRowActivated += (__, e) =>
         {
             var i = e.Row.GetIndex();
             if (i >= 0 && i < shown.Count) _ = Pick(shown[i]);

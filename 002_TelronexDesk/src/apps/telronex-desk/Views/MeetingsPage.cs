@@ -5,6 +5,7 @@ using GObject;
 using Gdk;
 using Gtk;
 using Object = GObject.Object;
+using Spinner = Gtk.Spinner;
 using Telronex.Core.Api;
 using Telronex.Core.I18n;
 using Telronex.Core.Meetings;

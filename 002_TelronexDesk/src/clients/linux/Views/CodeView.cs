@@ -240,7 +240,7 @@ internal sealed class CodeView
         _input.GetBuffer().OnChanged += (_, _) => _placeholder.SetVisible(InputText().Length == 0);
         // Enter sends (Shift+Enter inserts a line).
         EventControllerKey keys = EventControllerKey.New();
-        keys.OnKeyPressed += (_, e) =>
+        keys.OnKeyPressed += (__, e) =>
         {
             bool enter = e.Keyval is 0xff0dU or 0xff8dU;
             if (!enter || (e.State & ModifierType.ShiftMask) != 0) return false;
@@ -1316,7 +1316,7 @@ internal sealed class CodeView
             if (_elistening) EditorPaint();
         };
         EventControllerKey keys = EventControllerKey.New();
-        keys.OnKeyPressed += (_, e) =>
+        keys.OnKeyPressed += (__, e) =>
         {
             bool save = (e.State & ModifierType.ControlMask) != 0 && e.Keyval is 0x73U or 0x53U;
             if (!save) return false;

@@ -29,13 +29,13 @@ internal sealed partial class ChatPage
         else
         {
             // dashboard mode: cards + workspace links
-            _side.Append(SideRow("\uF185", T("cm.today"), null, false, click: _ => _ = ShowCardAsync("today")));
-            _side.Append(SideRow("\uF073", T("cm.agenda"), counts?.Agenda, false, click: _ => _ = ShowCardAsync("agenda")));
-            _side.Append(SideRow("\uF0AE", T("cm.tasks"), kpi?.TasksOpen, (kpi?.TasksOverdue ?? 0) > 0, click: _ => _ = ShowCardAsync("tasks")));
-            _side.Append(SideRow("\uF544", T("cm.automations"), counts?.Automations, false, click: _ => _ = ShowCardAsync("automations")));
-            _side.Append(SideRow("\uF234", T("cm.leads"), kpi?.LeadsNew, false, click: _ => _ = ShowCardAsync("leads")));
-            _side.Append(SideRow("\uF201", T("cm.sales"), null, false, click: _ => _ = ShowCardAsync("sales")));
-            _side.Append(SideRow("\uF625", T("cm.usage"), null, false, click: _ => _ = ShowCardAsync("usage")));
+            _side.Append(SideRow("\uF185", T("cm.today"), null, false, click: __ => _ = ShowCardAsync("today")));
+            _side.Append(SideRow("\uF073", T("cm.agenda"), counts?.Agenda, false, click: __ => _ = ShowCardAsync("agenda")));
+            _side.Append(SideRow("\uF0AE", T("cm.tasks"), kpi?.TasksOpen, (kpi?.TasksOverdue ?? 0) > 0, click: __ => _ = ShowCardAsync("tasks")));
+            _side.Append(SideRow("\uF544", T("cm.automations"), counts?.Automations, false, click: __ => _ = ShowCardAsync("automations")));
+            _side.Append(SideRow("\uF234", T("cm.leads"), kpi?.LeadsNew, false, click: __ => _ = ShowCardAsync("leads")));
+            _side.Append(SideRow("\uF201", T("cm.sales"), null, false, click: __ => _ = ShowCardAsync("sales")));
+            _side.Append(SideRow("\uF625", T("cm.usage"), null, false, click: __ => _ = ShowCardAsync("usage")));
         }
         _side.Append(SideRow("\uF141", T(_moreOpen ? "cm.less" : "cm.more"), null, false, chevron: true,
             click: _ => { _moreOpen = !_moreOpen; BuildSide(null); }));

@@ -7,6 +7,7 @@ using Telronex.Core.Chat;
 using Telronex.Core.Crm;
 using Action = System.Action;
 using Grid = Gtk.Grid;
+using Calendar = Gtk.Calendar;
 using LContact = Telronex.Core.Crm.Lead;
 
 namespace Telronex.Desk.Views;
@@ -123,7 +124,7 @@ internal sealed class ActivityALeads : IActivitySection
                 if (_debounce != 0) GLib.Functions.SourceRemove(_debounce);
                 _debounce = GLib.Functions.TimeoutAdd(0, 300, () => { _debounce = 0; _ = LoadAsync(1); return false; });
             };
-            _period.OnNotify += (_, e) => { if (e.Pspec.GetName() == "selected") _ = LoadAsync(1); };
+            _period.OnNotify += (__, e) => { if (e.Pspec.GetName() == "selected") _ = LoadAsync(1); };
             // barra de acções sobre os registos seleccionados
             _selBar.Append(_selN);
             var delSel = ActivityAUi.Btn(ActivityAUi.T("act.lead.sel_del"), "\uF2ED", "danger", true, false);

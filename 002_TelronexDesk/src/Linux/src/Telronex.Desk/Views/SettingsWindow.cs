@@ -365,7 +365,7 @@ internal sealed class SettingsWindow
         keyBtn.OnClicked += (_, _) => { recording = true; keyBtn.SetLabel(T("ds.press")); Say(null); };
         var keys = EventControllerKey.New();
         keys.SetPropagationPhase(PropagationPhase.Capture);
-        keys.OnKeyPressed += (_, e) =>
+        keys.OnKeyPressed += (__, e) =>
         {
             if (!recording) return false;
             var keyval = (uint)e.Keyval;

@@ -263,7 +263,7 @@ internal sealed class ConvPane
         }
         f.OnActivate += async (_, _) => await quit(true);
         var key = EventControllerKey.New();
-        key.OnKeyPressed += (_, e) =>
+        key.OnKeyPressed += (__, e) =>
         {
             if (e.Keyval != Gdk.Constants.KEY_Escape) return false;
             _ = quit(false);

@@ -317,7 +317,7 @@ internal sealed class ActivityBSheet
         ok.OnClicked += (_, _) => _ = Save();
         no.OnClicked += (_, _) => Cancel();
         var keys = EventControllerKey.New();
-        keys.OnKeyPressed += (_, e) =>
+        keys.OnKeyPressed += (__, e) =>
         {
             if (e.Keyval == (uint)Gdk.Constants.KEY_Escape) { Cancel(); return true; }
             if (e.Keyval is (uint)Gdk.Constants.KEY_Return or (uint)Gdk.Constants.KEY_KP_Enter
@@ -326,7 +326,7 @@ internal sealed class ActivityBSheet
             return false;
         };
         boxRow.AddController(keys);
-        if (combo is not null) combo.OnNotify += (_, e) => { if (e.Pspec.GetName() == "selected") _ = Save(); };
+        if (combo is not null) combo.OnNotify += (__, e) => { if (e.Pspec.GetName() == "selected") _ = Save(); };
         if (df is not null && f.Type != SheetFieldType.DateTime) df.Picked += () => _ = Save();
         focus?.GrabFocus();
     }

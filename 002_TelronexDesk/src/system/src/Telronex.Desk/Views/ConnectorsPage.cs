@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Telronex.Core.Api;
 using Task = System.Threading.Tasks.Task;
+using DateTime = System.DateTime;
 namespace Telronex.Desk.Views;
 
 /** Channels & tools: connector detail sections (email accounts, Meta Pages,
@@ -303,7 +304,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 			}, 3000, ct);
 		};
 		Button off = PanelKit.Danger(T("mm_off"), "\uE576", "solid");
-		off.OnClicked += async (_, e) =>
+		off.OnClicked += async (__, e) =>
 		{
 			if (!await AskAsync(T("mm_conf"), T("mm_off"))) return;
 			await _svc.MsgrDisconnectAsync();

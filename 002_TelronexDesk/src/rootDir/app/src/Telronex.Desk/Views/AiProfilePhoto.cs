@@ -3,6 +3,7 @@ using Gdk;
 using GdkPixbuf;
 using Gio;
 using Gtk;
+using HeaderBar = Adw.HeaderBar;
 using Telronex.Core.Api;
 using Telronex.Core.I18n;
 using Telronex.Core.Panel;

@@ -1,0 +1,314 @@
+// Stands in for GirCore's drawing bindings (Cairo, Pango, PangoCairo, Gsk, Graphene, GdkPixbuf) and the
+// few Gdk drawing types: they take every call and draw nothing, without throwing. Pango.Markup.Strip
+// turns label markup into the plain text a person would read.
+
+namespace Cairo
+{
+    public enum Operator { Clear, Source, Over }
+    public enum LineCap { Butt, Round, Square }
+    public enum LineJoin { Miter, Round, Bevel }
+    public enum FillRule { Winding, EvenOdd }
+    public enum Antialias { Default, None, Gray, Subpixel, Fast, Good, Best }
+    public enum Format { Invalid = -1, Argb32 = 0, Rgb24 = 1, A8 = 2, A1 = 3 }
+
+    public class Pattern : IDisposable
+    {
+        public void AddColorStopRgb(double offset, double r, double g, double b) { }
+        public void AddColorStopRgba(double offset, double r, double g, double b, double a) { }
+        public void Dispose() { }
+    }
+
+    public class Gradient : Pattern { }
+    public sealed class LinearGradient : Gradient { public LinearGradient(double x0, double y0, double x1, double y1) { } }
+    public sealed class RadialGradient : Gradient { public RadialGradient(double cx0, double cy0, double r0, double cx1, double cy1, double r1) { } }
+    public sealed class SolidPattern : Pattern { public SolidPattern(double r, double g, double b, double a = 1) { } }
+
+    public class Surface : IDisposable { public void Dispose() { } public void Flush() { } public void WriteToPng(string f) { } }
+    public sealed class ImageSurface : Surface
+    {
+        public ImageSurface(Format format, int width, int height) { Width = width; Height = height; }
+        public int Width { get; }
+        public int Height { get; }
+    }
+
+    /// <summary>A drawing context that draws nothing.</summary>
+    public class Context : IDisposable
+    {
+        public Context() { }
+        public Context(Surface surface) { }
+        public void Save() { }
+        public void Restore() { }
+        public void SetSourceRgb(double r, double g, double b) { }
+        public void SetSourceRgba(double r, double g, double b, double a) { }
+        public void SetSource(Pattern pattern) { }
+        public void SetSourceSurface(Surface s, double x, double y) { }
+        public void SetLineWidth(double w) { }
+        public double LineWidth { get; set; }
+        public void SetLineCap(LineCap c) { }
+        public void SetLineJoin(LineJoin j) { }
+        public void SetOperator(Operator o) { }
+        public void SetFillRule(FillRule r) { }
+        public void SetAntialias(Antialias a) { }
+        public void SetDash(double[] dashes, double offset) { }
+        public void MoveTo(double x, double y) { }
+        public void LineTo(double x, double y) { }
+        public void RelLineTo(double x, double y) { }
+        public void RelMoveTo(double x, double y) { }
+        public void CurveTo(double x1, double y1, double x2, double y2, double x3, double y3) { }
+        public void Arc(double xc, double yc, double radius, double angle1, double angle2) { }
+        public void ArcNegative(double xc, double yc, double radius, double angle1, double angle2) { }
+        public void Rectangle(double x, double y, double w, double h) { }
+        public void NewPath() { }
+        public void NewSubPath() { }
+        public void ClosePath() { }
+        public void Fill() { }
+        public void FillPreserve() { }
+        public void Stroke() { }
+        public void StrokePreserve() { }
+        public void Paint() { }
+        public void PaintWithAlpha(double a) { }
+        public void Clip() { }
+        public void ResetClip() { }
+        public void Translate(double x, double y) { }
+        public void Scale(double x, double y) { }
+        public void Rotate(double angle) { }
+        public void SelectFontFace(string family, FontSlant slant, FontWeight weight) { }
+        public void SetFontSize(double size) { }
+        public void ShowText(string text) { }
+        public TextExtents TextExtents(string text) => new();
+        public void Dispose() { }
+    }
+
+    public enum FontSlant { Normal, Italic, Oblique }
+    public enum FontWeight { Normal, Bold }
+    public struct TextExtents { public double XBearing, YBearing, Width, Height, XAdvance, YAdvance; }
+}
+
+namespace Pango
+{
+    public enum EllipsizeMode { None, Start, Middle, End }
+    public enum WrapMode { Word, Char, WordChar }
+    public enum Style { Normal, Oblique, Italic }
+    public enum Weight { Thin = 100, Ultralight = 200, Light = 300, Semilight = 350, Book = 380, Normal = 400, Medium = 500, Semibold = 600, Bold = 700, Ultrabold = 800, Heavy = 900, Ultraheavy = 1000 }
+    public enum Underline { None, Single, Double, Low, Error }
+    public enum Alignment { Left, Center, Right }
+
+    public static class Constants { public const int SCALE = 1024; }
+
+    public static class Markup
+    {
+        /// <summary>The text of Pango markup: tags removed, entities decoded.</summary>
+        public static string Strip(string markup)
+            => System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(markup, "<[^>]+>", ""));
+    }
+
+    public class Context : GObject.Object
+    {
+        public FontDescription? GetFontDescription() => FontDescription.FromString("Sans 10");
+        public void SetFontDescription(FontDescription? d) { }
+    }
+
+    public sealed class FontDescription
+    {
+        public string Text { get; private set; } = "";
+        public static FontDescription FromString(string str) => new() { Text = str };
+        public static FontDescription New() => new();
+        public void SetFamily(string family) { }
+        public void SetSize(int size) { }
+        public void SetAbsoluteSize(double size) { }
+        public void SetWeight(Weight weight) { }
+        public void SetStyle(Style style) { }
+        public int GetSize() => 10 * Constants.SCALE;
+        public string? GetFamily() => "Sans";
+        public override string ToString() => Text;
+    }
+
+    public sealed class AttrList
+    {
+        public string Text { get; private set; } = "";
+        public static AttrList New() => new();
+        public static AttrList? FromString(string text) => new() { Text = text };
+        public void Insert(Attribute attr) { }
+        public void Change(Attribute attr) { }
+    }
+
+    public class Attribute
+    {
+        public uint StartIndex { get; set; }
+        public uint EndIndex { get; set; } = uint.MaxValue;
+    }
+
+    public static class Functions
+    {
+        public static Attribute AttrWeightNew(Weight w) => new();
+        public static Attribute AttrScaleNew(double s) => new();
+        public static Attribute AttrForegroundNew(ushort r, ushort g, ushort b) => new();
+        public static Attribute AttrLetterSpacingNew(int s) => new();
+        public static Attribute AttrFontFeaturesNew(string f) => new();
+        public static Attribute AttrLineHeightNew(double f) => new();
+    }
+
+    public sealed class TabArray { public static TabArray New(int size, bool positionsInPixels) => new(); public void SetTab(int index, TabAlign a, int location) { } }
+    public enum TabAlign { Left, Right, Center, Decimal }
+
+    public sealed class Rectangle { public int X, Y, Width, Height; }
+
+    public sealed class Layout : GObject.Object
+    {
+        string _text = "";
+        public static Layout New(Context context) => new();
+        public Layout WithText(string? t) { _text = t ?? ""; return this; }
+        public void SetText(string text, int length) => _text = length >= 0 && length < text.Length ? text[..length] : text;
+        public void SetMarkup(string markup, int length) => _text = Markup.Strip(markup);
+        public string GetText() => _text;
+        public void SetFontDescription(FontDescription? desc) { }
+        public void SetWidth(int width) { }
+        public void SetHeight(int height) { }
+        public void SetWrap(WrapMode wrap) { }
+        public void SetEllipsize(EllipsizeMode e) { }
+        public void SetAlignment(Alignment a) { }
+        public void SetAttributes(AttrList? attrs) { }
+        public void SetSpacing(int s) { }
+        public void SetLineSpacing(float f) { }
+        public void SetJustify(bool j) { }
+        public int GetLineCount() => 1;
+        /// <summary>No fonts headless: a rough size from the character count.</summary>
+        public void GetPixelSize(out int width, out int height) { width = _text.Length * 7; height = 16; }
+        public void GetSize(out int width, out int height) { GetPixelSize(out width, out height); width *= Constants.SCALE; height *= Constants.SCALE; }
+        public void GetPixelExtents(out Rectangle ink, out Rectangle logical)
+        {
+            GetPixelSize(out var w, out var h);
+            ink = new Rectangle { Width = w, Height = h };
+            logical = new Rectangle { Width = w, Height = h };
+        }
+        public int GetBaseline() => 12 * Constants.SCALE;
+    }
+}
+
+namespace PangoCairo
+{
+    public static class Functions
+    {
+        public static Pango.Layout CreateLayout(Cairo.Context cr) => Pango.Layout.New(new Pango.Context());
+        public static void ShowLayout(Cairo.Context cr, Pango.Layout layout) { }
+        public static void UpdateLayout(Cairo.Context cr, Pango.Layout layout) { }
+        public static Pango.Context CreateContext(Cairo.Context cr) => new();
+        public static void LayoutPath(Cairo.Context cr, Pango.Layout layout) { }
+    }
+}
+
+namespace Graphene
+{
+    public class Point
+    {
+        public float X { get; set; }
+        public float Y { get; set; }
+        public static Point Alloc() => new();
+        public Point Init(float x, float y) { X = x; Y = y; return this; }
+        public float Distance(Point b, out float dx, out float dy) { dx = b.X - X; dy = b.Y - Y; return MathF.Sqrt(dx * dx + dy * dy); }
+    }
+
+    public class Point3D { public float X { get; set; } public float Y { get; set; } public float Z { get; set; } public static Point3D Alloc() => new(); }
+    public class Size { public float Width { get; set; } public float Height { get; set; } }
+
+    public class Rect
+    {
+        public Point Origin { get; set; } = new();
+        public Size Size { get; set; } = new();
+        public float X { get => Origin.X; set => Origin.X = value; }
+        public float Y { get => Origin.Y; set => Origin.Y = value; }
+        public float Width { get => Size.Width; set => Size.Width = value; }
+        public float Height { get => Size.Height; set => Size.Height = value; }
+        public static Rect Alloc() => new();
+        public Rect Init(float x, float y, float w, float h) { X = x; Y = y; Width = w; Height = h; return this; }
+        public float GetX() => X;
+        public float GetY() => Y;
+        public float GetWidth() => Width;
+        public float GetHeight() => Height;
+        public bool ContainsPoint(Point p) => p.X >= X && p.X < X + Width && p.Y >= Y && p.Y < Y + Height;
+    }
+}
+
+namespace Gsk
+{
+    /// <summary>A transform that remembers nothing visible: headless widgets are not drawn.</summary>
+    public sealed class Transform
+    {
+        public static Transform New() => new();
+        public Transform Translate(Graphene.Point point) => this;
+        public Transform Rotate(float angle) => this;
+        public Transform Scale(float x, float y) => this;
+        public Transform Perspective(float depth) => this;
+        public Transform Translate3d(Graphene.Point3D point) => this;
+        public Transform Rotate3d(float angle, object axis) => this;
+        public Transform? Invert() => this;
+        public override string ToString() => "none";
+    }
+
+    public sealed class RoundedRect { public static RoundedRect Alloc() => new(); }
+    public class RenderNode { }
+}
+
+namespace GdkPixbuf
+{
+    public enum InterpType { Nearest, Tiles, Bilinear, Hyper }
+    public enum Colorspace { Rgb }
+
+    /// <summary>An image's size and (for PNG/JPEG read here) no pixels: scaling keeps proportions.</summary>
+    public class Pixbuf : GObject.Object
+    {
+        readonly int _w, _h;
+        Pixbuf(int w, int h) { _w = w; _h = h; }
+
+        public static Pixbuf? NewFromFile(string filename)
+        {
+            byte[] bytes;
+            try { bytes = System.IO.File.ReadAllBytes(filename); }
+            catch (System.IO.IOException e) { throw new GLib.GException(e.Message, e); }
+            if (!Gdk.ImageSize.TryRead(bytes, out var w, out var h)) throw new GLib.GException("Couldn't recognize the image file format");
+            return new Pixbuf(w, h);
+        }
+
+        public static Pixbuf? NewFromFileAtScale(string filename, int width, int height, bool preserveAspectRatio)
+        {
+            var p = NewFromFile(filename)!;
+            if (width <= 0 && height <= 0) return p;
+            if (!preserveAspectRatio) return new Pixbuf(width > 0 ? width : p._w, height > 0 ? height : p._h);
+            var s = Math.Min(width > 0 ? (double)width / p._w : double.MaxValue, height > 0 ? (double)height / p._h : double.MaxValue);
+            return new Pixbuf(Math.Max(1, (int)(p._w * s)), Math.Max(1, (int)(p._h * s)));
+        }
+
+        public static Pixbuf? NewFromFileAtSize(string filename, int width, int height) => NewFromFileAtScale(filename, width, height, true);
+        public static Pixbuf New(Colorspace colorspace, bool hasAlpha, int bitsPerSample, int width, int height) => new(width, height);
+        public int GetWidth() => _w;
+        public int GetHeight() => _h;
+        public int GetNChannels() => 4;
+        public int GetRowstride() => _w * 4;
+        public bool GetHasAlpha() => true;
+        public int Width => _w;
+        public int Height => _h;
+        /// <summary>No pixels are kept headless: a zeroed buffer of the right size (the caller copies from it).</summary>
+        public IntPtr ReadPixels()
+        {
+            var size = Math.Max(1, GetRowstride() * _h);
+            var p = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
+            System.Runtime.InteropServices.Marshal.Copy(new byte[size], 0, p, size);
+            return p;
+        }
+        public Pixbuf? ScaleSimple(int destWidth, int destHeight, InterpType interpType) => new(destWidth, destHeight);
+        public Pixbuf? ApplyEmbeddedOrientation() => this;
+        public bool Savev(string filename, string type, string[]? optionKeys, string[]? optionValues) => true;
+        public void Fill(uint pixel) { }
+        public void Composite(Pixbuf dest, int destX, int destY, int destWidth, int destHeight, double offsetX, double offsetY, double scaleX, double scaleY, InterpType interpType, int overallAlpha) { }
+    }
+}
+
+namespace Gdk
+{
+    public class FrameClock : GObject.Object
+    {
+        public long GetFrameTime() => Environment.TickCount64 * 1000;
+    }
+
+    public sealed class EventSequence { }
+}

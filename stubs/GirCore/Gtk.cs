@@ -1,1 +1,0 @@
-namespace Gtk { public class Widget { } }
