@@ -14,7 +14,6 @@ namespace Telronex.Core;
 [JsonSerializable(typeof(Auth.PairPoll))]
 [JsonSerializable(typeof(Session.Prefs))]
 // Chat
-[JsonSerializable(typeof(List<Content.DemoScenario>))]
 [JsonSerializable(typeof(Chat.ConversationList))]
 [JsonSerializable(typeof(Chat.Conversation))]
 [JsonSerializable(typeof(Chat.ChatRequest))]

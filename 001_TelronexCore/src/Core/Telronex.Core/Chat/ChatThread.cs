@@ -97,10 +97,12 @@ public sealed class ChatThread
             reply = await this._chat.AskLiveAsync(request, live, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { throw; }
-        catch (Exception) when (Offline is { } o && o.CanChat(text))
+        catch (Exception ex) when (Offline is { } o && Nano.NanoRoute.IsNoNetwork(ex, ct))
         {
             // no connection, or the server is the one that is down — the model on the phone answers
-            reply = new ChatReply(await o.AskAsync(text, this._lang, request.Context!, partial, live, ct).ConfigureAwait(false));
+            var offline = await o.AnswerAsync(text, files?.Count ?? 0, this._lines, this._lang, partial, ct).ConfigureAwait(false);
+            if (offline is null) throw;
+            reply = offline;
         }
 
         // the quick bar keeps only what it showed
