@@ -8,7 +8,13 @@ public enum NanoStatusKind
     Downloading,
     Saving,
     Completed,
-    Interrupted
+    Interrupted,
+    NotDownloaded,
+    Usable,
+    UpdateAvailable,
+    Unavailable,
+    Error,
+    Ready = Usable,
 }
 
 public enum NanoError
@@ -17,7 +23,14 @@ public enum NanoError
     RemoteProtocolError,
     ConnectTimeout,
     ConnectError,
-    ReadError
+    ReadError,
+    Network,
+    Http,
+    Hash,
+    Size,
+    Disk,
+    Local,
+    Unsupported,
 }
 
 /// <summary>Exception carrying a typed <see cref="NanoError"/>.</summary>
