@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Telronex.Core.Api;
+using Telronex.Core.Connectors;
 using Telronex.Core.I18n;
 
 namespace Telronex.Core.Code;

@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using System.Text.Json;
+using Telronex.Core.Connectors;
 
 namespace Telronex.Core.Code;
 

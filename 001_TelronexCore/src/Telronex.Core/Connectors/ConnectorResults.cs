@@ -12,7 +12,10 @@ public sealed record CodeStatus(
     [property: JsonPropertyName("available")] bool Available,
     [property: JsonPropertyName("reason")] string Reason,
     [property: JsonPropertyName("host")] string Host,
-    [property: JsonPropertyName("username")] string Username);
+    [property: JsonPropertyName("username")] string Username,
+    [property: JsonPropertyName("workdir")] string? Workdir = null,
+    [property: JsonPropertyName("activated")] bool Activated = false,
+    [property: JsonPropertyName("recent")] List<Telronex.Core.Code.CodeRecent>? Recent = null);
 
 public sealed record N8nKpi(
     [property: JsonPropertyName("flows")] int Flows,
