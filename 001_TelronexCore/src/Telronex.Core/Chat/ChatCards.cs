@@ -134,7 +134,7 @@ public sealed class ChatCards
             .Where(s => !string.IsNullOrEmpty(s)));
         return new CardRow(string.IsNullOrEmpty(x.Name) ? (channel.Length > 0 ? "+" + channel : x.Email ?? "") : x.Name!, sub, false,
             null, "", "/activity/leads/" + x.Id,
-            Avatar: Initials(x.Name), Channel: channel.Length > 0 ? channel : null,
+            Initials: Initials(x.Name), WhatsApp: channel.Length > 0 ? channel : null,
             Email: string.IsNullOrEmpty(x.Email) ? null : x.Email);
     }
 
@@ -230,7 +230,7 @@ public sealed class ChatCards
         if (items.Count == 0) return Empty("automations", "cAuto0");
         return new ChatCard("automations", T("cAuto"), new(),
             new List<CardBox> { new(T("automations") + " · " + Num(items.Count), "/activity/automations",
-                items.Select(x => new CardRow(x.Title ?? "", AutomationWhen(x), false, null, "") { Automation = x }).ToList())
+                items.Select(x => new CardRow(x.Title ?? "", AutomationWhen(x), false, null, "") { Auto = x }).ToList())
                 { Automations = true } },
             T("cAuto") + " " + string.Join("; ", items.Select(x => $"[{x.Kind} {x.Id}] {x.Title} ({x.When}; {x.Status})")));
     }

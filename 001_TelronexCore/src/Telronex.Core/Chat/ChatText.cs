@@ -8,6 +8,8 @@ public enum ChatSpanKind
     Text,
     Link,
     Bold,
+    Code,
+    Italic,
 }
 
 /// <summary>A run of text — kind, label, and, for links, the destination. Platform code paints these per its own system.</summary>
@@ -174,6 +176,23 @@ public static partial class ChatText
     /// <summary>A picture the bot says it generated — only counted, never drawn.</summary>
     [GeneratedRegex(@"\s*\[image\]")]
     private static partial Regex ImageMark();
+
+    /// <summary>The first sentence of a reply, plain — what the quick bar's bubble shows and keeps.</summary>
+    public static string Short(string? text)
+    {
+        var plain = Plain(TakeGo(text).Text).Trim();
+        var end = SentenceEnd().Match(plain);
+        return (end.Success ? plain[..(end.Index + 1)] : plain).Trim();
+    }
+
+    /// <summary>A sentence ends at . ! ? or … before a space, or at a line break.</summary>
+    [GeneratedRegex(@"[.!?…](?=\s)|\n")]
+    private static partial Regex SentenceEnd();
+
+    /// <summary>Words the server streams, as this language shows them: a catalogue key in the language's own
+    /// words, anything else with its tags and markers cut away.</summary>
+    public static string For(string text, I18n.Lang lang) =>
+        I18n.Strings.Has(lang, text) ? I18n.Strings.Get(lang, text) : Live(text).Trim();
 
     static bool IsWeb(string url) => url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
                                      || url.StartsWith("http://", StringComparison.OrdinalIgnoreCase);

@@ -7,7 +7,7 @@ public sealed record CardKpi(
     string Icon,
     string Value,
     string Label,
-    string Kind,
+    string? Kind = null,
     string? Note = null,
     bool Up = false);
 
