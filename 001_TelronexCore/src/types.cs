@@ -14,7 +14,15 @@ namespace Telronex.Core.Voice
 
     public enum VoiceState
     {
-        Idle, Connecting, Listening, Hearing, Thinking, Speaking, Paused, MicBlocked, Error
+        Idle, Connecting, Listening, Hearing, Thinking, Speaking, Paused, MicBlocked, Error,
+        /// <summary>The owner muted the microphone.</summary>
+        Muted,
+        /// <summary>The owner talks over the reply.</summary>
+        StillSpeaking,
+        /// <summary>The microphone could not be opened: the same state as <see cref="MicBlocked"/>.</summary>
+        MicError = MicBlocked,
+        /// <summary>The session failed: the same state as <see cref="Error"/>.</summary>
+        Failed = Error,
     }
 }
 
