@@ -118,6 +118,27 @@ public sealed class DeviceLink(TelronexApi api)
         return r is { } v && Str(v, "error") == "stale";
     }
 
+    /// <summary>Unlink one row of the limit list: a device, every session an app row stands for, a TV, or Alexa. True once every delete went through; a failed one is a "could not", never half a success reported as whole.</summary>
+    public async Task<bool> DisconnectAsync(LimitRow row, CancellationToken ct = default)
+    {
+        IEnumerable<string> paths = row.Kind switch
+        {
+            "device" => row.Ids.Where(SafeId).Select(id => "api/devices/" + Uri.EscapeDataString(id)),
+            "app" => row.Ids.Where(SafeId).Select(id => "api/devices/apps/" + Uri.EscapeDataString(id)),
+            "tv" => row.Ids.Where(SafeId).Select(id => "tv/devices/" + Uri.EscapeDataString(id)),
+            "alexa" => ["alexa/links"],
+            _ => [],
+        };
+        var any = false;
+        foreach (var path in paths)
+        {
+            try { await api.DeleteAsync(path, ct).ConfigureAwait(false); any = true; }
+            catch (ApiException ex) { if (ex.SignedOut) SignedOut = true; return false; }
+            catch (Exception e) when (e is TaskCanceledException or HttpRequestException) { return false; }
+        }
+        return any;
+    }
+
     public async Task<LimitView> LimitViewAsync(DeviceLimit? hit, string myId, Func<string, string> t, CancellationToken ct = default)
     {
         var list = await Get("api/devices?all=1", ct).ConfigureAwait(false);
