@@ -7,6 +7,7 @@ using Telronex.Core.Api;
 using Telronex.Core.Mailbox;
 using Telronex.Core.Code;
 using Telronex.Core.Format;
+using Telronex.Core.Connectors;
 using Adw;
 using Gdk;
 using Gtk;
