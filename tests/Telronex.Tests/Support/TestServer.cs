@@ -1,0 +1,86 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Telronex.Core.Api;
+using Telronex.Core.Auth;
+using Telronex.Core.I18n;
+
+namespace Telronex.Tests.Support;
+
+// The stand-in server (stubs/Server) on a free loopback port for the whole test run. It must run before
+// TelronexApi is first touched: the client reads TELRONEX_API_LOCAL once.
+public static partial class TestServer
+{
+    private static Process? _process;
+    private static readonly ConcurrentQueue<string> Output = new();
+
+    public static Uri Url { get; private set; } = null!;
+
+    [ModuleInitializer]
+    internal static void Start()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = new Uri($"http://127.0.0.1:{port}/");
+        Environment.SetEnvironmentVariable("TELRONEX_API_LOCAL", Url.ToString());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("telronex-data").FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("telronex-config").FullName);
+
+        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Server/bin",
+            Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!), "net10.0", "Telronex.Server.dll"));
+        var start = new ProcessStartInfo("dotnet", [dll, "--urls", Url.ToString().TrimEnd('/')])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) Output.Enqueue(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Output.Enqueue(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { _process.Kill(true); } catch (InvalidOperationException) { } };
+
+        using var http = new HttpClient();
+        for (var i = 0; i < 200; i++)
+        {
+            try { http.GetAsync(Url).Wait(); return; }
+            catch (AggregateException) { Thread.Sleep(100); }
+        }
+        throw new InvalidOperationException("the stand-in server did not start: " + string.Join('\n', Output));
+    }
+
+    /// <summary>The newest 6-digit code the server printed for <paramref name="email"/>.</summary>
+    public static string CodeFor(string email)
+    {
+        for (var i = 0; i < 50; i++)
+        {
+            var code = Output.Reverse().Select(l => CodeRx().Match(l)).FirstOrDefault(m => m.Success && m.Groups[1].Value == email);
+            if (code is not null) return code.Groups[2].Value;
+            Thread.Sleep(100);
+        }
+        throw new InvalidOperationException("no code printed for " + email);
+    }
+
+    [GeneratedRegex(@"code for (\S+) \([^)]*\): (\d{6})")]
+    private static partial Regex CodeRx();
+
+    /// <summary>A new account, registered and verified through the core's own sign-up, signed in.</summary>
+    public static async Task<(TelronexApi Api, string Email)> SignedInAsync(string password = "secret-pass-1")
+    {
+        var email = $"u{Guid.NewGuid():N}@example.com";
+        string? token = null;
+        var api = new TelronexApi(() => token, "linux", "1.2.99");
+        var signUp = new SignUpService(api);
+        var reg = await signUp.RegisterAsync(email, password, Lang.En);
+        Assert.True(reg.Ok, reg.ErrorKey + " " + reg.Detail);
+        var done = await signUp.VerifyAsync(email, CodeFor(email));
+        Assert.True(done.Ok, done.ErrorKey + " " + done.Detail);
+        token = done.Token;
+        return (api, email);
+    }
+}
