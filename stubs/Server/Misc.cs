@@ -299,7 +299,7 @@ public static class Misc
             var t = r.Add("tickets", new JsonObject
             {
                 ["subject"] = r.S("subject"), ["body"] = r.S("body"), ["category"] = r.S("category", "other"), ["priority"] = r.S("priority", "normal"), ["status"] = "open",
-                ["messages"] = new JsonArray(new JsonObject { ["from"] = "user", ["author"] = r.Acc.Email, ["body"] = r.S("body"), ["created_at"] = Store.Now() }),
+                ["replies"] = new JsonArray(), ["reply_count"] = 0,
             });
             t["updated_at"] = t["created_at"]!.DeepClone();
             return new JsonObject { ["ok"] = true, ["id"] = t["id"]!.DeepClone() };
@@ -308,8 +308,9 @@ public static class Misc
         {
             var t = r.Item("tickets", r["id"]);
             if (S(t, "status") == "closed") throw new ApiError(409, "closed");
-            (t["messages"] as JsonArray ?? (JsonArray)(t["messages"] = new JsonArray())).Add(new JsonObject { ["from"] = "user", ["author"] = r.Acc.Email, ["body"] = r.S("body"), ["created_at"] = Store.Now() });
-            t["updated_at"] = Store.Now(); t["status"] = "open";
+            var replies = t["replies"] as JsonArray ?? (JsonArray)(t["replies"] = new JsonArray());
+            replies.Add(new JsonObject { ["body"] = r.S("body"), ["created_at"] = Store.Now(), ["from_support"] = false });
+            t["updated_at"] = Store.Now(); t["status"] = "open"; t["reply_count"] = replies.Count; t["last_reply_by"] = "user";
             return new JsonObject { ["ok"] = true };
         });
 

@@ -12,7 +12,7 @@ public class SignInTests
     [Fact]
     public async Task SignUpThenSignInThenMe()
     {
-        var (api, email) = await TestServer.SignedInAsync();
+        var (api, email, _) = await TestServer.SignedInAsync();
         var me = await api.GetMeAsync();
         Assert.Equal(email, me.Email);
 

@@ -70,7 +70,7 @@ public static partial class TestServer
     private static partial Regex CodeRx();
 
     /// <summary>A new account, registered and verified through the core's own sign-up, signed in.</summary>
-    public static async Task<(TelronexApi Api, string Email)> SignedInAsync(string password = "secret-pass-1")
+    public static async Task<(TelronexApi Api, string Email, string Token)> SignedInAsync(string password = "secret-pass-1")
     {
         var email = $"u{Guid.NewGuid():N}@example.com";
         string? token = null;
@@ -81,6 +81,6 @@ public static partial class TestServer
         var done = await signUp.VerifyAsync(email, CodeFor(email));
         Assert.True(done.Ok, done.ErrorKey + " " + done.Detail);
         token = done.Token;
-        return (api, email);
+        return (api, email, token!);
     }
 }
