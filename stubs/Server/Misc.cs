@@ -290,6 +290,32 @@ public static class Misc
             return new Raw(System.Text.Encoding.UTF8.GetBytes(csv), "text/csv");
         });
 
+        // newsletters: the draft is the stand-in AI's, written from the brief and each change asked for
+        Get("api/newsletters", r => new JsonObject { ["items"] = Req.Arr(r.Col("newsletters").Select(n => { var c = n.DeepClone().AsObject(); c.Remove("html"); return (JsonNode)c; })) });
+        Get("api/newsletters/{id}", r => r.Item("newsletters", r["id"]));
+        Post("api/newsletters", r =>
+        {
+            var brief = r.S("brief").Trim();
+            if (brief.Length == 0) throw new ApiError(400, "brief_required");
+            var n = r.Add("newsletters", new JsonObject { ["title"] = Ai.Title(brief), ["subject"] = Ai.Title(brief), ["preheader"] = Ai.Cut(brief, 90) });
+            n["updated_at"] = Store.Now();
+            n["web_url"] = $"{r.Http.Request.Scheme}://{r.Http.Request.Host}/api/newsletters/{n["id"]}/download";
+            n["html"] = NewsletterHtml(Ai.Title(brief), [brief]);
+            return n;
+        });
+        Post("api/newsletters/{id}/change", r =>
+        {
+            var n = r.Item("newsletters", r["id"]);
+            var asks = (n["asks"] as JsonArray ?? (JsonArray)(n["asks"] = new JsonArray(JsonValue.Create(S(n, "preheader"))))).Append(JsonValue.Create(r.S("instruction"))).ToList();
+            n["asks"] = new JsonArray(asks.Select(a => a?.DeepClone()).ToArray());
+            n["html"] = NewsletterHtml(S(n, "title"), asks.Select(a => Req.Str(a) ?? ""));
+            n["updated_at"] = Store.Now();
+            return n;
+        });
+        Post("api/newsletters/{id}/test", r => { r.Item("newsletters", r["id"]); return new JsonObject { ["to"] = r.Acc.Email }; });
+        Get("api/newsletters/{id}/download", r => new Raw(System.Text.Encoding.UTF8.GetBytes(S(r.Item("newsletters", r["id"]), "html")), "text/html; charset=utf-8"));
+        Del("api/newsletters/{id}", r => { r.Remove("newsletters", r["id"]); return null; });
+
         // help tickets
         Get("api/tickets", r => new JsonObject { ["tickets"] = r.List("tickets") });
         Get("api/tickets/{id}", r => new JsonObject { ["ticket"] = r.Item("tickets", r["id"]).DeepClone() });
@@ -591,4 +617,8 @@ public static class Misc
     }
 
     static JsonObject Device(Req r) => r.Col("devices").FirstOrDefault(d => S(d, "device_id") == r["id"] || S(d, "id") == r["id"]) ?? throw new ApiError(404, "not_found");
+
+    static string NewsletterHtml(string title, IEnumerable<string> paragraphs) =>
+        "<!doctype html><html><body><h1>" + System.Net.WebUtility.HtmlEncode(title) + "</h1>"
+        + string.Concat(paragraphs.Select(p => "<p>" + System.Net.WebUtility.HtmlEncode(p) + "</p>")) + "</body></html>";
 }
