@@ -62,6 +62,9 @@ public sealed class TelronexApi
     // The local override if present, otherwise the production host.
     public static readonly Uri BaseUri = LocalTest() ?? new Uri("https://app.example/");
 
+    // The web host of the app's own links (widget script, store installs, files): the local server when set.
+    public static readonly Uri Web = IsLocalTest ? BaseUri : new Uri("https://app.telronex.com/");
+
     public async Task<T> PostNoLimitAsync<TBody, T>(string path, TBody body,
         JsonTypeInfo<TBody> bodyType, JsonTypeInfo<T> type, CancellationToken ct = default)
     {

@@ -53,7 +53,7 @@ public sealed class ChatPanels
         name.Length == 0 ? name : char.ToUpper(name[0], CultureInfo.InvariantCulture) + name[1..];
 
     public static string WidgetCode(string token) =>
-        "<script src=\"https://app.telronex.com/static/telronex-widget.js\" "
+        "<script src=\"" + Api.TelronexApi.Web + "static/telronex-widget.js\" "
         + "data-token=\"" + token + "\" async></script>";
 
     /// <summary>La acción real del approval, en español llano — la misma cara

@@ -92,7 +92,7 @@ public sealed partial class ConnectorsService
 
     /// <summary>O snippet do widget a colar no site, com o token.</summary>
     public static string Snippet(string token)
-        => "<script src=\"https://app.telronex.com/static/telronex-widget.js\" data-token=\"" + token + "\" async></script>";
+        => "<script src=\"" + TelronexApi.Web + "static/telronex-widget.js\" data-token=\"" + token + "\" async></script>";
 
     /// <summary>Gera um token novo do widget (<c>POST widget/token/regenerate</c>); o antigo deixa de valer.</summary>
     public Task RegenerateWidgetTokenAsync(CancellationToken ct = default)

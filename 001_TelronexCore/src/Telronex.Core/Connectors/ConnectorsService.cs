@@ -12,7 +12,7 @@ namespace Telronex.Core.Connectors;
 /// </summary>
 public sealed partial class ConnectorsService
 {
-    public const string NuvemshopInstallUrl = "https://app.telronex.com/nuvemshop/install";
+    public static readonly string NuvemshopInstallUrl = TelronexApi.Web + "nuvemshop/install";
     public const string WordPressPluginUrl = "https://wordpress.org/plugins/telronex/";
     public const string TeslaVirtualKeyUrl = "https://tesla.com/_ak/telronex.com";
     public const string PhoneRenew = "/billing/checkout?renew=1";
@@ -462,7 +462,7 @@ public sealed partial class ConnectorsService
         return System.Text.RegularExpressions.Regex.IsMatch(s, @"^[a-z0-9][a-z0-9-]{0,60}\.myshopify\.com$") ? s : null!;
     }
 
-    public static string ShopifyInstallUrl(string shop) => $"https://app.telronex.com/shopify?shop={Uri.EscapeDataString(shop)}";
+    public static string ShopifyInstallUrl(string shop) => $"{TelronexApi.Web}shopify?shop={Uri.EscapeDataString(shop)}";
 
     /// <summary>Artigo do Centro de Ajuda: <c>help.telronex.com/{idioma}/a/{artigo}</c>.</summary>
     public static string Help(Lang lang, string article)

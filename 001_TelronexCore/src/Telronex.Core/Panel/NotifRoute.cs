@@ -17,7 +17,7 @@ public static class NotifRoute
         string query = "";
         if (Uri.TryCreate(raw, UriKind.Absolute, out var abs) && abs.Scheme is "http" or "https")
         {
-            if (!abs.Host.EndsWith("telronex.com", StringComparison.OrdinalIgnoreCase))
+            if (!abs.Host.EndsWith("telronex.com", StringComparison.OrdinalIgnoreCase) && abs.Authority != Api.TelronexApi.BaseUri.Authority)
                 return new NotifTarget(NotifTargetKind.External, null, null, abs.ToString());
             path = abs.AbsolutePath;
             query = abs.Query.TrimStart('?');
