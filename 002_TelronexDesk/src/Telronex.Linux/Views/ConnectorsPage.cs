@@ -7,7 +7,7 @@ using Telronex.Core.Api;
 using Telronex.Core.Connectors;
 using Telronex.Core.I18n;
 using Telronex.Core.Panel;
-using static Telronex.Linux.Views.PanelKit;
+using static Telronex.Desk.Views.PanelKit;
 
 namespace Telronex.Linux.Views;
 
