@@ -353,7 +353,7 @@ internal static class PanelKit
         sw.SetValign(Align.Center);
         if (save is null) return sw;
         var back = false;
-        sw.OnStateSet += (_, e) =>
+        sw.OnStateSet += (s, e) =>
         {
             if (back) return false;
             _ = SaveAsync(e.State);
@@ -383,7 +383,7 @@ internal static class PanelKit
         var label = Gtk.Label.New(date.ToString("d", CultureInfo.CurrentCulture));
         btn.SetChild(label);
         btn.AddCssClass("ory-cmb-chip");
-        var cal = Calendar.New();
+        var cal = Gtk.Calendar.New();
         cal.SelectDay(GLib.DateTime.NewLocal(date.Year, date.Month, date.Day, 0, 0, 0));
         var pop = Popover.New();
         pop.SetChild(cal);
