@@ -371,6 +371,39 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 
     // ── detail (per service) — v5 flat form, then the unchanged flows ────────
 
+    /// <summary>A service's detail: a way back to the catalog, then the server's detail drawn;
+    /// a later drill (or the list) wins over a slow answer.</summary>
+    private async Task ShowDetailAsync(string slug)
+    {
+        StopLive();
+        _slug = slug;
+        PanelKit.Clear(_page);
+        var back = Button.New();
+        back.SetChild(PanelKit.Row(8, Ui.Fa("\uF060", 11), Gtk.Label.New(T("integ_title"))));
+        back.AddCssClass("ory-cmb-back");
+        back.SetHalign(Align.Start);
+        back.OnClicked += (_, _) => ShowList();
+        _page.Append(back);
+        var loading = PanelKit.Muted(T("integ_detail_loading"), "ory-cmb-muted");
+        _page.Append(loading);
+        Top();
+        ConnectorDetail d;
+        try
+        {
+            if (_catalog == null) await PlanAsync();
+            d = await _svc.DetailAsync(slug);
+        }
+        catch (ApiException e)
+        {
+            Console.Error.WriteLine("connector " + slug + ": " + e.Message);
+            if (_slug == slug) loading.SetText(T("integ_detail_load_failed"));
+            return;
+        }
+        if (_slug != slug) return;
+        _page.Remove(loading);
+        DrawDetail(d, _catalog?.Connectors?.FirstOrDefault(i => i.Slug == slug), slug);
+    }
+
     private void DrawDetail(ConnectorDetail d, CatalogItem? item, string slug)
     {
         if (slug != "n8n") _page.Append(Header(d, item)); // n8n renders its own bar

@@ -256,8 +256,11 @@ public sealed partial class ConnectorsService
     public async Task<bool> WidgetActiveAsync(CancellationToken ct = default)
         => (await _api.GetAsync("widget/active", WidgetSetupJson.Default.WidgetActiveOut, ct).ConfigureAwait(false)).Active != false;
 
-    /// <summary>Desativar / reativar o widget no site (<c>PUT widget/active</c>).</summary>
-    public Task SetWidgetActiveAsync(bool active, CancellationToken ct = default)
-        => _api.PutJsonAsync("widget/active", new JsonObject { ["active"] = active }, WidgetSetupJson.Default.JsonElement, ct);
+    /// <summary>Desativar / reativar o widget no site (<c>PUT widget/active</c>); true once saved.</summary>
+    public async Task<bool> SetWidgetActiveAsync(bool active, CancellationToken ct = default)
+    {
+        await _api.PutJsonAsync("widget/active", new JsonObject { ["active"] = active }, WidgetSetupJson.Default.JsonElement, ct).ConfigureAwait(false);
+        return true;
+    }
 
 }

@@ -33,7 +33,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
             title.SetHexpand(true);
             var chan2 = chan;
             var toggle = PanelKit.Switch(c.On, title.GetText(), null);
-            toggle.OnStateSet += (_, e) => { _ = PutNotifAsync(slug, sec, cards, chan2, null, e.State); return false; };
+            toggle.OnStateSet += (s, e) => { _ = PutNotifAsync(slug, sec, cards, chan2, null, e.State); return false; };
             box.Append(PanelKit.Row(10, PanelKit.Icon(ico, 13, "ory-cmb-accent", style), title, toggle));
 
             var info = chan switch

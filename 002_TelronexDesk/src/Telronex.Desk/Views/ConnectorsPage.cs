@@ -438,7 +438,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         _openPage("billing", "/billing?channel=n8n" + (string.IsNullOrEmpty(workflow) ? "" : "&workflow_id=" + Uri.EscapeDataString(workflow)) + "#extrato");
     }
 
-    Box Alert(string glyph, string text, bool bad, string? action, Action? go)
+    Box Alert(string glyph, string text, bool bad, string? action = null, Action? go = null)
     {
         var t = Ui.Label(text, "ory-cmb-text", true);
         t.Hexpand = true;

@@ -103,7 +103,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 			bool on = p.On;
 			string pid = p.PageId;
 			var act = on ? PanelKit.Secondary(T("mp_off")) : PanelKit.Primary(T("mp_on"));
-			act.OnClicked += async (_, __) =>
+			act.OnClicked += async (b, __) =>
 			{
 				try { await _svc.MetaPageSetAsync(pid, !on); _ = MetaPagesAsync(sec, host); }
 				catch (ApiException e) { Toast(e.Detail ?? T("integ_ch_error")); }
@@ -289,7 +289,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 		Button conv = PanelKit.Primary(T("mm_conv"), "\uF086", "regular");
 		conv.OnClicked += (_, __) => _shell?.Navigate("omnichannel");
 		var again = PanelKit.Secondary(T("mm_again"), "\uF2F1", "solid");
-		again.OnClicked += async (_, __) =>
+		again.OnClicked += async (b, __) =>
 		{
 			ApiResult r = await _svc.MsgrOauthAsync();
 			OpenUrl(this.Widget.GetNative() as Gtk.Window, r.Url ?? ((r.Data is OauthUrl o) ? o.Url : ""));

@@ -193,11 +193,11 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         body.Append(PanelKit.Rich(T("integ_ch_web_tip_plugins") + " " + string.Join(" · ",
             new (string, string)[] { ("wordpress", "WordPress"), ("woocommerce", "WooCommerce"),
                 ("shopify", "Shopify"), ("nuvemshop", "Nuvemshop") }
-            .Select(p => Link($"https://app.vendor.example/{lg}/integrations/{p.Item1}", p.Item2))) + ".",
+            .Select(p => LinkMarkup($"https://app.vendor.example/{lg}/integrations/{p.Item1}", p.Item2))) + ".",
             "ory-cmb-text"));
-        body.Append(PanelKit.Rich(T("") + " " + Link("https://mcp.vendor.example", "MCP") + ".", "ory-cmb-text"));
+        body.Append(PanelKit.Rich(T("") + " " + LinkMarkup("https://mcp.vendor.example", "MCP") + ".", "ory-cmb-text"));
         body.Append(PanelKit.Rich(T("integ_ch_web_tip_ai") + " " +
-            Link($"https://app.vendor.example/{lg}/profile", T("integ_ch_web_tip_ai_link")) + ".", "ory-cmb-text"));
+            LinkMarkup($"https://app.vendor.example/{lg}/profile", T("integ_ch_web_tip_ai_link")) + ".", "ory-cmb-text"));
         body.Append(PanelKit.Rich(T("integ_ch_web_tip_drag"), "ory-cmb-text"));
         return PanelKit.Box("\uF0EB", T("integ_ch_web_tips_title"), body, "ory-cmb-accent", "regular");
     }
