@@ -372,8 +372,9 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
     // ── detail (per service) — v5 flat form, then the unchanged flows ────────
 
     /// <summary>A service's detail: a way back to the catalog, then the server's detail drawn;
-    /// a later drill (or the list) wins over a slow answer.</summary>
-    private async Task ShowDetailAsync(string slug)
+    /// a later drill (or the list) wins over a slow answer. A redraw after a change of the
+    /// service (<paramref name="top"/> false) keeps the page where the reader was.</summary>
+    private async Task ShowDetailAsync(string slug, bool top = true)
     {
         StopLive();
         _slug = slug;
@@ -386,7 +387,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         _page.Append(back);
         var loading = PanelKit.Muted(T("integ_detail_loading"), "ory-cmb-muted");
         _page.Append(loading);
-        Top();
+        if (top) Top();
         ConnectorDetail d;
         try
         {

@@ -69,9 +69,9 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
                 go.SetSensitive(true);
             }
         };
-        card.Append(Chd(1, N8("s1"), PanelKit.Muted(N8("s1p"), "ory-cmb-muted")));
-        card.Append(Chd(2, N8("s2"), baseRow, keyRow));
-        card.Append(Chd(3, N8("s3"), PanelKit.Muted(N8("s3p"), "ory-cmb-muted"), PanelKit.Row(10, go, msg)));
+        card.Append(NumberedStep(1, N8("s1"), PanelKit.Muted(N8("s1p"), "ory-cmb-muted")));
+        card.Append(NumberedStep(2, N8("s2"), baseRow, keyRow));
+        card.Append(NumberedStep(3, N8("s3"), PanelKit.Muted(N8("s3p"), "ory-cmb-muted"), PanelKit.Row(10, go, msg)));
         var rail = PanelKit.VBox(10);
         rail.Append(Ui.Label(N8("why"), "ory-cmb-h3", false));
         foreach (var k in new[] { "w1", "w2", "w3" })
