@@ -67,7 +67,7 @@ internal sealed class BillingPage : IPanelPage
     private static string DefaultCurrency()
     {
         var c = BillingService.CurrencyOf(Services.Session.Me?.Formats?.Country);
-        return c.Length > 0 ? c : L == Lang.Portuguese ? "BRL" : "";
+        return c.Length > 0 ? c : L == Lang.Br ? "BRL" : "";
     }
 
     private string Cur => _currency ?? "";
@@ -434,7 +434,7 @@ internal sealed class BillingPage : IPanelPage
         {
             var rn = BillingService.When(u.RenewsAt);
             c.Append(PanelKit.Muted(rn is { } d
-                ? T("foot", ("d", d.ToString(L == Lang.English ? "d MMMM" : "d 'de' MMMM", BillingService.Culture(L))))
+                ? T("foot", ("d", d.ToString(L == Lang.En ? "d MMMM" : "d 'de' MMMM", BillingService.Culture(L))))
                 : T("foot_wait"), "ory-cmb-muted"));
         }
         if (u.Extra > 0)
@@ -715,7 +715,7 @@ internal sealed class BillingPage : IPanelPage
                     offer.Append(Ui.Label(T("x_inter", ("n", BillingService.Num(st.Interactions, L))), "ory-cmb-accent-text"));
                 var tbtn = PanelKit.Primary(Strings.Get(L, "bill.bt_bill_try"));
                 tbtn.SetHalign(Align.Start);
-                tbtn.OnClicked += (_, _) => ShowCheckout(new CheckoutItem("plan", "starter", trial: true));
+                tbtn.OnClicked += (_, _) => ShowCheckout(new CheckoutItem("plan", "starter", Trial: true));
                 offer.Append(tbtn);
                 offer.Append(PanelKit.Muted(Strings.Get(L, "bill.bill_card_req"), "ory-cmb-muted"));
                 col.Append(Card(null, offer, accent: true));
@@ -1324,7 +1324,7 @@ internal sealed class BillingPage : IPanelPage
         async Task LoadFormAsync()
         {
             BillingDetails d;
-            try { d = (await _svc.DetailsAsync()).d; }
+            try { d = (await _svc.DetailsAsync()).Profile; }
             catch (ApiException e) { Console.Error.WriteLine("billing details: " + e.Message); d = new BillingDetails(null, null, null, null, null, null, null, null); }
             // New data defaults to the user's own account country.
             if (string.IsNullOrEmpty(d.Country) && Services.Session.Me?.Formats?.Country is { Length: 2 } c)
