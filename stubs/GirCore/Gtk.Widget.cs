@@ -37,7 +37,7 @@ public enum StateFlags { Normal = 0, Active = 1, Prelight = 2, Selected = 4, Ins
 [Flags]
 public enum EventControllerScrollFlags { None = 0, Vertical = 1, Horizontal = 2, Discrete = 4, Kinetic = 8, BothAxes = 3 }
 
-public delegate void TickCallback(Widget widget, Gdk.FrameClock? clock);
+public delegate bool TickCallback(Widget widget, Gdk.FrameClock? clock);
 
 /// <summary>The base of every widget: a node in the widget tree plus the state GTK keeps for it.</summary>
 public class Widget : InitiallyUnowned
@@ -463,7 +463,7 @@ public class Widget : InitiallyUnowned
     {
         // a frame clock ticks about 60 times a second while the widget is mapped
         var id = ++_tick;
-        GLib.Functions.TimeoutAdd(0, 16, () => { if (!_mapped) return true; callback(this, null); return true; });
+        GLib.Functions.TimeoutAdd(0, 16, () => !_mapped || callback(this, null));   // false removes it, as in GTK
         return id;
     }
 

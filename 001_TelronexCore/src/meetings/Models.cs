@@ -44,6 +44,12 @@ public sealed record Meeting(
 {
     public bool NeedsPay => PayRequired is > 0;
     public string Key => Id.ValueKind == JsonValueKind.String ? (Id.GetString() ?? "") : Id.ToString();
+
+    /// <summary>The mail addresses named in the meeting (its notes and transcript), as the
+    /// participants are found.</summary>
+    public IReadOnlyList<string> Guests =>
+        [.. System.Text.RegularExpressions.Regex.Matches(Notes + "\n" + Transcript, @"[\w.+-]+@[\w-]+\.[\w.]+")
+            .Select(x => x.Value.TrimEnd('.')).Distinct(StringComparer.OrdinalIgnoreCase)];
 }
 
 /// <summary>Participantes da conferência.</summary>

@@ -37,7 +37,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         titleBtn.SetChild(Ui.Label(meta.Length > 0 ? name + " ·" : name, "ory-cmb-row-title", true));
         titleBtn.AddCssClass("ory-cmb-back");
         titleBtn.SetHalign(Align.Start);
-        titleBtn.OnClicked += (_, _) => { OpenCardAsync(m); };
+        titleBtn.OnClicked += (_, _) => { _ = ShowScheduledAsync(m.Id); };
         var when = PanelKit.Row(meta.Length > 0 ? 4 : 8, titleBtn);
         if (meta.Length > 0) when.Append(LeadLinks($"<a href=\"lead\">{Esc(meta)}</a>", m.LeadId!.Value, "ory-cmb-row-title"));
         when.Append(PanelKit.Pill(Has(L, "meet.upt_st_" + m.Status) ? T("upt_st_" + m.Status) : (m.Status ?? ""), ""));
@@ -61,11 +61,11 @@ internal sealed partial class MeetingsPage : IPanelPage
             ai.OnToggled += (_, _) =>
             {
                 if (quiet) return;
-                if (Blocked(m.Link) && ai.GetActive()) { quiet = true; ai.SetActive(false); quiet = false; UiBoost.ToastShow(App.Toast, App.T("bt_blocked")); return; }
+                if (Blocked(m.Link) && ai.GetActive()) { quiet = true; ai.SetActive(false); quiet = false; Toast(T("bt_blocked")); return; }
                 chk.Visible = ai.GetActive();
-                DebouncedToggles.FireTagged(chk, "meet|ai|" + m.Key, async () =>
+                DebouncedToggles.FireTagged(chk, "meet|ai|" + m.Id, async () =>
                 {
-                    try { await _svc.PatchAsync(long.Parse(m.Key), new JsonObject { ["ai_join"] = ai.GetActive() }); }
+                    try { await _svc.SetAiAsync(m.Id, ai.GetActive()); }
                     catch (ApiException ex) { Console.Error.WriteLine("meeting ai: " + ex.Message); }
                 });
             };
@@ -80,11 +80,11 @@ internal sealed partial class MeetingsPage : IPanelPage
         {
             // «Entrar» / «Abrir» — no navegador.
             var ajoin = PanelKit.Primary(aiOk ? T("mt_open") : T("pk_open"), "\uF03D", "solid");
-            ajoin.OnClicked += (_, _) => ExternalLink.Open(m.Link, _page);
+            ajoin.OnClicked += (_, _) => Browse(m.Link);
             acts.Append(ajoin);
             var share = PanelKit.Secondary("", "\uF1E0", "solid");
             share.SetTooltipText(T(""));
-            share.OnClicked += (_, _) => Share.Text(_page, _cur?.Link ?? m.Link);
+            share.OnClicked += (_, _) => { PanelKit.Copy(share, m.Link); Toast(T("mt_copied")); };
             acts.Append(share);
         }
         // A ficha do cliente, quando a reunião É de um lead.
@@ -92,12 +92,12 @@ internal sealed partial class MeetingsPage : IPanelPage
         {
             var lead = PanelKit.Secondary("", "\uF2C2", "regular");
             lead.SetTooltipText(T("lead_card"));
-            lead.OnClicked += async (_, _) => await Cards.OpenAsync(App.Ctx.Api, lid, StoreIndex.First(App.RealStores));
+            lead.OnClicked += (_, _) => _openPage("activity", MeetingsService.LeadPath(lid));
             acts.Append(lead);
         }
         var edit = PanelKit.Secondary("", "\uF303", "solid");
         edit.SetTooltipText(T("upt_edit"));
-        edit.OnClicked += async (_, _) => await MeetingDialogAsync(long.Parse(m.Key));
+        edit.OnClicked += async (_, _) => await MeetingDialogAsync(m.Id);
         acts.Append(edit);
         var del = PanelKit.Secondary("", "\uF2ED", "regular");
         del.SetTooltipText(T("upt_del"));
@@ -106,7 +106,7 @@ internal sealed partial class MeetingsPage : IPanelPage
             if (!await Ask(_page, "agenda", T("upt_del_confirm"), T("upt_del_msg"), T("pk_del"), true)) return;
             try
             {
-                await _svc.DeleteScheduledAsync(m.Key);
+                await _svc.DeleteScheduledAsync(m.Id);
                 await ReloadAsync(T("upt_deleted"));
                 RefreshBottomPair();
             }
@@ -262,8 +262,8 @@ internal sealed partial class MeetingsPage : IPanelPage
             Toast("✓");
         };
         var mail = PanelKit.Secondary(T("t_mail"), "\uF0E0", "regular");
-        mail.OnClicked += (_, _) => ExternalLink.Open("mailto:?subject=" + System.Uri.EscapeDataString(m.Title ?? "")
-            + "&body=" + System.Uri.EscapeDataString(MeetingsService.TextAll(m, k => T("t_" + k))), _page);
+        mail.OnClicked += (_, _) => Browse("mailto:?subject=" + System.Uri.EscapeDataString(m.Title ?? "")
+            + "&body=" + System.Uri.EscapeDataString(MeetingsService.TextAll(m, k => T("t_" + k))));
         var dl = PanelKit.Secondary(T("t_dl"), "\uF019", "solid");
         dl.OnClicked += (_, _) => { _ = DownloadAsync(m); };
         var brain = PanelKit.Secondary(m.InBrain ? T("t_inBrain") : T("t_brain"), "\uF2DB", "solid");
@@ -316,7 +316,7 @@ internal sealed partial class MeetingsPage : IPanelPage
                 redo.SetSensitive(false);
                 try
                 {
-                    await _svc.RedoAsync(m.Key);
+                    await _svc.ResummarizeAsync(m.Key);
                     await OpenMeetingAsync(m.Key);
                 }
                 catch (ApiException ex) { Toast(ex.Message); redo.SetSensitive(true); }
@@ -326,7 +326,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         if (m.LeadId is { } mlid && mlid > 0)
         {
             var lead = PanelKit.Secondary(T("lead_card"), "\uF2C2", "regular");
-            lead.OnClicked += async (_, _) => await Cards.OpenAsync(App.Ctx.Api, mlid, StoreIndex.First(App.RealStores));
+            lead.OnClicked += (_, _) => _openPage("activity", MeetingsService.LeadPath(mlid));
             bar.Append(lead);
         }
         bar.Append(del);
@@ -367,7 +367,7 @@ internal sealed partial class MeetingsPage : IPanelPage
             var who = string.Join(" · ", new[] { t.Who, t.Due }.Where(x => !string.IsNullOrEmpty(x)));
             var cb = CheckButton.New();
             var lab = Label.New("");
-            void Paint(bool done) => lab.SetMarkup((done ? "<s>" : "") + Esc(t.What ?? "") + (done ? "</s>" : "")
+            void Paint(bool done) => lab.SetMarkup((done ? "<s>" : "") + Esc(t.Text ?? "") + (done ? "</s>" : "")
                 + (who.Length > 0 ? " <span alpha='60%'>" + Esc(who) + "</span>" : ""));
             Paint(t.Done);
             lab.SetWrap(true);
@@ -467,7 +467,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         scroll.SetChild(page);
         d.SetChild(scroll);
         var last = -1;
-        page.AddTickCallback((w, _) =>
+        page.AddTickCallback((w, clock) =>
         {
             w.Measure(Orientation.Vertical, width, out _, out var natural, out _, out _);
             var h = Math.Min(natural, 680);

@@ -88,6 +88,47 @@ public sealed partial class MeetingsService
         (await bov.GetAsync<PeopleOut>("api/meetings/mail/contacts?q=" + Uri.EscapeDataString(q),
             MeetJson.Default.PeopleOut, ct).ConfigureAwait(false)).Items ?? [];
 
+    /// <summary>The mail dialog's look-up: the sender line and the meeting's participants
+    /// (GET api/meetings/{id}/participants), and while the user types (two letters or more)
+    /// the known contacts that match (GET api/meetings/mail/contacts). Shown is the sender's
+    /// display name, for a "{n}" in the sender line.</summary>
+    public async Task<(PersonHit From, List<(string Name, string Email)> Hits, string? Shown)> MailLookupAsync(
+        string q, JsonElement id, CancellationToken ct = default)
+    {
+        var key = id.ValueKind == JsonValueKind.String ? id.GetString() ?? "" : id.ToString();
+        var p = await ParticipantsAsync(key, ct).ConfigureAwait(false);
+        var from = Person(p.From);
+        var hits = q.Length < 2
+            ? (p.Emails ?? []).Where(e => IsEmail(e) && !e.Equals(from.Email, StringComparison.OrdinalIgnoreCase))
+                .Select(e => ("", e)).ToList()
+            : (await MailContactsAsync(q, ct).ConfigureAwait(false)).Where(h => !string.IsNullOrEmpty(h.Email))
+                .Select(h => (h.Name ?? "", h.Email!)).ToList();
+        return (from, hits, from.Name.Length > 0 ? from.Name : null);
+    }
+
+    /// <summary>"Name &lt;a@b.c&gt;" or "a@b.c" as a person.</summary>
+    public static PersonHit Person(string? line)
+    {
+        var m = Regex.Match(line ?? "", @"^\s*(.*?)\s*<([^<>\s]+@[^<>\s]+)>\s*$");
+        return m.Success ? new PersonHit(m.Groups[1].Value.Trim('"', ' '), m.Groups[2].Value)
+            : new PersonHit("", (line ?? "").Trim());
+    }
+
+    /// <summary>The sender line: "Name &lt;address&gt;", or the address alone.</summary>
+    public static string FromLine(PersonHit from) =>
+        from.Name.Length > 0 ? $"{from.Name} <{from.Email}>" : from.Email ?? "";
+
+    /// <summary>A meeting's guests as mail addresses: the others (Mine, whom the mail goes to)
+    /// and the user's own address among them or given (Own, the sender; empty when unknown).</summary>
+    public static (List<PersonHit> Mine, PersonHit Own) Mailings(IReadOnlyList<string> guests, string? me = null)
+    {
+        var people = guests.Select(Person).Where(x => IsEmail(x.Email ?? ""))
+            .DistinctBy(x => x.Email!.ToLowerInvariant()).ToList();
+        var own = people.FirstOrDefault(x => x.Email!.Equals(me, StringComparison.OrdinalIgnoreCase))
+            ?? new PersonHit("", me is not null && IsEmail(me) ? me : "");
+        return (people.Where(x => !x.Email!.Equals(own.Email, StringComparison.OrdinalIgnoreCase)).ToList(), own);
+    }
+
     public async Task<bool> SendMailAsync(string to, string subject, string text,
         CancellationToken ct = default) =>
         (await bov.PostJsonAsync<OkOut>("api/ai-mail/send",

@@ -47,7 +47,7 @@ internal sealed partial class MeetingsPage : IPanelPage
             if (a.Pspec.GetName() != "selected" || !ready) return;   // not the boot fill
             var i = (int)box.GetSelected();
             long? id = i >= 0 && i < ids.Count ? ids[i] : null;
-            _ = Task.Run(() => _svc.AttachLeadAsync(m.Id, id));
+            _ = SaveFieldAsync(m.Id, "lead_id", id);
         };
 
         async System.Threading.Tasks.Task Load()
@@ -55,7 +55,7 @@ internal sealed partial class MeetingsPage : IPanelPage
             var hits = await _svc.LeadsAsync();
             // A new contact stays in the list once created.
             if (m.LeadId is long mine && hits.All(h => h.Id != mine))
-                hits.Insert(0, new PersonHit { Id = mine, Name = m.Contact ?? "-", Company = "" });
+                hits.Insert(0, new MeetingLead(mine, m.Contact ?? "-", ""));
             while (names.GetNItems() > 0) names.Remove(0);
             ids = [null];
             names.Append(T("crm_no_contact"));
@@ -76,7 +76,7 @@ internal sealed partial class MeetingsPage : IPanelPage
     }
 
     internal static string Glyph(string p)
-        => MeetingsService.Platforms.First(x => x.P == p).Icon;
+        => p == "teams" ? "\uF3CA" : "\uF03D";   // as PlatformIcon draws it
 
     /// <summary>An icon, font-awesome. Teams is a brand, so solid does not have it.</summary>
     internal static Label PlatformIcon(string p, double size)
@@ -88,7 +88,7 @@ internal sealed partial class MeetingsPage : IPanelPage
     internal static int ColFor(uint flags)
         => flags switch { 1u => 1, 2u => 2, 3u => 4, _ => 0 };
 
-    internal static Box Card(string glyph, string title2, params (string, Widget)[] rows)
+    internal static Box Section(string glyph, string title2, params (string, Widget)[] rows)
     {
         var body = PanelKit.VBox(0);
         foreach (var (caption, w) in rows)
@@ -104,7 +104,7 @@ internal sealed partial class MeetingsPage : IPanelPage
     }
 
     /// <summary>A value on the meeting page, selectable.</summary>
-    internal static Label MeetData(string text)
+    internal static Label Kv(string? text)
     {
         var t = Label(string.IsNullOrEmpty(text) ? "-" : text, "ory-cmb-row-title", true);
         t.SetSelectable(true);

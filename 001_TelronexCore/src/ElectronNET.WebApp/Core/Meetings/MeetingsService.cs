@@ -25,6 +25,10 @@ public sealed record ScheduledMeeting(
     [property: JsonPropertyName("lead_id")]         long?   LeadId   = null)
 {
     public IReadOnlyList<string> Guests => MeetingsService.Guests(Attendees);
+
+    /// <summary>The lead's name when the meeting belongs to a lead (its title is
+    /// "Name" or "Name · Company").</summary>
+    public string? Contact => LeadId is > 0 ? MeetingsService.LeadName(Title).Name : null;
 }
 
 public sealed record MeetingLead(

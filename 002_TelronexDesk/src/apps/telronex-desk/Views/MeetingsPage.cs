@@ -54,6 +54,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         async Task Lookup()
         {
             var (from0, hits0, shown) = await _svc.MailLookupAsync(to.GetText().Trim(), m.Id, cts.Token);
+            hits.SetVisible(hits0.Count > 0);
             if (hits.IsVisible())
             {
                 PanelKit.Clear(hits);
@@ -70,9 +71,9 @@ internal sealed partial class MeetingsPage : IPanelPage
         {
             var line = PanelKit.Row(6);
             line.AddCssClass("ory-cmb-menu");
-            line.Append(PanelKit.Icon(Glyph.UserSearch, 11, "ory-cmb-muted"));
+            line.Append(PanelKit.Icon("\uF007", 11, "ory-cmb-muted"));
             line.Append(Ui.Label(name, "ory-cmb-text", true));
-            line.Append(PanelKit.Icon(Glyph.At, 10, "ory-cmb-muted"));
+            line.Append(PanelKit.Icon("\uF1FA", 10, "ory-cmb-muted"));
             line.Append(Ui.Label(email, "ory-cmb-muted", true));
             line.SetMarginStart(18);
             line.SetMarginEnd(18);
@@ -106,14 +107,14 @@ internal sealed partial class MeetingsPage : IPanelPage
             send.SetSensitive(false);
             try
             {
-                await _svc.SendMailAsync(m.Id, mail, subject.GetText().Trim(), text.GetBuffer().Text);
+                await _svc.SendMailAsync(mail, subject.GetText().Trim(), text.GetBuffer().Text);
                 dialog.ForceClose();
                 Toast(T("t_m_sent"));
             }
             catch (ApiException e)
             {
                 Console.Error.WriteLine("mail: " + e.Message);
-                Toast(e.Status is 502 ? T("t_m_smtp") : T("t_m_fail"));
+                Toast(e.Status is HttpStatusCode.BadGateway ? T("t_m_smtp") : T("t_m_fail"));
                 send.SetSensitive(true);
             }
         }
@@ -121,7 +122,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         void Prefill()
         {
             _ = to.GrabFocus();
-            var (mine, own) = MeetingsService.Mailings(m.Guests);
+            var (mine, own) = MeetingsService.Mailings(m.Guests, Services.Session.Me?.Email);
             if (mine.Count == 1)
             {
                 to.SetText(mine[0].Email);
@@ -472,9 +473,9 @@ internal sealed partial class MeetingsPage : IPanelPage
         };
         pic.AddController(click);
         var scroll = EventControllerScroll.New(EventControllerScrollFlags.Vertical);
-        scroll.OnScroll += delegate
+        scroll.OnScroll += delegate (EventControllerScroll _, EventControllerScroll.ScrollSignalArgs a)
         {
-            rfb?.Wheel();
+            rfb?.Wheel(a.Dy);
             return true;
         };
         pic.AddController(scroll);
