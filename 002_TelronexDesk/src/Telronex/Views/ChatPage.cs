@@ -5,7 +5,6 @@ using Telronex.Core.Panel;
 using Gdk;
 using Adw;
 using Gtk;
-using static Telronex.Core.I18n.Localize;
 
 namespace Telronex.Desk.Views;
 

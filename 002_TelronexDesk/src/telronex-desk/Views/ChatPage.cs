@@ -119,6 +119,8 @@ internal sealed partial class ChatPage
 
     // Collect the visible text of a (possibly nested) widget: labels, editables and text
     // views; only the visible page of a stack; password entries are skipped.
+    private struct SecAcc { public System.Text.StringBuilder sb; }
+
     private static void SecCollect(Widget? w, ref SecAcc acc)
     {
         if (w is null || !w.GetVisible())

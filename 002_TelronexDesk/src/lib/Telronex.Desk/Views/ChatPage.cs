@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text.Json;
 using Telronex.Core;
 using Telronex.Core.Api;
-using Telronex.Core.Cfg;
 using Telronex.Core.Chat;
 using Telronex.Core.I18n;
 using static Telronex.Core.I18n.Strings;

@@ -8,13 +8,11 @@ using Adw;
 using GObject;
 using Gtk;
 using Telronex.Core;
-using Telronex.Core.Ambient;
 using Telronex.Core.Api;
 using Telronex.Core.Chat;
 using Telronex.Core.Connectors;
 using Telronex.Core.Crm;
 using Telronex.Core.I18n;
-using Telronex.Core.Meet;
 
 namespace Telronex.Desk.Views;
 

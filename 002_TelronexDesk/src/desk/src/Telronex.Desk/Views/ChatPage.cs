@@ -8,7 +8,6 @@ using Telronex.Core.Account;
 using Telronex.Core.Api;
 using Telronex.Core.Chat;
 using Telronex.Core.Dm;
-using Telronex.Core.Images;
 using Telronex.Core.Kits;
 using Telronex.Core.I18n;
 using Telronex.Core.Panel;
