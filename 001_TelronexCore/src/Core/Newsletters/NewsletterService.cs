@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Telronex.Core.Api;
+using Telronex.Core.Brain;
 using Telronex.Core.I18n;
 
 namespace Telronex.Core.Newsletters;
@@ -29,7 +30,7 @@ internal sealed partial class NewsletterJson : JsonSerializerContext;
 /// Writing runs on the AI, so create and change are not bound by the usual request deadline.
 /// </summary>
 /// <param name="http">The desktop's second (brain) HTTP client; every call here goes through <paramref name="api"/>.</param>
-public sealed class NewsletterService(TelronexApi api, object? http, Lang lang)
+public sealed class NewsletterService(TelronexApi api, BrainHttp? http, Lang lang)
 {
     private const string Root = "api/newsletters";
 

@@ -258,10 +258,7 @@ internal sealed class BrainPage : IPanelPage
         void UpdateCount()
         {
             var n = BrainUi.TextOf(_knowledge).Length;
-            var culture = System.Globalization.CultureInfo.GetCultureInfo(L switch
-            {
-                Lang.Br => "pt-BR", Lang.En => "en-GB", Lang.Es => "es-ES", _ => "pt-PT"
-            });
+            var culture = L.Culture;
             var color = n > 5000 ? "#ef4444" : n > 4000 ? "#f59e0b" : "#16a34a";
             count.SetMarkup($"<span foreground='{color}'>{GLib.Functions.MarkupEscapeText(n.ToString("N0", culture) + " " + BrainUi.T("brain.brain_chars"), -1)}</span>"
                           + $"   / 5 000 {GLib.Functions.MarkupEscapeText(BrainUi.T("brain.brain_chars"), -1)}");

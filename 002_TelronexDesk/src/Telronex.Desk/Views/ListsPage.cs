@@ -21,13 +21,7 @@ internal sealed class ListsPage : IPanelPage
 
     public Widget Widget => _root;
 
-    private static System.Globalization.CultureInfo Culture => TelronexApp.Lang switch
-    {
-        Lang.En => new System.Globalization.CultureInfo("en-GB"),
-        Lang.Es => new System.Globalization.CultureInfo("es-ES"),
-        Lang.Br => new System.Globalization.CultureInfo("pt-BR"),
-        _ => new System.Globalization.CultureInfo("pt-PT"),
-    };
+    private static System.Globalization.CultureInfo Culture => TelronexApp.Lang.Culture;
 
     private readonly ListsService _svc = new(Services.Api);
     private readonly Box _list = BrainUi.VBox(6), _view = BrainUi.VBox(10);

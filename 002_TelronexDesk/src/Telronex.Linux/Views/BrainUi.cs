@@ -124,9 +124,10 @@ static class BrainUi
 	}
 
 	/// <summary>Botón de solo icono, centrado, con tooltip.</summary>
-	public static Button IconBtn(string glyph, string name, bool danger = false, bool regular = true)
+	public static Button IconBtn(string glyph, string name, bool danger = false, bool regular = true, bool round = false)
 	{
 		var b = Btn(glyph, "", regular, danger);
+		if (round) b.AddCssClass("circular");
 		b.SetTooltipText(name);
 		b.SetHalign(Align.Center);
 		b.SetValign(Align.Center);
@@ -190,7 +191,7 @@ static class BrainUi
 	}
 
 	/// <summary>Selector de archivo (Gtk.FileDialog). Devuelve las rutas elegidas (vacío si cancela). <paramref name="types"/> sin puntos (<c>"mp3"</c>).</summary>
-	public static async Task<System.Collections.Generic.List<string>> PickAsync(Widget anchor, string name, System.Collections.Generic.IEnumerable<string> types, bool many)
+	public static async Task<System.Collections.Generic.List<string>> PickAsync(Widget anchor, string name, System.Collections.Generic.IEnumerable<string> types, bool multiple = false)
 	{
 		var dlg = FileDialog.New();
 		var filter = FileFilter.New();
@@ -204,7 +205,7 @@ static class BrainUi
 		var paths = new System.Collections.Generic.List<string>();
 		try
 		{
-			if (many)
+			if (multiple)
 			{
 				var model = await dlg.OpenMultipleAsync((Gtk.Window)anchor.GetRoot()!);
 				for (uint i = 0; i < (model?.GetNItems() ?? 0); i++)
@@ -254,5 +255,5 @@ static class BrainUi
 
 	/// <summary>Cliente HTTP de BRAIN: token de sesión del usuario (<see cref="Services.Session.Token"/>), plataforma y versión.</summary>
 	public static Telronex.Core.Brain.BrainHttp Http { get; } =
-		new(() => Telronex.Desk.Services.Session.Token, "linux", "2.1.6");
+		new(() => Telronex.Desk.Services.Session.Token, "linux", Telronex.Desk.Services.Version);
 }
