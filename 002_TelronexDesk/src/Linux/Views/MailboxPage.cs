@@ -99,7 +99,7 @@ internal sealed class MailboxPage : IPanelPage
 
 		// The mail's own heading sits above the bar, as on web.
 		Box head = Box.New(Orientation.Horizontal, 14);
-		Label icon = Ui.Fa("\uF0E0", 22, solid: true);
+		Label icon = Ui.Fa("\uF0E0", 22);
 		icon.AddCssClass("ory-accent");
 		head.Append(icon);
 		_h1.AddCssClass("ory-mx-h1");
@@ -405,7 +405,7 @@ internal sealed class MailboxPage : IPanelPage
 	{
 		Box box = Box.New(Orientation.Vertical, 12);
 		box.AddCssClass("ory-mx-empty");
-		Label icon = Ui.Fa("\uF2B6", 34, solid: true);
+		Label icon = Ui.Fa("\uF2B6", 34);
 		icon.AddCssClass("ory-mx-emptyicon");
 		box.Append(icon);
 		Label l = Ui.Label(text, "ory-small");

@@ -607,7 +607,7 @@ internal sealed partial class KitDashboardView
         foreach (var b in s.Blocks)
         {
             var box = Box("ory-kit-box");
-            var head = L(KitWidgets.BlockHead(b, _fmt, _state, DateTime.Now).Item1.ToUpper(CultureInfo.CurrentCulture), "ory-kit-head");
+            var head = L(KitWidgets.BlockHead(b, _fmt, _state, DateTime.Now, 0).Item1.ToUpper(CultureInfo.CurrentCulture), "ory-kit-head");
             box.Append(head);
             // un bloc liste les enregistrements d'une collection, filtrés, triés et bornés
             var bsec = _layout.Sections.Values.FirstOrDefault(x => x.Collection == b.Collection && x.Columns.Count > 0);
@@ -636,6 +636,89 @@ internal sealed partial class KitDashboardView
             col.Append(box);
         }
     }
+    // Joined from the left-out Telronex.Linux copy: the day view of a calendar section.
+    void Calendar(Box col, KitSection s)
+    {
+        var cal = s.Calendar;
+        string dateF(string k, string d) => cal?[k]?.ToString() ?? d;
+        var dateField = dateF("date", "date");
+        var durField = cal?["duration_field"]?.ToString();
+        int perUnit = dateF("duration_unit", "min") == "h" ? 60 : 1;
+        int slot = int.TryParse(dateF("slot", "30"), out var gran) && gran > 0 ? gran : 30;
+        int dur = int.TryParse(dateF("duration", "45"), out var def) && def > 0 ? def : slot;
+        var startField = dateF("start", "time");
+        int open = KitFormat.Minutes(dateF("open", "09:00")), close = KitFormat.Minutes(dateF("close", "20:00"));
+
+        var nav = Gtk.Box.New(Orientation.Horizontal, 8);
+        foreach (var (icon, d, k) in new[] { ("\uF053", -1, "prev"), ("\uF054", 1, "next") })
+        {
+            var b = Button.New();
+            b.SetChild(Ui.Fa(icon, 12));
+            b.AddCssClass("ory-code-ib"); b.SetTooltipText(T("kitd." + k));
+            b.OnClicked += (_, _) => { _day = _day.AddDays(d); Again(); };
+            nav.Append(b);
+        }
+        nav.Append(L(_day.ToString("dddd, d MMMM", _lang.Culture), "ory-kit-day"));
+        col.Append(nav);
+
+        var dayEvents = Rows(s).Where(r =>
+        {
+            DateTime? d = KitCalc.When(r, dateField); return d?.Date == _day.Date;
+        }).ToList();
+
+        int slots = Math.Max(1, (close - open) / slot);
+        const int rowH = 40;
+        var labels = Gtk.Box.New(Orientation.Vertical, 0);
+        for (int i = 0; i < slots; i++)
+        {
+            int m = open + i * slot;
+            var row = Gtk.Box.New(Orientation.Horizontal, 0);
+            row.SetSizeRequest(-1, rowH);
+            row.AddCssClass("ory-kit-slot");
+            var tl = L($"{m / 60:00}:{m % 60:00}", "ory-kit-slot-t");
+            tl.SetSizeRequest(56, -1); tl.SetValign(Align.Start);
+            row.Append(tl);
+            labels.Append(row);
+        }
+
+        var fix = Fixed.New();
+        int Len(JsonNode r) { var d = durField != null ? KitCalc.Num(r, durField) : null; return d is > 0 ? (int)(d.Value * perUnit) : dur; }
+        var placed = dayEvents.Where(r => { var m = KitFormat.Minutes(KitCalc.Str(r, startField)); return m >= open && m < close; }).ToList();
+        var lanes = KitFormat.Lanes(placed.Select(r => (KitFormat.Minutes(KitCalc.Str(r, startField)), Len(r))).ToList());
+        int laneCount = lanes.Item2;
+        int colW = laneCount <= 2 ? 360 : 240;
+        for (int i = 0; i < placed.Count; i++)
+        {
+            var r = placed[i];
+            int m = KitFormat.Minutes(KitCalc.Str(r, startField));
+            var ec = s.Columns.FirstOrDefault(c => c.Type == "enum");
+            var tone = ec != null ? _fmt.Cell(ec, r, _state, DateTime.Now).Color : null;
+            var txt = L(string.Join(" · ", s.Columns.Where(c => c.Key != dateField).Take(3)
+                .Select(c => _fmt.Cell(c, r, _state, DateTime.Now).Text)
+                .Where(x => x.Length > 0)), "ory-kit-ev-t");
+            txt.SetEllipsize(Pango.EllipsizeMode.End);
+            var b = RowButton(txt, s, r);
+            b.AddCssClass("ory-kit-ev");
+            b.SetSizeRequest(colW, Math.Max(36, (int)((double)Len(r) / slot * rowH) - 4));
+            if (tone != null)
+            {
+                var pr = CssProvider.New();
+                pr.LoadFromString(".ory-kit-ev-tone { background-color: " + tone + "; }");
+                b.GetStyleContext().AddProvider(pr, 810);
+                b.AddCssClass("ory-kit-ev-tone");
+            }
+            fix.Put(b, 62 + lanes.Item1[i] * (colW + 8), (m - open) / (double)slot * rowH + 2);
+        }
+
+        var overlay = Overlay.New();
+        overlay.SetChild(labels);
+        overlay.AddOverlay(fix);
+        var box = Box("ory-kit-box");
+        box.AddCssClass("ory-kit-cal");
+        box.Append(overlay);
+        col.Append(box);
+    }
+
     void Toolbar(Box col, KitSection s, string? other = null)
     {
         var bar = Gtk.Box.New(Orientation.Horizontal, 10);

@@ -21,7 +21,7 @@ internal sealed class NewslettersPage : IPanelPage
     private readonly Box _tools = BrainUi.VBox(8);
     private readonly TextView _brief;
     private readonly Button _create;
-    private readonly Entry _instr = BrainUi.Field("", BrainUi.T("news.instr"), maxLength: 1000);
+    private readonly Entry _instr = BrainUi.Field("", BrainUi.T("news.instr"), max: 1000);
     private readonly Button _apply;
     private readonly Label _busy = Ui.Label("", "ory-bk-busy", wrap: true);
     private readonly Box _preview = BrainUi.VBox();

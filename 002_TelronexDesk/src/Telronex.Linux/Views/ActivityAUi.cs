@@ -18,10 +18,11 @@ internal static class ActivityAUi
         : Ui.Fa(i.Glyph, size, regular: i.Font == "regular");
 
     /// <summary>a text run, wrapping when given room</summary>
-    public static Gtk.Label Label(string text, string css, bool wrap = false)
+    public static Gtk.Label Label(string text, string css, bool wrap = false, bool markup = false)
     {
-        var l = Ui.Label(text, css, wrap);
-        if (wrap) l.SetWrapMode(Pango.WrapMode.WordChar);
+        var l = Ui.Label(text, css, wrap || markup);
+        if (markup) l.SetMarkup(text);
+        if (wrap || markup) l.SetWrapMode(Pango.WrapMode.WordChar);
         return l;
     }
 
@@ -318,7 +319,7 @@ internal static class ActivityAUi
         }
     }
 
-    public static async Task<List<string>> PickAsync(Gtk.Widget from, bool many, bool images)
+    public static async Task<List<string>> PickAsync(Gtk.Widget from, bool multiple = false, bool images = false)
     {
         var dlg = Gtk.FileDialog.New();
         if (images)
@@ -334,7 +335,7 @@ internal static class ActivityAUi
         var paths = new List<string>();
         try
         {
-            if (many)
+            if (multiple)
             {
                 var files = await dlg.OpenMultipleAsync(from.GetRoot() as Gtk.Window);
                 for (uint i = 0; files is not null && i < files.GetNItems(); i++)

@@ -253,7 +253,7 @@ internal sealed class DictateButton
         Button.SetSensitive(state != "busy");
         _icon.SetMarkup(Ui.FaMarkup(state == "rec" ? "\uF04D"
             : state == "busy" ? "\uF252" : "\uF130",
-            size: 12, spin: state == "busy"));
+            size: 12));
         _label.SetText(state == "rec" ? _recording : state == "busy" ? _busy : _idle);
         Button.SetTooltipText(_label.GetText());
         if (state == "rec") Button.AddCssClass("ory-rec");

@@ -170,7 +170,7 @@ internal sealed class ActivityConversations : IActivitySection
         if (_counts.GetValueOrDefault(want) <= local) return;
         try
         {
-            var data = await _crm.ConversationsAsync(channel: want, limit: 200);
+            var data = await _crm.ConversationsAsync(ch: want, limit: 200);
             if (_ch != want || _search.GetText().Trim().Length > 0) return;
             _items = data.Items ?? [];
             Render();
@@ -286,7 +286,7 @@ internal sealed class ActivityConversations : IActivitySection
         var q = _search.GetText().Trim();
         try
         {
-            var data = await _crm.ConversationsAsync(search: q, limit: 50);
+            var data = await _crm.ConversationsAsync(q, limit: 50);
             if (_search.GetText().Trim() != q) return;     // the text changed while searching
             if ((data.Items ?? []).Count == 0) return;     // keep the locally filtered items
             _items = data.Items;

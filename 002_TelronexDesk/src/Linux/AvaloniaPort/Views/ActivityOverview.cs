@@ -172,7 +172,7 @@ namespace Telronex.Desk.Views
         {
             var l = Label(s, "ory-aa-empty", true);
             l.SetXalign(0.5f);
-            Ui.Margins(l, 22, 14);
+            Ui.Margins(l, 22, 14, 22, 14);
             return l;
         }
 

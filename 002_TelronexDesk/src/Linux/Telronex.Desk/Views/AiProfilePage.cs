@@ -64,7 +64,7 @@ internal sealed class AiProfilePage : ISectionedPage
     // — a mesma ordem do menu lateral.
     public Widget? SectionOf(string key)
     {
-        var index = Array.FindIndex(SectionMenus.AiProfile, s => s.key == key);
+        var index = Array.FindIndex(SectionMenus.AiProfile, s => s.Key == key);
         if (index < 0) return null;
         var widget = _page.GetFirstChild();
         for (var i = 0; widget is not null && i < index + 2; widget = widget.GetNextSibling(), i++) { }
@@ -91,9 +91,9 @@ internal sealed class AiProfilePage : ISectionedPage
         {
             var target = sections[i];
             var item = Gtk.Button.New();
-            item.SetChild(Ui.Fa(menu[i].glyph, 17));
+            item.SetChild(Ui.Fa(menu[i].Glyph, 17));
             item.AddCssClass("ory-act-item");
-            item.SetTooltipText(T("ai.nav." + menu[i].key));
+            item.SetTooltipText(T("ai.nav." + menu[i].Key));
             item.OnClicked += (_, _) =>
             {
                 if (_scroll is not null && target.ComputeBounds(_page, out var b))
@@ -810,7 +810,7 @@ internal sealed class AiProfilePage : ISectionedPage
                 var next = new HashSet<string>(active);
                 if (!next.Remove(code)) next.Add(code);
                 if (next.Count == 0) return;  // ao menos um idioma
-                var value = string.Join(",", AiProfileService.Languages.Select(l => l.code).Where(next.Contains));
+                var value = string.Join(",", AiProfileService.Languages.Select(l => l.Code).Where(next.Contains));
                 if (!await SaveAsync("idioma_principal", value)) return;
                 active = next;
                 _p = _p with { Languages = value };

@@ -69,7 +69,7 @@ internal static class ActivityBUi
     // ------------------------------------------------------------------
 
     /// <summary>Button; kind: primary, pri, ghost, row, or empty for neutral.</summary>
-    public static Button Btn(string label, string? glyph, string kind, Action click, bool regular = false)
+    public static Button Btn(string label, string? glyph, string kind, Action click, bool regular = false, bool flat = false)
     {
         var box = Box.New(Orientation.Horizontal, 7);
         if (glyph is not null) box.Append(Fa(glyph, 12, regular));
@@ -78,6 +78,7 @@ internal static class ActivityBUi
         button.SetChild(box);
         button.AddCssClass("ory-b-btn");
         button.AddCssClass(kind);
+        if (flat) button.AddCssClass("flat");
         button.SetValign(Align.Center);
         if (label.Length > 0) button.SetTooltipText(null);
         button.OnClicked += (_, _) => click();
@@ -177,12 +178,12 @@ internal static class ActivityBUi
     }
 
     /// <summary>Dropdown bound to (key, label) pairs; changed reports the chosen key.</summary>
-    public static DropDown Combo(IReadOnlyList<(string Key, string Label)> options, string value, Action<string>? changed = null, string? name = null)
+    public static DropDown Combo(IReadOnlyList<(string Key, string Label)> options, string value, Action<string>? changed = null, string? label = null)
     {
         var dropdown = DropDown.NewFromStrings(options.Select(o => o.Label).ToArray());
         var selected = options.ToList().FindIndex(o => o.Key == (value ?? ""));
         dropdown.SetSelected((uint)Math.Max(0, selected));
-        if (name is not null) dropdown.SetTooltipText(name);
+        if (label is not null) dropdown.SetTooltipText(label);
         dropdown.SetValign(Align.Center);
         if (changed is not null) dropdown.OnNotify += (_, e) =>
         {
@@ -406,7 +407,7 @@ internal static class ActivityBUi
         /// <summary>Fires after a valid day is chosen from the calendar, so the form above can react.</summary>
         public event Action? Picked;
 
-        public DateField(DateTime? value, DateTime? min = null)
+        public DateField(DateTime? value = null, DateTime? min = null)
         {
             _entry.SetText(value is { } d ? Telronex.Core.Crm.ActivityBText.Dmy(d) : "");
             _entry.SetPlaceholderText(ActivityBUi.Words.W(""));

@@ -397,7 +397,7 @@ internal sealed class ConvPane
                     await _crm.SetEmailAutopilotAsync(apId, want);
             }
             else
-                _rule = (await _crm.SaveRuleAsync(_rule, _digits, _name, enabled: want, instructions: null))
+                _rule = (await _crm.SaveRuleAsync(_rule, _digits, _name, aiEnabled: want, instructions: null))
                         ?? _rule;
             _aiOk.SetVisible(true);
             GLib.Functions.TimeoutAdd(0, 1600, () => { _aiOk.SetVisible(false); return false; });
@@ -1068,7 +1068,8 @@ internal sealed class ConvPane
                 else
                 {
                     var r = Box.New(Orientation.Horizontal, 8);
-                    r.Append(Ui.Fa("\uF15C", 16, accent: true));
+                    var fi = Ui.Fa("\uF15C", 16); fi.AddCssClass("ory-accent");
+                    r.Append(fi);
                     r.Append(ActivityAUi.Label(f.Name, "ory-aa-bold", true));
                     content.Append(r);
                 }

@@ -398,15 +398,15 @@ internal sealed class ActivityBSheet
         bar.SetAlign(0);
         var speak = ActivityBUi.Btn(Strings.Get(Tx.Lang, "aix.crm.record"), "\uF130", "ghost", () => { });
         _ = new DictateButton(speak,
-            start: Strings.Get(Tx.Lang, "aix.crm.record"), stop: Strings.Get(Tx.Lang, "aix.crm.stop"), tr: Strings.Get(Tx.Lang, "aix.crm.tr"),
-            micErr: Strings.Get(Tx.Lang, "aix.fld.micerr"), trErr: Strings.Get(Tx.Lang, "aix.fld.trerr"),
-            transcribe: wav => Telronex.Core.Voice.Dictation.TranscribeAsync(Services.Api, wav),
-            accept: text =>
+            Strings.Get(Tx.Lang, "aix.crm.record"), Strings.Get(Tx.Lang, "aix.crm.stop"), Strings.Get(Tx.Lang, "aix.crm.tr"),
+            Strings.Get(Tx.Lang, "aix.fld.micerr"), Strings.Get(Tx.Lang, "aix.fld.trerr"),
+            wav => Telronex.Core.Voice.Dictation.TranscribeAsync(Services.Api, wav),
+            text =>
             {
                 var current = ActivityBUi.AreaText(_aiText);
                 _aiText.GetBuffer().SetText(current.Length > 0 ? current + " " + text : text, -1);
             },
-            note: msg => ActivityBUi.Note(_toasts, msg));
+            msg => ActivityBUi.Note(_toasts, msg));
         bar.Append(speak);
 
         var preview = Gtk.Box.New(Orientation.Horizontal, 6);
