@@ -9,7 +9,7 @@ public sealed record PageSection(
     [property: JsonPropertyName("label")] string Label,
     [property: JsonPropertyName("key")] string Key,
     [property: JsonPropertyName("items")] IReadOnlyList<string> Items,
-    [property: JsonPropertyName("page_text")] string PageText);
+    [property: JsonPropertyName("page_text")] string PageText = "");
 
 public static class ChatSections
 {

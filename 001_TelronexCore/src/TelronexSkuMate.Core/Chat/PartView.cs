@@ -14,7 +14,7 @@ public sealed record PvAction(string Label, bool Primary, string? Page, string? 
 
 /// <summary>An input-form field.</summary>
 public sealed record PvField(string Name, string Label, string Type, string Value,
-    bool Required, IReadOnlyList<(string V, string L)> Options);
+    bool Required, IReadOnlyList<(string Value, string Label)> Options);
 
 /// <summary>One render-ready part of a presenter view.</summary>
 public abstract record PvPart
@@ -27,7 +27,7 @@ public sealed record PvHeading(string Text) : PvPart;
 
 /// <summary>Direct values — label/value pairs (Info, Forecast). Each frontend draws them in
 /// its own vocabulary from this one list.</summary>
-public sealed record PvStats(IReadOnlyList<(string L, string V)> Items) : PvPart;
+public sealed record PvStats(IReadOnlyList<(string Value, string Label)> Items) : PvPart;
 
 /// <summary>Inventory items as card rows.</summary>
 public sealed record PvItems(IReadOnlyList<CardRow> Items) : PvPart;

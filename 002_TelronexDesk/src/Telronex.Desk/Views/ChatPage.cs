@@ -584,7 +584,7 @@ internal sealed partial class ChatPage
         ShowPage(page, rest, anchor, full: true);
     }
 
-    private void AcctCard(string anchor, bool keep)
+    private void AcctCard(string anchor, bool keep = false)
     {
         if (!keep) NewChat();
         _ = EmbedAsync(ChatSections.Page("account"), "account", anchor.Length > 0 ? "#" + anchor : "",

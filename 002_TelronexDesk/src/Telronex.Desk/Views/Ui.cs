@@ -25,11 +25,14 @@ internal static class Ui
         return column;
     }
 
-    public static Label Label(string text, string css, bool wrap = false)
+    /// <summary><paramref name="markup"/>: the text is Pango markup;
+    /// <paramref name="alignStart"/> false keeps GTK's centred text.</summary>
+    public static Label Label(string text, string css, bool wrap = false, bool markup = false, bool alignStart = true)
     {
         var label = Gtk.Label.New(text);
+        if (markup) label.SetMarkup(text);
         label.AddCssClass(css);
-        label.SetXalign(0);
+        if (alignStart) label.SetXalign(0);
         if (wrap) label.SetWrap(true);
         return label;
     }
@@ -82,10 +85,12 @@ internal static class Ui
         return line;
     }
 
-    public static Label Fa(string glyph, double size, bool regular = false)
+    /// <summary>The third flag goes by several names at its callers
+    /// (regular, color, solid, ink): any of them set picks the regular face.</summary>
+    public static Label Fa(string glyph, double size, bool regular = false, bool color = false, bool solid = false, bool ink = false)
     {
         var label = Gtk.Label.New("");
-        label.SetMarkup(FaMarkup(glyph, size, regular));
+        label.SetMarkup(FaMarkup(glyph, size, regular || color || solid || ink));
         label.AddCssClass("ory-fa");
         return label;
     }

@@ -287,7 +287,7 @@ internal sealed partial class ChatPage
 
     /// <summary>Links to another page route here. Known sections and chat routes are tried first;
     /// any other page opens as a panel. A chat link with a path sends that path as a message.</summary>
-    private void OpenPage(string page, string? path)
+    private void OpenPage(string page, string? path = null)
     {
         if (page != "chat") { if (!TrySection(page, path) && !ChatRoute(page, path)) SetPanelMode(true, page, path); return; }
         SetPanelMode(false); // AI chat page

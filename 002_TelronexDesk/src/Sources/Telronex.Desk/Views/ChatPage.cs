@@ -495,7 +495,7 @@ internal sealed partial class ChatPage
         _input.OnPasteClipboard += (view, _) =>
         {
             if (!view.GetEditable() || view.GetSensitive() == false) return;  // the deck's view is not the input
-            _ = PasteAsync(view.GetClipboard()!);                             // pasting so is the web's (app.js handlePaste)
+            PasteClipboard(view, EventArgs.Empty);                           // pasting so is the web's (app.js handlePaste)
         };
     }
 

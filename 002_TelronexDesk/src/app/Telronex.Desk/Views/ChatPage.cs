@@ -258,7 +258,7 @@ internal sealed partial class ChatPage
     /// One synthetic left-menu entry: glyph, label, key and an optional
     /// count.
     /// </summary>
-    private readonly record struct SecItem(string Glyph, string Label, string Key,
+    private sealed record SecItem(string Glyph, string Label, string Key,
                                            int? Count);
 
     private async Task TabMenuAsync(string tab, int seq)
@@ -276,16 +276,16 @@ internal sealed partial class ChatPage
     private async Task<List<SecItem>> SecItemsAsync(string tab) => tab switch
     {
         "activity" => (await ActivityNav.CountsAsync(Services.Api))
-            .Let(n => ActivityNav.Sections.Select(s => new SecItem(s.Glyph, s.Label,
-                s.Key, n.Of(s.Key))).ToList()),
+            .Let(n => ActivityNav.Sections.Select(s => new SecItem(s.Icon, T(s.Label),
+                s.Key, n is null ? null : ActivityNav.Count(n, s.Key))).ToList()),
         "ai" => SectionMenus.AiProfile.Select(s =>
-            new SecItem(s.Glyph, T("ai.nav." + s.Key), s.Key, null)).ToList(),
+            new SecItem(s.I, T("ai.nav." + s.L), s.L, null)).ToList(),
         "brain" => SectionMenus.Brain.Select(s =>
-            new SecItem(s.Glyph, T(s.Label), s.Key, null)).ToList(),
+            new SecItem(s.I, T(s.L), s.K, null)).ToList(),
         "account" => (await new ComputerService(Services.Api).AvailableAsync())
             .Let(computer => SectionMenus.Account
-                .Where(s => computer || s.Key != "sec-computer")
-                .Select(s => new SecItem("\uF013", T(s.Label), s.Key, null))
+                .Where(s => computer || s.K != "sec-computer")
+                .Select(s => new SecItem("\uF013", T(s.L), s.K, null))
                 .ToList()),
         "integrations" => (await new ConnectorsService(Services.Api).CatalogAsync(L))
             .Let(items => ConnectorsService.Group(items, "")
@@ -311,7 +311,7 @@ internal sealed partial class ChatPage
         }
         if (_tab == "activity")
         {
-            var view = ActivityNav.Sections.First(s => s.Key == it.Key).Section;
+            var view = ActivityNav.Sections.First(s => s.Key == it.Key).Page;
             var page = view is null ? "/activity/" + it.Key : "/" + view;
             if (EmbedSections.Contains(it.Key))
             {
@@ -324,7 +324,7 @@ internal sealed partial class ChatPage
                 AddBot(opening);
                 _thread.AddLine(false, opening.Replace("**", ""));
                 SaveSection(it.Label);
-                ShowPage(view ?? "activity", view is null ? "/" + it.Key : "", "", replace: true);
+                ShowPage(view ?? "activity", view is null ? "/" + it.Key : "", "", full: true);
                 return;
             }
             if (SectionList.Of(page) is { } card)
@@ -359,7 +359,7 @@ internal sealed partial class ChatPage
             var opening = T("cm.subIntro").Replace("{s}", it.Label);
             AddBot(opening);
             _thread.AddLine(false, opening.Replace("**", ""));
-            ShowPage(_tab == "ai" ? "profile" : "brain", "", "", replace: true, select: it.Key);
+            ShowPage(_tab == "ai" ? "profile" : "brain", "", "", full: true, only: it.Key);
             return;
         }
 
@@ -603,4 +603,10 @@ internal sealed partial class ChatPage
         row.Append(text);
         return row;
     }
+}
+
+internal static class LetExtension
+{
+    /// The value handed to a function, to go on in one expression.
+    public static TResult Let<T, TResult>(this T value, Func<T, TResult> f) => f(value);
 }

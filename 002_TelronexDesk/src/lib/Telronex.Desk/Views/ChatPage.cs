@@ -12,7 +12,7 @@ namespace Telronex.Desk.Views;
 
 internal sealed partial class ChatPage
 {
-    private void BuildSide(Dashboard? d)
+    private void BuildSide(Dashboard? d = null)
     {
         if (d is not null) _dash = d; // a null build keeps the cached/given state (mode switches)
         d = _dash;

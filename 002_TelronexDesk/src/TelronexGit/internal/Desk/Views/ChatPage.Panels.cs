@@ -180,6 +180,89 @@ internal sealed partial class ChatPage
         if (reply.Remote?.TaskId is { } tid) _ = FollowAsync(tid);
     }
 
+    /// Follows a task the agent runs on the user's computer: its steps as
+    /// they come, the question when it waits for a yes, then its result —
+    /// for as long as its kind allows, and only in the chat that started it.
+    private async Task FollowAsync(int id)
+    {
+        if (!_following.Add(id)) return;
+        var panels = new ChatPanels(Services.Api);
+        var thread = _thread;
+        var since = DateTime.UtcNow;
+        var steps = 0;
+        var asked = 0;
+        try
+        {
+            while (ReferenceEquals(thread, _thread))
+            {
+                RemoteTask? t;
+                try { t = await panels.RemoteTaskAsync(id); }
+                catch (ApiException e) { Console.Error.WriteLine($"follow {id}: {e.Message}"); return; }
+                if (t is null || !ReferenceEquals(thread, _thread)) return;
+                foreach (var step in (t.Steps ?? []).Skip(steps))
+                    if (ChatPanels.StepLine(step) is { } line) _messages.Append(SystemLine(line));
+                steps = t.Steps?.Count ?? 0;
+                if (t.Awaiting is { } w && w.N != asked)
+                {
+                    asked = w.N;
+                    Approval(panels, id, w);
+                }
+                if (ChatPanels.Finished(t))
+                {
+                    if (!string.IsNullOrWhiteSpace(t.Result)) { AddBot(t.Result); _thread.AddLine(false, t.Result); }
+                    return;
+                }
+                ScrollToEnd();
+                if (DateTime.UtcNow - since > ChatPanels.FollowLimit(t.Kind ?? "")) return;
+                await Task.Delay(2000);
+            }
+        }
+        finally { _following.Remove(id); }
+    }
+
+    /// The question a waiting task asks: what it wants to do, and yes /
+    /// yes to all / no. The answer goes back; the task goes on.
+    private void Approval(ChatPanels panels, int id, Awaiting w)
+    {
+        var col = Gtk.Box.New(Orientation.Vertical, 8);
+        col.Append(Ui.Label(ChatPanels.ApprovalSay(w), "ory-bot-text", true));
+        var detail = ChatPanels.ApprovalDetail(w);
+        if (detail.Length > 0) col.Append(Ui.Label(detail, "ory-code", true));
+        var row = Gtk.Box.New(Orientation.Horizontal, 8);
+        foreach (var (key, ok, all) in new[] { ("cp.rt.yes", true, false), ("cp.rt.all", true, true), ("cp.rt.no", false, false) })
+        {
+            var b = Button.NewWithLabel(T(key));
+            b.AddCssClass("ory-cm-choice");
+            b.OnClicked += async (_, _) =>
+            {
+                for (var c = row.GetFirstChild(); c is not null; c = c.GetNextSibling()) c.SetSensitive(false);
+                try
+                {
+                    var d = await panels.AnswerAsync(id, w.N, ok, all);
+                    row.SetVisible(false);
+                    col.Append(SystemLine(T(d.Ok ? "cp.rt.allowed" : "cp.rt.denied")));
+                }
+                catch (ApiException e)
+                {
+                    Console.Error.WriteLine($"approval {id}: {e.Message}");
+                    for (var c = row.GetFirstChild(); c is not null; c = c.GetNextSibling()) c.SetSensitive(true);
+                }
+            };
+            row.Append(b);
+        }
+        col.Append(row);
+        AddBotWidget(col);
+    }
+
+    /// A quiet line in the conversation, not a bubble: what the app itself
+    /// reports.
+    private static Gtk.Label SystemLine(string text)
+    {
+        var l = Ui.Label(text, "ory-muted2", true);
+        l.SetMarginStart(48);
+        return l;
+    }
+
     private void OpenScreen(string target)
     {
         if (target == "settings")

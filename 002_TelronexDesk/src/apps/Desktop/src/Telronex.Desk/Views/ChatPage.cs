@@ -246,7 +246,7 @@ internal sealed partial class ChatPage
         return row;
     }
 
-    Widget AddBotWidget(Widget content, int? cost)
+    Widget AddBotWidget(Widget content, int? cost = null)
     {
         var col = Box.New(Orientation.Vertical, 6);
         col.SetHexpand(true);
@@ -368,7 +368,7 @@ internal sealed partial class ChatPage
         return fc;
     }
 
-    void AddBot(string text, int? cost, List<string>? images)
+    void AddBot(string text, int? cost = null, List<string>? images = null)
     {
         var col = Box.New(Orientation.Vertical, 6);
         col.SetHexpand(true);

@@ -46,12 +46,7 @@ sealed partial class ChatPage
 		var theme = RoundButton(Adw.StyleManager.GetDefault()!.Dark ? "\uF186" : "\uF185", regular: true);
 		theme.AddCssClass("ory-sun");
 		theme.SetTooltipText(T("top.theme"));
-		theme.OnClicked += (_, _) =>
-		{
-			var m = Adw.StyleManager.GetDefault()!;
-			m.ColorScheme = m.Dark ? Adw.ColorScheme.ForceLight : Adw.ColorScheme.ForceDark;
-			LocalSettings.SaveDark(m.Dark);
-		};
+		theme.OnClicked += (_, _) => ToggleTheme();
 		bar.Append(theme);
 
 		// Mailbox → Mail's content area inside the shell.
@@ -90,7 +85,7 @@ sealed partial class ChatPage
 		_upgrade.SetLabel(T("top.upgrade"));
 		_upgrade.AddCssClass("ory-upgrade");
 		_upgrade.SetValign(Align.Center);
-		_upgrade.OnClicked += (_, _) => OpenPage("planos");
+		_upgrade.OnClicked += (_, _) => OpenPage("billing", "/billing#plans");
 		bar.Append(_upgrade);
 
 		var acct = Gtk.Box.New(Orientation.Horizontal, 2);
@@ -122,7 +117,7 @@ sealed partial class ChatPage
 		creditsBtn.SetChild(credits);
 		creditsBtn.AddCssClass("ory-account-part");
 		creditsBtn.SetTooltipText(T("top.billing"));
-		creditsBtn.OnClicked += (_, _) => OpenPage("faturamento");
+		creditsBtn.OnClicked += (_, _) => OpenPage("billing");
 		acct.Append(creditsBtn);
 		// The dropdown — my account / AI / plan / usage / team /
 		// settings / help / accounts / add account / sign out.
@@ -268,7 +263,7 @@ sealed partial class ChatPage
 		getMore.OnClicked += (_, _) =>
 		{
 			pop.Popdown();
-			OpenPage("planos");
+			OpenPage("billing", "/billing#plans");
 		};
 		creditsPanel.Append(getMore);
 		col.Append(creditsPanel);
@@ -277,7 +272,7 @@ sealed partial class ChatPage
 			() => ShowUsageAsync(anchor), false));
 		if (me?.Team == true)
 			col.Append(MenuRow("\uF500", T("top.team"),
-				() => OpenPage("plano/gestao"), false));
+				() => OpenPage("account", "/account#team"), false));
 		col.Append(MenuRow("\uF013", T("top.setting"),
 			() => OpenPage("account"), false));
 		col.Append(MenuRow("\uF059", T("top.help"),
@@ -513,6 +508,47 @@ sealed partial class ChatPage
 		}
 		await LoadConvsAsync();
 	}
+
+	/// <summary>One row of the account menu: a leading widget, the middle
+	/// that takes the width, an optional chevron; a tap closes the menu
+	/// and runs the action.</summary>
+	private static Gtk.Button MenuRow(Widget left, Widget middle, bool chevron, Action click)
+	{
+		var line = Gtk.Box.New(Orientation.Horizontal, 10);
+		line.Append(left);
+		middle.SetHexpand(true);
+		line.Append(middle);
+		if (chevron) line.Append(Ui.Fa("\uF054", 10));
+		var btn = Gtk.Button.New();
+		btn.SetChild(line);
+		btn.AddCssClass("flat");
+		btn.AddCssClass("ory-menu-row");
+		btn.OnClicked += (_, _) =>
+		{
+			for (var w = btn.GetParent(); w is not null; w = w.GetParent())
+				if (w is Gtk.Popover p) { p.Popdown(); break; }
+			click();
+		};
+		return btn;
+	}
+
+	/// <summary>An icon-and-text row of the account menu.</summary>
+	private static Gtk.Button MenuRow(string glyph, string text, Action click, bool regular = false) =>
+		MenuRow(Ui.Fa(glyph, 13, regular), Ui.Label(text, "ory-menu-text"), false, click);
+
+	/// <summary>The AI mailbox, as a panel page.</summary>
+	public void OpenMailbox() => SetPanelMode(true, "mailbox");
+
+	/// <summary>The unread count on the bell; hidden at none.</summary>
+	private void SetBellCount(int n)
+	{
+		_bellCount.SetText(n > 99 ? "99+" : n.ToString(CultureInfo.InvariantCulture));
+		_bellCount.SetVisible(n > 0);
+	}
+
+	/// <summary>Usage from the account menu: the usage card in the chat,
+	/// as the sidebar's usage row opens it.</summary>
+	private Task ShowUsageAsync(Widget anchor) => ShowCardAsync("usage");
 
 	/// <summary>A round icon button of the top bar (web .ory-round) — the
 	/// light/dark, mailbox and notification buttons all look the
