@@ -99,6 +99,34 @@ internal sealed partial class ChatPage
     }
 
     /// <summary>
+    /// The opening of a chat about a page, section or connector: its title
+    /// is asked with the section the thread carries, the reply shown and the
+    /// conversation kept under the tab's project — unless another tab or
+    /// section was opened meanwhile.
+    /// </summary>
+    private async Task IntroAsync(string title, int seq)
+    {
+        var thread = _thread;
+        ShowConversation();
+        var typing = AddTyping();
+        try
+        {
+            var reply = await thread.OpenSectionAsync(title, TabProject());
+            _messages.Remove(typing);
+            if (seq != _tabSeq || thread != _thread) return;
+            if (!string.IsNullOrWhiteSpace(reply.Reply)) AddBot(reply.Reply, reply.Cost, reply.Images);
+            Extras(reply);
+            if (reply.Usage is { } u) ShowUsage(u);
+            _ = LoadConvsAsync();
+        }
+        catch (ApiException ex)
+        {
+            Console.Error.WriteLine("intro " + title + ": " + ex.Message);
+            _messages.Remove(typing);
+        }
+    }
+
+    /// <summary>
     /// The visible text of a rendered page or of one section of it,
     /// waiting for the data to settle.
     /// </summary>
@@ -289,7 +317,7 @@ internal sealed partial class ChatPage
                 .ToList()),
         "integrations" => (await new ConnectorsService(Services.Api).CatalogAsync(L))
             .Let(items => ConnectorsService.Group(items, "")
-            .Select(g => new SecItem("\uF192", g.Label, g.Group,
+            .Select(g => new SecItem("\uF192", g.Label, g.Key,
                 null)).ToList()),
         "kits" => (await new KitsService(BrainUi.Http, L).ListAsync())
             .Select(k => new SecItem(KitsService.Glyph(k.Icon), k.Name ?? k.Slug,
@@ -446,39 +474,22 @@ internal sealed partial class ChatPage
 
         var last = "";
 
-        void AppendMessage(CrmEvent e)
-        {
-            var own = !e.Inbound;
-            var m = Box.New(Orientation.Horizontal, 0);
-            m.SetHalign(own ? Align.End : Align.Start);
-            var body = Box.New(Orientation.Vertical, 3);
-            body.AddCssClass(own ? "ory-conv-out" : "ory-conv-in");
-            body.Append(Ui.Label(e.Text, "ory-bubble", true));
-            body.Append(Ui.Label(Widgets.MessageThread.AgoText(e.CreationDate) + (e.Network.Length > 0 ? " · " + e.Network : ""),
-                "ory-muted2"));
-            m.Append(body);
-            msgs.Append(m);
-        }
-
         async Task Load(bool quiet)
         {
             try
             {
-                var peer = "sms:" + System.Text.RegularExpressions.Regex.Replace(phone, "^[a-z]+:", "");
-                var cached = Services.Account!.CachedTranscript(peer);
-                List<CrmEvent> rows = cached.Count > 1 ? [.. cached]
-                    : [.. await Services.Account!.EventsTouchingAsync(peer)];
-                var key = rows is [.., var latest] ? $"{rows.Count}|{latest.AssignedId}" : "";
+                var rows = (await crm.ConversationAsync(phone)).Messages ?? [];
+                var key = rows is [.., var latest] ? $"{rows.Count}|{latest.Ts}" : "";
                 if (quiet && key == last) return;
                 last = key;
                 while (msgs.GetFirstChild() is { } old) msgs.Remove(old);
                 if (rows.Count == 0)
                     msgs.Append(Ui.Label(T("cm.rm.empty"), "ory-muted2"));
                 else
-                    foreach (var e in rows) AppendMessage(e);
+                    foreach (var m in rows) msgs.Append(MessageBubble(m));
                 ScrollToEnd();
             }
-            catch (Exception ex) { await Console.Error.WriteLineAsync(ex.ToString()); }
+            catch (ApiException ex) { Console.Error.WriteLine("conversation: " + ex.Message); }
         }
 
         async void SendNow()
@@ -488,15 +499,13 @@ internal sealed partial class ChatPage
             input.SetText("");
             try
             {
-                await Services.Account!.SendSmsAsync(
-                    System.Text.RegularExpressions.Regex.Replace(phone, "^[a-z]+:", ""), text);
+                await crm.SendAsync(phone, text);
             }
-            catch (Exception ex)
+            catch (ApiException ex)
             {
                 Console.Error.WriteLine("conversation send: " + ex.Message);
                 return;
             }
-            Services.Account!.InvalidateTranscripts();
             await Load(true);
         }
 
@@ -506,6 +515,7 @@ internal sealed partial class ChatPage
         if (_convTimer != 0) GLib.Functions.SourceRemove(_convTimer);
         _convTimer = GLib.Functions.TimeoutAdd(0, 3000, () =>
         {
+            if (box.GetParent() is null) { _convTimer = 0; return false; }   // the chat moved on
             _ = Load(true);
             return true;
         });

@@ -397,12 +397,12 @@ internal sealed partial class ChatPage
             var act = list[i].Act();
             switch (act.Kind)
             {
-                case GreetActKind.Send:
+                case GreetActKind.Say:
                     return null; // the label goes out as a message
-                case GreetActKind.Link:
+                case GreetActKind.Open:
                     if (Uri.TryCreate(act.Target, UriKind.Absolute, out var uri)) Ui.OpenUri(uri.AbsoluteUri);
                     return false;
-                case GreetActKind.Options:
+                case GreetActKind.Menu:
                     AddGreetChips(list[i].Options ?? []);
                     return true;
                 default:
@@ -523,7 +523,7 @@ internal sealed partial class ChatPage
                 var item = Gtk.Button.New();
                 item.SetChild(Ui.Label(c.Title, "ory-conv-title"));
                 item.AddCssClass("flat");
-                item.OnClicked += (_, _) => { pop.Popdown(); _ = OpenConvAsync(c); };
+                item.OnClicked += (_, _) => { pop.Popdown(); _ = OpenFromListAsync(c.Id); };
                 list.Append(item);
             }
             if (list.GetFirstChild() is null) list.Append(Ui.Label(T("cm.noResults"), "ory-empty"));

@@ -253,7 +253,7 @@ namespace Telronex.Desk.Views
             items.Append(archive);
             items.Append(PopLine());
             var del = PopItem("\uF2ED", true, T("cm.del"), true);
-            TwoStep(del, T("cm.delSure"), async () => { pop.Popdown(); await ListActionAsync(() => _chat.DeleteAsync(c.Id), c.Id); });
+            TwoStep(del, T("cm.delSure"), async () => { pop.Popdown(); await ListActionAsync(() => _chat.DeleteConversationAsync(c.Id), c.Id); });
             items.Append(del);
             pop.Popup();
         }
@@ -340,9 +340,59 @@ namespace Telronex.Desk.Views
             // Deleting the project goes through a two-step confirmation.
             var del = PopItem("\uF2ED", true, T("cm.delProj"), true);
             TwoStep(del, T("cm.delProjSure"), async () =>
-            { pop.Popdown(); await ListActionAsync(() => _chat.DeleteProjectAsync(p.Name)); });
+            { pop.Popdown(); await ListActionAsync(() => _chat.DeleteProjectAsync(p.Raw)); });
             items.Append(del);
             pop.Popup();
+        }
+        /// <summary>The conversation's title becomes editable in its own row.</summary>
+        private void RenameConv(ConversationSummary c) { _renaming = c.Id; RenderList(); }
+        /// <summary>The project's name becomes editable in its own row.</summary>
+        private void RenameProject(ListProject p) { _renamingProj = p.Key; RenderList(); }
+        /// <summary>Finds words in one conversation: each message holding them,
+        /// a tap opens the conversation.</summary>
+        private async void OpenSearch(string id)
+        {
+            var entry = Gtk.SearchEntry.New();
+            entry.SetPlaceholderText(T("cv.find"));
+            var list = Box.New(Orientation.Vertical, 2);
+            var sw = ScrolledWindow.New();
+            sw.SetPolicy(PolicyType.Never, PolicyType.Automatic);
+            sw.SetMaxContentHeight(380);
+            sw.SetPropagateNaturalHeight(true);
+            sw.SetChild(list);
+            var box = Box.New(Orientation.Vertical, 8);
+            box.SetSizeRequest(300, -1);
+            box.Append(entry);
+            box.Append(sw);
+            var pop = Popover.New();
+            pop.SetChild(box);
+            pop.SetPosition(PositionType.Right);
+            pop.SetParent(_searchRow ?? _sideConvs);
+            pop.OnClosed += (_, _) => GLib.Functions.IdleAdd(200, () => { pop.Unparent(); return false; });
+            List<ChatMessage> all = new();
+            entry.OnSearchChanged += (_, _) => Fill();
+            pop.Popup();
+            entry.GrabFocus();
+            try { all = (await _chat.ConversationAsync(id)).Messages ?? new(); }
+            catch (ApiException e) { Console.Error.WriteLine("find: " + e.Message); }
+            Fill();
+            void Fill()
+            {
+                for (var d = list.GetFirstChild(); d != null; d = list.GetFirstChild()) list.Remove(d);
+                var q = entry.GetText().Trim();
+                if (q.Length == 0) return;
+                foreach (var m in all.Where(m => (m.Content ?? "").Contains(q, StringComparison.CurrentCultureIgnoreCase)).Take(40))
+                {
+                    var line = Ui.Label(ChatText.Short(m.Content), m.Role == "user" ? "ory-side-text" : "ory-small");
+                    line.SetEllipsize(Pango.EllipsizeMode.End);
+                    var item = Button.New();
+                    item.SetChild(line);
+                    item.AddCssClass("flat");
+                    item.OnClicked += (_, _) => { pop.Popdown(); _ = OpenFromListAsync(id); };
+                    list.Append(item);
+                }
+                if (list.GetFirstChild() is null) list.Append(ListNote(T("cm.noMatch")));
+            }
         }
         /// <summary>One manager action, then reload — and leave the open
         /// conversation if it was the one that went away.</summary>

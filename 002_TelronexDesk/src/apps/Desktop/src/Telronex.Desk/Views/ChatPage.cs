@@ -96,6 +96,29 @@ internal sealed partial class ChatPage
         }
     }
 
+    /// <summary>Fires a while after a reply said the credits ran out, for the
+    /// host to read the billing state again.</summary>
+    public event Action? BillingChanged;
+
+    /// <summary>The bubble a streamed reply grows in: made on the first words,
+    /// its text replaced as more come.</summary>
+    void ReplaceLive(ref Widget? live, string text)
+    {
+        var shown = Telronex.Core.Chat.ChatText.For(text, L);
+        if (live is Box row && row.GetLastChild() is Box col && col.GetFirstChild() is Label label)
+        {
+            label.SetText(shown);
+            ScrollToEnd();
+            return;
+        }
+        var bubble = Ui.Label(shown, "ory-bot-text", true);
+        bubble.SetSelectable(true);
+        var column = Box.New(Orientation.Vertical, 6);
+        column.SetHexpand(true);
+        column.Append(bubble);
+        live = AddBotRow(column);
+    }
+
     async Task SendAsync()
     {
         var buffer = _input.GetBuffer();
@@ -141,7 +164,7 @@ internal sealed partial class ChatPage
                 var arg = i < 0 ? "" : st[(i + 1)..];
                 var curated = Telronex.Core.Chat.ChatText.For(arg, L);
                 var act = Telronex.Core.Api.RunKeys.NameFor(name, L);
-                if (name is "search_web" or "fetch_url") curated += " " + L.Get("cm.viaInternet");
+                if (name is "search_web" or "fetch_url") curated += " " + T("cm.viaInternet");
                 GLib.Functions.IdleAdd(0, () =>
                 {
                     if (done) return false;
@@ -434,7 +457,7 @@ internal sealed partial class ChatPage
         actions.Append(down);
 
         var listen = ActionButton("\uF028", false, T("chat.act.listen"));
-        listen.OnClicked += (_, _) => { Charge("all"); ChatSpeech.Speak(text); Flash(listen, "\uF028", false); };
+        listen.OnClicked += (_, _) => _ = ListenAsync(listen, text);
         actions.Append(listen);
 
         if (cost is > 0) actions.Append(CostLabel(cost.Value));
@@ -448,7 +471,7 @@ internal sealed partial class ChatPage
 
         // Download and share, then likes and dislikes.
         var save = ActionButton("\uF019", false, T("chat.download"));
-        save.OnClicked += (_, _) => { Charge("download"); if (kind == "file") ChatImages.DownloadAsync(url, Widget, name); else ChatImages.DownloadImage(url, Widget); };
+        save.OnClicked += (_, _) => { Charge("download"); if (kind == "file") ChatImages.DownloadAsync(url, Widget, name); else ChatImages.DownloadAsync(url, Widget); };
         row.Append(save);
 
         var share = ActionButton("\uF1E0", false, T("chat.act.share"));
