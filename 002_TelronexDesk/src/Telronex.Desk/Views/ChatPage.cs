@@ -215,7 +215,9 @@ internal sealed partial class ChatPage
             offset = shown.Count;
             try
             {
-                var pg = await lib.ListAsync(kind, offset, 12);
+                var pg = await lib.ListAsync(kind, offset);
+                used = pg.Used; quota = pg.Quota; clouds = pg.Clouds ?? new();
+                RefreshState();
                 foreach (var it in pg.Items ?? new()) { shown.Add(it); grid.Append(LibTile(it, lib, clouds, removed: null)); }
                 more.SetVisible(shown.Count < pg.Total);
             }
@@ -229,26 +231,45 @@ internal sealed partial class ChatPage
             bar.SetFraction(quota > 0 ? Math.Min(1, used / (double)quota) : 0);
         }
 
-        async void LoadSummary()
-        {
-            try
-            {
-                var s = await lib.SummaryAsync();
-                used = s.StorageUsed; quota = s.Quota;
-                clouds = s.Connectors ?? new();
-                RefreshState();
-            }
-            catch (ApiException) { }
-        }
-
         up.OnClicked += (_, _) => OpenUpload(lib, used, quota, (u, q) => { used = u; quota = q; RefreshState(); }, () => Fill(false));
-        LoadSummary();
         Fill(false);
 
         ShowConversation();
         _messages.Append(card);
         ScrollToEnd();
     }
+
+    /// The library's upload: one file from disk into the library, then the
+    /// gauge and the grid again; a full library says so.
+    private async void OpenUpload(MediaLibrary lib, long used, long quota, Action<long, long> state, Action refill)
+    {
+        var dialog = FileDialog.New();
+        var filter = FileFilter.New();
+        filter.SetName(T("cm.lib.upload"));
+        foreach (var ext in MediaLibrary.Accept) filter.AddSuffix(ext.TrimStart('.'));
+        var filters = Gio.ListStore.New(FileFilter.GetGType());
+        filters.Append(filter);
+        dialog.SetFilters(filters);
+        dialog.SetDefaultFilter(filter);
+        string? path;
+        try { path = (await dialog.OpenAsync((Gtk.Window)Widget.GetRoot()!))?.GetPath(); }
+        catch (GLib.GException) { return; }
+        if (path is null) return;
+        var name = System.IO.Path.GetFileName(path);
+        try
+        {
+            var (item, code) = await lib.UploadAsync(await System.IO.File.ReadAllBytesAsync(path), name, Attachments.MimeOf(name));
+            if (code is not null) { DarkToast(code == "quota_exceeded" ? T("cm.lib.full") : code); return; }
+            if (item is null) return;
+            Charge("panel:media upload");
+            state(used + (item.Size ?? 0), quota);
+            refill();
+        }
+        catch (ApiException e) { Console.Error.WriteLine("media upload: " + e.Message); }
+    }
+
+    /// Bytes as the library's gauge shows them.
+    private static string Units(long bytes) => MediaLibrary.Mb(bytes) + " MB";
 
     private Widget LibTile(MediaItem it, MediaLibrary lib, List<string> clouds, Action<MediaItem>? removed)
     {
@@ -319,10 +340,21 @@ internal sealed partial class ChatPage
         };
         tile.GetChild()!.AddController(click);
 
+        string? saved = null;                     // once copied, the button opens the copy
         if (sv is not null) sv.OnClicked += async (_, _) =>
         {
-            try { var r = await lib.SaveToCloudAsync(it.Id, clouds[0]); Toast(T("lib.saved"), r.DriveUrl); }
-            catch (ApiException ex) { Console.Error.WriteLine($"lib: {ex.Message}"); }
+            if (saved is not null) { Ui.OpenUri(saved); return; }
+            sv.SetSensitive(false);
+            sv.SetChild(Ui.Fa("\uF110", 12));
+            try
+            {
+                var r = await lib.ToCloudAsync(it.Id);
+                saved = r.WebUrl;
+                sv.SetChild(Ui.Fa(saved is null ? "\uF071" : "\uF00C", 12));
+                if (saved is not null) sv.SetTooltipText(T("cm.lib.savedTo") + " " + MediaLibrary.CloudName(r.Cloud));
+            }
+            catch (ApiException ex) { Console.Error.WriteLine($"lib: {ex.Message}"); sv.SetChild(Ui.Fa("\uF071", 12)); }
+            sv.SetSensitive(true);
         };
         x.OnClicked += (_, _) =>
         {

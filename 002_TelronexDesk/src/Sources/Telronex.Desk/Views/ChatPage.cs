@@ -373,7 +373,7 @@ internal sealed partial class ChatPage
         if (!(CodeService.EntryReleased || CodeService.LocalReleased) || _code?.Status?.Activated != true)
             return;
         var row = Box.New(Orientation.Horizontal, 0);
-        var open = (Button)SideRow("\uF121", "TELRONEX Code", onClick: _ => _ = OpenCodeAsync());
+        var open = (Button)SideRow("\uF121", "TELRONEX Code", null, false, click: __ => _ = OpenCodeAsync());
         open.SetHexpand(true);
         if (_codeOn) open.AddCssClass("on");
         row.Append(open);

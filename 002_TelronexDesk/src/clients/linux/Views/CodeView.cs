@@ -58,6 +58,25 @@ internal sealed class CodeView
     public Widget Widget => _root;
     public CodeStatus? Status => _st;
 
+    // The chat's own bar over the builder: its sidebar, its history, the data
+    // protection and the way to the panel — the chat page acts on each.
+    public event Action? SideToggled;
+    public event Action<Widget>? HistoryRequested;
+    public event Action? ShieldRequested;
+    public event Action? PanelRequested;
+    private readonly Button _sideBtn = Button.New();
+    private readonly Label _panelLabel = Label.New("");
+
+    /// <summary>The sidebar toggle shows whether the chat's sidebar is open.</summary>
+    public void SetSideOpen(bool open)
+    {
+        _sideBtn.SetChild(UI.Fa(open ? "\uF100" : "\uF101", 15));
+        _sideBtn.SetTooltipText(Strings.Get(TelronexApp.Lang, open ? "cm.collapse" : "cm.expand"));
+    }
+
+    /// <summary>The panel button's words, as the chat's own.</summary>
+    public void SetPanelLabel(string text) => _panelLabel.SetText(text);
+
     public CodeView(Lang lang, Func<string> aiName, Func<Uri?> aiAvatar, Action<string, string> openPage)
     {
         _svc = new CodeService(Services.Api, lang);
@@ -201,6 +220,34 @@ internal sealed class CodeView
         _topServer.SetMaxWidthChars(48);
         left.Append(_topServer);
         top.SetCenterWidget(left);
+
+        Box start = Box.New(Orientation.Horizontal, 8);
+        _sideBtn.AddCssClass("flat");
+        _sideBtn.AddCssClass("ory-muted-icon");
+        _sideBtn.OnClicked += (_, _) => SideToggled?.Invoke();
+        SetSideOpen(false);
+        start.Append(_sideBtn);
+        Button history = Button.New();
+        history.SetChild(UI.Fa("\uF1DA", 16));
+        history.AddCssClass("flat");
+        history.AddCssClass("ory-muted-icon");
+        history.OnClicked += (_, _) => HistoryRequested?.Invoke(history);
+        start.Append(history);
+        Button shield = Button.New();
+        shield.SetChild(UI.Icon("shield.svg", 18));
+        shield.AddCssClass("flat");
+        shield.SetTooltipText(Strings.Get(TelronexApp.Lang, "dp.title"));
+        shield.OnClicked += (_, _) => ShieldRequested?.Invoke();
+        start.Append(shield);
+        Box panelRow = Box.New(Orientation.Horizontal, 7);
+        panelRow.Append(UI.Fa("\uF044", 13, true));
+        panelRow.Append(_panelLabel);
+        Button panel = Button.New();
+        panel.SetChild(panelRow);
+        panel.AddCssClass("ory-paneledit");
+        panel.OnClicked += (_, _) => PanelRequested?.Invoke();
+        start.Append(panel);
+        top.SetStartWidget(start);
 
         Box right = Box.New(Orientation.Horizontal, 8);
         right.Append(IconBtn("\uF067", T("ai_new"), () => { if (!_busy) _ = FreshChatAsync(); }));

@@ -13,6 +13,7 @@ using Telronex.Core.Chat;
 using Telronex.Core.Connectors;
 using Telronex.Core.Crm;
 using Telronex.Core.I18n;
+using Telronex.Core.Panel;
 
 namespace Telronex.Desk.Views;
 
@@ -469,24 +470,25 @@ internal sealed partial class ChatPage
             row.Append(pick);
             rows.Add((row, pick, v));
             list.Append(row);
-            play.OnClicked += (_, _) => _ = panels.PreviewVoiceAsync(v.Id, default);
+            play.OnClicked += (_, _) => PlaySample(play, v);
             pick.OnClicked += async (_, _) =>
             {
+                if (row.HasCssClass("on")) return;
                 pick.SetSensitive(false);
                 try
                 {
-                    var (_, saved) = await panels.SetVoiceAsync(v.Id);
-                    if (saved is not null)
-                        foreach (var (r, btn, _) in rows)
-                        {
-                            var mine = r == row;
-                            if (mine) r.AddCssClass("on"); else r.RemoveCssClass("on");
-                            btn.SetLabel(T(mine ? "cp.vo.mine" : "cp.vo.pick"));
-                            btn.SetSensitive(true);
-                        }
-                    else pick.SetSensitive(true);
+                    await panels.SetVoiceAsync(v.VoiceId);
+                    foreach (var (r, btn, _) in rows)
+                    {
+                        var mine = r == row;
+                        if (mine) r.AddCssClass("on"); else r.RemoveCssClass("on");
+                        btn.SetLabel(T(mine ? "cp.vo.mine" : "cp.vo.pick"));
+                    }
+                    Note(T("cp.vo.done") + v.Name + ".");
+                    Charge("panel:voice");
                 }
-                catch (ApiException e) { Console.Error.WriteLine($"voice: {e.Message}"); pick.SetSensitive(true); }
+                catch (ApiException e) { Console.Error.WriteLine($"voice: {e.Message}"); AddBot(T("cp.vo.fail")); }
+                pick.SetSensitive(true);
             };
         }
         var scroller = ScrolledWindow.New();
@@ -496,6 +498,32 @@ internal sealed partial class ChatPage
         scroller.SetChild(list);
         body.Append(scroller);
         ScrollToEnd();
+    }
+
+    /// A voice's sample, one at a time; the play button shows its state.
+    private async void PlaySample(Button play, VoiceOption voice)
+    {
+        _panelVoice?.Pause();
+        _panelVoice = null;
+        play.SetChild(Ui.Fa("\uF110", 12));
+        try
+        {
+            var bytes = await new AiProfileService(Services.Api).VoiceTestAsync(voice.VoiceId, L);
+            var player = AudioFiles.Media(bytes, ".mp3");
+            _panelVoice = player;
+            play.SetChild(Ui.Fa("\uF028", 12));
+            player.OnNotify += (_, e) =>
+            {
+                if (e.Pspec.GetName() == "ended" && player.GetEnded())
+                    play.SetChild(Ui.Fa("\uF04B", 12));
+            };
+            player.Play();
+        }
+        catch (ApiException e)
+        {
+            Console.Error.WriteLine("voice test: " + e.Message);
+            play.SetChild(Ui.Fa("\uF04B", 12));
+        }
     }
 
     /// Languages: a toggle chip per offered language, each with its flag and
@@ -523,14 +551,14 @@ internal sealed partial class ChatPage
             var b = LangChip(flag, ChatPanels.Cap(l.Name), on.Contains(l.Code));
             b.OnClicked += (_, _) =>
             {
+                if (on.Count == 1 && on.Contains(l.Code)) { AddBot(T("cp.lg.one")); return; }
                 PaintChip(b, !on.Contains(l.Code));
                 on = b.GetCssClasses().Contains("on") ? on.Union<string>([l.Code]).ToList() : on.Except<string>([l.Code]).ToList();
                 if (timer != 0) GLib.Functions.SourceRemove(timer);
-                var snap = string.Join(",", on);
                 timer = GLib.Functions.TimeoutAdd(0, 450, () =>
                 {
                     timer = 0;
-                    _ = panels.SaveLanguagesAsync(snap, saved);
+                    _ = SaveLanguagesAsync();
                     return false;
                 });
             };
@@ -538,6 +566,24 @@ internal sealed partial class ChatPage
         }
         body.Append(row.Widget);
         ScrollToEnd();
+
+        async Task SaveLanguagesAsync()
+        {
+            var key = string.Join(",", on);
+            if (key == saved) return;
+            try
+            {
+                await panels.SetLanguagesAsync(on);
+                saved = key;
+                Note(ChatPanels.LanguagesDone([.. on.Select(c => names.GetValueOrDefault(c, c))], T));
+                Charge("panel:languages");
+            }
+            catch (ApiException e)
+            {
+                Console.Error.WriteLine("languages save: " + e.Message);
+                AddBot(T("cp.lg.fail"));
+            }
+        }
     }
 
     // ------------------------------------------------- The website chat panel
@@ -564,10 +610,111 @@ internal sealed partial class ChatPage
             body.Append(PanelSub(T(e.Status == HttpStatusCode.PaymentRequired ? "cp.wc.plan" : "cp.wc.fail")));
             return;
         }
-        Widget? preview = null;
-        preview = RagChatConfig.GtkPreview(style!, T);
-        ChatPanels.RagWebChat(body, code, preview, T, () => ConnectChannel("webchat"), label: null);
+        WebChatKnobs(body, panels, code, style);
         ScrollToEnd();
+    }
+
+    /// The website chat's window: the embed code to copy, which edge, light
+    /// or dark, its own colour and its offset — every change saved as a
+    /// whole copy of the stored style, then drawn again.
+    private void WebChatKnobs(Gtk.Box body, ChatPanels panels, string code, JsonObject style)
+    {
+        string Str(string key, string dflt) =>
+            style[key] is JsonValue v && v.TryGetValue<string>(out var t) ? t : dflt;
+        int Offset() => style["offset"] is not JsonValue v ? 0
+            : v.TryGetValue<int>(out var n) ? n
+            : v.TryGetValue<double>(out var d) ? (int)d
+            : int.TryParse(Str("offset", "0"), out var parsed) ? parsed : 0;
+        async Task Save(string key, JsonNode value)
+        {
+            var next = JsonNode.Parse(style.ToJsonString())!.AsObject();
+            next[key] = value;
+            try
+            {
+                await panels.SaveWidgetAsync(next);
+                WebChatKnobs(body, panels, code, next);
+                Note(T("cp.wc.done"));
+                Charge("panel:website_chat");
+            }
+            catch (ApiException e)
+            {
+                Console.Error.WriteLine("website chat save: " + e.Message);
+                Note(T("cp.wc.fail"));
+            }
+        }
+        // One row of chips for a setting; the last option stands when nothing is stored.
+        Gtk.Box Chips(string label, string key, (string Value, string Text)[] opts)
+        {
+            var row = LabelRow(label);
+            var current = Str(key, opts[^1].Value);
+            foreach (var (value, text) in opts)
+            {
+                var chip = LangChip(null, text, current == value);
+                chip.OnClicked += (_, _) => { if (Str(key, "") != value) _ = Save(key, value); };
+                row.Append(chip);
+            }
+            return row;
+        }
+
+        Clear(body);
+        body.Append(PanelSub(T("cp.wc.sub")));
+        var label = Ui.Label(code, "ory-code", true);
+        label.SetWrapMode(Pango.WrapMode.Char);
+        label.SetSelectable(true);
+        label.SetCanFocus(false);
+        body.Append(label);
+        var copy = PanelAct("\uF0C5", true, T("cp.wc.copy"));
+        copy.OnClicked += (_, _) =>
+        {
+            Widget.GetClipboard().SetText(code);
+            ((Gtk.Label)((Gtk.Box)copy.GetChild()!).GetLastChild()!).SetText(T("cp.wc.copied"));
+        };
+        body.Append(copy);
+        body.Append(Chips(T("cp.wc.side"), "position", [("left", T("cp.wc.left")), ("right", T("cp.wc.right"))]));
+        body.Append(Chips(T("cp.wc.theme"), "theme", [("dark", T("cp.wc.dark")), ("light", T("cp.wc.light"))]));
+        var cRow = LabelRow(T("cp.wc.colour"));
+        var hex = Str("accent", "");
+        hex = hex is { Length: 7 } && hex.StartsWith('#') ? hex : "#6d3bf5";
+        var rgba = new Gdk.RGBA();
+        rgba.Parse(hex);
+        var colour = ColorDialogButton.New(ColorDialog.New());
+        colour.SetRgba(rgba);
+        colour.SetTooltipText(T("cp.wc.colour"));
+        colour.OnNotify += (__, e) =>
+        {
+            if (e.Pspec.GetName() != "rgba") return;
+            var c = colour.GetRgba();
+            var picked = $"#{(int)Math.Round(c.Red * 255f):x2}{(int)Math.Round(c.Green * 255f):x2}{(int)Math.Round(c.Blue * 255f):x2}";
+            if (!string.Equals(picked, hex, StringComparison.OrdinalIgnoreCase)) _ = Save("accent", picked);
+        };
+        cRow.Append(colour);
+        body.Append(cRow);
+        // The offset in pixels, 0–240, in steps of 10; saved when the drag or key ends.
+        var hRow = LabelRow(T("cp.wc.height"));
+        var scale = Scale.NewWithRange(Orientation.Horizontal, 0, 240, 10);
+        scale.SetValue(Offset());
+        scale.SetHexpand(true);
+        scale.SetDrawValue(false);
+        var px = Ui.Label(Offset() + "px", "ory-wc-px");
+        px.SetSizeRequest(46, -1);
+        px.SetXalign(1f);
+        scale.OnValueChanged += (_, _) =>
+        {
+            var snapped = Math.Round(scale.GetValue() / 10d) * 10d;
+            if (Math.Abs(snapped - scale.GetValue()) > 0.001) { scale.SetValue(snapped); return; }
+            px.SetText((int)snapped + "px");
+        };
+        void Commit() { if ((int)scale.GetValue() != Offset()) _ = Save("offset", (int)scale.GetValue()); }
+        var drag = GestureClick.New();
+        drag.OnStopped += (_, _) => Commit();
+        drag.OnReleased += (_, _) => Commit();
+        scale.AddController(drag);
+        var keys = EventControllerKey.New();
+        keys.OnKeyReleased += (_, _) => Commit();
+        scale.AddController(keys);
+        hRow.Append(scale);
+        hRow.Append(px);
+        body.Append(hRow);
     }
 
     /// One window for a kind of media, with an upload action on top — and a
@@ -582,62 +729,210 @@ internal sealed partial class ChatPage
         row.Widget.SetMarginBottom(10);
         panel.InsertChildAfter(row.Widget, body.GetPrevSibling());
         var upload = PanelAct("\uE09A", false, T(isDoc ? "cp.md.upDoc" : "cp.md.up"));
-        upload.OnClicked += async (_, _) =>
-        {
-            var files = MediaKind.Of(kind) is not null
-                ? LibraryUi.Pick(Widget, multiple: true)
-                : BrainUi.Pick(Widget, T("br.files"), allowDirs: false);
-            if (files.Count == 0) return;
-            for (var w = body.GetFirstChild(); w is not null; w = body.GetFirstChild()) body.Remove(w);
-            body.Append(Dots());
-            try
-            {
-                // Library media go through the library import, documents
-                // through the brain's.
-                List<ImportedItem> imported;
-                if (MediaKind.Of(kind) is { } mk)
-                    imported = (await new LibraryA(Services.Api, () => Services.Session.Token).ImportAsync(mk, files, pid ?? LibraryA.RootPath(mk))).Imported ?? [];
-                else
-                    imported = (await new BrainA(Services.Api, () => Services.Session.Token).DocumentsF(files, path: pid ?? "")).Imported ?? [];
-                if (imported.Count == 0 && files.Count < 3)
-                {
-                    // Nothing imported and only a few files: attach them to the
-                    // chat instead.
-                    var (adds, bad) = await new ChatA(Services.Api, Services.Session, Widget).ReadyFilesAsync(files);
-                    if (adds.Count > 0) _ = _thread.SendAsync("", adds);
-                    if (bad.Count > 0)
-                        _messages.Append(SystemLine(T("ch.fileFail")));
-                }
-                else if (imported.Count == 0)
-                    new Alert(T("cp.md.fail"), string.Format(T("cp.md.failMsg"), imported.Count)).Present(Widget);
-                if (imported.Count > 0 && MediaKind.Of(kind) is { } refreshed)
-                    StartLibraryFill(refreshed, imported);
-                MediaKindPanel(kind, value);
-            }
-            catch (ApiException e)
-            {
-                Console.Error.WriteLine($"media: {e.Message}");
-                new Alert(T("cp.md.fail"), string.Format(T("cp.md.failMsg"), files.Count)).Present(Widget);
-                MediaKindPanel(kind, value);
-            }
-        };
+        upload.OnClicked += async (_, _) => await Upload(isDoc
+            ? (await BrainUi.PickAsync(Widget, T("cp.md.upDoc"), [".pdf", ".doc", ".docx", ".txt", ".md", ".csv", ".rtf", ".odt"], false)).FirstOrDefault()
+            : await PickImageAsync(T("cp.md.up")));
         row.Append(upload);
         if (!isDoc)
         {
             var camera = PanelAct("\uF030", false, T("cp.md.cam"));
-            camera.OnClicked += (_, _) => MediaPicker.PickImages(async results =>
-            {
-                for (var w = body.GetFirstChild(); w is not null; w = body.GetFirstChild()) body.Remove(w);
-                body.Append(Dots());
-                if (results.Count == 0) { MediaKindPanel(kind, value); return; }
-                foreach (var r in results)
-                    await AvatarFaces.AddAsync(Services.Session, r.Bytes, library: kind == "library", label: ImagePick.TakenLabel(r.When, L.Code));
-                Profile(Services.Session.Snapshot);
-                MediaKindPanel(kind, value);
-            });
+            camera.OnClicked += async (_, _) => await Upload(await PickImageAsync(T("cp.md.cam")));
             row.Append(camera);
         }
         _ = LoadMediaKindAsync();
+
+        // The kind's files: a list of documents, or a grid of pictures to
+        // view in the lightbox; each one removable.
+        async Task LoadMediaKindAsync()
+        {
+            List<PanelItem>? items;
+            try { (items, pid) = await panels.MediaAsync(kind, value, Services.Session.Me?.Id ?? ""); }
+            catch (ApiException e)
+            {
+                Console.Error.WriteLine("media panel " + kind + ": " + e.Message);
+                Clear(body);
+                body.Append(PanelSub(T("cp.md.fail")));
+                return;
+            }
+            Clear(body);
+            if (items is null) { body.Append(PanelSub(T("cp.md.noProd"))); return; }
+            if (items.Count == 0) body.Append(PanelSub(T("cp.md.empty")));
+            if (isDoc)
+            {
+                var list = Gtk.Box.New(Orientation.Vertical, 6);
+                foreach (var it in items)
+                {
+                    var line = Gtk.Box.New(Orientation.Horizontal, 8);
+                    line.AddCssClass("ory-md-doc");
+                    line.Append(Ui.Fa("\uF15C", 14, true));
+                    var name = Ui.Label(it.Label, "ory-md-doc-name");
+                    name.SetHexpand(true);
+                    name.SetEllipsize(Pango.EllipsizeMode.End);
+                    line.Append(name);
+                    var remove = RoundX(it.Label);
+                    remove.OnClicked += (_, _) => _ = Remove(it);
+                    line.Append(remove);
+                    list.Append(line);
+                }
+                body.Append(list);
+            }
+            else
+            {
+                var urls = items.Select(i => new Uri(TelronexApi.BaseUri, i.Url ?? "").AbsoluteUri).ToList();
+                var tiles = new List<Widget>();
+                for (var k = 0; k < items.Count; k++)
+                {
+                    var it = items[k];
+                    var tile = Overlay.New();
+                    tile.AddCssClass("ory-md-img");
+                    tile.SetOverflow(Overflow.Hidden);
+                    var pic = Picture.New();
+                    pic.SetContentFit(ContentFit.Cover);
+                    ChatImages.LoadAsync(urls[k], tex => pic.SetPaintable(tex));
+                    tile.SetChild(pic);
+                    var remove = RoundX(T("cp.lb.remove"));
+                    remove.SetHalign(Align.End);
+                    remove.SetValign(Align.Start);
+                    Ui.Margins(remove, 4, 4, 0, 0);
+                    remove.OnClicked += (_, _) => _ = Remove(it);
+                    tile.AddOverlay(remove);
+                    var index = k;
+                    var click = GestureClick.New();
+                    click.OnReleased += (_, _) => ChatImages.Choose(_overlay, urls, index, null, null);
+                    pic.AddController(click);
+                    tiles.Add(tile);
+                }
+                body.Append(SquareGrid(tiles, PanelWidth() - 30, 84));
+            }
+            ScrollToEnd();
+        }
+
+        async Task Remove(PanelItem it)
+        {
+            try
+            {
+                await panels.RemoveMediaAsync(kind, pid, it.Id);
+                Note(T("cp.md.removed"));
+                Charge("panel:file");
+                await LoadMediaKindAsync();
+            }
+            catch (ApiException e)
+            {
+                Console.Error.WriteLine("media panel remove: " + e.Message);
+                Note(T("cp.md.fail"));
+            }
+        }
+
+        // A document goes as it is; a picture is shrunk first.
+        async Task Upload(string? path)
+        {
+            if (path is null) return;
+            var name = System.IO.Path.GetFileName(path);
+            byte[]? data;
+            string mime;
+            if (isDoc)
+            {
+                data = await System.IO.File.ReadAllBytesAsync(path);
+                mime = Attachments.MimeOf(name);
+            }
+            else
+            {
+                data = ActivityAUi.Shrink(path, kind == "owner_photo" ? 512 : 1600);
+                mime = "image/jpeg";
+                name = $"foto-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.jpg";
+            }
+            if (data is null) return;
+            try
+            {
+                await panels.UploadMediaAsync(kind, pid, data, name, mime);
+                Note(T("cp.md.saved"));
+                Charge("panel:file");
+                await LoadMediaKindAsync();
+            }
+            catch (ApiException e)
+            {
+                Console.Error.WriteLine("media panel upload: " + e.Message);
+                Note(T("cp.md.fail"));
+            }
+        }
+    }
+
+    /// The AI's photo: the official one, an upload, the camera, and the
+    /// gallery — a tap opens the lightbox, choosing there makes it the photo.
+    private async Task AvatarsPanelAsync()
+    {
+        var (body, panel) = PanelBox(T("cp.av.title"));
+        var svc = new AiExtrasService(Services.Api, () => Services.Session.Token, "linux", Services.Version);
+        var acts = Row(8);
+        acts.Widget.SetMarginBottom(10);
+        panel.InsertChildAfter(acts.Widget, body.GetPrevSibling());
+        void Saved(string? url)
+        {
+            if (!string.IsNullOrEmpty(url)) AvatarChanged(AiExtrasService.Fresh(url));
+            Note(T("cp.av.done"));
+            Charge("panel:photo");
+        }
+        async Task UploadPath(string? path)
+        {
+            var jpg = path is { } p ? ActivityAUi.Shrink(p, 512) : null;
+            if (jpg is null) return;
+            try { Saved(await svc.UploadAsync(jpg) ?? throw new ApiException(null, "no url", null, null)); }
+            catch (ApiException e) { Console.Error.WriteLine("avatar upload: " + e.Message); AddBot(T("cp.av.fail")); }
+        }
+        var official = PanelAct("\uF2BD", false, T("cp.ava.off"));
+        official.OnClicked += async (_, _) =>
+        {
+            try { await svc.RemoveAsync(); Saved(AiExtrasService.Official.AbsoluteUri); }
+            catch (ApiException e) { Console.Error.WriteLine("avatar official: " + e.Message); AddBot(T("cp.av.fail")); }
+        };
+        acts.Append(official);
+        var upload = PanelAct("\uE09A", false, T("cp.ava.up"));
+        upload.OnClicked += async (_, _) => await UploadPath(await PickImageAsync(T("cp.ava.up")));
+        acts.Append(upload);
+        var camera = PanelAct("\uF030", false, T("cp.ava.cam"));
+        camera.OnClicked += async (_, _) => await UploadPath(await PickImageAsync(T("cp.ava.cam")));
+        acts.Append(camera);
+
+        List<AvatarItem> items;
+        try { items = (await svc.GalleryAsync())?.Items ?? []; }
+        catch (ApiException e) { Console.Error.WriteLine("avatars: " + e.Message); Clear(body); return; }
+        Clear(body);
+        var buttons = new List<Button>();
+        async Task Pick(int i)
+        {
+            var button = buttons[i];
+            if (!button.GetSensitive()) return;
+            foreach (var c in buttons) c.SetSensitive(false);
+            try
+            {
+                var picked = await svc.PickAsync(items[i].Id);
+                button.AddCssClass("on");
+                Saved(picked ?? items[i].Url);
+            }
+            catch (ApiException e)
+            {
+                Console.Error.WriteLine("avatar pick: " + e.Message);
+                foreach (var c in buttons) c.SetSensitive(true);
+                AddBot(T("cp.av.fail"));
+            }
+        }
+        var urls = items.Select(it => new Uri(TelronexApi.BaseUri, it.Url).AbsoluteUri).ToList();
+        var tiles = new List<Widget>();
+        for (var i = 0; i < items.Count; i++)
+        {
+            var at = i;
+            var pic = Picture.New();
+            pic.SetContentFit(ContentFit.Cover);
+            ChatImages.LoadAsync(new Uri(TelronexApi.BaseUri, items[i].Thumb ?? items[i].Url).AbsoluteUri, t => pic.SetPaintable(t));
+            var b = Button.New();
+            b.SetChild(pic);
+            b.AddCssClass("ory-av-tile");
+            b.OnClicked += (_, _) => ChatImages.Choose(_overlay, urls, at, T("cp.lb.choose"), j => _ = Pick(j));
+            buttons.Add(b);
+            tiles.Add(b);
+        }
+        body.Append(SquareGrid(tiles, PanelWidth() - 30, 84));
+        ScrollToEnd();
     }
 
     /// One of the chat's own actions.
