@@ -103,10 +103,11 @@ internal static class AccountGtk
 
     /// <summary>Flat pill button (`.btn-info` / `.btn-xs` / `.btn-danger` / `.btn-copy`;
     /// accent = the green "edit" of the connected platforms).</summary>
-    public static Button Ghost(string text, bool danger = false, bool accent = false)
+    public static Button Ghost(string text, bool danger = false, bool accent = false, bool chip = false)
     {
         Button b = Button.NewWithLabel(text);
         b.AddCssClass("ory-acct-ghost");
+        if (chip) b.AddCssClass("chip");
         if (danger) b.AddCssClass("danger");
         if (accent) b.AddCssClass("accent");
         b.SetValign(Align.Center);
@@ -168,11 +169,11 @@ internal static class AccountGtk
     }
 
     /// <summary>Connection row: icon | main text | actions (`.sock-row`).</summary>
-    public static Box ListRow(Widget? icon, Widget main, Widget? actions, bool line = true)
+    public static Box ListRow(Widget? icon, Widget main, Widget? actions, bool border = true)
     {
         Box b = HBox(12);
         b.AddCssClass("ory-acct-row");
-        if (!line) b.AddCssClass("last");
+        if (!border) b.AddCssClass("last");
         if (icon != null) { icon.SetValign(Align.Center); b.Append(icon); }
         main.SetHexpand(true);
         main.SetValign(Align.Center);
@@ -208,15 +209,15 @@ internal static class AccountGtk
         from.GetClipboard().SetText(text);
 
     /// <summary>Confirmation dialog as Adw.AlertDialog -> Task-bridged.</summary>
-    public static Task<bool> ConfirmAsync(Widget anchor, string question, bool danger = false)
+    public static Task<bool> ConfirmAsync(Widget anchor, string question, bool destructive = false)
     {
         TaskCompletionSource<bool> done = new();
         Adw.AlertDialog d = Adw.AlertDialog.New(null, question);
         d.AddResponse("no", Strings.Get(L, "dm.cancel"));
         d.AddResponse("yes", "OK");
-        if (danger) d.SetResponseAppearance("yes", ResponseAppearance.Destructive);
+        if (destructive) d.SetResponseAppearance("yes", ResponseAppearance.Destructive);
         d.SetCloseResponse("no");
-        d.SetDefaultResponse(danger ? "no" : "yes");
+        d.SetDefaultResponse(destructive ? "no" : "yes");
         d.OnResponse += (_, e) => done.TrySetResult(e.Response == "yes");
         ((Adw.Dialog)d).Present(anchor);
         return done.Task;

@@ -124,9 +124,10 @@ static class BrainUi
 	}
 
 	/// <summary>Botón de solo icono, centrado, con tooltip.</summary>
-	public static Button IconBtn(string glyph, string name, bool danger = false, bool regular = true)
+	public static Button IconBtn(string glyph, string name, bool danger = false, bool regular = true, bool round = false)
 	{
 		var b = Btn(glyph, "", regular, danger);
+		if (round) b.AddCssClass("circular");
 		b.SetTooltipText(name);
 		b.SetHalign(Align.Center);
 		b.SetValign(Align.Center);
