@@ -107,6 +107,7 @@ internal static class AccountGtk
     {
         Button b = Button.NewWithLabel(text);
         b.AddCssClass("ory-acct-ghost");
+        if (chip) b.AddCssClass("chip");
         if (danger) b.AddCssClass("danger");
         if (accent) b.AddCssClass("accent");
         if (chip) b.AddCssClass("chip");

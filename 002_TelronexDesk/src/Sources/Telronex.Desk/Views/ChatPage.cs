@@ -373,7 +373,7 @@ internal sealed partial class ChatPage
         if (!(CodeService.EntryReleased || CodeService.LocalReleased) || _code?.Status?.Activated != true)
             return;
         var row = Box.New(Orientation.Horizontal, 0);
-        var open = (Button)SideRow("\uF121", "TELRONEX Code", onClick: _ => _ = OpenCodeAsync());
+        var open = (Button)SideRow("\uF121", "TELRONEX Code", null, false, click: __ => _ = OpenCodeAsync());
         open.SetHexpand(true);
         if (_codeOn) open.AddCssClass("on");
         row.Append(open);
@@ -495,7 +495,7 @@ internal sealed partial class ChatPage
         _input.OnPasteClipboard += (view, _) =>
         {
             if (!view.GetEditable() || view.GetSensitive() == false) return;  // the deck's view is not the input
-            _ = PasteAsync(view.GetClipboard()!);                             // pasting so is the web's (app.js handlePaste)
+            PasteClipboard(view, EventArgs.Empty);                           // pasting so is the web's (app.js handlePaste)
         };
     }
 
