@@ -223,6 +223,7 @@ public sealed class Monitor : GObject.Object
 {
     public Rectangle Geometry { get; } = new() { X = 0, Y = 0, Width = 1920, Height = 1080 };
     public Rectangle GetGeometry() => Geometry;
+    public void GetGeometry(out Rectangle geometry) => geometry = Geometry;
     public int GetScaleFactor() => 1;
     public double GetScale() => 1;
     public string? GetConnector() => "HEADLESS-1";

@@ -37,7 +37,7 @@ public enum StateFlags { Normal = 0, Active = 1, Prelight = 2, Selected = 4, Ins
 [Flags]
 public enum EventControllerScrollFlags { None = 0, Vertical = 1, Horizontal = 2, Discrete = 4, Kinetic = 8, BothAxes = 3 }
 
-public delegate void TickCallback(Widget widget, Gdk.FrameClock? clock);
+public delegate bool TickCallback(Widget widget, Gdk.FrameClock? clock);
 
 /// <summary>The base of every widget: a node in the widget tree plus the state GTK keeps for it.</summary>
 public class Widget : InitiallyUnowned
@@ -459,15 +459,21 @@ public class Widget : InitiallyUnowned
     public void SnapshotChild(Widget child, Snapshot snapshot) { }
 
     uint _tick;
+    readonly Dictionary<uint, uint> _ticks = new();
     public uint AddTickCallback(TickCallback callback)
     {
-        // a frame clock ticks about 60 times a second while the widget is mapped
+        // a frame clock ticks about 60 times a second while the widget is mapped; false from the callback ends it
         var id = ++_tick;
-        GLib.Functions.TimeoutAdd(0, 16, () => { if (!_mapped) return true; callback(this, null); return true; });
+        _ticks[id] = GLib.Functions.TimeoutAdd(0, 16, () => {
+            if (!_mapped) return true;
+            if (callback(this, null)) return true;
+            _ticks.Remove(id);
+            return false;
+        });
         return id;
     }
 
-    public void RemoveTickCallback(uint id) { }
+    public void RemoveTickCallback(uint id) { if (_ticks.Remove(id, out var source)) GLib.Functions.SourceRemove(source); }
 
     public void Destroy()
     {

@@ -23,12 +23,10 @@ using Telronex.Core.Session;
 using Telronex.Core.Chat;
 using Telronex.Core.I18n;
 using Telronex.Core.Design;
-using Telronex.Core.Capture;
 using Telronex.Core.Account;
 using Telronex.Desk.Views;
 using Telronex.Core.Api;
 using Telronex.Core.Nano;
-using Telronex.Core.Notes;
 
 namespace Telronex.Desk;
 
@@ -41,7 +39,7 @@ static class TelronexApp
     static string? _pendingPage;
     static bool _feedReset;
     static bool _signinSaid;
-    static readonly PushFilter _push = new PushFilter();
+    static readonly PushFilter _push = new PushFilter(Services.Api);
     static readonly string AiPhotoPath = System.IO.Path.Combine(Services.DataDir, "ai-avatar.png");
     static string? _aiPhotoUrl;
     static string? _aiPhoto;

@@ -70,7 +70,7 @@ internal sealed class OnboardingPage
             _root.Remove(c);
 
         var top = CenterBox.New();
-        top.Margins(14, 24, 0, 24);
+        Ui.Margins(top, 14, 24, 0, 24);
         var logo = Adw.Clamp.New();
         logo.SetMaximumSize(141);
         logo.SetChild(Ui.Logo(141, 52));
@@ -104,7 +104,7 @@ internal sealed class OnboardingPage
         var center = Box.New(Orientation.Vertical, 0);
         center.SetValign(Align.Center);
         center.SetVexpand(true);
-        center.Margins(18, 20, 16, 20);
+        Ui.Margins(center, 18, 20, 16, 20);
         var heading = Ui.Label(title, "ory-onb-title", wrap: true);
         heading.SetJustify(Justification.Center);
         heading.SetHalign(Align.Center);
@@ -141,7 +141,7 @@ internal sealed class OnboardingPage
         if (Screen.Length > 0)
         {
             var bar = CenterBox.New();
-            bar.Margins(0, 20, 20, 20);
+            Ui.Margins(bar, 0, 20, 20, 20);
             if (_at > 0)
             {
                 var back = Button.NewWithLabel(T("onb.back"));
@@ -318,7 +318,7 @@ internal sealed class OnboardingPage
         var n = 0;
         foreach (var c in items)
         {
-            var icon = Ui.Fa(Telronex.Core.Kits.KitsService.Glyph(c.Icon), big ? 26 : 20);
+            var icon = Ui.Fa(KitsService.Glyph(c.Icon), big ? 26 : 20);
             icon.AddCssClass("ory-onb-icon");
             icon.SetHalign(Align.Start);
 

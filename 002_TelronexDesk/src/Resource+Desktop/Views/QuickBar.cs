@@ -281,7 +281,7 @@ sealed partial class QuickBar
             if ((e.Keyval == Gdk.Constants.KEY_Return || e.Keyval == Gdk.Constants.KEY_KP_Enter)
                 && (e.State & Gdk.ModifierType.ShiftMask) == 0)
             {
-                _ = SendAsync(null);
+                SendAsync(null);
                 return true;
             }
             return false;
@@ -494,6 +494,63 @@ sealed partial class QuickBar
         catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException)
         {
             Console.Error.WriteLine("qb voice files: " + e.Message);
+        }
+    }
+
+    /// <summary>Sends <paramref name="text"/>, or what is typed, with the staged files: the owner's
+    /// message on the right, dots while the answer streams in, then the answer with its
+    /// pictures and an 'open in app' for a page it pointed to.</summary>
+    async Task SendAsync(string? text)
+    {
+        text ??= Text().Trim();
+        if (_busy || (text.Length == 0 && _pend.Count == 0)) return;
+        if (!Services.Session.HasToken) { SignedInCheck(); return; }
+        var files = _pend.ToList();
+        _pend.Clear();
+        RenderPend();
+        _in.GetBuffer().SetText("", 0);
+        _busy = true;
+        Typing();
+        ShowMsgs();
+        AddMe(text, files);
+        var wait = AddBot(Dots());
+        Label? live = null;
+        try
+        {
+            var reply = await _thread.SendAsync(text, files, default, false, null, shown => Ui0(() =>
+            {
+                if (_closed) return;
+                if (live is null)
+                {
+                    _msgs.Remove(wait);
+                    live = Ui.Label("", "ory-bot-text", true);
+                    live.SetXalign(0);
+                    AddBot(live);
+                }
+                live.SetText(shown);
+                ScrollEnd();
+            }));
+            if (_closed) return;
+            if (live is not null) _msgs.Remove(live);
+            if (wait.GetParent() is not null) _msgs.Remove(wait);
+            var (said, go) = Clean(reply.Reply);
+            go ??= reply.Go;
+            if (said.Length > 0) AddBotText(said);
+            foreach (var url in reply.Images ?? []) AddPicture(url);
+            if (go is not null && ChatText.GoPaths.TryGetValue(go, out var page)) Offer(page);
+        }
+        catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException)
+        {
+            Console.Error.WriteLine("qb send: " + e.Message);
+            if (_closed) return;
+            if (live is not null) _msgs.Remove(live);
+            if (wait.GetParent() is not null) _msgs.Remove(wait);
+            AddBotText(T("qb.error"));
+        }
+        finally
+        {
+            _busy = false;
+            if (!_closed) Typing();
         }
     }
 

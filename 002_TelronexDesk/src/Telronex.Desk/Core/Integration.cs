@@ -138,4 +138,24 @@ internal static class Services
     public static Telronex.Core.Auth.SignUpService SignUp { get; } = new(Api);
     public static Telronex.Core.Auth.OnboardingService Onboarding { get; } = new(Api);
     public static NanoManager Nano { get; } = new(Path.Combine(DataDir, "nano"), Api);
+
+    /// <summary>Log out from the account menu: the server ends the session, the token goes, and the
+    /// account leaves the saved accounts; the window then shows the sign-in.</summary>
+    public static async Task Logout()
+    {
+        var id = Session.Me?.Id;
+        await Session.SignOutAsync(Api);
+        if (id != null) Accounts.Forget(id);
+    }
+}
+
+/// <summary>Choices kept on this computer only.</summary>
+internal static class LocalSettings
+{
+    /// <summary>The theme the user picked here, applied at the next start.</summary>
+    public static void SaveDark(bool dark)
+    {
+        Services.Prefs.Theme = dark ? "dark" : "light";
+        Services.Prefs.Save();
+    }
 }

@@ -72,7 +72,7 @@ internal sealed class HelpPanel
         head.Append(title);
         var close = Button.New();
         // The × is the icon font's own glyph, not the Unicode ×.
-        close.SetChild(Ui.Fa("\uF00D", 16, solid: false));
+        close.SetChild(Ui.Fa("\uF00D", 16, regular: true));
         close.AddCssClass("flat");
         close.AddCssClass("ory-muted-icon");
         close.SetTooltipText(T("dp.close"));

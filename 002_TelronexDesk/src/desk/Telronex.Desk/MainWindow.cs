@@ -383,6 +383,7 @@ internal sealed class MainWindow {
     }
 
     async Task OpenOrSignInAsync() {
+        BootStore.Read();
         var networkDown = false;
         if (Services.Session.IsSignedIn) {
             foreach (var wait in new[] { 0, 2000, 5000 }) {
@@ -408,11 +409,24 @@ internal sealed class MainWindow {
         ShowLogin();
     }
 
+    /// <summary>The login the store held when the app came up, told apart from one signed out since.</summary>
+    static class BootStore {
+        public static string? Token { get; private set; }
+        static bool _read;
+        public static void Read() { if (_read) return; _read = true; Token = Services.Session.Token; }
+    }
+
+    /// <summary>Runs one step of the UI; if it throws, the step's name and the error go to the log instead of taking the window down.</summary>
+    internal static void Traced(string what, System.Action run) {
+        try { run(); }
+        catch (Exception e) { Console.Error.WriteLine(what + ": " + e); }
+    }
+
     void ShowOffline() {
         var box = Box.New(Orientation.Vertical, 10);
         box.SetHalign(Align.Center);
         box.SetValign(Align.Center);
-        var icon = Ui.Fa("\uF1EB", 34, strong: false);
+        var icon = Ui.Fa("\uF1EB", 34, regular: true);
         icon.AddCssClass("ory-offline-icon");
         box.Append(icon);
         var title = Ui.Label(T("off.title"), "ory-offline-title");

@@ -34,18 +34,18 @@ internal static class Updater
         }
     }
 
-    public static async Task CheckAsync(Func<Window?> window, Func<bool> busy, bool manual)
+    public static async Task CheckAsync(Func<Window?> window, Func<bool> busy, bool interactive)
     {
         if (_asking) return;
         var info = await UpdateFeed.CheckAsync(
             null, Platform, "1.2.99");
         if (!UpdateFeed.Offer(info))
         {
-            if (manual) Say(window(), info is null ? T("up.failed") : T("up.latest") + " (1.2.99).");
+            if (interactive) Say(window(), info is null ? T("up.failed") : T("up.latest") + " (1.2.99).");
             return;
         }
 
-        if (!manual)
+        if (!interactive)
         {
             // Ne preklapa se sa aktivnim razgovorom; sačeka pa proverava ponovo.
             while (busy()) await Task.Delay(TimeSpan.FromSeconds(15));

@@ -69,7 +69,7 @@ internal static class ChatMarkdownGtk
             ChatSpanKind.Bold => $"<b>{ccx(s.Text)}</b>",
             ChatSpanKind.Italic => $"<i>{ccx(s.Text)}</i>",
             ChatSpanKind.Code => $"<span font_family=\"Consolas, monospace\" size=\"90%\" background=\"{cardD}\">\u2009{ccx(s.Text)}\u2009</span>",
-            ChatSpanKind.Url => $"<a href=\"{ccx(s.Url!)}\">{ccx(s.Text)}</a>",
+            ChatSpanKind.Link => $"<a href=\"{ccx(s.Url!)}\">{ccx(s.Text)}</a>",
             _ => ccx(s.Text),
         }));
     }

@@ -6,7 +6,6 @@ using Telronex.Core;
 using Telronex.Core.Api;
 using Telronex.Core.Mailbox;
 using Telronex.Core.Code;
-using Telronex.Core.Format;
 using Telronex.Core.Connectors;
 using Adw;
 using Gdk;
@@ -1186,11 +1185,11 @@ internal sealed class CodeView
         return box;
     }
 
-    private static string LangCode() => TelronexApp.Lang switch
+    private static string LangCode() => TelronexApp.Lang.Code switch
     {
-        Lang.Eng => "en",
-        Lang.Esp => "es",
-        Lang.Bra => "br",
+        "en" => "en",
+        "es" => "es",
+        "br" => "br",
         _ => "pt",
     };
 
