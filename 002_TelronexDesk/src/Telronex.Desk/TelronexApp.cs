@@ -103,7 +103,8 @@ static class TelronexApp
     public static int Run(string[] args)
     {
         X11.InitThreads();
-        FcConfigAppFontAddDir(IntPtr.Zero, System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "fonts"));
+        try { FcConfigAppFontAddDir(IntPtr.Zero, System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "fonts")); }
+        catch (DllNotFoundException) { } // no fontconfig here: the system's fonts stand
         Adw.Module.Initialize();
 
         var app = Adw.Application.New("com.telronex.desktop", ApplicationFlags.HandlesOpen);
