@@ -318,7 +318,7 @@ internal sealed class OnboardingPage
         var n = 0;
         foreach (var c in items)
         {
-            var icon = Ui.Fa(KitsService.Glyph(c.Icon), big ? 26 : 20);
+            var icon = Ui.Fa(Telronex.Core.Kits.KitsService.Glyph(c.Icon), big ? 26 : 20);
             icon.AddCssClass("ory-onb-icon");
             icon.SetHalign(Align.Start);
 
