@@ -91,21 +91,21 @@ internal static class GlobalShortcuts
         var bus = await BusAsync();
         if (_session is { } old) {
             _session = null;
-            try { await bus.CallMethodAsync(Call(bus, old, "org.freedesktop.portal.Session", "Close", null, _ => { })); }
+            try { await bus.CallMethodAsync(Call(bus, old, "org.freedesktop.portal.Session", "Close", null, (ref MessageWriter _) => { })); }
             catch (DBusErrorReplyException e) { Console.Error.WriteLine("global shortcuts: close: " + e.Message); }
         }
         if (wanted.Count == 0) return [];
 
         var sessionToken = "telronex" + Environment.ProcessId + "_" + Interlocked.Increment(ref _seq);
         var token = "telronex" + Environment.ProcessId + "_" + Interlocked.Increment(ref _seq);
-        var (code, results) = await RequestAsync(bus, token, Call(bus, PortalPath, Iface, "CreateSession", "a{sv}", w =>
+        var (code, results) = await RequestAsync(bus, token, Call(bus, PortalPath, Iface, "CreateSession", "a{sv}", (ref MessageWriter w) =>
             w.WriteDictionary(new Dictionary<string, VariantValue> { ["handle_token"] = token, ["session_handle_token"] = sessionToken })));
         if (code != 0 || !results.TryGetValue("session_handle", out var handle)) return [];
         var session = handle.Type == VariantValueType.ObjectPath ? handle.GetObjectPathAsString() : handle.GetString();
         _session = session;
 
         token = "telronex" + Environment.ProcessId + "_" + Interlocked.Increment(ref _seq);
-        (code, results) = await RequestAsync(bus, token, Call(bus, PortalPath, Iface, "BindShortcuts", "oa(sa{sv})sa{sv}", w => {
+        (code, results) = await RequestAsync(bus, token, Call(bus, PortalPath, Iface, "BindShortcuts", "oa(sa{sv})sa{sv}", (ref MessageWriter w) => {
             w.WriteObjectPath(session);
             var arr = w.WriteArrayStart(DBusType.Struct);
             foreach (var (id, description, key) in wanted) {
@@ -132,15 +132,18 @@ internal static class GlobalShortcuts
         return bound;
     }
 
-    static MessageBuffer Call(DBusConnection bus, string path, string iface, string member, string? signature, Action<MessageWriter> body)
+    static MessageBuffer Call(DBusConnection bus, string path, string iface, string member, string? signature, Body body)
     {
         var w = bus.GetMessageWriter();
         try {
             w.WriteMethodCallHeader(Portal, path, iface, member, signature);
-            body(w);
+            body(ref w);
             return w.CreateMessage();
         } finally { w.Dispose(); }
     }
+
+    /// <summary>Writes a call's arguments into the message being built (a writer is a struct: by reference).</summary>
+    delegate void Body(ref MessageWriter w);
 
     /// <summary>A portal request: the answer comes as Response on the request's own path, watched before the call.</summary>
     static async Task<(uint Code, Dictionary<string, VariantValue> Results)> RequestAsync(DBusConnection bus, string token, MessageBuffer call)
