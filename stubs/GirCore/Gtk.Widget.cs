@@ -459,21 +459,15 @@ public class Widget : InitiallyUnowned
     public void SnapshotChild(Widget child, Snapshot snapshot) { }
 
     uint _tick;
-    readonly Dictionary<uint, uint> _ticks = new();
     public uint AddTickCallback(TickCallback callback)
     {
-        // a frame clock ticks about 60 times a second while the widget is mapped; false from the callback ends it
+        // a frame clock ticks about 60 times a second while the widget is mapped
         var id = ++_tick;
-        _ticks[id] = GLib.Functions.TimeoutAdd(0, 16, () => {
-            if (!_mapped) return true;
-            if (callback(this, null)) return true;
-            _ticks.Remove(id);
-            return false;
-        });
+        GLib.Functions.TimeoutAdd(0, 16, () => !_mapped || callback(this, null));   // false removes it, as in GTK
         return id;
     }
 
-    public void RemoveTickCallback(uint id) { if (_ticks.Remove(id, out var source)) GLib.Functions.SourceRemove(source); }
+    public void RemoveTickCallback(uint id) { }
 
     public void Destroy()
     {
