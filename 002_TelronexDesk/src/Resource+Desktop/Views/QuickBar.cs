@@ -1095,7 +1095,7 @@ sealed partial class QuickBar
         if (image)
         {
             // Every picture is shrunk to 1600 px and re-stored as JPEG.
-            bytes = ActivityAUi.Shrink(path, 1600, false, 85, false);
+            bytes = ActivityAUi.Shrink(path, 1600);
             mime = "image/jpeg";
             name = Path.GetFileNameWithoutExtension(name) + ".jpg";
         }
