@@ -23,12 +23,10 @@ using Telronex.Core.Session;
 using Telronex.Core.Chat;
 using Telronex.Core.I18n;
 using Telronex.Core.Design;
-using Telronex.Core.Capture;
 using Telronex.Core.Account;
 using Telronex.Desk.Views;
 using Telronex.Core.Api;
 using Telronex.Core.Nano;
-using Telronex.Core.Notes;
 
 namespace Telronex.Desk;
 
@@ -41,7 +39,7 @@ static class TelronexApp
     static string? _pendingPage;
     static bool _feedReset;
     static bool _signinSaid;
-    static readonly PushFilter _push = new PushFilter();
+    static readonly PushFilter _push = new PushFilter(Services.Api);
     static readonly string AiPhotoPath = System.IO.Path.Combine(Services.DataDir, "ai-avatar.png");
     static string? _aiPhotoUrl;
     static string? _aiPhoto;
@@ -105,7 +103,8 @@ static class TelronexApp
     public static int Run(string[] args)
     {
         X11.InitThreads();
-        FcConfigAppFontAddDir(IntPtr.Zero, System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "fonts"));
+        try { FcConfigAppFontAddDir(IntPtr.Zero, System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "fonts")); }
+        catch (DllNotFoundException) { } // no fontconfig here: the system's fonts stand
         Adw.Module.Initialize();
 
         var app = Adw.Application.New("com.telronex.desktop", ApplicationFlags.HandlesOpen);
