@@ -11,7 +11,6 @@ using GLib;
 using Gtk;
 using Telronex.Core.Api;
 using Telronex.Core.I18n;
-using Telronex.Core.IO;
 using Telronex.Core.Meetings;
 using static Telronex.Desk.Views.Ui;
 using static Telronex.Core.I18n.Strings;

@@ -1,6 +1,5 @@
 using Gtk;
 using Telronex.Core.Crm;
-using Telronex.Core.Modules;
 
 namespace Telronex.Desk.Views;
 

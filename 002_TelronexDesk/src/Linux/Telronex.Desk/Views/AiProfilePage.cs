@@ -64,7 +64,7 @@ internal sealed class AiProfilePage : ISectionedPage
     // — a mesma ordem do menu lateral.
     public Widget? SectionOf(string key)
     {
-        var index = Array.FindIndex(SectionMenus.AiProfile, s => s.Key == key);
+        var index = Array.FindIndex(SectionMenus.AiProfile, s => s.L == key);
         if (index < 0) return null;
         var widget = _page.GetFirstChild();
         for (var i = 0; widget is not null && i < index + 2; widget = widget.GetNextSibling(), i++) { }
@@ -91,9 +91,9 @@ internal sealed class AiProfilePage : ISectionedPage
         {
             var target = sections[i];
             var item = Gtk.Button.New();
-            item.SetChild(Ui.Fa(menu[i].Glyph, 17));
+            item.SetChild(Ui.Fa(menu[i].I, 17));
             item.AddCssClass("ory-act-item");
-            item.SetTooltipText(T("ai.nav." + menu[i].Key));
+            item.SetTooltipText(T("ai.nav." + menu[i].L));
             item.OnClicked += (_, _) =>
             {
                 if (_scroll is not null && target.ComputeBounds(_page, out var b))
