@@ -390,6 +390,14 @@ public static class Connectors
         Get("api/phone/calls/{id}", r => r.Item("phone_calls", r["id"]));
         Del("api/phone/calls/{id}", r => { r.Remove("phone_calls", r["id"]); return null; });
         Post("api/phone/deactivate", r => { r.SetDoc("phone", new JsonObject { ["enabled"] = false, ["number"] = "" }); return new { ok = true }; });
+        Post("api/phone/shared/activate", r =>
+        {
+            var biz = Crm.Digits(r.S("business_phone"));
+            if (biz.Length < 8) throw new ApiError(400, "bad_phone");
+            var line = Req.Str(Phone(r)["shared_offer"]?["number"]) ?? throw new ApiError(400, "no_offer");
+            r.SetDoc("phone", new JsonObject { ["enabled"] = true, ["mode"] = "shared", ["number"] = line, ["shared"] = new JsonObject { ["number"] = line, ["business_numbers"] = new JsonArray(biz) } });
+            return new { ok = true };
+        });
         Post("api/phone/shared/deactivate", r => { r.SetDoc("phone", new JsonObject { ["mode"] = "own", ["shared"] = null }); return new { ok = true }; });
 
         // open agents

@@ -530,6 +530,14 @@ public sealed partial class ConnectorsService
     public Task PhoneSharedDeactivateAsync(Lang lang, CancellationToken ct = default)
         => _api.PostJsonAsync($"api/phone/shared/deactivate?lang={Strings.Code(lang)}", new JsonObject(), ConnMoreJson.Default.JsonElement, ct);
 
+    /// <summary>Entrar no número partilhado com o número da empresa que liga (<c>POST api/phone/shared/activate?lang=</c>, <c>{business_phone}</c>).</summary>
+    public Task PhoneSharedActivateAsync(string businessPhone, Lang lang, CancellationToken ct = default)
+        => _api.PostJsonAsync($"api/phone/shared/activate?lang={Strings.Code(lang)}", new JsonObject { ["business_phone"] = businessPhone }, ConnMoreJson.Default.JsonElement, ct);
+
+    /// <summary>Texto de erro do número partilhado, pelo detalhe da falha (<c>conn.phsh_err_…</c>).</summary>
+    public static string PhoneError(ApiException e, Lang lang)
+        => Strings.Has(lang, "conn.phsh_err_" + e.Detail) ? Strings.Get(lang, "conn.phsh_err_" + e.Detail) : Strings.Get(lang, "conn.phsh_err");
+
     /// <summary>
     /// Escolhe na oferta o prefixo mais longo com que o número escrito começa ("00" passa a "+")
     /// e devolve o número e o país dele; sem prefixo, os da oferta.

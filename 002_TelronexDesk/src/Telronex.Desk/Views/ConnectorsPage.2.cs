@@ -245,7 +245,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             {
                 return;
             }
-            try { await _svc.SharedBindPhoneAsync(digits); } catch (ApiException e) { Console.Error.WriteLine("shared bind: " + e.Message); }
+            try { await _svc.PhoneOwnAsync(digits); } catch (ApiException e) { Console.Error.WriteLine("shared bind: " + e.Message); }
         };
         body2.Append(biz);
         var go = PanelKit.Secondary(ShT(free ? "gopay" : "go"), // phone-volume
@@ -263,7 +263,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             go.SetSensitive(false);
             try
             {
-                await _svc.SharedBindPhoneAsync(bizNum);
+                await _svc.PhoneOwnAsync(bizNum);
                 await _svc.PhoneSharedActivateAsync(bizNum, L);
                 Toast(ShT("ok"));
                 reload();
@@ -315,30 +315,64 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         body.Append(buy);
         body.Append(PanelKit.Steps([], PhT("ph_help"), ConnectorsService.Help(L, "phone-answering")));
 
-        string? pick = null; // chosen TN
+        PhoneNumber? pick = null; // chosen TN
         // A regulated country creates a pending activation — say so before
         // the click, not with a bare ✓.
         var kycOn = false;
 
-        void Pick()
+        // The country's free numbers, from the server (PhoneBuyForm.LoadNumbersAsync).
+        async void Pick()
         {
-            pick = (s.Numbers ?? [])
-                .Where(n => n.IsFree && ConnectorsService.PhoneFlag(n.Country, n.Tel) == countries[(int)country.GetSelected()].Code)
-                .OrderByDescending(n => n.Tel)
-                .Select(n => n.Tel)
-                .FirstOrDefault();
-            var activation = kycOn && !string.IsNullOrEmpty(pick);
-            kyc.SetVisible(activation);
-            if (activation)
+            pick = null;
+            buy.SetSensitive(false);
+            PanelKit.Clear(nums);
+            PanelKit.Clear(kyc);
+            var ix = (int)country.GetSelected();
+            if (ix < 0 || ix >= countries.Count)
             {
-                PanelKit.Clear(kyc);
-                kyc.Append(Ui.Label(PhT("ph_kyc").Replace("{num}", ConnectorsService.PhoneFormat(pick)), "ory-cmb-text", true));
+                return;
+            }
+            PhoneAvailable available;
+            try { available = await _svc.PhoneAvailableAsync(countries[ix].Code, L); }
+            catch (ApiException e)
+            {
+                Console.Error.WriteLine("phone numbers: " + e.Message);
+                nums.Append(Ui.Label(T("php_err"), "ory-cmb-warntext", true));
+                return;
+            }
+            var price = ConnectorsService.Usd(available.PriceUsd);
+            nums.Append(Ui.Label(T("php_pick"), "ory-cmb-row-title", false));
+            nums.Append(PanelKit.Muted(T("php_price").Replace("{p}", price), "ory-cmb-muted"));
+            var flag = ConnectorsService.FlagEmoji(ConnectorsService.PhoneFlag(available.Country, ""));
+            Gtk.CheckButton? group = null;
+            foreach (var n in available.Numbers ?? [])
+            {
+                var rb = Gtk.CheckButton.New();
+                if (group == null) group = rb; else rb.SetGroup(group);
+                rb.SetChild(PanelKit.Row(10, Ui.Label(flag + " " + ConnectorsService.PhoneFormat(n.Number), "ory-cmb-row-title", false),
+                    PanelKit.Muted(n.Where, "ory-cmb-muted")));
+                rb.OnToggled += (_, _) =>
+                {
+                    if (!rb.GetActive()) return;
+                    pick = n;
+                    buy.SetSensitive(!kycOn);
+                };
+                nums.Append(rb);
+            }
+            if (available.Numbers is not { Count: > 0 })
+            {
+                nums.Append(Ui.Label(T("php_none"), "ory-cmb-warntext", true));
+            }
+            kycOn = available.Kyc != null;
+            kyc.SetVisible(kycOn);
+            if (kycOn)
+            {
+                kyc.Append(Ui.Label(available.Kyc!.Message ?? PhT("ph_kyc").Replace("{num}", ""), "ory-cmb-text", true));
                 kyc.Append(PanelKit.Box(
                     "\uF007", // user
                     PhT("ph_kyc_b"),
                     PanelKit.Muted(PhT("ph_kyc_bodypt"), "ory-cmb-muted")));
             }
-            buy.SetSensitive(!string.IsNullOrEmpty(pick));
         }
         country.OnNotify += (_, e) =>
         {
@@ -347,28 +381,16 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
                 Pick();
             }
         };
-        buy.OnClicked += async (_, _) =>
+        buy.OnClicked += (_, _) =>
         {
-            if (string.IsNullOrEmpty(pick))
+            var ix = (int)country.GetSelected();
+            if (pick == null || kycOn || ix < 0 || ix >= countries.Count)
             {
                 return;
             }
-            buy.SetSensitive(false);
-            try
-            {
-                var url = await _svc.PhoneCheckoutAsync(pick, L);
-                _phonePaid = true;
-                _phPaidPolls = 0;
-                PanelKit.Openable(url);
-                Browse(url);
-                _ = PhoneAsync(body.GetFirstChild() is { } st ? ((Gtk.Widget)st).GetParent() as Gtk.Box ?? body : body, body);
-            }
-            catch (ApiException e)
-            {
-                buy.SetSensitive(true);
-                ReportErr("phone checkout", e.Message);
-                Toast(PhT("php_fail"));
-            }
+            _phonePaid = true;
+            _phPaidPolls = 0;
+            _openPage("billing", ConnectorsService.PhoneCheckout(pick.Number, countries[ix].Code, pick.Sms));
         };
         Pick();
     }
@@ -550,7 +572,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
                 }
                 Flash(ok);
             }
-            catch (ApiException e) { Console.Error.WriteLine("phone ring: " + e.Message); }
+            catch (ApiException ex) { Console.Error.WriteLine("phone ring: " + ex.Message); }
         };
         return column;
     }
