@@ -602,4 +602,100 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         return PanelKit.Section("\uF1E6", T("integ_detail_connection"),
             PanelKit.Columns((Widget)qa, help), "solid", null);
     }
+
+    /// <summary>What the WhatsApp poll last drew: the QR shown, or "open", or "pair" while the code form is up.</summary>
+    private string? _waShown;
+
+    /// <summary>One poll of the WhatsApp connection: the status line, then the QR to scan (or the pairing-code
+    /// form), or the linked number with Disconnect once open.</summary>
+    private async Task WaPollStepAsync(Box status, Box body, Box tabsBar, Box metaHost, Box help, CancellationToken ct)
+    {
+        var f = await _svc.WhatsAppAsync(ct);
+        if (ct.IsCancellationRequested) return;
+        PanelKit.Clear(status);
+        status.Append(PanelKit.Status(f.Open, f.Open
+            ? T("wa_conn") + (f.LinkedNumber is { Length: > 0 } n ? " · " + ConnectorsService.PhoneFormat("+" + n) : "")
+            : T("wa_disc")));
+        HeaderConnected(f.Open, "whatsapp");
+        help.SetVisible(!f.Open);
+        if (f.Allowed == false)
+        {
+            if (_waShown == "plan") return;
+            _waShown = "plan";
+            PanelKit.Clear(body);
+            body.Append(Upgrade(T("integ_ch_upgrade")));
+            return;
+        }
+        if (f.Open)
+        {
+            if (_waShown == "open") return;
+            _waShown = "open";
+            PanelKit.Clear(body);
+            var disc = PanelKit.Danger(T("wa_discBtn"));
+            disc.SetHalign(Align.Start);
+            disc.OnClicked += async (_, _) =>
+            {
+                if (!await AskAsync(T("wa_discConfirm"), T("wa_discBtn"))) return;
+                try { await _svc.WhatsAppDisconnectAsync(); }
+                catch (ApiException e) { Console.Error.WriteLine("wa disconnect: " + e.Message); }
+                _waShown = null;
+                _ = ShowDetailAsync("whatsapp", false);
+            };
+            body.Append(disc);
+            return;
+        }
+        if (_waShown == "pair" || (f.Base64 ?? "") == _waShown) return;
+        _waShown = f.Base64 ?? "";
+        PanelKit.Clear(body);
+        var qr = PanelKit.VBox(8);
+        DrawQr(qr, f.Base64 ?? "");
+        body.Append(qr);
+        var pair = Button.NewWithLabel(T("wa_pairBtn"));
+        pair.AddCssClass("ory-cmb-linkbtn");
+        pair.SetHalign(Align.Start);
+        pair.OnClicked += (_, _) =>
+        {
+            _waShown = "pair";
+            PairForm(body, () => { _waShown = null; PanelKit.Clear(body); });
+        };
+        body.Append(pair);
+    }
+
+    /// <summary>The WhatsApp AI on/off switch in the detail header (the profile's <c>ia_ativa_wa</c>).</summary>
+    private async Task WaAiSwitchAsync(Box host)
+    {
+        try { _waAi = (await _panel.ProfileAsync()).Profile?.IaWa ?? false; }
+        catch (ApiException e) { Console.Error.WriteLine("wa ai: " + e.Message); return; }
+        var state = Ui.Label("", "ory-cmb-wa-ai", false);
+        Switch? sw = null;
+        void Refresh()
+        {
+            var on = _waAi.GetValueOrDefault();
+            state.SetText(T(on ? "wa_ui_on" : "wa_ui_off"));
+            if (on) state.AddCssClass("on"); else state.RemoveCssClass("on");
+            sw?.SetTooltipText(state.GetText());
+        }
+        sw = PanelKit.Switch(_waAi.GetValueOrDefault(), T("wa_ui_on"), async want =>
+        {
+            if (_waAiBusy) return false;
+            _waAiBusy = true;
+            try
+            {
+                await _panel.SetAsync("ia_ativa_wa", System.Text.Json.Nodes.JsonValue.Create(want));
+                _waAi = want;
+                Toast(T("wa_ui_saved") + " ✓");
+                return true;
+            }
+            catch (ApiException ex)
+            {
+                Console.Error.WriteLine("wa ai save: " + ex.Message);
+                Toast(T("wa_ui_err"));
+                return false;
+            }
+            finally { _waAiBusy = false; Refresh(); }
+        });
+        PanelKit.Clear(host);
+        host.Append(PanelKit.Row(8, state, sw));
+        Refresh();
+    }
 }

@@ -352,7 +352,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         search.SetText(_n8.Tq);
         search.SetProperty("placeholder-text", new GObject.Value(N8("search_tpl")));
         search.SetSizeRequest(240, -1);
-        var gallery = PanelKit.VBox(0);
+        var gallery = _n8.Gallery = PanelKit.VBox(0);
         var chipList = new List<Button>();
         search.OnSearchChanged += (_, _) =>
         {
@@ -416,5 +416,104 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         card.SetTooltipText(x.Name ?? x.Slug);
         card.OnClicked += (_, _) => TemplatePanel(x);
         return card;
+    }
+
+    // The templates of the chosen category that match the search, as cards.
+    private void N8nGalleryFill()
+    {
+        if (_n8.Gallery is not { } gallery) return;
+        PanelKit.Clear(gallery);
+        var q = _n8.Tq.Trim();
+        var shown = (_n8.Tpl ?? []).Where(x =>
+            (_n8.Cat == "" || ConnectorsService.N8nTemplateLook(x.Slug).Group == _n8.Cat)
+            && (q == "" || ((x.Name ?? "") + " " + (x.Description ?? "")).Contains(q, StringComparison.OrdinalIgnoreCase))).ToList();
+        if (shown.Count == 0)
+        {
+            gallery.Append(PanelKit.Muted(N8("showing", "n", "0"), "ory-cmb-muted"));
+            return;
+        }
+        var cards = Wrap.New();
+        cards.SetChildSpacing(12);
+        cards.SetLineSpacing(12);
+        cards.SetAlign(0);
+        foreach (var x in shown) cards.Append(TemplateCard(x));
+        gallery.Append(cards);
+    }
+
+    // Before a move: the listed copies are paused and the others resumed, so
+    // that one copy of each automation runs.
+    private async Task N8nReconcileAsync(IReadOnlyList<string> pause, IReadOnlyList<string> resume)
+    {
+        foreach (var (ids, off) in new[] { (pause, true), (resume, false) })
+            foreach (var id in ids)
+            {
+                try { await _svc.N8nPauseAsync(id, off); }
+                catch (ApiException e) { Console.Error.WriteLine("n8n reconcile " + id + ": " + e.Message); }
+            }
+    }
+
+    // Moves an automation back to where it was before the switch.
+    private async Task N8nUndoPlanAsync(string id, Button undo)
+    {
+        undo.SetSensitive(false);
+        undo.SetLabel(N8("working"));
+        try
+        {
+            await _svc.N8nSwitchAsync(id, true);
+            Toast(T("n8n_flows_moved"));
+            CloseDrawer();
+            await N8nOverviewAsync();
+        }
+        catch (ApiException ex)
+        {
+            undo.SetLabel(N8("undo"));
+            undo.SetSensitive(true);
+            Toast(ConnectorsService.N8nError(ex, L));
+        }
+    }
+
+    // ---- overview: the health notice, the figures, the chart and the latest runs
+
+    private Widget N8nOverviewView()
+    {
+        var o = _n8.Ov;
+        if (o == null) return Loading();
+        var col = PanelKit.VBox(16);
+        if (NoN8n(o) is { Length: > 0 } down) col.Append(Alert("\uF071", down, true));
+        if (Since(o) is { Length: > 0 } since) col.Append(PanelKit.Muted(since, "ory-cmb-muted"));
+        if (o.Empty || o.Workflows is not { Count: > 0 })
+        {
+            col.Append(Empty("\uF0E7", N8("e_auto"), N8("e_auto_p"), N8("browse")));
+            return col;
+        }
+        var k = o.Kpi;
+        var kpis = PanelKit.Row(12);
+        kpis.Homogeneous = true;
+        foreach (var (key, value) in new[]
+        {
+            ("k_flows", Num(k.Flows)), ("k_active", Num(k.Active)), ("k_paused", Num(k.Paused)),
+            ("k_runs", Num(k.Runs7 ?? 0)), ("k_fails", Num(k.Fails7 ?? 0)), ("k_int", Num(k.Interactions)),
+        })
+        {
+            var c = PanelKit.VBox(4);
+            c.Append(PanelKit.Muted(N8(key), "ory-cmb-muted"));
+            c.Append(Ui.Label(value, "ory-cmb-kpinum"));
+            kpis.Append(Block(c));
+        }
+        col.Append(kpis);
+        col.Append(Block(Chart(o.Chart)));
+        foreach (var a in o.Alerts ?? [])
+            col.Append(Alert("\uF071", N8("ev_" + a.Kind) + " · " + (a.Name ?? ""), a.Kind == "fail",
+                T("n8n_statement"), () => OpenStatement(a.Id ?? "")));
+        if (o.Recent is { Count: > 0 } recent)
+        {
+            var runs = PanelKit.VBox(0);
+            runs.Append(TableRow(true, N8("c_name"), N8("c_state"), N8("c_last")));
+            foreach (var r in recent)
+                runs.Append(TableRow(false, r.Name ?? N8("wf_none"), N8Pill(r.State ?? ""), ConnectorsService.N8nAgo(r.At, L)));
+            col.Append(Block(runs));
+        }
+        col.Append(Link(T("n8n_statement"), () => OpenStatement("")));
+        return col;
     }
 }

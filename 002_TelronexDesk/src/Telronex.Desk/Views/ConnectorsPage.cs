@@ -195,6 +195,38 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         host.Append(card);
     }
 
+    /// <summary>The shop's knowledge that matches the search, one source a row.</summary>
+    static void KnowledgeList(StoreKnowledge k, SearchEntry q, Box list)
+    {
+        while (list.GetFirstChild() is { } old) list.Remove(old);
+        foreach (var f in k.Find(q.GetText()))
+        {
+            var col = PanelKit.VBox(2);
+            col.AddCssClass("ory-cmb-topline");
+            var title = System.Net.WebUtility.HtmlEncode(f.Title);
+            var fact = Label.New(null);
+            fact.SetMarkup(f.Url is { } u ? $"<a href=\"{System.Net.WebUtility.HtmlEncode(u)}\">{title}</a>" : title);
+            fact.SetXalign(0);
+            var head = PanelKit.Row(8, Ui.Fa(f.Glyph, 12, false), fact);
+            if (f.Price is { } p) head.Append(PanelKit.Muted("· " + p, "ory-cmb-muted"));
+            col.Append(head);
+            if (f.Snippet is { } sn) { var l = Ui.Label(sn, "ory-small", true); l.SetXalign(0); col.Append(l); }
+            list.Append(col);
+        }
+    }
+
+    /// <summary>Tries a question against the AI that knows the shop.</summary>
+    async void KnowledgeAsk(StoreKnowledge k, Entry ask, Button go, Label answer)
+    {
+        var text = ask.GetText().Trim();
+        if (text.Length == 0) return;
+        go.SetSensitive(false);
+        answer.SetText("...");
+        try { answer.SetText(await _svc.TryAsync(text) ?? T("integ_detail_load_failed")); }
+        catch (ApiException e) { answer.SetText(T("integ_detail_load_failed")); Console.Error.WriteLine("knowledge try: " + e.Message); }
+        go.SetSensitive(true);
+    }
+
     /// <summary>Cor legível na luz e na escuridão.</summary>
     private static string[] N8nColors =>
         StyleManager.GetDefault().GetDark() ? N8nDarkColors : N8nLightColors;

@@ -59,6 +59,12 @@ internal sealed class Wrap
         ((Widget?)_flow)?.SetHalign(align >= 0.5f ? Align.Center : Align.Start);
     }
 
+    public int ChildSpacing { set => SetChildSpacing(value); }
+
+    public int LineSpacing { set => SetLineSpacing(value); }
+
+    public float Align { set => SetAlign(value); }
+
     public void Append(Widget child)
     {
         if (_wrap is not null) { _wrap.Append(child); return; }

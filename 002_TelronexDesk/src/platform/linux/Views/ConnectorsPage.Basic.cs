@@ -255,5 +255,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
         public string Code = "http";
 
         public string Tab = "overview";
+
+        public Gtk.Box? Gallery;
     }
 }
