@@ -217,6 +217,11 @@ public static class Functions
     public static void SetApplicationName(string name) { }
 }
 
+public static class Source
+{
+    public static bool Remove(uint tag) => Functions.SourceRemove(tag);
+}
+
 public static class Timeout
 {
     public static uint Add(uint interval, SourceFunc function) => Functions.TimeoutAdd(Constants.PRIORITY_DEFAULT, interval, function);

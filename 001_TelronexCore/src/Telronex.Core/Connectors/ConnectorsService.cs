@@ -993,6 +993,10 @@ public sealed partial class ConnectorsService
     public Task<N8nAlerts> N8nSaveAlertsAsync(string key, JsonNode? value, CancellationToken ct = default)
         => _api.PutJsonAsync(N8n + "/alerts", new JsonObject { [key] = value }, ConnMoreJson.Default.N8nAlerts, ct);
 
+    /// <summary>Grava as opções mudadas dos alertas (<c>PUT …/alerts</c>) e devolve o estado.</summary>
+    public Task<N8nAlerts> N8nSetAlertsAsync(Req.AlertSettingsReq body, CancellationToken ct = default)
+        => _api.PutJsonAsync(N8n + "/alerts", body.Body, ConnMoreJson.Default.N8nAlerts, ct);
+
     /// <summary>Liga ou desliga um canal para as notificações de automação.</summary>
     public Task N8nAlertChannelAsync(string channel, bool on, CancellationToken ct = default)
         => SetNotifAsync(channel, "automation", on, ct);

@@ -8,6 +8,9 @@ public sealed record EmailAuto(bool Calendar, bool Contacts, bool Suggest, int I
 {
     public static readonly int[] Intervals = { 1, 2, 5, 12, 24 };
 
+    /// <summary>Interactions that one analysis costs.</summary>
+    public const int Standard = 1;
+
     /// <summary>Lit <c>credentials.permissions.clair_auto</c> ; hors coffre : tout off, intervalle 1h.
     /// Un intervalle inconnu retombe sur 1h.</summary>
     public static EmailAuto Of(JsonElement? permissions)

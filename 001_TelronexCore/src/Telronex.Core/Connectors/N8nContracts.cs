@@ -15,3 +15,11 @@ public sealed record N8nChange([property: JsonPropertyName("node")] string Node,
 
 public sealed record N8nCreatedFlow([property: JsonPropertyName("active")] bool Active, [property: JsonPropertyName("needs_setup")] bool NeedsSetup);
 internal sealed record N8nCreatedOut([property: JsonPropertyName("flow")] N8nCreatedFlow Flow);
+
+/// <summary>Request bodies of the connectors' calls.</summary>
+public static class Req
+{
+    /// <summary>The changed alert options (<c>{scope}</c>, <c>{fail|wait|pause|summary: bool}</c> or
+    /// <c>{channels:{name:{on}}}</c>).</summary>
+    public sealed record AlertSettingsReq(System.Text.Json.Nodes.JsonObject Body);
+}

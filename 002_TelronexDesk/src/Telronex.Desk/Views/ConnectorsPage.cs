@@ -204,7 +204,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             var col = PanelKit.VBox(2);
             col.AddCssClass("ory-cmb-topline");
             var title = System.Net.WebUtility.HtmlEncode(f.Title);
-            var fact = Label.New(null);
+            var fact = Gtk.Label.New(null);
             fact.SetMarkup(f.Url is { } u ? $"<a href=\"{System.Net.WebUtility.HtmlEncode(u)}\">{title}</a>" : title);
             fact.SetXalign(0);
             var head = PanelKit.Row(8, Ui.Fa(f.Glyph, 12, false), fact);

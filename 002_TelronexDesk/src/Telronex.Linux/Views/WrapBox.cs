@@ -34,7 +34,7 @@ internal sealed class Wrap
             _flow.SelectionMode = SelectionMode.None;
             _flow.Homogeneous = false;
             _flow.MaxChildrenPerLine = 30;
-            ((Widget)_flow).Halign = Align.Start;
+            ((Widget)_flow).Halign = Gtk.Align.Start;
             Widget = _flow;
         }
     }
@@ -56,7 +56,7 @@ internal sealed class Wrap
     public void SetAlign(float align)
     {
         _wrap?.SetAlign(align);
-        ((Widget?)_flow)?.SetHalign(align >= 0.5f ? Align.Center : Align.Start);
+        ((Widget?)_flow)?.SetHalign(align >= 0.5f ? Gtk.Align.Center : Gtk.Align.Start);
     }
 
     public int ChildSpacing { set => SetChildSpacing(value); }

@@ -188,15 +188,15 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             WpSettingsPanel("ai_usage", ConnectorsService.WpAi)));
         return col2;
 
-        Box WpSettingsPanel(string name, IReadOnlyList<WpSetting> catalog)
+        Box WpSettingsPanel(string name, IReadOnlyList<string> catalog)
         {
             Box col = PanelKit.VBox(0);
-            foreach (WpSetting s in catalog)
+            foreach (string key in catalog)
             {
                 if (col.GetFirstChild() is not null) col.Append(PanelKit.Line());
-                var sw = PanelKit.Switch(d.Flag(name, s.Key), Label(s.Key));
-                sws[name + "." + s.Key] = sw;
-                col.Append(PanelKit.ToggleRow(Label(s.Key), null, sw));
+                var sw = PanelKit.Switch(d.Flag(name, key), Label(key));
+                sws[name + "." + key] = sw;
+                col.Append(PanelKit.ToggleRow(Label(key), null, sw));
             }
             Button save = PanelKit.Secondary(
                 T(name == "permissions" ? "integ_detail_btn_save_perms" : "integ_detail_btn_save_ai"),
@@ -210,7 +210,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
                 try
                 {
                     await SavePolicy(d, name, catalog.ToDictionary(
-                        s => s.Key, s => (object?)sws[name + "." + s.Key].Active));
+                        k => k, k => (object?)sws[name + "." + k].Active));
                 }
                 finally
                 {
@@ -584,5 +584,39 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 
         col.Append(PanelKit.Muted(T("shp_app_manual"), "ory-cmb-muted"));
         return PanelKit.Section("\uE057", T("shp_app_title"), col, "brands");
+    }
+
+    /// <summary>Stores one settings group ("permissions" or "ai_usage") over the keys already saved.</summary>
+    async Task SavePolicy(ConnectorDetail d, string group, Dictionary<string, object?> values)
+    {
+        var on = values.ToDictionary(v => v.Key, v => v.Value is true);
+        var none = new Dictionary<string, bool>();
+        try
+        {
+            await _svc.WpSettingsAsync(d.Slug, group == "permissions" ? on : none, group == "permissions" ? none : on,
+                d.Permissions, d.AiUsage);
+            Toast(T("integ_settings_saved"));
+        }
+        catch (ApiException ex) { Toast(ex.Detail ?? T("x_save_failed")); }
+    }
+
+    /// <summary>The widget look the controls show now.</summary>
+    static WidgetStyle WidgetLook(Label saved, DropDown side, DropDown theme, string accent, CheckButton drag,
+        CheckButton on, CheckButton cn, CheckButton ce, CheckButton cp, CheckButton bubble)
+        => new(side.GetSelected() == 1 ? "left" : "right", theme.GetSelected() == 1 ? "dark" : "light",
+            accent, drag.Active, bubble.Active ? "bubble" : "none");
+
+    /// <summary>Saves the Shopify widget's look and questions, repaints the preview and shows "saved".</summary>
+    async Task SaveLookAsync(Label saved, Action<WidgetStyle>? paint, string position, string theme, string accent,
+        bool drag, string launcher, VisitorCollect fields, bool askFirst)
+    {
+        var style = new WidgetStyle(position, theme, accent, drag, launcher);
+        paint?.Invoke(style);
+        try
+        {
+            await _svc.SaveLookAsync(style, fields, askFirst);
+            Flash(saved);
+        }
+        catch (ApiException ex) { Console.Error.WriteLine("shopify look save: " + ex.Message); Toast(T("x_save_failed")); }
     }
 }

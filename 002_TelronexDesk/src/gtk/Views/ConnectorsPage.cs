@@ -44,11 +44,12 @@ sealed partial class ConnectorsPage : IPanelPage
                 dd.SetSelected((uint)Math.Max(0, opts.FindIndex(o => o.Key == f.DefaultText)));
                 dd.SetHalign(Align.Start);
                 col.Append(dd);
-                fields.Add((f.Id, () => opts.Count > (int)dd.GetSelected() ? opts[(int)dd.GetSelected()].Key : ""));
+                Func<string> get = () => opts.Count > (int)dd.GetSelected() ? opts[(int)dd.GetSelected()].Key : "";
+                fields.Add((f.Id, get));
                 if (isCalc)
                 {
-                    dd.OnNotify += (_, _) => CostCalcRow(t, calc);
-                    CostCalcRow(t, calc);
+                    dd.OnNotify += (_, _) => CostCalcRow(t, calc, get());
+                    CostCalcRow(t, calc, get());
                 }
             }
             else if (f.Type == "int")
@@ -58,11 +59,12 @@ sealed partial class ConnectorsPage : IPanelPage
                     CultureInfo.InvariantCulture, out var d) ? d : 0);
                 sp.SetHalign(Align.Start);
                 col.Append(sp);
-                fields.Add((f.Id, () => ((int)sp.GetValue()).ToString(CultureInfo.InvariantCulture)));
+                Func<string> get = () => ((int)sp.GetValue()).ToString(CultureInfo.InvariantCulture);
+                fields.Add((f.Id, get));
                 if (isCalc)
                 {
-                    sp.OnValueChanged += (_, _) => CostCalcRow(t, calc);
-                    CostCalcRow(t, calc);
+                    sp.OnValueChanged += (_, _) => CostCalcRow(t, calc, get());
+                    CostCalcRow(t, calc, get());
                 }
             }
             else
@@ -210,9 +212,9 @@ sealed partial class ConnectorsPage : IPanelPage
         foreach (var ce in new[] { baseBox, keyBox })
         {
             var fc = EventControllerFocus.New();
-            fc.OnLeave += (_, _) => _ = AiCheckAsync();
+            fc.OnLeave += (_, _) => _ = AiCheckAsync(baseBox, keyBox, msg);
             ce.AddController(fc);
-            ce.OnActivate += (_, _) => _ = AiCheckAsync();
+            ce.OnActivate += (_, _) => _ = AiCheckAsync(baseBox, keyBox, msg);
         }
         body.Append(Block(PanelKit.Row(24, ory, ai)));
 
@@ -220,7 +222,7 @@ sealed partial class ConnectorsPage : IPanelPage
 
         var guide = PanelKit.VBox(12);
         guide.Append(H2(N8("guide"), Link(N8("docs"),
-            () => OpenLink(N8("docs_url")), "\uF35D")));
+            () => Browse(N8("docs_url")), "\uF35D")));
         guide.Append(PanelKit.Muted(N8("guide_sub"), "ory-cmb-muted"));
         var codeRow = PanelKit.Row(4);
         foreach (var (k, lbl) in new[] { ("http", "g_http"), ("openai", "g_openai") })
@@ -261,7 +263,7 @@ sealed partial class ConnectorsPage : IPanelPage
         if (c is null) return PanelKit.VBox(0);
         var s = PanelKit.VBox(8);
         s.Append(H2(N8("cost_h"), Link(N8("cost_more"),
-            () => OpenLink(N8("cost_url")), "\uF35D")));
+            () => Browse(N8("cost_url")), "\uF35D")));
         s.Append(PanelKit.Muted(N8("cost_sub"), "ory-cmb-muted"));
         s.Append(TableRow(true, N8("cost_th_what"), N8("cost_th_cost")));
         void Cost(string what, string? v) { if (!string.IsNullOrEmpty(v)) s.Append(TableRow(false, what, v)); }
@@ -407,5 +409,61 @@ sealed partial class ConnectorsPage : IPanelPage
         try { _n8.Auto = await _svc.N8nAutoSendAsync(); }
         catch (ApiException) { _n8.Auto = false; }
         if (_slug == "n8n" && _n8.Tab == "settings") N8nPaint();
+    }
+
+    /// <summary>Interactions a day and a month for the value the cost field has now.</summary>
+    private void CostCalcRow(N8nTemplate t, Label calc, string value)
+        => calc.SetText(ConnectorsService.N8nCost(t.CostCalc, value) is { } c
+            ? N8("calc", "d", Num(c.PerDay), "m", Num(c.PerMonth)) : "");
+
+    /// <summary>The n8n address and API key as typed are connected (a key left masked keeps the saved one);
+    /// the answer shows under them.</summary>
+    private async Task AiCheckAsync(Entry baseBox, Entry keyBox, Label msg)
+    {
+        var url = ConnectorsService.NormaliseSite(baseBox.GetText());
+        if (url is null) { msg.SetText(T("n8n_f_base_ph")); return; }
+        var key = keyBox.GetText().Trim();
+        try
+        {
+            var host = await _svc.N8nConnectAsync(url, key.Length == 0 || key == ConnectorsService.Mask ? null : key);
+            msg.SetText(N8("on") + " " + host);
+        }
+        catch (ApiException e) { msg.SetText(ConnectorsService.N8nError(e, L)); }
+    }
+
+    /// <summary>A settings change of the alerts: the scope, or one event on or off.</summary>
+    private static Req.AlertSettingsReq SetsOf(string? sc = null, string? k = null, bool v = false)
+        => new(sc is not null ? new System.Text.Json.Nodes.JsonObject { ["scope"] = sc }
+            : new System.Text.Json.Nodes.JsonObject { [k!] = v });
+
+    /// <summary>A channel of the alerts on or off.</summary>
+    private static Req.AlertSettingsReq Up(string channel, bool on)
+        => new(new System.Text.Json.Nodes.JsonObject
+        {
+            ["channels"] = new System.Text.Json.Nodes.JsonObject { [channel] = new System.Text.Json.Nodes.JsonObject { ["on"] = on } },
+        });
+
+    /// <summary>An n8n text with one number filled in.</summary>
+    private string Fmt(string key, string name, int value) => N8(key, name, Num(value));
+
+    /// <summary>Asks first; runs <paramref name="go"/> when confirmed.</summary>
+    private async void Confirm(string title, string text, Func<Task> go)
+    {
+        if (await AskAsync(text, title)) await go();
+    }
+
+    /// <summary>Goes to a place named "page.section" (an item of it when given): "n8n.&lt;tab&gt;" opens that n8n
+    /// tab afresh, "connectors.&lt;slug&gt;" a connector's detail, "connectors" the catalog.</summary>
+    private void SelectSlug(string slug, string? item)
+    {
+        var dot = slug.IndexOf('.');
+        var (page, section) = dot < 0 ? (slug, "") : (slug[..dot], slug[(dot + 1)..]);
+        if (page == "n8n")
+        {
+            _n8nNext = section == "workflows" ? "automations" : section;
+            _ = ShowDetailAsync("n8n", false);
+        }
+        else if (section.Length > 0) _ = ShowDetailAsync(section);
+        else ShowList();
     }
 }

@@ -77,7 +77,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
         }
         card.Append(PanelKit.Line());
 
-        var paceLabel = Ui.Label("", "ory-cmb-accent-text", alignStart: false);
+        var paceLabel = Ui.Label("", "ory-cmb-accent-text", false);
         var scale = Gtk.Scale.NewWithRange(Orientation.Horizontal, 0, 4, 1);
         scale.SetDrawValue(false);
         scale.SetRoundDigits(0);
@@ -248,7 +248,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
         var box = PanelKit.Entry(string.IsNullOrEmpty(fallback) ? T("") : fallback, saved);
         box.SetMaxLength(60);
         box.SetTooltipText(T(""));
-        var saidLabel = Ui.Label("", "ory-cmb-saved", alignStart: false);
+        var saidLabel = Ui.Label("", "ory-cmb-saved", false);
 
         async void Save()
         {
@@ -487,5 +487,65 @@ internal sealed partial class ConnectorsPage : IPanelPage
         body.Append(qr);
         host.Append(Extra("\uF232", "brands", "ory-cmb-ok", T("wm_t"),
             T("wm_d"), body));
+    }
+
+    /// <summary>The profile fields of the rules that need more than a plain switch.</summary>
+    private static class RuleCheck
+    {
+        public const string SmartSilence = "smart_silence";
+        public const string Pace = "response_pace_seconds";
+        public const string SpamGuardLimit = "spam_guard_limit";
+    }
+
+    /// <summary>Saves one rule (the pace through its own call, the spam limit kept in range); false when not saved.</summary>
+    private async Task<bool> RuleSetAsync(string field, object value, string label)
+    {
+        try
+        {
+            if (field == RuleCheck.Pace) await _panel.SetPaceAsync((int)value);
+            else await _panel.SetAsync(field, value switch
+            {
+                int n when field == RuleCheck.SpamGuardLimit => System.Text.Json.Nodes.JsonValue.Create(
+                    ConnectorsService.SpamLimit(n.ToString(System.Globalization.CultureInfo.InvariantCulture))),
+                int n => System.Text.Json.Nodes.JsonValue.Create(n),
+                bool b => System.Text.Json.Nodes.JsonValue.Create(b),
+                _ => System.Text.Json.Nodes.JsonValue.Create(value.ToString()),
+            });
+            Toast(T("wr_saved"));
+            return true;
+        }
+        catch (ApiException e)
+        {
+            Console.Error.WriteLine($"rule {field} ({label}): {e.Message}");
+            Toast("!");
+            return false;
+        }
+    }
+
+    /// <summary>An auto-pause chip: save its minutes, then light the chip that holds.</summary>
+    private async void RulePauseClick(int mm, List<(Button Btn, int M)> chips)
+    {
+        if (await RuleSetAsync("auto_pause_minutes", mm, T("wr_takeover")))
+            foreach (var (cb, cmm) in chips)
+                PanelKit.Paint(cb, cmm == mm);
+    }
+
+    /// <summary>Pick the transcription tier; picking one also switches transcription on.</summary>
+    private async void ModeClick(string tier, List<(Button Btn, string M)> modeChips, Switch tr)
+    {
+        try
+        {
+            await _panel.SetAsync("transcribe_mode", tier);
+            await _panel.SetAsync("auto_transcribe", true);
+            tr.SetActive(true);
+            foreach (var (cc, m) in modeChips)
+                PanelKit.Paint(cc, m == tier);
+            Toast(T("wr_saved"));
+        }
+        catch (ApiException e)
+        {
+            Console.Error.WriteLine("transcribe mode: " + e.Message);
+            Toast("!");
+        }
     }
 }
