@@ -698,4 +698,94 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         host.Append(PanelKit.Row(8, state, sw));
         Refresh();
     }
+
+    /// <summary>OpenClaw / OpenTelronex: connected, what was declared and Disconnect (joined from the left-out
+    /// app-gtk <c>amt</c> and ConnectorsPage.3 <c>WireOpenTelronexConnect</c>); not connected, the OpenClaw form
+    /// or the OpenTelronex sign-in.</summary>
+    private IEnumerable<Widget> OpenAgent(ConnectorDetail d)
+    {
+        var oa = new OpenAgentsService(Services.Api);
+        var col = PanelKit.VBox(12);
+        if (d.Connected)
+        {
+            var (manager, instance, owner, email) = OpenAgentsService.Info(d.Credentials, d.Slug);
+            foreach (var v in new[] { manager, instance, owner, email }.Where(v => v.Length > 0))
+                col.Append(PanelKit.Muted(v, "ory-cmb-muted"));
+            var contacts = PanelKit.Secondary(T("oa_contacts"), "\uF0C0", "solid");
+            contacts.OnClicked += (_, _) => _openPage("brain", "/brain#contacts");
+            var disc = PanelKit.Danger(T("oa_disconnect"));
+            disc.OnClicked += async (_, _) =>
+            {
+                if (!await AskAsync(T("oa_disc_q"), T("oa_disconnect"))) return;
+                try
+                {
+                    await oa.DisconnectAsync(d.Slug);
+                    Toast(T("oa_disc_ok"));
+                    _ = ShowDetailAsync(d.Slug, false);
+                }
+                catch (ApiException ex) { Toast(ex.Detail ?? T("oa_failed")); }
+            };
+            col.Append(PanelKit.Row(10, contacts, disc));
+        }
+        else if (d.Slug == "openclaw")
+        {
+            var (urlRow, url, _) = PanelKit.Field(T("oc_url"), "https://");
+            var (secretRow, secret, _) = PanelKit.Field(T("oc_secret"), "", true);
+            var (agentRow, agent, _) = PanelKit.Field(T("oc_agent"), "");
+            var (ownRow, own, _) = PanelKit.Field(T("oc_owner"), "+351 912 345 678");
+            foreach (var r in new[] { urlRow, secretRow, agentRow, ownRow }) col.Append(r);
+            var connect = PanelKit.Primary(T("oa_connect"), "\uF0C1", "solid");
+            connect.SetHalign(Align.Start);
+            connect.OnClicked += async (_, _) =>
+            {
+                if (OpenAgentsService.Missing(url(), secret(), agent()) is { } missing) { Toast(T(missing)); return; }
+                connect.SetSensitive(false);
+                try
+                {
+                    await oa.OpenClawConnectAsync(url(), secret(), agent(), own());
+                    Toast(T("oc_ok"));
+                    _ = ShowDetailAsync("openclaw", false);
+                }
+                catch (ApiException ex)
+                {
+                    Toast(ex.Detail ?? T("oa_failed"));
+                    connect.SetSensitive(true);
+                }
+            };
+            col.Append(connect);
+        }
+        else
+        {
+            var go = PanelKit.Primary(T("oo_connect"), "\uF1A0", "brands");
+            go.SetHalign(Align.Start);
+            var wait = PanelKit.Muted("", "ory-cmb-muted");
+            go.OnClicked += async (_, _) =>
+            {
+                go.SetSensitive(false);
+                try
+                {
+                    var popup = await oa.OAuthStartAsync() ?? throw new ApiException(null, "no url", null, null);
+                    Browse(popup);
+                    wait.SetText(T("oo_wait"));
+                    for (int i = 0; i < 200; i++)
+                    {
+                        await Task.Delay(1500);
+                        if (_slug != d.Slug) return;
+                        if (await oa.ConnectedAsync("openoryksa"))
+                        {
+                            Toast(T("oo_ok"));
+                            _ = ShowDetailAsync("openoryksa", false);
+                            return;
+                        }
+                    }
+                    wait.SetText("");
+                }
+                catch (ApiException ex) { Toast(ex.Detail ?? T("oa_failed")); }
+                go.SetSensitive(true);
+            };
+            col.Append(go);
+            col.Append(wait);
+        }
+        yield return PanelKit.Section("\uF544", T("integ_detail_connection"), PanelKit.Columns(col, Help(d.Slug)));
+    }
 }

@@ -111,7 +111,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
         if (on)
         {
             var go = PanelKit.Primary(T("oc_go_chat"), "\uF086", "regular");
-            go.OnClicked += (_, _) => NavigateTo(Pages.Chat);
+            go.OnClicked += (_, _) => _openPage("chat", null);
             actions.Append(go);
             var off = PanelKit.Secondary(T("oc_deactivate"), "\uF011");
             off.OnClicked += async (_, _) =>
@@ -216,13 +216,26 @@ internal sealed partial class ConnectorsPage : IPanelPage
         Ui.Margins(corner, 16, 16, 16, 16);
         overlay.AddOverlay(corner);
 
+        // The greeting over the launcher, in the corner and theme of the style, named as the server says.
         void Repaint()
         {
             PanelKit.Clear(corner);
-            corner.Append(Chip(style.Position == "left"));
-            corner.Append(Bubble(info.FirstName, info.Greeting, style.Background == "dark"));
+            var (talk, _, hello) = ConnectorsService.WidgetTexts(info, L);
+            var side = style.Position == "left" ? Gtk.Align.Start : Gtk.Align.End;
+            var bubble = Ui.Label(hello, style.Theme == "dark" ? "ory-cmb-wv-bubble-dark" : "ory-cmb-wv-bubble", true);
+            bubble.SetHalign(side);
+            corner.Append(bubble);
+            var chip = PanelKit.Primary(style.Launcher == "bubble" ? "" : talk, style.Launcher == "bubble" ? "\uF27A" : null);
+            chip.SetHalign(side);
+            corner.Append(chip);
         }
         Repaint();
+        _ = LoadInfoAsync();
+        async Task LoadInfoAsync()
+        {
+            try { info = await _svc.WidgetInfoAsync(token, L); Repaint(); }
+            catch (ApiException e) { Console.Error.WriteLine("widget info: " + e.Message); }
+        }
 
         return (overlay, s => { style = s; Repaint(); });
     }
@@ -255,7 +268,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
     };
 
     /// A página do fornecedor com o artigo certo («da Microsoft», «do Google») nas línguas que o pedem.
-    private static string PageOf(string provider) => L is Lang.Es or Lang.Fr
+    private static string PageOf(string provider) => L.Portuguese
         ? (provider is "Microsoft" or "Salesforce" or "Tesla" ? "da " : "do ") + provider
         : provider;
 
@@ -495,7 +508,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
         var qr = Gtk.Picture.New();
         qr.SetSizeRequest(112, 112);
         qr.AddCssClass("ory-qr");
-        Ui.LoadAsync(new Uri($"{ApiClient.Base}/api/integrations/tesla/virtual-key.svg"),
+        Ui.LoadAsync(new Uri(TelronexApi.BaseUri, "api/integrations/tesla/virtual-key.svg"),
             tex => qr.SetPaintable(tex));
 
         var text = PanelKit.VBox(10);

@@ -22,7 +22,15 @@ public sealed record ConnectOut(
     [property: JsonPropertyName("connected")] bool? Connected,
     [property: JsonPropertyName("detail")] string? Detail,
     [property: JsonPropertyName("email")] string? Email,
-    [property: JsonPropertyName("message")] string? Message);
+    [property: JsonPropertyName("message")] string? Message)
+{
+    /// <summary>Whether it went through, and the server's words when it did not.</summary>
+    public void Deconstruct(out bool ok, out string? message)
+    {
+        ok = Success ?? Ok ?? Connected ?? false;
+        message = Detail ?? Message;
+    }
+}
 
 // --------------------------------------------------------- telegram (state)
 
