@@ -106,6 +106,18 @@ internal sealed partial class ConnectorsPage : IPanelPage
         MultiAccAsync(box, slug);
         return box;
     }
+    /// <summary>Adds an account through OAuth in the browser; the list refreshes once it shows up
+    /// (the os-core copy's AddOAuthAccountAsync).</summary>
+    private async Task AddBrowserAsync(Gtk.Box host, string slug, int had)
+    {
+        try
+        {
+            Browse(await _svc.AccountAddOAuthAsync(slug));
+            Toast(T("x_oauth_browser"));
+            WatchAccounts(slug, had, () => _ = MultiAccAsync(host, slug));
+        }
+        catch (ApiException e) { Toast(e.Detail ?? T("integ_ch_error")); }
+    }
     private async Task MultiAccAsync(Gtk.Box host, string slug)
     {
         ConnAccounts data;

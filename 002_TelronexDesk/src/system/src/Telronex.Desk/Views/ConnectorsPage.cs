@@ -237,22 +237,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 			Button go = PanelKit.Primary(T(fb ? "mm_btnfb" : "mm_btn"),
 				fb ? "\uF39F" : "\uF16D", "brands");
 			go.SetHalign(Align.Start);
-			go.OnClicked += async (_, __) =>
-			{
-				ApiResult r = await _svc.MsgrOauthAsync();
-				string link = r.Url ?? ((r.Data is OauthUrl o) ? o.Url : "");
-				OpenUrl(this.Widget.GetNative() as Gtk.Window, link); // opens the browser
-				Toast(T("mm_opened"));
-				_live?.Cancel(); // one poll at a time (no orphaned loops stacking)
-				_live = new CancellationTokenSource();
-				int floor = ApiStore.Get().Count, preSeq = FacebookConnection.Current?.MsgrSeq ?? 0;
-				var ct = _live.Token;
-				LoopAsync(async () =>
-				{
-					try { if (ApiStore.Get().Count > floor && (!fb || FacebookConnection.Current?.MsgrSeq != preSeq)) { StopLive(); Toast(T("mm_ok")); MsgrAsync(slug, body, saved); } }
-					catch { }
-				}, 3000, ct);
-			};
+			go.OnClicked += (_, __) => _ = LinkMsgrAsync(go, st, fb, slug, body, saved);
 			body.Append(go);
 			body.Append(poll);
 			return;
@@ -280,37 +265,18 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 				(p.Page ?? p.Key) + (p.Messaging ? "" : " (" + T("mm_draft") + ")"))), "ory-cmb-text")));
 
 		// Settings toggles
-		body.Append(PanelKit.ToggleRow(T(""), T(""), ToggleBool("dm_ai", st.DmAi != false, T(""))));
-		body.Append(PanelKit.ToggleRow(T(""), T(""), ToggleBool("comments_ai", st.CommentsAi == true, T(""))));
+		body.Append(PanelKit.ToggleRow(T(""), T(""), MsgrToggle("dm_ai", st.DmAi != false, T(""), saved)));
+		body.Append(PanelKit.ToggleRow(T(""), T(""), MsgrToggle("comments_ai", st.CommentsAi == true, T(""), saved)));
 		body.Append(poll);
 		body.Append(MsgrAutoBox());
 
 		// Actions
 		Button conv = PanelKit.Primary(T("mm_conv"), "\uF086", "regular");
-		conv.OnClicked += (_, __) => _shell?.Navigate("omnichannel");
+		conv.OnClicked += (_, __) => _openPage("activity", null);
 		var again = PanelKit.Secondary(T("mm_again"), "\uF2F1", "solid");
-		again.OnClicked += async (b, __) =>
-		{
-			ApiResult r = await _svc.MsgrOauthAsync();
-			OpenUrl(this.Widget.GetNative() as Gtk.Window, r.Url ?? ((r.Data is OauthUrl o) ? o.Url : ""));
-			Toast(T("mm_opened"));
-			_live?.Cancel(); _live = new CancellationTokenSource();
-			int floor = ApiStore.Get().Count, preSeq = FacebookConnection.Current?.MsgrSeq ?? 0;
-			var ct = _live.Token;
-			LoopAsync(async () =>
-			{
-				try { if (ApiStore.Get().Count > floor && (!fb || FacebookConnection.Current?.MsgrSeq != preSeq)) { StopLive(); Toast(T("mm_ok")); _ = MsgrAsync(slug, body, saved); } }
-				catch { }
-			}, 3000, ct);
-		};
+		again.OnClicked += (_, __) => _ = LinkMsgrAsync(again, st, fb, slug, body, saved);
 		Button off = PanelKit.Danger(T("mm_off"), "\uE576", "solid");
-		off.OnClicked += async (__, e) =>
-		{
-			if (!await AskAsync(T("mm_conf"), T("mm_off"))) return;
-			await _svc.MsgrDisconnectAsync();
-			Toast(T("mm_offtoast"));
-			_ = MsgrAsync(slug, body, saved);
-		};
+		off.OnClicked += (_, __) => DisconnectMsgrAsync(slug, body, saved);
 		body.Append(Flow(conv, again, off));
 	}
 
@@ -363,8 +329,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 			cgo.OnClicked += (_, __) =>
 			{
 				// Same off-site-browser + 3 s poll pattern as the Meta-native box below
-				var p = this.Widget.GetNative() as Gtk.Window;
-				OpenUrl(p, coexUrl);
+				Browse(coexUrl);
 				Toast(T("meta_await"));
 				_live?.Cancel(); _live = new CancellationTokenSource();
 				var ct = _live.Token;
@@ -394,8 +359,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 		go.OnClicked += (_, __) =>
 		{
 			// Off-site browser; the token returns via a 3 s connection poll
-			var p = this.Widget.GetNative() as Gtk.Window;
-			OpenUrl(p, url);
+			Browse(url);
 			Toast(T("meta_await"));
 			_live?.Cancel(); _live = new CancellationTokenSource();
 			var ct = _live.Token;
@@ -443,5 +407,67 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 		}
 		CollectLoadAsync(slug, state, sw); // hydrate
 		return PanelKit.Section("\uF2C2", T("cc_t"), content, "regular", saved);
+	}
+
+	/// <summary>A label and its value, side by side.</summary>
+	private Box Row(string label, Widget value)
+	{
+		var l = Ui.Label(label, "ory-cmb-th");
+		l.SetSizeRequest(160, -1);
+		return PanelKit.Row(12, l, value);
+	}
+
+	private static Label Cell(string? text, string css) => Ui.Label(text ?? "", css, true);
+
+	/// <summary>How long ago, from the server's ISO time.</summary>
+	private static string Rel(string iso) => ConnectorsService.N8nAgo(iso, L);
+
+	/// <summary>A Messenger option switch (<c>meta/msgr/options</c>); "saved" flashes once stored.</summary>
+	private Switch MsgrToggle(string key, bool on, string name, Label saved) => PanelKit.Switch(on, name, async v =>
+	{
+		await _svc.MsgrOptionAsync(key, v);
+		Flash(saved);
+		return true;
+	});
+
+	/// <summary>Link Messenger/Instagram through Meta in the browser, then poll until a new link shows
+	/// (joined from the os-core copy).</summary>
+	private async Task LinkMsgrAsync(Button b, MsgrStatus st, bool fb, string slug, Box body, Label saved)
+	{
+		b.SetSensitive(false);
+		try
+		{
+			string oauth = await _svc.MsgrLinkAsync(fb);
+			Browse(oauth);
+			Toast(T("mm_opened"));
+			CancellationToken ct = NewLive();
+			DateTime until = DateTime.UtcNow.AddMinutes(10);
+			string before = st.PageKey + st.ConnectedAt;
+			_ = LoopAsync(async () =>
+			{
+				if (DateTime.UtcNow > until || _slug != slug) { StopLive(); return; }
+				MsgrStatus now = await _svc.MsgrStatusAsync(ct);
+				if (now.Connected && (now.PageKey + now.ConnectedAt) != before)
+				{
+					StopLive();
+					Toast(T(fb || string.IsNullOrEmpty(now.Instagram) ? "mm_okfb" : "mm_ok"));
+					_ = MsgrAsync(slug, body, saved);
+				}
+			}, 3000, ct);
+		}
+		catch (ApiException e)
+		{
+			Console.Error.WriteLine("msgr link: " + e.Message);
+			Toast(T("mm_error"));
+		}
+		b.SetSensitive(true);
+	}
+
+	/// <summary>Unlink after asking; the section redraws.</summary>
+	private async void DisconnectMsgrAsync(string slug, Box body, Label saved)
+	{
+		if (!await AskAsync(T("mm_conf"), T("mm_off"))) return;
+		try { await _svc.MsgrDisconnectAsync(); Toast(T("mm_offtoast")); _ = MsgrAsync(slug, body, saved); }
+		catch (ApiException e) { Console.Error.WriteLine("msgr off: " + e.Message); Toast(T("mm_fail")); }
 	}
 }
