@@ -68,6 +68,9 @@ public sealed record WidgetInstallIn(
     string Path,
     string SiteUrl)
 {
+    /// <summary>Os métodos de envio.</summary>
+    public const string Ftp = "ftp", Ssh = "ssh";
+
     /// <summary>Porta padrão do método (ssh usa 22, os demais 21).</summary>
     public static string DefaultPort(string method) => method == "ssh" ? "22" : "21";
 

@@ -237,7 +237,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 			Button go = PanelKit.Primary(T(fb ? "mm_btnfb" : "mm_btn"),
 				fb ? "\uF39F" : "\uF16D", "brands");
 			go.SetHalign(Align.Start);
-			go.OnClicked += (_, __) => _ = LinkMsgrAsync(go, st, fb, slug, body, saved);
+			go.OnClicked += (b, e) => _ = LinkMsgrAsync(go, st, fb, slug, body, saved);
 			body.Append(go);
 			body.Append(poll);
 			return;
@@ -274,7 +274,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 		Button conv = PanelKit.Primary(T("mm_conv"), "\uF086", "regular");
 		conv.OnClicked += (_, __) => _openPage("activity", null);
 		var again = PanelKit.Secondary(T("mm_again"), "\uF2F1", "solid");
-		again.OnClicked += (_, __) => _ = LinkMsgrAsync(again, st, fb, slug, body, saved);
+		again.OnClicked += (b, e) => _ = LinkMsgrAsync(again, st, fb, slug, body, saved);
 		Button off = PanelKit.Danger(T("mm_off"), "\uE576", "solid");
 		off.OnClicked += (_, __) => DisconnectMsgrAsync(slug, body, saved);
 		body.Append(Flow(conv, again, off));

@@ -657,4 +657,13 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         _ = RulesAsync(box, whatsapp);
         return PanelKit.Section("\uF1DE", T("wr_title"), box);
     }
+
+    /// <summary>A form field: its label (marked when it must be filled) over the input.</summary>
+    static Box Field(string label, bool required, Widget input)
+    {
+        Box b = PanelKit.VBox(6);
+        b.Append(Ui.Label(required ? label + " *" : label, "ory-cmb-label"));
+        b.Append(input);
+        return b;
+    }
 }
