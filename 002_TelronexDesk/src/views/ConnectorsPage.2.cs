@@ -602,4 +602,190 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         return PanelKit.Section("\uF1E6", T("integ_detail_connection"),
             PanelKit.Columns((Widget)qa, help), "solid", null);
     }
+
+    /// <summary>What the WhatsApp poll last drew: the QR shown, or "open", or "pair" while the code form is up.</summary>
+    private string? _waShown;
+
+    /// <summary>One poll of the WhatsApp connection: the status line, then the QR to scan (or the pairing-code
+    /// form), or the linked number with Disconnect once open.</summary>
+    private async Task WaPollStepAsync(Box status, Box body, Box tabsBar, Box metaHost, Box help, CancellationToken ct)
+    {
+        var f = await _svc.WhatsAppAsync(ct);
+        if (ct.IsCancellationRequested) return;
+        PanelKit.Clear(status);
+        status.Append(PanelKit.Status(f.Open, f.Open
+            ? T("wa_conn") + (f.LinkedNumber is { Length: > 0 } n ? " · " + ConnectorsService.PhoneFormat("+" + n) : "")
+            : T("wa_disc")));
+        HeaderConnected(f.Open, "whatsapp");
+        help.SetVisible(!f.Open);
+        if (f.Allowed == false)
+        {
+            if (_waShown == "plan") return;
+            _waShown = "plan";
+            PanelKit.Clear(body);
+            body.Append(Upgrade(T("integ_ch_upgrade")));
+            return;
+        }
+        if (f.Open)
+        {
+            if (_waShown == "open") return;
+            _waShown = "open";
+            PanelKit.Clear(body);
+            var disc = PanelKit.Danger(T("wa_discBtn"));
+            disc.SetHalign(Align.Start);
+            disc.OnClicked += async (_, _) =>
+            {
+                if (!await AskAsync(T("wa_discConfirm"), T("wa_discBtn"))) return;
+                try { await _svc.WhatsAppDisconnectAsync(); }
+                catch (ApiException e) { Console.Error.WriteLine("wa disconnect: " + e.Message); }
+                _waShown = null;
+                _ = ShowDetailAsync("whatsapp", false);
+            };
+            body.Append(disc);
+            return;
+        }
+        if (_waShown == "pair" || (f.Base64 ?? "") == _waShown) return;
+        _waShown = f.Base64 ?? "";
+        PanelKit.Clear(body);
+        var qr = PanelKit.VBox(8);
+        DrawQr(qr, f.Base64 ?? "");
+        body.Append(qr);
+        var pair = Button.NewWithLabel(T("wa_pairBtn"));
+        pair.AddCssClass("ory-cmb-linkbtn");
+        pair.SetHalign(Align.Start);
+        pair.OnClicked += (_, _) =>
+        {
+            _waShown = "pair";
+            PairForm(body, () => { _waShown = null; PanelKit.Clear(body); });
+        };
+        body.Append(pair);
+    }
+
+    /// <summary>The WhatsApp AI on/off switch in the detail header (the profile's <c>ia_ativa_wa</c>).</summary>
+    private async Task WaAiSwitchAsync(Box host)
+    {
+        try { _waAi = (await _panel.ProfileAsync()).Profile?.IaWa ?? false; }
+        catch (ApiException e) { Console.Error.WriteLine("wa ai: " + e.Message); return; }
+        var state = Ui.Label("", "ory-cmb-wa-ai", false);
+        Switch? sw = null;
+        void Refresh()
+        {
+            var on = _waAi.GetValueOrDefault();
+            state.SetText(T(on ? "wa_ui_on" : "wa_ui_off"));
+            if (on) state.AddCssClass("on"); else state.RemoveCssClass("on");
+            sw?.SetTooltipText(state.GetText());
+        }
+        sw = PanelKit.Switch(_waAi.GetValueOrDefault(), T("wa_ui_on"), async want =>
+        {
+            if (_waAiBusy) return false;
+            _waAiBusy = true;
+            try
+            {
+                await _panel.SetAsync("ia_ativa_wa", System.Text.Json.Nodes.JsonValue.Create(want));
+                _waAi = want;
+                Toast(T("wa_ui_saved") + " ✓");
+                return true;
+            }
+            catch (ApiException ex)
+            {
+                Console.Error.WriteLine("wa ai save: " + ex.Message);
+                Toast(T("wa_ui_err"));
+                return false;
+            }
+            finally { _waAiBusy = false; Refresh(); }
+        });
+        PanelKit.Clear(host);
+        host.Append(PanelKit.Row(8, state, sw));
+        Refresh();
+    }
+
+    /// <summary>OpenClaw / OpenTelronex: connected, what was declared and Disconnect (joined from the left-out
+    /// app-gtk <c>amt</c> and ConnectorsPage.3 <c>WireOpenTelronexConnect</c>); not connected, the OpenClaw form
+    /// or the OpenTelronex sign-in.</summary>
+    private IEnumerable<Widget> OpenAgent(ConnectorDetail d)
+    {
+        var oa = new OpenAgentsService(Services.Api);
+        var col = PanelKit.VBox(12);
+        if (d.Connected)
+        {
+            var (manager, instance, owner, email) = OpenAgentsService.Info(d.Credentials, d.Slug);
+            foreach (var v in new[] { manager, instance, owner, email }.Where(v => v.Length > 0))
+                col.Append(PanelKit.Muted(v, "ory-cmb-muted"));
+            var contacts = PanelKit.Secondary(T("oa_contacts"), "\uF0C0", "solid");
+            contacts.OnClicked += (_, _) => _openPage("brain", "/brain#contacts");
+            var disc = PanelKit.Danger(T("oa_disconnect"));
+            disc.OnClicked += async (_, _) =>
+            {
+                if (!await AskAsync(T("oa_disc_q"), T("oa_disconnect"))) return;
+                try
+                {
+                    await oa.DisconnectAsync(d.Slug);
+                    Toast(T("oa_disc_ok"));
+                    _ = ShowDetailAsync(d.Slug, false);
+                }
+                catch (ApiException ex) { Toast(ex.Detail ?? T("oa_failed")); }
+            };
+            col.Append(PanelKit.Row(10, contacts, disc));
+        }
+        else if (d.Slug == "openclaw")
+        {
+            var (urlRow, url, _) = PanelKit.Field(T("oc_url"), "https://");
+            var (secretRow, secret, _) = PanelKit.Field(T("oc_secret"), "", true);
+            var (agentRow, agent, _) = PanelKit.Field(T("oc_agent"), "");
+            var (ownRow, own, _) = PanelKit.Field(T("oc_owner"), "+351 912 345 678");
+            foreach (var r in new[] { urlRow, secretRow, agentRow, ownRow }) col.Append(r);
+            var connect = PanelKit.Primary(T("oa_connect"), "\uF0C1", "solid");
+            connect.SetHalign(Align.Start);
+            connect.OnClicked += async (_, _) =>
+            {
+                if (OpenAgentsService.Missing(url(), secret(), agent()) is { } missing) { Toast(T(missing)); return; }
+                connect.SetSensitive(false);
+                try
+                {
+                    await oa.OpenClawConnectAsync(url(), secret(), agent(), own());
+                    Toast(T("oc_ok"));
+                    _ = ShowDetailAsync("openclaw", false);
+                }
+                catch (ApiException ex)
+                {
+                    Toast(ex.Detail ?? T("oa_failed"));
+                    connect.SetSensitive(true);
+                }
+            };
+            col.Append(connect);
+        }
+        else
+        {
+            var go = PanelKit.Primary(T("oo_connect"), "\uF1A0", "brands");
+            go.SetHalign(Align.Start);
+            var wait = PanelKit.Muted("", "ory-cmb-muted");
+            go.OnClicked += async (_, _) =>
+            {
+                go.SetSensitive(false);
+                try
+                {
+                    var popup = await oa.OAuthStartAsync() ?? throw new ApiException(null, "no url", null, null);
+                    Browse(popup);
+                    wait.SetText(T("oo_wait"));
+                    for (int i = 0; i < 200; i++)
+                    {
+                        await Task.Delay(1500);
+                        if (_slug != d.Slug) return;
+                        if (await oa.ConnectedAsync("openoryksa"))
+                        {
+                            Toast(T("oo_ok"));
+                            _ = ShowDetailAsync("openoryksa", false);
+                            return;
+                        }
+                    }
+                    wait.SetText("");
+                }
+                catch (ApiException ex) { Toast(ex.Detail ?? T("oa_failed")); }
+                go.SetSensitive(true);
+            };
+            col.Append(go);
+            col.Append(wait);
+        }
+        yield return PanelKit.Section("\uF544", T("integ_detail_connection"), PanelKit.Columns(col, Help(d.Slug)));
+    }
 }
