@@ -305,7 +305,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             if (string.IsNullOrEmpty(link)) return;
             code.Append(PanelKit.Rich(T("x_wg_refresh_page")));
             Button open = PanelKit.Secondary("", "", "solid");
-            open.OnClicked += (_, _) => SystemProvider.Open(link);
+            open.OnClicked += (_, _) => Browse(link);
             Label refreshLink = Ui.Label(link, "ory-cmb-code", true);
             refreshLink.SetWrapMode(Pango.WrapMode.WordChar);
             refreshLink.SetSelectable(true);
@@ -330,25 +330,35 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             string? site = ConnectorsService.NormaliseSite(raw);
             // An address that cannot be read says so.
             if (site is null) { Message(outBox, T("integ_ch_web_site_invalid")); return; }
-            // The site answers with our token, a recorded line, someone
-            // else's token, or nothing at all.
-            SiteLookup found = await _svc.LocateForConnectAsync(site, token);
+            // The site is read for its platform: one with its own
+            // integration is offered that, any other gets the line to paste.
+            WidgetDetect? found = null;
+            findGo.SetSensitive(false);
+            try { found = await _svc.WidgetDetectAsync(site); }
+            catch (ApiException e) { Console.Error.WriteLine("widget detect: " + e.Message); }
+            findGo.SetSensitive(true);
             // Every outcome says something.
-            switch (found.Switch)
+            if (found is null || !found.Found)
             {
-                case "ok":
-                    Guide(found.Snippet!, found.RefreshLink ?? _svc.RefreshLink(site));
-                    break;
-                case "recorded":
-                    HasRecorded(found.Snippet!);
-                    break;
-                case "taken":
-                    Message(outBox, T("x_wgd_warning"));
-                    break;
-                default:
-                    Message(outBox, T("integ_ch_web_site_none"));
-                    break;
+                Message(outBox, T("integ_ch_web_site_none"));
+                return;
             }
+            if (found.Auto is string slug)
+            {
+                Box row = PanelKit.VBox(8);
+                row.AddCssClass("ory-cmb-okcard");
+                row.Append(Ui.Label(T("x_wgd_found").Replace("{p}", found.Platform), "ory-cmb-row-title", true));
+                Button turnOn = PanelKit.Primary(T("x_wgd_turn_on"), null, "solid");
+                turnOn.SetHalign(Align.Start);
+                turnOn.OnClicked += (_, _) => _ = ShowDetailAsync(slug, false);
+                row.Append(turnOn);
+                outBox.Append(row);
+                return;
+            }
+            Guide(ConnectorsService.Snippet(token), null);
+            Label other = Ui.Label(T("x_wgd_other").Replace("{p}", found.Platform), "ory-cmb-text", true);
+            other.AddCssClass("ory-cmb-plaincard");
+            code.Append(other);
         }
 
         left.Append(show);
@@ -480,12 +490,9 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             Label second = PanelKit.Muted(T("x_wgi_phase_write"), "ory-cmb-muted");
             phases.Append(second);
             string? siteUrl = ConnectorsService.NormaliseSite(site.GetText());
-            _ = InstallInAsync(new WidgetInstallIn
-            {
-                Method = method, Host = host.GetText(), Port = port.GetText(),
-                Username = user.GetText(), Password = pw.GetText(),
-                Path = path.GetText(), SiteUrl = siteUrl ?? site.GetText(),
-            }, first, second, outText, Go_Click);
+            _ = InstallInAsync(new WidgetInstallIn(
+                method, host.GetText(), int.TryParse(port.GetText().Trim(), out int n) ? n : null,
+                user.GetText(), pw.GetText(), path.GetText(), siteUrl ?? site.GetText()), first, second, outText);
         }
         Label done = Ui.Label("✓ " + T("x_wgi_done"), "ory-cmb-done", true);
         done.SetHexpand(true);
@@ -508,6 +515,98 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             {
                 if (choice) dialog.Close();
             });
+        }
+        // Send the access, then follow the server's phases: the first step
+        // is done once it is past the connection, the second when the
+        // widget is in; a failure marks the step it stopped at.
+        async Task InstallInAsync(WidgetInstallIn input, Label connect, Label write, Label result)
+        {
+            void Mark(Label step, string css)
+            {
+                foreach (string c in new[] { "ory-cmb-muted", "ory-cmb-danger", "ory-cmb-ok" }) step.RemoveCssClass(c);
+                step.AddCssClass(css);
+            }
+            void Finish(bool installed, string? error, string css = "ory-cmb-danger")
+            {
+                dialog.SetCanClose(true);
+                header.SetShowEndTitleButtons(true);
+                if (installed)
+                {
+                    installedLive = true;
+                    go.SetVisible(false);
+                    done.SetVisible(true);
+                    PanelKit.SetText(cancel, T("x_wgi_close"));
+                    return;
+                }
+                go.SetSensitive(true);
+                ftp.SetSensitive(true);
+                ssh.SetSensitive(true);
+                if (error is null) return;
+                result.SetText(error);
+                Mark(result, css);
+                result.SetVisible(true);
+            }
+            if (!input.Complete)
+            {
+                phases.SetVisible(false);
+                Finish(false, T("x_wgi_err"));
+                return;
+            }
+            WidgetInstallOut? got = null;
+            try { got = await _svc.WidgetInstallAsync(input); }
+            catch (ApiException e) { Console.Error.WriteLine("widget install: " + e.Message); }
+            if (got is not { Started: true })
+            {
+                if (got is { Ok: true, Installed: true })
+                {
+                    Mark(connect, "ory-cmb-ok");
+                    Mark(write, "ory-cmb-ok");
+                    Finish(true, null);
+                    return;
+                }
+                // Not installed from here: the server took it as a request.
+                if (got is { Ok: true, NoCredits: false })
+                {
+                    phases.SetVisible(false);
+                    Finish(false, "✓ " + T("x_wgi_ticket"), "ory-cmb-ok");
+                    return;
+                }
+                Mark(connect, "ory-cmb-danger");
+                Finish(false, got is { NoCredits: true }
+                    ? T("x_wgi_nocred").Replace("{n}", 10.ToString(CultureInfo.InvariantCulture)) : T("x_wgi_err"));
+                return;
+            }
+            // While it runs the dialog stays open.
+            dialog.SetCanClose(false);
+            header.SetShowEndTitleButtons(false);
+            polling = true;
+            while (polling)
+            {
+                WidgetInstallProgress? p = null;
+                TimeSpan wait = WidgetInstallProgress.AfterEmpty;
+                try { p = await _svc.WidgetInstallProgressAsync(); }
+                catch (ApiException e)
+                {
+                    Console.Error.WriteLine("widget install progress: " + e.Message);
+                    wait = WidgetInstallProgress.AfterError;
+                }
+                if (p is not null)
+                {
+                    var passed = p.Phases ?? Array.Empty<string>();
+                    bool writing = passed.Any(k => k is not ("connecting" or "access" or "fail"));
+                    if (writing) Mark(connect, "ory-cmb-ok");
+                    if (p.Done)
+                    {
+                        polling = false;
+                        if (p.Installed) Mark(write, "ory-cmb-ok");
+                        else Mark(writing ? write : connect, "ory-cmb-danger");
+                        Finish(p.Installed, p.Installed ? null : T("x_wgi_err"));
+                        return;
+                    }
+                    wait = WidgetInstallProgress.Every;
+                }
+                await Task.Delay(wait);
+            }
         }
         cancel.OnClicked += Cancel_Click;
         go.OnClicked += Go_Click;
@@ -649,6 +748,29 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         // The identity box goes in just before the preview.
         island.InsertChildAfter(identity, preview.GetPrevSibling());
         left.Append(PanelKit.Rich($"{T("integ_ch_web_dev")} <a href=\"https://developer.vendor.example\">developer.vendor.example</a>", "ory-cmb-muted"));
+    }
+
+    /// <summary>A message in place of what a lookup found.</summary>
+    static void Message(Box box, string text) => box.Append(Ui.Label(text, "ory-cmb-danger", true));
+
+    /// <summary>Asks before something is lost: <paramref name="keep"/> answers no, <paramref name="go"/> yes.</summary>
+    void Ask(string title, string text, string keep, string go, Action<bool> answer)
+    {
+        var d = Adw.AlertDialog.New(title, text);
+        d.AddResponse("keep", keep);
+        d.AddResponse("go", go);
+        d.SetResponseAppearance("go", Adw.ResponseAppearance.Destructive);
+        d.SetCloseResponse("keep");
+        d.SetDefaultResponse("keep");
+        d.OnResponse += (_, e) => answer(e.Response == "go");
+        d.Present(_page);
+    }
+
+    /// <summary>Shows a "saved" mark for a moment.</summary>
+    static void ShowSaved(Label saved)
+    {
+        saved.SetVisible(true);
+        GLib.Functions.TimeoutAdd(0, 2400, () => { saved.SetVisible(false); return false; });
     }
 
     Box RulesSection(bool whatsapp)
