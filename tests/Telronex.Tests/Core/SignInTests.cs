@@ -26,6 +26,7 @@ public class SignInTests
     [Fact]
     public async Task WrongCodeAndWrongPasswordAreRefused()
     {
+        TestServer.EnsureStarted();
         var email = $"u{Guid.NewGuid():N}@example.com";
         var api = new TelronexApi(() => null, "linux", "1.2.99");
         var signUp = new SignUpService(api);

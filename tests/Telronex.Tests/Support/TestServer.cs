@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -14,13 +13,12 @@ namespace Telronex.Tests.Support;
 // TelronexApi is first touched: the client reads TELRONEX_API_LOCAL once.
 public static partial class TestServer
 {
-    private static Process? _process;
     private static readonly ConcurrentQueue<string> Output = new();
 
     public static Uri Url { get; private set; } = null!;
 
     [ModuleInitializer]
-    internal static void Start()
+    internal static void Configure()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -31,24 +29,23 @@ public static partial class TestServer
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("telronex-data").FullName);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("telronex-config").FullName);
 
-        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Server/bin",
-            Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!), "net10.0", "Telronex.Server.dll"));
-        var start = new ProcessStartInfo("dotnet", [dll, "--urls", Url.ToString().TrimEnd('/')])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) Output.Enqueue(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Output.Enqueue(e.Data); };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { _process.Kill(true); } catch (InvalidOperationException) { } };
+    }
+
+    private static readonly Lazy<bool> Started = new(Start);
+
+    public static void EnsureStarted() => _ = Started.Value;
+
+    private static bool Start()
+    {
+        // In this process, so that it ends with the run; what it prints (the sign-up codes) is kept.
+        Console.SetOut(new Lines(Console.Out));
+        var entry = typeof(Telronex.Server.Store).Assembly.EntryPoint!;
+        new Thread(() => entry.Invoke(null, [new[] { "--urls", Url.ToString().TrimEnd('/') }])) { IsBackground = true }.Start();
 
         using var http = new HttpClient();
         for (var i = 0; i < 200; i++)
         {
-            try { http.GetAsync(Url).Wait(); return; }
+            try { http.GetAsync(Url).Wait(); return true; }
             catch (AggregateException) { Thread.Sleep(100); }
         }
         throw new InvalidOperationException("the stand-in server did not start: " + string.Join('\n', Output));
@@ -57,6 +54,7 @@ public static partial class TestServer
     /// <summary>The newest 6-digit code the server printed for <paramref name="email"/>.</summary>
     public static string CodeFor(string email)
     {
+        EnsureStarted();
         for (var i = 0; i < 50; i++)
         {
             var code = Output.Reverse().Select(l => CodeRx().Match(l)).FirstOrDefault(m => m.Success && m.Groups[1].Value == email);
@@ -66,12 +64,28 @@ public static partial class TestServer
         throw new InvalidOperationException("no code printed for " + email);
     }
 
+    private sealed class Lines(TextWriter inner) : TextWriter
+    {
+        private readonly System.Text.StringBuilder _line = new();
+        public override System.Text.Encoding Encoding => inner.Encoding;
+        public override void Write(char c)
+        {
+            lock (_line)
+            {
+                if (c == '\n') { Output.Enqueue(_line.ToString()); _line.Clear(); }
+                else _line.Append(c);
+            }
+            inner.Write(c);
+        }
+    }
+
     [GeneratedRegex(@"code for (\S+) \([^)]*\): (\d{6})")]
     private static partial Regex CodeRx();
 
     /// <summary>A new account, registered and verified through the core's own sign-up, signed in.</summary>
     public static async Task<(TelronexApi Api, string Email, string Token)> SignedInAsync(string password = "secret-pass-1")
     {
+        EnsureStarted();
         var email = $"u{Guid.NewGuid():N}@example.com";
         string? token = null;
         var api = new TelronexApi(() => token, "linux", "1.2.99");
