@@ -162,8 +162,8 @@ public static class Auth
 
     static Raw Html(string body) => new(System.Text.Encoding.UTF8.GetBytes("<!doctype html><meta charset=utf-8><body style=\"font-family:sans-serif\">" + body), "text/html; charset=utf-8");
 
-    record Seg(string id, string icon, string label, string hint, Seg[] subtypes);
-    static readonly Seg[] Segments =
+    internal record Seg(string id, string icon, string label, string hint, Seg[] subtypes);
+    internal static readonly Seg[] Segments =
     [
         new("services", "briefcase", "Services", "Appointments and clients", [new("beauty", "scissors", "Beauty", "Salon, barber, spa", []), new("health", "heart", "Health", "Clinic, therapy", [])]),
         new("shop", "bag", "Shop", "Products and orders", [new("online", "globe", "Online", "Web store", []), new("local", "store", "Local", "Street shop", [])]),

@@ -120,7 +120,7 @@ public static class Misc
         // brain: knowledge documents, products and their images
         Get("brain/knowledge", r => new JsonObject
         {
-            ["documents"] = new JsonArray(r.Col("knowledge").Select(d => (JsonNode?)new JsonObject { ["filename"] = d["filename"]?.DeepClone(), ["name"] = d["name"]?.DeepClone(), ["original_name"] = d["name"]?.DeepClone(), ["id"] = d["id"]!.DeepClone() }).ToArray()),
+            ["documents"] = new JsonArray(r.Col("knowledge").Select(d => (JsonNode?)new JsonObject { ["filename"] = d["filename"]?.DeepClone(), ["name"] = d["name"]?.DeepClone(), ["original_name"] = d["name"]?.DeepClone(), ["size"] = d["size"]?.DeepClone(), ["id"] = d["id"]!.DeepClone() }).ToArray()),
             ["links"] = r.List("brain_links"), ["text"] = r.Doc("brain")["text"]?.DeepClone() ?? "",
         });
         Post("brain/knowledge/document", r =>

@@ -21,6 +21,7 @@ Connectors.Map();
 Billing.Map();
 Meetings.Map();
 Misc.Map();
+Brain.Map();
 
 app.MapPost("/assistant/chat/stream", Chat.StreamAsync);
 app.Map("/ws/voice/{token}", Live.VoiceAsync);
