@@ -82,3 +82,30 @@ public class ServerRoundTrip2Tests
         Assert.False((await new DmService(ana).StartAsync("@nobody-here-" + Guid.NewGuid().ToString("N")[..6], "hi")).Ok);
     }
 }
+
+// The Brain (knowledge text, links, products) through the core's BrainService as the program builds it.
+public class BrainRoundTripTests
+{
+    [Fact]
+    public async Task KnowledgeLinksAndProductsAreKept()
+    {
+        var (api, _, token) = await TestServer.SignedInAsync();
+        var brain = new Telronex.Core.Brain.BrainService(api, new Telronex.Core.Brain.BrainHttp(() => token, "linux", "1.2.99"));
+        await brain.SaveTextAsync("We open at nine.");
+        Assert.Equal("We open at nine.", (await brain.KnowledgeAsync()).Text);
+
+        await brain.AddLinkAsync("https://shop.example/prices");
+        var links = await brain.AddLinkAsync("https://shop.example/about");
+        Assert.Equal(2, links.Count);
+        Assert.Equal(["https://shop.example/about"], (await brain.RemoveLinkAsync("https://shop.example/prices")).Select(l => l.Url));
+
+        var shoes = await brain.SaveProductAsync(null, new Telronex.Core.Brain.ProductIn("Shoes", "Red", 40, "EUR", null, null, true));
+        await brain.SaveProductAsync(null, new Telronex.Core.Brain.ProductIn("Hat", null, 10, "EUR", null, null, false));
+        await brain.SaveProductAsync(shoes.Id, new Telronex.Core.Brain.ProductIn("Shoes", "Blue", 45, "EUR", null, null, true));
+        var all = await brain.ProductsAsync();
+        Assert.Equal(2, all.Count);
+        Assert.Equal(45, all.Single(p => p.Id == shoes.Id).Price);
+        await brain.DeleteProductAsync(shoes.Id);
+        Assert.Equal(["Hat"], (await brain.ProductsAsync()).Select(p => p.Name));
+    }
+}
