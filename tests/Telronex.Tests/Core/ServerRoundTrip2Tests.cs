@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Telronex.Core.Account;
 using Telronex.Core.Connectors;
 using Telronex.Core.Dm;
@@ -107,5 +108,28 @@ public class BrainRoundTripTests
         Assert.Equal(45, all.Single(p => p.Id == shoes.Id).Price);
         await brain.DeleteProductAsync(shoes.Id);
         Assert.Equal(["Hat"], (await brain.ProductsAsync()).Select(p => p.Name));
+    }
+}
+
+// Kits: listed from the server; applying one stays refused on the free plan until the plan is paid.
+public class KitsRoundTripTests
+{
+    [Fact]
+    public async Task KitApplyIsRefusedOnTheFreePlan()
+    {
+        var (_, email, token) = await TestServer.SignedInAsync();
+        var kits = new Telronex.Core.Kits.KitsService(new Telronex.Core.Brain.BrainHttp(() => token, "linux", "1.2.99"), Lang.En);
+        var list = await kits.ListAsync();
+        Assert.True(list.Count > 1);
+        var kit = list[0];
+        var answers = (kit.Questions ?? []).ToDictionary(q => q.Key, _ => "Ana Lda");
+        Assert.Null(Telronex.Core.Kits.KitsService.FirstMissing(kit, answers));
+        Assert.False(Telronex.Core.Kits.KitsService.PlanAllows("free"));
+        var refused = await Assert.ThrowsAsync<Telronex.Core.Api.ApiException>(() => kits.ApplyAsync(kit, answers));
+        Assert.Equal(System.Net.HttpStatusCode.PaymentRequired, refused.Status);
+
+        using var http = new HttpClient { BaseAddress = TestServer.Url };      // the test's own call: the plan is paid
+        (await http.PostAsJsonAsync("__test/plan", new { email, plan = "pro" })).EnsureSuccessStatusCode();
+        await kits.ApplyAsync(kit, answers);
     }
 }
