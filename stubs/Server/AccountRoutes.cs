@@ -248,7 +248,7 @@ public static class AccountRoutes
         Get("api/team/members/{id}/overview", r => new
         {
             name = Req.Str(r.Acc.Profile["real_name"]) ?? "", ai_name = Req.Str(r.Acc.Profile["nome_job"]) ?? "",
-            channels = r.Col("integrations").Count, conversations_30d = r.Col("conversations").Count,
+            channels = r.Col("integrations").Where(i => Req.True(i["connected"])).Select(i => Req.Str(i["slug"]) ?? Req.Str(i["id"]) ?? "").ToList(), conversations_30d = r.Col("conversations").Count,
             leads = r.Col("leads").Count, bookings_upcoming = r.Col("bookings").Count(b => Req.When(b["date"]) >= DateTime.UtcNow.Date),
             tasks_open = r.Col("tasks").Count(t => Req.Str(t["status"]) != "done"), interactions_period = (int)r.Col("usage").Sum(u => Req.Num(u["n"])),
             last_login_at = Store.Now(),

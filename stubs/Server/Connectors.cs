@@ -102,6 +102,10 @@ public static class Connectors
         return a;
     }
 
+    // The own phones as the client reads them (a list), from the text it sends ("+351..., +351...") or a list.
+    static JsonArray Phones(JsonNode? sent) => sent is JsonArray a ? (JsonArray)a.DeepClone()
+        : new JsonArray((Req.Str(sent) ?? "").Split(new[] { ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(p => (JsonNode?)p).ToArray());
+
     static JsonObject Phone(Req r)
     {
         var d = r.Doc("phone", new JsonObject { ["enabled"] = false, ["number"] = "", ["country"] = "", ["greeting"] = "", ["ring_secs"] = 20, ["own_phones"] = new JsonArray() });
@@ -379,7 +383,7 @@ public static class Connectors
             };
         });
         Post("api/phone/ring", r => { r.SetDoc("phone", new JsonObject { ["ring_secs"] = Math.Clamp(r.B["secs"] is null ? 20 : (int)Req.Num(r.B["secs"]), 5, 60) }); return new { ok = true, ring_secs = (int)Req.Num(Phone(r)["ring_secs"]) }; });
-        Post("api/phone/own-phones", r => new { ok = true, own_phones = r.SetDoc("phone", new JsonObject { ["own_phones"] = r.B["phones"]?.DeepClone() ?? new JsonArray() })["own_phones"] });
+        Post("api/phone/own-phones", r => new { ok = true, own_phones = r.SetDoc("phone", new JsonObject { ["own_phones"] = Phones(r.B["phones"]) })["own_phones"] });
         Post("api/phone/greeting", r => { r.SetDoc("phone", new JsonObject { ["greeting"] = r.S("text") }); return new { ok = true }; });
         Get("api/phone/calls", r =>
         {

@@ -115,14 +115,53 @@ public static class Misc
         return new JsonObject { ["task_id"] = (int)Req.Num(t["id"]), ["online"] = true, ["device"] = S(dev, "name") };
     }
 
+    // Adds the links not there yet; the links after it and how many were new.
+    static JsonObject AddLinks(Req r, IEnumerable<(string Url, string Label)> links)
+    {
+        var added = 0;
+        foreach (var (url, label) in links.Where(l => l.Url.Trim().Length > 0))
+        {
+            if (r.Col("brain_links").Any(l => S(l, "url") == url.Trim())) continue;
+            r.Col("brain_links").Add(Store.NewId(r.Acc, "brain_links", new JsonObject { ["url"] = url.Trim(), ["label"] = label }));
+            added++;
+        }
+        if (added > 0) Billing.Use(r.Acc, "app", "panel_link", "brain", Billing.Costs["brain_link"] * added);
+        return new JsonObject { ["links"] = r.List("brain_links"), ["added"] = added };
+    }
+
     public static void Map()
     {
         // brain: knowledge documents, products and their images
         Get("brain/knowledge", r => new JsonObject
         {
-            ["documents"] = new JsonArray(r.Col("knowledge").Select(d => (JsonNode?)new JsonObject { ["filename"] = d["filename"]?.DeepClone(), ["name"] = d["name"]?.DeepClone(), ["original_name"] = d["name"]?.DeepClone(), ["id"] = d["id"]!.DeepClone() }).ToArray()),
+            ["documents"] = new JsonArray(r.Col("knowledge").Select(d => (JsonNode?)new JsonObject { ["filename"] = d["filename"]?.DeepClone(), ["name"] = d["name"]?.DeepClone(), ["original_name"] = d["name"]?.DeepClone(), ["size"] = d["size"]?.DeepClone(), ["id"] = d["id"]!.DeepClone() }).ToArray()),
             ["links"] = r.List("brain_links"), ["text"] = r.Doc("brain")["text"]?.DeepClone() ?? "",
         });
+        Put("brain/knowledge", r => r.SetDoc("brain", new JsonObject { ["text"] = r.S("text") }));
+        Post("brain/knowledge/link", r => AddLinks(r, new[] { (r.S("url"), "") }));
+        Post("brain/knowledge/links", r => AddLinks(r, (r.B["links"] as JsonArray ?? new JsonArray()).Select(l => (S(l as JsonObject ?? new JsonObject(), "url"), S(l as JsonObject ?? new JsonObject(), "label")))));
+        Post("brain/knowledge/links/remove", r =>
+        {
+            var urls = (r.B["urls"] as JsonArray ?? new JsonArray()).Select(u => Req.Str(u)).ToHashSet();
+            r.Col("brain_links").RemoveAll(l => urls.Contains(S(l, "url")));
+            return new JsonObject { ["links"] = r.List("brain_links") };
+        });
+        // No site is fetched from here: the pages found are the site's own address and the path given, if any.
+        Post("brain/knowledge/discover", r =>
+        {
+            var url = r.S("url").Trim();
+            if (!Uri.TryCreate(url.Contains("://") ? url : "https://" + url, UriKind.Absolute, out var u)) throw new ApiError(400, "invalid_url");
+            var root = $"{u.Scheme}://{u.Host}/";
+            var urls = new[] { root, u.ToString() }.Distinct().Select(x => (JsonNode?)new JsonObject { ["url"] = x, ["label"] = x == root ? u.Host : u.AbsolutePath });
+            return new JsonObject { ["urls"] = new JsonArray(urls.ToArray()), ["source"] = "scrape", ["sitemap_url"] = null };
+        });
+        // the "try it" preview: a stand-in reply naming what was asked and what the AI knows
+        Post("brain/try", r => new JsonObject
+        {
+            ["reply"] = $"{AiName(r.Acc)} (stand-in) on “{r.S("message")}”: I know {r.Col("products").Count} product(s), {r.Col("knowledge").Count} document(s) and {r.Col("brain_links").Count} link(s).",
+        });
+        Crud("brain/slots", "brain_slots", null);
+        Crud("brain/forms", "brain_forms", null);
         Post("brain/knowledge/document", r =>
         {
             var f = r.Files.FirstOrDefault() ?? throw new ApiError(400, "file_required");
@@ -145,6 +184,14 @@ public static class Misc
             p["image_url"] ??= img["url"]!.DeepClone();
             return img.DeepClone();
         });
+        Post("brain/products/{pid}/video", r =>
+        {
+            var p = r.Item("products", r["pid"]);
+            var f = r.Files.FirstOrDefault() ?? throw new ApiError(400, "file_required");
+            p["video_url"] = r.Keep(f, "products");
+            return p.DeepClone();
+        });
+        Del("brain/products/{pid}/video", r => { r.Item("products", r["pid"]).Remove("video_url"); return null; });
         Del("brain/products/{pid}/images/{id}", r =>
         {
             var imgs = r.Item("products", r["pid"])["images"] as JsonArray ?? new JsonArray();
@@ -351,6 +398,63 @@ public static class Misc
             return new { agent = new { name = AiName(a), lang = a.Lang }, markdown = md, generated_at = Store.Now() };
         });
 
+        // the account's computer: none runs behind the stand-in; tasks it ran arrive from outside (--seed "computer_tasks")
+        Get("api/computer/status", r =>
+        {
+            var tasks = r.Col("computer_tasks");
+            var cur = tasks.FirstOrDefault(t => S(t, "status") == "running");
+            return new JsonObject
+            {
+                ["available"] = false, ["running"] = cur is not null, ["current_task"] = cur?.DeepClone(),
+                ["tasks"] = new JsonArray(tasks.Select(t => (JsonNode?)new JsonObject
+                {
+                    ["id"] = t["id"]!.DeepClone(), ["goal"] = S(t, "goal"), ["status"] = S(t, "status"),
+                    ["updated_at"] = t["updated_at"]?.DeepClone() ?? t["created_at"]!.DeepClone(),
+                    ["steps"] = (int)Req.Num(t["steps"]), ["video"] = Req.True(t["video"]),
+                }).ToArray()),
+            };
+        });
+        Post("api/computer/live", r => new JsonObject { ["ok"] = false, ["url"] = null });
+        Post("api/computer/stop", r => { foreach (var t in r.Col("computer_tasks").Where(t => S(t, "status") == "running")) t["status"] = "stopped"; return new { ok = true }; });
+        Get("api/computer/tasks/{id}/video", r => Req.True(r.Item("computer_tasks", r["id"])["video"]) ? (object)new Raw(Array.Empty<byte>(), "video/webm") : throw new ApiError(404, "no_video"));
+        // MCP servers: what is added is listed; no server is reached from here, so the tools stay as given
+        Get("api/mcp/servers", r => new JsonObject { ["servers"] = r.List("mcp_servers") });
+        Post("api/mcp/servers", r =>
+        {
+            var url = r.S("url").Trim();
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || (u.Scheme != "https" && u.Scheme != "http")) throw new ApiError(400, "invalid_url");
+            if (r.S("name").Trim() == "") throw new ApiError(400, "name_required");
+            return r.Add("mcp_servers", new JsonObject { ["name"] = r.S("name").Trim(), ["url"] = url, ["header"] = r.S("header"), ["last_error"] = null, ["tools"] = new JsonArray() });
+        });
+        Post("api/mcp/servers/{id}/refresh", r => { var m = r.Item("mcp_servers", r["id"]); m["refreshed_at"] = Store.Now(); return m.DeepClone(); });
+        Del("api/mcp/servers/{id}", r => { r.Remove("mcp_servers", r["id"]); return null; });
+
+        // code on this device: the server decides each step; the stand-in answers in words naming what was asked and runs no tool
+        Post("api/code/local/step", r =>
+        {
+            var id = r.S("conversation_id");
+            var c = id == "" ? null : r.Find("code_local", id);
+            c ??= r.Add("code_local", new JsonObject { ["title"] = r.S("message"), ["turns"] = new JsonArray(),
+                ["target"] = new JsonObject { ["kind"] = "local", ["device_id"] = r.S("device_id"), ["folder"] = r.S("folder"), ["label"] = Path.GetFileName(r.S("folder").TrimEnd('/')) } });
+            var results = r.B["results"] as JsonArray ?? new JsonArray();
+            var text = r.S("message") != ""
+                ? $"Stand-in coder: you asked “{r.S("message")}” in {r.S("folder")} ({r.S("os")}). No tool is run by the stand-in."
+                : $"Stand-in coder: {results.Count} tool result(s) received.";
+            var turns = c["turns"] as JsonArray ?? (JsonArray)(c["turns"] = new JsonArray());
+            if (r.S("message") != "") turns.Add(new JsonObject { ["role"] = "user", ["text"] = r.S("message") });
+            turns.Add(new JsonObject { ["role"] = "assistant", ["text"] = text });
+            c["updated_at"] = Store.Now();
+            return new JsonObject { ["conversation_id"] = Req.Str(c["id"]), ["text"] = text, ["calls"] = new JsonArray(), ["done"] = true, ["step_budget"] = 0, ["end"] = "done" };
+        });
+        Get("api/code/local/conversations", r => new JsonObject
+        {
+            ["conversations"] = new JsonArray(r.Col("code_local").Select(c => (JsonNode?)new JsonObject
+            {
+                ["id"] = Req.Str(c["id"]), ["title"] = S(c, "title"), ["updated_at"] = c["updated_at"]?.DeepClone() ?? c["created_at"]!.DeepClone(), ["target"] = c["target"]?.DeepClone(),
+            }).ToArray()),
+        });
+        Post("api/code/local/conversations/{id}/target", r => { var c = r.Item("code_local", r["id"]); c["target"] = r.B.DeepClone(); return new { ok = true }; });
+
         // code
         Get("api/code/status", CodeStatus);
         Post("api/code/activate", r =>
@@ -361,23 +465,28 @@ public static class Misc
             return CodeStatus(r);
         });
         Post("api/code/disconnect", r => { r.SetDoc("code", new JsonObject { ["connected"] = false }); return CodeStatus(r); });
-        Get("api/code/chat", r => { var c = CurrentCodeChat(r); return new JsonObject { ["turns"] = c["turns"]!.DeepClone(), ["pending"] = null, ["cwd"] = "/", ["id"] = c["id"]!.DeepClone() }; });
-        Get("api/code/local/conversations/{id}", r => { var c = r.Item("code_chats", r["id"]); return new JsonObject { ["turns"] = c["turns"]!.DeepClone(), ["pending"] = null, ["cwd"] = "/", ["id"] = c["id"]!.DeepClone() }; });
+        Get("api/code/chat", r => { var c = CurrentCodeChat(r); return new JsonObject { ["display"] = c["turns"]!.DeepClone(), ["pending"] = null, ["cwd"] = "/", ["id"] = c["id"]!.DeepClone() }; });
+        Get("api/code/local/conversations/{id}", r =>
+        {
+            var c = r.Item("code_local", r["id"]);
+            var display = new JsonArray((c["turns"] as JsonArray ?? new JsonArray()).Select(t => (JsonNode?)new JsonObject { ["role"] = t?["role"]?.DeepClone(), ["text"] = t?["text"]?.DeepClone(), ["actions"] = new JsonArray(), ["cost"] = 0, ["stopped"] = null }).ToArray());
+            return new JsonObject { ["display"] = display, ["pending"] = null, ["cwd"] = c["target"]?["folder"]?.DeepClone() ?? "/", ["target"] = c["target"]?.DeepClone() };
+        });
         Post("api/code/chat", r => CodeTurn(r, r.S("message")));
         Post("api/code/chat/continue", r => CodeTurn(r, "continue"));
         Post("api/code/chat/confirm", r => CodeTurn(r, r.Bool("approve") ? "approved" : "declined"));
         Post("api/code/chat/new", r => { foreach (var c in r.Col("code_chats")) c["current"] = false; return new { ok = true, id = (long)Req.Num(CurrentCodeChat(r)["id"]) }; });
         Get("api/code/chats", r => new JsonObject { ["chats"] = new JsonArray(r.Col("code_chats").Select(c => (JsonNode?)new JsonObject { ["id"] = c["id"]!.DeepClone(), ["title"] = c["title"]?.DeepClone() ?? "", ["at"] = c["at"]?.DeepClone() ?? c["created_at"]!.DeepClone(), ["turns"] = (c["turns"] as JsonArray)?.Count ?? 0 }).ToArray()) });
         Post("api/code/chats/{id}/open", r => { r.Item("code_chats", r["id"]); foreach (var c in r.Col("code_chats")) c["current"] = Req.Str(c["id"]) == r["id"]; return new { ok = true }; });
-        Post("api/code/run", r => new { ok = false, error = "not_run", reason = $"“{r.S("command")}” is not run on the stand-in server", exit_code = 127, output = "", cwd = r.S("cwd", "/"), needs_confirm = false });
+        Post("api/code/run", r => new { ok = false, error = "not_run", reason = $"“{r.S("command")}” is not run on the stand-in server", exit_code = 127, stdout = "", stderr = $"{r.S("command")}: not run on the stand-in server", cwd = r.S("cwd", "/"), needs_confirm = false });
         Post("api/code/ls", r =>
         {
             var dir = "/" + r.S("path").Trim('/');
             var pre = dir == "/" ? "/" : dir + "/";
             var names = Files(r).Keys.Where(k => k.StartsWith(pre)).Select(k => k[pre.Length..]).ToList();
             var entries = names.Select(n => n.Contains('/') ? (n[..n.IndexOf('/')], true) : (n, false)).Distinct()
-                .Select(e => new { name = e.Item1, dir = e.Item2, size = e.Item2 ? 0 : Files(r)[pre + e.Item1].Length });
-            return new { ok = true, path = dir, entries, error = (string?)null };
+                .Select(e => new { name = e.Item1, path = pre + e.Item1, dir = e.Item2, size = e.Item2 ? 0 : Files(r)[pre + e.Item1].Length });
+            return new { ok = true, path = dir, items = entries, error = (string?)null };
         });
         Post("api/code/read", r =>
         {

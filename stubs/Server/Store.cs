@@ -37,7 +37,7 @@ public static class Store
     static readonly HashSet<string> StringIds = new()
     {
         "chats", "dm_threads", "kit_rows", "n8n_flows", "wa_numbers", "tg_bots", "mcp_links", "conn_accounts",
-        "newsletters", "notifications", "brain_links", "brain_slots", "brain_forms", "tickets",
+        "newsletters", "notifications", "brain_links", "brain_slots", "brain_forms", "tickets", "products", "code_local",
     };
 
     /// <summary>A short public id for a session token (the sessions list never shows the token itself).</summary>
