@@ -351,6 +351,37 @@ public static class Misc
             return new { agent = new { name = AiName(a), lang = a.Lang }, markdown = md, generated_at = Store.Now() };
         });
 
+        // the account's computer: none runs behind the stand-in; tasks it ran arrive from outside (--seed "computer_tasks")
+        Get("api/computer/status", r =>
+        {
+            var tasks = r.Col("computer_tasks");
+            var cur = tasks.FirstOrDefault(t => S(t, "status") == "running");
+            return new JsonObject
+            {
+                ["available"] = false, ["running"] = cur is not null, ["current_task"] = cur?.DeepClone(),
+                ["tasks"] = new JsonArray(tasks.Select(t => (JsonNode?)new JsonObject
+                {
+                    ["id"] = t["id"]!.DeepClone(), ["goal"] = S(t, "goal"), ["status"] = S(t, "status"),
+                    ["updated_at"] = t["updated_at"]?.DeepClone() ?? t["created_at"]!.DeepClone(),
+                    ["steps"] = (int)Req.Num(t["steps"]), ["video"] = Req.True(t["video"]),
+                }).ToArray()),
+            };
+        });
+        Post("api/computer/live", r => new JsonObject { ["ok"] = false, ["url"] = null });
+        Post("api/computer/stop", r => { foreach (var t in r.Col("computer_tasks").Where(t => S(t, "status") == "running")) t["status"] = "stopped"; return new { ok = true }; });
+        Get("api/computer/tasks/{id}/video", r => Req.True(r.Item("computer_tasks", r["id"])["video"]) ? (object)new Raw(Array.Empty<byte>(), "video/webm") : throw new ApiError(404, "no_video"));
+        // MCP servers: what is added is listed; no server is reached from here, so the tools stay as given
+        Get("api/mcp/servers", r => new JsonObject { ["servers"] = r.List("mcp_servers") });
+        Post("api/mcp/servers", r =>
+        {
+            var url = r.S("url").Trim();
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || (u.Scheme != "https" && u.Scheme != "http")) throw new ApiError(400, "invalid_url");
+            if (r.S("name").Trim() == "") throw new ApiError(400, "name_required");
+            return r.Add("mcp_servers", new JsonObject { ["name"] = r.S("name").Trim(), ["url"] = url, ["header"] = r.S("header"), ["last_error"] = null, ["tools"] = new JsonArray() });
+        });
+        Post("api/mcp/servers/{id}/refresh", r => { var m = r.Item("mcp_servers", r["id"]); m["refreshed_at"] = Store.Now(); return m.DeepClone(); });
+        Del("api/mcp/servers/{id}", r => { r.Remove("mcp_servers", r["id"]); return null; });
+
         // code
         Get("api/code/status", CodeStatus);
         Post("api/code/activate", r =>
@@ -361,23 +392,28 @@ public static class Misc
             return CodeStatus(r);
         });
         Post("api/code/disconnect", r => { r.SetDoc("code", new JsonObject { ["connected"] = false }); return CodeStatus(r); });
-        Get("api/code/chat", r => { var c = CurrentCodeChat(r); return new JsonObject { ["turns"] = c["turns"]!.DeepClone(), ["pending"] = null, ["cwd"] = "/", ["id"] = c["id"]!.DeepClone() }; });
-        Get("api/code/local/conversations/{id}", r => { var c = r.Item("code_chats", r["id"]); return new JsonObject { ["turns"] = c["turns"]!.DeepClone(), ["pending"] = null, ["cwd"] = "/", ["id"] = c["id"]!.DeepClone() }; });
+        Get("api/code/chat", r => { var c = CurrentCodeChat(r); return new JsonObject { ["display"] = c["turns"]!.DeepClone(), ["pending"] = null, ["cwd"] = "/", ["id"] = c["id"]!.DeepClone() }; });
+        Get("api/code/local/conversations/{id}", r =>
+        {
+            var c = r.Item("code_chats", r["id"]);
+            var display = new JsonArray((c["turns"] as JsonArray ?? new JsonArray()).Select(t => (JsonNode?)new JsonObject { ["role"] = t?["role"]?.DeepClone(), ["text"] = t?["text"]?.DeepClone(), ["actions"] = new JsonArray(), ["cost"] = 0, ["stopped"] = null }).ToArray());
+            return new JsonObject { ["display"] = display, ["pending"] = null, ["cwd"] = c["target"]?["folder"]?.DeepClone() ?? "/", ["target"] = c["target"]?.DeepClone() };
+        });
         Post("api/code/chat", r => CodeTurn(r, r.S("message")));
         Post("api/code/chat/continue", r => CodeTurn(r, "continue"));
         Post("api/code/chat/confirm", r => CodeTurn(r, r.Bool("approve") ? "approved" : "declined"));
         Post("api/code/chat/new", r => { foreach (var c in r.Col("code_chats")) c["current"] = false; return new { ok = true, id = (long)Req.Num(CurrentCodeChat(r)["id"]) }; });
         Get("api/code/chats", r => new JsonObject { ["chats"] = new JsonArray(r.Col("code_chats").Select(c => (JsonNode?)new JsonObject { ["id"] = c["id"]!.DeepClone(), ["title"] = c["title"]?.DeepClone() ?? "", ["at"] = c["at"]?.DeepClone() ?? c["created_at"]!.DeepClone(), ["turns"] = (c["turns"] as JsonArray)?.Count ?? 0 }).ToArray()) });
         Post("api/code/chats/{id}/open", r => { r.Item("code_chats", r["id"]); foreach (var c in r.Col("code_chats")) c["current"] = Req.Str(c["id"]) == r["id"]; return new { ok = true }; });
-        Post("api/code/run", r => new { ok = false, error = "not_run", reason = $"“{r.S("command")}” is not run on the stand-in server", exit_code = 127, output = "", cwd = r.S("cwd", "/"), needs_confirm = false });
+        Post("api/code/run", r => new { ok = false, error = "not_run", reason = $"“{r.S("command")}” is not run on the stand-in server", exit_code = 127, stdout = "", stderr = $"{r.S("command")}: not run on the stand-in server", cwd = r.S("cwd", "/"), needs_confirm = false });
         Post("api/code/ls", r =>
         {
             var dir = "/" + r.S("path").Trim('/');
             var pre = dir == "/" ? "/" : dir + "/";
             var names = Files(r).Keys.Where(k => k.StartsWith(pre)).Select(k => k[pre.Length..]).ToList();
             var entries = names.Select(n => n.Contains('/') ? (n[..n.IndexOf('/')], true) : (n, false)).Distinct()
-                .Select(e => new { name = e.Item1, dir = e.Item2, size = e.Item2 ? 0 : Files(r)[pre + e.Item1].Length });
-            return new { ok = true, path = dir, entries, error = (string?)null };
+                .Select(e => new { name = e.Item1, path = pre + e.Item1, dir = e.Item2, size = e.Item2 ? 0 : Files(r)[pre + e.Item1].Length });
+            return new { ok = true, path = dir, items = entries, error = (string?)null };
         });
         Post("api/code/read", r =>
         {
