@@ -502,7 +502,7 @@ public sealed partial class MeetingsService
             }
         }
         return password is not null && !string.IsNullOrEmpty(path)
-            ? (new Uri("wss://" + TelronexApi.BaseUri.Host + "/" + path.TrimStart('/')), password)
+            ? (new Uri((TelronexApi.IsLocalTest ? "ws://" + TelronexApi.BaseUri.Authority : "wss://" + TelronexApi.BaseUri.Host) + "/" + path.TrimStart('/')), password)
             : null;
     }
 
