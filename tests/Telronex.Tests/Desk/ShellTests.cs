@@ -1,0 +1,241 @@
+using System.Text.Json;
+using Gtk;
+using Telronex.Core.Auth;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// The program's start-up, sign-in and shell jobs, as steps on the one running program (see DeskProgram).
+[Collection("desk")]
+public class ShellTests(DeskProgram desk)
+{
+    static Stack StackWith(string name) => DeskApp.WaitFor<Stack>(s => s.GetChildByName(name) is not null);
+
+    static Button CardButton(Widget card, string label) => DeskApp.All(card).OfType<Button>().First(b => b.GetLabel() == label);
+
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
+
+    [Fact]
+    public void J02_IntroShowsOnceThenTheSignIn()
+    {
+        Assert.NotEmpty(desk.IntroLabels);
+        desk.SignedOut();
+        Assert.Contains("login.title", DeskProgram.Labels());
+        Assert.True(JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("welcome_seen").GetBoolean());
+    }
+
+    [Fact]
+    public async Task J03_WrongPasswordShowsTheError()
+    {
+        var (_, email, _) = await TestServer.SignedInAsync();
+        desk.SubmitSignIn(email, "not-the-password");
+        DeskProgram.WaitLabel(l => l == "login.bad");
+        desk.SubmitSignIn("", "");
+        DeskProgram.WaitLabel(l => l == "su.fill_all");
+    }
+
+    [Fact]
+    public void J03_SignUpWithTheEmailedCode()
+    {
+        var card = desk.SignedOut();
+        DeskApp.OnLoop(() => CardButton(card, "login.no_account").Activate());
+        var submit = DeskApp.Button("su.submit");
+        var email = $"u{Guid.NewGuid():N}@example.com";
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(email);
+            DeskApp.All(card).OfType<PasswordEntry>().First().SetText("secret-pass-2");
+            submit.Activate();
+        });
+        DeskApp.Button("su.verify");
+        var code = TestServer.CodeFor(email);
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(code == "000000" ? "111111" : "000000");
+            CardButton(card, "su.verify").Activate();
+        });
+        DeskProgram.WaitLabel(l => l == "su.code_invalid");
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(code);
+            CardButton(card, "su.verify").Activate();
+        });
+        DeskApp.Button("onb.next");                                    // signed in: a new account goes to onboarding
+    }
+
+    [Fact]
+    public async Task J03_ForgotThenResetThenSignInWithTheNewPassword()
+    {
+        var (_, email) = await desk.SignedInAsync();                    // an onboarded account
+        var card = desk.SignedOut();
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(email);
+            CardButton(card, "login.forgot").Activate();
+        });
+        var send = DeskApp.Button("su.forgot_send");
+        DeskApp.OnLoop(send.Activate);
+        DeskApp.Button("su.reset_submit");
+        var code = TestServer.CodeFor(email);
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(code);
+            foreach (var pw in DeskApp.All(card).OfType<PasswordEntry>()) pw.SetText("new-pass-3");
+            CardButton(card, "su.reset_submit").Activate();
+        });
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") || w is Label l && l.GetLabel() == "su.reset_done");
+        desk.SubmitSignIn(email, "new-pass-3");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        Assert.Null((await new AuthService(new Telronex.Core.Api.TelronexApi(() => null, "linux", "1.2.99")).LoginAsync(email, "secret-pass-1")).Token);
+    }
+
+    [Fact]
+    public async Task J05_OnboardingProfileTermsSegment()
+    {
+        var (api, email, _) = await TestServer.SignedInAsync();
+        desk.SubmitSignIn(email, "secret-pass-1");
+        var next = DeskApp.Button("onb.next");
+        DeskApp.OnLoop(() =>
+        {
+            var fields = Shown().OfType<Entry>().Where(e => e.HasCssClass("ory-onb-field")).ToList();
+            fields[0].SetText("Rita");
+            fields[1].SetText("Rita Lda");
+            next.Activate();                                             // terms not accepted: refused
+        });
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-onb-err") && (l.GetLabel() ?? "").Length > 0);
+        DeskApp.OnLoop(() =>
+        {
+            Shown().OfType<CheckButton>().First().SetActive(true);
+            Shown().OfType<Button>().First(b => b.GetLabel() == "onb.next").Activate();
+        });
+        DeskProgram.WaitLabel(l => l == "onb.p2_title");
+        var seg = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-onb-card"));
+        DeskApp.OnLoop(seg.Activate);
+        // then the subtype (when the segment has some) and next until the chat page
+        for (var i = 0; i < 4 && !DeskApp.OnLoop(() => Shown().Any(w => w.HasCssClass("ory-chatbody"))); i++)
+        {
+            DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") || w is Button b && b.GetLabel() == "onb.next" && b.GetSensitive()
+                || w is Button c && c.HasCssClass("small") && c.HasCssClass("ory-onb-card"));
+            DeskApp.OnLoop(() =>
+            {
+                var all = Shown().OfType<Button>().ToList();
+                if (all.FirstOrDefault(b => b.GetLabel() == "onb.next" && b.GetSensitive()) is { } go) go.Activate();
+                else all.FirstOrDefault(b => b.HasCssClass("small") && b.HasCssClass("ory-onb-card"))?.Activate();
+            });
+            DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") || w is Label l && l.GetLabel() is "onb.p3_title" or "onb.kit_wait");
+        }
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        var steps = await new OnboardingService(api).StepsAsync();
+        Assert.True(steps.OnboardingDone);
+        Assert.True(steps.TermsAccepted);
+        Assert.Equal("Rita", steps.RealName);
+        Assert.Equal("Rita Lda", steps.CompanyName);
+    }
+
+    [Fact]
+    public async Task J06_SignOutReturnsToTheSignIn()
+    {
+        await desk.SignedInAsync();
+        DeskProgram.Action("sign-out");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+        Assert.DoesNotContain(DeskApp.OnLoop(Shown), w => w.HasCssClass("ory-chatbody"));
+    }
+
+    [Fact]
+    public async Task J07_NewChatLeavesThePanelForAnEmptyChat()
+    {
+        await desk.SignedInAsync();
+        var modes = StackWith("chat");
+        DeskProgram.Action("go-dashboard");
+        Assert.NotEqual("chat", DeskApp.OnLoop(modes.GetVisibleChildName));
+        DeskProgram.Action("new-chat");
+        Assert.Equal("chat", DeskApp.OnLoop(modes.GetVisibleChildName));
+        Assert.Equal("home", DeskApp.OnLoop(StackWith("home").GetVisibleChildName));
+    }
+
+    [Fact]
+    public async Task J11_ReloadBuildsTheChatPageAgain()
+    {
+        await desk.SignedInAsync();
+        var before = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        DeskProgram.Action("reload");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") && !ReferenceEquals(w, before));
+    }
+
+    [Fact]
+    public void J12_ZoomIsKeptInPrefs()
+    {
+        static double Zoom() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("zoom").GetDouble();
+        DeskProgram.Action("zoom-reset");
+        Assert.Equal(1.0, Zoom());
+        DeskProgram.Action("zoom-in");
+        Assert.True(Zoom() > 1.0);
+        DeskProgram.Action("zoom-out");
+        DeskProgram.Action("zoom-out");
+        Assert.True(Zoom() < 1.0);
+        DeskProgram.Action("zoom-reset");
+        Assert.Equal(1.0, Zoom());
+    }
+
+    [Fact]
+    public void J14_ThemeIsKeptInPrefs()
+    {
+        static string? Theme() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("theme").GetString();
+        DeskProgram.Action("dark-theme");
+        var first = Theme();
+        Assert.Contains(first, new[] { "dark", "light" });
+        DeskProgram.Action("dark-theme");
+        Assert.Equal(first == "dark" ? "light" : "dark", Theme());
+        Assert.Equal(Theme() == "dark", DeskApp.OnLoop(() => Adw.StyleManager.GetDefault().Dark));
+    }
+
+    [Fact]
+    public async Task J15_GoMenuBackAndForward()
+    {
+        await desk.SignedInAsync();
+        var modes = StackWith("chat");
+        string? Page() => DeskApp.OnLoop(modes.GetVisibleChildName);
+        DeskProgram.Action("go-chat");
+        Assert.Equal("chat", Page());
+        DeskProgram.Action("go-dashboard");
+        var dash = Page();
+        Assert.NotEqual("chat", dash);
+        DeskProgram.Action("go-back");
+        Assert.Equal("chat", Page());
+        DeskProgram.Action("go-forward");
+        Assert.Equal(dash, Page());
+    }
+
+    [Fact]
+    public void J17_AboutShowsVersionAndBuild()
+    {
+        DeskProgram.Action("about");
+        var about = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().Last(d => d.GetHeading() == "ab.about"));
+        var body = DeskApp.OnLoop(() => about.GetBody()) ?? "";
+        DeskApp.OnLoop(about.ForceClose);
+        Assert.Contains("1.2.99", body);
+        Assert.Contains("build ", body);
+    }
+
+    [Fact]
+    public async Task J19_SettingsWindowEverySection()
+    {
+        await desk.SignedInAsync();
+        DeskProgram.Action("go-settings");
+        var win = DeskApp.WaitFor<Window>(w => w.GetTitle() == "ds.title · TELRONEX");
+        var list = DeskApp.WaitFor<ListBox>(l => l.HasCssClass("navigation-sidebar") && ReferenceEquals(l.GetRoot(), win));
+        var titles = DeskApp.OnLoop(() =>
+        {
+            var seen = new List<string>();
+            for (var i = 0; list.GetRowAtIndex(i) is { } row; i++)
+            {
+                list.SelectRow(row);
+                seen.Add(DeskApp.All(win).OfType<Adw.NavigationPage>().Last().GetTitle());
+            }
+            return seen;
+        });
+        DeskApp.OnLoop(() => win.Close());
+        Assert.True(titles.Count >= 8, string.Join(",", titles));
+        Assert.Equal(titles.Count, titles.Distinct().Count());
+    }
+}

@@ -1,0 +1,87 @@
+using Gtk;
+using Telronex.Core.Api;
+using Telronex.Core.Auth;
+using Telronex.Core.I18n;
+
+namespace Telronex.Tests.Support;
+
+// One running program for all the desk tests (it can run once per process): started when the collection starts,
+// quit through app.quit when it ends (the run must end with exit code 0). Each test brings it to the state it needs.
+[CollectionDefinition("desk")]
+public sealed class DeskCollection : ICollectionFixture<DeskProgram>;
+
+public sealed class DeskProgram : IDisposable
+{
+    /// <summary>The labels the intro showed when the program came up (it shows once per run).</summary>
+    public List<string> IntroLabels { get; }
+
+    public DeskProgram()
+    {
+        DeskApp.Start();
+        var go = DeskApp.Button("welcome.go");
+        IntroLabels = DeskApp.OnLoop(() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All)
+            .OfType<Label>().Select(l => l.GetLabel()).ToList());
+        DeskApp.OnLoop(go.Activate);
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+    }
+
+    public void Dispose()
+    {
+        DeskApp.OnLoop(() => Gio.Application.GetDefault()!.ActivateAction("quit", null));
+        Assert.True(DeskApp.Join(TimeSpan.FromSeconds(20)), "app.quit did not end the run");
+        Assert.Equal(0, DeskApp.ExitCode);
+    }
+
+    public static void Action(string name) => DeskApp.OnLoop(() => Gio.Application.GetDefault()!.ActivateAction(name, null));
+
+    static bool Shows(string css) => DeskApp.OnLoop(() => Window.ListToplevels().Where(w => w.GetVisible())
+        .SelectMany(DeskApp.All).Any(w => w.HasCssClass(css) && w.GetVisible()));
+
+    /// <summary>Signed out through the program's own sign-out action; the login card shows.</summary>
+    public Widget SignedOut()
+    {
+        if (!Shows("ory-login-card")) Action("sign-out");
+        return DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+    }
+
+    /// <summary>Fills the sign-in form and submits it (from the sign-in mode of the login card).</summary>
+    public void SubmitSignIn(string email, string password)
+    {
+        var card = SignedOut();
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(email);
+            DeskApp.All(card).OfType<PasswordEntry>().First().SetText(password);
+            DeskApp.All(card).OfType<Button>().First(b => b.GetLabel() == "login.submit").Activate();
+        });
+    }
+
+    /// <summary>A new account with its onboarding done, signed in through the login page: the chat page shows.</summary>
+    public async Task<(TelronexApi Api, string Email)> SignedInAsync()
+    {
+        var (api, email, _) = await TestServer.SignedInAsync();
+        var onboarding = new OnboardingService(api);
+        Assert.Null(await onboarding.CompleteAsync(await onboarding.StepsAsync(), "Ana", "Ana Lda", true, Lang.En));
+        await onboarding.FinishAsync("services", null, Lang.En);
+        SubmitSignIn(email, "secret-pass-1");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        return (api, email);
+    }
+
+    /// <summary>The labels shown in the program's windows.</summary>
+    public static List<string> Labels() => DeskApp.OnLoop(() => Window.ListToplevels().Where(w => w.GetVisible())
+        .SelectMany(DeskApp.All).Where(w => w.GetVisible()).OfType<Label>().Select(l => l.GetLabel() ?? "").ToList());
+
+    public static string WaitLabel(Func<string, bool> match) => DeskApp.WaitFor<Label>(l => l.GetVisible() && match(l.GetLabel() ?? "")).GetLabel()!;
+
+    /// <summary>A core API signed in as <paramref name="email"/> (to read what the program stored on the server).</summary>
+    public static async Task<TelronexApi> ApiAsAsync(string email, string password)
+    {
+        var login = await new AuthService(new TelronexApi(() => null, "linux", "1.2.99")).LoginAsync(email, password);
+        Assert.NotNull(login.Token);
+        return new TelronexApi(() => login.Token, "linux", "1.2.99");
+    }
+
+    public static string PrefsText() => File.ReadAllText(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "telronex", "prefs.json"));
+}
