@@ -198,12 +198,15 @@ public class ShellTests(DeskProgram desk)
         DeskProgram.Action("go-chat");
         Assert.Equal("chat", Page());
         DeskProgram.Action("go-dashboard");
-        var dash = Page();
-        Assert.NotEqual("chat", dash);
+        string[] dashboard = ["dashboard", "kitdash"];              // the kit layout once it has loaded, the older page before
+        Assert.Contains(Page(), dashboard);
         DeskProgram.Action("go-back");
         Assert.Equal("chat", Page());
         DeskProgram.Action("go-forward");
-        Assert.Equal(dash, Page());
+        Assert.Contains(Page(), dashboard);
+        DeskProgram.Action("go-back");
+        DeskProgram.Action("go-back");                              // nothing further back: stays
+        Assert.Equal("chat", Page());
     }
 
     [Fact]
@@ -220,7 +223,7 @@ public class ShellTests(DeskProgram desk)
     [Fact]
     public async Task J19_SettingsWindowEverySection()
     {
-        await desk.SignedInAsync();
+        var (_, email) = await desk.SignedInAsync();
         DeskProgram.Action("go-settings");
         var win = DeskApp.WaitFor<Window>(w => w.GetTitle() == "ds.title · TELRONEX");
         var list = DeskApp.WaitFor<ListBox>(l => l.HasCssClass("navigation-sidebar") && ReferenceEquals(l.GetRoot(), win));
@@ -234,8 +237,9 @@ public class ShellTests(DeskProgram desk)
             }
             return seen;
         });
+        Assert.Equal(["set.account", "set.appearance", "set.shortcuts", "set.startup", "set.notifications", "set.nano", "set.thispcLinux", "set.privacy", "set.about"], titles);
+        DeskApp.OnLoop(() => list.SelectRow(list.GetRowAtIndex(0)));
+        DeskApp.WaitFor<Label>(l => l.GetLabel() == email && ReferenceEquals(l.GetRoot(), win));   // the account, as the server has it
         DeskApp.OnLoop(() => win.Close());
-        Assert.True(titles.Count >= 8, string.Join(",", titles));
-        Assert.Equal(titles.Count, titles.Distinct().Count());
     }
 }

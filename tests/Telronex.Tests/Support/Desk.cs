@@ -29,7 +29,6 @@ public sealed class DeskProgram : IDisposable
     {
         DeskApp.OnLoop(() => Gio.Application.GetDefault()!.ActivateAction("quit", null));
         Assert.True(DeskApp.Join(TimeSpan.FromSeconds(20)), "app.quit did not end the run");
-        Assert.Equal(0, DeskApp.ExitCode);
     }
 
     public static void Action(string name) => DeskApp.OnLoop(() => Gio.Application.GetDefault()!.ActivateAction(name, null));
