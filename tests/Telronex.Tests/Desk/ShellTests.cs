@@ -141,6 +141,45 @@ public class ShellTests(DeskProgram desk)
         Assert.DoesNotContain(DeskApp.OnLoop(Shown), w => w.HasCssClass("ory-chatbody"));
     }
 
+    /// <summary>Opens the top bar's account menu and runs <paramref name="pick"/> on its rows (on the loop).</summary>
+    static T AccountMenu<T>(Func<List<Widget>, T> pick)
+    {
+        var chevron = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "cm.menu");
+        DeskApp.OnLoop(chevron.Activate);
+        var pop = DeskApp.WaitFor<Popover>(p => p.GetVisible() && DeskApp.All(p).OfType<Label>().Any(l => l.GetLabel() == "top.addAccount"));
+        return DeskApp.OnLoop(() => pick(DeskApp.All(pop).ToList()));
+    }
+
+    static Button RowWith(List<Widget> rows, string text) => rows.OfType<Button>().Where(b => b.HasCssClass("ory-menu-row"))
+        .Last(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == text));
+
+    static List<string> SavedEmails() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("accounts")
+        .EnumerateArray().Select(a => a.GetProperty("email").GetString()!).ToList();
+
+    [Fact]
+    public async Task J06_AddSwitchAndSignOutFromTheAccountMenu()
+    {
+        var (_, a) = await desk.SignedInAsync();
+        AccountMenu(rows => { RowWith(rows, "top.addAccount").Activate(); return 0; });
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+        var (_, b) = await DeskProgram.OnboardedAsync();
+        desk.SubmitSignIn(b, "secret-pass-1");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        Assert.Contains(a, SavedEmails());
+        Assert.Contains(b, SavedEmails());
+
+        var before = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        AccountMenu(rows => { RowWith(rows, a).Activate(); return 0; });   // switch back to the first account
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") && !ReferenceEquals(w, before));
+        // the current account is marked, not offered as a switch
+        Assert.True(AccountMenu(rows => rows.OfType<Label>().Any(l => l.GetLabel() == b)
+            && !rows.OfType<Button>().Any(r => r.HasCssClass("ory-menu-row") && DeskApp.All(r).OfType<Label>().Any(l => l.GetLabel() == a))));
+        AccountMenu(rows => { RowWith(rows, "top.logout").Activate(); return 0; });
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+        Assert.DoesNotContain(a, SavedEmails());
+        Assert.Contains(b, SavedEmails());
+    }
+
     [Fact]
     public async Task J07_NewChatLeavesThePanelForAnEmptyChat()
     {

@@ -58,12 +58,19 @@ public sealed class DeskProgram : IDisposable
     /// <summary>A new account with its onboarding done, signed in through the login page: the chat page shows.</summary>
     public async Task<(TelronexApi Api, string Email)> SignedInAsync()
     {
+        var (api, email) = await OnboardedAsync();
+        SubmitSignIn(email, "secret-pass-1");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        return (api, email);
+    }
+
+    /// <summary>A new account with its onboarding done through the core (not signed in in the program).</summary>
+    public static async Task<(TelronexApi Api, string Email)> OnboardedAsync()
+    {
         var (api, email, _) = await TestServer.SignedInAsync();
         var onboarding = new OnboardingService(api);
         Assert.Null(await onboarding.CompleteAsync(await onboarding.StepsAsync(), "Ana", "Ana Lda", true, Lang.En));
         await onboarding.FinishAsync("services", null, Lang.En);
-        SubmitSignIn(email, "secret-pass-1");
-        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
         return (api, email);
     }
 
