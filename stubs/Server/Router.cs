@@ -206,7 +206,7 @@ public static class Routes
     static async Task ReadBody(HttpContext http, Req req)
     {
         var type = http.Request.ContentType ?? "";
-        if (type.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase))
+        if (type.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) || http.Request.HasFormContentType)
         {
             var form = await http.Request.ReadFormAsync();
             foreach (var (k, v) in form) req.B[k] = v.ToString();

@@ -90,6 +90,26 @@ public class ShellTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J03_SocialSignInByPairingCode()
+    {
+        var (_, email) = await DeskProgram.OnboardedAsync();
+        var card = desk.SignedOut();
+        var launched = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Count; });
+        DeskApp.OnLoop(() => DeskApp.All(card).OfType<Button>().First(b => b.HasCssClass("ory-social")).Activate());
+        DeskProgram.WaitLabel(l => l == "login.pair_wait");
+        var page = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Skip(launched).Single(); });
+        Assert.Contains("/auth/pair/", page);
+        // the browser's part: the stand-in server's pairing page, first with a wrong password, then the right one
+        using var http = new HttpClient();
+        var form = new Uri(new Uri(page).GetLeftPart(UriPartial.Path));
+        var wrong = await http.PostAsync(form, new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["password"] = "nope" }));
+        Assert.Contains("Wrong", await wrong.Content.ReadAsStringAsync());
+        var right = await http.PostAsync(form, new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["password"] = "secret-pass-1" }));
+        Assert.Contains("Signed in", await right.Content.ReadAsStringAsync());
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+    }
+
+    [Fact]
     public async Task J05_OnboardingProfileTermsSegment()
     {
         var (api, email, _) = await TestServer.SignedInAsync();
@@ -224,6 +244,19 @@ public class ShellTests(DeskProgram desk)
         var first = Theme();
         Assert.Contains(first, new[] { "dark", "light" });
         DeskProgram.Action("dark-theme");
+        Assert.Equal(first == "dark" ? "light" : "dark", Theme());
+        Assert.Equal(Theme() == "dark", DeskApp.OnLoop(() => Adw.StyleManager.GetDefault().Dark));
+    }
+
+    [Fact]
+    public async Task J14_TheTopBarsSunMoonToo()
+    {
+        static string? Theme() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("theme").GetString();
+        await desk.SignedInAsync();
+        var sun = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "top.theme");
+        DeskApp.OnLoop(sun.Activate);
+        var first = Theme();
+        DeskApp.OnLoop(sun.Activate);
         Assert.Equal(first == "dark" ? "light" : "dark", Theme());
         Assert.Equal(Theme() == "dark", DeskApp.OnLoop(() => Adw.StyleManager.GetDefault().Dark));
     }
