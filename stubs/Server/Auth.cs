@@ -158,6 +158,7 @@ public static class Auth
             a.Plan = r.S("plan", "free");
             return new { ok = true, pacote = a.Plan };
         }, pub: true);
+        Post("__test/down", r => { Store.Down = r.Bool("on"); return new { ok = true }; }, pub: true);
     }
 
     static Raw Html(string body) => new(System.Text.Encoding.UTF8.GetBytes("<!doctype html><meta charset=utf-8><body style=\"font-family:sans-serif\">" + body), "text/html; charset=utf-8");

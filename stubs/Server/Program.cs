@@ -1,7 +1,8 @@
 // Stands in for the TELRONEX web API: starts the in-memory server where --urls says (optional --seed file.json).
 //   dotnet run --project stubs/Server -- --urls http://127.0.0.1:5123 [--seed data.json]
 // Test-only paths (never called by the client): POST /__test/plan {email, plan} sets an account's plan,
-// POST /__test/paid {order} marks a checkout order paid. Sign-up codes are printed on the console.
+// POST /__test/paid {order} marks a checkout order paid, POST /__test/down {on} drops every other call while on (the
+// server unreachable). Sign-up codes are printed on the console.
 using Telronex.Server;
 
 var seed = args.SkipWhile(a => a != "--seed").Skip(1).FirstOrDefault();
@@ -10,6 +11,7 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = 64 * 1024 * 1024);
 var app = builder.Build();
 app.UseWebSockets();
+app.Use(async (http, next) => { if (Store.Down && !http.Request.Path.StartsWithSegments("/__test")) http.Abort(); else await next(); });
 
 if (seed is not null) Store.Seed(seed);
 Auth.Map();

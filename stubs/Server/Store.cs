@@ -30,6 +30,7 @@ public static class Store
     public static readonly Dictionary<string, Account> ByEmail = new(StringComparer.OrdinalIgnoreCase);
     public static readonly Dictionary<string, Account> ByToken = new();
     public static readonly Dictionary<string, string?> Pairs = new();   // auth/pair code -> token once approved
+    public static volatile bool Down;    // only POST /__test/down sets it: every other call is dropped, as if unreachable
     static long _users = 1000;
     static JsonObject? _seedData;
 

@@ -110,6 +110,33 @@ public class ShellTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J04_OfflineScreenThenRetryOnceTheServerIsBack()
+    {
+        await desk.SignedInAsync();
+        using var http = new HttpClient();
+        async Task Down(bool on) => (await http.PostAsync(new Uri(TestServer.Url, "__test/down"),
+            new StringContent($"{{\"on\":{(on ? "true" : "false")}}}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        var before = DeskApp.OnLoop(Window.ListToplevels);
+        Window? win = null;
+        try
+        {
+            await Down(true);
+            DeskProgram.Action("new-window");                            // a window comes up signed in: the server can't be reached
+            win = DeskApp.OnLoop(() => Window.ListToplevels().Except(before).Single());
+            var retry = DeskApp.WaitFor<Button>(b => b.GetLabel() == "off.retry" && ReferenceEquals(b.GetRoot(), win), 30);
+            Assert.Contains("off.title", DeskProgram.Labels());
+            await Down(false);
+            DeskApp.OnLoop(retry.Activate);
+            DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") && ReferenceEquals(w.GetRoot(), win));
+        }
+        finally
+        {
+            await Down(false);
+            if (win is not null) DeskApp.OnLoop(() => win.Close());
+        }
+    }
+
+    [Fact]
     public async Task J05_OnboardingProfileTermsSegment()
     {
         var (api, email, _) = await TestServer.SignedInAsync();

@@ -394,7 +394,7 @@ internal sealed class MainWindow {
                         return;
                     }
                     break;  // the server answered: the login is really bad
-                } catch (Exception e) when (e is HttpRequestException or TaskCanceledException) {
+                } catch (Exception e) when (e is HttpRequestException or TaskCanceledException or ApiException { Status: null }) {
                     Console.Error.WriteLine("validate: server unreachable");
                     networkDown = true;
                 } catch (ApiException e) {
