@@ -306,6 +306,19 @@ public class ShellTests(DeskProgram desk)
         DeskProgram.Action("go-back");
         DeskProgram.Action("go-back");                              // nothing further back: stays
         Assert.Equal("chat", Page());
+        string[] pages = ["activity", "brain", "integrations", "billing", "collections", "tickets"];
+        foreach (var page in pages)                                 // every page of the Go menu opens under its key
+        {
+            DeskProgram.Action("go-" + page);
+            Assert.Equal(page, Page());
+        }
+        foreach (var page in pages.Reverse().Skip(1))               // and back through them, one at a time
+        {
+            DeskProgram.Action("go-back");
+            Assert.Equal(page, Page());
+        }
+        DeskProgram.Action("go-chat");
+        Assert.Equal("chat", Page());
     }
 
     [Fact]
