@@ -339,6 +339,7 @@ public class ShellTests(DeskProgram desk)
         DeskProgram.Action("go-settings");
         var win = DeskApp.WaitFor<Window>(w => w.GetTitle() == "ds.title · TELRONEX");
         var list = DeskApp.WaitFor<ListBox>(l => l.HasCssClass("navigation-sidebar") && ReferenceEquals(l.GetRoot(), win));
+        List<string> about = [];
         var titles = DeskApp.OnLoop(() =>
         {
             var seen = new List<string>();
@@ -346,9 +347,21 @@ public class ShellTests(DeskProgram desk)
             {
                 list.SelectRow(row);
                 seen.Add(DeskApp.All(win).OfType<Adw.NavigationPage>().Last().GetTitle());
+                if (seen[^1] == "set.appearance")
+                {
+                    var combos = DeskApp.All(win).OfType<Adw.ComboRow>().ToList();
+                    combos.First(c => c.GetTitle() == "set.theme").SetSelected(1);        // dark
+                    combos.First(c => c.GetTitle() == "set.textsize").SetSelected(7);     // 125 %
+                }
+                if (seen[^1] == "set.about") about = DeskApp.All(win).OfType<Label>().Select(l => l.GetLabel() ?? "").ToList();
             }
             return seen;
         });
+        var prefs = JsonDocument.Parse(DeskProgram.PrefsText()).RootElement;
+        Assert.Equal("dark", prefs.GetProperty("theme").GetString());
+        Assert.Equal(1.25, prefs.GetProperty("zoom").GetDouble());
+        Assert.Contains("set.ver", about);                          // the version line's key ({v}, {b} come with a catalogue)
+        DeskProgram.Action("zoom-reset");
         Assert.Equal(["set.account", "set.appearance", "set.shortcuts", "set.startup", "set.notifications", "set.nano", "set.thispcLinux", "set.privacy", "set.about"], titles);
         DeskApp.OnLoop(() => list.SelectRow(list.GetRowAtIndex(0)));
         DeskApp.WaitFor<Label>(l => l.GetLabel() == email && ReferenceEquals(l.GetRoot(), win));   // the account, as the server has it
