@@ -80,6 +80,15 @@ public class ShellTests(DeskProgram desk)
         DeskApp.OnLoop(() =>
         {
             DeskApp.All(card).OfType<Entry>().First().SetText(code);
+            var pws = DeskApp.All(card).OfType<PasswordEntry>().ToList();
+            pws[0].SetText("new-pass-3");
+            pws[1].SetText("new-pass-4");
+            CardButton(card, "su.reset_submit").Activate();
+        });
+        DeskProgram.WaitLabel(l => l == "su.reset_mismatch");
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(code);
             foreach (var pw in DeskApp.All(card).OfType<PasswordEntry>()) pw.SetText("new-pass-3");
             CardButton(card, "su.reset_submit").Activate();
         });
@@ -182,9 +191,12 @@ public class ShellTests(DeskProgram desk)
     [Fact]
     public async Task J06_SignOutReturnsToTheSignIn()
     {
-        await desk.SignedInAsync();
+        var (_, email) = await desk.SignedInAsync();
+        int Tokens() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByToken.Values.Count(a => a.Email == email); }
+        var signedIn = Tokens();                                        // the core's sign-up and the program's sign-in
         DeskProgram.Action("sign-out");
         DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+        Assert.Equal(signedIn - 1, Tokens());                           // the program's token was ended on the server
         Assert.DoesNotContain(DeskApp.OnLoop(Shown), w => w.HasCssClass("ory-chatbody"));
     }
 
@@ -254,8 +266,10 @@ public class ShellTests(DeskProgram desk)
         static double Zoom() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("zoom").GetDouble();
         DeskProgram.Action("zoom-reset");
         Assert.Equal(1.0, Zoom());
+        var dpi = DeskApp.OnLoop(() => Gtk.Settings.GetDefault()!.GtkXftDpi);
         DeskProgram.Action("zoom-in");
         Assert.True(Zoom() > 1.0);
+        Assert.Equal((int)(dpi * Zoom()), DeskApp.OnLoop(() => Gtk.Settings.GetDefault()!.GtkXftDpi));   // applied too
         DeskProgram.Action("zoom-out");
         DeskProgram.Action("zoom-out");
         Assert.True(Zoom() < 1.0);
