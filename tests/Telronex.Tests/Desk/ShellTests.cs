@@ -249,6 +249,11 @@ public class ShellTests(DeskProgram desk)
         DeskProgram.Action("new-chat");
         Assert.Equal("chat", DeskApp.OnLoop(modes.GetVisibleChildName));
         Assert.Equal("home", DeskApp.OnLoop(StackWith("home").GetVisibleChildName));
+        DeskProgram.Action("go-chat");                               // the chat sidebar's own New chat too
+        var button = DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.newChat"));
+        DeskApp.OnLoop(button.Activate);
+        Assert.Equal("chat", DeskApp.OnLoop(modes.GetVisibleChildName));
+        Assert.Equal("home", DeskApp.OnLoop(StackWith("home").GetVisibleChildName));
     }
 
     [Fact]
