@@ -1,0 +1,389 @@
+using System.Text.Json;
+using Gtk;
+using Telronex.Core.Auth;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// The program's start-up, sign-in and shell jobs, as steps on the one running program (see DeskProgram).
+[Collection("desk")]
+public class ShellTests(DeskProgram desk)
+{
+    static Stack StackWith(string name) => DeskApp.WaitFor<Stack>(s => s.GetChildByName(name) is not null);
+
+    static Button CardButton(Widget card, string label) => DeskApp.All(card).OfType<Button>().First(b => b.GetLabel() == label);
+
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
+
+    [Fact]
+    public void J02_IntroShowsOnceThenTheSignIn()
+    {
+        Assert.NotEmpty(desk.IntroLabels);
+        desk.SignedOut();
+        Assert.Contains("login.title", DeskProgram.Labels());
+        Assert.True(JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("welcome_seen").GetBoolean());
+    }
+
+    [Fact]
+    public async Task J03_WrongPasswordShowsTheError()
+    {
+        var (_, email, _) = await TestServer.SignedInAsync();
+        desk.SubmitSignIn(email, "not-the-password");
+        DeskProgram.WaitLabel(l => l == "login.bad");
+        desk.SubmitSignIn("", "");
+        DeskProgram.WaitLabel(l => l == "su.fill_all");
+    }
+
+    [Fact]
+    public void J03_SignUpWithTheEmailedCode()
+    {
+        var card = desk.SignedOut();
+        DeskApp.OnLoop(() => CardButton(card, "login.no_account").Activate());
+        var submit = DeskApp.Button("su.submit");
+        var email = $"u{Guid.NewGuid():N}@example.com";
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(email);
+            DeskApp.All(card).OfType<PasswordEntry>().First().SetText("secret-pass-2");
+            submit.Activate();
+        });
+        DeskApp.Button("su.verify");
+        var code = TestServer.CodeFor(email);
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(code == "000000" ? "111111" : "000000");
+            CardButton(card, "su.verify").Activate();
+        });
+        DeskProgram.WaitLabel(l => l == "su.code_invalid");
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(code);
+            CardButton(card, "su.verify").Activate();
+        });
+        DeskApp.Button("onb.next");                                    // signed in: a new account goes to onboarding
+    }
+
+    [Fact]
+    public async Task J03_ForgotThenResetThenSignInWithTheNewPassword()
+    {
+        var (_, email) = await desk.SignedInAsync();                    // an onboarded account
+        var card = desk.SignedOut();
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(email);
+            CardButton(card, "login.forgot").Activate();
+        });
+        var send = DeskApp.Button("su.forgot_send");
+        DeskApp.OnLoop(send.Activate);
+        DeskApp.Button("su.reset_submit");
+        var code = TestServer.CodeFor(email);
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(code);
+            var pws = DeskApp.All(card).OfType<PasswordEntry>().ToList();
+            pws[0].SetText("new-pass-3");
+            pws[1].SetText("new-pass-4");
+            CardButton(card, "su.reset_submit").Activate();
+        });
+        DeskProgram.WaitLabel(l => l == "su.reset_mismatch");
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(card).OfType<Entry>().First().SetText(code);
+            foreach (var pw in DeskApp.All(card).OfType<PasswordEntry>()) pw.SetText("new-pass-3");
+            CardButton(card, "su.reset_submit").Activate();
+        });
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") || w is Label l && l.GetLabel() == "su.reset_done");
+        desk.SubmitSignIn(email, "new-pass-3");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        Assert.Null((await new AuthService(new Telronex.Core.Api.TelronexApi(() => null, "linux", "1.2.99")).LoginAsync(email, "secret-pass-1")).Token);
+    }
+
+    [Fact]
+    public async Task J03_SocialSignInByPairingCode()
+    {
+        var (_, email) = await DeskProgram.OnboardedAsync();
+        var card = desk.SignedOut();
+        var launched = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Count; });
+        DeskApp.OnLoop(() => DeskApp.All(card).OfType<Button>().First(b => b.HasCssClass("ory-social")).Activate());
+        DeskProgram.WaitLabel(l => l == "login.pair_wait");
+        var page = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Skip(launched).Single(); });
+        Assert.Contains("/auth/pair/", page);
+        // the browser's part: the stand-in server's pairing page, first with a wrong password, then the right one
+        using var http = new HttpClient();
+        var form = new Uri(new Uri(page).GetLeftPart(UriPartial.Path));
+        var wrong = await http.PostAsync(form, new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["password"] = "nope" }));
+        Assert.Contains("Wrong", await wrong.Content.ReadAsStringAsync());
+        var right = await http.PostAsync(form, new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["password"] = "secret-pass-1" }));
+        Assert.Contains("Signed in", await right.Content.ReadAsStringAsync());
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+    }
+
+    [Fact]
+    public async Task J04_OfflineScreenThenRetryOnceTheServerIsBack()
+    {
+        await desk.SignedInAsync();
+        using var http = new HttpClient();
+        async Task Down(bool on) => (await http.PostAsync(new Uri(TestServer.Url, "__test/down"),
+            new StringContent($"{{\"on\":{(on ? "true" : "false")}}}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        var before = DeskApp.OnLoop(Window.ListToplevels);
+        Window? win = null;
+        try
+        {
+            await Down(true);
+            DeskProgram.Action("new-window");                            // a window comes up signed in: the server can't be reached
+            win = DeskApp.OnLoop(() => Window.ListToplevels().Except(before).Single());
+            var retry = DeskApp.WaitFor<Button>(b => b.GetLabel() == "off.retry" && ReferenceEquals(b.GetRoot(), win), 30);
+            Assert.Contains("off.title", DeskProgram.Labels());
+            await Down(false);
+            DeskApp.OnLoop(retry.Activate);
+            DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") && ReferenceEquals(w.GetRoot(), win));
+        }
+        finally
+        {
+            await Down(false);
+            if (win is not null) DeskApp.OnLoop(() => win.Close());
+        }
+    }
+
+    [Fact]
+    public async Task J05_OnboardingProfileTermsSegment()
+    {
+        var (api, email, _) = await TestServer.SignedInAsync();
+        desk.SubmitSignIn(email, "secret-pass-1");
+        var next = DeskApp.Button("onb.next");
+        DeskApp.OnLoop(() =>
+        {
+            var fields = Shown().OfType<Entry>().Where(e => e.HasCssClass("ory-onb-field")).ToList();
+            fields[0].SetText("Rita");
+            fields[1].SetText("Rita Lda");
+            next.Activate();                                             // terms not accepted: refused
+        });
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-onb-err") && (l.GetLabel() ?? "").Length > 0);
+        DeskApp.OnLoop(() =>
+        {
+            Shown().OfType<CheckButton>().First().SetActive(true);
+            Shown().OfType<Button>().First(b => b.GetLabel() == "onb.next").Activate();
+        });
+        DeskProgram.WaitLabel(l => l == "onb.p2_title");
+        var seg = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-onb-card"));
+        DeskApp.OnLoop(seg.Activate);
+        // then the subtype (when the segment has some) and next until the chat page
+        for (var i = 0; i < 4 && !DeskApp.OnLoop(() => Shown().Any(w => w.HasCssClass("ory-chatbody"))); i++)
+        {
+            DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") || w is Button b && b.GetLabel() == "onb.next" && b.GetSensitive()
+                || w is Button c && c.HasCssClass("small") && c.HasCssClass("ory-onb-card"));
+            DeskApp.OnLoop(() =>
+            {
+                var all = Shown().OfType<Button>().ToList();
+                if (all.FirstOrDefault(b => b.GetLabel() == "onb.next" && b.GetSensitive()) is { } go) go.Activate();
+                else all.FirstOrDefault(b => b.HasCssClass("small") && b.HasCssClass("ory-onb-card"))?.Activate();
+            });
+            DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") || w is Label l && l.GetLabel() is "onb.p3_title" or "onb.kit_wait");
+        }
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        var steps = await new OnboardingService(api).StepsAsync();
+        Assert.True(steps.OnboardingDone);
+        Assert.True(steps.TermsAccepted);
+        Assert.Equal("Rita", steps.RealName);
+        Assert.Equal("Rita Lda", steps.CompanyName);
+    }
+
+    [Fact]
+    public async Task J06_SignOutReturnsToTheSignIn()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        int Tokens() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByToken.Values.Count(a => a.Email == email); }
+        var signedIn = Tokens();                                        // the core's sign-up and the program's sign-in
+        DeskProgram.Action("sign-out");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+        Assert.Equal(signedIn - 1, Tokens());                           // the program's token was ended on the server
+        Assert.DoesNotContain(DeskApp.OnLoop(Shown), w => w.HasCssClass("ory-chatbody"));
+    }
+
+    /// <summary>Opens the top bar's account menu and runs <paramref name="pick"/> on its rows (on the loop).</summary>
+    static T AccountMenu<T>(Func<List<Widget>, T> pick)
+    {
+        var chevron = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "cm.menu");
+        DeskApp.OnLoop(chevron.Activate);
+        var pop = DeskApp.WaitFor<Popover>(p => p.GetVisible() && DeskApp.All(p).OfType<Label>().Any(l => l.GetLabel() == "top.addAccount"));
+        return DeskApp.OnLoop(() => pick(DeskApp.All(pop).ToList()));
+    }
+
+    static Button RowWith(List<Widget> rows, string text) => rows.OfType<Button>().Where(b => b.HasCssClass("ory-menu-row"))
+        .Last(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == text));
+
+    static List<string> SavedEmails() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("accounts")
+        .EnumerateArray().Select(a => a.GetProperty("email").GetString()!).ToList();
+
+    [Fact]
+    public async Task J06_AddSwitchAndSignOutFromTheAccountMenu()
+    {
+        var (_, a) = await desk.SignedInAsync();
+        AccountMenu(rows => { RowWith(rows, "top.addAccount").Activate(); return 0; });
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+        var (_, b) = await DeskProgram.OnboardedAsync();
+        desk.SubmitSignIn(b, "secret-pass-1");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        Assert.Contains(a, SavedEmails());
+        Assert.Contains(b, SavedEmails());
+
+        var before = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        AccountMenu(rows => { RowWith(rows, a).Activate(); return 0; });   // switch back to the first account
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") && !ReferenceEquals(w, before));
+        // the current account is marked, not offered as a switch
+        Assert.True(AccountMenu(rows => rows.OfType<Label>().Any(l => l.GetLabel() == b)
+            && !rows.OfType<Button>().Any(r => r.HasCssClass("ory-menu-row") && DeskApp.All(r).OfType<Label>().Any(l => l.GetLabel() == a))));
+        AccountMenu(rows => { RowWith(rows, "top.logout").Activate(); return 0; });
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));
+        Assert.DoesNotContain(a, SavedEmails());
+        Assert.Contains(b, SavedEmails());
+    }
+
+    [Fact]
+    public async Task J07_NewChatLeavesThePanelForAnEmptyChat()
+    {
+        await desk.SignedInAsync();
+        var modes = StackWith("chat");
+        DeskProgram.Action("go-dashboard");
+        Assert.NotEqual("chat", DeskApp.OnLoop(modes.GetVisibleChildName));
+        DeskProgram.Action("new-chat");
+        Assert.Equal("chat", DeskApp.OnLoop(modes.GetVisibleChildName));
+        Assert.Equal("home", DeskApp.OnLoop(StackWith("home").GetVisibleChildName));
+        DeskProgram.Action("go-chat");                               // the chat sidebar's own New chat too
+        var button = DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.newChat"));
+        DeskApp.OnLoop(button.Activate);
+        Assert.Equal("chat", DeskApp.OnLoop(modes.GetVisibleChildName));
+        Assert.Equal("home", DeskApp.OnLoop(StackWith("home").GetVisibleChildName));
+    }
+
+    [Fact]
+    public async Task J11_ReloadBuildsTheChatPageAgain()
+    {
+        await desk.SignedInAsync();
+        var before = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        DeskProgram.Action("reload");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody") && !ReferenceEquals(w, before));
+    }
+
+    [Fact]
+    public void J12_ZoomIsKeptInPrefs()
+    {
+        static double Zoom() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("zoom").GetDouble();
+        DeskProgram.Action("zoom-reset");
+        Assert.Equal(1.0, Zoom());
+        var dpi = DeskApp.OnLoop(() => Gtk.Settings.GetDefault()!.GtkXftDpi);
+        DeskProgram.Action("zoom-in");
+        Assert.True(Zoom() > 1.0);
+        Assert.Equal((int)(dpi * Zoom()), DeskApp.OnLoop(() => Gtk.Settings.GetDefault()!.GtkXftDpi));   // applied too
+        DeskProgram.Action("zoom-out");
+        DeskProgram.Action("zoom-out");
+        Assert.True(Zoom() < 1.0);
+        DeskProgram.Action("zoom-reset");
+        Assert.Equal(1.0, Zoom());
+    }
+
+    [Fact]
+    public void J14_ThemeIsKeptInPrefs()
+    {
+        static string? Theme() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("theme").GetString();
+        DeskProgram.Action("dark-theme");
+        var first = Theme();
+        Assert.Contains(first, new[] { "dark", "light" });
+        DeskProgram.Action("dark-theme");
+        Assert.Equal(first == "dark" ? "light" : "dark", Theme());
+        Assert.Equal(Theme() == "dark", DeskApp.OnLoop(() => Adw.StyleManager.GetDefault().Dark));
+    }
+
+    [Fact]
+    public async Task J14_TheTopBarsSunMoonToo()
+    {
+        static string? Theme() => JsonDocument.Parse(DeskProgram.PrefsText()).RootElement.GetProperty("theme").GetString();
+        await desk.SignedInAsync();
+        var sun = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "top.theme");
+        DeskApp.OnLoop(sun.Activate);
+        var first = Theme();
+        DeskApp.OnLoop(sun.Activate);
+        Assert.Equal(first == "dark" ? "light" : "dark", Theme());
+        Assert.Equal(Theme() == "dark", DeskApp.OnLoop(() => Adw.StyleManager.GetDefault().Dark));
+    }
+
+    [Fact]
+    public async Task J15_GoMenuBackAndForward()
+    {
+        await desk.SignedInAsync();
+        var modes = StackWith("chat");
+        string? Page() => DeskApp.OnLoop(modes.GetVisibleChildName);
+        DeskProgram.Action("go-chat");
+        Assert.Equal("chat", Page());
+        DeskProgram.Action("go-dashboard");
+        string[] dashboard = ["dashboard", "kitdash"];              // the kit layout once it has loaded, the older page before
+        Assert.Contains(Page(), dashboard);
+        DeskProgram.Action("go-back");
+        Assert.Equal("chat", Page());
+        DeskProgram.Action("go-forward");
+        Assert.Contains(Page(), dashboard);
+        DeskProgram.Action("go-back");
+        DeskProgram.Action("go-back");                              // nothing further back: stays
+        Assert.Equal("chat", Page());
+        string[] pages = ["activity", "brain", "integrations", "billing", "collections", "tickets"];
+        foreach (var page in pages)                                 // every page of the Go menu opens under its key
+        {
+            DeskProgram.Action("go-" + page);
+            Assert.Equal(page, Page());
+        }
+        foreach (var page in pages.Reverse().Skip(1))               // and back through them, one at a time
+        {
+            DeskProgram.Action("go-back");
+            Assert.Equal(page, Page());
+        }
+        DeskProgram.Action("go-chat");
+        Assert.Equal("chat", Page());
+    }
+
+    [Fact]
+    public void J17_AboutShowsVersionAndBuild()
+    {
+        DeskProgram.Action("about");
+        var about = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().Last(d => d.GetHeading() == "ab.about"));
+        var body = DeskApp.OnLoop(() => about.GetBody()) ?? "";
+        DeskApp.OnLoop(about.ForceClose);
+        Assert.Contains("1.2.99", body);
+        Assert.Contains("build ", body);
+    }
+
+    [Fact]
+    public async Task J19_SettingsWindowEverySection()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        DeskProgram.Action("go-settings");
+        var win = DeskApp.WaitFor<Window>(w => w.GetTitle() == "ds.title · TELRONEX");
+        var list = DeskApp.WaitFor<ListBox>(l => l.HasCssClass("navigation-sidebar") && ReferenceEquals(l.GetRoot(), win));
+        List<string> about = [];
+        var titles = DeskApp.OnLoop(() =>
+        {
+            var seen = new List<string>();
+            for (var i = 0; list.GetRowAtIndex(i) is { } row; i++)
+            {
+                list.SelectRow(row);
+                seen.Add(DeskApp.All(win).OfType<Adw.NavigationPage>().Last().GetTitle());
+                if (seen[^1] == "set.appearance")
+                {
+                    var combos = DeskApp.All(win).OfType<Adw.ComboRow>().ToList();
+                    combos.First(c => c.GetTitle() == "set.theme").SetSelected(1);        // dark
+                    combos.First(c => c.GetTitle() == "set.textsize").SetSelected(7);     // 125 %
+                }
+                if (seen[^1] == "set.about") about = DeskApp.All(win).OfType<Label>().Select(l => l.GetLabel() ?? "").ToList();
+            }
+            return seen;
+        });
+        var prefs = JsonDocument.Parse(DeskProgram.PrefsText()).RootElement;
+        Assert.Equal("dark", prefs.GetProperty("theme").GetString());
+        Assert.Equal(1.25, prefs.GetProperty("zoom").GetDouble());
+        Assert.Contains("set.ver", about);                          // the version line's key ({v}, {b} come with a catalogue)
+        DeskProgram.Action("zoom-reset");
+        Assert.Equal(["set.account", "set.appearance", "set.shortcuts", "set.startup", "set.notifications", "set.nano", "set.thispcLinux", "set.privacy", "set.about"], titles);
+        DeskApp.OnLoop(() => list.SelectRow(list.GetRowAtIndex(0)));
+        DeskApp.WaitFor<Label>(l => l.GetLabel() == email && ReferenceEquals(l.GetRoot(), win));   // the account, as the server has it
+        DeskApp.OnLoop(() => win.Close());
+    }
+}
