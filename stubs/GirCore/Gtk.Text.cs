@@ -67,6 +67,19 @@ public class TextView : Widget
     }
 
     bool _stopPaste;
+
+    /// <summary>GtkTextView's clipboard.cut/copy/paste and selection.select-all.</summary>
+    protected override bool BuiltInAction(string name)
+    {
+        switch (name)
+        {
+            case "selection.select-all": _buffer.GetStartIter(out var s); _buffer.GetEndIter(out var e); _buffer.SelectRange(s, e); return true;
+            case "clipboard.copy": _buffer.CopyClipboard(GetClipboard()); return true;
+            case "clipboard.cut": _buffer.CutClipboard(GetClipboard(), _editable); return true;
+            case "clipboard.paste": if (_editable) PasteClipboard(); return true;
+            default: return false;
+        }
+    }
     /// <summary>g_signal_stop_emission_by_name(view, "paste-clipboard") for the paste under way.</summary>
     public void StopPasteEmission() => _stopPaste = true;
 }

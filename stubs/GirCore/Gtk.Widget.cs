@@ -421,6 +421,7 @@ public class Widget : InitiallyUnowned
         var action = name[(dot + 1)..];
         for (Widget? w = this; w != null; w = w._parent)
             if (w._groups.TryGetValue(prefix, out var g) && g.HasAction(action)) { g.ActivateAction(action, args); return true; }
+        if (BuiltInAction(name)) return true;
         if (GetRoot() is Window win)
         {
             if (prefix == "win" && win is ApplicationWindow aw && aw.HasAction(action)) { aw.ActivateAction(action, args); return true; }
@@ -433,6 +434,9 @@ public class Widget : InitiallyUnowned
     }
 
     public bool ActivateActionVariant(string name, GLib.Variant? args) => ActivateAction(name, args);
+
+    /// <summary>The actions a GTK widget class installs for itself (clipboard.copy, selection.select-all...).</summary>
+    protected virtual bool BuiltInAction(string name) => false;
 
     /// <summary>Activates the widget as a key press would (a button is clicked, an entry activated...).
     /// Returns false when the widget cannot be activated or is insensitive.</summary>

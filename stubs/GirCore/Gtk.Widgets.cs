@@ -515,6 +515,22 @@ public abstract class EditableWidget : Widget, Editable
     public string? Placeholder { get => PlaceholderText; set => PlaceholderText = value; }
 
     public override bool GrabFocus() { base.GrabFocus(); SelectRegion(0, -1); return true; }
+
+    /// <summary>GtkText's clipboard.cut/copy/paste and selection.select-all, on the clipboard of the display.</summary>
+    protected override bool BuiltInAction(string name)
+    {
+        var has = GetSelectionBounds(out var s, out var e);
+        switch (name)
+        {
+            case "selection.select-all": SelectRegion(0, -1); return true;
+            case "clipboard.copy": if (has) GetClipboard().SetText(_text[s..e]); return true;
+            case "clipboard.cut": if (has && _editable) { GetClipboard().SetText(_text[s..e]); DeleteText(s, e); SelectRegion(s, s); } return true;
+            case "clipboard.paste":
+                if (_editable && GetClipboard().Text is { } t) { if (has) DeleteText(s, e); var at = has ? s : _pos; InsertText(t, -1, ref at); SelectRegion(at, at); }
+                return true;
+            default: return false;
+        }
+    }
     public bool GrabFocusWithoutSelecting() => base.GrabFocus();
 }
 

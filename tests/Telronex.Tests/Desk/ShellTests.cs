@@ -341,6 +341,122 @@ public class ShellTests(DeskProgram desk)
     }
 
     [Fact]
+    public void J08_NewWindowThenCloseWindow()
+    {
+        var before = DeskApp.OnLoop(Window.ListToplevels);
+        DeskProgram.Action("new-window");
+        var win = DeskApp.OnLoop(() => Window.ListToplevels().Except(before).Single());
+        Assert.True(DeskApp.OnLoop(() => win.GetVisible() && win.IsActive));
+        DeskProgram.Action("close-window");                          // the focused (extra) window closes for real
+        Assert.True(DeskApp.OnLoop(() => win.IsDestroyed));
+        Assert.DoesNotContain(win, DeskApp.OnLoop(Window.ListToplevels));
+        Assert.All(before, w => Assert.False(DeskApp.OnLoop(() => w.IsDestroyed)));
+    }
+
+    [Fact]
+    public void J10_EditMenuOnTheFocusedField()
+    {
+        var card = desk.SignedOut();
+        var field = DeskApp.OnLoop(() => DeskApp.All(card).OfType<Entry>().First());
+        DeskApp.OnLoop(() => { field.SetText("copied@example.com"); field.GrabFocusWithoutSelecting(); });
+        DeskProgram.Action("edit-copy");                             // nothing selected: the clipboard stays
+        DeskProgram.Action("edit-select-all");
+        DeskProgram.Action("edit-cut");
+        Assert.Equal("copied@example.com", DeskApp.OnLoop(() => field.GetClipboard().Text));
+        Assert.Equal("", DeskApp.OnLoop(field.GetText));
+        DeskProgram.Action("edit-paste");
+        DeskProgram.Action("edit-paste");
+        Assert.Equal("copied@example.comcopied@example.com", DeskApp.OnLoop(field.GetText));
+        DeskApp.OnLoop(() => field.SetText(""));
+    }
+
+    [Fact]
+    public async Task J10_RightClickMenuOnTheComposer()
+    {
+        await desk.SignedInAsync();
+        var view = DeskApp.WaitFor<TextView>(t => t.GetEditable() && t.GetRoot() is Window);
+        var win = DeskApp.OnLoop(() => (Window)view.GetRoot()!);
+        // the window catches the secondary click before its widgets (the stand-in has no picking: the menu is opened for the field)
+        Assert.True(DeskApp.OnLoop(() => win.Controllers.OfType<GestureClick>().Any(g => g.Button == 3 && g.PropagationPhase == PropagationPhase.Capture)));
+        var show = System.Reflection.Assembly.Load("Telronex.Desk").GetType("Telronex.Desk.ContextMenus")!
+            .GetMethod("Show", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Button Item(string label) => DeskApp.OnLoop(() =>
+        {
+            show.Invoke(null, [view, 10, 10]);
+            var pop = DeskApp.All(view).OfType<Popover>().Last(p => p.HasCssClass("ory-cm-pop") && p.GetVisible());
+            return DeskApp.All(pop).OfType<Button>().Single(b => b.GetLabel() == label);
+        });
+        DeskApp.OnLoop(() => view.GetBuffer().SetText("right-click text", -1));
+        Assert.False(DeskApp.OnLoop(Item("am.copy").GetSensitive));  // nothing selected yet
+        var all = Item("am.select_all");
+        DeskApp.OnLoop(all.Activate);
+        var copy = Item("am.copy");
+        DeskApp.OnLoop(copy.Activate);
+        Assert.Equal("right-click text", DeskApp.OnLoop(() => view.GetClipboard().Text));
+        DeskApp.OnLoop(() => view.GetBuffer().SetText("", -1));
+    }
+
+    [Fact]
+    public void J13_FullScreenToggles()
+    {
+        static List<bool> States() => DeskApp.OnLoop(() => Window.ListToplevels().Where(w => w.GetVisible()).Select(w => w.IsFullscreen()).ToList());
+        var before = States();
+        Assert.DoesNotContain(true, before);
+        DeskProgram.Action("full-screen");
+        Assert.Single(States(), on => on);                           // the focused window, only
+        DeskProgram.Action("full-screen");
+        Assert.Equal(before, States());
+    }
+
+    static List<string> Launched() => DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.ToList(); });
+
+    [Fact]
+    public async Task J16_HelpReportAffiliatesAndDeveloperGoToTheUriOpener()
+    {
+        await desk.SignedInAsync();
+        var n = Launched().Count;
+        DeskProgram.Action("help-center");
+        DeskProgram.Action("help-report");
+        DeskProgram.Action("affiliates");
+        var dev = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-rail-item") && b.GetTooltipText() == "Developer");
+        DeskApp.OnLoop(dev.Activate);
+        var uris = Launched().Skip(n).ToList();
+        Assert.Equal(4, uris.Count);
+        Assert.StartsWith("https://help.assistant.example/", uris[0]);
+        Assert.Equal("https://help.assistant.example/contact", uris[1]);
+        Assert.StartsWith("https://affiliate.partner.example/", uris[2]);
+        Assert.Matches("^https://developer\\.telronex\\.example/(en|pt|es)/keys$", uris[3]);
+    }
+
+    static Adw.AlertDialog Dialog(Func<Adw.AlertDialog, bool> match)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; Thread.Sleep(100))
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(match)) is { } d) return d;
+        throw new TimeoutException("no such dialog");
+    }
+
+    [Fact]
+    public void J18_UpdateCheckOnRequestTheServerDecides()
+    {
+        DeskProgram.Action("check-updates");                         // the server's latest is this version
+        var latest = Dialog(d => (d.GetBody() ?? "").StartsWith("up.latest"));
+        Assert.Contains("1.2.99", DeskApp.OnLoop(latest.GetBody));
+        DeskApp.OnLoop(latest.ForceClose);
+        Telronex.Server.Misc.LatestVersion = "1.3.0";
+        try
+        {
+            DeskProgram.Action("check-updates");
+            var offer = Dialog(d => d.GetHeading() == "up.title");
+            Assert.DoesNotContain("up.must", DeskApp.OnLoop(offer.GetBody));     // ({c}, {l} come with a catalogue)
+            Assert.True(DeskApp.OnLoop(() => offer.HasResponse("later")));   // not mandatory: it can wait
+            var n = Launched().Count;
+            DeskApp.OnLoop(() => offer.Response("go"));
+            Assert.Contains("/download/linux-", Launched().Skip(n).Single());
+        }
+        finally { Telronex.Server.Misc.LatestVersion = "1.2.99"; }
+    }
+
+    [Fact]
     public void J17_AboutShowsVersionAndBuild()
     {
         DeskProgram.Action("about");

@@ -29,6 +29,9 @@ public sealed class DeskProgram : IDisposable
     {
         DeskApp.OnLoop(() => Gio.Application.GetDefault()!.ActivateAction("quit", null));
         Assert.True(DeskApp.Join(TimeSpan.FromSeconds(20)), "app.quit did not end the run");
+        // J09: quitting saved the main window's geometry
+        var prefs = System.Text.Json.JsonDocument.Parse(PrefsText()).RootElement;
+        Assert.Contains(prefs.EnumerateObject(), p => p.Name.Equals("window", StringComparison.OrdinalIgnoreCase) && p.Value.ValueKind == System.Text.Json.JsonValueKind.Object);
     }
 
     public static void Action(string name) => DeskApp.OnLoop(() => Gio.Application.GetDefault()!.ActivateAction(name, null));
