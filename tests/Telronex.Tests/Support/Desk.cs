@@ -91,6 +91,19 @@ public sealed class DeskProgram : IDisposable
         return new TelronexApi(() => login.Token, "linux", "1.2.99");
     }
 
-    public static string PrefsText() => File.ReadAllText(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "telronex", "prefs.json"));
+    /// <summary>The prefs file as the program last wrote it whole (it may be caught mid-write: read again).</summary>
+    public static string PrefsText()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "telronex", "prefs.json");
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                var text = File.ReadAllText(path);
+                using var _ = System.Text.Json.JsonDocument.Parse(text);
+                return text;
+            }
+            catch (Exception e) when (i < 50 && e is IOException or System.Text.Json.JsonException) { Thread.Sleep(50); }
+        }
+    }
 }
