@@ -49,12 +49,6 @@ public class PanelRulesTests
         Assert.Throws<KeyNotFoundException>(() => catalog.Get(Lang.En, "c"));
         Assert.True(catalog.Has(Lang.Pt, "a"));
         Assert.False(catalog.Has(Lang.Pt, "b"));
-
-        var told = new List<string>();
-        Strings.Missing = told.Add;
-        Assert.Equal("no.such.key", Strings.Get(Lang.En, "no.such.key"));
-        Assert.Equal("no.such.key", Strings.Get(Lang.Pt, "no.such.key"));
-        Assert.Equal(["no.such.key"], told);                                 // told once per key
     }
 
     [Theory]
@@ -73,4 +67,24 @@ public class PanelRulesTests
     [InlineData("es", "US", "es")]
     public void CatalogDetectsTheStartLanguage(string ui, string region, string lang)
         => Assert.Equal(lang, new TextCatalog(new Dictionary<string, Dictionary<string, string?>>(), null, null).Detect(ui, region).Code);
+}
+
+// Strings is the program's one catalogue: run beside the running program (its collection), which also reads it.
+[Collection("desk")]
+public class StringsTests
+{
+    [Fact]
+    public void AKeyWithoutTextShowsItselfAndIsToldOnce()
+    {
+        var told = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var before = Strings.Missing;
+        Strings.Missing = key => { if (key.StartsWith("no.such.", StringComparison.Ordinal)) told.Enqueue(key); };
+        try
+        {
+            Assert.Equal("no.such.key", Strings.Get(Lang.En, "no.such.key"));
+            Assert.Equal("no.such.key", Strings.Get(Lang.Pt, "no.such.key"));
+            Assert.Equal(["no.such.key"], told);
+        }
+        finally { Strings.Missing = before; }
+    }
 }
