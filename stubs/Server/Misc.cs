@@ -26,6 +26,13 @@ public static class Misc
     static string S(JsonObject o, string k) => Req.Str(o[k]) ?? "";
     static string AiName(Account a) => Req.Str(a.Profile["nome_job"]) is { Length: > 0 } n ? n : "Telronex";
     public static string LatestVersion = "1.2.99";
+    /// <summary>Builds below this one must update (the answer's mandatory).</summary>
+    public static string MinVersion = "0.0.0";
+    static int BuildOf(string version)
+    {
+        var v = version.Split('.').Select(p => int.TryParse(p, out var n) ? n : 0).Concat([0, 0, 0]).Take(3).ToArray();
+        return v[0] * 10000 + v[1] * 100 + v[2];
+    }
 
     static JsonObject Mail(JsonObject m)
     {
@@ -545,10 +552,9 @@ public static class Misc
         // updates: the latest version is this program's own unless --latest says otherwise
         Get("api/app/version", r =>
         {
-            var latest = LatestVersion.Split('.').Select(p => int.TryParse(p, out var n) ? n : 0).Concat([0, 0, 0]).Take(3).ToArray();
-            var latestBuild = latest[0] * 10000 + latest[1] * 100 + latest[2];
+            var latestBuild = BuildOf(LatestVersion);
             var build = r.QI("build", latestBuild);
-            return new { platform = r.Q("platform"), latest_version = LatestVersion, latest_build = latestBuild, min_build = 0, update_available = build < latestBuild, mandatory = false, url = r.Base + "download/" + r.Q("platform"), store_url = (string?)null };
+            return new { platform = r.Q("platform"), latest_version = LatestVersion, latest_build = latestBuild, min_build = BuildOf(MinVersion), update_available = build < latestBuild, mandatory = build < BuildOf(MinVersion), url = r.Base + "download/" + r.Q("platform"), store_url = (string?)null };
         }, pub: true);
 
         // voice

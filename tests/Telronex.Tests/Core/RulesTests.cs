@@ -58,4 +58,29 @@ public class RulesTests
             MarkdownRenderer.ToHtml("[go](https://x.example/a)"));
         Assert.Equal("", MarkdownRenderer.ToHtml(null));
     }
+
+    [Fact]
+    public void ClearingLocalDataResetsPrefsKeepsTheSessionAndWhatWasSeen()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        new Prefs { WelcomeSeen = true, Theme = "dark", StartInTray = false }.SaveTo(Path.Combine(dir, LocalData.PrefsFile));
+        File.WriteAllText(Path.Combine(dir, "fs-activity.jsonl"), "{}");
+        File.WriteAllText(Path.Combine(dir, "session"), "token");
+        Assert.Equal(2, LocalData.Clear(dir));
+        var prefs = Prefs.Load(Path.Combine(dir, LocalData.PrefsFile));
+        Assert.True(prefs.WelcomeSeen);
+        Assert.Null(prefs.Theme);
+        Assert.True(prefs.StartInTray);
+        Assert.False(File.Exists(Path.Combine(dir, "fs-activity.jsonl")));
+        Assert.True(File.Exists(Path.Combine(dir, "session")));
+        Assert.Equal(0, LocalData.Clear(Directory.CreateTempSubdirectory().FullName));
+    }
+
+    [Theory]
+    [InlineData(true, false, true, true)]
+    [InlineData(false, true, true, true)]
+    [InlineData(true, false, false, false)]   // --tray, but "start in tray" is off: the window shows
+    [InlineData(false, false, true, false)]
+    public void StartsHiddenOnlyWhenAskedAndAllowed(bool trayArg, bool autostart, bool trayOn, bool hidden) =>
+        Assert.Equal(hidden, AppSettings.StartHidden(trayArg, autostart, trayOn));
 }

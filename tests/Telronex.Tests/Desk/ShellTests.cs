@@ -189,6 +189,38 @@ public class ShellTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J05_RelayAccountConfirmsItsContactEmailByCode()
+    {
+        var (api, email, _) = await TestServer.SignedInAsync(domain: "privaterelay.appleid.com");
+        desk.SubmitSignIn(email, "secret-pass-1");
+        var send = DeskApp.Button("onb.send");
+        var contact = $"c{Guid.NewGuid():N}@example.com";
+        List<Entry> Fields() => Shown().OfType<Entry>().Where(e => e.HasCssClass("ory-onb-field")).ToList();
+        DeskApp.OnLoop(() =>
+        {
+            var f = Fields();
+            f[0].SetText("Rui");
+            f[2].SetText("no-at-sign");
+            send.Activate();                                             // not an address: refused here
+        });
+        DeskProgram.WaitLabel(l => l == "onb.err_email");
+        DeskApp.OnLoop(() => { Fields()[2].SetText(contact); send.Activate(); });
+        DeskProgram.WaitLabel(l => l == "onb.sent");
+        var code = TestServer.CodeFor(contact);
+        void Next(string typed) => DeskApp.OnLoop(() =>
+        {
+            Fields()[3].SetText(typed);
+            Shown().OfType<CheckButton>().First().SetActive(true);
+            Shown().OfType<Button>().First(b => b.GetLabel() == "onb.next").Activate();
+        });
+        Next(code == "000000" ? "111111" : "000000");
+        DeskProgram.WaitLabel(l => l == "onb.err_code");
+        Next(code);
+        DeskProgram.WaitLabel(l => l == "onb.p2_title");
+        Assert.Equal("Rui", (await new OnboardingService(api).StepsAsync()).RealName);
+    }
+
+    [Fact]
     public async Task J06_SignOutReturnsToTheSignIn()
     {
         var (_, email) = await desk.SignedInAsync();
@@ -454,6 +486,26 @@ public class ShellTests(DeskProgram desk)
             Assert.Contains("/download/linux-", Launched().Skip(n).Single());
         }
         finally { Telronex.Server.Misc.LatestVersion = "1.2.99"; }
+    }
+
+    [Fact]
+    public void J18_AutomaticCheckOffersAMandatoryUpdateThatCannotWait()
+    {
+        Telronex.Server.Misc.LatestVersion = Telronex.Server.Misc.MinVersion = "1.3.0";
+        try
+        {
+            // the background loop's check (8 s after start, then every 6 h), run once now
+            var updater = System.Reflection.Assembly.Load("Telronex.Desk").GetType("Telronex.Desk.Updater")!;
+            Func<Window?> main = () => Window.ListToplevels().FirstOrDefault(w => w.GetVisible());
+            DeskApp.OnLoop(() => updater.GetMethod("CheckAsync")!.Invoke(null, [main, (Func<bool>)(() => false), false]));
+            var offer = Dialog(d => d.GetHeading() == "up.title");
+            Assert.Contains("up.must", DeskApp.OnLoop(offer.GetBody));
+            Assert.False(DeskApp.OnLoop(() => offer.HasResponse("later")));
+            var n = Launched().Count;
+            DeskApp.OnLoop(() => offer.Response("go"));
+            Assert.Contains("/download/linux-", Launched().Skip(n).Single());
+        }
+        finally { (Telronex.Server.Misc.LatestVersion, Telronex.Server.Misc.MinVersion) = ("1.2.99", "0.0.0"); }
     }
 
     [Fact]

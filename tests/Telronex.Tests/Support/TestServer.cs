@@ -83,10 +83,10 @@ public static partial class TestServer
     private static partial Regex CodeRx();
 
     /// <summary>A new account, registered and verified through the core's own sign-up, signed in.</summary>
-    public static async Task<(TelronexApi Api, string Email, string Token)> SignedInAsync(string password = "secret-pass-1")
+    public static async Task<(TelronexApi Api, string Email, string Token)> SignedInAsync(string password = "secret-pass-1", string domain = "example.com")
     {
         EnsureStarted();
-        var email = $"u{Guid.NewGuid():N}@example.com";
+        var email = $"u{Guid.NewGuid():N}@{domain}";
         string? token = null;
         var api = new TelronexApi(() => token, "linux", "1.2.99");
         var signUp = new SignUpService(api);
