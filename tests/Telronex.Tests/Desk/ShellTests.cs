@@ -16,6 +16,17 @@ public class ShellTests(DeskProgram desk)
     static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
 
     [Fact]
+    public void J01_StartedInTheTrayThenClosingOnlyHides()
+    {
+        Assert.True(desk.StartedHidden);
+        var main = DeskApp.WaitFor<Window>(w => w.GetHideOnClose());
+        DeskApp.OnLoop(main.Close);
+        Assert.False(DeskApp.OnLoop(main.GetVisible));
+        DeskProgram.Action("show");                                 // the running program brings it back
+        Assert.True(DeskApp.OnLoop(main.GetVisible));
+    }
+
+    [Fact]
     public void J02_IntroShowsOnceThenTheSignIn()
     {
         Assert.NotEmpty(desk.IntroLabels);

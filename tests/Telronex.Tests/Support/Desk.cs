@@ -15,9 +15,14 @@ public sealed class DeskProgram : IDisposable
     /// <summary>The labels the intro showed when the program came up (it shows once per run).</summary>
     public List<string> IntroLabels { get; }
 
+    /// <summary>Whether no window showed when the program came up with --tray (start in tray is on by default).</summary>
+    public bool StartedHidden { get; }
+
     public DeskProgram()
     {
-        DeskApp.Start();
+        DeskApp.Start("--tray");
+        StartedHidden = DeskApp.OnLoop(() => !Window.ListToplevels().Any(w => w.GetVisible()));
+        Action("show");
         var go = DeskApp.Button("welcome.go");
         IntroLabels = DeskApp.OnLoop(() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All)
             .OfType<Label>().Select(l => l.GetLabel()).ToList());
