@@ -73,7 +73,7 @@ public static class Store
     public static void Seed(string file)
     {
         var root = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
-        _seedData = root["data"] as JsonObject;
+        _seedData = root["data"] as JsonObject ?? _seedData;
         foreach (var n in root["accounts"]?.AsArray() ?? new JsonArray())
         {
             var email = n!["email"]!.GetValue<string>();

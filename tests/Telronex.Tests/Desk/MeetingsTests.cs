@@ -1,0 +1,92 @@
+using Gtk;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// J65 meetings, reached from the rail, on the one running program (see DeskProgram).
+[Collection("desk")]
+public class MeetingsTests(DeskProgram desk)
+{
+    /// <summary>A shown button whose own label or a label inside it reads <paramref name="text"/>.</summary>
+    static Button ButtonWith(string text) => DeskApp.WaitFor<Button>(b => b.GetVisible() && (b.GetLabel() == text || DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == text)));
+
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
+
+    // the rail opens the full page from a panel (from the chat, it opens the meetings section in the chat)
+    static void OpenMeetings()
+    {
+        DeskProgram.Action("go-dashboard");
+        var rail = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "cm.n_meetings");
+        DeskApp.OnLoop(rail.Activate);
+        ButtonWith("meet.bt_go");
+    }
+
+    [Fact]
+    public async Task J65_SendTheBotByLinkSeeItLiveThenMakeItLeave()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        OpenMeetings();
+        var go = ButtonWith("meet.bt_go");
+        var url = DeskApp.WaitFor<Entry>(e => (e.GetText() ?? "").StartsWith("https://meet.google.com/…"));   // its hint as its text
+        Entry Url() => url;
+        DeskApp.OnLoop(() => { Url().SetText("not a link"); go.Activate(); });
+        Assert.Empty(DeskApp.OnLoop(() => Shown().OfType<Label>().Where(l => l.GetLabel() == "meet.bt_out").ToList()));
+        DeskApp.OnLoop(() => { Url().SetText("https://zoom.us/j/123456789"); go.Activate(); });
+        var leave = ButtonWith("meet.bt_out");
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        var live = await new Telronex.Core.Meetings.MeetingsService(api).LiveAsync();
+        Assert.Equal("https://zoom.us/j/123456789", Assert.Single(live.Sessions).Url);
+        DeskApp.OnLoop(leave.Activate);
+        for (var i = 0; i < 50 && (await new Telronex.Core.Meetings.MeetingsService(api).LiveAsync()).Sessions.Count > 0; i++) await Task.Delay(100);
+        Assert.Empty((await new Telronex.Core.Meetings.MeetingsService(api).LiveAsync()).Sessions);
+    }
+
+    [Fact]
+    public async Task J65_RecordedMeetingsDetailDownloadResummariseDelete()
+    {
+        // the meetings the bot recorded arrive from outside: the server's seed file
+        var email = $"m{Guid.NewGuid():N}@example.com";
+        var seed = Path.GetTempFileName();
+        File.WriteAllText(seed, System.Text.Json.JsonSerializer.Serialize(new
+        {
+            accounts = new[] { new { email, password = "secret-pass-1", name = "Mia", data = new Dictionary<string, object>
+            {
+                ["profile"] = new { onboarding_done = true, terms_accepted_at = "2026-01-01T00:00:00Z" },
+                ["meetings"] = new object[]
+                {
+                    new { titulo = "Kick-off", inicio = "2026-01-08T10:00:00Z", duracao_seg = 1800, estado = "pronta", resumo = "Plan agreed.",
+                          tarefas = new[] { new { text = "Send quote", who = "Mia", done = false } } },
+                    new { titulo = "Review", inicio = "2026-01-09T10:00:00Z", duracao_seg = 600, estado = "erro",
+                          transcricao = "We looked at the numbers. Sales grew.\nNext call on Friday." },
+                },
+            } } },
+        }));
+        Telronex.Server.Store.Seed(seed);
+        desk.SubmitSignIn(email, "secret-pass-1");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        OpenMeetings();
+        DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cmb-titleentry") && e.GetText() == "Kick-off");   // the first one opens
+        Assert.Equal(2, DeskApp.OnLoop(() => Shown().Count(w => w.HasCssClass("ory-cmb-meet"))));
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "kick-off.txt");
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.Save ? [file] : null;
+        try
+        {
+            DeskApp.OnLoop(ButtonWith("meet.t_dl").Activate);
+            for (var i = 0; i < 50 && !File.Exists(file); i++) await Task.Delay(100);
+            Assert.Contains("Send quote", await File.ReadAllTextAsync(file));
+        }
+        finally { FileDialog.Answer = null; }
+        DeskApp.OnLoop(() => Shown().Last(w => w.HasCssClass("ory-cmb-meet")).Activate());
+        DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cmb-titleentry") && e.GetText() == "Review");
+        DeskApp.OnLoop(ButtonWith("meet.t_redo").Activate);                  // the failed summary, made again
+        DeskProgram.WaitLabel(l => l.StartsWith("We looked at the numbers. Sales grew."));
+        DeskApp.OnLoop(ButtonWith("meet.t_del").Activate);
+        Adw.AlertDialog? ask = null;
+        for (var i = 0; i < 50 && ask is null; i++, Thread.Sleep(100))
+            ask = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(d => d.HasCssClass("ory-ask-meet")));
+        DeskApp.OnLoop(() => ask!.Response("yes"));
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        for (var i = 0; i < 50 && (await new Telronex.Core.Meetings.MeetingsService(api).ListAsync()).Count > 1; i++) await Task.Delay(100);
+        Assert.Equal("Kick-off", Assert.Single(await new Telronex.Core.Meetings.MeetingsService(api).ListAsync()).Title);
+    }
+}
