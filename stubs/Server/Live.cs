@@ -1,8 +1,7 @@
 // Stands in for the TELRONEX web API: the two WebSockets — live voice (the signed_url of api/voice-live/session, in the
-// conversational-agent JSON framing VoiceSession speaks) and the AI Google account screen (RFB/VNC, "binary").
-using System.Buffers.Binary;
+// conversational-agent JSON framing VoiceSession speaks) and the AI Google account screen (RFB/VNC, "binary", bridged to a VNC server).
+using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -77,119 +76,38 @@ public static class Live
         }
     }
 
-    const int W = 320, H = 200;
-
-    /// <summary>The AI account's screen: an RFB 3.8 server with VNC authentication against the password in the screen URL;
-    /// the frame is blank and shows where the pointer has clicked.</summary>
+    /// <summary>The AI account's screen: the WebSocket bridged to the VNC server that TELRONEX_SCREEN_VNC names (host:port;
+    /// ./start runs Debian's x11vnc on an Xvfb display). Signing in to Google there is the sign-in service's part: a
+    /// session that got past the VNC handshake counts as the AI's account connected.</summary>
     public static async Task ScreenAsync(HttpContext http)
     {
         var token = (string)http.Request.RouteValues["token"]!;
         var a = Holder("screen", token);
         if (!http.WebSockets.IsWebSocketRequest || a is null) { http.Response.StatusCode = a is null ? 401 : 400; return; }
+        if (Environment.GetEnvironmentVariable("TELRONEX_SCREEN_VNC") is not { Length: > 0 } vnc) { http.Response.StatusCode = 503; return; }
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(vnc[..vnc.LastIndexOf(':')], int.Parse(vnc[(vnc.LastIndexOf(':') + 1)..]), http.RequestAborted);
         using var ws = await http.WebSockets.AcceptWebSocketAsync("binary");
+        var net = tcp.GetStream();
         var ct = http.RequestAborted;
-        var rx = new Reader(ws);
-        Task Send(byte[] b) => ws.SendAsync(b, WebSocketMessageType.Binary, true, ct);
-        try
-        {
-            await Send(Encoding.ASCII.GetBytes("RFB 003.008\n"));
-            await rx.Read(12, ct);
-            await Send([1, 2]);                                   // one security type: VNC authentication
-            await rx.Read(1, ct);
-            var challenge = RandomNumberGenerator.GetBytes(16);
-            await Send(challenge);
-            var answer = await rx.Read(16, ct);
-            if (!answer.AsSpan().SequenceEqual(VncResponse(token[..8], challenge)))
-            {
-                var why = Encoding.ASCII.GetBytes("authentication failed");
-                var fail = new byte[8 + why.Length];
-                BinaryPrimitives.WriteUInt32BigEndian(fail, 1); BinaryPrimitives.WriteUInt32BigEndian(fail.AsSpan(4), (uint)why.Length); why.CopyTo(fail, 8);
-                await Send(fail);
-                return;
-            }
-            await Send([0, 0, 0, 0]);
-            await rx.Read(1, ct);                                 // ClientInit
-            var name = Encoding.UTF8.GetBytes("TELRONEX stand-in screen");
-            var init = new byte[24 + name.Length];
-            BinaryPrimitives.WriteUInt16BigEndian(init, W); BinaryPrimitives.WriteUInt16BigEndian(init.AsSpan(2), H);
-            new byte[] { 32, 24, 0, 1, 0, 255, 0, 255, 0, 255, 16, 8, 0, 0, 0, 0 }.CopyTo(init, 4);
-            BinaryPrimitives.WriteUInt32BigEndian(init.AsSpan(20), (uint)name.Length); name.CopyTo(init, 24);
-            await Send(init);
-
-            var frame = new byte[W * H * 4];
-            for (var i = 0; i < frame.Length; i += 4) { frame[i] = 0x30; frame[i + 1] = 0x30; frame[i + 2] = 0x30; }
-            var dirty = true; var waiting = false;
-            while (ws.State == WebSocketState.Open)
-            {
-                var type = (await rx.Read(1, ct))[0];
-                switch (type)
-                {
-                    case 0: await rx.Read(19, ct); break;                                     // SetPixelFormat
-                    case 2: var n = BinaryPrimitives.ReadUInt16BigEndian((await rx.Read(3, ct)).AsSpan(1)); await rx.Read(n * 4, ct); break;
-                    case 3: var req = await rx.Read(9, ct); waiting = true; if (req[0] == 0) dirty = true; break;
-                    case 4: await rx.Read(7, ct); break;                                      // KeyEvent
-                    case 5:                                                                   // PointerEvent: a click marks the frame
-                        var p = await rx.Read(5, ct);
-                        if (p[0] != 0)
-                        {
-                            int px = BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(1)), py = BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(3));
-                            for (var y = Math.Max(0, py - 2); y < Math.Min(H, py + 2); y++)
-                                for (var x = Math.Max(0, px - 2); x < Math.Min(W, px + 2); x++)
-                                    frame.AsSpan((y * W + x) * 4, 3).Fill(0xff);
-                            dirty = true;
-                        }
-                        break;
-                    case 6: var len = BinaryPrimitives.ReadUInt32BigEndian((await rx.Read(7, ct)).AsSpan(3)); await rx.Read((int)len, ct); break;
-                    default: return;
-                }
-                if (waiting && dirty)
-                {
-                    var upd = new byte[16 + frame.Length];
-                    BinaryPrimitives.WriteUInt16BigEndian(upd.AsSpan(2), 1);
-                    BinaryPrimitives.WriteUInt16BigEndian(upd.AsSpan(8), W); BinaryPrimitives.WriteUInt16BigEndian(upd.AsSpan(10), H);
-                    frame.CopyTo(upd, 16);
-                    await Send(upd);
-                    waiting = false; dirty = false;
-                }
-            }
-        }
-        catch (Exception e) when (e is WebSocketException or IOException or OperationCanceledException) { }
-    }
-
-    /// <summary>The VNC authentication answer: the challenge DES-encrypted with the password, each key byte's bits mirrored.</summary>
-    static byte[] VncResponse(string password, byte[] challenge)
-    {
-        var key = new byte[8];
-        var pw = Encoding.ASCII.GetBytes(password);
-        for (var i = 0; i < 8 && i < pw.Length; i++)
-        {
-            byte b = pw[i], m = 0;
-            for (var bit = 0; bit < 8; bit++) if ((b & (1 << bit)) != 0) m |= (byte)(0x80 >> bit);
-            key[i] = m;
-        }
-        using var des = DES.Create();
-        des.Key = key;
-        return des.EncryptEcb(challenge, PaddingMode.None);
-    }
-
-    sealed class Reader(WebSocket ws)
-    {
-        readonly MemoryStream _pending = new();
-        long _pos;
-        public async Task<byte[]> Read(int n, CancellationToken ct)
+        long sent = 0;
+        var up = Task.Run(async () =>
         {
             var buf = new byte[64 * 1024];
-            while (_pending.Length - _pos < n)
-            {
-                var r = await ws.ReceiveAsync(buf, ct);
-                if (r.MessageType == WebSocketMessageType.Close) throw new IOException("closed");
-                _pending.Seek(0, SeekOrigin.End); _pending.Write(buf, 0, r.Count);
-            }
-            var outb = new byte[n];
-            _pending.Seek(_pos, SeekOrigin.Begin); _pending.ReadExactly(outb);
-            _pos += n;
-            if (_pos == _pending.Length) { _pending.SetLength(0); _pos = 0; }
-            return outb;
-        }
+            for (WebSocketReceiveResult r; (r = await ws.ReceiveAsync(buf, ct)).MessageType != WebSocketMessageType.Close; sent += r.Count)
+                await net.WriteAsync(buf.AsMemory(0, r.Count), ct);
+        });
+        var down = Task.Run(async () =>
+        {
+            var buf = new byte[64 * 1024];
+            for (int n; (n = await net.ReadAsync(buf, ct)) > 0;)
+                await ws.SendAsync(buf.AsMemory(0, n), WebSocketMessageType.Binary, true, ct);
+        });
+        try { await Task.WhenAny(up, down); }
+        catch (Exception e) when (e is WebSocketException or IOException or OperationCanceledException) { }
+        // past the version (12), the security type (1), the VNC answer (16) and ClientInit (1)
+        if (Interlocked.Read(ref sent) > 30)
+            lock (Store.Lock) if (a.Docs.TryGetValue("ai_google", out var g)) g["connected"] = true;
+        if (ws.State == WebSocketState.Open) await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
     }
 }

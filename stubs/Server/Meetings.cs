@@ -111,7 +111,7 @@ public static class Meetings
             var token = Store.Token()[..16];
             Store.Pairs["screen:" + token] = r.Acc.Email;
             r.SetDoc("ai_google", new JsonObject { ["open"] = true });
-            var screen = $"{r.Base}screen?password={token[..8]}&path=ws/screen/{token}";
+            var screen = $"{r.Base}screen?password={Uri.EscapeDataString(Environment.GetEnvironmentVariable("TELRONEX_SCREEN_PASSWORD") ?? "")}&path=ws/screen/{token}";
             return new JsonObject { ["screen"] = screen, ["tunnel"] = new JsonObject { ["direct"] = screen } };
         });
         Post("api/meetings/ai-google/finish", r => { r.SetDoc("ai_google", new JsonObject { ["open"] = false }); return AiGoogle(r); });

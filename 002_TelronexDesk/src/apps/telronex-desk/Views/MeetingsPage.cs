@@ -499,6 +499,7 @@ internal sealed partial class MeetingsPage : IPanelPage
                 closing = true;
                 cts.Cancel();
                 rfb?.Dispose();
+                _ = GoogleFinishAsync();
             }
         }
 
@@ -613,6 +614,27 @@ internal sealed partial class MeetingsPage : IPanelPage
                 Console.Error.WriteLine($"ai google connect: {(int)e.Status} {e.Message}");
             }
         });
+    }
+
+    /// <summary>The screen closed: the server ends it and says whether the AI's account is connected now.</summary>
+    private async Task GoogleFinishAsync()
+    {
+        var was = _gst?.Connected;
+        try
+        {
+            var s = await _svc.AiGoogleFinishAsync();
+            _gst = (_gst ?? s) with { Connected = s.Connected, Email = s.Email };
+            if (s.Connected)
+            {
+                Toast(G("ok"));
+            }
+        }
+        catch (ApiException ex)
+        {
+            Console.Error.WriteLine("ai google finish: " + ex.Message);
+        }
+        PaintGoogle();
+        await GoogleChangedAsync(was);
     }
 
     private async Task ShowScheduledAsync(long id)
