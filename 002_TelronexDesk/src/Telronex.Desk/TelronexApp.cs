@@ -39,7 +39,7 @@ static class TelronexApp
     static string? _pendingPage;
     static bool _feedReset;
     static bool _signinSaid;
-    static readonly PushFilter _push = new PushFilter(Services.Api);
+    static PushFilter _push = new PushFilter(Services.Api);
     static readonly string AiPhotoPath = System.IO.Path.Combine(Services.DataDir, "ai-avatar.png");
     static string? _aiPhotoUrl;
     static string? _aiPhoto;
@@ -387,6 +387,7 @@ static class TelronexApp
         Shown.Clear();
         Own.Clear();
         _feedReset = true;
+        _push = new PushFilter(Services.Api); // the next account's push preferences, not this one's
         _signinSaid = false;
         UnreadChanged?.Invoke(0);
         _tray?.SetTip("TELRONEX");

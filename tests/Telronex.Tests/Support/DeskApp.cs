@@ -13,6 +13,7 @@ public static class DeskApp
     public static void Start(params string[] args)
     {
         TestServer.EnsureStarted();
+        DesktopShell.EnsureStarted();
         var entry = Assembly.Load("Telronex.Desk").EntryPoint!;
         _thread = new Thread(() => ExitCode = (int)entry.Invoke(null, [args])!) { IsBackground = true };
         _thread.Start();
