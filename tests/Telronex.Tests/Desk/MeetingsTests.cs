@@ -89,4 +89,52 @@ public class MeetingsTests(DeskProgram desk)
         for (var i = 0; i < 50 && (await new Telronex.Core.Meetings.MeetingsService(api).ListAsync()).Count > 1; i++) await Task.Delay(100);
         Assert.Equal("Kick-off", Assert.Single(await new Telronex.Core.Meetings.MeetingsService(api).ListAsync()).Title);
     }
+
+    static T Await<T>(Func<T?> find) where T : class
+    {
+        for (var i = 0; i < 100; i++, Thread.Sleep(100))
+            if (DeskApp.OnLoop(find) is { } hit) return hit;
+        throw new TimeoutException("not found: " + typeof(T).Name);
+    }
+
+    [Fact]
+    public async Task J65_GoogleMeetWaitsForTheAisAccountConnectedThroughTheRemoteScreen()
+    {
+        // the remote screen: Debian's x11vnc on an Xvfb display, bridged by the server (as ./start runs them)
+        var n = Enumerable.Range(150, 50).First(d => !File.Exists($"/tmp/.X{d}-lock"));
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var xvfb = System.Diagnostics.Process.Start("Xvfb", $":{n} -screen 0 1024x640x24 -nolisten tcp")!;
+        for (var i = 0; i < 50 && !File.Exists($"/tmp/.X11-unix/X{n}"); i++) await Task.Delay(100);
+        using var vnc = System.Diagnostics.Process.Start("x11vnc", $"-display :{n} -rfbport {port} -localhost -passwd s3cret -forever -shared -quiet")!;
+        Environment.SetEnvironmentVariable("TELRONEX_SCREEN_VNC", $"127.0.0.1:{port}");
+        Environment.SetEnvironmentVariable("TELRONEX_SCREEN_PASSWORD", "s3cret");
+        try
+        {
+            var (_, email) = await desk.SignedInAsync();
+            OpenMeetings();
+            var go = ButtonWith("meet.bt_go");
+            var url = DeskApp.WaitFor<Entry>(e => (e.GetText() ?? "").StartsWith("https://meet.google.com/…"));
+            DeskApp.OnLoop(() => { url.SetText("https://meet.google.com/abc-defg-hij"); go.Activate(); });
+            var ask = Await(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(d => d.GetBody() == "meet.gblk"));
+            DeskApp.OnLoop(() => ask.Response("yes"));                      // connect the AI's Google account first
+            var screen = Await(() => Adw.Dialog.OpenDialogs().LastOrDefault(d => DeskApp.All(d).Any(w => w is Picture p && SizeRequest(p).W == 1024)));
+            for (var i = 0; i < 50 && DeskApp.OnLoop(() => DeskApp.All(screen).OfType<Spinner>().Any(w => w.GetParent()!.GetVisible())); i++) await Task.Delay(100);
+            DeskApp.OnLoop(() => DeskApp.All(screen).OfType<Button>().First(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "meet.gt_done")).Activate());
+            var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+            var meetings = new Telronex.Core.Meetings.MeetingsService(api);
+            for (var i = 0; i < 50 && (await meetings.LiveAsync()).Sessions.Count == 0; i++) await Task.Delay(100);
+            Assert.True((await meetings.AiGoogleAsync()).Connected);
+            Assert.Equal("https://meet.google.com/abc-defg-hij", Assert.Single((await meetings.LiveAsync()).Sessions).Url);   // the join waited for it
+        }
+        finally
+        {
+            vnc.Kill(); xvfb.Kill();
+            Environment.SetEnvironmentVariable("TELRONEX_SCREEN_VNC", null);
+        }
+
+        static (int W, int H) SizeRequest(Widget w) { w.GetSizeRequest(out var x, out var y); return (x, y); }
+    }
 }
