@@ -202,7 +202,21 @@ public static class Connectors
         });
         foreach (var shop in new[] { "shopify", "nuvemshop" })
         {
-            Get($"api/{shop}/stores", r => new JsonObject { ["stores"] = new JsonArray(r.Col("stores").Where(s => Req.Str(s["platform"]) == shop).Select(s => (JsonNode?)s.DeepClone()).ToArray()), ["install_url"] = r.Base + $"apps/{shop}/install" });
+            var install = shop == "shopify" ? "shopify" : "nuvemshop/install";   // the app's install page, where the client opens it
+            Get($"api/{shop}/stores", r => new JsonObject { ["stores"] = new JsonArray(r.Col("stores").Where(s => Req.Str(s["platform"]) == shop).Select(s => { var o = s.DeepClone(); o["key"] = s["id"]!.ToString(); return (JsonNode?)o; }).ToArray()), ["install_url"] = r.Base + install });
+            // The platform's side of the install: the store's owner signs in and the store is linked to that account.
+            Get(install, r => Html($"<h3>TELRONEX stand-in: install the {shop} app {System.Net.WebUtility.HtmlEncode(r.Q("shop"))}</h3><form method=post><input name=shop placeholder=shop value=\"{System.Net.WebUtility.HtmlEncode(r.Q("shop"))}\"> " +
+                "<input name=email placeholder=email> <input name=password type=password placeholder=password> <button>Install</button></form>"), pub: true);
+            Post(install, r =>
+            {
+                if (!Store.ByEmail.TryGetValue(r.S("email").Trim().ToLowerInvariant(), out var a) || a.Password != r.S("password")) return Html("<p>Wrong e-mail or password.</p>");
+                var domain = r.S("shop", r.Q("shop")).Trim().ToLowerInvariant();
+                if (domain.Length == 0) throw new ApiError(400, "shop_required");
+                r.Signed = a;
+                r.Col("stores").RemoveAll(s => Req.Str(s["platform"]) == shop && Req.Str(s["domain"]) == domain);
+                r.Add("stores", new JsonObject { ["platform"] = shop, ["name"] = domain.Split('.')[0], ["shop"] = domain, ["domain"] = domain, ["status"] = "active", ["chat_installed"] = true, ["last_sync"] = new JsonObject { ["chat"] = "installed", ["pages"] = 0 } });
+                return Html("<p>Installed. You can go back to the app.</p>");
+            }, pub: true);
             Post($"api/{shop}/stores/{{id}}/sync", r => { r.Item("stores", r["id"])["synced_at"] = Store.Now(); return new { ok = true }; });
             Del($"api/{shop}/stores/{{id}}", r => { r.Remove("stores", r["id"]); return null; });
         }
@@ -309,12 +323,15 @@ public static class Connectors
         Post("api/integrations/meta/pages/{id}/{onoff}", r => { r.Item("meta_pages", r["id"])["on"] = r["onoff"] == "on"; return new { ok = true }; });
         Get("meta/msgr/status", r => new JsonObject
         {
-            ["connected"] = On(r, "messenger"), ["pages"] = new JsonArray(r.Col("meta_pages").Select(p => (JsonNode?)new JsonObject { ["key"] = Req.Str(p["id"]), ["name"] = p["name"]?.DeepClone(), ["on"] = Req.True(p["on"]) }).ToArray()),
+            ["connected"] = On(r, "messenger"), ["pages"] = new JsonArray(r.Col("meta_pages").Select(p => (JsonNode?)new JsonObject { ["key"] = Req.Str(p["id"]), ["name"] = p["name"]?.DeepClone(), ["on"] = Req.True(p["on"]), ["page"] = p["name"]?.DeepClone(), ["messaging"] = Req.True(p["on"]) }).ToArray()),
             ["options"] = r.Doc("msgr_options"),
+            // what the client reads: when it was linked (a new link shows as a new date), the options' switches
+            ["connected_at"] = On(r, "messenger") ? State(r, "messenger")["connected_at"]?.DeepClone() : null,
+            ["dm_ai"] = r.Doc("msgr_options")["dm_ai"]?.DeepClone(), ["comments_ai"] = r.Doc("msgr_options")["comments_ai"]?.DeepClone(),
         });
         Get("meta/msgr/auto", r => r.Doc("msgr_auto", new JsonObject { ["rules"] = new JsonArray() }));
         Post("meta/msgr/auto", r => r.SetDoc("msgr_auto", r.B, new JsonObject { ["rules"] = new JsonArray() }));
-        Get("meta/msgr/link", r => new { url = OAuthUrl(r, r.Q("only") == "messenger" ? "messenger" : "facebook") });
+        Get("meta/msgr/link", r => new { url = OAuthUrl(r, "messenger") });   // either way the page is linked for Messenger (its status)
         Post("meta/msgr/options", r => r.SetDoc("msgr_options"));
         Post("meta/msgr/disconnect", r => { Disconnect(r, "messenger"); return new { ok = true }; });
         Get("meta/es/link", r =>
@@ -443,7 +460,8 @@ public static class Connectors
                     ["labels"] = new JsonArray(labels.Select(l => (JsonNode?)l).ToArray()),
                     ["series"] = new JsonArray(flows.Select(f => (JsonNode?)new JsonObject { ["name"] = f["name"]?.DeepClone(), ["others"] = false, ["data"] = new JsonArray(labels.Select(l => (JsonNode?)(long)runs.Where(u => Req.Str(u["workflow_id"]) == Req.Str(f["id"]) && (Req.Str(u["ts"]) ?? "").StartsWith(l)).Sum(u => Req.Num(u["n"]))).ToArray()) }).ToArray()),
                 },
-                ["workflows"] = Req.Arr(flows), ["recent"] = new JsonArray(), ["alerts"] = new JsonArray(),
+                // made here from a template: ours; any other (from the seed) is another's, which can be moved over
+                ["workflows"] = new JsonArray(flows.Select(f => { var o = f.DeepClone().AsObject(); o["origin"] ??= f["template"] is null ? "other" : "telronex"; o["can_undo"] = f["previous_provider"] is not null; return (JsonNode?)o; }).ToArray()), ["recent"] = new JsonArray(), ["alerts"] = new JsonArray(),
                 ["n8n"] = new JsonObject { ["ok"] = Req.True(n8n["connected"]), ["host"] = n8n["site_info"]?["host"]?.DeepClone() },
             };
         });
@@ -485,7 +503,7 @@ public static class Connectors
         Post("api/integrations/n8n/connect", r =>
         {
             if (!Uri.TryCreate(r.S("base_url"), UriKind.Absolute, out var u)) throw new ApiError(400, "invalid_url");
-            Connect(r, "n8n", r.B);
+            Connect(r, "n8n", r.B)["site_info"]!["mode"] = "api";   // connected through its API (the page's N8nApiOn)
             return new { site_info = new { host = u.Host } };
         });
         Post("api/integrations/n8n/workflows", r =>

@@ -16,7 +16,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         left.Append(PanelKit.Muted(T("nvs_app_desc"), "ory-cmb-sub"));
         var install = PanelKit.Primary(T("nvs_app_install"), "\uF0C2");
         install.Halign = Align.Start;
-        install.OnClicked += (_, _) => Browse("https://app.vendor.example/nuvemshop/install");
+        install.OnClicked += (_, _) => Browse(ConnectorsService.NuvemshopInstallUrl);
         left.Append(install);
         left.Append(Ui.Label(T("nvs_app_stores"), "ory-cmb-row-title"));
         var stores = PanelKit.VBox(6);

@@ -32,14 +32,15 @@ internal static class PanelKit
     }
 
     /// <summary>Main content on the left, help on the right.</summary>
-    public static Box Columns(Widget left, Widget right)
+    public static Box Columns(Widget left, Widget? right)
     {
         var row = Gtk.Box.New(Orientation.Horizontal, 24);
         left.SetHexpand(true);
         left.SetValign(Align.Start);
+        row.Append(left);
+        if (right is null) return row;   // a side column only where the caller has one (OAuthSection: Tesla's)
         right.SetValign(Align.Start);
         right.SetSizeRequest(300, -1);
-        row.Append(left);
         row.Append(right);
         return row;
     }

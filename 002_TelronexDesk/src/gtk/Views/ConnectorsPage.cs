@@ -98,7 +98,6 @@ sealed partial class ConnectorsPage : IPanelPage
                 {
                     var created = await _svc.N8nBuildAsync(t.Slug, vals);
                     CloseDrawer();
-                    SelectSlug("n8n.workflows", null);
                     var id = Convert.ToString(created.TryGetProperty("id", out var id_) ? id_ : null,
                         CultureInfo.InvariantCulture);
                     PanelKit.AtIdle(() => SelectSlug("n8n.workflows", id));

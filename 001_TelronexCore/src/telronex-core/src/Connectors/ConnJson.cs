@@ -71,7 +71,7 @@ public sealed record ConnectorDetail(
 
 {
 
-    public string? Email { get; set; }
+    [JsonPropertyName("email")] public string? Email { get; set; }
 
     public string? SiteChecked { get; set; }
 

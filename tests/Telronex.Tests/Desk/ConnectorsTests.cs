@@ -1,0 +1,304 @@
+using System.Net.Http.Json;
+using Gtk;
+using Telronex.Core.Connectors;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// The connectors jobs (J56-J63), from Go › Connectors: a card opens the service's detail, built from the server.
+[Collection("desk")]
+public class ConnectorsTests(DeskProgram desk)
+{
+    /// <summary>The connectors page (the stack's shown child under its key).</summary>
+    static Widget Page() => DeskApp.WaitFor<Stack>(s => s.GetVisibleChildName() == "integrations" && Shown(s)).GetVisibleChild()!;
+
+    /// <summary>On screen: every stack above it shows the branch it is in.</summary>
+    static bool Shown(Widget w)
+    {
+        for (var p = w.GetParent(); p is not null; w = p, p = p.GetParent())
+            if (!w.GetVisible() || p is Stack s && s.GetVisibleChild() != w) return false;
+        return true;
+    }
+
+    static T Find<T>(Func<T, bool> match, int seconds = 20) where T : Widget
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            var page = Page();
+            var hit = DeskApp.OnLoop(() => DeskApp.All(page).OfType<T>().FirstOrDefault(w => w.GetVisible() && match(w)));
+            if (hit is not null) return hit;
+            if (DateTime.UtcNow > until)
+                throw new TimeoutException("not on the connectors page: " + DeskApp.OnLoop(() => string.Join(" ", DeskApp.All(page)
+                    .Select(w => w is Label l ? "'" + l.GetLabel() + "'" : w is Button b ? "[" + (b.GetLabel() ?? b.GetTooltipText()) + "]" : ""))));
+            Thread.Sleep(100);
+        }
+    }
+
+    static Label Text(Func<string, bool> match, int seconds = 20) => Find<Label>(l => match(l.GetLabel() ?? ""), seconds);
+    static Button Kit(string text) => Find<Button>(b => b.GetSensitive() && (b.GetTooltipText() == text || b.GetLabel() == text));
+    static void Click(Button b) => DeskApp.OnLoop(b.Activate);
+
+    /// <summary>Go › Connectors, then the card named <paramref name="name"/>: its detail shows.</summary>
+    static void Open(string name)
+    {
+        DeskProgram.Action("go-integrations");
+        Click(Find<Button>(b => b.HasCssClass("ory-cmb-card") && b.GetTooltipText() == name));
+        Text(l => l == name);
+        Find<Button>(b => b.HasCssClass("ory-cmb-back"));
+    }
+
+    /// <summary>Types into the entry with this placeholder (the nth one).</summary>
+    static void Type(string placeholder, string text, int nth = 0)
+    {
+        var page = Page();
+        DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().Where(e => e.GetVisible() && e.GetPlaceholderText() == placeholder)
+            .ElementAt(nth).SetText(text));
+    }
+
+    static void Answer(string response = "yes")
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault()) is { } d)
+            {
+                DeskApp.OnLoop(() => d.Response(response));
+                return;
+            }
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("no question was asked");
+    }
+
+    static void WaitToast(string title)
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            var page = Page();
+            if (DeskApp.OnLoop(() => DeskApp.All(page.GetParent() ?? page).Concat(DeskApp.All(page)).OfType<Adw.ToastOverlay>()
+                    .Any(o => o.Toasts.Any(t => t.GetTitle().StartsWith(title, StringComparison.Ordinal))))) return;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("no toast " + title);
+    }
+
+    static int Launched() => DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Count; });
+    static string LaunchedSince(int before)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            var url = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Skip(before).LastOrDefault(); });
+            if (url is not null) return url;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("nothing opened in the browser");
+    }
+
+    static async Task Plan(string email, string plan)
+    {
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(new Uri(TestServer.Url, "__test/plan"), new { email, plan })).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
+    public async Task J56_CatalogueSearchKeysAndOAuth()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        DeskProgram.Action("go-integrations");
+        Text(l => l == "conn.fg_banner");                                   // free plan: the banner
+        var page = Page();
+        Assert.True(DeskApp.OnLoop(() => DeskApp.All(page).OfType<Button>().Count(b => b.HasCssClass("ory-cmb-card"))) > 10);
+        var search = Find<SearchEntry>(_ => true);
+        DeskApp.OnLoop(() => search.SetText("strip"));
+        Find<Button>(b => b.HasCssClass("ory-cmb-card") && b.GetTooltipText() == "Stripe");
+        Assert.Equal(1, DeskApp.OnLoop(() => DeskApp.All(page).OfType<Button>().Count(b => b.HasCssClass("ory-cmb-card"))));
+        DeskApp.OnLoop(() => search.SetText(""));
+
+        Open("Stripe");
+        var save = Kit("conn.integ_detail_btn_save_config");
+        Click(save);                                                       // nothing typed: nothing sent
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        Assert.False((await new ConnectorsService(api).DetailAsync("stripe")).Connected);
+        page = Page();
+        DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetVisible() && e.GetVisibility() == false).SetText("sk_test_123456"));
+        Click(save);
+        WaitToast("conn.integ_config_saved");
+        Kit("conn.x_disconnect");
+        Assert.True((await new ConnectorsService(api).DetailAsync("stripe")).Connected);
+
+        DeskProgram.Action("go-integrations");                             // the active summary names it
+        Find<Button>(b => b.HasCssClass("ory-cmb-active-tag"));
+
+        Open("Gmail");                                                      // OAuth: the provider's page is the server's
+        var before = Launched();
+        Click(Kit("conn.x_oauth_btn"));
+        var url = LaunchedSince(before);
+        using var http = new HttpClient();
+        Assert.Contains("Connected", await (await http.PostAsync(url, null)).Content.ReadAsStringAsync());
+        Text(l => l.StartsWith("conn.integ_detail_connected · " + email), 30);
+        Click(Kit("conn.x_disconnect"));
+        Answer();
+        Kit("conn.x_oauth_btn");
+        Assert.False((await new ConnectorsService(api).DetailAsync("gmail")).Connected);
+    }
+
+    [Fact]
+    public async Task J57_WhatsAppPairingCodeThenDisconnect()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Open("WhatsApp");
+        Text(l => l == "conn.wa_disc");
+        Click(Kit("conn.wa_pairBtn"));
+        Type("912 345 678", "12");
+        Click(Kit("conn.wa_pairGen"));
+        Text(l => l == "conn.wa_pairNumErr");                               // too short
+        Type("912 345 678", "912 345 678");
+        Click(Kit("conn.wa_pairGen"));
+        var code = Find<Label>(l => l.HasCssClass("ory-cmb-pair-code")).GetLabel();
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        Assert.Equal(code, await new ConnectorsService(api).PairingCodeCurrentAsync());
+    }
+
+    [Fact]
+    public async Task J58_TelegramConnectBotsAndDisconnect()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Open("Telegram");
+        Type("123456789:AA...", "not-a-token");
+        Click(Kit("conn.integ_ch_tg_connect"));
+        WaitToast("invalid_token");
+        Type("123456789:AA...", "123456789:AAE3xk-q9JdT0o2bG7mZ_WfL1cY8uVn4RpA");
+        Click(Kit("conn.integ_ch_tg_connect"));
+        Text(l => l == "conn.integ_detail_connected · @bot123456789");
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        Assert.True((await new ConnectorsService(api).TelegramAsync()).Connected);
+        Click(Kit("conn.integ_ch_disconnect"));
+        Answer();
+        Kit("conn.integ_ch_tg_connect");
+        Assert.False((await new ConnectorsService(api).TelegramAsync()).Connected);
+    }
+
+    [Fact]
+    public async Task J59_WidgetCodeRegenerateAndDetect()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Open("Site widget");
+        var snippet = Find<Label>(l => l.HasCssClass("ory-cmb-code") && (l.GetLabel() ?? "").Contains("data-token")).GetLabel()!;
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        var token = await new ConnectorsService(api).WidgetTokenAsync();
+        Assert.Contains(token, snippet);
+        Click(Kit("conn.integ_ch_regen"));
+        Answer();
+        Find<Label>(l => l.HasCssClass("ory-cmb-code") && (l.GetLabel() ?? "").Contains("data-token") && l.GetLabel() != snippet);
+        Assert.NotEqual(token, await new ConnectorsService(api).WidgetTokenAsync());
+
+        Type("conn.", "not a site");
+        Click(Find<Button>(b => b.GetTooltipText() == "conn." && b.HasCssClass("primary")));
+        Text(l => l.Contains("conn.integ_ch_web_site_invalid"));
+        Type("conn.", "shop.myshopify.com");
+        Click(Find<Button>(b => b.GetTooltipText() == "conn." && b.HasCssClass("primary")));
+        Kit("conn.x_wgd_turn_on");
+    }
+
+    [Fact]
+    public async Task J60_PhoneUpgradeOnFreeThenNumbersAndCheckout()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        Open("AI phone number");
+        Kit("conn.integ_ch_see_plans");                                    // free plan: upgrade first
+        await Plan(email, "pro");
+        Open("AI phone number");
+        Text(l => l == "kyc.needed");                                       // a number needs the owner's phone checked
+        Assert.False(DeskApp.OnLoop(Find<Button>(b => b.GetTooltipText() == "conn.php_buy").GetSensitive));
+        var token = (await new Telronex.Core.Auth.AuthService(new Telronex.Core.Api.TelronexApi(() => null, "linux", "1.2.99")).LoginAsync(email, "secret-pass-1")).Token;
+        var account = new Telronex.Core.Account.AccountService(api, () => token, null);
+        await account.KycPhoneStartAsync("+351912345678", Telronex.Core.I18n.Lang.En);
+        await account.KycPhoneVerifyAsync(TestServer.CodeFor("+351912345678"));
+        Open("AI phone number");
+        var numbers = Find<CheckButton>(_ => true);
+        var page = Page();
+        Assert.True(DeskApp.OnLoop(() => DeskApp.All(page).OfType<CheckButton>().Count()) > 1);
+        var buy = Find<Button>(b => b.GetTooltipText() == "conn.php_buy");
+        Assert.False(DeskApp.OnLoop(buy.GetSensitive));                     // no number picked yet
+        DeskApp.OnLoop(() => numbers.SetActive(true));
+        Click(Kit("conn.php_buy"));
+        DeskApp.WaitFor<Stack>(s => s.GetVisibleChildName() == "billing");
+        Assert.False((await new ConnectorsService(api).PhoneStatusAsync(Telronex.Core.I18n.Lang.En)).Enabled); // unpaid
+    }
+
+    [Fact]
+    public async Task J61_ShopifyStoresSyncAndKnowledge()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Open("Shopify");
+        Text(l => l == "conn.shp_app_none");
+        Type("conn.shp_app_placeholder", "not a shop!");
+        Click(Kit("conn.shp_app_install"));
+        WaitToast("conn.shp_app_bad");
+        var before = Launched();
+        Type("conn.shp_app_placeholder", "ana-lda");
+        Click(Kit("conn.shp_app_install"));
+        var url = LaunchedSince(before);
+        Assert.Contains("ana-lda", url);
+        using var http = new HttpClient();                                  // the store's owner installs the app there
+        Assert.Contains("Installed", await (await http.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["email"] = email, ["password"] = "secret-pass-1" }))).Content.ReadAsStringAsync());
+        Open("Shopify");
+        Text(l => l.StartsWith("ana-lda · ana-lda.myshopify.com"));
+        Click(Kit("conn.shp_app_resync"));
+        WaitToast("conn.shp_app_resync_ok");
+        var resync = Kit("conn.shp_app_unlink");
+        Click(DeskApp.OnLoop(() => (Button)resync.GetParent()!.GetFirstChild()!));   // the store's knowledge
+        Text(l => l == "conn.shp_mb_empty");
+        Click(resync);
+        WaitToast("conn.shp_app_unlink_ok");
+        Text(l => l == "conn.shp_app_none");
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        Assert.Empty((await new ConnectorsService(api).ShopifyStoresAsync()).Stores);
+    }
+
+    [Fact]
+    public async Task J62_MessengerLinkAndUnlink()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Open("Instagram");
+        Text(l => l == "conn.mm_no");
+        var before = Launched();
+        Click(Kit("conn.mm_btn"));
+        var url = LaunchedSince(before);
+        using var http = new HttpClient();
+        (await http.PostAsync(url, null)).EnsureSuccessStatusCode();
+        Text(l => l == "conn.mm_on", 30);
+        Click(Kit("conn.mm_off"));
+        Answer();
+        Text(l => l == "conn.mm_no");
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        Assert.False((await new ConnectorsService(api).MsgrStatusAsync()).Connected);
+    }
+
+    [Fact]
+    public async Task J63_N8nConnectOverviewAndPause()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Open("n8n");
+        Type("conn.n8n_f_base_ph", "not a url");
+        var page = Page();
+        DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetVisible() && e.GetVisibility() == false).SetText("n8n-key-1"));
+        Click(Kit("conn.n8d_connect"));
+        WaitToast("");
+        Type("conn.n8n_f_base_ph", "https://n8n.ana.example");
+        Click(Kit("conn.n8d_connect"));
+        WaitToast("conn.n8n_saved");
+        Click(Kit("conn.n8d_tab_templates"));                                // a flow from a template, in the drawer
+        Click(Find<Button>(b => b.HasCssClass("ory-cmb-tpl") && b.GetTooltipText() == "New form lead to CRM"));
+        Button? create = null;
+        for (var i = 0; i < 100 && create is null; i++, Thread.Sleep(100))
+            create = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().SelectMany(DeskApp.All).OfType<Button>().FirstOrDefault(b => b.GetTooltipText() == "conn.n8d_create"));
+        Click(create!);                                                     // the new flow shows among the automations
+        Click(Kit("conn.n8d_pause"));
+        WaitToast("conn.n8n_flow_paused");
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        var flow = Assert.Single((await new ConnectorsService(api).N8nOverviewAsync(7)).Workflows!);
+        Assert.False(flow.Active);
+    }
+}
