@@ -113,9 +113,17 @@ public static class Connectors
         d["allowed"] = r.Acc.Plan != "free"; d["default_country"] = "PT";
         d["countries"] = new JsonArray(new[] { ("PT", "Portugal"), ("BR", "Brasil"), ("US", "United States"), ("ES", "España"), ("GB", "United Kingdom") }.Select(c => (JsonNode?)new JsonObject { ["code"] = c.Item1, ["name"] = c.Item2 }).ToArray());
         d["stats"] = new JsonObject { ["calls_30d"] = calls.Count, ["minutes_30d"] = (int)(calls.Sum(c => Req.Num(c["secs"])) / 60) };
-        d["ai_name"] = Req.Str(r.Acc.Profile["nome_job"]) ?? ""; d["price_usd"] = 6.0; d["forwarding"] = new JsonObject(); d["mode"] = "own";
+        d["ai_name"] = Req.Str(r.Acc.Profile["nome_job"]) ?? ""; d["price_usd"] = 6.0; d["forwarding"] = Forwards(Req.Str(d["number"]) ?? "", (int)Req.Num(d["ring_secs"])); d["mode"] = "own";
         return d;
     }
+
+    // The operator's (GSM) call-forwarding codes to the AI's number, the no-answer one after the ring time.
+    static JsonObject Forwards(string number, int secs) => number.Length == 0 ? new JsonObject() : new JsonObject
+    {
+        ["no_answer"] = Fwd($"**61*{number}**{secs}#", number), ["busy"] = Fwd($"**67*{number}#", number),
+        ["unreachable"] = Fwd($"**62*{number}#", number), ["all"] = Fwd($"**21*{number}#", number), ["off"] = Fwd("##002#", ""),
+    };
+    static JsonObject Fwd(string code, string tel) => new() { ["code"] = code, ["tel"] = tel };
 
     static JsonObject Widget(Req r) => r.Doc("widget", new JsonObject
     {
@@ -399,7 +407,7 @@ public static class Connectors
                 kyc = Store.ByEmail.Values.Contains(r.Acc) && !Req.True(r.Doc("kyc")["phone_verified"]) ? new { message = (string?)"kyc.needed", go = (string?)"/account/kyc" } : null,
             };
         });
-        Post("api/phone/ring", r => { r.SetDoc("phone", new JsonObject { ["ring_secs"] = Math.Clamp(r.B["secs"] is null ? 20 : (int)Req.Num(r.B["secs"]), 5, 60) }); return new { ok = true, ring_secs = (int)Req.Num(Phone(r)["ring_secs"]) }; });
+        Post("api/phone/ring", r => { r.SetDoc("phone", new JsonObject { ["ring_secs"] = Math.Clamp(r.B["secs"] is null ? 20 : (int)Req.Num(r.B["secs"]), 5, 60) }); var p = Phone(r); var secs = (int)Req.Num(p["ring_secs"]); return new { ok = true, ring_secs = secs, secs, code = Req.Str(p["forwarding"]?["no_answer"]?["code"]), tel = Req.Str(p["forwarding"]?["no_answer"]?["tel"]) }; });
         Post("api/phone/own-phones", r => new { ok = true, own_phones = r.SetDoc("phone", new JsonObject { ["own_phones"] = Phones(r.B["phones"]) })["own_phones"] });
         Post("api/phone/greeting", r => { r.SetDoc("phone", new JsonObject { ["greeting"] = r.S("text") }); return new { ok = true }; });
         Get("api/phone/calls", r =>
