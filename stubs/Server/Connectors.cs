@@ -113,9 +113,17 @@ public static class Connectors
         d["allowed"] = r.Acc.Plan != "free"; d["default_country"] = "PT";
         d["countries"] = new JsonArray(new[] { ("PT", "Portugal"), ("BR", "Brasil"), ("US", "United States"), ("ES", "España"), ("GB", "United Kingdom") }.Select(c => (JsonNode?)new JsonObject { ["code"] = c.Item1, ["name"] = c.Item2 }).ToArray());
         d["stats"] = new JsonObject { ["calls_30d"] = calls.Count, ["minutes_30d"] = (int)(calls.Sum(c => Req.Num(c["secs"])) / 60) };
-        d["ai_name"] = Req.Str(r.Acc.Profile["nome_job"]) ?? ""; d["price_usd"] = 6.0; d["forwarding"] = new JsonObject(); d["mode"] = "own";
+        d["ai_name"] = Req.Str(r.Acc.Profile["nome_job"]) ?? ""; d["price_usd"] = 6.0; d["forwarding"] = Forwards(Req.Str(d["number"]) ?? "", (int)Req.Num(d["ring_secs"])); d["mode"] = "own";
         return d;
     }
+
+    // The operator's (GSM) call-forwarding codes to the AI's number, the no-answer one after the ring time.
+    static JsonObject Forwards(string number, int secs) => number.Length == 0 ? new JsonObject() : new JsonObject
+    {
+        ["no_answer"] = Fwd($"**61*{number}**{secs}#", number), ["busy"] = Fwd($"**67*{number}#", number),
+        ["unreachable"] = Fwd($"**62*{number}#", number), ["all"] = Fwd($"**21*{number}#", number), ["off"] = Fwd("##002#", ""),
+    };
+    static JsonObject Fwd(string code, string tel) => new() { ["code"] = code, ["tel"] = tel };
 
     static JsonObject Widget(Req r) => r.Doc("widget", new JsonObject
     {
@@ -202,7 +210,21 @@ public static class Connectors
         });
         foreach (var shop in new[] { "shopify", "nuvemshop" })
         {
-            Get($"api/{shop}/stores", r => new JsonObject { ["stores"] = new JsonArray(r.Col("stores").Where(s => Req.Str(s["platform"]) == shop).Select(s => (JsonNode?)s.DeepClone()).ToArray()), ["install_url"] = r.Base + $"apps/{shop}/install" });
+            var install = shop == "shopify" ? "shopify" : "nuvemshop/install";   // the app's install page, where the client opens it
+            Get($"api/{shop}/stores", r => new JsonObject { ["stores"] = new JsonArray(r.Col("stores").Where(s => Req.Str(s["platform"]) == shop).Select(s => { var o = s.DeepClone(); o["key"] = s["id"]!.ToString(); return (JsonNode?)o; }).ToArray()), ["install_url"] = r.Base + install });
+            // The platform's side of the install: the store's owner signs in and the store is linked to that account.
+            Get(install, r => Html($"<h3>TELRONEX stand-in: install the {shop} app {System.Net.WebUtility.HtmlEncode(r.Q("shop"))}</h3><form method=post><input name=shop placeholder=shop value=\"{System.Net.WebUtility.HtmlEncode(r.Q("shop"))}\"> " +
+                "<input name=email placeholder=email> <input name=password type=password placeholder=password> <button>Install</button></form>"), pub: true);
+            Post(install, r =>
+            {
+                if (!Store.ByEmail.TryGetValue(r.S("email").Trim().ToLowerInvariant(), out var a) || a.Password != r.S("password")) return Html("<p>Wrong e-mail or password.</p>");
+                var domain = r.S("shop", r.Q("shop")).Trim().ToLowerInvariant();
+                if (domain.Length == 0) throw new ApiError(400, "shop_required");
+                r.Signed = a;
+                r.Col("stores").RemoveAll(s => Req.Str(s["platform"]) == shop && Req.Str(s["domain"]) == domain);
+                r.Add("stores", new JsonObject { ["platform"] = shop, ["name"] = domain.Split('.')[0], ["shop"] = domain, ["domain"] = domain, ["status"] = "active", ["chat_installed"] = true, ["last_sync"] = new JsonObject { ["chat"] = "installed", ["pages"] = 0 } });
+                return Html("<p>Installed. You can go back to the app.</p>");
+            }, pub: true);
             Post($"api/{shop}/stores/{{id}}/sync", r => { r.Item("stores", r["id"])["synced_at"] = Store.Now(); return new { ok = true }; });
             Del($"api/{shop}/stores/{{id}}", r => { r.Remove("stores", r["id"]); return null; });
         }
@@ -309,12 +331,15 @@ public static class Connectors
         Post("api/integrations/meta/pages/{id}/{onoff}", r => { r.Item("meta_pages", r["id"])["on"] = r["onoff"] == "on"; return new { ok = true }; });
         Get("meta/msgr/status", r => new JsonObject
         {
-            ["connected"] = On(r, "messenger"), ["pages"] = new JsonArray(r.Col("meta_pages").Select(p => (JsonNode?)new JsonObject { ["key"] = Req.Str(p["id"]), ["name"] = p["name"]?.DeepClone(), ["on"] = Req.True(p["on"]) }).ToArray()),
+            ["connected"] = On(r, "messenger"), ["pages"] = new JsonArray(r.Col("meta_pages").Select(p => (JsonNode?)new JsonObject { ["key"] = Req.Str(p["id"]), ["name"] = p["name"]?.DeepClone(), ["on"] = Req.True(p["on"]), ["page"] = p["name"]?.DeepClone(), ["messaging"] = Req.True(p["on"]) }).ToArray()),
             ["options"] = r.Doc("msgr_options"),
+            // what the client reads: when it was linked (a new link shows as a new date), the options' switches
+            ["connected_at"] = On(r, "messenger") ? State(r, "messenger")["connected_at"]?.DeepClone() : null,
+            ["dm_ai"] = r.Doc("msgr_options")["dm_ai"]?.DeepClone(), ["comments_ai"] = r.Doc("msgr_options")["comments_ai"]?.DeepClone(),
         });
         Get("meta/msgr/auto", r => r.Doc("msgr_auto", new JsonObject { ["rules"] = new JsonArray() }));
         Post("meta/msgr/auto", r => r.SetDoc("msgr_auto", r.B, new JsonObject { ["rules"] = new JsonArray() }));
-        Get("meta/msgr/link", r => new { url = OAuthUrl(r, r.Q("only") == "messenger" ? "messenger" : "facebook") });
+        Get("meta/msgr/link", r => new { url = OAuthUrl(r, "messenger") });   // either way the page is linked for Messenger (its status)
         Post("meta/msgr/options", r => r.SetDoc("msgr_options"));
         Post("meta/msgr/disconnect", r => { Disconnect(r, "messenger"); return new { ok = true }; });
         Get("meta/es/link", r =>
@@ -382,7 +407,7 @@ public static class Connectors
                 kyc = Store.ByEmail.Values.Contains(r.Acc) && !Req.True(r.Doc("kyc")["phone_verified"]) ? new { message = (string?)"kyc.needed", go = (string?)"/account/kyc" } : null,
             };
         });
-        Post("api/phone/ring", r => { r.SetDoc("phone", new JsonObject { ["ring_secs"] = Math.Clamp(r.B["secs"] is null ? 20 : (int)Req.Num(r.B["secs"]), 5, 60) }); return new { ok = true, ring_secs = (int)Req.Num(Phone(r)["ring_secs"]) }; });
+        Post("api/phone/ring", r => { r.SetDoc("phone", new JsonObject { ["ring_secs"] = Math.Clamp(r.B["secs"] is null ? 20 : (int)Req.Num(r.B["secs"]), 5, 60) }); var p = Phone(r); var secs = (int)Req.Num(p["ring_secs"]); return new { ok = true, ring_secs = secs, secs, code = Req.Str(p["forwarding"]?["no_answer"]?["code"]), tel = Req.Str(p["forwarding"]?["no_answer"]?["tel"]) }; });
         Post("api/phone/own-phones", r => new { ok = true, own_phones = r.SetDoc("phone", new JsonObject { ["own_phones"] = Phones(r.B["phones"]) })["own_phones"] });
         Post("api/phone/greeting", r => { r.SetDoc("phone", new JsonObject { ["greeting"] = r.S("text") }); return new { ok = true }; });
         Get("api/phone/calls", r =>
@@ -443,7 +468,8 @@ public static class Connectors
                     ["labels"] = new JsonArray(labels.Select(l => (JsonNode?)l).ToArray()),
                     ["series"] = new JsonArray(flows.Select(f => (JsonNode?)new JsonObject { ["name"] = f["name"]?.DeepClone(), ["others"] = false, ["data"] = new JsonArray(labels.Select(l => (JsonNode?)(long)runs.Where(u => Req.Str(u["workflow_id"]) == Req.Str(f["id"]) && (Req.Str(u["ts"]) ?? "").StartsWith(l)).Sum(u => Req.Num(u["n"]))).ToArray()) }).ToArray()),
                 },
-                ["workflows"] = Req.Arr(flows), ["recent"] = new JsonArray(), ["alerts"] = new JsonArray(),
+                // made here from a template: ours; any other (from the seed) is another's, which can be moved over
+                ["workflows"] = new JsonArray(flows.Select(f => { var o = f.DeepClone().AsObject(); o["origin"] ??= f["template"] is null ? "other" : "telronex"; o["can_undo"] = f["previous_provider"] is not null; return (JsonNode?)o; }).ToArray()), ["recent"] = new JsonArray(), ["alerts"] = new JsonArray(),
                 ["n8n"] = new JsonObject { ["ok"] = Req.True(n8n["connected"]), ["host"] = n8n["site_info"]?["host"]?.DeepClone() },
             };
         });
@@ -485,7 +511,7 @@ public static class Connectors
         Post("api/integrations/n8n/connect", r =>
         {
             if (!Uri.TryCreate(r.S("base_url"), UriKind.Absolute, out var u)) throw new ApiError(400, "invalid_url");
-            Connect(r, "n8n", r.B);
+            Connect(r, "n8n", r.B)["site_info"]!["mode"] = "api";   // connected through its API (the page's N8nApiOn)
             return new { site_info = new { host = u.Host } };
         });
         Post("api/integrations/n8n/workflows", r =>
