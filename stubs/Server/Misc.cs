@@ -102,7 +102,7 @@ public static class Misc
     {
         var limit = r.Acc.Plan == "free" ? 1 : 5;
         var used = r.Col("devices").Count(d => !Req.True(d["revoked"]));
-        return new JsonObject { ["device_limit"] = used > limit, ["limit"] = limit, ["used"] = used, ["free"] = Math.Max(0, limit - used) };
+        return new JsonObject { ["device_limit"] = used > limit, ["limit"] = limit, ["used"] = used, ["free"] = r.Acc.Plan == "free" };
     }
 
     /// <summary>Starts a task on the account's online device when a chat turn asks for files on it.</summary>
@@ -113,6 +113,37 @@ public static class Misc
         var t = Store.NewId(a, "remote_tasks", new JsonObject { ["status"] = "pending", ["kind"] = "files", ["goal"] = message, ["device_id"] = dev["device_id"]?.DeepClone(), ["steps"] = new JsonArray(), ["result"] = null, ["awaiting"] = null });
         a.Col("remote_tasks").Insert(0, t);
         return new JsonObject { ["task_id"] = (int)Req.Num(t["id"]), ["online"] = true, ["device"] = S(dev, "name") };
+    }
+
+    /// <summary>The stand-in AI's plan for a folder task: list the first shared folder, then each "read/write/create/
+    /// delete/trash/remove NAME.EXT" the goal names, in its order (a delete asks the owner first).</summary>
+    static List<JsonObject> FilesPlan(string goal, string root)
+    {
+        static JsonObject Step(string action, string path, string say) => new() { ["action"] = action, ["args"] = new JsonObject { ["path"] = path }, ["say"] = say, ["needs_approval"] = action == "delete" };
+        var plan = new List<JsonObject> { Step("list", root, $"Looking in {Path.GetFileName(root)} for {Ai.Quote(goal)}.") };
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(goal, @"\b(read|write|create|delete|trash|remove)\s+([\w.-]+\.\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+        {
+            var verb = m.Groups[1].Value.ToLowerInvariant();
+            var step = Step(verb switch { "read" => "read", "write" or "create" => "write", _ => "delete" }, Path.Combine(root, m.Groups[2].Value), $"{verb} {m.Groups[2].Value}");
+            if (verb is "write" or "create") step["args"]!["content"] = $"{m.Groups[2].Value}, written for {Ai.Quote(goal)}\n";
+            plan.Add(step);
+        }
+        return plan;
+    }
+
+    /// <summary>The offline model's placeholder: blank bytes, no weights (the stand-in engine runs no model).</summary>
+    const string NanoModelFile = "telronex-nano.gguf";
+    static readonly byte[] NanoModel = new byte[1 << 20];
+
+    /// <summary>The engine archive as upstream packs it (one directory in): the stand-in llama-server, stubs/Nano.</summary>
+    static byte[] NanoEngine()
+    {
+        using var ms = new MemoryStream();
+        using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
+        using (var tar = new System.Formats.Tar.TarWriter(gz))
+        using (var exe = typeof(Misc).Assembly.GetManifestResourceStream("llama-server")!)
+            tar.WriteEntry(new System.Formats.Tar.PaxTarEntry(System.Formats.Tar.TarEntryType.RegularFile, "build/bin/llama-server") { DataStream = exe, Mode = (UnixFileMode)0b111_101_101 });
+        return ms.ToArray();
     }
 
     public static void Map()
@@ -341,7 +372,14 @@ public static class Misc
         });
 
         // offline model and its pack
-        Get("api/app/nano-model", r => new { available = false, url = (string?)null, bytes = 0L, label = (string?)null, filename = (string?)null, sha256 = (string?)null, reason = "no_model_on_this_server" });
+        Get("api/app/nano-model", r => new { available = true, url = r.Base + "static/downloads/nano/" + NanoModelFile, bytes = (long)NanoModel.Length, label = (string?)null, filename = NanoModelFile, sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(NanoModel)), reason = (string?)null });
+        // what TELRONEX_NANO_BASE points at: the model placeholder and the engine archive (the stand-in llama-server)
+        Get("static/downloads/nano/{file}", r => r["file"] switch
+        {
+            NanoModelFile => new Raw(NanoModel, "application/octet-stream"),
+            "llama-b11886-bin-ubuntu-x64.tar.gz" or "llama-b11886-bin-ubuntu-arm64.tar.gz" => new Raw(NanoEngine(), "application/gzip"),
+            _ => throw new ApiError(404, "not_found"),
+        }, pub: true);
         Get("api/app/offline-pack", r =>
         {
             var a = r.Acc;
@@ -498,11 +536,12 @@ public static class Misc
         });
         Post("assistant/files-step", r =>
         {
-            var steps = (r.B["steps"] as JsonArray)?.Count ?? (r.B["history"] as JsonArray)?.Count ?? 0;
+            var history = (r.B["history"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
             var goal = r.S("goal", Req.Str(r.B["task"]?["goal"]) ?? "");
-            return steps == 0
-                ? new { action = "list", args = new JsonObject { ["path"] = "~" }, say = $"Looking at your files for {Ai.Quote(goal)}.", needs_approval = false }
-                : new { action = "done", args = new JsonObject { ["result"] = $"{steps} step(s) taken for {Ai.Quote(goal)}." }, say = "Done.", needs_approval = false };
+            var plan = FilesPlan(goal, Req.Str((r.B["roots"] as JsonArray)?.FirstOrDefault()) ?? "");
+            if (history.Count < plan.Count) return plan[history.Count];
+            var done = string.Join(", ", history.Select(h => $"{S(h, "action")} {(Req.True(h["ok"]) ? "ok" : "failed")}"));
+            return new { action = "done", args = new JsonObject { ["summary"] = $"{done} for {Ai.Quote(goal)}." }, say = "Done.", needs_approval = false };
         });
         Post("assistant/remote-task-step", r =>
         {

@@ -361,8 +361,10 @@ public sealed class NanoManager : IDisposable
 
             if (needEngine)
             {
+                // A loopback mirror (TELRONEX_NANO_BASE) serves its own build: the pinned size and digest are upstream's.
+                var mirror = _engine is null && _engineBase != new Uri(NanoEngine.DefaultBase);
                 await NanoDownload.FetchAsync(
-                    _http, NanoEngine.UrlOf(asset, _engineBase), zip, asset.Bytes, asset.Sha256,
+                    _http, NanoEngine.UrlOf(asset, _engineBase), zip, mirror ? 0 : asset.Bytes, mirror ? null : asset.Sha256,
                     done => Report(done, total), cts.Token, _free).ConfigureAwait(false);
                 await ExtractAsync(asset, zip, cts.Token).ConfigureAwait(false);
             }
