@@ -115,7 +115,7 @@ public sealed class ChatThread
             if (!string.IsNullOrEmpty(reply.Title))
                 this._pendingTitle = nano ? ChatText.Short(reply.Title) : reply.Title;
 
-            await this.SaveAsync(ct).ConfigureAwait(false);
+            if (!reply.Nano) await this.SaveAsync(ct).ConfigureAwait(false);   // the server is out of reach: kept here, saved with the next turn
         }
         return reply;
     }
