@@ -41,7 +41,7 @@ public class NanoRulesTests
         Assert.False(File.Exists(pidFile));
         Assert.True(Gone(first));
 
-        var orphanNano = new NanoManager(root, api);
+        using var orphanNano = new NanoManager(root, api);
         await orphanNano.ServerAsync();                                    // a crash leaves this one running
         var orphan = int.Parse(File.ReadAllText(pidFile));
         using (var next = new NanoManager(root, api))
@@ -50,7 +50,6 @@ public class NanoRulesTests
             Assert.NotEqual(orphan, int.Parse(File.ReadAllText(pidFile)));
             Assert.True(Gone(orphan));
         }
-        orphanNano.Dispose();
     }
 
     static bool Gone(int pid)
