@@ -7,10 +7,25 @@ namespace Telronex.Tests.Desk;
 [Collection("desk")]
 public class MeetingsTests(DeskProgram desk)
 {
-    /// <summary>A shown button whose own label or a label inside it reads <paramref name="text"/>.</summary>
-    static Button ButtonWith(string text) => DeskApp.WaitFor<Button>(b => b.GetVisible() && (b.GetLabel() == text || DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == text)));
+    /// <summary>Shown: visible itself and up to its window, and the visible page of every stack on the way.</summary>
+    static bool Showing(Widget w)
+    {
+        for (var p = w; p is not null; p = p.GetParent())
+            if (!p.GetVisible() || p.GetParent() is Stack s && s.GetVisibleChild() != p) return false;
+        return true;
+    }
 
-    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
+    /// <summary>A shown button whose own label or a label inside it reads <paramref name="text"/>.</summary>
+    static Button ButtonWith(string text) => DeskApp.WaitFor<Button>(b => Showing(b) && (b.GetLabel() == text || DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == text)));
+
+    /// <summary>The live card's link field (its hint stands as its text) and its Go button.</summary>
+    static (Entry Url, Button Go) LiveInput()
+    {
+        var url = DeskApp.WaitFor<Entry>(e => Showing(e) && (e.GetText() ?? "").StartsWith("https://meet.google.com/…"));
+        return (url, DeskApp.OnLoop(() => (Button)url.GetNextSibling()!));
+    }
+
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).Where(Showing).ToList();
 
     // the rail opens the full page from a panel (from the chat, it opens the meetings section in the chat)
     static void OpenMeetings()
@@ -26,8 +41,7 @@ public class MeetingsTests(DeskProgram desk)
     {
         var (_, email) = await desk.SignedInAsync();
         OpenMeetings();
-        var go = ButtonWith("meet.bt_go");
-        var url = DeskApp.WaitFor<Entry>(e => (e.GetText() ?? "").StartsWith("https://meet.google.com/…"));   // its hint as its text
+        var (url, go) = LiveInput();
         Entry Url() => url;
         DeskApp.OnLoop(() => { Url().SetText("not a link"); go.Activate(); });
         Assert.Empty(DeskApp.OnLoop(() => Shown().OfType<Label>().Where(l => l.GetLabel() == "meet.bt_out").ToList()));
@@ -65,7 +79,7 @@ public class MeetingsTests(DeskProgram desk)
         desk.SubmitSignIn(email, "secret-pass-1");
         DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
         OpenMeetings();
-        DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cmb-titleentry") && e.GetText() == "Kick-off");   // the first one opens
+        DeskApp.WaitFor<Entry>(e => Showing(e) && e.HasCssClass("ory-cmb-titleentry") && e.GetText() == "Kick-off");   // the first one opens
         Assert.Equal(2, DeskApp.OnLoop(() => Shown().Count(w => w.HasCssClass("ory-cmb-meet"))));
         var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "kick-off.txt");
         FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.Save ? [file] : null;
@@ -77,7 +91,7 @@ public class MeetingsTests(DeskProgram desk)
         }
         finally { FileDialog.Answer = null; }
         DeskApp.OnLoop(() => Shown().Last(w => w.HasCssClass("ory-cmb-meet")).Activate());
-        DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cmb-titleentry") && e.GetText() == "Review");
+        DeskApp.WaitFor<Entry>(e => Showing(e) && e.HasCssClass("ory-cmb-titleentry") && e.GetText() == "Review");
         DeskApp.OnLoop(ButtonWith("meet.t_redo").Activate);                  // the failed summary, made again
         DeskProgram.WaitLabel(l => l.StartsWith("We looked at the numbers. Sales grew."));
         DeskApp.OnLoop(ButtonWith("meet.t_del").Activate);
@@ -115,8 +129,7 @@ public class MeetingsTests(DeskProgram desk)
         {
             var (_, email) = await desk.SignedInAsync();
             OpenMeetings();
-            var go = ButtonWith("meet.bt_go");
-            var url = DeskApp.WaitFor<Entry>(e => (e.GetText() ?? "").StartsWith("https://meet.google.com/…"));
+            var (url, go) = LiveInput();
             DeskApp.OnLoop(() => { url.SetText("https://meet.google.com/abc-defg-hij"); go.Activate(); });
             var ask = Await(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(d => d.GetBody() == "meet.gblk"));
             DeskApp.OnLoop(() => ask.Response("yes"));                      // connect the AI's Google account first
@@ -136,5 +149,44 @@ public class MeetingsTests(DeskProgram desk)
         }
 
         static (int W, int H) SizeRequest(Widget w) { w.GetSizeRequest(out var x, out var y); return (x, y); }
+    }
+
+    [Fact]
+    public async Task J65_ScheduleAMeetingThenEditIt()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        using (var http = new HttpClient())                                // Zoom connected: it makes the meeting itself
+            await http.PostAsync(await new Telronex.Core.Connectors.ConnectorsService(api).OAuthStartAsync("zoom"), null);
+        OpenMeetings();
+        DeskApp.OnLoop(ButtonWith("meet.nc_b").Activate);
+        var dialog = Await(() => Adw.Dialog.OpenDialogs().LastOrDefault(d => DeskApp.All(d).Any(w => w.HasCssClass("ory-cmb-plat"))));
+        Widget In(Func<Widget, bool> match) => DeskApp.All(dialog).First(match);
+        DeskApp.OnLoop(() => ((Button)In(w => w.HasCssClass("ory-cmb-plat") && DeskApp.All(w).OfType<Label>().Any(l => l.GetLabel() == "Zoom"))).Activate());
+        var save = Await(() => DeskApp.All(dialog).OfType<Button>().FirstOrDefault(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "meet.mt_go")));
+        DeskApp.OnLoop(save.Activate);                                     // no title yet: refused
+        Await(() => DeskApp.All(dialog).OfType<Label>().FirstOrDefault(l => l.GetLabel() == "meet.mt_need" && l.GetVisible()));
+        DeskApp.OnLoop(() =>
+        {
+            var entries = DeskApp.All(dialog).OfType<Entry>().ToList();
+            entries[0].SetText("Pricing call");
+            entries.First(e => e.GetPlaceholderText() == "email@…").SetText("rui@example.org");
+            save.Activate();
+        });
+        Await(() => DeskApp.All(dialog).OfType<Label>().FirstOrDefault(l => l.GetLabel() == "meet.mt_ok"));
+        var meetings = new Telronex.Core.Meetings.MeetingsService(api);
+        var made = Assert.Single(await meetings.UpcomingAsync(DateTime.Now));
+        Assert.Equal(("Pricing call", "rui@example.org", "zoom"), (made.Title, made.Attendees, made.Platform));
+        DeskApp.OnLoop(() => dialog.ForceClose());
+        var edit = DeskApp.WaitFor<Button>(b => Showing(b) && b.GetTooltipText() == "meet.upt_edit");   // the upcoming list has it
+        DeskApp.OnLoop(edit.Activate);
+        var form = Await(() => Adw.Dialog.OpenDialogs().LastOrDefault(d => DeskApp.All(d).OfType<Entry>().Any(e => e.GetText() == "Pricing call")));
+        DeskApp.OnLoop(() =>
+        {
+            DeskApp.All(form).OfType<Entry>().First(e => e.GetText() == "Pricing call").SetText("Pricing call, v2");
+            DeskApp.All(form).OfType<Button>().First(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "meet.edt_save")).Activate();
+        });
+        for (var i = 0; i < 50 && (await meetings.ScheduledAsync(made.Id)).Title != "Pricing call, v2"; i++) await Task.Delay(100);
+        Assert.Equal("Pricing call, v2", (await meetings.ScheduledAsync(made.Id)).Title);
     }
 }
