@@ -227,6 +227,7 @@ public static class Brain
             ["kits"] = new JsonArray(Kits().Select(k => (JsonNode?)new JsonObject
             {
                 ["slug"] = k.slug, ["name"] = k.name, ["desc"] = k.desc, ["icon"] = k.icon,
+                ["demo"] = $"kits/{k.slug}/demo", ["site"] = $"kits/{k.slug}/site",
                 ["questions"] = new JsonArray(new JsonObject
                 {
                     ["key"] = k.segment == "personal" ? "real_name" : "company_name",
@@ -235,6 +236,11 @@ public static class Brain
                 }),
             }).ToArray()),
         });
+        // the demo dashboard and site a kit's links open in the browser: a page naming the kit, its language and style
+        foreach (var part in new[] { "demo", "site" })
+            Get("kits/{slug}/" + part, r => Kits().Where(k => k.slug == r["slug"]).Select(k => new Raw(System.Text.Encoding.UTF8.GetBytes(
+                $"<!doctype html><meta charset=utf-8><title>{System.Net.WebUtility.HtmlEncode(k.name)}</title><p>TELRONEX stand-in: the {part} of the kit {System.Net.WebUtility.HtmlEncode(k.name)} ({r.Q("lang", "en")}, {r.Q("theme", "light")}).</p>"),
+                "text/html; charset=utf-8")).FirstOrDefault() ?? throw new ApiError(404, "unknown_kit"), pub: true);
         Post("api/kits/{slug}/apply", r =>
         {
             var kit = Kits().Where(k => k.slug == r["slug"]).Select(k => (k.segment, k.subtype)).FirstOrDefault();

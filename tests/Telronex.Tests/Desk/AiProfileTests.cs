@@ -1,0 +1,86 @@
+using Gtk;
+using Telronex.Core.I18n;
+using Telronex.Core.Panel;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// J54 the AI profile editor, reached from the chat page's AI tab.
+[Collection("desk")]
+public class AiProfileTests(DeskProgram desk)
+{
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
+
+    static Button Named(string label) => DeskApp.WaitFor<Button>(b => b.GetVisible() && b.GetSensitive() && (b.GetLabel() == label || DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == label)));
+
+    static T InDialog<T>(Func<T, bool> match) where T : Widget
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().SelectMany(DeskApp.All).OfType<T>().FirstOrDefault(match)) is { } hit) return hit;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("not in a dialog");
+    }
+
+    static async Task Until(Func<Task<bool>> ok)
+    {
+        for (var i = 0; i < 100 && !await ok(); i++) await Task.Delay(100);
+        Assert.True(await ok());
+    }
+
+    [Fact]
+    public async Task J54_IdentityHandleImproveVoicesPhotoAndTry()
+    {
+        var (other, _) = await DeskProgram.OnboardedAsync();
+        var taken = "taken" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True((await new AiProfileService(other).SaveHandleAsync(taken, Lang.En)).Ok);
+        var (_, email) = await desk.SignedInAsync();
+        var svc = new AiProfileService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"));
+        var tab = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.ai"));
+        DeskApp.OnLoop(tab.Activate);
+
+        var name = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-ai-name"));          // identity: the AI's name
+        DeskApp.OnLoop(() => { name.SetText("Lia"); name.Activate(); });
+        await Until(async () => (await svc.ProfileAsync()).Profile?.AiName == "Lia");
+
+        var handle = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-ai-handle-in"));   // the @handle with its check
+        DeskApp.OnLoop(() => handle.SetText(taken));
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-ai-hstate") && l.HasCssClass("ory-error"));
+        var mine = "lia" + Guid.NewGuid().ToString("N")[..8];
+        DeskApp.OnLoop(() => handle.SetText(mine));
+        DeskProgram.WaitLabel(l => l == "✓ ai.h.ok");
+        DeskApp.OnLoop(handle.Activate);
+        DeskProgram.WaitLabel(l => l == "✓ ai.h.saved");
+        Assert.Equal(mine, (await svc.HandlesAsync()).Ai);
+
+        var improve = DeskApp.WaitFor<Button>(b => (b.GetTooltipText() ?? "").StartsWith("ai.fld.gen - ") && b.GetSensitive());   // improve with AI
+        DeskApp.OnLoop(improve.Activate);
+        await Until(async () => !string.IsNullOrEmpty((await svc.ProfileAsync()).Profile?.AgentRole));
+
+        var audio = DeskApp.WaitFor<Switch>(s => s.GetTooltipText() == "w.bt_pf_audio");   // voice: the native voices
+        DeskApp.OnLoop(() => audio.SetActive(true));
+        DeskApp.OnLoop(Named("w.bt_pf_voice_pick").Activate);
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-ai-vcard"));
+        var voices = DeskApp.OnLoop(() => Shown().OfType<Button>().Where(b => b.HasCssClass("ory-ai-vcard")).ToList());
+        Assert.True(voices.Count > 1);
+        var voice = voices[1];
+        DeskApp.OnLoop(voice.Activate);
+        DeskApp.WaitFor<Button>(b => b == voice && b.HasCssClass("on"));
+        Assert.False(string.IsNullOrEmpty((await svc.ProfileAsync()).Profile?.VoiceId));
+        var test = DeskApp.OnLoop(() => DeskApp.All(voice).OfType<Button>().First(b => b != voice));
+        DeskApp.OnLoop(test.Activate);                                                  // its voice test comes back and plays
+        DeskApp.WaitFor<Button>(b => b == test && b.GetSensitive());
+        Assert.DoesNotContain(DeskApp.OnLoop(() => Shown().OfType<Adw.ToastOverlay>().SelectMany(o => o.Toasts).Select(t => t.GetTitle()).ToList()), t => t == "w.bt_save_err");
+
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "w.prof_edit_photo_tt").Activate);   // photo from the gallery
+        DeskApp.OnLoop(InDialog<Button>(b => b.HasCssClass("ory-aix-galitem") && b.GetTooltipText() == "g3").Activate);
+        DeskApp.OnLoop(InDialog<Button>(b => b.GetLabel() == "aix.ph.save").Activate);
+        await Until(() => { lock (Telronex.Server.Store.Lock) return Task.FromResult(Telronex.Server.Store.ByEmail[email].Profile["ai_avatar_url"]?.ToString().Contains("/3.") == true); });
+
+        var ask = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-aix-tryin"));          // the try-it chat
+        DeskApp.OnLoop(() => { ask.SetText("Who are you?"); ask.Activate(); });
+        var reply = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-aix-in"));
+        Assert.Contains("Who are you", DeskApp.OnLoop(() => DeskApp.All(reply).OfType<Label>().First().GetLabel()));
+    }
+}

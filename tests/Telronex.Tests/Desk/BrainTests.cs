@@ -1,0 +1,92 @@
+using Gtk;
+using Telronex.Core.Brain;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// J55 the Brain, reached from Go › Brain.
+[Collection("desk")]
+public class BrainTests(DeskProgram desk)
+{
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
+
+    static Button Tip(string tip) => DeskApp.WaitFor<Button>(b => b.GetTooltipText() == tip && b.GetVisible() && b.GetSensitive());
+
+    static Button Named(string label) => DeskApp.WaitFor<Button>(b => b.GetVisible() && b.GetSensitive() && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == label));
+
+    static string Text(TextView tv) => DeskApp.OnLoop(() => { var b = tv.GetBuffer(); b.GetBounds(out var s, out var e); return b.GetText(s, e, false); });
+
+    static void Toast(string title) => DeskApp.WaitFor<Adw.ToastOverlay>(o => o.Toasts.Any(t => t.GetTitle() == title));
+
+    [Fact]
+    public async Task J55_KnowledgeLinksDocumentsSlotsProductsFormsAndThePreview()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        DeskProgram.Action("go-brain");
+        var knowledge = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-bk-area"));
+        DeskProgram.WaitLabel(l => l == "brain.brain_no_docs");                // loaded
+        DeskApp.OnLoop(() => knowledge.GetBuffer().SetText("We open at nine. Parking is free.", -1));
+        DeskApp.OnLoop(Named("brain.brain_btn_save_knowledge").Activate);
+        Toast("brain.brain_knowledge_saved");
+        var brain = new BrainService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), new BrainHttp(() => null, "linux", "1.2.99"));
+        Assert.Equal("We open at nine. Parking is free.", (await brain.KnowledgeAsync()).Text);
+        DeskApp.OnLoop(Tip("brain.fld.gen").Activate);                     // improved by the AI, then saved
+        Tip("brain.fld.gen");
+        var improved = Text(knowledge);
+        Assert.NotEqual("We open at nine. Parking is free.", improved);
+        Assert.Equal(improved, (await brain.KnowledgeAsync()).Text);
+
+        var url = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "https://yourwebsite.com/page");
+        foreach (var typed in new[] { "shop.example/prices", "shop.example/about" })
+        {
+            DeskApp.OnLoop(() => { url.SetText(typed); url.Activate(); });
+            DeskProgram.WaitLabel(l => l.Contains(typed));
+        }
+        DeskApp.OnLoop(() => { url.SetText("not a link"); url.Activate(); });   // refused by the server
+        Toast("brain.dash_toast_error");
+        Assert.Equal(2, (await brain.KnowledgeAsync()).Links!.Count);
+
+        var doc = Path.Combine(Path.GetTempPath(), $"prices-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(doc, "Shoes cost 40 euros.");
+        FileDialog.Answer = (_, _) => [doc];
+        try
+        {
+            DeskApp.OnLoop(Tip("brain.brain_btn_upload_doc").Activate);
+            DeskProgram.WaitLabel(l => l.Contains(Path.GetFileName(doc)));
+        }
+        finally { FileDialog.Answer = null; File.Delete(doc); }
+
+        DeskApp.OnLoop(Tip("brain.avail_add").Activate);                  // a slot: its instruction is required
+        DeskApp.OnLoop(Named("brain.avail_save").Activate);
+        Toast("brain.avail_instruction_required");
+        DeskApp.OnLoop(() => Shown().OfType<TextView>().Last(t => t.HasCssClass("ory-bk-area") && t != knowledge).GetBuffer().SetText("Say we are at lunch.", -1));
+        DeskApp.OnLoop(Named("brain.avail_save").Activate);
+        Tip("brain.avail_add");                                           // the form closes once saved
+        Assert.Equal("Say we are at lunch.", Assert.Single(await brain.SlotsAsync()).AiInstruction);
+
+        foreach (var product in new[] { "Red shoes", "Blue hat" })          // products: the name is required
+        {
+            DeskApp.OnLoop(Tip("brain.brain_btn_add_product").Activate);
+            DeskApp.OnLoop(Named("brain.brain_btn_save_product").Activate);
+            Toast("brain.brain_name_required");
+            var name = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "brain.brain_ph_product_name");
+            DeskApp.OnLoop(() => name.SetText(product));
+            DeskApp.OnLoop(Named("brain.brain_btn_save_product").Activate);
+            DeskProgram.WaitLabel(l => l == product);
+        }
+        Assert.Equal(2, (await brain.ProductsAsync()).Count);
+
+        DeskApp.OnLoop(Tip("brain.brain_btn_create_form").Activate);       // a form with a field
+        var formName = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "brain.brain_ph_form_name");
+        DeskApp.OnLoop(() => formName.SetText("Booking"));
+        DeskApp.OnLoop(Named("brain.brain_btn_save_form").Activate);
+        DeskProgram.WaitLabel(l => l == "Booking");
+        Assert.Equal("Booking", Assert.Single(await brain.FormsAsync()).Name);
+
+        var ask = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-bk-chatinput"));   // the preview knows the products
+        DeskApp.OnLoop(() => { ask.SetText("Do you sell shoes?"); ask.Activate(); });
+        var reply = DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-bk-in") && (l.GetLabel() ?? "").Length > 0).GetLabel()!;
+        Assert.Contains("Red shoes", reply);
+        DeskProgram.Action("go-chat");
+    }
+}
