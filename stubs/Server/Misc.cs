@@ -554,7 +554,7 @@ public static class Misc
         // voice
         Post("assistant/tts", r => { Billing.Use(r.Acc, "voice", "speech", Ai.Cut(r.S("text"), 60)); return Speech(r.S("text")); });
         Post("profile/voice-test", r => Speech($"{AiName(r.Acc)} {r.S("voice_id")} {r.S("idioma")}"));
-        Get("voices/native", r => Enumerable.Range(1, 4).Select(i => new { voice_id = $"{r.Q("lang", "en")}-{i}", name = $"{r.Q("lang", "en").ToUpperInvariant()} {i}", label = i % 2 == 0 ? "female" : "male", gender = i % 2 == 0 ? "f" : "m" })
+        Get("voices/native", r => Enumerable.Range(1, 4).Select(i => new { voice_id = $"{r.Q("lang", "en")}-{i}", name = $"{r.Q("lang", "en").ToUpperInvariant()} {i}", label = i % 2 == 0 ? "female" : "male", gender = i % 2 == 0 ? "female" : "male" })
             .Concat(r.Col("voices").Select(v => new { voice_id = S(v, "voice_id"), name = S(v, "name"), label = "clone", gender = "" })).ToList());
         Post("profile/voice-clone", r =>
         {

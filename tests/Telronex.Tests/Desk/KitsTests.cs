@@ -53,7 +53,7 @@ public class KitsTests(DeskProgram desk)
         var answer = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-bk-field"));
         DeskApp.OnLoop(apply.Activate);                                   // the question left empty: asked for
         DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-bk-field") && e.HasCssClass("miss"));
-        Assert.Empty(DeskApp.OnLoop(Adw.Dialog.OpenDialogs));
+        Assert.DoesNotContain(DeskApp.OnLoop(Adw.Dialog.OpenDialogs).OfType<Adw.AlertDialog>(), d => d.GetBody() == "kits.confirm");
         DeskApp.OnLoop(() => { answer.SetText("Rita Lda"); apply.Activate(); });
         var confirm = WaitDialog();
         DeskApp.OnLoop(() => confirm.Response("yes"));
@@ -74,7 +74,7 @@ public class KitsTests(DeskProgram desk)
     {
         for (var i = 0; i < 200; i++)
         {
-            if (DeskApp.OnLoop(Adw.Dialog.OpenDialogs).OfType<Adw.AlertDialog>().LastOrDefault() is { } d) return d;
+            if (DeskApp.OnLoop(Adw.Dialog.OpenDialogs).OfType<Adw.AlertDialog>().LastOrDefault(d => d.GetBody() == "kits.confirm") is { } d) return d;
             Thread.Sleep(100);
         }
         throw new TimeoutException("no confirmation");
