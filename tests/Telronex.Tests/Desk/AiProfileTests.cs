@@ -83,4 +83,29 @@ public class AiProfileTests(DeskProgram desk)
         var reply = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-aix-in"));
         Assert.Contains("Who are you", DeskApp.OnLoop(() => DeskApp.All(reply).OfType<Label>().First().GetLabel()));
     }
+
+    // The microphone: Debian's PulseAudio with a null sink's monitor as the source (.ci/run starts it).
+    [Fact]
+    public async Task J54_VoiceCloneFromARecording()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        var tab = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.ai"));
+        DeskApp.OnLoop(tab.Activate);
+        var audio = DeskApp.WaitFor<Switch>(s => s.GetTooltipText() == "w.bt_pf_audio");
+        DeskApp.OnLoop(() => audio.SetActive(true));
+        DeskApp.OnLoop(Named("w.bt_pf_voice_pick").Activate);
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "aix.vc.title").Activate);
+        var create = DeskApp.WaitFor<Button>(b => b.GetLabel() == "aix.vc.create");
+        Assert.False(DeskApp.OnLoop(create.GetSensitive));                               // nothing recorded yet
+        DeskApp.OnLoop(() => DeskApp.All(create.GetParent()!).OfType<Entry>().First().SetText("My voice"));
+        var record = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "aix.vc.rec");
+        DeskApp.OnLoop(record.Activate);
+        DeskProgram.WaitLabel(l => l.StartsWith("aix.vc.stop · 0:") && int.Parse(l[^2..]) >= 3);                           // three seconds heard
+        DeskApp.OnLoop(record.Activate);
+        DeskProgram.WaitLabel(l => l == "1 aix.vc.n");
+        DeskApp.OnLoop(create.Activate);
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-ai-vcard") && b.GetTooltipText() == "My voice");   // listed among the voices
+        lock (Telronex.Server.Store.Lock)
+            Assert.Equal("My voice", Assert.Single(Telronex.Server.Store.ByEmail[email].Col("voices"))["name"]!.GetValue<string>());
+    }
 }

@@ -71,10 +71,24 @@ public class BrainTests(DeskProgram desk)
             Toast("brain.brain_name_required");
             var name = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "brain.brain_ph_product_name");
             DeskApp.OnLoop(() => name.SetText(product));
+            if (product == "Red shoes")                                     // with an image
+            {
+                var png = Path.Combine(Path.GetTempPath(), $"shoes-{Guid.NewGuid():N}.png");
+                File.WriteAllBytes(png, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+                FileDialog.Answer = (_, _) => [png];
+                try
+                {
+                    DeskApp.OnLoop(Tip("brain.brain_btn_add_image").Activate);
+                    DeskApp.WaitFor<Picture>(p => p.HasCssClass("ory-bk-thumb"));
+                }
+                finally { FileDialog.Answer = null; File.Delete(png); }
+            }
             DeskApp.OnLoop(Named("brain.brain_btn_save_product").Activate);
             DeskProgram.WaitLabel(l => l == product);
         }
-        Assert.Equal(2, (await brain.ProductsAsync()).Count);
+        var products = await brain.ProductsAsync();
+        Assert.Equal(2, products.Count);
+        Assert.Single(products.Single(p => p.Name == "Red shoes").Gallery);
 
         DeskApp.OnLoop(Tip("brain.brain_btn_create_form").Activate);       // a form with a field
         var formName = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "brain.brain_ph_form_name");
