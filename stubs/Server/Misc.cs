@@ -553,6 +553,14 @@ public static class Misc
 
         // voice
         Post("assistant/tts", r => { Billing.Use(r.Acc, "voice", "speech", Ai.Cut(r.S("text"), 60)); return Speech(r.S("text")); });
+        // dictation: no speech is recognised here; a recording that is all silence is heard as no words
+        Post("assistant/transcribe", r =>
+        {
+            var f = r.Files.FirstOrDefault() ?? throw new ApiError(400, "file_required");
+            var pcm = f.Data.Skip(44).Chunk(2).Where(b => b.Length == 2).Select(b => (short)(b[0] | b[1] << 8)).ToList();
+            var heard = pcm.Any(v => Math.Abs((int)v) > 300);
+            return new { text = heard ? $"({pcm.Count / 16000.0:0.#} s of speech heard; the stand-in server does not transcribe)" : "" };
+        });
         Post("profile/voice-test", r => Speech($"{AiName(r.Acc)} {r.S("voice_id")} {r.S("idioma")}"));
         Get("voices/native", r => Enumerable.Range(1, 4).Select(i => new { voice_id = $"{r.Q("lang", "en")}-{i}", name = $"{r.Q("lang", "en").ToUpperInvariant()} {i}", label = i % 2 == 0 ? "female" : "male", gender = i % 2 == 0 ? "female" : "male" })
             .Concat(r.Col("voices").Select(v => new { voice_id = S(v, "voice_id"), name = S(v, "name"), label = "clone", gender = "" })).ToList());

@@ -103,4 +103,23 @@ public class BrainTests(DeskProgram desk)
         Assert.Contains("Red shoes", reply);
         DeskProgram.Action("go-chat");
     }
+
+    // Dictation through the microphone (Debian's PulseAudio, a null sink: silence, heard as no words).
+    [Fact]
+    public async Task J55_DictationRecordsAndSendsTheRecordingToBeTranscribed()
+    {
+        await desk.SignedInAsync();
+        DeskProgram.Action("go-brain");
+        var knowledge = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-bk-area"));
+        DeskProgram.WaitLabel(l => l == "brain.brain_no_docs");
+        var mic = Tip("aix.fld.mic");
+        DeskApp.OnLoop(mic.Activate);
+        DeskApp.WaitFor<Button>(b => b == mic && b.GetTooltipText() == "aix.fld.rec");
+        Thread.Sleep(3000);                                                // past the shortest recording kept
+        DeskApp.OnLoop(mic.Activate);
+        DeskApp.WaitFor<Button>(b => b == mic && b.GetTooltipText() == "aix.fld.mic" && b.GetSensitive());
+        Assert.DoesNotContain(DeskApp.OnLoop(() => Shown().OfType<Adw.ToastOverlay>().SelectMany(o => o.Toasts).Select(t => t.GetTitle()).ToList()), t => t is "aix.fld.trerr" or "aix.fld.micerr");
+        Assert.Equal("", Text(knowledge));
+        DeskProgram.Action("go-chat");
+    }
 }
