@@ -32,7 +32,7 @@ public static class Connectors
         new("n8n", "n8n", "AI & Automation", "api_key", true, "#EA4B71"), new("zapier", "Zapier", "AI & Automation", "webhook", true, "#FF4A00"),
         new("make", "Make", "AI & Automation", "webhook", true, "#6D00CC"), new("webhooks", "Webhooks", "AI & Automation", "webhook", true, "#64748b"),
         new("custom-api", "Custom API", "AI & Automation", "api_key", true, "#64748b"), new("openclaw", "OpenClaw", "AI & Automation", "agent", true, "#111827"),
-        new("openoryksa", "OpenOryksa", "AI & Automation", "agent", true, "#111827"), new("code", "Code", "AI & Automation", "code", false, "#111827"),
+        new("openoryksa", "OpenOryksa", "AI & Automation", "agent", true, "#111827"), new("telronex_code", "TELRONEX Code", "AI & Automation", "code", false, "#111827"),
         new("tesla", "Tesla", "Devices", "oauth", true, "#CC0000"),
     ];
     static readonly string[] Secrets = ["api_key", "access_token", "api_token", "app_password", "client_secret", "consumer_secret", "api_secret", "access_token_secret", "bot_token", "password", "webhook_secret"];
@@ -40,7 +40,8 @@ public static class Connectors
     static JsonObject State(Req r, string slug)
         => r.Col("integrations").FirstOrDefault(i => Req.Str(i["slug"]) == slug)
            ?? r.Add("integrations", new JsonObject { ["slug"] = slug, ["connected"] = false, ["credentials"] = new JsonObject(), ["permissions"] = new JsonObject(), ["ai_usage"] = new JsonObject() });
-    static bool On(Req r, string slug) => r.Col("integrations").Any(i => Req.Str(i["slug"]) == slug && Req.True(i["connected"]));
+    static bool On(Req r, string slug) => r.Col("integrations").Any(i => Req.Str(i["slug"]) == slug && Req.True(i["connected"]))
+        || (slug == "telronex_code" && Req.True(r.Doc("code")["connected"]));      // the code channel is switched by api/code/activate
 
     static JsonObject Connect(Req r, string slug, JsonObject creds, string? email = null)
     {
@@ -73,7 +74,7 @@ public static class Connectors
         return new JsonObject
         {
             ["slug"] = slug, ["name"] = c.Name, ["category"] = c.Category, ["description"] = "", ["logo"] = $"static/connectors/{slug}.svg", ["type"] = c.Type,
-            ["free"] = c.Free, ["connected"] = Req.True(s["connected"]), ["last_checked"] = s["last_checked"]?.DeepClone(), ["site_info"] = s["site_info"]?.DeepClone() ?? new JsonObject(),
+            ["free"] = c.Free, ["connected"] = On(r, slug), ["last_checked"] = s["last_checked"]?.DeepClone(), ["site_info"] = s["site_info"]?.DeepClone() ?? new JsonObject(),
             ["permissions"] = s["permissions"]?.DeepClone() ?? new JsonObject(), ["ai_usage"] = s["ai_usage"]?.DeepClone() ?? new JsonObject(), ["email_error"] = false,
             ["credentials"] = creds, ["email"] = s["email"]?.DeepClone(),
         };

@@ -68,7 +68,7 @@ public static class Misc
         var d = r.Doc("code", new JsonObject { ["connected"] = false, ["blocked"] = false });
         return new JsonObject
         {
-            ["connected"] = Req.True(d["connected"]), ["blocked"] = Req.True(d["blocked"]), ["available"] = r.Acc.Plan != "free",
+            ["connected"] = Req.True(d["connected"]), ["activated"] = Req.True(d["connected"]), ["blocked"] = Req.True(d["blocked"]), ["available"] = r.Acc.Plan != "free",
             ["reason"] = r.Acc.Plan == "free" ? "plan" : "", ["host"] = "stand-in", ["username"] = r.Acc.Email.Split('@')[0], ["workdir"] = "/",
         };
     }

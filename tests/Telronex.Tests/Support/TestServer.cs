@@ -40,7 +40,8 @@ public static partial class TestServer
         // In this process, so that it ends with the run; what it prints (the sign-up codes) is kept.
         Console.SetOut(new Lines(Console.Out));
         var entry = typeof(Telronex.Server.Store).Assembly.EntryPoint!;
-        new Thread(() => entry.Invoke(null, [new[] { "--urls", Url.ToString().TrimEnd('/') }])) { IsBackground = true }.Start();
+        new Thread(() => entry.Invoke(null, [new[] { "--urls", Url.ToString().TrimEnd('/'),
+            "--seed", Path.Combine(AppContext.BaseDirectory, "Support", "seed.json") }])) { IsBackground = true }.Start();
 
         using var http = new HttpClient();
         for (var i = 0; i < 200; i++)

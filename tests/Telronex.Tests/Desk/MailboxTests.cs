@@ -1,0 +1,41 @@
+using Gtk;
+using Telronex.Core.Mailbox;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// J69: the AI's mailbox from the top bar's envelope, over mail seeded from outside: the list, search, reading a
+// message, archiving it, an own folder.
+[Collection("desk")]
+public class MailboxTests(DeskProgram desk)
+{
+    [Fact]
+    public async Task J69_ListSearchReadActAndFolder()
+    {
+        await Pages.SignedInSeededAsync(desk, "mail-seed@example.com");
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "top.mailbox").Activate);
+        var page = Pages.Of("mailbox");
+        DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Rui: Invoice");
+        DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Ana: Meeting");
+        var q = DeskApp.WaitFor<SearchEntry>(e => e.GetPlaceholderText() == "mail.q");
+        DeskApp.OnLoop(() => q.SetText("nothing like this"));
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-mx-empty") && DeskApp.All(page).Contains(w));
+        DeskApp.OnLoop(() => q.SetText("invoice"));
+        DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Rui: Invoice");
+        Assert.DoesNotContain(DeskApp.OnLoop(() => DeskApp.All(page).OfType<Button>().Select(b => b.GetTooltipText()).ToList()), t => t == "Ana: Meeting");
+
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Rui: Invoice").Activate);
+        DeskProgram.WaitLabel(l => l.Contains("Please send the invoice."));
+        Pages.ClickTip(page, "mail.archiveA");
+
+        Pages.ClickTip(page, "mail.newf");
+        var ask = Pages.Asked();
+        DeskApp.OnLoop(() => { ((Entry)ask.GetExtraChild()!).SetText("Suppliers"); ask.Response("ok"); });
+        DeskProgram.WaitLabel(l => l == "Suppliers");
+
+        var mail = new MailboxService(await DeskProgram.ApiAsAsync("mail-seed@example.com", "secret-pass-1"));
+        Assert.Equal(["Ana"], (await mail.ListAsync("inbox", 1, "")).Items.Select(m => m.FromName));
+        Assert.Equal(["Rui"], (await mail.ListAsync("archive", 1, "")).Items.Select(m => m.FromName));
+        Assert.Contains("Suppliers", (await mail.ListAsync("inbox", 1, "")).Folders);
+    }
+}
