@@ -26,7 +26,25 @@ public class MailboxTests(DeskProgram desk)
 
         DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Rui: Invoice").Activate);
         DeskProgram.WaitLabel(l => l.Contains("Please send the invoice."));
+        Pages.Click(page, "mail.reply");                                 // a reply: the AI drafts it, a file goes with it
+        var cmp = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-mx-cmp"));
+        Pages.Click(cmp, "mail.x.write");
+        var editor = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-mx-ed"));
+        DeskApp.WaitFor<TextView>(t => t == editor && Pages.Text(t).Contains("Hello Rui"));
+        var file = Path.Combine(Directory.CreateTempSubdirectory("att").FullName, "quote.txt");
+        File.WriteAllText(file, "42 EUR");
+        FileDialog.Answer = (_, _) => [file];
+        try { Pages.ClickTip(cmp, "mail.x.attach"); DeskProgram.WaitLabel(l => l.Contains("quote.txt")); }
+        finally { FileDialog.Answer = null; }
+        Pages.Click(cmp, "mail.send");
+        DeskApp.WaitFor<Widget>(_ => !DeskApp.All(page).Contains(cmp));
         Pages.ClickTip(page, "mail.archiveA");
+
+        Pages.Click(page, "mail.manual");                                // a new message with no recipient: told so
+        var blank = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-mx-cmp"));
+        Pages.Click(blank, "mail.send");
+        DeskProgram.WaitLabel(l => l == "mail.need_to");
+        Pages.ClickTip(page, "mail.discard");
 
         Pages.ClickTip(page, "mail.newf");
         var ask = Pages.Asked();
@@ -37,5 +55,8 @@ public class MailboxTests(DeskProgram desk)
         Assert.Equal(["Ana"], (await mail.ListAsync("inbox", 1, "")).Items.Select(m => m.FromName));
         Assert.Equal(["Rui"], (await mail.ListAsync("archive", 1, "")).Items.Select(m => m.FromName));
         Assert.Contains("Suppliers", (await mail.ListAsync("inbox", 1, "")).Folders);
+        var sent = Assert.Single((await mail.ListAsync("sent", 1, "")).Items);
+        Assert.Equal(("rui@example.org", "Re: Invoice"), (sent.ToAddr, sent.Subject));
+        Assert.Contains("Hello Rui", (await mail.OpenAsync(sent.Id)).Body);
     }
 }

@@ -71,6 +71,8 @@ static class Pages
         }
     }
 
+    public static string Text(TextView t) { var b = t.GetBuffer(); b.GetBounds(out var a, out var e); return b.GetText(a, e, false); }
+
     public static Adw.AlertDialog Asked()
     {
         for (var i = 0; i < 200; i++, Thread.Sleep(100))
