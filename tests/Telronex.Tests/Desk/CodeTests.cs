@@ -33,6 +33,7 @@ public class CodeTests(DeskProgram desk)
         var entry = DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "TELRONEX Code" && l.HasCssClass("ory-side-text")));
         DeskApp.OnLoop(entry.Activate);
         var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-code-input") && t.GetSensitive());
+        DeskProgram.WaitLabel(l => l == "code.start_open");              // a new code chat, ready
         DeskApp.OnLoop(() =>
         {
             input.GetBuffer().SetText("Make a landing page", -1);
@@ -44,5 +45,48 @@ public class CodeTests(DeskProgram desk)
 
         var code = new Telronex.Core.Code.CodeService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), Telronex.Core.I18n.Lang.En);
         Assert.Contains(await code.ChatsAsync(), c => c.Title!.Contains("landing page"));
+    }
+
+    [Fact]
+    public async Task J72_LocalModeWorksInAFolderWithTheServerDeciding()
+    {
+        var folder = Directory.CreateTempSubdirectory("project").FullName;
+        File.WriteAllText(Path.Combine(folder, "index.html"), "<h1>Shop</h1>");
+        Environment.SetEnvironmentVariable("TELRONEX_CODE_LOCAL", "1");  // local mode is released by this switch
+        try
+        {
+            var (api, email) = await desk.SignedInAsync();
+            using (var http = new HttpClient { BaseAddress = TestServer.Url })
+                (await http.PostAsJsonAsync("__test/plan", new { email, plan = "pro" })).EnsureSuccessStatusCode();
+            await new Telronex.Core.Connectors.ConnectorsService(api).ActivateCodeAsync();
+            DeskProgram.Action("reload");
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "TELRONEX Code" && l.HasCssClass("ory-side-text"))).Activate);
+            var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-code-input") && t.GetSensitive());
+            DeskProgram.WaitLabel(l => l == "code.start_open");
+            DeskApp.OnLoop(() =>                                          // the window has room: the side panel (terminal, preview) shows beside the chat
+            {
+                Widget w = input;
+                while (w is not Overlay { Child: Paned }) w = w.GetParent()!;
+                w.SetSizeRequest(1400, 900);
+            });
+            FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.SelectFolder ? [folder] : null;
+            try
+            {
+                DeskApp.OnLoop(() =>
+                {
+                    input.GetBuffer().SetText("What is in here?", -1);
+                    Widget w = input;
+                    while (!DeskApp.All(w).OfType<Button>().Any(b => b.HasCssClass("ory-send"))) w = w.GetParent()!;
+                    DeskApp.All(w).OfType<Button>().First(b => b.HasCssClass("ory-send")).Activate();
+                });
+                DeskProgram.WaitLabel(l => l.Contains("index.html") && l.Contains("folder holds"));   // the server read what list_dir found here
+            }
+            finally { FileDialog.Answer = null; }
+            var term = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-code-term-in"));
+            DeskApp.OnLoop(() => { term.SetText("echo made-by-bash > out.txt && cat out.txt"); term.Activate(); });
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-code-term-cmd") is false && l.GetLabel() == "made-by-bash");
+            Assert.Equal("made-by-bash", File.ReadAllText(Path.Combine(folder, "out.txt")).Trim());
+        }
+        finally { Environment.SetEnvironmentVariable("TELRONEX_CODE_LOCAL", null); }
     }
 }
