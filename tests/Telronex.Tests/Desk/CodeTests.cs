@@ -44,7 +44,14 @@ public class CodeTests(DeskProgram desk)
         DeskProgram.WaitLabel(l => l.Contains("Make a landing page") && l.Contains("Stand-in coder"));
 
         var code = new Telronex.Core.Code.CodeService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), Telronex.Core.I18n.Lang.En);
-        Assert.Contains(await code.ChatsAsync(), c => c.Title!.Contains("landing page"));
+        var chat = Assert.Single(await code.ChatsAsync(), c => c.Title!.Contains("landing page"));
+        bool Asked() => DeskProgram.Labels().Any(l => l.Contains("Make a landing page") && l.Contains("Stand-in coder"));
+        static void Until(Func<bool> done) { for (var i = 0; !done(); i++) { Assert.True(i < 200, "timed out"); Thread.Sleep(100); } }
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "TELRONEX Code" && l.HasCssClass("ory-side-text"))).Activate);
+        Until(() => !Asked());                                           // the entry again: a new code chat
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "code.n_hist").Activate);   // the history drawer
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == chat.Title).Activate);
+        Until(Asked);
     }
 
     [Fact]
