@@ -204,7 +204,7 @@ public static class Misc
         {
             var list = r.Doc("mail_folders", new JsonObject { ["list"] = new JsonArray() })["list"]!.AsArray();
             r.Acc.Docs["mail_folders"] = new JsonObject { ["list"] = new JsonArray(list.Where(x => Req.Str(x) != r.S("name")).Select(x => x?.DeepClone()).ToArray()) };
-            foreach (var m in r.Col("mail").Where(m => S(m, "folder") == r.S("name"))) m["folder"] = "inbox";
+            foreach (var m in r.Col("mail").Where(m => S(m, "folder") == "f:" + r.S("name"))) m["folder"] = "inbox";   // the client files own folders as f:<name>
             return new { ok = true };
         });
         Post("api/ai-mail/draft", r =>

@@ -57,4 +57,18 @@ public class InboxRulesTests
         await conn.DeactivateCodeAsync();
         Assert.False((await conn.DetailAsync("telronex_code")).Connected);
     }
+
+    [Fact]
+    public async Task DeletingAnOwnFolderReturnsItsMailToTheInbox()
+    {
+        var (api, _, _) = await TestServer.SignedInAsync();
+        var mail = new MailboxService(api);
+        Assert.True(await mail.SendAsync(new MailSend("rui@example.org", "", "", "Quote", "Hello", "", false, [], null, null)));
+        var sent = Assert.Single((await mail.ListAsync("sent", 1, "")).Items);
+        await mail.AddFolderAsync("Suppliers");
+        await mail.ActAsync([sent.Id], "move", "f:Suppliers");
+        Assert.Single((await mail.ListAsync("f:Suppliers", 1, "")).Items);
+        await mail.DeleteFolderAsync("Suppliers");
+        Assert.Equal([sent.Id], (await mail.ListAsync("inbox", 1, "")).Items.Select(m => m.Id));
+    }
 }

@@ -50,11 +50,22 @@ public class MailboxTests(DeskProgram desk)
         var ask = Pages.Asked();
         DeskApp.OnLoop(() => { ((Entry)ask.GetExtraChild()!).SetText("Suppliers"); ask.Response("ok"); });
         DeskProgram.WaitLabel(l => l == "Suppliers");
+        DeskApp.OnLoop(() => q.SetText(""));
+        DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Ana: Meeting");
+        var all = DeskApp.WaitFor<CheckButton>(c => c.GetTooltipText() == "mail.all");
+        DeskApp.OnLoop(() => all.SetActive(true));                      // select all, then star them
+        Pages.ClickTip(page, "mail.star");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-mx-star"));
 
         var mail = new MailboxService(await DeskProgram.ApiAsAsync("mail-seed@example.com", "secret-pass-1"));
         Assert.Equal(["Ana"], (await mail.ListAsync("inbox", 1, "")).Items.Select(m => m.FromName));
         Assert.Equal(["Rui"], (await mail.ListAsync("archive", 1, "")).Items.Select(m => m.FromName));
         Assert.Contains("Suppliers", (await mail.ListAsync("inbox", 1, "")).Folders);
+        Assert.Equal(["Ana"], (await mail.ListAsync("starred", 1, "")).Items.Select(m => m.FromName));
+        Pages.ClickTip(page, "mail.delf");                               // the own folder deleted again
+        var sure = Pages.Asked();
+        DeskApp.OnLoop(() => sure.Response("yes"));
+        for (var i = 0; (await mail.ListAsync("inbox", 1, "")).Folders.Count > 0; i++) { Assert.True(i < 100); await Task.Delay(100); }
         var sent = Assert.Single((await mail.ListAsync("sent", 1, "")).Items);
         Assert.Equal(("rui@example.org", "Re: Invoice"), (sent.ToAddr, sent.Subject));
         Assert.Contains("Hello Rui", (await mail.OpenAsync(sent.Id)).Body);
