@@ -75,7 +75,7 @@ public static class Misc
         var d = r.Doc("code", new JsonObject { ["connected"] = false, ["blocked"] = false });
         return new JsonObject
         {
-            ["connected"] = Req.True(d["connected"]), ["blocked"] = Req.True(d["blocked"]), ["available"] = r.Acc.Plan != "free",
+            ["connected"] = Req.True(d["connected"]), ["activated"] = Req.True(d["connected"]), ["blocked"] = Req.True(d["blocked"]), ["available"] = r.Acc.Plan != "free",
             ["reason"] = r.Acc.Plan == "free" ? "plan" : "", ["host"] = "stand-in", ["username"] = r.Acc.Email.Split('@')[0], ["workdir"] = "/",
         };
     }
@@ -242,7 +242,7 @@ public static class Misc
         {
             var list = r.Doc("mail_folders", new JsonObject { ["list"] = new JsonArray() })["list"]!.AsArray();
             r.Acc.Docs["mail_folders"] = new JsonObject { ["list"] = new JsonArray(list.Where(x => Req.Str(x) != r.S("name")).Select(x => x?.DeepClone()).ToArray()) };
-            foreach (var m in r.Col("mail").Where(m => S(m, "folder") == r.S("name"))) m["folder"] = "inbox";
+            foreach (var m in r.Col("mail").Where(m => S(m, "folder") == "f:" + r.S("name"))) m["folder"] = "inbox";   // the client files own folders as f:<name>
             return new { ok = true };
         });
         Post("api/ai-mail/draft", r =>
