@@ -130,6 +130,7 @@ public class MeetingsTests(DeskProgram desk)
             var (_, email) = await desk.SignedInAsync();
             OpenMeetings();
             var (url, go) = LiveInput();
+            await Task.Delay(1500);                                        // the page has read the AI account's state
             DeskApp.OnLoop(() => { url.SetText("https://meet.google.com/abc-defg-hij"); go.Activate(); });
             var ask = Await(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(d => d.GetBody() == "meet.gblk"));
             DeskApp.OnLoop(() => ask.Response("yes"));                      // connect the AI's Google account first
