@@ -145,7 +145,7 @@ internal sealed partial class ChatPage
 
         try
         {
-            var reply = await _thread!.SendAsync(text, files, _sendCts.Token, true, t =>
+            var reply = await _thread!.SendAsync(text, files, _sendCts.Token, false, live: t =>
             {
                 if ((text == T("do.allCust") || text == T("do.allSup")) && (t.Contains('#') || t.Contains('|') || t.Contains(','))) return;
                 // A reply must never stream into the waiting row's text — or into
@@ -156,7 +156,7 @@ internal sealed partial class ChatPage
                     if (live is null || liveText != Telronex.Core.Chat.ChatText.For(t, L)) ReplaceLive(ref live, t);
                     return false;
                 });
-            }, st =>
+            }, partial: st =>
             {
                 if (done) return;
                 var i = st.IndexOf(':');

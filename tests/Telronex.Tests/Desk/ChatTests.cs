@@ -1,0 +1,168 @@
+using Gtk;
+using Telronex.Core.Chat;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// The chat workspace's jobs (J31-J41), on the one running program (see DeskProgram).
+[Collection("desk")]
+public class ChatTests(DeskProgram desk)
+{
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
+
+    static Button Send() => DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-send"));
+
+    /// <summary>Types into the composer and presses send (on the loop).</summary>
+    static void Say(string text) => DeskApp.OnLoop(() =>
+    {
+        Shown().OfType<TextView>().First(t => t.HasCssClass("ory-input")).GetBuffer().SetText(text, -1);
+        Shown().OfType<Button>().First(b => b.HasCssClass("ory-send")).Activate();
+    });
+
+    /// <summary>The stand-in AI's reply to <paramref name="text"/>, once shown.</summary>
+    static string Reply(string text) => DeskProgram.WaitLabel(l => l.Contains("Stand-in assistant") && l.Contains(text));
+
+    static async Task<ChatService> ServerAs(string email) => new(await DeskProgram.ApiAsAsync(email, "secret-pass-1"));
+
+    static bool Idle() => DeskApp.OnLoop(() => Shown().OfType<Button>().Any(b => b.HasCssClass("ory-send") && b.GetTooltipText() == "cm.send"));
+
+    [Fact]
+    public async Task J31_SendStreamStopAndNoCredits()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        Send();
+        Say("   ");                                                      // nothing to send: nothing happens
+        Say("How many leads are there");
+        Reply("How many leads are there");
+        for (var i = 0; i < 100 && !Idle(); i++) Thread.Sleep(50);
+        var chat = await ServerAs(email);
+        var kept = await chat.ConversationAsync((await chat.ConversationsAsync()).Single().Id);
+        Assert.Equal(["user", "assistant"], kept.Messages.TakeLast(2).Select(m => m.Role));   // after the first-run nudge
+        Assert.Equal("How many leads are there", kept.Messages[^2].Content);
+        DeskProgram.WaitLabel(l => l == "1 / 50");                       // the usage meter, as the server counts
+
+        DeskApp.OnLoop(() =>                                             // send, then stop before the answer
+        {
+            Shown().OfType<TextView>().First(t => t.HasCssClass("ory-input")).GetBuffer().SetText("Stop this one", -1);
+            var send = Shown().OfType<Button>().First(b => b.HasCssClass("ory-send"));
+            send.Activate();
+            Assert.Equal("Stop", send.GetTooltipText());
+            send.Activate();
+        });
+        for (var i = 0; i < 100 && !Idle(); i++) Thread.Sleep(50);
+        Assert.True(Idle());
+        Thread.Sleep(300);
+        Assert.DoesNotContain(DeskProgram.Labels(), l => l.Contains("Stand-in assistant") && l.Contains("Stop this one"));
+
+        var own = new ChatService(api);                                 // the credits run out
+        for (var u = await own.UsageAsync(); !u.Out; u = await own.ChargeAsync("test")) { }
+        Say("One more question");
+        DeskProgram.WaitLabel(l => l == "chat.noCredits");
+        DeskApp.Button("chat.openBilling");
+        var prompt = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().Last(d => d.GetHeading() == "chat.nocred.t"));
+        DeskApp.OnLoop(() => prompt.Response("go"));                    // the prompt leads to billing, talked through in the chat
+        DeskProgram.WaitLabel(l => l.StartsWith("cm.pb.pre ") && l.Contains("billing", StringComparison.OrdinalIgnoreCase));
+    }
+
+    static void Tap(Widget w) => DeskApp.OnLoop(() => w.Controllers.OfType<GestureClick>().First().EmitClick());
+
+    static async Task Until(Func<Task<bool>> done)
+    {
+        for (var i = 0; i < 100 && !await done(); i++) await Task.Delay(100);
+        Assert.True(await done());
+    }
+
+    /// <summary>The sidebar row of the conversation titled <paramref name="title"/>: opens its menu and picks <paramref name="item"/>.</summary>
+    static Widget ConvMenu(string title, string item)
+    {
+        for (var tries = 0; ; tries++)                                    // the list is drawn again after each change: take the row shown now
+        {
+            var row = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").Contains(title));
+            DeskApp.OnLoop(() => DeskApp.All(row).OfType<Button>().First(b => b.HasCssClass("ory-cm-k")).Activate());
+            try
+            {
+                var pick = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-cm-pop-item") && b.GetVisible()
+                    && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == item) && DeskApp.All(row).Contains(b), 2);
+                DeskApp.OnLoop(pick.Activate);
+                return row;
+            }
+            catch (TimeoutException) when (tries < 5) { }
+        }
+    }
+
+    [Fact]
+    public async Task J33_HistoryListPinRenameMoveShareArchiveDelete()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Say("Plan the spring campaign");
+        Reply("Plan the spring campaign");
+        for (var i = 0; i < 100 && !Idle(); i++) Thread.Sleep(50);
+        DeskProgram.Action("new-chat");
+        Say("Draft the autumn newsletter");
+        Reply("Draft the autumn newsletter");
+        for (var i = 0; i < 100 && !Idle(); i++) Thread.Sleep(50);
+        var chat = await ServerAs(email);
+        async Task<ConversationSummary?> Conv(string t) => (await chat.ConversationsAsync()).FirstOrDefault(c => c.Title.Contains(t));
+
+        DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-day"));           // today's group, open: both are listed
+        DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").Contains("spring"));
+        DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").Contains("autumn"));
+
+        ConvMenu("spring", "cm.pin");
+        await Until(async () => (await Conv("spring"))?.Pinned == true);
+
+        ConvMenu("spring", "cm.rename");
+        var entry = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-inline"));
+        DeskApp.OnLoop(() => { entry.SetText(""); entry.Activate(); });  // an empty name changes nothing
+        ConvMenu("spring", "cm.rename");
+        entry = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-inline"));
+        DeskApp.OnLoop(() => { entry.SetText("Spring plan 2027"); entry.Activate(); });
+        await Until(async () => await Conv("Spring plan 2027") is not null);
+
+        ConvMenu("Spring plan 2027", "cm.move");
+        var project = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-pop-entry"));
+        DeskApp.OnLoop(() => { project.SetText("Marketing"); project.Activate(); });
+        await Until(async () => (await Conv("Spring plan 2027"))?.Project == "Marketing");
+        Assert.Contains(await chat.ProjectsAsync(), p => p.Name == "Marketing");
+
+        ConvMenu("autumn", "cm.share");
+        await Until(async () => (await Conv("autumn"))?.Shared == true);
+        string? Clip() => DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.HasCssClass("ory-send")).GetClipboard().Text);
+        for (var i = 0; i < 50 && !(Clip() ?? "").Contains("/share/"); i++) Thread.Sleep(100);
+        Assert.Contains("/share/", Clip() ?? "");                        // the link, copied
+
+        ConvMenu("autumn", "cm.archive");
+        await Until(async () => await Conv("autumn") is null);
+
+        var row = ConvMenu("Spring plan 2027", "cm.del");                // two steps: armed, then deleted
+        Assert.NotNull(await Conv("Spring plan 2027"));
+        var sure = DeskApp.WaitFor<Button>(b => b.HasCssClass("sure") && DeskApp.All(row).Contains(b));
+        DeskApp.OnLoop(sure.Activate);
+        await Until(async () => (await chat.ConversationsAsync()).Count == 0);
+    }
+
+    [Fact]
+    public async Task J34_HomeGreetingNudgeTilesAndIntentChips()
+    {
+        var (api, email) = await DeskProgram.OnboardedAsync();
+        var crm = new Telronex.Core.Crm.CrmA(api, () => "");
+        foreach (var name in new[] { "Rui Costa", "Eva Lima" })
+            await crm.CreateLeadAsync(new System.Text.Json.Nodes.JsonObject { ["name"] = name, ["stage"] = "new" });
+        desk.SubmitSignIn(email, "secret-pass-1");
+        DeskProgram.WaitLabel(l => l.Contains("2 lead(s) and 0 task(s)"));   // the first-run nudge, from the account
+        DeskProgram.Action("new-chat");
+        DeskProgram.WaitLabel(l => l.Contains("Hello Ana"));                  // the hero greeting
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tile"));
+        var tiles = DeskApp.OnLoop(() => Shown().OfType<Button>().Where(b => b.HasCssClass("ory-tile")).ToList());
+        Assert.Equal(["cm.kWeek", "cm.kTasks", "cm.kLeads", "cm.kSales"], DeskApp.OnLoop(() => tiles.Select(t => t.GetTooltipText()).ToList()));
+        Assert.Equal("2", DeskApp.OnLoop(() => DeskApp.All(tiles[2]).OfType<Label>().First(l => l.HasCssClass("ory-tile-value")).GetLabel()));
+        var chips = DeskApp.OnLoop(() => Shown().OfType<Button>().Where(b => b.HasCssClass("ory-chip-pill")).ToList());
+        Assert.Equal(6, chips.Count);
+        DeskApp.OnLoop(chips[5].Activate);                                     // plan: the AI greets for that intent
+        var body = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        DeskApp.WaitFor<Label>(l => (l.GetLabel() ?? "").Contains("open task(s)") && l.GetVisible() && !l.HasCssClass("ory-hero-text") && DeskApp.All(body).Contains(l));
+        DeskApp.OnLoop(tiles[2].Activate);                                     // a tile opens its card: the new leads
+        DeskProgram.WaitLabel(l => l.Contains("Rui Costa"));
+        DeskProgram.WaitLabel(l => l.Contains("Eva Lima"));
+    }
+}
