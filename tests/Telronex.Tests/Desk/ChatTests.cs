@@ -165,4 +165,76 @@ public class ChatTests(DeskProgram desk)
         DeskProgram.WaitLabel(l => l.Contains("Rui Costa"));
         DeskProgram.WaitLabel(l => l.Contains("Eva Lima"));
     }
+
+    static int Staged() => DeskApp.OnLoop(() => Shown().Count(w => w.HasCssClass("ory-pend-row")));
+
+    static void WaitCount(Func<int> count, int want)
+    {
+        for (var i = 0; i < 100 && count() != want; i++) Thread.Sleep(50);
+        Assert.Equal(want, count());
+    }
+
+    [Fact]
+    public async Task J32_AttachFromThePlusMenuAndOpenFileUpToFive()
+    {
+        await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-att").FullName;
+        string F(string name, byte[] data) { var p = Path.Combine(dir, name); File.WriteAllBytes(p, data); return p; }
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        string[]? pick = null;
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.OpenMultiple ? pick : null;
+        try
+        {
+            pick = [F("prices.csv", "item,eur\ntea,2\n"u8.ToArray()), F("notes.txt", "call Rui"u8.ToArray()), Path.Combine(dir, "gone.pdf")];
+            var plus = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "cm.attach");
+            DeskApp.OnLoop(plus.Activate);
+            var doc = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-plus-item") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "plus.doc"));
+            DeskApp.OnLoop(doc.Activate);
+            WaitCount(Staged, 2);                                        // a file that is not there is left out
+            pick = [.. Enumerable.Range(1, 4).Select(i => F($"photo{i}.png", png))];
+            DeskProgram.Action("open-file");                             // File > Open file: five at most are staged
+            WaitCount(Staged, 5);
+            DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.HasCssClass("ory-pend-x")).Activate());
+            WaitCount(Staged, 4);
+            Say("Look at these");
+            var reply = DeskProgram.WaitLabel(l => l.Contains("Look at these") && l.Contains("attachment(s)") && l.EndsWith('.'));
+            Assert.Contains("4 attachment(s): notes.txt, photo1.png, photo2.png, photo3.png", reply);
+            WaitCount(Staged, 0);
+        }
+        finally { FileDialog.Answer = null; }
+    }
+
+    [Fact]
+    public async Task J40_DirectMessagesStartReadAndReply()
+    {
+        var (bea, _) = await DeskProgram.OnboardedAsync();
+        var handle = "bea" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True((await new Telronex.Core.Panel.AiProfileService(bea).SaveHandleAsync(handle, Telronex.Core.I18n.Lang.En)).Ok);
+        var (_, email) = await desk.SignedInAsync();
+        var add = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-dm-add"));
+        DeskApp.OnLoop(add.Activate);
+        var who = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "dm.handle");
+        var first = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "dm.first");
+        DeskApp.OnLoop(() => { who.SetText("@nobody" + handle); first.SetText("Hi Bea"); first.Activate(); });
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-error") && l.GetVisible());   // no such handle
+        DeskApp.OnLoop(() => { who.SetText("@" + handle); first.Activate(); });
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-dm-panel") && w.GetVisible());
+
+        var theirs = new Telronex.Core.Dm.DmService(bea);                 // Bea accepts and answers
+        var thread = (await theirs.ThreadsAsync()).Threads.Single();
+        Assert.Equal("Hi Bea", (await theirs.MessagesAsync(thread.Id)).Messages.Single().Text);
+        await theirs.ActAsync(thread.Id, "accept");
+        await theirs.SendAsync(thread.Id, "Hello back");
+
+        DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.GetTooltipText() == "dm.close").Activate());
+        var row = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-dm-row"));
+        DeskApp.OnLoop(row.Activate);                                     // opened again: read, and marked read
+        DeskProgram.WaitLabel(l => l == "Hello back");
+        var write = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-dm-write"));
+        DeskApp.OnLoop(() => { write.SetText("See you at ten"); write.Activate(); });
+        await Until(async () => (await theirs.MessagesAsync(thread.Id)).Messages.Any(m => m.Text == "See you at ten"));
+        var mine = new Telronex.Core.Dm.DmService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"));
+        Assert.Equal(0, (await mine.ThreadsAsync()).Unread);              // what was read is marked read
+        DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.GetTooltipText() == "dm.close").Activate());
+    }
 }
