@@ -19,12 +19,24 @@ public static class Chat
         var text = Ai.Reply(a, message, history);
         if (files.Count > 0) text += $" You sent {files.Count} attachment(s): " + string.Join(", ", files.Select(f => Req.Str(f?["name"]) is { Length: > 0 } n ? n : Req.Str(f?["type"]))) + ".";
         var reply = Reply(text, history == 0 ? Ai.Title(message) : null, a);
+        reply["files"] = new JsonArray(files.Where(f => Req.Str(f?["type"]) != "image").Select(f => (JsonNode?)KeepFile(f!)).ToArray());
         if (Misc.RemoteFor(a, message) is { } remote)
         {
             reply["remote"] = remote;
             reply["reply"] = text + $" Task {remote["task_id"]} started on {Req.Str(remote["device"])}.";
         }
         return reply;
+    }
+
+    /// <summary>A document sent with a turn, kept where the chat's files live (api/files/{id}/{name}): the reply hands it back.</summary>
+    static JsonObject KeepFile(JsonNode f)
+    {
+        var dataUrl = Req.Str(f["data_url"]) ?? "";
+        var comma = dataUrl.IndexOf(',');
+        var name = Req.Safe(Req.Str(f["name"]) is { Length: > 0 } n ? n : "file");
+        var path = $"api/files/{Store.Token()[..16]}/{name}";
+        lock (Req.Blobs) Req.Blobs[path] = comma > 5 ? new Raw(Convert.FromBase64String(dataUrl[(comma + 1)..]), dataUrl[5..comma].Split(';')[0]) : new Raw([], "application/octet-stream");
+        return new JsonObject { ["name"] = name, ["url"] = "/" + path };
     }
 
     static JsonObject Reply(string text, string? title, Account a, bool noCredits = false) => new()

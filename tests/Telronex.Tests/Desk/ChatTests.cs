@@ -237,4 +237,72 @@ public class ChatTests(DeskProgram desk)
         Assert.Equal(0, (await mine.ThreadsAsync()).Unread);              // what was read is marked read
         DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.GetTooltipText() == "dm.close").Activate());
     }
+
+    /// <summary>A PDF of <paramref name="pages"/> blank pages, written out by hand.</summary>
+    static byte[] Pdf(int pages)
+    {
+        var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>",
+            $"<< /Type /Pages /Kids [{string.Join(' ', Enumerable.Range(3, pages).Select(n => n + " 0 R"))}] /Count {pages} >>" };
+        objs.AddRange(Enumerable.Repeat("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] >>", pages));
+        var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+        var at = new List<int>();
+        for (var i = 0; i < objs.Count; i++) { at.Add(pdf.Length); pdf.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n"); }
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objs.Count + 1}\n0000000000 65535 f \n");
+        foreach (var o in at) pdf.Append($"{o:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return System.Text.Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    static Adw.AlertDialog DialogFor(string heading)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; Thread.Sleep(100))
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(d => d.GetHeading() == heading)) is { } d) return d;
+        throw new TimeoutException("no dialog " + heading);
+    }
+
+    [Fact]
+    public async Task J38_ViewersSheetPdfPagesAndTheSystemHandler()
+    {
+        await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-view").FullName;
+        string F(string name, byte[] data) { var p = Path.Combine(dir, name); File.WriteAllBytes(p, data); return p; }
+        var csv = "item,eur\ntea,2\ncake,3\n"u8.ToArray();
+        string[] picked = [F("prices.csv", csv), F("report.pdf", Pdf(2)), F("broken.pdf", "not a pdf"u8.ToArray()), F("notes.txt", "call Rui"u8.ToArray())];
+        var saved = Path.Combine(dir, "saved.csv");
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.OpenMultiple ? picked : kind == FileDialog.Kind.Save ? [saved] : null;
+        try
+        {
+            DeskProgram.Action("open-file");
+            WaitCount(Staged, 4);
+            Say("Keep these files");
+            DeskProgram.WaitLabel(l => l.Contains("Keep these files") && l.Contains("attachment(s)") && l.EndsWith('.'));
+            Button Chip(string name) => DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-file-chip") && b.GetTooltipText() == name);
+            int Launched() => DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Count; });
+
+            DeskApp.OnLoop(Chip("prices.csv").Activate);                // a CSV: its rows in a table
+            var sheet = DialogFor("prices.csv");
+            var cells = DeskApp.OnLoop(() => DeskApp.All(sheet.GetExtraChild()!).OfType<Label>().Select(l => l.GetLabel()).ToList());
+            Assert.Equal(["item", "eur", "tea", "2", "cake", "3"], cells);
+            DeskApp.OnLoop(() => sheet.Response("dl"));                  // downloaded where the save dialog said
+            for (var i = 0; i < 50 && !File.Exists(saved); i++) Thread.Sleep(100);
+            Thread.Sleep(200);
+            Assert.Equal(csv, File.ReadAllBytes(saved));
+            DeskApp.OnLoop(sheet.ForceClose);
+
+            DeskApp.OnLoop(Chip("report.pdf").Activate);                // a PDF: its pages, through pdftoppm
+            var pdf = DialogFor("report.pdf");
+            Assert.Equal(2, DeskApp.OnLoop(() => DeskApp.All(pdf.GetExtraChild()!).OfType<Picture>().Count()));
+            DeskApp.OnLoop(pdf.ForceClose);
+
+            var n = Launched();
+            DeskApp.OnLoop(Chip("broken.pdf").Activate);                // one pdftoppm can't read: the system handler
+            DeskApp.OnLoop(Chip("notes.txt").Activate);                 // any other file: the system handler
+            for (var i = 0; i < 50 && Launched() < n + 2; i++) Thread.Sleep(100);
+            var uris = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Skip(n).ToList(); });
+            Assert.Contains(uris, u => u.StartsWith("file:///") && u.EndsWith("/doc.pdf"));
+            Assert.Contains(uris, u => u.StartsWith("file:///") && u.EndsWith("/notes.txt"));
+        }
+        finally { FileDialog.Answer = null; }
+    }
 }
