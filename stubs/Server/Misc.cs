@@ -650,6 +650,15 @@ public static class Misc
         Get("static/{*path}", r => new Raw(Png, "image/png"), pub: true);
         Get("api/integrations/tesla/virtual-key.svg", r => new Raw("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"1\" height=\"1\"/>"u8.ToArray(), "image/svg+xml"), pub: true);
         Get("api/files/{id}/{name}", r => throw new ApiError(404, "no_file"), pub: true);
+        // the site's policy and help pages ({lang}/{slug}, public): a plain page naming the document and language asked for
+        foreach (var lang in new[] { "en", "pt", "es" })
+            Get(lang + "/{slug}", r => new Raw(System.Text.Encoding.UTF8.GetBytes(SitePage(lang, r["slug"])), "text/html; charset=utf-8"), pub: true);
+    }
+
+    static string SitePage(string lang, string slug)
+    {
+        var title = System.Net.WebUtility.HtmlEncode(slug.Length == 0 ? slug : char.ToUpperInvariant(slug[0]) + slug[1..].Replace('-', ' '));
+        return $"<!doctype html><html lang=\"{lang}\"><body><main><h1>{title}</h1><p>The site's “{title}” page, in {lang}.</p></main></body></html>";
     }
 
     static JsonObject Device(Req r) => r.Col("devices").FirstOrDefault(d => S(d, "device_id") == r["id"] || S(d, "id") == r["id"]) ?? throw new ApiError(404, "not_found");

@@ -305,4 +305,52 @@ public class ChatTests(DeskProgram desk)
         }
         finally { FileDialog.Answer = null; }
     }
+
+    [Fact]
+    public async Task J41_DataProtectionPanelFromTheChatShield()
+    {
+        await desk.SignedInAsync();
+        var shield = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "dp.title");
+        DeskApp.OnLoop(shield.Activate);
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-help-title") && l.GetLabel() == "Data protection");   // the site's page, in the language
+        DeskProgram.WaitLabel(l => l.Contains("in en."));
+        DeskApp.OnLoop(shield.Activate);                                  // and closed again
+        for (var i = 0; i < 50 && DeskApp.OnLoop(() => Shown().Any(w => w.HasCssClass("ory-help-title"))); i++) Thread.Sleep(100);
+        Assert.False(DeskApp.OnLoop(() => Shown().Any(w => w.HasCssClass("ory-help-title"))));
+    }
+
+    [Fact]
+    public async Task J27_QuickBarAsksWithAFileThenOpensInTheApp()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        var notes = Path.Combine(Directory.CreateTempSubdirectory("telronex-qb").FullName, "notes.txt");
+        File.WriteAllText(notes, "call Rui at ten");
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.OpenMultiple ? [notes] : null;
+        try
+        {
+            // what the tray's "Quick bar" item, its ctrl+click and the global hotkey run
+            var bar = System.Reflection.Assembly.Load("Telronex.Desk").GetTypes().Single(t => t.Name == "QuickBar");
+            DeskApp.OnLoop(() => bar.GetMethod("Toggle")!.Invoke(null, [0u, null]));
+            var qb = DeskApp.WaitFor<Window>(w => w.HasCssClass("ory-qb"));
+            Button In(string tip) => DeskApp.WaitFor<Button>(b => b.GetTooltipText() == tip && ReferenceEquals(b.GetRoot(), qb));
+            var send = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-qb-send") && ReferenceEquals(b.GetRoot(), qb));
+            var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-qb-in"));
+            DeskApp.OnLoop(send.Activate);                                // nothing typed, nothing staged: nothing sent
+            Assert.False(DeskApp.OnLoop(() => DeskApp.All(qb).Any(w => w.HasCssClass("ory-qb-me"))));
+            DeskApp.OnLoop(In("qb.attach").Activate);
+            DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-qb-chip") && ReferenceEquals(w.GetRoot(), qb));
+            DeskApp.OnLoop(() => { input.GetBuffer().SetText("Summarise my notes", -1); send.Activate(); });
+            DeskProgram.WaitLabel(l => l.Contains("Summarise my notes") && l.Contains("1 attachment(s): notes.txt"));
+
+            DeskApp.OnLoop(In("qb.priv").Activate);                       // the privacy panel beside the bar
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-help-title") && ReferenceEquals(l.GetRoot(), qb));
+
+            DeskApp.OnLoop(() => DeskApp.All(qb).OfType<Button>().First(b => b.HasCssClass("ory-qb-open")).Activate());
+            var chat = await ServerAs(email);                            // kept, then opened in the main window
+            await Until(async () => (await chat.ConversationsAsync()).Any(c => c.Title.Contains("Summarise")));
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-owner-bubble") && l.GetLabel() == "Summarise my notes");
+            Assert.False(DeskApp.OnLoop(() => qb.GetVisible()));
+        }
+        finally { FileDialog.Answer = null; }
+    }
 }
