@@ -353,4 +353,45 @@ public class ChatTests(DeskProgram desk)
         }
         finally { FileDialog.Answer = null; }
     }
+
+    [Fact]
+    public async Task J39_MediaLibraryUploadListAndDelete()
+    {
+        var (api, _) = await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-lib").FullName;
+        string? next = null;
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.Open && next is not null ? [next] : null;
+        try
+        {
+            var row = DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.lib.title"));
+            DeskApp.OnLoop(row.Activate);                                  // the sidebar's Library
+            var card = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-lib"));
+            int Tiles() => DeskApp.OnLoop(() => DeskApp.All(card).Count(w => w.HasCssClass("ory-lib-it")));
+            var up = DeskApp.OnLoop(() => DeskApp.All(card).OfType<Button>().First(b => b.HasCssClass("ory-lib-up")));
+            DeskApp.OnLoop(up.Activate);                                   // the file chooser dismissed: nothing uploaded
+            Thread.Sleep(300);
+            Assert.Equal(0, Tiles());
+            foreach (var (name, text) in new[] { ("menu.csv", "dish,eur\nsoup,4\n"), ("hours.txt", "9 to 5") })
+            {
+                next = Path.Combine(dir, name);
+                File.WriteAllText(next, text);
+                var before = Tiles();
+                DeskApp.OnLoop(up.Activate);
+                WaitCount(Tiles, before + 1);
+            }
+            var lib = new MediaLibrary(api);
+            var page = await lib.ListAsync("", 0);
+            Assert.Equal(2, page.Total);
+            Assert.True(DeskApp.OnLoop(() => DeskApp.All(card).OfType<ProgressBar>().Single().GetFraction()) > 0);   // the gauge: used of the quota
+
+            var tile = DeskApp.OnLoop(() => DeskApp.All(card).First(w => w.HasCssClass("ory-lib-it") && w.GetTooltipText() == "menu.csv"));
+            DeskApp.OnLoop(() => DeskApp.All(tile).OfType<Button>().First(b => b.GetTooltipText() == "cm.lib.delQ").Activate());
+            var yes = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-lib-yes"));   // asked first
+            Assert.Equal(2, (await lib.ListAsync("", 0)).Total);
+            DeskApp.OnLoop(yes.Activate);
+            WaitCount(Tiles, 1);
+            Assert.Equal(["hours.txt"], (await lib.ListAsync("", 0)).Items.Select(i => i.Name));
+        }
+        finally { FileDialog.Answer = null; }
+    }
 }
