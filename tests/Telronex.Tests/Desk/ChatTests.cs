@@ -394,4 +394,25 @@ public class ChatTests(DeskProgram desk)
         }
         finally { FileDialog.Answer = null; }
     }
+
+    [Fact]
+    public async Task J35_TasksCardMarksDoneAndTheAiComments()
+    {
+        var (api, email) = await DeskProgram.OnboardedAsync();
+        var json = (System.Text.Json.Serialization.Metadata.JsonTypeInfo<System.Text.Json.JsonElement>)
+            System.Text.Json.JsonSerializerOptions.Default.GetTypeInfo(typeof(System.Text.Json.JsonElement));
+        foreach (var t in new[] { "Call Rui", "Send the quote" })
+            await api.PostJsonAsync("api/crm/tasks", new System.Text.Json.Nodes.JsonObject { ["title"] = t, ["due_at"] = DateTime.UtcNow.AddDays(1).ToString("O") }, json);
+        desk.SubmitSignIn(email, "secret-pass-1");
+        var row = DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.tasks"));
+        DeskApp.OnLoop(row.Activate);                                     // the sidebar's Tasks: the open tasks, as a card
+        DeskProgram.WaitLabel(l => l == "Call Rui");
+        DeskProgram.WaitLabel(l => l == "Send the quote");
+        DeskProgram.WaitLabel(l => l.StartsWith("Stand-in assistant"));   // followed by the AI's comment
+        var checks = DeskApp.OnLoop(() => Shown().OfType<Button>().Where(b => b.HasCssClass("ory-cm-chk")).ToList());
+        Assert.Equal(2, checks.Count);
+        DeskApp.OnLoop(checks[0].Activate);
+        List<string?> Statuses() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByEmail[email].Col("tasks").Select(t => (string?)t["status"]?.ToString()).ToList(); }
+        await Until(() => Task.FromResult(Statuses().Count(s => s == "done") == 1 && Statuses().Count(s => s == "open") == 1));
+    }
 }
