@@ -415,4 +415,22 @@ public class ChatTests(DeskProgram desk)
         List<string?> Statuses() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByEmail[email].Col("tasks").Select(t => (string?)t["status"]?.ToString()).ToList(); }
         await Until(() => Task.FromResult(Statuses().Count(s => s == "done") == 1 && Statuses().Count(s => s == "open") == 1));
     }
+
+    [Fact]
+    public async Task J36_TabTurnsTheChatToItsPageWithItsSections()
+    {
+        await desk.SignedInAsync();
+        DeskProgram.WaitLabel(l => l == "cm.today");                     // the dashboard's rows first
+        var tab = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.brain"));
+        DeskApp.OnLoop(tab.Activate);                                     // in the chat: the conversation is about Brain
+        DeskProgram.WaitLabel(l => l == "cm.pb.pre cm.pg.brain cm.pb.suf");
+        foreach (var section in new[] { "brain.brain_section_knowledge", "brain.brain_section_products", "brain.brain_section_forms" })
+            DeskProgram.WaitLabel(l => l == section);                     // its sections in the sidebar
+        Assert.DoesNotContain("cm.today", DeskProgram.Labels());
+        var modes = DeskApp.WaitFor<Stack>(st => st.GetChildByName("chat") is not null);
+        Assert.Equal("chat", DeskApp.OnLoop(modes.GetVisibleChildName));
+        DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.HasCssClass("ory-paneledit")).Activate());
+        Assert.Equal("brain", DeskApp.OnLoop(modes.GetVisibleChildName));   // "edit the panel": the full page
+        DeskProgram.Action("go-chat");
+    }
 }
