@@ -433,4 +433,20 @@ public class ChatTests(DeskProgram desk)
         Assert.Equal("brain", DeskApp.OnLoop(modes.GetVisibleChildName));   // "edit the panel": the full page
         DeskProgram.Action("go-chat");
     }
+
+    [Fact]
+    public async Task J28_VoiceCallOpensMinimisesAndEnds()
+    {
+        await desk.SignedInAsync();
+        var mic = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "cm.talk");
+        DeskApp.OnLoop(mic.Activate);                                     // the composer's microphone: the call screen
+        // connected to the live session, then listening, or the microphone's help where no recorder runs
+        DeskProgram.WaitLabel(l => l is "voice.mic" or "voice.listen");
+        var min = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "voice.min");
+        DeskApp.OnLoop(min.Activate);                                     // down to the mini-player
+        var end = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "voice.end");
+        DeskApp.OnLoop(end.Activate);
+        for (var i = 0; i < 50 && DeskApp.OnLoop(() => Shown().Any(w => w.GetTooltipText() == "voice.end" && w.GetVisible())); i++) Thread.Sleep(100);
+        Assert.False(DeskApp.OnLoop(() => Shown().Any(w => w.GetTooltipText() == "voice.end" && w.GetVisible())));
+    }
 }
