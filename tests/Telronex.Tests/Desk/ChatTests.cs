@@ -40,6 +40,12 @@ public class ChatTests(DeskProgram desk)
         Assert.Equal(["user", "assistant"], kept.Messages.TakeLast(2).Select(m => m.Role));   // after the first-run nudge
         Assert.Equal("How many leads are there", kept.Messages[^2].Content);
         DeskProgram.WaitLabel(l => l == "1 / 50");                       // the usage meter, as the server counts
+        Button Act(string tip) => DeskApp.OnLoop(() => DeskApp.All(Shown().Last(w => w.HasCssClass("ory-actions"))).OfType<Button>().First(x => x.GetTooltipText() == tip));
+        DeskApp.OnLoop(Act("chat.act.copy").Activate);                   // the reply's own actions: copy, then a thumbs up
+        Assert.Contains("How many leads are there", DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.HasCssClass("ory-send")).GetClipboard().Text) ?? "");
+        DeskApp.OnLoop(Act("chat.act.good").Activate);
+        List<string?> Ratings() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByEmail[email].Col("feedback").Select(f => (string?)f["rating"]?.ToString()).ToList(); }
+        await Until(() => Task.FromResult(Ratings().SequenceEqual(["up"])));
 
         DeskApp.OnLoop(() =>                                             // send, then stop before the answer
         {
