@@ -79,11 +79,13 @@ public class ChatTests(DeskProgram desk)
     }
 
     /// <summary>The sidebar row of the conversation titled <paramref name="title"/>: opens its menu and picks <paramref name="item"/>.</summary>
-    static Widget ConvMenu(string title, string item)
+    static Widget ConvMenu(string title, string item) => RowMenu(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").Contains(title), item);
+
+    static Widget RowMenu(Func<Box, bool> which, string item)
     {
         for (var tries = 0; ; tries++)                                    // the list is drawn again after each change: take the row shown now
         {
-            var row = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").Contains(title));
+            var row = DeskApp.WaitFor(which);
             DeskApp.OnLoop(() => DeskApp.All(row).OfType<Button>().First(b => b.HasCssClass("ory-cm-k")).Activate());
             try
             {
@@ -130,6 +132,14 @@ public class ChatTests(DeskProgram desk)
         DeskApp.OnLoop(() => { project.SetText("Marketing"); project.Activate(); });
         await Until(async () => (await Conv("Spring plan 2027"))?.Project == "Marketing");
         Assert.Contains(await chat.ProjectsAsync(), p => p.Name == "Marketing");
+        bool Project(Box b, string name) => b.HasCssClass("ory-cm-proj") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == name);
+        RowMenu(b => Project(b, "Marketing"), "cm.rename");               // the project renamed: its conversation follows
+        entry = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-inline"));
+        DeskApp.OnLoop(() => { entry.SetText("Campaigns"); entry.Activate(); });
+        await Until(async () => (await Conv("Spring plan 2027"))?.Project == "Campaigns");
+        var proj = RowMenu(b => Project(b, "Campaigns"), "cm.delProj");  // deleted in two steps: the conversation stays, out of it
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("sure") && DeskApp.All(proj).Contains(b)).Activate);
+        await Until(async () => (await chat.ProjectsAsync()).Count == 0 && (await Conv("Spring plan 2027"))?.Project == "");
 
         ConvMenu("autumn", "cm.share");
         await Until(async () => (await Conv("autumn"))?.Shared == true);
