@@ -138,7 +138,7 @@ public static class Crm
         if (kind == "tasks")
             items = status switch
             {
-                "open" => items.Where(Open), "suggested" => items.Where(t => S(t, "status") == "suggested"),
+                "open" => items.Where(Open), "all" => items, "suggested" => items.Where(t => S(t, "status") == "suggested"),
                 "done" => items.Where(t => !Open(t) && S(t, "status") != "suggested"), _ => items.Where(t => S(t, "status") != "suggested"),
             };
         else if (status is not ("" or "upcoming")) items = items.Where(o => Req.Is(o, "status", status));
@@ -151,6 +151,7 @@ public static class Crm
         page["telronex_tasks"] = new JsonArray();
         if (kind == "sales")
         {
+            page["counts"] = Count(r.Col("sales"), s => S(s, "stage"));
             page["sums"] = new JsonObject(list.Where(Won).GroupBy(s => S(s, "currency").ToUpperInvariant() is { Length: > 0 } c ? c : "EUR").Select(g => KeyValuePair.Create(g.Key, (JsonNode?)g.Sum(s => Req.Num(s["amount"])))));
             page["pipeline"] = new JsonObject(list.Where(s => !Won(s) && !Lost(s)).GroupBy(s => S(s, "currency").ToUpperInvariant() is { Length: > 0 } c ? c : "EUR").Select(g => KeyValuePair.Create(g.Key, (JsonNode?)g.Sum(s => Req.Num(s["amount"])))));
         }
@@ -188,12 +189,15 @@ public static class Crm
 
     static object Automations(Req r) => new JsonObject
     {
-        ["items"] = new JsonArray(r.Col("automations").Select(a => (JsonNode?)new JsonObject
+        ["items"] = new JsonArray(r.Col("automations").Select(a =>
         {
-            ["kind"] = S(a, "kind").Length > 0 ? S(a, "kind") : "routine", ["id"] = a["id"]!.DeepClone(), ["title"] = S(a, "title"),
-            ["when"] = S(a, "when").Length > 0 ? S(a, "when") : S(a, "schedule"), ["next_run_at"] = S(a, "next_run_at"), ["status"] = S(a, "status"),
-            ["actions"] = new JsonArray((S(a, "status") == "paused" ? new[] { "resume", "cancel" } : new[] { "pause", "cancel" }).Select(x => (JsonNode?)x).ToArray()),
-            ["topic"] = a["topic"]?.DeepClone(), ["answer"] = a["answer"]?.DeepClone(), ["addr"] = a["addr"]?.DeepClone(),
+            var x = a.DeepClone().AsObject();
+            var kind = S(a, "kind").Length > 0 ? S(a, "kind") : "routine";
+            x["kind"] = kind; x["when"] = S(a, "when").Length > 0 ? S(a, "when") : S(a, "schedule");
+            x["actions"] = new JsonArray((S(a, "status") == "paused" ? new[] { "resume", "cancel" } : new[] { "pause", "cancel" }).Select(v => (JsonNode?)v).ToArray());
+            x["editable"] = kind is "routine" or "topic_reply";
+            if (kind == "topic_reply") x["topic"] = new JsonObject { ["topic"] = S(a, "topic"), ["answer"] = S(a, "answer"), ["link"] = S(a, "link"), ["title"] = S(a, "title") };
+            return (JsonNode?)x;
         }).ToArray()),
         ["total"] = r.Col("automations").Count,
     };
@@ -206,9 +210,9 @@ public static class Crm
         if (id is null && active >= (r.Acc.Plan == "free" ? 3 : 50)) return new JsonObject { ["ok"] = false, ["reason"] = "max", ["title"] = title };
         var body = r.B.DeepClone().AsObject();
         body["kind"] = kind; body["title"] = title;
-        if (id is null) { body["status"] = "active"; r.Add("automations", body); }
-        else r.Update("automations", id, body);
-        return new JsonObject { ["ok"] = true, ["reason"] = null, ["title"] = title };
+        var saved = id is null ? r.Add("automations", body) : r.Update("automations", id, body);
+        saved["status"] ??= "active";
+        return new JsonObject { ["ok"] = true, ["reason"] = null, ["title"] = title, ["id"] = saved["id"]!.DeepClone() };
     }
 
     static JsonObject Availability(Req r)
@@ -290,7 +294,8 @@ public static class Crm
         {
             var saved = r.Q("saved");
             var items = r.Col("leads").Where(l => saved == "" || (Req.True(l["is_contact"])) == (saved == "1"))
-                .Where(l => Req.Is(l, "stage", r.Q("stage")) && Req.Is(l, "source", r.Q("source")) && Req.Is(l, "category", r.Q("category")))
+                .Where(l => r.Q("stage") switch { "open" => S(l, "stage") is not ("won" or "lost" or "client"), "clients" => S(l, "stage") == "client", var st => Req.Is(l, "stage", st) })
+                .Where(l => Req.Is(l, "source", r.Q("source")) && Req.Is(l, "category", r.Q("category")))
                 .Where(l => Req.Has(l, r.Q("q")) && InPeriod(l, r.Q("period")));
             var page = r.Page(items, 25);
             var all = r.Col("leads");
@@ -451,7 +456,7 @@ public static class Crm
         {
             var items = AgendaItems(r).Where(a => string.CompareOrdinal(S(a, "date"), r.Q("start")) >= 0 && string.CompareOrdinal(S(a, "date"), r.Q("end", "9999")) <= 0)
                 .OrderBy(a => S(a, "date") + S(a, "time")).ToList();
-            return new JsonObject { ["items"] = Req.Arr(items), ["total"] = items.Count, ["days"] = Count(items, a => S(a, "date")) };
+            return new JsonObject { ["events"] = Req.Arr(items), ["total"] = items.Count, ["days"] = Count(items, a => S(a, "date")) };
         });
 
         // availability and event types
@@ -546,8 +551,8 @@ public static class Crm
         Get("api/automations", Automations);
         Post("api/automations", r => SaveAutomation(r, "routine", null));
         Put("api/automations/routine/{id}", r => SaveAutomation(r, "routine", r["id"]));
-        Post("api/automations/topic", r => SaveAutomation(r, "topic", null));
-        Put("api/automations/topic/{id}", r => SaveAutomation(r, "topic", r["id"]));
+        Post("api/automations/topic", r => SaveAutomation(r, "topic_reply", null));
+        Put("api/automations/topic/{id}", r => SaveAutomation(r, "topic_reply", r["id"]));
         Get("api/automations/email-autopilot/by-contact", r =>
         {
             var a = r.Col("automations").FirstOrDefault(a => S(a, "kind") == "email_autopilot" && S(a, "addr").Equals(r.Q("addr"), StringComparison.OrdinalIgnoreCase));

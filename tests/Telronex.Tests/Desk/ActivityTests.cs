@@ -1,0 +1,234 @@
+using System.Text.Json.Nodes;
+using Gtk;
+using Telronex.Core.Api;
+using Telronex.Core.Auth;
+using Telronex.Core.Crm;
+using Telronex.Core.I18n;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// Issue 9: the Activity (CRM) hub and its sections, reached from Go › Activity and the hub's own rail.
+[Collection("desk")]
+public class ActivityTests(DeskProgram desk)
+{
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).Where(w => w.GetMapped()).ToList();
+
+    static bool Shows(string label) => DeskApp.OnLoop(() => Shown().OfType<Label>().Any(l => (l.GetLabel() ?? "").Contains(label)));
+
+    static void WaitShows(string label) => DeskApp.WaitFor<Label>(l => l.GetMapped() && (l.GetLabel() ?? "").Contains(label));
+
+    static Button Mapped(Func<Button, bool> which) => DeskApp.WaitFor<Button>(b => b.GetMapped() && which(b));
+
+    static void Tap(Func<Button, bool> which)
+    {
+        var b = Mapped(which);
+        DeskApp.OnLoop(b.Activate);
+    }
+
+    /// <summary>A widget in an open dialog (dialogs stand over the window, outside its tree).</summary>
+    static T InDialog<T>(Func<T, bool> which) where T : Widget
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().SelectMany(DeskApp.All).OfType<T>().FirstOrDefault(which)) is { } hit) return hit;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("no such widget in an open dialog");
+    }
+
+    static bool Says(Button b, string text) => b.GetLabel() == text || DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == text);
+
+    /// <summary>Activity › a section through the hub's rail.</summary>
+    static void Section(string key)
+    {
+        DeskProgram.Action("go-activity");
+        Tap(b => b.HasCssClass("ory-act-item") && b.GetTooltipText() == "cm.n_" + key);
+    }
+
+    /// <summary>An account given <paramref name="data"/> the way the server's --seed file gives it (customer
+    /// conversations, recordings: what only arrives from outside), onboarded, signed in in the program.</summary>
+    static async Task<(TelronexApi Api, string Email)> SeededAsync(DeskProgram desk, string data)
+    {
+        var email = $"s{Guid.NewGuid():N}@example.com";
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, $$"""{"accounts":[{"email":"{{email}}","password":"secret-pass-1","name":"Ana","data":{{data}}}]}""");
+        lock (Telronex.Server.Store.Lock) Telronex.Server.Store.Seed(file);
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        var onboarding = new OnboardingService(api);
+        Assert.Null(await onboarding.CompleteAsync(await onboarding.StepsAsync(), "Ana", "Ana Lda", true, Lang.En));
+        await onboarding.FinishAsync("services", null, Lang.En);
+        desk.SubmitSignIn(email, "secret-pass-1");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        return (api, email);
+    }
+
+    const string Convs = """
+        {"conversations":[
+          {"phone":"+351912345678","name":"Ana Sousa","channel":"whatsapp","needs":true,"messages":[{"role":"user","content":"Hi, what are your prices?","ts":1765357200}]},
+          {"phone":"+351913333333","name":"Rui Lopes","channel":"web","needs":false,"messages":[{"role":"user","content":"Thanks!","ts":1765357300}]}],
+         "call_recordings":[{"phone":"+351912345678","at":"2026-01-09T15:00:00Z","secs":42,"kind":"in"}]}
+        """;
+
+    static string Day(int days) => DateTime.UtcNow.Date.AddDays(days).ToString("yyyy-MM-dd");
+
+    [Fact]
+    public async Task J45_HubRailWithBadgeCountsAndSections()
+    {
+        var (api, _) = await SeededAsync(desk, Convs);
+        var data = new ActivityBData(api, Lang.En);
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Call Ana" });
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Send quote" });
+        DeskProgram.Action("go-activity");
+        static string? Badge(Widget rail, string key) => DeskApp.All(DeskApp.All(rail).OfType<Button>().First(b => b.GetTooltipText() == "cm.n_" + key))
+            .OfType<Label>().FirstOrDefault(l => l.HasCssClass("ory-act-badge") && l.GetVisible())?.GetLabel();
+        var rail = DeskApp.WaitFor<Box>(r => r.HasCssClass("ory-act-rail") && r.GetMapped() && Badge(r, "tasks") == "2");
+        string? badge(string key) => DeskApp.OnLoop(() => Badge(rail, key));
+        Assert.Equal("1", badge("conversations"));                      // one conversation waits for a reply
+        Assert.Equal("2", badge("tasks"));
+        Assert.Null(badge("leads"));                                    // a section without a count has no badge
+        Section("tasks");
+        WaitShows("Send quote");
+        Section("contacts");
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-act-item") && b.HasCssClass("active") && b.GetTooltipText() == "cm.n_contacts" && b.GetMapped());
+    }
+
+    [Fact]
+    public async Task J46_OverviewKpisUpcomingAndRecentConversations()
+    {
+        var (api, _) = await SeededAsync(desk, Convs);
+        var data = new ActivityBData(api, Lang.En);
+        await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Day(1), ["time"] = "10:00", ["duration"] = 30, ["service"] = "Cut" });
+        await data.CreateAsync("sales", new JsonObject { ["title"] = "Pack", ["amount"] = 120, ["stage"] = "won", ["currency"] = "EUR" });
+        Section("dashboard");
+        WaitShows("Marta");                                             // upcoming
+        WaitShows("Ana Sousa");                                         // recent conversations
+        Assert.True(Shows("Rui Lopes"));
+        Assert.Contains(DeskApp.OnLoop(() => Shown().OfType<Label>().Where(l => l.HasCssClass("ory-aa-kpi-v")).Select(l => l.GetLabel()).ToList()), v => v!.Contains("120"));
+    }
+
+    [Fact]
+    public async Task J47_ConversationsListReadAndReply()
+    {
+        var (api, email) = await SeededAsync(desk, Convs);
+        Section("conversations");
+        var ana = Mapped(b => b.HasCssClass("ory-aa-conv") && (b.GetTooltipText() ?? "").StartsWith("Ana Sousa"));
+        Mapped(b => b.HasCssClass("ory-aa-conv") && (b.GetTooltipText() ?? "").StartsWith("Rui Lopes"));
+        DeskApp.OnLoop(ana.Activate);
+        WaitShows("Hi, what are your prices?");
+        var input = DeskApp.WaitFor<Entry>(e => e.GetMapped() && e.GetPlaceholderText() is "act.conv.reply_ph" or "act.conv.voice_ph");
+        DeskApp.OnLoop(() => { input.SetText(""); input.Activate(); });  // nothing to send
+        DeskApp.OnLoop(() => { input.SetText("From 19 EUR a month."); input.Activate(); });
+        WaitShows("From 19 EUR a month.");
+        var conv = await new CrmA(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), () => "").ConversationAsync("+351912345678");
+        Assert.Equal(2, conv.Messages!.Count);
+    }
+
+    [Fact]
+    public async Task J48_LeadsListSearchAndRecord()
+    {
+        var (api, _) = await desk.SignedInAsync();
+        var data = new ActivityBData(api, Lang.En);
+        await data.CreateAsync("leads", new JsonObject { ["name"] = "Paula Reis", ["phone"] = "+351910000001", ["stage"] = "new" });
+        await data.CreateAsync("leads", new JsonObject { ["name"] = "Tiago Neves", ["phone"] = "+351910000002", ["stage"] = "new" });
+        Section("leads");
+        WaitShows("Paula Reis");
+        Assert.True(Shows("Tiago Neves"));
+    }
+
+    [Fact]
+    public async Task J49_AgendaListsBookings()
+    {
+        var (api, _) = await desk.SignedInAsync();
+        var data = new ActivityBData(api, Lang.En);
+        await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Day(1), ["time"] = "10:00", ["duration"] = 30, ["service"] = "Cut" });
+        await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Joana", ["date"] = Day(2), ["time"] = "11:00", ["duration"] = 60, ["service"] = "Colour" });
+        Section("agenda");
+        WaitShows("Marta");
+        Assert.True(Shows("Joana"));
+    }
+
+    [Fact]
+    public async Task J50_SalesListStagesAndSearch()
+    {
+        var (api, _) = await desk.SignedInAsync();
+        var data = new ActivityBData(api, Lang.En);
+        await data.CreateAsync("sales", new JsonObject { ["title"] = "Website pack", ["amount"] = 900, ["stage"] = "won", ["currency"] = "EUR" });
+        await data.CreateAsync("sales", new JsonObject { ["title"] = "Logo", ["amount"] = 150, ["stage"] = "proposal", ["currency"] = "EUR" });
+        Section("sales");
+        WaitShows("Website pack");
+        Assert.True(Shows("Logo"));
+        var search = DeskApp.WaitFor<SearchEntry>(e => e.GetMapped() && e.GetPlaceholderText() == "crm_search_sales");
+        DeskApp.OnLoop(() => search.SetText("nothing-like-this"));
+        WaitShows("crm_sales_empty");
+    }
+
+    [Fact]
+    public async Task J51_TasksQuickAddSuggestNowAndAccept()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        var data = new ActivityBData(api, Lang.En);
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Old call", ["due_at"] = DateTime.UtcNow.AddDays(-2).ToString("o") });
+        await data.CreateAsync("leads", new JsonObject { ["name"] = "Paula", ["next_action"] = "Follow up", ["next_at"] = DateTime.UtcNow.AddDays(1).ToString("o") });
+        Section("tasks");
+        WaitShows("Old call");
+        WaitShows("ACT.TASKS.TD_OVERDUE");                              // grouped: overdue
+        var add = DeskApp.WaitFor<Entry>(e => e.GetMapped() && e.GetPlaceholderText() == "act.tasks.td_add");
+        DeskApp.OnLoop(() => { add.SetText("   "); add.Activate(); });      // blank: nothing is made
+        DeskApp.OnLoop(() => { add.SetText("Book the van"); add.Activate(); });
+        WaitShows("Book the van");
+        Tap(b => b.HasCssClass("ory-b-chip") && (b.GetLabel() ?? "").Contains("act.tasks.p_suggested"));
+        Tap(b => Says(b, "act.tasks.sug_now"));
+        WaitShows("Follow up");
+        Tap(b => (b.GetLabel() ?? "").Contains("act.tasks.p_accept"));
+        var mine = new ActivityBData(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), Lang.En);
+        for (var i = 0; i < 50 && (await mine.AllTasksAsync()).Items.Any(t => ActivityBData.Str(t, "status") == "suggested"); i++) await Task.Delay(100);
+        var all = (await mine.AllTasksAsync()).Items;
+        Assert.Equal(3, all.Count);
+        Assert.Contains(all, t => ActivityBData.Str(t, "title").StartsWith("Follow up") && ActivityBData.Str(t, "status") == "todo");
+    }
+
+    [Fact]
+    public async Task J52_AutomationsTopicCreatePauseDelete()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Section("automations");
+        Tap(b => Says(b, "crm_au_new_topic"));
+        var save = InDialog<Button>(b => Says(b, "crm_au_tp_save"));
+        var areas = DeskApp.OnLoop(() => DeskApp.All(Adw.Dialog.OpenDialogs().First(d => DeskApp.All(d).Contains(save))).OfType<TextView>().Where(t => t.HasCssClass("ory-b-area")).ToList());
+        DeskApp.OnLoop(save.Activate);                                  // no topic yet: refused
+        InDialog<Label>(l => l.GetLabel() == "crm_au_tp_err_topic");
+        DeskApp.OnLoop(() =>
+        {
+            areas[0].GetBuffer().SetText("Opening hours", -1);
+            areas[1].GetBuffer().SetText("We open 9 to 18.", -1);
+            save.Activate();
+        });
+        WaitShows("Opening hours");
+        var mine = new ActivityBData(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), Lang.En);
+        var sw = DeskApp.WaitFor<Switch>(s => s.GetMapped());
+        DeskApp.OnLoop(() => sw.SetActive(false));                      // pause
+        JsonObject Item(JsonObject r) => ActivityBData.Objects(r["items"]).Single();
+        for (var i = 0; i < 50 && ActivityBData.Str(Item(await mine.AutomationsAsync()), "status") != "paused"; i++) await Task.Delay(100);
+        Assert.Equal("paused", ActivityBData.Str(Item(await mine.AutomationsAsync()), "status"));
+        Tap(b => b.GetTooltipText() == "crm_au_delete");
+        var ask = InDialog<Adw.AlertDialog>(d => d.IsPresented);
+        DeskApp.OnLoop(() => ask.Response("yes"));
+        for (var i = 0; i < 50 && ActivityBData.Objects((await mine.AutomationsAsync())["items"]).Count > 0; i++) await Task.Delay(100);
+        Assert.Empty(ActivityBData.Objects((await mine.AutomationsAsync())["items"]));
+    }
+
+    [Fact]
+    public async Task J53_CalendarMonthGridShowsTheMonthsItems()
+    {
+        var (api, _) = await desk.SignedInAsync();
+        var data = new ActivityBData(api, Lang.En);
+        var day = DateTime.UtcNow.Date.AddHours(12);
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Pay rent", ["due_at"] = day.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") });
+        await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = day.ToString("yyyy-MM-dd"), ["time"] = "15:00", ["duration"] = 30 });
+        Section("calendar");
+        WaitShows("Pay rent");
+        Assert.True(Shows("15:00 Marta"));
+    }
+}
+
