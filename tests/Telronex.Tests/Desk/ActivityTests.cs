@@ -48,7 +48,7 @@ public class ActivityTests(DeskProgram desk)
 
     /// <summary>An account given <paramref name="data"/> the way the server's --seed file gives it (customer
     /// conversations, recordings: what only arrives from outside), onboarded, signed in in the program.</summary>
-    static async Task<(TelronexApi Api, string Email)> SeededAsync(DeskProgram desk, string data)
+    static async Task<(TelronexApi Api, string Email)> SeededAsync(DeskProgram desk, string data, string segment = "services")
     {
         var email = $"s{Guid.NewGuid():N}@example.com";
         var file = Path.GetTempFileName();
@@ -57,7 +57,7 @@ public class ActivityTests(DeskProgram desk)
         var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         var onboarding = new OnboardingService(api);
         Assert.Null(await onboarding.CompleteAsync(await onboarding.StepsAsync(), "Ana", "Ana Lda", true, Lang.En));
-        await onboarding.FinishAsync("services", null, Lang.En);
+        await onboarding.FinishAsync(segment, null, Lang.En);
         desk.SubmitSignIn(email, "secret-pass-1");
         DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
         return (api, email);
@@ -230,5 +230,43 @@ public class ActivityTests(DeskProgram desk)
         WaitShows("Pay rent");
         Assert.True(Shows("15:00 Marta"));
     }
-}
 
+    [Fact]
+    public async Task J42_DashboardSuggestedRepliesAndWeeksBookings()
+    {
+        var (api, email) = await SeededAsync(desk, """
+            {"ai_suggestions":[
+              {"contact_name":"Ana Sousa","contact_phone":"+351912345678","customer_message":"Prices?","suggested_reply":"Plans start at 19 EUR.","created_at":"2026-01-10T09:01:00Z"},
+              {"contact_name":"Rui Lopes","contact_phone":"+351913333333","customer_message":"Open on Sunday?","suggested_reply":"No, closed.","created_at":"2026-01-10T09:02:00Z"}]}
+            """, segment: "none");                                          // no business kit: the classic dashboard
+        var data = new ActivityBData(api, Lang.En);
+        await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Day(1), ["time"] = "10:00", ["duration"] = 30 });
+        await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Joana", ["date"] = Day(2), ["time"] = "11:00", ["duration"] = 30 });
+        DeskProgram.Action("go-dashboard");
+        WaitShows("Open on Sunday?");
+        var item = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-sg-item") && b.GetMapped() && DeskApp.All(b).OfType<Label>().Any(l => (l.GetLabel() ?? "").Contains("Prices?")));
+        var reply = DeskApp.OnLoop(() => DeskApp.All(item).OfType<TextView>().First());
+        Button In(string label) => DeskApp.All(item).OfType<Button>().First(b => b.GetLabel() == label);
+        DeskApp.OnLoop(() => { reply.GetBuffer().SetText("  ", -1); In("dash.sg.send").Activate(); });   // an empty reply is not sent
+        DeskApp.OnLoop(() => { reply.GetBuffer().SetText("Plans start at 25 EUR.", -1); In("dash.sg.send").Activate(); });
+        var mine = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        var crm = new CrmA(mine, () => "");
+        for (var i = 0; i < 50 && (await crm.ConversationAsync("+351912345678")).Messages!.Count < 2; i++) await Task.Delay(100);
+        Assert.Equal("Plans start at 25 EUR.", (await crm.ConversationAsync("+351912345678")).Messages!.Last().Content);
+        var rui = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-sg-item") && b.GetMapped() && DeskApp.All(b).OfType<Label>().Any(l => (l.GetLabel() ?? "").Contains("Sunday")));
+        DeskApp.OnLoop(() => DeskApp.All(rui).OfType<Button>().First(b => b.GetLabel() == "dash.sg.dismiss").Activate());
+        var sugg = new Telronex.Core.Panel.AiSuggestionsService(mine);
+        for (var i = 0; i < 50 && (await sugg.ListAsync()).Count > 0; i++) await Task.Delay(100);
+        Assert.Empty(await sugg.ListAsync());
+        Assert.Empty((await crm.ConversationAsync("+351913333333")).Messages!);    // dismissed: nothing sent
+
+        Tap(b => b.GetTooltipText() == "w.ag_open");                    // the week's bookings
+        WaitShows("Joana");
+        Tap(b => b.GetTooltipText() == "brain.ag_remove");
+        var ask = InDialog<Adw.AlertDialog>(d => d.IsPresented);
+        DeskApp.OnLoop(() => ask.Response("yes"));
+        var agenda = new ActivityBData(mine, Lang.En);
+        for (var i = 0; i < 50 && ActivityBData.Objects((await agenda.AgendaAsync(1, "", ""))["items"]).Count > 1; i++) await Task.Delay(100);
+        Assert.Single(ActivityBData.Objects((await agenda.AgendaAsync(1, "", ""))["items"]));
+    }
+}
