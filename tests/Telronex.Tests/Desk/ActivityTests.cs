@@ -4,6 +4,7 @@ using Telronex.Core.Api;
 using Telronex.Core.Auth;
 using Telronex.Core.Crm;
 using Telronex.Core.I18n;
+using Telronex.Core.Panel;
 using Telronex.Tests.Support;
 
 namespace Telronex.Tests.Desk;
@@ -268,5 +269,37 @@ public class ActivityTests(DeskProgram desk)
         var agenda = new ActivityBData(mine, Lang.En);
         for (var i = 0; i < 50 && ActivityBData.Objects((await agenda.AgendaAsync(1, "", ""))["items"]).Count > 1; i++) await Task.Delay(100);
         Assert.Single(ActivityBData.Objects((await agenda.AgendaAsync(1, "", ""))["items"]));
+    }
+
+    [Fact]
+    public async Task J44_ActivationDialogCallMeThenLater()
+    {
+        // The dialog shows once per run: this test starts the run's count again (and clears a "later" before it).
+        var desk_ = System.Reflection.Assembly.Load("Telronex.Desk");
+        DeskApp.OnLoop(() =>
+        {
+            desk_.GetType("Telronex.Desk.Views.ActivationDialog")!.GetField("_shownThisRun", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+            var prefs = desk_.GetType("Telronex.Desk.Services")!.GetProperty("Prefs")!.GetValue(null)!;
+            prefs.GetType().GetProperty("ActivationLater")!.SetValue(prefs, 0L);
+        });
+        var before = DeskApp.OnLoop(Adw.Dialog.OpenDialogs);
+        var (_, email) = await SeededAsync(desk, "{}", segment: "none");
+        DeskProgram.Action("go-dashboard");
+        var call = InDialog<Button>(b => b.GetLabel() == "act1.call");
+        var dialog = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().Last(d => DeskApp.All(d).Contains(call)));
+        Assert.Contains("act1.t", DeskApp.OnLoop(() => DeskApp.All(dialog).OfType<Label>().Select(l => l.GetLabel()).ToList()));
+        var phone = DeskApp.OnLoop(() => DeskApp.All(dialog).OfType<Entry>().First());
+        DeskApp.OnLoop(() => { phone.SetText("12"); call.Activate(); });  // not a phone number: refused, the box stays
+        InDialog<Button>(b => b == call && b.GetSensitive());
+        DeskApp.OnLoop(() => { phone.SetText("912 345 678"); call.Activate(); });
+        InDialog<Label>(l => l.GetLabel() == "✓ act1.sent");
+        var state = await new ActivationService(await DeskProgram.ApiAsAsync(email, "secret-pass-1")).StateAsync();
+        Assert.True(state.Asked);
+        DeskApp.OnLoop(() => DeskApp.All(dialog).OfType<Button>().First(b => b.GetLabel() == "act1.later").Activate());
+        Assert.False(DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().Contains(dialog)));
+        DeskProgram.Action("go-chat");
+        DeskProgram.Action("go-dashboard");                             // once per run: not again
+        Thread.Sleep(1500);
+        Assert.DoesNotContain(DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().Except(before).ToList()), d => DeskApp.All(d).OfType<Button>().Any(b => b.GetLabel() == "act1.later"));
     }
 }
