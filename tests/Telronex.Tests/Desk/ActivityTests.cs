@@ -135,6 +135,17 @@ public class ActivityTests(DeskProgram desk)
         Section("leads");
         WaitShows("Paula Reis");
         Assert.True(Shows("Tiago Neves"));
+        Tap(b => Says(b, "act.lead.add_lead"));                          // the record sheet: create
+        var name = DeskApp.WaitFor<Entry>(e => e.GetMapped() && e.GetNextSibling() is Button);
+        Tap(b => Says(b, "act.lead.create"));                            // no name yet: refused
+        DeskApp.WaitFor<Adw.ToastOverlay>(o => o.GetMapped() && o.Toasts.Any(t => t.Title.StartsWith("act.lead.need")));
+        name = DeskApp.WaitFor<Entry>(e => e.GetMapped() && e.GetNextSibling() is Button);
+        DeskApp.OnLoop(() => { name.SetText("Carla Dias"); name.Activate(); });
+        Tap(b => Says(b, "act.lead.create"));
+        WaitShows("Carla Dias");
+        var leads = await new CrmA(api, () => "").LeadsAsync(false, "", "", "", "", 1);
+        Assert.Equal(3, leads.Total);
+        Assert.Contains(leads.Items, l => l.Name == "Carla Dias");
     }
 
     [Fact]
@@ -162,6 +173,17 @@ public class ActivityTests(DeskProgram desk)
         var search = DeskApp.WaitFor<SearchEntry>(e => e.GetMapped() && e.GetPlaceholderText() == "crm_search_sales");
         DeskApp.OnLoop(() => search.SetText("nothing-like-this"));
         WaitShows("crm_sales_empty");
+        Tap(b => Says(b, "crm_add_sale"));                               // the sale sheet: create
+        DeskApp.WaitFor<TextView>(t => t.GetMapped() && t.HasCssClass("ory-b-area"));
+        Tap(b => Says(b, "act.agenda.sh_create"));                       // no title yet: refused
+        DeskApp.WaitFor<Adw.ToastOverlay>(o => o.GetMapped() && o.Toasts.Any(t => t.Title.StartsWith("act.agenda.sh_need")));
+        var title = DeskApp.WaitFor<TextView>(t => t.GetMapped() && t.HasCssClass("ory-b-area"));
+        DeskApp.OnLoop(() => title.GetBuffer().SetText("Hosting year", -1));
+        Tap(b => b.HasCssClass("ory-b-ok"));
+        Tap(b => Says(b, "act.agenda.sh_create"));
+        var mine = new ActivityBData(api, Lang.En);
+        for (var i = 0; i < 50 && ActivityBData.Objects((await mine.SalesAsync(1, "", "", ""))["items"]).Count < 3; i++) await Task.Delay(100);
+        Assert.Contains(ActivityBData.Objects((await mine.SalesAsync(1, "", "", ""))["items"]), x => ActivityBData.Str(x, "title") == "Hosting year");
     }
 
     [Fact]
