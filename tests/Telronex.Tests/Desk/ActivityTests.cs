@@ -121,6 +121,8 @@ public class ActivityTests(DeskProgram desk)
         DeskApp.OnLoop(() => { input.SetText(""); input.Activate(); });  // nothing to send
         DeskApp.OnLoop(() => { input.SetText("From 19 EUR a month."); input.Activate(); });
         WaitShows("From 19 EUR a month.");
+        Tap(b => b.HasCssClass("ory-aa-recbtn"));                       // the contact's call recording plays
+        var player = DeskApp.WaitFor<MediaControls>(m => m.GetMapped() && m.GetMediaStream() is { } media && media.GetPlaying());
         var conv = await new CrmA(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), () => "").ConversationAsync("+351912345678");
         Assert.Equal(2, conv.Messages!.Count);
     }
@@ -158,6 +160,16 @@ public class ActivityTests(DeskProgram desk)
         Section("agenda");
         WaitShows("Marta");
         Assert.True(Shows("Joana"));
+        Tap(b => Says(b, "act.agenda.agx_avail"));                       // availability: switched on, then saved
+        var on = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.avail.on");
+        DeskApp.OnLoop(() => on.SetActive(true));
+        Tap(b => b.HasCssClass("ory-act-item") && b.GetTooltipText() == "cm.n_tasks");   // unsaved: the hub asks first
+        var ask = InDialog<Adw.AlertDialog>(d => d.IsPresented && d.GetBody() == "act.avail.leave_q");
+        DeskApp.OnLoop(() => ask.Response("no"));
+        Tap(b => Says(b, "act.avail.save"));
+        var svc = new AvailabilityService(api);
+        for (var i = 0; i < 50 && !(await svc.GetAsync()).Cfg.Enabled; i++) await Task.Delay(100);
+        Assert.True((await svc.GetAsync()).Cfg.Enabled);
     }
 
     [Fact]

@@ -58,6 +58,7 @@ internal sealed class ActivityAgenda : IActivitySection
             case "bookings": ShowBookings(); break;
             case "events": ShowEvents(); break;
             case "services": ShowServices(); break;
+            case "availability": ActivityBUi.Show(_holder, new ActivityAvailability(_toasts, _openPage, Tabs("availability")).Widget); break;
             default: ShowUpcoming(); break;
         }
     }
@@ -103,6 +104,7 @@ internal sealed class ActivityAgenda : IActivitySection
         Gtk.Box? chips = null, foot = null;
         var head = ActivityBUi.Head("\uF274", Tx.W("crm_agenda"), Tx.W("crm_agenda_sub"), new Gtk.Widget[]
         {
+            AgendaViews.AvailBtn(Open),
             ActivityBUi.Btn(Tx.W("crm_add_booking"), "\uF274", "ghost", () => Open("bookings/new")),
             ActivityBUi.Btn(Tx.W("crm_add_event"), "\uF067", "primary", () => Open("events/new")),
         });
