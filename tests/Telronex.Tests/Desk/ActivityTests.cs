@@ -336,4 +336,17 @@ public class ActivityTests(DeskProgram desk)
         Thread.Sleep(1500);
         Assert.DoesNotContain(DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().Except(before).ToList()), d => DeskApp.All(d).OfType<Button>().Any(b => b.GetLabel() == "act1.later"));
     }
+
+    [Fact]
+    public async Task J43_KitDashboardAiStripMasterSwitch()
+    {
+        var (_, email) = await SeededAsync(desk, "{}");                  // onboarded into a business kit
+        DeskProgram.Action("go-dashboard");
+        var strip = DeskApp.WaitFor<Box>(b => b.GetMapped() && b.HasCssClass("ory-kit-ai"));
+        var master = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.HasCssClass("ory-sw") && DeskApp.All(strip).Contains(w) && w.GetActive());
+        Assert.Equal(5, DeskApp.OnLoop(() => DeskApp.All(strip).OfType<Switch>().Count(w => w.HasCssClass("ory-sw-sm"))));   // one per channel
+        DeskApp.OnLoop(() => master.SetActive(false));
+        DeskProgram.WaitLabel(l => l == "w.dash_ia_paused");
+        lock (Telronex.Server.Store.Lock) Assert.False(Telronex.Server.Req.True(Telronex.Server.Store.ByEmail[email].Profile["ia_ativa"], true));
+    }
 }
