@@ -246,6 +246,10 @@ public class ActivityTests(DeskProgram desk)
         JsonObject Item(JsonObject r) => ActivityBData.Objects(r["items"]).Single();
         for (var i = 0; i < 50 && ActivityBData.Str(Item(await mine.AutomationsAsync()), "status") != "paused"; i++) await Task.Delay(100);
         Assert.Equal("paused", ActivityBData.Str(Item(await mine.AutomationsAsync()), "status"));
+        sw = DeskApp.WaitFor<Switch>(s => s.GetMapped() && s.GetSensitive());
+        DeskApp.OnLoop(() => sw.SetActive(true));                       // resume
+        for (var i = 0; i < 50 && ActivityBData.Str(Item(await mine.AutomationsAsync()), "status") != "active"; i++) await Task.Delay(100);
+        Assert.Equal("active", ActivityBData.Str(Item(await mine.AutomationsAsync()), "status"));
         Tap(b => b.GetTooltipText() == "crm_au_delete");
         var ask = InDialog<Adw.AlertDialog>(d => d.IsPresented);
         DeskApp.OnLoop(() => ask.Response("yes"));
