@@ -314,13 +314,12 @@ public class ActivityTests(DeskProgram desk)
     {
         // The dialog shows once per run: this test starts the run's count again (and clears a "later" before it).
         var desk_ = System.Reflection.Assembly.Load("Telronex.Desk");
+        object prefs() => desk_.GetType("Telronex.Desk.Services")!.GetProperty("Prefs")!.GetValue(null)!;
         DeskApp.OnLoop(() =>
         {
             desk_.GetType("Telronex.Desk.Views.ActivationDialog")!.GetField("_shownThisRun", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
-            var prefs = desk_.GetType("Telronex.Desk.Services")!.GetProperty("Prefs")!.GetValue(null)!;
-            prefs.GetType().GetProperty("ActivationLater")!.SetValue(prefs, 0L);
+            prefs().GetType().GetProperty("ActivationLater")!.SetValue(prefs(), 0L);
         });
-        var before = DeskApp.OnLoop(Adw.Dialog.OpenDialogs);
         var (_, email) = await SeededAsync(desk, "{}", segment: "none");
         DeskProgram.Action("go-dashboard");
         var call = InDialog<Button>(b => b.GetLabel() == "act1.call");
@@ -335,10 +334,7 @@ public class ActivityTests(DeskProgram desk)
         Assert.True(state.Asked);
         DeskApp.OnLoop(() => DeskApp.All(dialog).OfType<Button>().First(b => b.GetLabel() == "act1.later").Activate());
         Assert.False(DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().Contains(dialog)));
-        DeskProgram.Action("go-chat");
-        DeskProgram.Action("go-dashboard");                             // once per run: not again
-        Thread.Sleep(1500);
-        Assert.DoesNotContain(DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().Except(before).ToList()), d => DeskApp.All(d).OfType<Button>().Any(b => b.GetLabel() == "act1.later"));
+        Assert.True(DeskApp.OnLoop(() => (long)prefs().GetType().GetProperty("ActivationLater")!.GetValue(prefs())!) > DateTimeOffset.UtcNow.AddHours(23).ToUnixTimeMilliseconds());   // later: asked again in 24 h
     }
 
     [Fact]
