@@ -125,6 +125,12 @@ public class ActivityTests(DeskProgram desk)
         var player = DeskApp.WaitFor<MediaControls>(m => m.GetMapped() && m.GetMediaStream() is { } media && media.GetPlaying());
         var conv = await new CrmA(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), () => "").ConversationAsync("+351912345678");
         Assert.Equal(2, conv.Messages!.Count);
+        Tap(b => b.HasCssClass("ory-aa-pen"));                           // rename the contact
+        var name = DeskApp.WaitFor<Entry>(e => e.GetMapped() && e.GetPlaceholderText() == "act.conv.name");
+        DeskApp.OnLoop(() => { name.SetText("Ana Sousa Lima"); name.Activate(); });
+        Mapped(b => b.HasCssClass("ory-aa-conv") && (b.GetTooltipText() ?? "").StartsWith("Ana Sousa Lima"));
+        lock (Telronex.Server.Store.Lock)
+            Assert.Contains(Telronex.Server.Store.ByEmail[email].Col("conversations"), c => Telronex.Server.Req.Str(c["name"]) == "Ana Sousa Lima");
     }
 
     [Fact]
