@@ -79,7 +79,7 @@ public static class Crm
     {
         ["kind"] = kind, ["id"] = o["id"]!.DeepClone(), ["title"] = title.Length > 0 ? title : kind, ["who"] = who, ["phone"] = S(o, "phone"),
         ["service"] = service, ["location"] = location, ["date"] = date, ["time"] = time, ["minutes"] = minutes,
-        ["status"] = S(o, "status"), ["notes"] = S(o, "notes"), ["url"] = $"/activity/{kind}s/{Req.Str(o["id"])}",
+        ["status"] = S(o, "status"), ["notes"] = S(o, "notes"), ["url"] = $"{kind}s/{Req.Str(o["id"])}",
     };
 
     public static JsonObject Dashboard(Req r)

@@ -274,6 +274,8 @@ public class ActivityTests(DeskProgram desk)
         Section("calendar");
         WaitShows("Pay rent");
         Assert.True(Shows("15:00 Marta"));
+        Tap(b => b.HasCssClass("ory-b-ev") && (b.GetTooltipText() ?? "").Contains("Pay rent"));   // an item opens its record
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-act-item") && b.HasCssClass("active") && b.GetTooltipText() == "cm.n_tasks" && b.GetMapped());
     }
 
     [Fact]
