@@ -1,4 +1,5 @@
 // Stands in for the TELRONEX web API: the account (profile/me, handles, e-mail and password, 2FA, KYC, formats, devices, team).
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using static Telronex.Server.Routes;
 
@@ -46,6 +47,8 @@ public static class AccountRoutes
         var t = r.Doc("team", new JsonObject { ["team"] = null });
         if (t["team"] is not JsonObject team) return new JsonObject { ["team"] = null, ["me"] = null, ["members"] = new JsonArray(), ["invites"] = new JsonArray() };
         team["used"] = r.Col("team_members").Count + 1;
+        team["paid"] = r.Acc.Plan.StartsWith("teams_");
+        team["pool"] = new JsonObject { ["used"] = Billing.Usage(r.Acc).Used, ["limit"] = Billing.Usage(r.Acc).Limit };
         return new JsonObject
         {
             ["team"] = team.DeepClone(),
@@ -53,6 +56,7 @@ public static class AccountRoutes
             ["members"] = new JsonArray(new JsonNode[] { new JsonObject { ["user_id"] = r.Acc.Id, ["id"] = r.Acc.Id, ["email"] = r.Acc.Email, ["name"] = r.Acc.Profile["real_name"]?.DeepClone(), ["role"] = "owner", ["title"] = "" } }
                 .Concat(r.Col("team_members").Select(m => m.DeepClone())).ToArray()),
             ["invites"] = r.List("team_invites"),
+            ["plans"] = JsonSerializer.SerializeToNode(Billing.TeamPlans(r.Q("lang") == "br" ? "brl" : "eur")),
         };
     }
 
@@ -220,7 +224,7 @@ public static class AccountRoutes
             if (r.Doc("team")["team"] is not JsonObject) throw new ApiError(402, "no_team");
             var inv = r.Add("team_invites", new JsonObject { ["email"] = r.S("email"), ["title"] = r.S("title") });
             inv["link"] = r.Base + "team/join/" + Store.Token()[..16];
-            return new JsonObject { ["ok"] = true, ["invite"] = inv.DeepClone(), ["link"] = inv["link"]!.DeepClone() };
+            return new JsonObject { ["ok"] = true, ["invite"] = inv.DeepClone(), ["link"] = inv["link"]!.DeepClone(), ["emailed"] = false, ["state"] = Team(r) };
         });
         Post("api/team/invite/{id}/revoke", r => { r.Remove("team_invites", r["id"]); return Team(r); });
         Post("api/team/members/{id}/remove", r => { r.Col("team_members").RemoveAll(m => Req.Str(m["id"]) == r["id"] || Req.Str(m["user_id"]) == r["id"]); return Team(r); });

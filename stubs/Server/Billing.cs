@@ -93,6 +93,10 @@ public static class Billing
         };
     }
 
+    /// <summary>The team plans on offer, priced in <paramref name="cur"/> (billing/plans and the team's checkout).</summary>
+    public static object[] TeamPlans(string cur) =>
+        [new { id = "teams_5", name = "Team 5", custom = false, active = (bool?)true, agents = 5, interactions = 20000, prices = new Dictionary<string, object> { [cur] = new { monthly = 99.0, yearly = 990.0 } } }];
+
     public static void Map()
     {
         Get("billing/usage", r => UsageJson(r.Acc));
@@ -114,7 +118,7 @@ public static class Billing
             invoices = r.Col("orders").Where(o => Req.Str(o["status"]) == "paid").Select(o => new
             {
                 description = $"{Req.Str(o["kind"])} {Req.Str(o["item"])}", method = Req.Str(o["method"]), coupon = (string?)null,
-                created = Req.Str(o["created_at"]), date = Req.Str(o["created_at"]), status = "paid", amount = Req.Num(o["amount"]),
+                created = Req.Str(o["created_at"]), date = Req.Str(o["created_at"]), status = "paid", amount = Req.Num(o["amount"]) * 100,
                 currency = Req.Str(o["currency"]), hosted_invoice_url = r.Base + "billing/checkout/" + Req.Str(o["order"]), pdf = (string?)null, kind = Req.Str(o["kind"]),
             }),
         });
@@ -126,7 +130,7 @@ public static class Billing
             {
                 currency = cur, free_interactions = Plans[0].Interactions, free_period = "monthly", free_voice = false,
                 plans = Plans.Skip(1).Select(p => new { id = p.Id, name = p.Name, price = p.Price, interactions = p.Interactions, card_trial = p.TrialDays > 0, trial_days = p.TrialDays }),
-                teams = new[] { new { id = "teams_5", name = "Team 5", custom = false, active = (bool?)true, agents = 5, interactions = 20000, prices = new Dictionary<string, object> { [cur] = new { monthly = 99.0, yearly = 990.0 } } } },
+                teams = TeamPlans(cur),
             };
         });
         Get("billing/topups", r => new
@@ -147,7 +151,7 @@ public static class Billing
                 currency = r.Q("currency", "eur"), vat_pct = vat, name = plan?.Name ?? id, interactions = plan?.Interactions ?? (kind == "topup" ? Packs.First(p => p.Id == id).Size : 0),
                 size = kind == "topup" ? Packs.First(p => p.Id == id).Size : 0, price, subtotal = price, tax = Math.Round(price * vat / 100, 2),
                 total = Math.Round(price * (1 + vat / 100), 2), trial_days = r.Q("trial") == "1" ? plan?.TrialDays ?? 0 : 0, first_pct = 0.0, first_off = 0.0,
-                coupon = (object?)null, coupon_error = coupon.Length > 0 ? "invalid" : null, renew = new { amount = price }, detail = (string?)null,
+                coupon = (object?)null, coupon_error = coupon.Length > 0 ? "Invalid coupon code." : null, renew = new { amount = price }, detail = (string?)null,
                 number = kind == "phone" ? id : null, shared = kind == "phone" && r.Q("shared").Length > 0 ? r.Q("shared") : null,
             };
         });
