@@ -1,0 +1,75 @@
+using System.Text.Json.Nodes;
+using Gtk;
+using Telronex.Core.Account;
+using Telronex.Core.I18n;
+using Telronex.Tests.Support;
+using static Telronex.Tests.Desk.BillingTests;
+
+namespace Telronex.Tests.Desk;
+
+// J67 the account page, reached from the top bar, on the one running program (see DeskProgram).
+[Collection("desk")]
+public class AccountTests(DeskProgram desk)
+{
+    static List<Widget> Rows(Widget page, string button) => DeskApp.OnLoop(() => DeskApp.All(page).Where(w => w.HasCssClass("ory-acct-row")
+        && DeskApp.All(w).OfType<Button>().Any(b => b.GetLabel() == button)).ToList());
+
+    static void Click(Widget within, string label) => DeskApp.OnLoop(() => DeskApp.All(within).OfType<Button>().First(b => b.GetLabel() == label).Activate());
+
+    static void Confirm()
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; Thread.Sleep(100))
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault()) is { } d) { DeskApp.OnLoop(() => d.Response("yes")); return; }
+        throw new TimeoutException("no confirmation asked");
+    }
+
+    [Fact]
+    public async Task J67_AccountPageSessionsPhoneCheckAndTeam()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        lock (Telronex.Server.Store.Lock)                                  // a team, as the seed file's "team" document gives it
+            Telronex.Server.Store.ByEmail[email].Docs["team"] = JsonNode.Parse("""{"team":{"name":"Ana team","plan_name":"Team 5","seats":5,"paid":false}}""")!.AsObject();
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "top.account").Activate);
+        In<Label>(l => l.HasCssClass("ory-acct-email") && l.GetLabel() == email);
+        var page = Page();
+
+        // app sessions: the core's and the program's; another one than this is signed out
+        In<Button>(b => b.GetLabel() == "acct.dev.out");
+        var rows = Rows(page, "acct.dev.out");
+        Assert.True(rows.Count >= 2);
+        int Tokens() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByToken.Values.Count(a => a.Email == email); }
+        var tokens = Tokens();
+        Click(rows.First(r => !DeskApp.OnLoop(() => DeskApp.All(r).OfType<Label>().Any(l => (l.GetLabel() ?? "").Contains("acct.dev.thisBrowser")))), "acct.dev.out");
+        Confirm();
+        for (var i = 0; i < 100 && Rows(page, "acct.dev.out").Count != rows.Count - 1; i++) Thread.Sleep(100);
+        Assert.Equal(rows.Count - 1, Rows(page, "acct.dev.out").Count);
+        Assert.Equal(tokens - 1, Tokens());
+
+        // the phone check: a wrong code is refused, the printed one verifies
+        DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetTooltipText() == "acct.kyc.ph").SetText("+351912345678"));
+        Click(page, "acct.kyc.send");
+        In<Label>(l => l.GetLabel() == "acct.kyc.sent");
+        var code = TestServer.CodeFor("+351912345678");
+        var entry = In<Entry>(e => e.GetTooltipText() == "acct.kyc.code");
+        DeskApp.OnLoop(() => entry.SetText(code == "000000" ? "111111" : "000000"));
+        Click(page, "acct.kyc.conf");
+        In<Label>(l => (l.GetLabel() ?? "").StartsWith("acct.kyc.e_"));
+        DeskApp.OnLoop(() => entry.SetText(code));
+        Click(page, "acct.kyc.conf");
+        In<Label>(l => l.GetLabel() == "acct.kyc.ok");
+
+        // the team: an invite link, then the team's checkout opens the hosted page and leaves it unpaid
+        DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetTooltipText() == "acct.team.email").SetText("rui@example.com"));
+        Click(page, "acct.team.send");
+        var link = In<Entry>(e => e.GetTooltipText() == "acct.team.link" && e.GetText().Contains("/team/join/"));
+        Assert.True(DeskApp.OnLoop(() => link.GetParent()!.GetVisible()));
+        In<Label>(l => l.GetLabel() == "rui@example.com");                   // listed as pending
+        var launched = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Count; });
+        Click(page, "acct.team.pay");
+        for (var i = 0; i < 100 && DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Count; }) == launched; i++) Thread.Sleep(100);
+        Assert.Contains("/billing/checkout/", DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Last(); }));
+        var team = await new AccountService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), () => null, null).TeamAsync(Lang.En);
+        Assert.False(team.Team!.Paid);
+        Assert.Equal("rui@example.com", Assert.Single(team.Invites!).Email);
+    }
+}
