@@ -202,6 +202,8 @@ public static class AccountRoutes
             r.SetDoc("kyc", new JsonObject { ["id_status"] = "pending" });
             return new { ok = true, url = r.Base + "kyc/identity?ref=" + r.Acc.Id };
         });
+        Get("kyc/identity", r => new Raw("<!doctype html><p>TELRONEX stand-in: identity checks are not done here; the account stays unverified.</p>"u8.ToArray(), "text/html"), pub: true);
+        Get("alexa/connect", r => new Raw("<!doctype html><p>TELRONEX stand-in: no Alexa account is linked from here.</p>"u8.ToArray(), "text/html"), pub: true);
         Get("api/ui/formats", r => new JsonObject
         {
             ["prefs"] = r.Doc("formats"), ["country"] = r.Acc.Profile["pais"]?.DeepClone(),

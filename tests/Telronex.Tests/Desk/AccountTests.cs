@@ -16,10 +16,10 @@ public class AccountTests(DeskProgram desk)
 
     static void Click(Widget within, string label) => DeskApp.OnLoop(() => DeskApp.All(within).OfType<Button>().First(b => b.GetLabel() == label).Activate());
 
-    static void Confirm()
+    static void Confirm(string question)
     {
         for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; Thread.Sleep(100))
-            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault()) is { } d) { DeskApp.OnLoop(() => d.Response("yes")); return; }
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(d => d.GetBody() == question)) is { } d) { DeskApp.OnLoop(() => d.Response("yes")); return; }
         throw new TimeoutException("no confirmation asked");
     }
 
@@ -40,7 +40,7 @@ public class AccountTests(DeskProgram desk)
         int Tokens() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByToken.Values.Count(a => a.Email == email); }
         var tokens = Tokens();
         Click(rows.First(r => !DeskApp.OnLoop(() => DeskApp.All(r).OfType<Label>().Any(l => (l.GetLabel() ?? "").Contains("acct.dev.thisBrowser")))), "acct.dev.out");
-        Confirm();
+        Confirm("acct.dev.appq");
         for (var i = 0; i < 100 && Rows(page, "acct.dev.out").Count != rows.Count - 1; i++) Thread.Sleep(100);
         Assert.Equal(rows.Count - 1, Rows(page, "acct.dev.out").Count);
         Assert.Equal(tokens - 1, Tokens());
