@@ -96,6 +96,22 @@ public class BillingTests
     }
 
     [Fact]
+    public async Task StatementListsWhatWasUsedByChannelAndDates()
+    {
+        var (api, _, _) = await TestServer.SignedInAsync();
+        var thread = new Telronex.Core.Chat.ChatThread(new Telronex.Core.Chat.ChatService(api), Lang.En);
+        await thread.SendAsync("first question");
+        await thread.SendAsync("second question");
+        var bill = new BillingService(api);
+        var month = await bill.StatementAsync("month", 1, "app", null, null);
+        Assert.Equal(2, month.Items.Count);
+        Assert.Equal(month.TotalN, month.ByChannel["app"]);
+        Assert.Empty((await bill.StatementAsync("month", 1, "whatsapp", null, null)).Items);
+        var before = DateTime.UtcNow.AddDays(-40);
+        Assert.Empty((await bill.StatementAsync("custom", 1, null, before, before.AddDays(5))).Items);
+    }
+
+    [Fact]
     public async Task ComputerStatusTasksAndMcpServers()
     {
         var (api, _, _) = await TestServer.SignedInAsync();
