@@ -72,4 +72,31 @@ public class AccountTests(DeskProgram desk)
         Assert.False(team.Team!.Paid);
         Assert.Equal("rui@example.com", Assert.Single(team.Invites!).Email);
     }
+
+    [Fact]
+    public async Task J67_DeleteTheAccountConfirmedByTheEmailedCode()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        lock (Telronex.Server.Store.Lock) Telronex.Server.Store.ByEmail[email].Password = "";   // signed up through a social login
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "top.account").Activate);
+        In<Label>(l => l.HasCssClass("ory-acct-email") && l.GetLabel() == email);
+        var page = Page();
+        Click(page, "acct.del.open");
+        var send = In<Button>(b => b.GetLabel() == "acct.del.send" && b.GetParent()!.GetVisible());
+        DeskApp.OnLoop(send.Activate);
+        In<Label>(l => l.GetLabel() == "acct.del.sent");
+        var code = TestServer.CodeFor(email);
+        Entry Field(string name) => DeskApp.All(page).OfType<Entry>().First(e => e.GetTooltipText() == name);   // on the loop
+        DeskApp.OnLoop(() =>
+        {
+            Field("acct.del.wordl").SetText(AccountService.DeleteWord(Lang.En));
+            Field("acct.del.code").SetText(code == "000000" ? "111111" : "000000");
+        });
+        Click(page, "acct.del.go");
+        In<Label>(l => l.GetLabel() == "acct.del.code_invalid");
+        DeskApp.OnLoop(() => Field("acct.del.code").SetText(code));
+        Click(page, "acct.del.go");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-login-card"));          // deleted, then signed out
+        lock (Telronex.Server.Store.Lock) Assert.False(Telronex.Server.Store.ByEmail.ContainsKey(email));
+    }
 }
