@@ -58,6 +58,20 @@ public class AccountTests(DeskProgram desk)
         Click(page, "acct.kyc.conf");
         In<Label>(l => l.GetLabel() == "acct.kyc.ok");
 
+        // notifications: SMS without consent is refused; an e-mail event turned off reaches the server
+        var sms = In<Switch>(w => w.GetTooltipText() == "acct.nt.sms");
+        DeskApp.OnLoop(() => sms.SetActive(true));
+        for (var i = 0; i < 100 && !DeskApp.OnLoop(() => ((Adw.ToastOverlay)page).Toasts.Any(t => t.GetTitle() == "acct.nc.need")); i++) Thread.Sleep(100);
+        Assert.Contains(DeskApp.OnLoop(() => ((Adw.ToastOverlay)page).Toasts.Select(t => t.GetTitle()).ToList()), t => t == "acct.nc.need");
+        var card = DeskApp.OnLoop(() => DeskApp.All(page).OfType<Switch>().First(w => w.GetTooltipText() == "acct.nt.email").GetParent()!.GetParent()!);
+        var ev = DeskApp.OnLoop(() => DeskApp.All(card).OfType<CheckButton>().First(c => c.GetActive()));
+        DeskApp.OnLoop(() => ev.SetActive(false));
+        var me = new AccountService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), () => null, null);
+        NotifPrefs prefs = await me.NotificationsAsync();
+        for (var i = 0; i < 50 && prefs.Channels["email"].Events!.Values.All(v => v); i++) { Thread.Sleep(100); prefs = await me.NotificationsAsync(); }
+        Assert.Single(prefs.Channels["email"].Events!, e => !e.Value);
+        Assert.False(prefs.Channels["sms"].On);
+
         // the team: an invite link, then the team's checkout opens the hosted page and leaves it unpaid
         DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetTooltipText() == "acct.team.email").SetText("rui@example.com"));
         Click(page, "acct.team.send");
@@ -68,7 +82,7 @@ public class AccountTests(DeskProgram desk)
         Click(page, "acct.team.pay");
         for (var i = 0; i < 100 && DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Count; }) == launched; i++) Thread.Sleep(100);
         Assert.Contains("/billing/checkout/", DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Last(); }));
-        var team = await new AccountService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), () => null, null).TeamAsync(Lang.En);
+        var team = await me.TeamAsync(Lang.En);
         Assert.False(team.Team!.Paid);
         Assert.Equal("rui@example.com", Assert.Single(team.Invites!).Email);
     }
