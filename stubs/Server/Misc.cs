@@ -377,7 +377,7 @@ public static class Misc
             var url = r.S("url").Trim();
             if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || (u.Scheme != "https" && u.Scheme != "http")) throw new ApiError(400, "invalid_url");
             if (r.S("name").Trim() == "") throw new ApiError(400, "name_required");
-            return r.Add("mcp_servers", new JsonObject { ["name"] = r.S("name").Trim(), ["url"] = url, ["header"] = r.S("header"), ["last_error"] = null, ["tools"] = new JsonArray() });
+            return r.Add("mcp_servers", new JsonObject { ["name"] = r.S("name").Trim(), ["url"] = url, ["header"] = r.S("auth_header"), ["last_error"] = null, ["tools"] = new JsonArray() });
         });
         Post("api/mcp/servers/{id}/refresh", r => { var m = r.Item("mcp_servers", r["id"]); m["refreshed_at"] = Store.Now(); return m.DeepClone(); });
         Del("api/mcp/servers/{id}", r => { r.Remove("mcp_servers", r["id"]); return null; });
