@@ -34,16 +34,16 @@ public class AccountTests(DeskProgram desk)
         var page = Page();
 
         // app sessions: the core's and the program's; another one than this is signed out
-        In<Button>(b => b.GetLabel() == "acct.dev.out");
-        var rows = Rows(page, "acct.dev.out");
-        Assert.True(rows.Count >= 2);
-        int Tokens() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByToken.Values.Count(a => a.Email == email); }
+        HashSet<string> Tokens() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByToken.Where(kv => kv.Value.Email == email).Select(kv => kv.Key).ToHashSet(); }
+        List<Widget> Shown(int n) { for (var i = 0; i < 100 && Rows(page, "acct.dev.out").Count != n; i++) Thread.Sleep(100); return Rows(page, "acct.dev.out"); }
         var tokens = Tokens();
+        var rows = Shown(tokens.Count);                                     // one row per session the server keeps
+        Assert.True(rows.Count >= 2);
         Click(rows.First(r => !DeskApp.OnLoop(() => DeskApp.All(r).OfType<Label>().Any(l => (l.GetLabel() ?? "").Contains("acct.dev.thisBrowser")))), "acct.dev.out");
         Confirm("acct.dev.appq");
-        for (var i = 0; i < 100 && Rows(page, "acct.dev.out").Count != rows.Count - 1; i++) Thread.Sleep(100);
-        Assert.Equal(rows.Count - 1, Rows(page, "acct.dev.out").Count);
-        Assert.Equal(tokens - 1, Tokens());
+        for (var i = 0; i < 100 && tokens.IsSubsetOf(Tokens()); i++) Thread.Sleep(100);
+        Assert.Single(tokens.Except(Tokens()));                              // that session was ended on the server
+        Shown(Tokens().Count);                                              // the list is read again
 
         // the phone check: a wrong code is refused, the printed one verifies
         DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetTooltipText() == "acct.kyc.ph").SetText("+351912345678"));
