@@ -256,9 +256,14 @@ public class ActivityTests(DeskProgram desk)
         DeskApp.OnLoop(() => sw.SetActive(true));                       // resume
         for (var i = 0; i < 50 && ActivityBData.Str(Item(await mine.AutomationsAsync()), "status") != "active"; i++) await Task.Delay(100);
         Assert.Equal("active", ActivityBData.Str(Item(await mine.AutomationsAsync()), "status"));
-        Tap(b => b.GetTooltipText() == "crm_au_delete");
-        var ask = InDialog<Adw.AlertDialog>(d => d.IsPresented);
-        DeskApp.OnLoop(() => ask.Response("yes"));
+        Adw.AlertDialog? ask = null;
+        for (var i = 0; i < 40 && ask is null; i++)                     // a press while the resume is still in flight is ignored
+        {
+            Tap(b => b.GetTooltipText() == "crm_au_delete");
+            Thread.Sleep(250);
+            ask = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().FirstOrDefault(d => d.IsPresented && (d.GetBody() ?? "").StartsWith("crm_au_delete_q")));
+        }
+        DeskApp.OnLoop(() => ask!.Response("yes"));
         for (var i = 0; i < 50 && ActivityBData.Objects((await mine.AutomationsAsync())["items"]).Count > 0; i++) await Task.Delay(100);
         Assert.Empty(ActivityBData.Objects((await mine.AutomationsAsync())["items"]));
     }
