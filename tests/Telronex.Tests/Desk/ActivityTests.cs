@@ -151,7 +151,9 @@ public class ActivityTests(DeskProgram desk)
         DeskApp.OnLoop(() => { name.SetText("Carla Dias"); name.Activate(); });
         Tap(b => Says(b, "act.lead.create"));
         WaitShows("Carla Dias");
-        var leads = await new CrmA(api, () => "").LeadsAsync(false, "", "", "", "", 1);
+        var crm = new CrmA(api, () => "");
+        for (var i = 0; i < 50 && (await crm.LeadsAsync(false, "", "", "", "", 1)).Total < 3; i++) await Task.Delay(100);
+        var leads = await crm.LeadsAsync(false, "", "", "", "", 1);
         Assert.Equal(3, leads.Total);
         Assert.Contains(leads.Items, l => l.Name == "Carla Dias");
     }
