@@ -161,12 +161,13 @@ public class Application : GObject.Object, ActionGroup, ActionMap
     /// then the main loop until Quit or until nothing holds the application.</summary>
     public int Run(string[]? args)
     {
+        var files = (args ?? []).Where(a => !a.StartsWith('-')).ToArray();
+        if (HandOver(files)) return 0;
         var ctx = GLib.MainContext.Default();
         ctx.Acquire();
         IsRunning = true;
         _quit = false;
         Register();
-        var files = (args ?? []).Where(a => !a.StartsWith('-')).ToArray();
         // g_application_run takes argv[0] as the program name when it is given; GirCore passes the C# args,
         // which carry no program name, so every argument is a file here.
         if (files.Length > 0 && Flags.HasFlag(ApplicationFlags.HandlesOpen))
@@ -180,6 +181,48 @@ public class Application : GObject.Object, ActionGroup, ActionMap
         OnShutdown?.Invoke(this, EventArgs.Empty);
         IsRunning = false;
         return 0;
+    }
+
+    /// <summary>Uniqueness, as GApplication keeps it on the session bus: here a Unix socket named after the id in
+    /// XDG_RUNTIME_DIR. A second instance hands its files (or a plain activation) to the first and ends; the first
+    /// takes them on its main loop.</summary>
+    bool HandOver(string[] files)
+    {
+        if (ApplicationId is null || Flags.HasFlag(ApplicationFlags.NonUnique)) return false;
+        var path = System.IO.Path.Combine(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR") ?? System.IO.Path.GetTempPath(), ApplicationId + ".app");
+        var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
+        var end = new System.Net.Sockets.UnixDomainSocketEndPoint(path);
+        try
+        {
+            socket.Connect(end);
+            var uris = files.Select(f => FileHelper.NewForCommandlineArg(f).GetUri());
+            socket.Send(System.Text.Encoding.UTF8.GetBytes(string.Join('\n', uris) + "\n\n"));
+            socket.Receive(new byte[1]);                          // the first has taken it
+            socket.Dispose();
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException) { }          // none runs (or one ended without removing its name)
+        System.IO.File.Delete(path);
+        socket.Bind(end);
+        socket.Listen(8);
+        new Thread(() =>
+        {
+            while (true)
+            {
+                using var peer = socket.Accept();
+                using var reader = new System.IO.StreamReader(new System.Net.Sockets.NetworkStream(peer));
+                var sent = new List<string>();
+                for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine()) sent.Add(line);
+                GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT, () =>
+                {
+                    if (sent.Count > 0 && Flags.HasFlag(ApplicationFlags.HandlesOpen)) Open(sent.Select(FileHelper.NewForUri).ToArray(), "");
+                    else Activate();
+                    return false;
+                });
+                peer.Send(new byte[1]);
+            }
+        }) { IsBackground = true }.Start();
+        return false;
     }
 
     /// <summary>Gtk.Application keeps running while it has windows.</summary>

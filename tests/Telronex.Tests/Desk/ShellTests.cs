@@ -27,6 +27,20 @@ public class ShellTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J01_ASecondLaunchHandsItsLinkToTheRunningProgram()
+    {
+        await desk.SignedInAsync();
+        var modes = StackWith("chat");
+        using var second = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
+            [Path.Combine(AppContext.BaseDirectory, "Telronex.Desk.dll"), "telronex://panel/mailbox"]))!;
+        Assert.True(second.WaitForExit(60_000));
+        Assert.Equal(0, second.ExitCode);                           // it ended, having handed the link over
+        for (var i = 0; i < 100 && DeskApp.OnLoop(modes.GetVisibleChildName) != "mailbox"; i++) Thread.Sleep(100);
+        Assert.Equal("mailbox", DeskApp.OnLoop(modes.GetVisibleChildName));
+        DeskProgram.Action("go-chat");
+    }
+
+    [Fact]
     public void J02_IntroShowsOnceThenTheSignIn()
     {
         Assert.NotEmpty(desk.IntroLabels);

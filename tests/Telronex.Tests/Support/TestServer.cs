@@ -28,6 +28,7 @@ public static partial class TestServer
         Environment.SetEnvironmentVariable("TELRONEX_API_LOCAL", Url.ToString());
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("telronex-data").FullName);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("telronex-config").FullName);
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", Directory.CreateTempSubdirectory("telronex-run").FullName);
         Environment.SetEnvironmentVariable("TELRONEX_NANO_BASE", new Uri(Url, "static/downloads/nano/").ToString());
 
     }
