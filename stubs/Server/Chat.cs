@@ -18,7 +18,11 @@ public static class Chat
         Billing.Use(a, "app", "chat", Ai.Cut(message, 80));
         var text = Ai.Reply(a, message, history);
         if (files.Count > 0) text += $" You sent {files.Count} attachment(s): " + string.Join(", ", files.Select(f => Req.Str(f?["name"]) is { Length: > 0 } n ? n : Req.Str(f?["type"]))) + ".";
+        var (panels, app) = Ai.Acts(a, message);
+        if (panels.Count + app.Count > 0) text += $" Opening {string.Join(", ", panels.Concat(app))}.";
         var reply = Reply(text, history == 0 ? Ai.Title(message) : null, a);
+        if (panels.Count > 0) reply["panels"] = panels;
+        if (app.Count > 0) reply["app"] = app;
         reply["files"] = new JsonArray(files.Where(f => Req.Str(f?["type"]) != "image").Select(f => (JsonNode?)KeepFile(f!)).ToArray());
         if (Misc.RemoteFor(a, message) is { } remote)
         {
