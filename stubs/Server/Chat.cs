@@ -18,7 +18,13 @@ public static class Chat
         Billing.Use(a, "app", "chat", Ai.Cut(message, 80));
         var text = Ai.Reply(a, message, history);
         if (files.Count > 0) text += $" You sent {files.Count} attachment(s): " + string.Join(", ", files.Select(f => Req.Str(f?["name"]) is { Length: > 0 } n ? n : Req.Str(f?["type"]))) + ".";
+        // a page named is offered as its [GO:] button; a picture asked for is drawn (the stand-in's image, named after the words)
+        var page = System.Text.RegularExpressions.Regex.Match(message, @"\b(billing|integrations|brain|profile|activity|dashboard|kits)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        if (page.Success) text += $" [GO:{page.Value.ToLowerInvariant()}]";
+        var drawn = System.Text.RegularExpressions.Regex.IsMatch(message, @"\b(image|picture|drawing|photo)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+            ? $"/static/gen/{Store.Token()[..12]}/{Req.Safe(Ai.Title(message).ToLowerInvariant())}.png" : null;
         var reply = Reply(text, history == 0 ? Ai.Title(message) : null, a);
+        if (drawn is not null) reply["images"] = new JsonArray(drawn);
         reply["files"] = new JsonArray(files.Where(f => Req.Str(f?["type"]) != "image").Select(f => (JsonNode?)KeepFile(f!)).ToArray());
         if (Misc.RemoteFor(a, message) is { } remote)
         {

@@ -15,15 +15,33 @@ public static class Live
             return Store.Pairs.TryGetValue(kind + ":" + token, out var email) && email is not null && Store.ByEmail.TryGetValue(email, out var a) ? a : null;
     }
 
-    /// <summary>Live voice: typed lines get a spoken (silent PCM) answer and its text; audio chunks are counted, not understood.</summary>
+    /// <summary>Live voice: typed lines, and speech heard in the audio chunks (its length, not its words), get a spoken (silent PCM) answer and its text.</summary>
     public static async Task VoiceAsync(HttpContext http)
     {
         var token = (string)http.Request.RouteValues["token"]!;
         var a = Holder("voice", token);
         if (!http.WebSockets.IsWebSocketRequest || a is null) { http.Response.StatusCode = a is null ? 401 : 400; return; }
         using var ws = await http.WebSockets.AcceptWebSocketAsync();
-        long events = 0, audioBytes = 0;
+        long events = 0, audioBytes = 0, quietBytes = 0;
+        string conversation = "";
         Task Send(JsonObject o) => ws.SendAsync(Encoding.UTF8.GetBytes(o.ToJsonString()), WebSocketMessageType.Text, true, http.RequestAborted);
+        // one turn: the user's line and the agent's answer (spoken as silent PCM), both filed in the session's conversation
+        async Task Answer(string said, bool heard)
+        {
+            if (heard) await Send(new JsonObject { ["type"] = "user_transcript", ["user_transcription_event"] = new JsonObject { ["user_transcript"] = said } });
+            string reply;
+            lock (Store.Lock)
+            {
+                reply = Chat.Turn(a, new JsonObject { ["message"] = said })["reply"]!.ToString();
+                if (a.Col("chats").FirstOrDefault(c => Req.Str(c["id"]) == conversation)?["messages"] is JsonArray lines)
+                    foreach (var (role, text) in new[] { ("user", said), ("assistant", reply) })
+                        lines.Add(new JsonObject { ["role"] = role, ["content"] = text, ["ts"] = DateTime.UtcNow.ToString("O"), ["server"] = true });
+            }
+            await Send(new JsonObject { ["type"] = "agent_response", ["agent_response_event"] = new JsonObject { ["agent_response"] = reply } });
+            var pcm = new byte[Math.Clamp(reply.Length / 15, 1, 20) * 32000];
+            for (var off = 0; off < pcm.Length; off += 32000)
+                await Send(new JsonObject { ["type"] = "audio", ["audio_event"] = new JsonObject { ["event_id"] = ++events, ["audio_base_64"] = Convert.ToBase64String(pcm, off, Math.Min(32000, pcm.Length - off)) } });
+        }
         var buf = new byte[1 << 20];
         while (ws.State == WebSocketState.Open)
         {
@@ -35,6 +53,7 @@ public static class Live
             var type = Req.Str(m["type"]);
             if (type == "conversation_initiation_client_data")
             {
+                conversation = Req.Str(m["dynamic_variables"]?["conversation_id"]) ?? "";
                 await Send(new JsonObject
                 {
                     ["type"] = "conversation_initiation_metadata",
@@ -43,22 +62,18 @@ public static class Live
             }
             else if (m["user_audio_chunk"] is not null)
             {
-                audioBytes += (Req.Str(m["user_audio_chunk"]) ?? "").Length * 3 / 4;
-                if (audioBytes > 16000 * 2 * 3) // every ~3 s of speech heard, say so
+                // speech is what is louder than the quiet floor; ~0.7 s of quiet after it ends the turn
+                var pcm = Convert.FromBase64String(Req.Str(m["user_audio_chunk"]) ?? "");
+                var loud = Enumerable.Range(0, pcm.Length / 2).Any(i => Math.Abs((int)BitConverter.ToInt16(pcm, i * 2)) > 300);
+                if (loud) { audioBytes += pcm.Length; quietBytes = 0; }
+                else if (audioBytes > 0 && (quietBytes += pcm.Length) > 16000 * 2 * 7 / 10)
                 {
-                    audioBytes = 0;
-                    await Send(new JsonObject { ["type"] = "user_transcript", ["user_transcription_event"] = new JsonObject { ["user_transcript"] = "(speech heard; the stand-in server does not transcribe)" } });
+                    var secs = audioBytes / 32000.0;
+                    audioBytes = quietBytes = 0;
+                    if (secs >= 0.3) await Answer($"({secs:0.#} s of speech heard; the stand-in server does not transcribe)", true);
                 }
             }
-            else if (type == "user_message")
-            {
-                string reply;
-                lock (Store.Lock) reply = Chat.Turn(a, new JsonObject { ["message"] = Req.Str(m["text"]) ?? "" })["reply"]!.ToString();
-                await Send(new JsonObject { ["type"] = "agent_response", ["agent_response_event"] = new JsonObject { ["agent_response"] = reply } });
-                var pcm = new byte[Math.Clamp(reply.Length / 15, 1, 20) * 32000];
-                for (var off = 0; off < pcm.Length; off += 32000)
-                    await Send(new JsonObject { ["type"] = "audio", ["audio_event"] = new JsonObject { ["event_id"] = ++events, ["audio_base_64"] = Convert.ToBase64String(pcm, off, Math.Min(32000, pcm.Length - off)) } });
-            }
+            else if (type == "user_message") await Answer(Req.Str(m["text"]) ?? "", false);
             else if (type is "contextual_update" or "pong" or "client_tool_result") { }
         }
         if (ws.State == WebSocketState.Open) await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);

@@ -697,7 +697,8 @@ public static class Misc
                 .Select(l => new { code = l.Item1, english_name = l.Item2, native_name = l.Item3, locale = l.Item4, dir = "ltr" }),
         }, pub: true);
         Get("api/i18n/strings", r => new { strings = new { }, version = "0", lang = r.Q("lang") }, pub: true);
-        Get("widget/profanity.json", r => new { pattern = "(?!)", flags = "i" }, pub: true);
+        Get("widget/profanity.json", r => (Store.Profanity?[r.Q("lang", "en")] as JsonArray)?.Select(w => System.Text.RegularExpressions.Regex.Escape(Req.Str(w) ?? "")).Where(w => w.Length > 0).ToList() is { Count: > 0 } words
+            ? new { pattern = @"(^|[^\p{L}\p{N}])(?:" + string.Join('|', words) + @")(?![\p{L}\p{N}])", flags = "giu" } : new { pattern = "(?!)", flags = "i" }, pub: true);
         Get("site.webmanifest", r => new { name = "TELRONEX", short_name = "TELRONEX" }, pub: true);
         Get("screen", r => new Raw("<!doctype html><p>TELRONEX stand-in screen: connect with the app.</p>"u8.ToArray(), "text/html"), pub: true);
         Get("static/{*path}", r => new Raw(Png, "image/png"), pub: true);

@@ -33,6 +33,8 @@ public static class Store
     public static volatile bool Down;    // only POST /__test/down sets it: every other call is dropped, as if unreachable
     static long _users = 1000;
     static JsonObject? _seedData;
+    /// <summary>The chat's word filter lists per language ({"en": ["word", ...]}), from the seed's "profanity".</summary>
+    public static JsonObject? Profanity;
 
     // Kinds whose ids the client reads as strings; every other kind gets numeric ids.
     static readonly HashSet<string> StringIds = new()
@@ -74,6 +76,7 @@ public static class Store
     {
         var root = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
         _seedData = root["data"] as JsonObject ?? _seedData;
+        Profanity = root["profanity"] as JsonObject ?? Profanity;
         foreach (var n in root["accounts"]?.AsArray() ?? new JsonArray())
         {
             var email = n!["email"]!.GetValue<string>();

@@ -149,7 +149,9 @@ public sealed class ChatService
             }
         }
 
-        var streamed = await this._api.PostEventsAsync("assistant/chat/stream", request, CoreJson.Default.ChatRequest, Frame, ct).ConfigureAwait(false);
+        bool streamed;
+        try { streamed = await this._api.PostEventsAsync("assistant/chat/stream", request, CoreJson.Default.ChatRequest, Frame, ct).ConfigureAwait(false); }
+        catch (ApiException e) when (e.Status is not null && !e.SignedOut) { streamed = false; }   // the server answered, but no stream
         if (!streamed)
             return await this.AskAsync(request, ct).ConfigureAwait(false);
         if (final is not null)

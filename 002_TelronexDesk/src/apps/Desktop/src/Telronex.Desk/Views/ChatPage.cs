@@ -189,7 +189,9 @@ internal sealed partial class ChatPage
             else if (reply.Nano) AddNanoBot(reply);
             else
             {
-                AddBot(reply.Reply ?? T("chat.sorry"), reply.Cost, reply.Images);
+                var (said, goKind) = Telronex.Core.Chat.ChatText.TakeGo(reply.Reply);   // a [GO:page] tag: off the words, onto its button
+                reply = reply with { GoKind = goKind };
+                AddBot(reply.Reply is null ? T("chat.sorry") : said, reply.Cost, reply.Images);
                 if (reply.GoKind is { } go) AddGoButton(go);
                 Extras(reply);
                 AddCrmChips(reply.Crm);
