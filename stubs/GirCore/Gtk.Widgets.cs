@@ -866,6 +866,25 @@ public class MediaFile : MediaStream
     public void SetFilename(string? f) => Filename = f;
     public void SetInputStream(Gio.InputStream? s, bool closeOnEnd) => Stream = s;
     public void Clear() { Filename = null; Stream = null; }
+
+    // A file played is heard through Debian's paplay (PulseAudio), as GStreamer would send it to the sound server; the
+    // tool's end is the stream's end. Without the tool or a sound server the stream stays playing, as before.
+    System.Diagnostics.Process? _tool;
+    public MediaFile() => OnNotify += (_, e) =>
+    {
+        if (e.Pspec.GetName() != "playing") return;
+        try { if (_tool is { HasExited: false } old) old.Kill(); } catch (InvalidOperationException) { }
+        _tool = null;
+        if (!GetPlaying() || Filename is not { } f || !System.IO.File.Exists(f)) return;
+        try
+        {
+            var tool = _tool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("paplay", [f]) { RedirectStandardError = true });
+            if (tool is null) return;
+            tool.EnableRaisingEvents = true;
+            tool.Exited += (_, _) => GLib.Functions.IdleAdd(0, () => { if (_tool == tool && tool.ExitCode == 0) StreamEnded(); return false; });
+        }
+        catch (System.ComponentModel.Win32Exception) { }
+    };
 }
 
 public class Video : Widget

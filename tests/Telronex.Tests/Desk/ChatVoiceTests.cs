@@ -167,8 +167,12 @@ public class ChatVoiceTests(DeskProgram desk)
             DeskApp.OnLoop(share.Activate);
             Assert.Contains("/static/gen/", DeskApp.OnLoop(() => share.GetClipboard().Text) ?? "");
             DeskApp.OnLoop(DeskApp.All(picture.GetParent()!).OfType<Button>().First(b => b.GetTooltipText() == "chat.act.bad").Activate);
-            DeskApp.OnLoop(Act("chat.act.listen").Activate);                // the reply read out
+            var listen = Act("chat.act.listen");                          // the reply read out, through the player tool
+            bool Glyph(char g) => DeskApp.OnLoop(() => DeskApp.All(listen).OfType<Label>().Any(l => (l.GetLabel() ?? "").Contains(g)));
+            DeskApp.OnLoop(listen.Activate);
+            Until(() => Glyph('\uF04D'));                                  // stop, while it plays
             Until(() => Usage(email, "speech").Any(d => d.Contains("Stand-in assistant")) && Usage(email, "voice replay").Count == 1);
+            Until(() => Glyph('\uF028'), 20);                              // played to its end
             Until(() => Usage(email, "download").Count == 1 && Usage(email, "share").Count == 1);
             lock (Telronex.Server.Store.Lock)
                 Assert.Contains(Telronex.Server.Store.ByEmail[email].Col("feedback"), f => Telronex.Server.Req.Str(f["rating"]) == "down" && Telronex.Server.Req.Str(f["text"]) == "chat.picture");
