@@ -118,7 +118,7 @@ public class ChatVoiceTests(DeskProgram desk)
         }
         DeskProgram.Action("show");
         DeskApp.WaitFor<Label>(l => (l.GetLabel() ?? "").Contains("you asked “Remind me to call Rui”"), 30);   // mirrored within 15 s
-        DeskApp.WaitFor<Label>(l => l.GetLabel() == "Remind me to call Rui");
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-owner-bubble") && l.GetLabel() == "Remind me to call Rui");   // the owner's words as the owner's
     }
 
     /// <summary>Fails the event stream (as a server without it would) and passes every other call on.</summary>

@@ -407,7 +407,7 @@ internal sealed partial class ChatPage
             var lines = await thread.ServerLinesAsync();
             // the customer may have reset/switched while this was in flight — never write the old reply into the new chat
             if (!ReferenceEquals(thread, _thread)) return;
-            foreach (var line in lines) AddStoredBot(line.Content);
+            foreach (var line in lines) if (line.FromOwner) AddStoredOwner(line.Content); else AddStoredBot(line.Content);
         }
         catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException) { }
         finally { _serverBusy = false; }
