@@ -55,6 +55,15 @@ public class ChatVoiceTests(DeskProgram desk)
         p.WaitForExit(10000);
     }
 
+    /// <summary>The recordings PulseAudio is serving now.</summary>
+    static int Recorders()
+    {
+        var p = Process.Start(new ProcessStartInfo("pactl", ["list", "short", "source-outputs"]) { RedirectStandardOutput = true })!;
+        var n = p.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
+        p.WaitForExit();
+        return n;
+    }
+
     static Button Tip(string tip) => DeskApp.WaitFor<Button>(b => b.GetTooltipText() == tip && b.GetVisible() && b.GetRoot() is not null);
 
     static int Captions(string css) => DeskApp.OnLoop(() => Shown().Count(w => w.HasCssClass(css)));
@@ -66,9 +75,10 @@ public class ChatVoiceTests(DeskProgram desk)
         Say("Plan the call agenda");                                     // a conversation on the server for the call's lines
         DeskProgram.WaitLabel(l => l.Contains("Stand-in assistant") && l.Contains("Plan the call agenda"));
         Idle();
+        var mics = Recorders();
         DeskApp.OnLoop(Tip("cm.talk").Activate);
-        DeskProgram.WaitLabel(l => l == "voice.listen");                  // connecting reads the same as listening:
-        Thread.Sleep(1500);                                              // on loopback it is connected well within this
+        DeskProgram.WaitLabel(l => l == "voice.listen");
+        Until(() => Recorders() > mics);                                 // connected: the microphone is open
         DeskApp.OnLoop(Tip("voice.mute").Activate);
         DeskProgram.WaitLabel(l => l == "voice.paused");
         Speak(1.2);                                                      // muted: silence goes up, nothing is heard
