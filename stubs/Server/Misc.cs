@@ -283,7 +283,6 @@ public static class Misc
                 if (since.Length > 0 && string.CompareOrdinal(S(doc, "updated"), since) <= 0) continue;
                 cols[key] = doc["data"]?.DeepClone(); revs[key] = doc["rev"]?.DeepClone(); updated[key] = doc["updated"]?.DeepClone();
             }
-            cols["reviews"] = r.List("reviews");
             return new JsonObject { ["collections"] = cols, ["revs"] = revs, ["updated"] = updated, ["server_time"] = Store.Now(), ["partial"] = since.Length > 0 };
         });
         // Kit writes (paths not in the client yet): PUT api/kit/state/{name} {rev, rows|object} → {rev, data}; 409 {detail, collection, rev, current} when rev is stale.
@@ -299,8 +298,8 @@ public static class Misc
             return new JsonObject { ["collection"] = r["name"], ["rev"] = rev + 1, ["data"] = data.DeepClone() };
         });
         Get("api/kit/reviews", r => new JsonObject { ["reviews"] = r.List("reviews") });
-        Get("static/kitreal/{slug}/layout.json", r => new JsonObject { ["slug"] = r["slug"], ["sections"] = new JsonArray() }, pub: true);
-        Get("static/kitreal/{slug}/kit-i18n.json", r => new JsonObject(), pub: true);
+        Get("static/kitreal/{slug}/layout.json", r => Store.Kits.GetValueOrDefault(r["slug"])?["layout"]?.DeepClone() ?? new JsonObject { ["slug"] = r["slug"], ["sections"] = new JsonArray() }, pub: true);
+        Get("static/kitreal/{slug}/kit-i18n.json", r => Store.Kits.GetValueOrDefault(r["slug"])?["i18n"]?.DeepClone() ?? new JsonObject(), pub: true);
 
         // lists the assistant made (arrive from outside: --seed "lists")
         Get("assistant/collections", r => new JsonObject

@@ -33,6 +33,8 @@ public static class Store
     public static volatile bool Down;    // only POST /__test/down sets it: every other call is dropped, as if unreachable
     static long _users = 1000;
     static JsonObject? _seedData;
+    // --seed "kits": {slug: {"layout": {...}, "i18n": {...}}}: a kit's layout.json and kit-i18n.json (the kit catalogue, from outside)
+    public static readonly Dictionary<string, JsonObject> Kits = new();
 
     // Kinds whose ids the client reads as strings; every other kind gets numeric ids.
     static readonly HashSet<string> StringIds = new()
@@ -74,6 +76,7 @@ public static class Store
     {
         var root = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
         _seedData = root["data"] as JsonObject ?? _seedData;
+        foreach (var (slug, kit) in root["kits"] as JsonObject ?? new JsonObject()) if (kit is JsonObject k) Kits[slug] = (JsonObject)k.DeepClone();
         foreach (var n in root["accounts"]?.AsArray() ?? new JsonArray())
         {
             var email = n!["email"]!.GetValue<string>();

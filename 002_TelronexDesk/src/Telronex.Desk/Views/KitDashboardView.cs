@@ -75,6 +75,7 @@ internal sealed partial class KitDashboardView
         try
         {
             var fresh = await _sync.RefreshAsync();
+            if (fresh) await _sync.FlushAsync();      // the queue drains once the hub answers again
             if (!_sync.LocalOnly) fresh |= await KitConvs.LoadAsync(_crm, _state);
             if (fresh) Again();
             ShowNote(_sync.Pending > 0 ? "kitd.offline" : null);

@@ -1,0 +1,151 @@
+using System.Text.Json.Nodes;
+using Gtk;
+using Telronex.Core.Auth;
+using Telronex.Core.I18n;
+using Telronex.Core.Kits;
+using Telronex.Server;
+using Telronex.Tests.Support;
+
+namespace Telronex.Tests.Desk;
+
+// Issue 9: the dashboards (J42 classic, J43 the kit's), reached from Go › Home.
+[Collection("desk")]
+public class DashboardTests(DeskProgram desk)
+{
+    static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).Where(w => w.GetMapped()).ToList();
+
+    static List<string> Texts(Widget w) => DeskApp.OnLoop(() => DeskApp.All(w).OfType<Label>().Select(l => l.GetText()).ToList());
+
+    /// <summary>A widget in the open form (an alert dialog) headed <paramref name="heading"/>: dialogs stand over the window.</summary>
+    static T InForm<T>(string? heading, Func<T, bool> which) where T : Widget
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().Where(d => d.GetHeading() == heading)
+                    .SelectMany(DeskApp.All).OfType<T>().FirstOrDefault(which)) is { } hit) return hit;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("no such widget in an open dialog");
+    }
+
+    /// <summary>The dialog holding <paramref name="inside"/> (on the loop).</summary>
+    static Adw.AlertDialog Dialog(Widget inside) => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().Last(d => DeskApp.All(d).Contains(inside));
+
+    /// <summary>An account given <paramref name="data"/> the way the server's --seed file gives it, onboarded
+    /// into <paramref name="segment"/>/<paramref name="subtype"/>, signed in in the program.</summary>
+    static async Task<string> AccountAsync(DeskProgram desk, string data, string segment, string? subtype)
+    {
+        var email = $"d{Guid.NewGuid():N}@example.com";
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, $$"""{"accounts":[{"email":"{{email}}","password":"secret-pass-1","name":"Ana","data":{{data}}}]}""");
+        lock (Store.Lock) Store.Seed(file);
+        var onboarding = new OnboardingService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"));
+        Assert.Null(await onboarding.CompleteAsync(await onboarding.StepsAsync(), "Ana", "Ana Lda", true, Lang.En));
+        await onboarding.FinishAsync(segment, subtype, Lang.En);
+        desk.SubmitSignIn(email, "secret-pass-1");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        return email;
+    }
+
+    /// <summary>Go › Home until the kit's layout has loaded (the dashboard is the older page before).</summary>
+    static Box KitNav()
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            DeskProgram.Action("go-dashboard");
+            if (DeskApp.OnLoop(() => Shown().OfType<Box>().FirstOrDefault(b => b.HasCssClass("ory-kit-nav") && b.GetFirstChild() != null)) is { } nav) return nav;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("no kit layout");
+    }
+
+    static void Tab(Box nav, string title) => DeskApp.OnLoop(() => DeskApp.All(nav).OfType<Button>().First(b => b.GetTooltipText() == title).Activate());
+
+    static string? Badge(Box nav, string title) => DeskApp.OnLoop(() => DeskApp.All(DeskApp.All(nav).OfType<Button>().First(b => b.GetTooltipText() == title))
+        .OfType<Label>().FirstOrDefault(l => l.HasCssClass("ory-kit-badge") && l.GetVisible())?.GetText());
+
+    static Button Row(string text) => DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-kit-row") && b.GetMapped() && DeskApp.All(b).OfType<Label>().Any(l => l.GetText() == text));
+
+    static JsonArray Stored(string email, string collection)
+    {
+        lock (Store.Lock) return Store.ByEmail[email].Docs.TryGetValue("kit:" + collection, out var d) ? (JsonArray)d["data"]!.DeepClone() : new JsonArray();
+    }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(100);
+        Assert.True(done());
+    }
+
+    static async Task Down(bool on)
+    {
+        using var http = new HttpClient();
+        (await http.PostAsync(new Uri(TestServer.Url, "__test/down"), new StringContent($"{{\"on\":{(on ? "true" : "false")}}}",
+            System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+    }
+
+    const string KitData = """
+        {"kit:clients":{"rev":1,"data":[{"id":"c1","name":"Marta","phone":"+351911111111"},{"id":"c2","name":"Joana","phone":"+351922222222"}]},
+         "kit:bookings":{"rev":1,"data":[{"id":"b1","client":"c1","date":"2026-03-14","price":45,"status":"new"},{"id":"b2","client":"c2","date":"2026-03-16","price":30,"status":"done"}]},
+         "reviews":[{"name":"Rita","stars":5,"when":"2026-01-05","text":"Lovely salon"},{"name":"Paulo","stars":4,"when":"2026-01-06","text":"Good cut"}]}
+        """;
+
+    [Fact]
+    public async Task J43_KitSectionsTableRecordEditOfflineQueueAndReviews()
+    {
+        var email = await AccountAsync(desk, KitData, "services", "beauty");   // the salon kit: its layout comes from the seed file
+        var nav = KitNav();
+        Assert.Equal("1", Badge(nav, "Bookings"));                           // one booking still new
+        Assert.Null(Badge(nav, "Clients"));
+        var marta = Row("Marta");                                           // the client's name through the booking's ref
+        var cells = Texts(marta);
+        Assert.Contains(KitIntl.Money(45, "EUR", Lang.En), cells);           // money and day in the kit's formats
+        Assert.Contains(KitIntl.Day(new DateTime(2026, 3, 14), Lang.En, "short"), cells);
+        Assert.Contains("New", cells);
+        Assert.Contains("Joana", Texts(Row("Joana")));
+
+        DeskApp.OnLoop(marta.Activate);                                     // the record's form: price 60, done
+        var price = InForm<Entry>("Bookings", e => e.GetText() == "45");
+        DeskApp.OnLoop(() =>
+        {
+            var form = Dialog(price);
+            price.SetText("60");
+            DeskApp.All(form).OfType<DropDown>().Last().SetSelected(1);
+            form.Response("save");
+        });
+        await Until(() => Stored(email, "bookings").OfType<JsonObject>().Any(b => (string?)b["id"] == "b1" && b["price"]?.GetValue<double>() == 60 && (string?)b["status"] == "done"));
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == KitIntl.Money(60, "EUR", Lang.En));
+        await Until(() => Badge(nav, "Bookings") is null);                  // nothing new left: no badge
+
+        Tab(nav, "Clients");
+        var add = DeskApp.WaitFor<Button>(b => b.GetLabel() == "+ kitd.new" && b.GetMapped());
+        DeskApp.OnLoop(add.Activate);                                       // a new client with no name: refused, nothing sent
+        var name = InForm<Entry>("Clients", e => e.GetText() == "");
+        DeskApp.OnLoop(() => Dialog(name).Response("save"));
+        var tell = InForm<Adw.AlertDialog>(null, d => d.GetBody() == "kitd.required");
+        DeskApp.OnLoop(() => tell.Response("ok"));
+        var again = InForm<Entry>("Clients", e => e.HasCssClass("error"));
+        DeskApp.OnLoop(() => Dialog(again).Response("cancel"));
+        Assert.Equal(2, Stored(email, "clients").Count);
+
+        var queue = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "telronex", "kit-queue.json");
+        try
+        {
+            await Down(true);                                                // the server unreachable: the edit waits in the queue file
+            DeskApp.OnLoop(Row("Joana").Activate);
+            var joana = InForm<Entry>("Clients", e => e.GetText() == "Joana");
+            DeskApp.OnLoop(() => { joana.SetText("Joana Reis"); Dialog(joana).Response("save"); });
+            DeskProgram.WaitLabel(l => l == "kitd.offline");
+            Assert.Contains("Joana Reis", File.ReadAllText(queue));
+        }
+        finally { await Down(false); }
+        Tab(nav, "Clients");                                                 // back: the queue drains
+        await Until(() => Stored(email, "clients").Any(c => (string?)c!["name"] == "Joana Reis") && !File.Exists(queue));
+
+        Tab(nav, "Reviews");                                                 // the Google reviews: average and each one
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "Google reviews");
+        Assert.Contains("4.5", DeskProgram.Labels());
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "★★★★☆  ·  Good cut");    // a review is read, not edited
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "★★★★★  ·  Lovely salon");
+    }
+}
