@@ -678,7 +678,8 @@ public class Range : Widget
 {
     protected Adjustment _adj = Adjustment.New(0, 0, 100, 1, 10, 0);
     int _digits = 1;
-    protected Range() { _adj.OnValueChanged += (_, _) => { OnValueChanged?.Invoke(this, EventArgs.Empty); Notify("value"); }; }
+    protected Range() => Hook(_adj);
+    protected void Hook(Adjustment a) => a.OnValueChanged += (_, _) => { OnValueChanged?.Invoke(this, EventArgs.Empty); Notify("value"); };
     public event SignalHandler<Range>? OnValueChanged;
     public Adjustment GetAdjustment() => _adj;
     public void SetAdjustment(Adjustment a) => _adj = a;
@@ -703,7 +704,7 @@ public class Scale : Range
     {
         var s = new Scale();
         s._adj = Adjustment.New(min, min, max, step, step * 10, 0);
-        s._adj.OnValueChanged += (_, _) => s.Notify("value");
+        s.Hook(s._adj);                      // value-changed follows the scale's own adjustment
         return s;
     }
     public bool DrawValue { get => _drawValue; set => _drawValue = value; }

@@ -113,12 +113,10 @@ public static class Panel
             var a = r.Acc;
             var steps = new (string, bool)[]
             {
-                ("profile", (Req.Str(a.Profile["real_name"]) ?? "") != ""),
-                ("ai_name", (Req.Str(a.Profile["nome_job"]) ?? "") != ""),
-                ("channel", r.Col("integrations").Any(i => Req.True(i["connected"]))),
+                ("interview", (Req.Str(a.Profile["nome_job"]) ?? "") != ""),          // the client's steps (FirstStepsService.Keys)
                 ("brain", r.Col("knowledge").Count + r.Col("products").Count > 0),
-                ("chat", r.Col("chats").Count > 0),
-                ("lead", r.Col("leads").Count > 0),
+                ("channel", r.Col("integrations").Any(i => Req.True(i["connected"]))),
+                ("try", r.Col("chats").Count > 0),
             };
             return new { steps = steps.Select(s => new { key = s.Item1, done = s.Item2 }), done = steps.Count(s => s.Item2), total = steps.Length, ai_name = AiName(a) };
         });
@@ -141,7 +139,7 @@ public static class Panel
             return new { ok = true, say = $"{cmd} done" };
         });
         Get("api/ui/smart-silence", r => new { on = Req.True(r.Acc.Profile["smart_silence"], false), available = r.Acc.Plan != "free" });
-        Put("profile/response-pace", r => { r.Acc.Profile["response_pace"] = r.B["seconds"]?.DeepClone(); return new { ok = true, seconds = r.B["seconds"]?.DeepClone() }; });
+        Put("profile/response-pace", r => { r.Acc.Profile["response_pace_seconds"] = r.B["seconds"]?.DeepClone(); return new { ok = true, seconds = r.B["seconds"]?.DeepClone() }; });
         Get("profile/agent", r =>
         {
             var id = "ORY" + r.Acc.Id;

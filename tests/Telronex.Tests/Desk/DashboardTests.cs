@@ -18,11 +18,13 @@ public class DashboardTests(DeskProgram desk)
 
     /// <summary>A widget in the open form (an alert dialog) headed <paramref name="heading"/>: dialogs stand over the window.</summary>
     static T InForm<T>(string? heading, Func<T, bool> which) where T : Widget
+        => InDialog<T>(d => d is Adw.AlertDialog a && a.GetHeading() == heading, which);
+
+    static T InDialog<T>(Func<Adw.Dialog, bool> dialog, Func<T, bool> which) where T : Widget
     {
         for (var i = 0; i < 200; i++)
         {
-            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().Where(d => d.GetHeading() == heading)
-                    .SelectMany(DeskApp.All).OfType<T>().FirstOrDefault(which)) is { } hit) return hit;
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().Where(dialog).SelectMany(DeskApp.All).OfType<T>().FirstOrDefault(which)) is { } hit) return hit;
             Thread.Sleep(100);
         }
         throw new TimeoutException("no such widget in an open dialog");
@@ -147,5 +149,79 @@ public class DashboardTests(DeskProgram desk)
         Assert.Contains("4.5", DeskProgram.Labels());
         DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "★★★★☆  ·  Good cut");    // a review is read, not edited
         DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "★★★★★  ·  Lovely salon");
+    }
+
+    static JsonNode? Profile(string email, string field)
+    {
+        lock (Store.Lock) return Store.ByEmail[email].Profile[field]?.DeepClone();
+    }
+
+    static void Click(Button b) => DeskApp.OnLoop(b.Activate);
+
+    [Fact]
+    public async Task J42_PlanUsageFeedKpisChannelSwitchesSettingsFirstStepsAndQr()
+    {
+        var email = await AccountAsync(desk, """
+            {"conversations":[
+              {"phone":"+351912345678","name":"Ana Sousa","channel":"whatsapp","needs":true,"messages":[{"role":"user","content":"Hi, what are your prices?","ts":1765357200}]},
+              {"phone":"+351913333333","name":"Rui Lopes","channel":"web","needs":false,"messages":[{"role":"user","content":"Thanks!","ts":1765357300}]}],
+             "leads":[{"name":"Marta","stage":"new"},{"name":"Joana","stage":"new"},{"name":"Rita","stage":"won"}],
+             "integrations":[{"slug":"telegram","connected":true},{"slug":"whatsapp","connected":false}]}
+            """, "none", null);                                              // no business kit: the classic dashboard
+        DeskProgram.Action("go-dashboard");
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "Free");     // the plan card: free, its interactions of 50, the upgrade
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.HasCssClass("ory-dash-inter") && l.GetText().EndsWith("/50"));
+        DeskApp.WaitFor<Button>(b => b.GetMapped() && b.GetLabel() == "dash.upg.cta");
+        foreach (var who in new[] { "Ana Sousa", "Rui Lopes" })             // the activity feed
+            DeskApp.WaitFor<Box>(b => b.GetMapped() && b.HasCssClass("ory-dash-feed") && DeskApp.All(b).OfType<Label>().Any(l => l.GetText().StartsWith(who)));
+        var mini = DeskApp.WaitFor<Box>(b => b.GetMapped() && b.HasCssClass("ory-dash-mini"));      // KPIs: new leads first
+        Assert.Equal("2", DeskApp.OnLoop(() => DeskApp.All(mini).OfType<Label>().First(l => l.HasCssClass("ory-dash-minivalue")).GetText()));
+
+        Switch Channel(string tip, bool can) => DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.HasCssClass("ory-sw-sm") && w.GetTooltipText() == tip && w.GetSensitive() == can);
+        Assert.False(DeskApp.OnLoop(Channel("dash.walock", false).GetActive));   // WhatsApp, locked on the free plan: its AI stays off
+        var tg = Channel("Telegram", true);
+        DeskApp.OnLoop(() => tg.SetActive(true));
+        await Until(() => Req.True(Profile(email, "ia_ativa_tg")));
+
+        Click(DeskApp.WaitFor<Button>(b => b.GetMapped() && b.HasCssClass("ory-dash-chip") && b.GetLabel() == "1h"));   // auto-pause
+        await Until(() => Profile(email, "auto_pause_minutes")?.GetValue<int>() == 60);
+        var pace = DeskApp.WaitFor<Scale>(w => w.GetMapped() && w.GetTooltipText() == "w.bt_qa_pace");
+        DeskApp.OnLoop(() => pace.SetValue(4));                              // the fastest pace: 3 s
+        await Until(() => Profile(email, "response_pace_seconds")?.GetValue<int>() == 3);
+        Click(DeskApp.WaitFor<Button>(b => b.GetMapped() && DeskApp.All(b).OfType<Label>().Any(l => l.GetText() == "w.bt_settings_title")));
+        Click(DeskApp.WaitFor<Button>(b => b.GetMapped() && b.HasCssClass("ory-dash-chip") && b.GetLabel() == "dash.tr.both"));   // transcription
+        await Until(() => (string?)Profile(email, "transcribe_mode") == "both");
+        var limit = DeskApp.WaitFor<SpinButton>(w => w.GetMapped());
+        DeskApp.OnLoop(() => limit.SetValue(40));                            // spam guard
+        await Until(() => Profile(email, "spam_guard_limit")?.GetValue<int>() == 40);
+
+        var steps = DeskApp.WaitFor<Box>(b => b.GetMapped() && b.HasCssClass("ory-fs-step") && b.HasCssClass("done"));   // first steps: the channel is done
+        Assert.Contains("dash.fs_channel_t", Texts(steps));
+        var next = DeskApp.WaitFor<Button>(b => b.GetMapped() && b.HasCssClass("ory-fs-go"));
+        Assert.Equal("dash.fs_interview_b", DeskApp.OnLoop(next.GetLabel));
+
+        Click(DeskApp.WaitFor<Button>(b => b.GetMapped() && b.GetLabel() == "dash.wa.scan"));   // WhatsApp QR pairing
+        Click(InForm<Button>("WhatsApp", b => b.HasCssClass("ory-wa-fold")));
+        var qr = InForm<Picture>("WhatsApp", p => p.GetPaintable() != null);
+        DeskApp.OnLoop(() => Dialog(qr).Response("close"));
+    }
+
+    [Fact]
+    public async Task J44_ActivationRecommendationOpensTheWhatsAppConnect()
+    {
+        var desk_ = System.Reflection.Assembly.Load("Telronex.Desk");      // shown once per run: the run's count starts again
+        object prefs() => desk_.GetType("Telronex.Desk.Services")!.GetProperty("Prefs")!.GetValue(null)!;
+        DeskApp.OnLoop(() =>
+        {
+            desk_.GetType("Telronex.Desk.Views.ActivationDialog")!.GetField("_shownThisRun", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+            prefs().GetType().GetProperty("ActivationLater")!.SetValue(prefs(), 0L);
+        });
+        await AccountAsync(desk, "{}", "none", null);
+        DeskProgram.Action("go-dashboard");
+        var rec = InDialog<Button>(_ => true, b => b.HasCssClass("ory-act-pri"));
+        Assert.Equal("act1.ab", DeskApp.OnLoop(rec.GetLabel));
+        Click(rec);
+        DeskApp.WaitFor<Stack>(s => s.GetChildByName("chat") is not null && s.GetVisibleChildName() == "integrations");
+        Assert.DoesNotContain(DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs()), d => DeskApp.All(d).Contains(rec));
     }
 }
