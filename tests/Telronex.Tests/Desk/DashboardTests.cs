@@ -217,11 +217,37 @@ public class DashboardTests(DeskProgram desk)
             prefs().GetType().GetProperty("ActivationLater")!.SetValue(prefs(), 0L);
         });
         await AccountAsync(desk, "{}", "none", null);
+        var before = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs());
         DeskProgram.Action("go-dashboard");
-        var rec = InDialog<Button>(_ => true, b => b.HasCssClass("ory-act-pri"));
+        var rec = InDialog<Button>(d => !before.Contains(d), b => b.HasCssClass("ory-act-pri"));
         Assert.Equal("act1.ab", DeskApp.OnLoop(rec.GetLabel));
         Click(rec);
         DeskApp.WaitFor<Stack>(s => s.GetChildByName("chat") is not null && s.GetVisibleChildName() == "integrations");
         Assert.DoesNotContain(DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs()), d => DeskApp.All(d).Contains(rec));
+    }
+
+    [Fact]
+    public async Task J42_SmartSilenceOnAPaidPlanAsksBeforeItTurnsOn()
+    {
+        var email = await AccountAsync(desk, """{"integrations":[{"slug":"telegram","connected":true}]}""", "none", null);   // a channel: no activation dialog
+        using (var http = new HttpClient())                                  // the test's own call: a paid plan, where smart silence is offered
+            (await http.PostAsync(new Uri(TestServer.Url, "__test/plan"), new StringContent($$"""{"email":"{{email}}","plan":"pro"}""",
+                System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        DeskProgram.Action("go-dashboard");
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "Pro");
+        var silence = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "dash.ss.toggle");
+        foreach (var answer in new[] { "no", "yes" })                        // asked first: "no" leaves it off and unsaved
+        {
+            DeskApp.OnLoop(() => silence.SetActive(true));
+            var ask = InForm<Adw.AlertDialog>("dash.sil.title", _ => true);
+            DeskApp.OnLoop(() => ask.Response(answer));
+            if (answer == "no")
+            {
+                DeskApp.WaitFor<Switch>(w => w == silence && !w.GetActive());
+                Assert.Null(Profile(email, "smart_silence"));
+            }
+        }
+        await Until(() => Req.True(Profile(email, "smart_silence")));
+        DeskProgram.WaitLabel(l => l == "dash.sg.empty");                   // the suggested replies card shows, empty, while silence is on
     }
 }
