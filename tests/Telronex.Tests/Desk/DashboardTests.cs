@@ -89,6 +89,7 @@ public class DashboardTests(DeskProgram desk)
     const string KitData = """
         {"kit:clients":{"rev":1,"data":[{"id":"c1","name":"Marta","phone":"+351911111111"},{"id":"c2","name":"Joana","phone":"+351922222222"}]},
          "kit:bookings":{"rev":1,"data":[{"id":"b1","client":"c1","date":"2026-03-14","price":45,"status":"new"},{"id":"b2","client":"c2","date":"2026-03-16","price":30,"status":"done"}]},
+         "integrations":[{"slug":"telegram","connected":true}],
          "reviews":[{"name":"Rita","stars":5,"when":"2026-01-05","text":"Lovely salon"},{"name":"Paulo","stars":4,"when":"2026-01-06","text":"Good cut"}]}
         """;
 
@@ -149,6 +150,11 @@ public class DashboardTests(DeskProgram desk)
         Assert.Contains("4.5", DeskProgram.Labels());
         DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "★★★★☆  ·  Good cut");    // a review is read, not edited
         DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "★★★★★  ·  Lovely salon");
+
+        var strip = DeskApp.WaitFor<Box>(b => b.GetMapped() && b.HasCssClass("ory-kit-ai"));   // the AI strip: a connected channel's switch
+        var tg = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "Telegram" && w.GetSensitive() && DeskApp.All(strip).Contains(w));
+        DeskApp.OnLoop(() => tg.SetActive(true));
+        await Until(() => Req.True(Profile(email, "ia_ativa_tg")));
     }
 
     static JsonNode? Profile(string email, string field)
