@@ -35,6 +35,8 @@ public static class Store
     static JsonObject? _seedData;
     /// <summary>The chat's word filter lists per language ({"en": ["word", ...]}), from the seed's "profanity".</summary>
     public static JsonObject? Profanity;
+    // --seed "kits": {slug: {"layout": {...}, "i18n": {...}}}: a kit's layout.json and kit-i18n.json (the kit catalogue, from outside)
+    public static readonly Dictionary<string, JsonObject> Kits = new();
 
     // Kinds whose ids the client reads as strings; every other kind gets numeric ids.
     static readonly HashSet<string> StringIds = new()
@@ -77,6 +79,7 @@ public static class Store
         var root = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
         _seedData = root["data"] as JsonObject ?? _seedData;
         Profanity = root["profanity"] as JsonObject ?? Profanity;
+        foreach (var (slug, kit) in root["kits"] as JsonObject ?? new JsonObject()) if (kit is JsonObject k) Kits[slug] = (JsonObject)k.DeepClone();
         foreach (var n in root["accounts"]?.AsArray() ?? new JsonArray())
         {
             var email = n!["email"]!.GetValue<string>();

@@ -49,7 +49,7 @@ public class ActivityTests(DeskProgram desk)
 
     /// <summary>An account given <paramref name="data"/> the way the server's --seed file gives it (customer
     /// conversations, recordings: what only arrives from outside), onboarded, signed in in the program.</summary>
-    static async Task<(TelronexApi Api, string Email)> SeededAsync(DeskProgram desk, string data, string segment = "services")
+    static async Task<(TelronexApi Api, string Email)> SeededAsync(DeskProgram desk, string data, string segment = "services", string? subtype = null)
     {
         var email = $"s{Guid.NewGuid():N}@example.com";
         var file = Path.GetTempFileName();
@@ -58,7 +58,7 @@ public class ActivityTests(DeskProgram desk)
         var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         var onboarding = new OnboardingService(api);
         Assert.Null(await onboarding.CompleteAsync(await onboarding.StepsAsync(), "Ana", "Ana Lda", true, Lang.En));
-        await onboarding.FinishAsync(segment, null, Lang.En);
+        await onboarding.FinishAsync(segment, subtype, Lang.En);
         desk.SubmitSignIn(email, "secret-pass-1");
         DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
         return (api, email);
@@ -355,7 +355,7 @@ public class ActivityTests(DeskProgram desk)
     [Fact]
     public async Task J43_KitDashboardAiStripMasterSwitch()
     {
-        var (_, email) = await SeededAsync(desk, "{}");                  // onboarded into a business kit
+        var (_, email) = await SeededAsync(desk, "{}", "services", "beauty");   // onboarded into a business kit
         DeskProgram.Action("go-dashboard");
         var strip = DeskApp.WaitFor<Box>(b => b.GetMapped() && b.HasCssClass("ory-kit-ai"));
         var master = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.HasCssClass("ory-sw") && DeskApp.All(strip).Contains(w) && w.GetActive());
