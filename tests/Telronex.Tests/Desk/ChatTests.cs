@@ -221,6 +221,33 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J32_DropAndPasteStageFilesAndAPictureUpToFive()
+    {
+        await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-drop").FullName;
+        Gio.File F(string name) { var p = Path.Combine(dir, name); File.WriteAllText(p, "about " + name); return Gio.FileHelper.NewForPath(p); }
+        var body = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        var drop = DeskApp.OnLoop(() => body.Controllers.OfType<DropTarget>().Single());
+        Assert.False(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([])))));   // nothing in the drop
+        Assert.True(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([F("a.txt"), F("b.txt"), F("c.txt")])))));
+        WaitCount(Staged, 3);
+        var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-input"));
+        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("d.txt")]); input.PasteClipboard(); });
+        WaitCount(Staged, 4);
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        DeskApp.OnLoop(() => { input.GetClipboard().SetTexture(Gdk.Texture.NewFromBytes(GLib.Bytes.New(png))); input.PasteClipboard(); });
+        WaitCount(Staged, 5);                                            // a copied picture, as a PNG
+        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("e.txt")]); input.PasteClipboard(); });
+        Thread.Sleep(300);
+        Assert.Equal(5, Staged());                                       // five at most
+        Assert.Equal("", DeskApp.OnLoop(() => input.GetBuffer().Text));  // pasted as files, not as text
+        Say("What is in these");
+        var reply = DeskProgram.WaitLabel(l => l.Contains("What is in these") && l.Contains("attachment(s)") && l.EndsWith('.'));
+        Assert.Matches(@"5 attachment\(s\): a\.txt, b\.txt, c\.txt, d\.txt, image-\d+\.(png|jpg)\.", reply);
+        DeskApp.OnLoop(() => input.GetClipboard().SetText(""));
+    }
+
+    [Fact]
     public async Task J40_DirectMessagesStartReadAndReply()
     {
         var (bea, _) = await DeskProgram.OnboardedAsync();

@@ -587,19 +587,19 @@ internal sealed partial class ChatPage
                 .Any(formats.ContainMimeType);
         if (files)
         {
-            Native.g_signal_stop_emission_by_name(view.Handle.DangerousGetHandle(), "paste-clipboard");
-            Native.ReadFiles(clipboard.Handle.DangerousGetHandle(), paths => StagePathsAsync(paths));
+            GObject.Functions.SignalStopEmissionByName(view, "paste-clipboard");
+            clipboard.ReadValueAsync(Gdk.FileList.GetGType(), 0).ContinueWith(v => StagePathsAsync(FileListPaths(v.Result.GetObject() as Gdk.FileList)), TaskScheduler.FromCurrentSynchronizationContext());
             return;
         }
         if (image)
         {
-            Native.g_signal_stop_emission_by_name(view.Handle.DangerousGetHandle(), "paste-clipboard");
+            GObject.Functions.SignalStopEmissionByName(view, "paste-clipboard");
             var dir = Path.GetTempPath();
             var path = Path.Combine(dir, $"image-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.png");
-            Native.ReadPicture(clipboard.Handle.DangerousGetHandle(), path, ok =>
+            clipboard.ReadTextureAsync().ContinueWith(t =>
             {
-                if (ok) StageAsync(path);
-            });
+                if (t.Result?.SaveToPng(path) == true) StageAsync(path);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
     }
 
