@@ -157,6 +157,84 @@ public class ChatTests(DeskProgram desk)
         await Until(async () => (await chat.ConversationsAsync()).Count == 0);
     }
 
+    /// <summary>A conversation kept on the server as the program keeps one, under a working title.</summary>
+    static Task Kept(Telronex.Core.Api.TelronexApi api, string title, params string[] userLines) => api.PostJsonAsync("assistant/conversations", new System.Text.Json.Nodes.JsonObject
+    {
+        ["title_auto"] = title,
+        ["messages"] = new System.Text.Json.Nodes.JsonArray([.. userLines.SelectMany(l => new System.Text.Json.Nodes.JsonNode?[] {
+            new System.Text.Json.Nodes.JsonObject { ["role"] = "user", ["content"] = l }, new System.Text.Json.Nodes.JsonObject { ["role"] = "assistant", ["content"] = "Noted: " + l } })]),
+    }, (System.Text.Json.Serialization.Metadata.JsonTypeInfo<System.Text.Json.JsonElement>)System.Text.Json.JsonSerializerOptions.Default.GetTypeInfo(typeof(System.Text.Json.JsonElement)));
+
+    static Button PopItem(string label) => DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-cm-pop-item") && b.GetVisible() && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == label));
+
+    [Fact]
+    public async Task J33_NewProjectRetitleUnshareFindFilesAndMoveInto()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        await Kept(api, "Draft", "Plan the spring campaign [file: prices.csv]", "Add the [image: /static/chat/tulips.png] poster");
+        await Kept(api, "Draft", "Draft the autumn newsletter");
+        var chat = await ServerAs(email);
+        async Task<ConversationSummary?> Conv(string t) => (await chat.ConversationsAsync()).FirstOrDefault(c => c.Title.Contains(t));
+
+        Tap(DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-proj") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.newProject")));
+        var name = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-inline") && e.GetPlaceholderText() == "cm.projName");
+        DeskApp.OnLoop(() => { name.SetText("  "); name.Activate(); });  // no name: no project
+        Tap(DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-proj") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.newProject")));
+        name = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-inline") && e.GetPlaceholderText() == "cm.projName");
+        DeskApp.OnLoop(() => { name.SetText("Clients"); name.Activate(); });
+        await Until(async () => (await chat.ProjectsAsync()).Select(p => p.Name).SequenceEqual(["Clients"]));
+        // the list, loaded again, holds working titles: they are settled from the first line
+        DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").StartsWith("Plan the spring campaign"));
+        Assert.Equal(["Draft the autumn newsletter", "Plan the spring campaign [file: prices.csv]"], (await chat.ConversationsAsync()).Select(c => c.Title).Order());
+
+        ConvMenu("autumn", "cm.share");
+        await Until(async () => (await Conv("autumn"))?.Shared == true);
+        ConvMenu("autumn", "cm.unshare");
+        await Until(async () => (await Conv("autumn"))?.Shared == false);
+
+        ConvMenu("autumn", "cv.find");                                   // words in one conversation
+        var find = DeskApp.WaitFor<SearchEntry>(e => e.GetPlaceholderText() == "cv.find");
+        DeskApp.OnLoop(() => find.SetText("winter"));
+        DeskProgram.WaitLabel(l => l == "cm.noMatch");
+        DeskApp.OnLoop(() => find.SetText("newsletter"));
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-side-text") && (l.GetLabel() ?? "").Contains("Draft the autumn newsletter"));
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-small") && (l.GetLabel() ?? "").Contains("Noted: Draft the autumn newsletter"));
+
+        ConvMenu("spring", "cm.files");                                  // the files said in it
+        PopItem("prices.csv");
+        PopItem("tulips.png");
+
+        ConvMenu("spring", "cm.move");                                   // into the project made above
+        DeskApp.OnLoop(PopItem("Clients").Activate);
+        await Until(async () => (await Conv("spring"))?.Project == "Clients");
+        Assert.Equal("", (await Conv("autumn"))?.Project);
+    }
+
+    [Fact]
+    public async Task J33_SearchAndHistoryOpenAConversation()
+    {
+        var (api, _) = await desk.SignedInAsync();
+        await Kept(api, "Plan the spring campaign", "Plan the spring campaign");
+        await Kept(api, "Draft the autumn newsletter", "Draft the autumn newsletter");
+        DeskProgram.Action("find");                                      // Edit > Find: every conversation, by title
+        var search = DeskApp.WaitFor<SearchEntry>(e => e.GetPlaceholderText() == "cm.search");
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-conv-title") && l.GetLabel() == "Draft the autumn newsletter");
+        DeskApp.OnLoop(() => search.SetText("winter"));
+        DeskProgram.WaitLabel(l => l == "cm.noResults");
+        DeskApp.OnLoop(() => search.SetText("AUTUMN"));
+        var hit = DeskApp.WaitFor<Button>(b => b.GetChild() is Label l && l.HasCssClass("ory-conv-title") && l.GetLabel() == "Draft the autumn newsletter");
+        Assert.Single(DeskApp.OnLoop(() => DeskApp.All(search.GetParent()!).OfType<Label>().Where(l => l.HasCssClass("ory-conv-title")).ToList()));
+        DeskApp.OnLoop(hit.Activate);
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-owner-bubble") && l.GetLabel() == "Draft the autumn newsletter");
+
+        var shield = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "dp.title");
+        DeskApp.OnLoop(() => ((Button)shield.GetPrevSibling()!).Activate());   // the history button beside it
+        var spring = DeskApp.WaitFor<Button>(b => b.GetLabel() == "Plan the spring campaign" && b.GetVisible());
+        Assert.NotNull(DeskApp.OnLoop(() => DeskApp.All(spring.GetParent()!).OfType<Button>().FirstOrDefault(b => b.GetLabel() == "Draft the autumn newsletter")));
+        DeskApp.OnLoop(spring.Activate);
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-owner-bubble") && l.GetLabel() == "Plan the spring campaign");
+    }
+
     [Fact]
     public async Task J34_HomeGreetingNudgeTilesAndIntentChips()
     {
