@@ -475,6 +475,50 @@ public class ChatTests(DeskProgram desk)
         finally { FileDialog.Answer = null; }
     }
 
+    static string Pactl(params string[] args)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pactl", args) { RedirectStandardOutput = true })!;
+        var o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return o.Trim();
+    }
+
+    /// <summary>The sources something records from now, by name (PulseAudio's source outputs).</summary>
+    static List<string> Recorded()
+    {
+        var names = Pactl("list", "short", "sources").Split('\n').Select(l => l.Split('\t')).Where(c => c.Length > 1).ToDictionary(c => c[0], c => c[1]);
+        return [.. Pactl("list", "short", "source-outputs").Split('\n').Select(l => l.Split('\t')).Where(c => c.Length > 1).Select(c => names.GetValueOrDefault(c[1], ""))];
+    }
+
+    [Fact]
+    public async Task J27_QuickBarVoiceModeSwitchesTheMicrophone()
+    {
+        await desk.SignedInAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];                    // two microphones on the null sink
+        var mods = new[] { "A", "B" }.Select(n => Pactl("load-module", "module-remap-source", "master=telronex_null.monitor",
+            $"source_name=qbmic{n}{tag}", $"source_properties=device.description=Mic{n}{tag}")).ToList();
+        try
+        {
+            var bar = System.Reflection.Assembly.Load("Telronex.Desk").GetTypes().Single(t => t.Name == "QuickBar");
+            DeskApp.OnLoop(() => bar.GetMethod("Toggle")!.Invoke(null, [0u, null]));
+            var qb = DeskApp.WaitFor<Window>(w => w.HasCssClass("ory-qb"));
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "qb.mic" && ReferenceEquals(b.GetRoot(), qb)).Activate);
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-qb-vstate") && l.GetLabel() == "qb.listen");   // in the call, listening
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-qb-caret") && ReferenceEquals(b.GetRoot(), qb)).Activate);
+            var mic = DeskApp.WaitFor<CheckButton>(c => c.GetLabel() == $"MicB{tag}");
+            DeskApp.WaitFor<CheckButton>(c => c.GetLabel() == $"MicA{tag}");
+            Assert.DoesNotContain($"qbmicB{tag}", Recorded());
+            Assert.False(DeskApp.OnLoop(mic.GetActive));
+            DeskApp.OnLoop(() => mic.SetActive(true));                     // picked: the call records from it
+            await Until(() => Task.FromResult(Recorded().Contains($"qbmicB{tag}")));
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-qb-vstate") && l.GetLabel() == "qb.listen");
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-qb-end") && ReferenceEquals(b.GetRoot(), qb)).Activate);
+            await Until(() => Task.FromResult(!Recorded().Contains($"qbmicB{tag}")));   // ended: the microphone is let go
+            Assert.False(DeskApp.OnLoop(() => qb.GetVisible()));
+        }
+        finally { foreach (var m in mods) Pactl("unload-module", m); }
+    }
+
     [Fact]
     public async Task J39_MediaLibraryUploadListAndDelete()
     {

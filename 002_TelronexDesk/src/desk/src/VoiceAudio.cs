@@ -83,6 +83,7 @@ internal sealed class VoiceAudio : IVoiceOutput, IDisposable
                 continue;
             // Alat može da padne ubrzo posle pokretanja; tada se prelazi na sledeći.
             await Task.Delay(400);
+            if (_disposed) { Kill(ref p); return false; }   // ended while it started: the microphone is let go
             if (p.HasExited)
             {
                 p.Dispose();
