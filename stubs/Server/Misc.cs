@@ -688,7 +688,14 @@ public static class Misc
             }
             return new JsonObject { ["ok"] = true, ["error"] = null, ["thread"] = DmThread(r.Acc, t) };
         });
-        Post("api/games/{room}/auth", r => { r.SetDoc("games", new JsonObject { [r["room"]] = r.Bool("ok") }); return new JsonObject { ["ok"] = true, ["error"] = null }; });
+        Post("api/games/{room}/auth", r =>
+        {
+            r.SetDoc("games", new JsonObject { [r["room"]] = r.Bool("ok") });
+            foreach (var t in r.Col("dm_threads").ToList())                  // the invitation says the answer, on both sides
+                foreach (var m in new[] { t, Peer(r, t).theirs }.SelectMany(x => (x?["messages"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()).Where(m => Req.Str(m["meta"]?["room"]) == r["room"]))
+                    m["meta"]!["status"] = r.Bool("ok") ? "ok" : "no";
+            return new JsonObject { ["ok"] = true, ["error"] = null };
+        });
 
         // i18n: the built-in language list and no strings (the client shows the keys)
         Get("api/i18n/languages", r => new

@@ -359,6 +359,29 @@ public class ChatTests(DeskProgram desk)
         DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.GetTooltipText() == "dm.close").Activate());
     }
 
+    [Fact]
+    public async Task J40_GameInvitationAcceptedInTheThread()
+    {
+        var (bea, beaEmail) = await DeskProgram.OnboardedAsync();
+        var (me, email) = await DeskProgram.OnboardedAsync();
+        var handle = "cai" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True((await new Telronex.Core.Panel.AiProfileService(me).SaveHandleAsync(handle, Telronex.Core.I18n.Lang.En)).Ok);
+        var theirs = new Telronex.Core.Dm.DmService(bea);
+        Assert.True((await theirs.StartAsync(handle, "Shall we play?")).Ok);
+        var room = "room-" + Guid.NewGuid().ToString("N")[..6];
+        lock (Telronex.Server.Store.Lock)                                 // the game's invitation, from outside (the games site)
+            foreach (var (who, mine) in new[] { (Telronex.Server.Store.ByEmail[email], false), (Telronex.Server.Store.ByEmail[beaEmail], true) })
+                (who.Col("dm_threads").Single()["messages"] as System.Text.Json.Nodes.JsonArray)!.Add(new System.Text.Json.Nodes.JsonObject
+                { ["id"] = 2, ["mine"] = mine, ["kind"] = "game", ["text"] = "Chess?", ["meta"] = new System.Text.Json.Nodes.JsonObject { ["status"] = "pending", ["room"] = room }, ["at"] = DateTime.UtcNow.ToString("O"), ["seen"] = false });
+        desk.SubmitSignIn(email, "secret-pass-1");
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-dm-row")).Activate);
+        DeskApp.OnLoop(DeskApp.Button("dm.g_ok").Activate);
+        DeskProgram.WaitLabel(l => l == "✓ dm.g_okd");                   // answered: the invitation says so
+        var thread = (await theirs.ThreadsAsync()).Threads.Single();
+        Assert.Contains("\"ok\"", (await theirs.MessagesAsync(thread.Id)).Messages.Single(m => m.Kind == "game").Meta.ToString());
+        DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.GetTooltipText() == "dm.close").Activate());
+    }
+
     /// <summary>A PDF of <paramref name="pages"/> blank pages, written out by hand.</summary>
     static byte[] Pdf(int pages)
     {

@@ -224,7 +224,7 @@ internal sealed class DmSection
             return image;
         }
         // 无头像时退回名字首字母。
-        var letter = Label.New((w.Handle ?? w.Name ?? "?")[..1].ToUpperInvariant());
+        var letter = Label.New((w.Handle is { Length: > 0 } h ? h : w.Name is { Length: > 0 } n ? n : "?")[..1].ToUpperInvariant());
         letter.AddCssClass("ory-dm-letter");
         letter.SetSizeRequest(size, size);
         letter.SetValign(Align.Center);
