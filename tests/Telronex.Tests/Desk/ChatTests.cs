@@ -584,6 +584,29 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J39_MediaLibrarySavesAFileToTheConnectedCloud()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        lock (Telronex.Server.Store.Lock)                                 // OneDrive, connected (its sign-in happens at Microsoft)
+            Telronex.Server.Store.ByEmail[email].Col("integrations").Add(new System.Text.Json.Nodes.JsonObject { ["id"] = 1, ["slug"] = "onedrive", ["connected"] = true });
+        var file = Path.Combine(Directory.CreateTempSubdirectory("telronex-cloud").FullName, "menu.csv");
+        File.WriteAllText(file, "dish,eur\nsoup,4\n");
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.Open ? [file] : null;
+        try
+        {
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.lib.title")).Activate);
+            var card = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-lib"));
+            DeskApp.OnLoop(DeskApp.All(card).OfType<Button>().First(b => b.HasCssClass("ory-lib-up")).Activate);
+            var save = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "cm.lib.saveTo OneDrive");
+            DeskApp.OnLoop(save.Activate);
+            for (var i = 0; i < 50 && DeskApp.OnLoop(save.GetTooltipText) != "cm.lib.savedTo OneDrive"; i++) Thread.Sleep(100);
+            Assert.Equal("cm.lib.savedTo OneDrive", DeskApp.OnLoop(save.GetTooltipText));
+            Assert.Equal("onedrive", (await new MediaLibrary(api).ListAsync("", 0)).Items.Single().Cloud);
+        }
+        finally { FileDialog.Answer = null; }
+    }
+
+    [Fact]
     public async Task J35_TasksCardMarksDoneAndTheAiComments()
     {
         var (api, email) = await DeskProgram.OnboardedAsync();
