@@ -451,6 +451,36 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J38_ImageLightboxOpensOnTheTappedImageAndDownloads()
+    {
+        await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-lb").FullName;
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        string[] picked = [.. new[] { "sea.png", "hill.png" }.Select(n => { var p = Path.Combine(dir, n); File.WriteAllBytes(p, png); return p; })];
+        var saved = Path.Combine(dir, "saved.jpg");
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.OpenMultiple ? picked : kind == FileDialog.Kind.Save ? [saved] : null;
+        try
+        {
+            DeskProgram.Action("open-file");
+            WaitCount(Staged, 2);
+            Say("Two photos");
+            DeskProgram.WaitLabel(l => l.Contains("Two photos") && l.Contains("attachment(s)") && l.EndsWith('.'));
+            var cells = DeskApp.OnLoop(() => Shown().Where(w => w.GetTooltipText() == "chat.image" && w.Controllers.OfType<GestureClick>().Any()).ToList());
+            Assert.Equal(2, cells.Count);
+            Tap(cells[1]);                                               // the second: the lightbox opens on it
+            var count = DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-lb-n") && l.GetLabel() == "2 / 2");
+            var lb = DeskApp.OnLoop(() => count.GetParent()!);
+            DeskApp.OnLoop(DeskApp.All(lb).OfType<Button>().First(b => b.HasCssClass("ory-lb-go")).Activate);
+            for (var i = 0; i < 50 && !(File.Exists(saved) && new FileInfo(saved).Length > 0); i++) Thread.Sleep(100);
+            Assert.True(new FileInfo(saved).Length > 0);                 // downloaded where the save dialog said
+            DeskApp.OnLoop(DeskApp.All(lb).OfType<Button>().First(b => b.HasCssClass("ory-lb-cl")).Activate);
+            for (var i = 0; i < 50 && DeskApp.OnLoop(() => lb.GetParent()) is not null; i++) Thread.Sleep(100);
+            Assert.Null(DeskApp.OnLoop(() => lb.GetParent()));
+        }
+        finally { FileDialog.Answer = null; }
+    }
+
+    [Fact]
     public async Task J41_DataProtectionPanelFromTheChatShield()
     {
         await desk.SignedInAsync();
