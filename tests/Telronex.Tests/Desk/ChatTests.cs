@@ -658,6 +658,29 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J35_AutomationsCardPausesAndResumes()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        var json = (System.Text.Json.Serialization.Metadata.JsonTypeInfo<System.Text.Json.JsonElement>)
+            System.Text.Json.JsonSerializerOptions.Default.GetTypeInfo(typeof(System.Text.Json.JsonElement));
+        foreach (var t in new[] { "Morning report", "Weekly digest" })
+            await api.PostJsonAsync("api/automations", new System.Text.Json.Nodes.JsonObject { ["title"] = t, ["schedule"] = "daily 08:00" }, json);
+        var row = DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.automations"));
+        DeskApp.OnLoop(row.Activate);                                     // the sidebar's Automations: both, each with its actions
+        Button Act(string title) => DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-cm-au") && !b.HasCssClass("x") && (b.GetTooltipText() ?? "").EndsWith(": " + title) && b.GetSensitive());
+        DeskProgram.WaitLabel(l => l == "Weekly digest");
+        var pause = Act("Morning report");
+        var pauseTip = DeskApp.OnLoop(pause.GetTooltipText);
+        DeskApp.OnLoop(pause.Activate);
+        string? Status(string t) { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByEmail[email].Col("automations").Single(a => a["title"]?.ToString() == t)["status"]?.ToString(); }
+        await Until(() => Task.FromResult(Status("Morning report") == "paused"));
+        Assert.Equal("active", Status("Weekly digest"));
+        var resume = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-cm-au") && (b.GetTooltipText() ?? "").EndsWith(": Morning report") && b.GetSensitive() && b.GetTooltipText() != pauseTip && !b.HasCssClass("x"));
+        DeskApp.OnLoop(resume.Activate);                                  // drawn again with its other action
+        await Until(() => Task.FromResult(Status("Morning report") == "active"));
+    }
+
+    [Fact]
     public async Task J36_TabTurnsTheChatToItsPageWithItsSections()
     {
         await desk.SignedInAsync();
