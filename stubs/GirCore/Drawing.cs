@@ -254,10 +254,12 @@ namespace GdkPixbuf
     public enum InterpType { Nearest, Tiles, Bilinear, Hyper }
     public enum Colorspace { Rgb }
 
-    /// <summary>An image's size and (for PNG/JPEG read here) no pixels: scaling keeps proportions.</summary>
+    /// <summary>An image's size and (for PNG/JPEG read here) no pixels: scaling keeps proportions; the file's
+    /// bytes are kept, and saving writes them out as they were read (nothing is re-encoded headless).</summary>
     public class Pixbuf : GObject.Object
     {
         readonly int _w, _h;
+        byte[]? _data;
         Pixbuf(int w, int h) { _w = w; _h = h; }
 
         public static Pixbuf? NewFromFile(string filename)
@@ -266,7 +268,7 @@ namespace GdkPixbuf
             try { bytes = System.IO.File.ReadAllBytes(filename); }
             catch (System.IO.IOException e) { throw new GLib.GException(e.Message, e); }
             if (!Gdk.ImageSize.TryRead(bytes, out var w, out var h)) throw new GLib.GException("Couldn't recognize the image file format");
-            return new Pixbuf(w, h);
+            return new Pixbuf(w, h) { _data = bytes };
         }
 
         public static Pixbuf? NewFromFileAtScale(string filename, int width, int height, bool preserveAspectRatio)
@@ -295,9 +297,13 @@ namespace GdkPixbuf
             System.Runtime.InteropServices.Marshal.Copy(new byte[size], 0, p, size);
             return p;
         }
-        public Pixbuf? ScaleSimple(int destWidth, int destHeight, InterpType interpType) => new(destWidth, destHeight);
+        public Pixbuf? ScaleSimple(int destWidth, int destHeight, InterpType interpType) => new(destWidth, destHeight) { _data = _data };
         public Pixbuf? ApplyEmbeddedOrientation() => this;
-        public bool Savev(string filename, string type, string[]? optionKeys, string[]? optionValues) => true;
+        public bool Savev(string filename, string type, string[]? optionKeys, string[]? optionValues)
+        {
+            if (_data is not null) System.IO.File.WriteAllBytes(filename, _data);
+            return true;
+        }
         public void Fill(uint pixel) { }
         public void Composite(Pixbuf dest, int destX, int destY, int destWidth, int destHeight, double offsetX, double offsetY, double scaleX, double scaleY, InterpType interpType, int overallAlpha) { }
     }

@@ -528,6 +528,29 @@ public class ChatTests(DeskProgram desk)
         finally { FileDialog.Answer = null; }
     }
 
+    [Fact]
+    public async Task J27_QuickBarTakesDroppedAndPastedFiles()
+    {
+        await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-qbdrop").FullName;
+        Gio.File F(string name) { var p = Path.Combine(dir, name); File.WriteAllText(p, "about " + name); return Gio.FileHelper.NewForPath(p); }
+        var bar = System.Reflection.Assembly.Load("Telronex.Desk").GetTypes().Single(t => t.Name == "QuickBar");
+        DeskApp.OnLoop(() => bar.GetMethod("Toggle")!.Invoke(null, [0u, null]));
+        var qb = DeskApp.WaitFor<Window>(w => w.HasCssClass("ory-qb"));
+        int Chips() => DeskApp.OnLoop(() => DeskApp.All(qb).Count(w => w.HasCssClass("ory-qb-chip")));
+        var drop = DeskApp.OnLoop(() => DeskApp.All(qb).SelectMany(w => w.Controllers.OfType<DropTarget>()).Single());
+        Assert.True(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([F("a.txt"), F("b.txt")])))));
+        WaitCount(Chips, 2);
+        var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-qb-in") && ReferenceEquals(t.GetRoot(), qb));
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        DeskApp.OnLoop(() => { input.GetClipboard().SetTexture(Gdk.Texture.NewFromBytes(GLib.Bytes.New(png))); input.PasteClipboard(); });
+        WaitCount(Chips, 3);                                             // a copied picture
+        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("c.txt")]); input.PasteClipboard(); });
+        WaitCount(Chips, 4);                                             // a copied file
+        DeskApp.OnLoop(() => input.GetClipboard().SetText(""));
+        DeskApp.OnLoop(DeskApp.All(qb).OfType<Button>().First(b => b.HasCssClass("ory-qb-x")).Activate);
+    }
+
     static string Pactl(params string[] args)
     {
         using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pactl", args) { RedirectStandardOutput = true })!;
