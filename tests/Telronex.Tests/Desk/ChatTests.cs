@@ -157,6 +157,84 @@ public class ChatTests(DeskProgram desk)
         await Until(async () => (await chat.ConversationsAsync()).Count == 0);
     }
 
+    /// <summary>A conversation kept on the server as the program keeps one, under a working title.</summary>
+    static Task Kept(Telronex.Core.Api.TelronexApi api, string title, params string[] userLines) => api.PostJsonAsync("assistant/conversations", new System.Text.Json.Nodes.JsonObject
+    {
+        ["title_auto"] = title,
+        ["messages"] = new System.Text.Json.Nodes.JsonArray([.. userLines.SelectMany(l => new System.Text.Json.Nodes.JsonNode?[] {
+            new System.Text.Json.Nodes.JsonObject { ["role"] = "user", ["content"] = l }, new System.Text.Json.Nodes.JsonObject { ["role"] = "assistant", ["content"] = "Noted: " + l } })]),
+    }, (System.Text.Json.Serialization.Metadata.JsonTypeInfo<System.Text.Json.JsonElement>)System.Text.Json.JsonSerializerOptions.Default.GetTypeInfo(typeof(System.Text.Json.JsonElement)));
+
+    static Button PopItem(string label) => DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-cm-pop-item") && b.GetVisible() && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == label));
+
+    [Fact]
+    public async Task J33_NewProjectRetitleUnshareFindFilesAndMoveInto()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        await Kept(api, "Draft", "Plan the spring campaign [file: prices.csv]", "Add the [image: /static/chat/tulips.png] poster");
+        await Kept(api, "Draft", "Draft the autumn newsletter");
+        var chat = await ServerAs(email);
+        async Task<ConversationSummary?> Conv(string t) => (await chat.ConversationsAsync()).FirstOrDefault(c => c.Title.Contains(t));
+
+        Tap(DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-proj") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.newProject")));
+        var name = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-inline") && e.GetPlaceholderText() == "cm.projName");
+        DeskApp.OnLoop(() => { name.SetText("  "); name.Activate(); });  // no name: no project
+        Tap(DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-proj") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.newProject")));
+        name = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-inline") && e.GetPlaceholderText() == "cm.projName");
+        DeskApp.OnLoop(() => { name.SetText("Clients"); name.Activate(); });
+        await Until(async () => (await chat.ProjectsAsync()).Select(p => p.Name).SequenceEqual(["Clients"]));
+        // the list, loaded again, holds working titles: they are settled from the first line
+        DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").StartsWith("Plan the spring campaign"));
+        Assert.Equal(["Draft the autumn newsletter", "Plan the spring campaign [file: prices.csv]"], (await chat.ConversationsAsync()).Select(c => c.Title).Order());
+
+        ConvMenu("autumn", "cm.share");
+        await Until(async () => (await Conv("autumn"))?.Shared == true);
+        ConvMenu("autumn", "cm.unshare");
+        await Until(async () => (await Conv("autumn"))?.Shared == false);
+
+        ConvMenu("autumn", "cv.find");                                   // words in one conversation
+        var find = DeskApp.WaitFor<SearchEntry>(e => e.GetPlaceholderText() == "cv.find");
+        DeskApp.OnLoop(() => find.SetText("winter"));
+        DeskProgram.WaitLabel(l => l == "cm.noMatch");
+        DeskApp.OnLoop(() => find.SetText("newsletter"));
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-side-text") && (l.GetLabel() ?? "").Contains("Draft the autumn newsletter"));
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-small") && (l.GetLabel() ?? "").Contains("Noted: Draft the autumn newsletter"));
+
+        ConvMenu("spring", "cm.files");                                  // the files said in it
+        PopItem("prices.csv");
+        PopItem("tulips.png");
+
+        ConvMenu("spring", "cm.move");                                   // into the project made above
+        DeskApp.OnLoop(PopItem("Clients").Activate);
+        await Until(async () => (await Conv("spring"))?.Project == "Clients");
+        Assert.Equal("", (await Conv("autumn"))?.Project);
+    }
+
+    [Fact]
+    public async Task J33_SearchAndHistoryOpenAConversation()
+    {
+        var (api, _) = await desk.SignedInAsync();
+        await Kept(api, "Plan the spring campaign", "Plan the spring campaign");
+        await Kept(api, "Draft the autumn newsletter", "Draft the autumn newsletter");
+        DeskProgram.Action("find");                                      // Edit > Find: every conversation, by title
+        var search = DeskApp.WaitFor<SearchEntry>(e => e.GetPlaceholderText() == "cm.search");
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-conv-title") && l.GetLabel() == "Draft the autumn newsletter");
+        DeskApp.OnLoop(() => search.SetText("winter"));
+        DeskProgram.WaitLabel(l => l == "cm.noResults");
+        DeskApp.OnLoop(() => search.SetText("AUTUMN"));
+        var hit = DeskApp.WaitFor<Button>(b => b.GetChild() is Label l && l.HasCssClass("ory-conv-title") && l.GetLabel() == "Draft the autumn newsletter");
+        Assert.Single(DeskApp.OnLoop(() => DeskApp.All(search.GetParent()!).OfType<Label>().Where(l => l.HasCssClass("ory-conv-title")).ToList()));
+        DeskApp.OnLoop(hit.Activate);
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-owner-bubble") && l.GetLabel() == "Draft the autumn newsletter");
+
+        var shield = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "dp.title");
+        DeskApp.OnLoop(() => ((Button)shield.GetPrevSibling()!).Activate());   // the history button beside it
+        var spring = DeskApp.WaitFor<Button>(b => b.GetLabel() == "Plan the spring campaign" && b.GetVisible());
+        Assert.NotNull(DeskApp.OnLoop(() => DeskApp.All(spring.GetParent()!).OfType<Button>().FirstOrDefault(b => b.GetLabel() == "Draft the autumn newsletter")));
+        DeskApp.OnLoop(spring.Activate);
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-owner-bubble") && l.GetLabel() == "Plan the spring campaign");
+    }
+
     [Fact]
     public async Task J34_HomeGreetingNudgeTilesAndIntentChips()
     {
@@ -221,6 +299,33 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J32_DropAndPasteStageFilesAndAPictureUpToFive()
+    {
+        await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-drop").FullName;
+        Gio.File F(string name) { var p = Path.Combine(dir, name); File.WriteAllText(p, "about " + name); return Gio.FileHelper.NewForPath(p); }
+        var body = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        var drop = DeskApp.OnLoop(() => body.Controllers.OfType<DropTarget>().Single());
+        Assert.False(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([])))));   // nothing in the drop
+        Assert.True(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([F("a.txt"), F("b.txt"), F("c.txt")])))));
+        WaitCount(Staged, 3);
+        var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-input"));
+        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("d.txt")]); input.PasteClipboard(); });
+        WaitCount(Staged, 4);
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        DeskApp.OnLoop(() => { input.GetClipboard().SetTexture(Gdk.Texture.NewFromBytes(GLib.Bytes.New(png))); input.PasteClipboard(); });
+        WaitCount(Staged, 5);                                            // a copied picture, as a PNG
+        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("e.txt")]); input.PasteClipboard(); });
+        Thread.Sleep(300);
+        Assert.Equal(5, Staged());                                       // five at most
+        Assert.Equal("", DeskApp.OnLoop(() => input.GetBuffer().Text));  // pasted as files, not as text
+        Say("What is in these");
+        var reply = DeskProgram.WaitLabel(l => l.Contains("What is in these") && l.Contains("attachment(s)") && l.EndsWith('.'));
+        Assert.Matches(@"5 attachment\(s\): a\.txt, b\.txt, c\.txt, d\.txt, image-\d+\.(png|jpg)\.", reply);
+        DeskApp.OnLoop(() => input.GetClipboard().SetText(""));
+    }
+
+    [Fact]
     public async Task J40_DirectMessagesStartReadAndReply()
     {
         var (bea, _) = await DeskProgram.OnboardedAsync();
@@ -251,6 +356,29 @@ public class ChatTests(DeskProgram desk)
         await Until(async () => (await theirs.MessagesAsync(thread.Id)).Messages.Any(m => m.Text == "See you at ten"));
         var mine = new Telronex.Core.Dm.DmService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"));
         Assert.Equal(0, (await mine.ThreadsAsync()).Unread);              // what was read is marked read
+        DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.GetTooltipText() == "dm.close").Activate());
+    }
+
+    [Fact]
+    public async Task J40_GameInvitationAcceptedInTheThread()
+    {
+        var (bea, beaEmail) = await DeskProgram.OnboardedAsync();
+        var (me, email) = await DeskProgram.OnboardedAsync();
+        var handle = "cai" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True((await new Telronex.Core.Panel.AiProfileService(me).SaveHandleAsync(handle, Telronex.Core.I18n.Lang.En)).Ok);
+        var theirs = new Telronex.Core.Dm.DmService(bea);
+        Assert.True((await theirs.StartAsync(handle, "Shall we play?")).Ok);
+        var room = "room-" + Guid.NewGuid().ToString("N")[..6];
+        lock (Telronex.Server.Store.Lock)                                 // the game's invitation, from outside (the games site)
+            foreach (var (who, mine) in new[] { (Telronex.Server.Store.ByEmail[email], false), (Telronex.Server.Store.ByEmail[beaEmail], true) })
+                (who.Col("dm_threads").Single()["messages"] as System.Text.Json.Nodes.JsonArray)!.Add(new System.Text.Json.Nodes.JsonObject
+                { ["id"] = 2, ["mine"] = mine, ["kind"] = "game", ["text"] = "Chess?", ["meta"] = new System.Text.Json.Nodes.JsonObject { ["status"] = "pending", ["room"] = room }, ["at"] = DateTime.UtcNow.ToString("O"), ["seen"] = false });
+        desk.SubmitSignIn(email, "secret-pass-1");
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-dm-row")).Activate);
+        DeskApp.OnLoop(DeskApp.Button("dm.g_ok").Activate);
+        DeskProgram.WaitLabel(l => l == "✓ dm.g_okd");                   // answered: the invitation says so
+        var thread = (await theirs.ThreadsAsync()).Threads.Single();
+        Assert.Contains("\"ok\"", (await theirs.MessagesAsync(thread.Id)).Messages.Single(m => m.Kind == "game").Meta.ToString());
         DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.GetTooltipText() == "dm.close").Activate());
     }
 
@@ -323,6 +451,36 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J38_ImageLightboxOpensOnTheTappedImageAndDownloads()
+    {
+        await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-lb").FullName;
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        string[] picked = [.. new[] { "sea.png", "hill.png" }.Select(n => { var p = Path.Combine(dir, n); File.WriteAllBytes(p, png); return p; })];
+        var saved = Path.Combine(dir, "saved.jpg");
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.OpenMultiple ? picked : kind == FileDialog.Kind.Save ? [saved] : null;
+        try
+        {
+            DeskProgram.Action("open-file");
+            WaitCount(Staged, 2);
+            Say("Two photos");
+            DeskProgram.WaitLabel(l => l.Contains("Two photos") && l.Contains("attachment(s)") && l.EndsWith('.'));
+            var cells = DeskApp.OnLoop(() => Shown().Where(w => w.GetTooltipText() == "chat.image" && w.Controllers.OfType<GestureClick>().Any()).ToList());
+            Assert.Equal(2, cells.Count);
+            Tap(cells[1]);                                               // the second: the lightbox opens on it
+            var count = DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-lb-n") && l.GetLabel() == "2 / 2");
+            var lb = DeskApp.OnLoop(() => count.GetParent()!);
+            DeskApp.OnLoop(DeskApp.All(lb).OfType<Button>().First(b => b.HasCssClass("ory-lb-go")).Activate);
+            for (var i = 0; i < 50 && !(File.Exists(saved) && new FileInfo(saved).Length > 0); i++) Thread.Sleep(100);
+            Assert.True(new FileInfo(saved).Length > 0);                 // downloaded where the save dialog said
+            DeskApp.OnLoop(DeskApp.All(lb).OfType<Button>().First(b => b.HasCssClass("ory-lb-cl")).Activate);
+            for (var i = 0; i < 50 && DeskApp.OnLoop(() => lb.GetParent()) is not null; i++) Thread.Sleep(100);
+            Assert.Null(DeskApp.OnLoop(() => lb.GetParent()));
+        }
+        finally { FileDialog.Answer = null; }
+    }
+
+    [Fact]
     public async Task J41_DataProtectionPanelFromTheChatShield()
     {
         await desk.SignedInAsync();
@@ -371,6 +529,73 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J27_QuickBarTakesDroppedAndPastedFiles()
+    {
+        await desk.SignedInAsync();
+        var dir = Directory.CreateTempSubdirectory("telronex-qbdrop").FullName;
+        Gio.File F(string name) { var p = Path.Combine(dir, name); File.WriteAllText(p, "about " + name); return Gio.FileHelper.NewForPath(p); }
+        var bar = System.Reflection.Assembly.Load("Telronex.Desk").GetTypes().Single(t => t.Name == "QuickBar");
+        DeskApp.OnLoop(() => bar.GetMethod("Toggle")!.Invoke(null, [0u, null]));
+        var qb = DeskApp.WaitFor<Window>(w => w.HasCssClass("ory-qb"));
+        int Chips() => DeskApp.OnLoop(() => DeskApp.All(qb).Count(w => w.HasCssClass("ory-qb-chip")));
+        var drop = DeskApp.OnLoop(() => DeskApp.All(qb).SelectMany(w => w.Controllers.OfType<DropTarget>()).Single());
+        Assert.True(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([F("a.txt"), F("b.txt")])))));
+        WaitCount(Chips, 2);
+        var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-qb-in") && ReferenceEquals(t.GetRoot(), qb));
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        DeskApp.OnLoop(() => { input.GetClipboard().SetTexture(Gdk.Texture.NewFromBytes(GLib.Bytes.New(png))); input.PasteClipboard(); });
+        WaitCount(Chips, 3);                                             // a copied picture
+        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("c.txt")]); input.PasteClipboard(); });
+        WaitCount(Chips, 4);                                             // a copied file
+        DeskApp.OnLoop(() => input.GetClipboard().SetText(""));
+        DeskApp.OnLoop(DeskApp.All(qb).OfType<Button>().First(b => b.HasCssClass("ory-qb-x")).Activate);
+    }
+
+    static string Pactl(params string[] args)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pactl", args) { RedirectStandardOutput = true })!;
+        var o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return o.Trim();
+    }
+
+    /// <summary>The sources something records from now, by name (PulseAudio's source outputs).</summary>
+    static List<string> Recorded()
+    {
+        var names = Pactl("list", "short", "sources").Split('\n').Select(l => l.Split('\t')).Where(c => c.Length > 1).ToDictionary(c => c[0], c => c[1]);
+        return [.. Pactl("list", "short", "source-outputs").Split('\n').Select(l => l.Split('\t')).Where(c => c.Length > 1).Select(c => names.GetValueOrDefault(c[1], ""))];
+    }
+
+    [Fact]
+    public async Task J27_QuickBarVoiceModeSwitchesTheMicrophone()
+    {
+        await desk.SignedInAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];                    // two microphones on the null sink
+        var mods = new[] { "A", "B" }.Select(n => Pactl("load-module", "module-remap-source", "master=telronex_null.monitor",
+            $"source_name=qbmic{n}{tag}", $"source_properties=device.description=Mic{n}{tag}")).ToList();
+        try
+        {
+            var bar = System.Reflection.Assembly.Load("Telronex.Desk").GetTypes().Single(t => t.Name == "QuickBar");
+            DeskApp.OnLoop(() => bar.GetMethod("Toggle")!.Invoke(null, [0u, null]));
+            var qb = DeskApp.WaitFor<Window>(w => w.HasCssClass("ory-qb"));
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "qb.mic" && ReferenceEquals(b.GetRoot(), qb)).Activate);
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-qb-vstate") && l.GetLabel() == "qb.listen");   // in the call, listening
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-qb-caret") && ReferenceEquals(b.GetRoot(), qb)).Activate);
+            var mic = DeskApp.WaitFor<CheckButton>(c => c.GetLabel() == $"MicB{tag}");
+            DeskApp.WaitFor<CheckButton>(c => c.GetLabel() == $"MicA{tag}");
+            Assert.DoesNotContain($"qbmicB{tag}", Recorded());
+            Assert.False(DeskApp.OnLoop(mic.GetActive));
+            DeskApp.OnLoop(() => mic.SetActive(true));                     // picked: the call records from it
+            await Until(() => Task.FromResult(Recorded().Contains($"qbmicB{tag}")));
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-qb-vstate") && l.GetLabel() == "qb.listen");
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-qb-end") && ReferenceEquals(b.GetRoot(), qb)).Activate);
+            await Until(() => Task.FromResult(!Recorded().Contains($"qbmicB{tag}")));   // ended: the microphone is let go
+            Assert.False(DeskApp.OnLoop(() => qb.GetVisible()));
+        }
+        finally { foreach (var m in mods) Pactl("unload-module", m); }
+    }
+
+    [Fact]
     public async Task J39_MediaLibraryUploadListAndDelete()
     {
         var (api, _) = await desk.SignedInAsync();
@@ -412,6 +637,29 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
+    public async Task J39_MediaLibrarySavesAFileToTheConnectedCloud()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        lock (Telronex.Server.Store.Lock)                                 // OneDrive, connected (its sign-in happens at Microsoft)
+            Telronex.Server.Store.ByEmail[email].Col("integrations").Add(new System.Text.Json.Nodes.JsonObject { ["id"] = 1, ["slug"] = "onedrive", ["connected"] = true });
+        var file = Path.Combine(Directory.CreateTempSubdirectory("telronex-cloud").FullName, "menu.csv");
+        File.WriteAllText(file, "dish,eur\nsoup,4\n");
+        FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.Open ? [file] : null;
+        try
+        {
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.lib.title")).Activate);
+            var card = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-lib"));
+            DeskApp.OnLoop(DeskApp.All(card).OfType<Button>().First(b => b.HasCssClass("ory-lib-up")).Activate);
+            var save = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "cm.lib.saveTo OneDrive");
+            DeskApp.OnLoop(save.Activate);
+            for (var i = 0; i < 50 && DeskApp.OnLoop(save.GetTooltipText) != "cm.lib.savedTo OneDrive"; i++) Thread.Sleep(100);
+            Assert.Equal("cm.lib.savedTo OneDrive", DeskApp.OnLoop(save.GetTooltipText));
+            Assert.Equal("onedrive", (await new MediaLibrary(api).ListAsync("", 0)).Items.Single().Cloud);
+        }
+        finally { FileDialog.Answer = null; }
+    }
+
+    [Fact]
     public async Task J35_TasksCardMarksDoneAndTheAiComments()
     {
         var (api, email) = await DeskProgram.OnboardedAsync();
@@ -430,6 +678,29 @@ public class ChatTests(DeskProgram desk)
         DeskApp.OnLoop(checks[0].Activate);
         List<string?> Statuses() { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByEmail[email].Col("tasks").Select(t => (string?)t["status"]?.ToString()).ToList(); }
         await Until(() => Task.FromResult(Statuses().Count(s => s == "done") == 1 && Statuses().Count(s => s == "open") == 1));
+    }
+
+    [Fact]
+    public async Task J35_AutomationsCardPausesAndResumes()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        var json = (System.Text.Json.Serialization.Metadata.JsonTypeInfo<System.Text.Json.JsonElement>)
+            System.Text.Json.JsonSerializerOptions.Default.GetTypeInfo(typeof(System.Text.Json.JsonElement));
+        foreach (var t in new[] { "Morning report", "Weekly digest" })
+            await api.PostJsonAsync("api/automations", new System.Text.Json.Nodes.JsonObject { ["title"] = t, ["schedule"] = "daily 08:00" }, json);
+        var row = DeskApp.WaitFor<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "cm.automations"));
+        DeskApp.OnLoop(row.Activate);                                     // the sidebar's Automations: both, each with its actions
+        Button Act(string title) => DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-cm-au") && !b.HasCssClass("x") && (b.GetTooltipText() ?? "").EndsWith(": " + title) && b.GetSensitive());
+        DeskProgram.WaitLabel(l => l == "Weekly digest");
+        var pause = Act("Morning report");
+        var pauseTip = DeskApp.OnLoop(pause.GetTooltipText);
+        DeskApp.OnLoop(pause.Activate);
+        string? Status(string t) { lock (Telronex.Server.Store.Lock) return Telronex.Server.Store.ByEmail[email].Col("automations").Single(a => a["title"]?.ToString() == t)["status"]?.ToString(); }
+        await Until(() => Task.FromResult(Status("Morning report") == "paused"));
+        Assert.Equal("active", Status("Weekly digest"));
+        var resume = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-cm-au") && (b.GetTooltipText() ?? "").EndsWith(": Morning report") && b.GetSensitive() && b.GetTooltipText() != pauseTip && !b.HasCssClass("x"));
+        DeskApp.OnLoop(resume.Activate);                                  // drawn again with its other action
+        await Until(() => Task.FromResult(Status("Morning report") == "active"));
     }
 
     [Fact]
