@@ -548,7 +548,11 @@ public class ChatTests(DeskProgram desk)
         DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("c.txt")]); input.PasteClipboard(); });
         WaitCount(Chips, 4);                                             // a copied file
         DeskApp.OnLoop(() => input.GetClipboard().SetText(""));
-        DeskApp.OnLoop(DeskApp.All(qb).OfType<Button>().First(b => b.HasCssClass("ory-qb-x")).Activate);
+        DeskApp.OnLoop(() => { input.GetBuffer().SetText("Where is my billing?", -1); DeskApp.All(qb).OfType<Button>().First(b => b.HasCssClass("ory-qb-send")).Activate(); });
+        var open = DeskApp.WaitFor<Button>(b => b.GetLabel() == "qb.open" && b.HasCssClass("ory-qb-pill") && ReferenceEquals(b.GetRoot(), qb));   // the answer's page, offered in the app
+        DeskApp.OnLoop(open.Activate);
+        DeskProgram.WaitLabel(l => l.StartsWith("cm.pb.pre ") && l.Contains("billing", StringComparison.OrdinalIgnoreCase));
+        Assert.False(DeskApp.OnLoop(() => qb.GetVisible()));
     }
 
     static string Pactl(params string[] args)
