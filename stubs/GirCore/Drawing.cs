@@ -1,5 +1,6 @@
 // Stands in for GirCore's drawing bindings (Cairo, Pango, PangoCairo, Gsk, Graphene, GdkPixbuf) and the
-// few Gdk drawing types: they take every call and draw nothing, without throwing. Pango.Markup.Strip
+// few Gdk drawing types: they take every call and draw nothing, without throwing; GdkPixbuf keeps real
+// pixels (through SkiaSharp). Pango.Markup.Strip
 // turns label markup into the plain text a person would read.
 
 namespace Cairo
@@ -251,55 +252,127 @@ namespace Gsk
 
 namespace GdkPixbuf
 {
+    using SkiaSharp;
+
     public enum InterpType { Nearest, Tiles, Bilinear, Hyper }
     public enum Colorspace { Rgb }
 
-    /// <summary>An image's size and (for PNG/JPEG read here) no pixels: scaling keeps proportions.</summary>
+    /// <summary>An image with its pixels, kept by Skia (SkiaSharp): read from a file (PNG, JPEG, GIF, WebP, BMP),
+    /// scaled, filled, composited and saved as png or jpeg, as gdk-pixbuf does.</summary>
     public class Pixbuf : GObject.Object
     {
-        readonly int _w, _h;
-        Pixbuf(int w, int h) { _w = w; _h = h; }
+        readonly SKBitmap _px;
+        readonly bool _alpha;
+        readonly SKEncodedOrigin _origin;
+        Pixbuf(SKBitmap px, bool alpha, SKEncodedOrigin origin = SKEncodedOrigin.TopLeft) { _px = px; _alpha = alpha; _origin = origin; }
+        static SKBitmap Blank(int w, int h) => new(new SKImageInfo(Math.Max(1, w), Math.Max(1, h), SKColorType.Rgba8888, SKAlphaType.Premul));
+        static SKSamplingOptions Sampling(InterpType t) => t == InterpType.Nearest ? new(SKFilterMode.Nearest) : new(SKFilterMode.Linear, SKMipmapMode.Linear);
 
         public static Pixbuf? NewFromFile(string filename)
         {
             byte[] bytes;
             try { bytes = System.IO.File.ReadAllBytes(filename); }
             catch (System.IO.IOException e) { throw new GLib.GException(e.Message, e); }
-            if (!Gdk.ImageSize.TryRead(bytes, out var w, out var h)) throw new GLib.GException("Couldn't recognize the image file format");
-            return new Pixbuf(w, h);
+            using var codec = SKCodec.Create(new SKMemoryStream(bytes)) ?? throw new GLib.GException("Couldn't recognize the image file format");
+            var px = Blank(codec.Info.Width, codec.Info.Height);
+            if (codec.GetPixels(px.Info, px.GetPixels()) is not (SKCodecResult.Success or SKCodecResult.IncompleteInput)) throw new GLib.GException("Couldn't read the image file");
+            return new Pixbuf(px, codec.Info.AlphaType != SKAlphaType.Opaque, codec.EncodedOrigin);
         }
 
         public static Pixbuf? NewFromFileAtScale(string filename, int width, int height, bool preserveAspectRatio)
         {
             var p = NewFromFile(filename)!;
             if (width <= 0 && height <= 0) return p;
-            if (!preserveAspectRatio) return new Pixbuf(width > 0 ? width : p._w, height > 0 ? height : p._h);
-            var s = Math.Min(width > 0 ? (double)width / p._w : double.MaxValue, height > 0 ? (double)height / p._h : double.MaxValue);
-            return new Pixbuf(Math.Max(1, (int)(p._w * s)), Math.Max(1, (int)(p._h * s)));
+            if (!preserveAspectRatio) return p.ScaleSimple(width > 0 ? width : p.Width, height > 0 ? height : p.Height, InterpType.Bilinear);
+            var s = Math.Min(width > 0 ? (double)width / p.Width : double.MaxValue, height > 0 ? (double)height / p.Height : double.MaxValue);
+            return p.ScaleSimple(Math.Max(1, (int)(p.Width * s)), Math.Max(1, (int)(p.Height * s)), InterpType.Bilinear);
         }
 
         public static Pixbuf? NewFromFileAtSize(string filename, int width, int height) => NewFromFileAtScale(filename, width, height, true);
-        public static Pixbuf New(Colorspace colorspace, bool hasAlpha, int bitsPerSample, int width, int height) => new(width, height);
-        public int GetWidth() => _w;
-        public int GetHeight() => _h;
-        public int GetNChannels() => 4;
-        public int GetRowstride() => _w * 4;
-        public bool GetHasAlpha() => true;
-        public int Width => _w;
-        public int Height => _h;
-        /// <summary>No pixels are kept headless: a zeroed buffer of the right size (the caller copies from it).</summary>
+        public static Pixbuf New(Colorspace colorspace, bool hasAlpha, int bitsPerSample, int width, int height) => new(Blank(width, height), hasAlpha);
+        public int GetWidth() => _px.Width;
+        public int GetHeight() => _px.Height;
+        public int GetNChannels() => _alpha ? 4 : 3;
+        public int GetRowstride() => (Width * GetNChannels() + 3) & ~3;
+        public bool GetHasAlpha() => _alpha;
+        public int Width => _px.Width;
+        public int Height => _px.Height;
+
+        /// <summary>The pixels as gdk-pixbuf lays them out: rows of RGB(A), not premultiplied, each row padded to 4 bytes.</summary>
         public IntPtr ReadPixels()
         {
-            var size = Math.Max(1, GetRowstride() * _h);
-            var p = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
-            System.Runtime.InteropServices.Marshal.Copy(new byte[size], 0, p, size);
+            int n = GetNChannels(), row = GetRowstride();
+            var info = new SKImageInfo(Width, Height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+            var rgba = new byte[info.BytesSize];
+            var pin = System.Runtime.InteropServices.GCHandle.Alloc(rgba, System.Runtime.InteropServices.GCHandleType.Pinned);
+            try { _px.PeekPixels().ReadPixels(info, pin.AddrOfPinnedObject(), info.RowBytes); } finally { pin.Free(); }
+            var rows = new byte[row * Height];
+            for (var y = 0; y < Height; y++)
+                for (var x = 0; x < Width; x++) Array.Copy(rgba, (y * Width + x) * 4, rows, y * row + x * n, n);
+            var p = System.Runtime.InteropServices.Marshal.AllocHGlobal(rows.Length);
+            System.Runtime.InteropServices.Marshal.Copy(rows, 0, p, rows.Length);
             return p;
         }
-        public Pixbuf? ScaleSimple(int destWidth, int destHeight, InterpType interpType) => new(destWidth, destHeight);
-        public Pixbuf? ApplyEmbeddedOrientation() => this;
-        public bool Savev(string filename, string type, string[]? optionKeys, string[]? optionValues) => true;
-        public void Fill(uint pixel) { }
-        public void Composite(Pixbuf dest, int destX, int destY, int destWidth, int destHeight, double offsetX, double offsetY, double scaleX, double scaleY, InterpType interpType, int overallAlpha) { }
+
+        public Pixbuf? ScaleSimple(int destWidth, int destHeight, InterpType interpType)
+        {
+            var dst = Blank(destWidth, destHeight);
+            _px.ScalePixels(dst, Sampling(interpType));
+            return new(dst, _alpha);
+        }
+
+        /// <summary>Turns the image upright as its EXIF orientation says (a new image; this one when already upright).</summary>
+        public Pixbuf? ApplyEmbeddedOrientation()
+        {
+            if (_origin == SKEncodedOrigin.TopLeft) return this;
+            float w = Width, h = Height;
+            var m = _origin switch
+            {
+                SKEncodedOrigin.TopRight => new SKMatrix(-1, 0, w, 0, 1, 0, 0, 0, 1),
+                SKEncodedOrigin.BottomRight => new SKMatrix(-1, 0, w, 0, -1, h, 0, 0, 1),
+                SKEncodedOrigin.BottomLeft => new SKMatrix(1, 0, 0, 0, -1, h, 0, 0, 1),
+                SKEncodedOrigin.LeftTop => new SKMatrix(0, 1, 0, 1, 0, 0, 0, 0, 1),
+                SKEncodedOrigin.RightTop => new SKMatrix(0, -1, h, 1, 0, 0, 0, 0, 1),
+                SKEncodedOrigin.RightBottom => new SKMatrix(0, -1, h, -1, 0, w, 0, 0, 1),
+                _ => new SKMatrix(0, 1, 0, -1, 0, w, 0, 0, 1),
+            };
+            var dst = (int)_origin >= (int)SKEncodedOrigin.LeftTop ? Blank(Height, Width) : Blank(Width, Height);
+            using (var c = new SKCanvas(dst)) { c.SetMatrix(m); c.DrawBitmap(_px, 0, 0); }
+            return new(dst, _alpha);
+        }
+
+        /// <summary>Saves as "png" or "jpeg" (option "quality", 0-100, default 90); other types are refused (GException).</summary>
+        public bool Savev(string filename, string type, string[]? optionKeys, string[]? optionValues)
+        {
+            var format = type switch { "png" => SKEncodedImageFormat.Png, "jpeg" => SKEncodedImageFormat.Jpeg, _ => throw new GLib.GException($"Image type '{type}' is not supported") };
+            var at = Array.IndexOf(optionKeys ?? [], "quality");
+            try { System.IO.File.WriteAllBytes(filename, Encode(format, at >= 0 ? int.Parse(optionValues![at]) : 90)); }
+            catch (System.IO.IOException e) { throw new GLib.GException(e.Message, e); }
+            return true;
+        }
+
+        internal byte[] Encode(SKEncodedImageFormat format, int quality)
+        {
+            using var image = SKImage.FromBitmap(_px);
+            using var data = image.Encode(format, quality) ?? throw new GLib.GException("Couldn't encode the image");
+            return data.ToArray();
+        }
+
+        /// <summary>Every pixel set to 0xRRGGBBAA (alpha ignored without an alpha channel).</summary>
+        public void Fill(uint pixel) => _px.Erase(new SKColor((byte)(pixel >> 24), (byte)(pixel >> 16), (byte)(pixel >> 8), _alpha ? (byte)pixel : (byte)255));
+
+        /// <summary>This image, scaled by (scaleX, scaleY) and moved by (offsetX, offsetY), drawn over dest within the
+        /// destination rectangle, with overallAlpha (0-255), as gdk_pixbuf_composite.</summary>
+        public void Composite(Pixbuf dest, int destX, int destY, int destWidth, int destHeight, double offsetX, double offsetY, double scaleX, double scaleY, InterpType interpType, int overallAlpha)
+        {
+            using var c = new SKCanvas(dest._px);
+            using var image = SKImage.FromBitmap(_px);
+            using var paint = new SKPaint { Color = SKColors.Black.WithAlpha((byte)Math.Clamp(overallAlpha, 0, 255)) };
+            c.ClipRect(SKRect.Create(destX, destY, destWidth, destHeight));
+            c.Translate((float)offsetX, (float)offsetY);
+            c.Scale((float)scaleX, (float)scaleY);
+            c.DrawImage(image, 0, 0, Sampling(interpType), paint);
+        }
     }
 }
 

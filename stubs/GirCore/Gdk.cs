@@ -104,7 +104,8 @@ public class Texture : GObject.Object, Paintable
 
     public static Texture NewFromFilename(string path) => NewFromBytes(GLib.Bytes.New(System.IO.File.ReadAllBytes(path)));
     public static Texture NewFromFile(Gio.File file) => NewFromFilename(file.GetPath() ?? throw new GLib.GException("no path"));
-    public static Texture NewForPixbuf(GdkPixbuf.Pixbuf pixbuf) => new(pixbuf.GetWidth(), pixbuf.GetHeight(), null);
+    /// <summary>The pixbuf's pixels, kept as PNG bytes (as NewFromBytes keeps its file's bytes).</summary>
+    public static Texture NewForPixbuf(GdkPixbuf.Pixbuf pixbuf) => new(pixbuf.GetWidth(), pixbuf.GetHeight(), pixbuf.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100));
 
     public bool SaveToPng(string filename)
     {

@@ -84,6 +84,43 @@ public class AiProfileTests(DeskProgram desk)
         Assert.Contains("Who are you", DeskApp.OnLoop(() => DeskApp.All(reply).OfType<Label>().First().GetLabel()));
     }
 
+    // The photo from a file: the crop square drawn from the file's real pixels (the stand-in's images go through
+    // SkiaSharp), saved as a 512 px JPEG and uploaded; a file that isn't an image is refused.
+    [Fact]
+    public async Task J54_PhotoUploadedFromAFile()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        var tab = DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.ai"));
+        DeskApp.OnLoop(tab.Activate);
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "w.prof_edit_photo_tt").Activate);
+        var up = InDialog<Button>(b => b.GetLabel() == "aix.ph.up");
+        var (bad, png) = (Path.Combine(Path.GetTempPath(), $"note-{Guid.NewGuid():N}.png"), Path.Combine(Path.GetTempPath(), $"me-{Guid.NewGuid():N}.png"));
+        File.WriteAllText(bad, "not a picture");
+        using (var bmp = new SkiaSharp.SKBitmap(64, 32))                   // left half red, right half blue
+        {
+            using (var c = new SkiaSharp.SKCanvas(bmp)) { c.Clear(SkiaSharp.SKColors.Red); c.DrawRect(32, 0, 32, 32, new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Blue }); }
+            File.WriteAllBytes(png, bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        try
+        {
+            FileDialog.Answer = (_, _) => [bad];
+            DeskApp.OnLoop(up.Activate);
+            DeskApp.WaitFor<Adw.ToastOverlay>(o => o.Toasts.Any(t => t.GetTitle() == "aix.ph.badimg"));
+            FileDialog.Answer = (_, _) => [png];
+            DeskApp.OnLoop(up.Activate);
+            InDialog<Picture>(p => p.HasCssClass("ory-aix-crop") && p.GetPaintable() is not null && p.GetParent()!.GetVisible());
+        }
+        finally { FileDialog.Answer = null; File.Delete(bad); File.Delete(png); }
+        DeskApp.OnLoop(InDialog<Button>(b => b.GetLabel() == "aix.ph.save").Activate);
+        string? url = null;
+        await Until(() => { lock (Telronex.Server.Store.Lock) url = Telronex.Server.Store.ByEmail[email].Profile["ai_avatar_url"]?.ToString(); return Task.FromResult(url?.StartsWith("uploads/") == true); });
+        using var http = new HttpClient { BaseAddress = TestServer.Url };    // the server answers the uploaded JPEG
+        using var jpeg = SkiaSharp.SKBitmap.Decode(await http.GetByteArrayAsync(url));
+        Assert.Equal((512, 512), (jpeg.Width, jpeg.Height));
+        var (left, right) = (jpeg.GetPixel(128, 256), jpeg.GetPixel(384, 256));   // the middle of the photo, covering the square
+        Assert.True(left.Red > 200 && left.Blue < 60 && right.Blue > 200 && right.Red < 60, $"{left} {right}");
+    }
+
     // The microphone: Debian's PulseAudio with a null sink's monitor as the source (.ci/run starts it).
     [Fact]
     public async Task J54_VoiceCloneFromARecording()
