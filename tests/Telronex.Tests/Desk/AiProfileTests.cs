@@ -84,6 +84,50 @@ public class AiProfileTests(DeskProgram desk)
         Assert.Contains("Who are you", DeskApp.OnLoop(() => DeskApp.All(reply).OfType<Label>().First().GetLabel()));
     }
 
+    // Business, communication, languages and the three long texts: each saved to the profile as the user leaves it;
+    // the last language can't be taken away.
+    [Fact]
+    public async Task J54_BusinessCommunicationLanguagesAndTheLongTexts()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        var svc = new AiProfileService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"));
+        await svc.SetAsync("idioma_principal", "de");
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.ai")).Activate);
+
+        Entry Under(string label) => DeskApp.WaitFor<Entry>(e => e.GetParent() is { } p && DeskApp.All(p).OfType<Label>().Any(l => l.GetLabel() == label));
+        var (real, company) = (Under("w.prof_label_real_name"), Under("w.prof_label_company"));
+        DeskApp.OnLoop(() => { real.SetText("Rita Sousa"); real.Activate(); company.SetText("Sousa Lda"); company.Activate(); });
+        var country = DeskApp.WaitFor<MenuButton>(m => m.GetTooltipText() == "w.bt_pf_country");
+        DeskApp.OnLoop(() => country.GetPopover()!.Popup());
+        var search = DeskApp.WaitFor<SearchEntry>(e => e.GetPlaceholderText() == "ai.cty.search");
+        DeskApp.OnLoop(() => { search.SetText("Portugal"); search.Activate(); });
+        DeskProgram.WaitLabel(l => l == "ai.tz: Europe/Lisbon");
+
+        foreach (var chip in new[] { "w.bt_pf_t_formal", "ai.st.short" }) DeskApp.OnLoop(Named(chip).Activate);   // communication
+        var emojis = DeskApp.WaitFor<Switch>(s => s.GetTooltipText() == "w.bt_pf_emojis");
+        DeskApp.OnLoop(() => emojis.SetActive(true));
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Français").Activate);                 // languages
+        await Until(async () => (await svc.ProfileAsync()).Profile?.Languages == "fr,de");
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Deutsch").Activate);
+        await Until(async () => (await svc.ProfileAsync()).Profile?.Languages == "fr");
+        var fr = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Français");
+        DeskApp.OnLoop(fr.Activate);                                                    // the last one stays
+        Assert.True(DeskApp.OnLoop(() => fr.HasCssClass("on")));
+
+        var areas = DeskApp.OnLoop(() => Shown().OfType<TextView>().Where(t => t.HasCssClass("ory-ai-area")).ToList());
+        var texts = new[] { "Sells shoes", "Book a fitting", "Never quote prices" };
+        for (var i = 0; i < 3; i++)
+        {
+            var (area, text) = (areas[i], texts[i]);
+            DeskApp.OnLoop(() => { area.GrabFocus(); area.GetBuffer().SetText(text, -1); real.GrabFocus(); });
+        }
+        await Until(async () => (await svc.ProfileAsync()).Profile is { Restrictions: "Never quote prices" });
+        var p = (await svc.ProfileAsync()).Profile!;
+        Assert.Equal(("Rita Sousa", "Sousa Lda", "PT", "Europe/Lisbon"), (p.RealName, p.CompanyName, p.Country, p.Timezone));
+        Assert.Equal(("formal", "short", true, "fr"), (p.Tone, p.MessageStyle, p.UseEmojis, p.Languages));
+        Assert.Equal(("Sells shoes", "Book a fitting"), (p.AgentRole, p.ConversationGoal));
+    }
+
     // The photo from a file: the crop square drawn from the file's real pixels (the stand-in's images go through
     // SkiaSharp), saved as a 512 px JPEG and uploaded; a file that isn't an image is refused.
     [Fact]
