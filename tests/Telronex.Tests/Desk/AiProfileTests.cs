@@ -89,7 +89,7 @@ public class AiProfileTests(DeskProgram desk)
     [Fact]
     public async Task J54_BusinessCommunicationLanguagesAndTheLongTexts()
     {
-        var (api, email) = await desk.SignedInAsync();
+        var (_, email) = await desk.SignedInAsync();
         var svc = new AiProfileService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"));
         await svc.SetAsync("idioma_principal", "de");
         DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.ai")).Activate);
@@ -126,6 +126,12 @@ public class AiProfileTests(DeskProgram desk)
         Assert.Equal(("Rita Sousa", "Sousa Lda", "PT", "Europe/Lisbon"), (p.RealName, p.CompanyName, p.Country, p.Timezone));
         Assert.Equal(("formal", "short", true, "fr"), (p.Tone, p.MessageStyle, p.UseEmojis, p.Languages));
         Assert.Equal(("Sells shoes", "Book a fitting"), (p.AgentRole, p.ConversationGoal));
+
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-ai-orychip") && b.GetVisible()).Activate);   // the OryId badge: its card
+        var position = InDialog<Entry>(e => e.GetPlaceholderText() == "aix.ory.posPh");
+        DeskApp.OnLoop(() => position.SetText("Front desk"));
+        await Until(() => { lock (Telronex.Server.Store.Lock) return Task.FromResult(Telronex.Server.Store.ByEmail[email].Profile["agent_position"]?.ToString() == "Front desk"); });
+        DeskApp.OnLoop(() => { foreach (var d in Adw.Dialog.OpenDialogs().ToList()) d.Close(); });
     }
 
     // The photo from a file: the crop square drawn from the file's real pixels (the stand-in's images go through
