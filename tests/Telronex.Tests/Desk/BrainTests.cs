@@ -104,6 +104,46 @@ public class BrainTests(DeskProgram desk)
         DeskProgram.Action("go-chat");
     }
 
+    // A form with its fields (the name is required), listed, then deleted after confirming.
+    [Fact]
+    public async Task J55_FormFieldsThenTheFormDeletedAfterConfirming()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        var brain = new BrainService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), new BrainHttp(() => null, "linux", "1.2.99"));
+        DeskProgram.Action("go-brain");
+        DeskProgram.WaitLabel(l => l == "brain.brain_no_forms");
+        DeskApp.OnLoop(Tip("brain.brain_btn_create_form").Activate);
+        DeskApp.OnLoop(Named("brain.brain_btn_save_form").Activate);
+        Toast("brain.brain_form_name_required");
+        var formName = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "brain.brain_ph_form_name");
+        DeskApp.OnLoop(() => formName.SetText("Booking"));
+        foreach (var (field, type, required) in new[] { ("Email", 1u, true), ("Day", 4u, false) })
+        {
+            DeskApp.OnLoop(Named("brain.brain_btn_add_field").Activate);
+            var name = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "brain.fieldName" && e.GetText() == "");
+            var row = DeskApp.OnLoop(name.GetParent)!;
+            DeskApp.OnLoop(() =>
+            {
+                name.SetText(field);
+                DeskApp.All(row).OfType<DropDown>().Single().SetSelected(type);
+                DeskApp.All(row).OfType<CheckButton>().Single().SetActive(required);
+            });
+        }
+        DeskApp.OnLoop(Named("brain.brain_btn_save_form").Activate);
+        DeskProgram.WaitLabel(l => l == "2 brain.brain_fields_n");
+        Assert.Equal([new FormField("Email", "email", true), new FormField("Day", "date", false)], Assert.Single(await brain.FormsAsync()).Fields!);
+
+        var delete = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "brain.delete" && DeskApp.All(b.GetParent()!).OfType<Label>().Any(l => l.GetLabel() == "Booking"));
+        DeskApp.OnLoop(delete.Activate);
+        Adw.AlertDialog? confirm = null;
+        for (var i = 0; i < 100 && confirm is null; i++, Thread.Sleep(100))
+            confirm = DeskApp.OnLoop(Adw.Dialog.OpenDialogs).OfType<Adw.AlertDialog>().LastOrDefault(d => d.GetBody() == "brain.delForm");
+        DeskApp.OnLoop(() => confirm!.Response("yes"));
+        DeskProgram.WaitLabel(l => l == "brain.brain_no_forms");
+        Assert.Empty(await brain.FormsAsync());
+        DeskProgram.Action("go-chat");
+    }
+
     // Dictation through the microphone (Debian's PulseAudio, a null sink: silence, heard as no words).
     [Fact]
     public async Task J55_DictationRecordsAndSendsTheRecordingToBeTranscribed()
