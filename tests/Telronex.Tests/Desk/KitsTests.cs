@@ -70,6 +70,21 @@ public class KitsTests(DeskProgram desk)
         }
     }
 
+    // The route /kits/<slug>, as a telronex:// link brings it, opens that kit's detail.
+    [Fact]
+    public async Task J64_TheKitsRouteOpensThatKit()
+    {
+        await desk.SignedInAsync();
+        var (_, _, token) = await TestServer.SignedInAsync();
+        var kits = await new Telronex.Core.Kits.KitsService(new Telronex.Core.Brain.BrainHttp(() => token, "linux", "1.2.99"), Telronex.Core.I18n.Lang.En).ListAsync();
+        foreach (var kit in new[] { kits[2], kits[^1] })
+        {
+            DeskApp.OnLoop(() => Gio.Application.GetDefault()!.Open([Gio.FileHelper.NewForUri("telronex://kits/" + kit.Slug)], ""));
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-bk-kitname") && l.GetLabel() == kit.Name && l.GetVisible());
+        }
+        DeskProgram.Action("go-chat");
+    }
+
     static Adw.AlertDialog WaitDialog()
     {
         for (var i = 0; i < 200; i++)
