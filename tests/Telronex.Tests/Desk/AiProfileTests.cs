@@ -171,6 +171,29 @@ public class AiProfileTests(DeskProgram desk)
         Assert.True(left.Red > 200 && left.Blue < 60 && right.Blue > 200 && right.Red < 60, $"{left} {right}");
     }
 
+    // The try-it chat: a photo attached with a question is answered; on the free plan the microphone is locked.
+    [Fact]
+    public async Task J54_TryItChatWithAPhotoAndTheMicLockedOnTheFreePlan()
+    {
+        await desk.SignedInAsync();
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.ai")).Activate);
+        var ask = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-aix-tryin"));
+        var png = Path.Combine(Path.GetTempPath(), $"shelf-{Guid.NewGuid():N}.png");
+        using (var bmp = new SkiaSharp.SKBitmap(8, 8)) File.WriteAllBytes(png, bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+        FileDialog.Answer = (_, _) => [png];
+        try
+        {
+            DeskApp.OnLoop(() => ask.SetText("Is this shelf tidy?"));
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "aix.try.attach").Activate);
+            var sent = DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-aix-out") && DeskApp.All(b).OfType<Picture>().Any());
+            Assert.Contains("Is this shelf tidy?", DeskApp.OnLoop(() => DeskApp.All(sent).OfType<Label>().Select(l => l.GetLabel()).ToList()));
+            DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-aix-in") && DeskApp.All(b).OfType<Label>().Any(l => (l.GetLabel() ?? "").Contains("shelf tidy")));
+        }
+        finally { FileDialog.Answer = null; File.Delete(png); }
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "aix.try.mic").Activate);
+        DeskApp.WaitFor<Adw.ToastOverlay>(o => o.Toasts.Any(t => t.GetTitle() == "aix.try.locked"));
+    }
+
     // The microphone: Debian's PulseAudio with a null sink's monitor as the source (.ci/run starts it).
     [Fact]
     public async Task J54_VoiceCloneFromARecording()
