@@ -104,6 +104,30 @@ public class BrainTests(DeskProgram desk)
         DeskProgram.Action("go-chat");
     }
 
+    // Links: a site discovered from a link's row, its pages picked and added; then the whole domain removed.
+    [Fact]
+    public async Task J55_LinksDiscoveredFromASiteThenTheDomainRemoved()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        var brain = new BrainService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), new BrainHttp(() => null, "linux", "1.2.99"));
+        DeskProgram.Action("go-brain");
+        DeskProgram.WaitLabel(l => l == "brain.brain_no_links");
+        var url = DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "https://yourwebsite.com/page");
+        DeskApp.OnLoop(() => { url.SetText("shop.example/prices"); url.Activate(); });
+        DeskApp.OnLoop(Tip("brain.brain_btn_discover_title").Activate);
+        Adw.AlertDialog? dialog = null;                                     // the pages found: the link's and the front page
+        for (var i = 0; i < 100 && dialog is null; i++, Thread.Sleep(100))
+            dialog = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(d => DeskApp.All(d).OfType<Label>().Any(l => l.GetLabel() == "2 brain.brain_discover_urls_found")));
+        Assert.NotNull(dialog);
+        DeskApp.OnLoop(() => dialog.Response("add"));
+        Toast("1 brain.brain_discover_links_added");                        // the page already there isn't added twice
+        Assert.Equal(2, (await brain.KnowledgeAsync()).Links!.Count);
+        DeskApp.OnLoop(Tip("brain.removeLinks").Activate);
+        DeskProgram.WaitLabel(l => l == "brain.brain_no_links");
+        Assert.Empty((await brain.KnowledgeAsync()).Links!);
+        DeskProgram.Action("go-chat");
+    }
+
     // A form with its fields (the name is required), listed, then deleted after confirming.
     [Fact]
     public async Task J55_FormFieldsThenTheFormDeletedAfterConfirming()
