@@ -194,6 +194,20 @@ public class AiProfileTests(DeskProgram desk)
         DeskApp.WaitFor<Adw.ToastOverlay>(o => o.Toasts.Any(t => t.GetTitle() == "aix.try.locked"));
     }
 
+    // The route /profile/<section>, as a telronex:// link brings it, opens the AI profile at that section alone.
+    [Fact]
+    public async Task J54_TheProfileRouteOpensOneSection()
+    {
+        await desk.SignedInAsync();
+        foreach (var (section, head, other) in new[] { ("langs", "W.BT_PF_LANGS", "W.PROF_SECTION_VOICE_CONFIG"), ("voice", "W.PROF_SECTION_VOICE_CONFIG", "W.BT_PF_LANGS") })
+        {
+            DeskApp.OnLoop(() => Gio.Application.GetDefault()!.Open([Gio.FileHelper.NewForUri("telronex://profile/" + section)], ""));
+            DeskApp.WaitFor<Label>(l => l.GetLabel() == head && l.GetMapped());
+            Assert.DoesNotContain(DeskApp.OnLoop(() => Shown().OfType<Label>().Where(l => l.GetMapped()).Select(l => l.GetLabel()).ToList()), l => l == other);
+        }
+        DeskProgram.Action("go-chat");
+    }
+
     // The microphone: Debian's PulseAudio with a null sink's monitor as the source (.ci/run starts it).
     [Fact]
     public async Task J54_VoiceCloneFromARecording()

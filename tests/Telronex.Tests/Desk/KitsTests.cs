@@ -80,7 +80,7 @@ public class KitsTests(DeskProgram desk)
         foreach (var kit in new[] { kits[2], kits[^1] })
         {
             DeskApp.OnLoop(() => Gio.Application.GetDefault()!.Open([Gio.FileHelper.NewForUri("telronex://kits/" + kit.Slug)], ""));
-            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-bk-kitname") && l.GetLabel() == kit.Name && l.GetVisible());
+            DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-bk-kitname") && l.GetLabel() == kit.Name && l.GetMapped() && l.GetParent()?.GetParent() is { } p && p.HasCssClass("ory-bk-kitpanel"));
         }
         DeskProgram.Action("go-chat");
     }

@@ -69,12 +69,10 @@ public static class NotifRoute
                 return new NotifTarget(NotifTargetKind.Page, "billing", "/" + string.Join('/', parts), null);
             case "settings" or "account":
                 return new NotifTarget(NotifTargetKind.Page, "account", "/" + string.Join('/', parts), null);
-            case "brain":
-                return new NotifTarget(NotifTargetKind.Page, "brain", null, null);
+            case "brain" or "kits" or "profile":
+                return new NotifTarget(NotifTargetKind.Page, head, "/" + string.Join('/', parts), null);
             case "integrations" or "connectors":
                 return new NotifTarget(NotifTargetKind.Page, "integrations", null, null);
-            case "kits":
-                return new NotifTarget(NotifTargetKind.Page, "kits", null, null);
             case "newsletters":
                 return new NotifTarget(NotifTargetKind.Page, "newsletters", null, null);
             case "mail" or "mailbox":
