@@ -169,6 +169,10 @@ public class AiProfileTests(DeskProgram desk)
         Assert.Equal((512, 512), (jpeg.Width, jpeg.Height));
         var (left, right) = (jpeg.GetPixel(128, 256), jpeg.GetPixel(384, 256));   // the middle of the photo, covering the square
         Assert.True(left.Red > 200 && left.Blue < 60 && right.Blue > 200 && right.Red < 60, $"{left} {right}");
+
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "w.prof_edit_photo_tt").Activate);   // then removed
+        DeskApp.OnLoop(InDialog<Button>(b => b.GetLabel() == "aix.ph.rm").Activate);
+        await Until(() => { lock (Telronex.Server.Store.Lock) return Task.FromResult(Telronex.Server.Store.ByEmail[email].Profile["ai_avatar_url"]?.ToString() == ""); });
     }
 
     // The try-it chat: a photo attached with a question is answered; on the free plan the microphone is locked.
