@@ -198,11 +198,17 @@ public class AiProfileTests(DeskProgram desk)
         DeskApp.WaitFor<Adw.ToastOverlay>(o => o.Toasts.Any(t => t.GetTitle() == "aix.try.locked"));
     }
 
-    // The route /profile/<section>, as a telronex:// link brings it, opens the AI profile at that section alone.
+    // Reached from the account menu's AI row; the route /profile/<section>, as a telronex:// link brings it, opens
+    // the AI profile at that section alone.
     [Fact]
-    public async Task J54_TheProfileRouteOpensOneSection()
+    public async Task J54_FromTheAccountMenuAndTheProfileRoute()
     {
         await desk.SignedInAsync();
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "cm.menu").Activate);
+        var pop = DeskApp.WaitFor<Popover>(p => p.GetVisible() && DeskApp.All(p).OfType<Label>().Any(l => l.GetLabel() == "top.addAccount"));
+        DeskApp.OnLoop(() => DeskApp.All(pop).OfType<Button>().Last(b => b.HasCssClass("ory-menu-row") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.ai")).Activate());
+        DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-ai-name") && e.GetMapped());
+        DeskProgram.Action("go-chat");
         foreach (var (section, head, other) in new[] { ("langs", "W.BT_PF_LANGS", "W.PROF_SECTION_VOICE_CONFIG"), ("voice", "W.PROF_SECTION_VOICE_CONFIG", "W.BT_PF_LANGS") })
         {
             DeskApp.OnLoop(() => Gio.Application.GetDefault()!.Open([Gio.FileHelper.NewForUri("telronex://profile/" + section)], ""));
