@@ -128,6 +128,36 @@ public class BrainTests(DeskProgram desk)
         DeskProgram.Action("go-chat");
     }
 
+    // A product edited (its price) from its row, then deleted after confirming.
+    [Fact]
+    public async Task J55_AProductEditedThenDeletedAfterConfirming()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        var brain = new BrainService(await DeskProgram.ApiAsAsync(email, "secret-pass-1"), new BrainHttp(() => null, "linux", "1.2.99"));
+        DeskProgram.Action("go-brain");
+        DeskProgram.WaitLabel(l => l == "brain.brain_no_products");
+        foreach (var price in new[] { "3.50", "4.25" })
+        {
+            DeskApp.OnLoop((price == "3.50" ? Tip("brain.brain_btn_add_product")
+                : DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "brain.edit" && DeskApp.All(b.GetParent()!).OfType<Label>().Any(l => l.GetLabel() == "Tea"))).Activate);
+            var (name, cost) = (DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "brain.brain_ph_product_name"), DeskApp.WaitFor<Entry>(e => e.GetPlaceholderText() == "0.00"));
+            DeskApp.OnLoop(() => { name.SetText("Tea"); cost.SetText(price); });
+            DeskApp.OnLoop(Named("brain.brain_btn_save_product").Activate);
+            for (var i = 0; i < 100 && (await brain.ProductsAsync()).SingleOrDefault()?.Price != double.Parse(price, System.Globalization.CultureInfo.InvariantCulture); i++) await Task.Delay(100);
+            DeskApp.WaitFor<Label>(l => l.GetLabel() == "Tea" && l.GetMapped());
+        }
+        Assert.Equal(4.25, Assert.Single(await brain.ProductsAsync()).Price);
+
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "brain.delete" && DeskApp.All(b.GetParent()!).OfType<Label>().Any(l => l.GetLabel() == "Tea")).Activate);
+        Adw.AlertDialog? confirm = null;
+        for (var i = 0; i < 100 && confirm is null; i++, Thread.Sleep(100))
+            confirm = DeskApp.OnLoop(Adw.Dialog.OpenDialogs).OfType<Adw.AlertDialog>().LastOrDefault(d => d.GetBody() == "brain.delProduct");
+        DeskApp.OnLoop(() => confirm!.Response("yes"));
+        DeskProgram.WaitLabel(l => l == "brain.brain_no_products");
+        Assert.Empty(await brain.ProductsAsync());
+        DeskProgram.Action("go-chat");
+    }
+
     // A form with its fields (the name is required), listed, then deleted after confirming.
     [Fact]
     public async Task J55_FormFieldsThenTheFormDeletedAfterConfirming()
