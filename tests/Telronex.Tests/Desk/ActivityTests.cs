@@ -166,6 +166,7 @@ public class ActivityTests(DeskProgram desk)
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Day(1), ["time"] = "10:00", ["duration"] = 30, ["service"] = "Cut" });
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Joana", ["date"] = Day(2), ["time"] = "11:00", ["duration"] = 60, ["service"] = "Colour" });
         Section("agenda");
+        Tap(b => Says(b, "act.agenda.agv_list"));                        // the list view (the day/week/month views draw a grid)
         WaitShows("Marta");
         Assert.True(Shows("Joana"));
         Tap(b => Says(b, "act.agenda.agx_avail"));                       // availability: switched on, then saved

@@ -28,8 +28,8 @@ internal sealed class AgendaViews
     private bool _freeAsked;
     private bool _scrolled;
 
-    private static string[] Wd => Tx.W("act.agenda.agv_wd").Split(',');
-    private static string[] Mo => Tx.W("act.agenda.agv_mo").Split(',');
+    private static string[] Wd => Tx.Has("act.agenda.agv_wd") ? Tx.W("act.agenda.agv_wd").Split(',') : [.. Tx.WeekDays];
+    private static string[] Mo => Tx.Has("act.agenda.agv_mo") ? Tx.W("act.agenda.agv_mo").Split(',') : Tx.Culture.DateTimeFormat.MonthNames;
 
     private DateTime _at = DateTime.Today;
     private JsonObject _last;

@@ -106,7 +106,8 @@ internal sealed class ActivityAgenda : IActivitySection
         var views = new AgendaViews(_toasts, Open);
         var head = ActivityBUi.Head("\uF274", Tx.W("crm_agenda"), Tx.W("crm_agenda_sub"),
                 AgendaViews.AvailBtn(Open), AgendaViews.AddMenu(Open));
-        var (page, chips, foot) = Start(head,
+        Box chips = null!, foot = null!;
+        (var page, chips, foot) = Start(head,
             "", ActivityBUi.Search(Tx.W("crm_ag_search"), q => { _q = q; _page = 1; _ = Reload(); }));
         var banner = ActivityBUi.Slot();
         page.InsertChildAfter(banner, head.GetNextSibling()); // under the tabs
@@ -177,7 +178,8 @@ internal sealed class ActivityAgenda : IActivitySection
         var sel = new RowSelect(_toasts, _data, "bookings", () => reload?.Invoke() ?? Task.CompletedTask, Open);
         var cols = new List<Widget>(); cols.Add(sel.All); cols.AddRange(new[] { Tx.W("crm_f_client"), Tx.W("crm_f_phone"), Tx.W("crm_f_date"), Tx.W("crm_f_time"), Tx.W("crm_f_service"), Tx.W("crm_col_status"), Tx.W("crm_f_amount"), Tx.W("crm_col_channel") }.Select(ActivityBUi.HeadCell)); cols.Add(RowSelect.ActionsHead());
         var table = new ActivityBUi.Table(cols.ToArray(), [0.5, 1.4, 1.2, .9, .9, 1.3, .9, .9, .8, 1.4]);
-        var (page, chips, foot) = Start(
+        Box chips = null!, foot = null!;
+        (var page, chips, foot) = Start(
             ActivityBUi.Head("\uF274", Tx.W("crm_bookings"), Tx.W("crm_bookings_hint"),
                 ActivityBUi.Btn(Tx.W("crm_services"), "\uF02C", "ghost", () => Open("services"), emphasis: false),
                 ActivityBUi.Combo(Tx.Period, _period, v => { _period = v; _page = 1; _ = Reload(); }, Tx.W("crm_period_all")),
@@ -244,7 +246,8 @@ internal sealed class ActivityAgenda : IActivitySection
         cols.AddRange(new[] { Tx.W("crm_f_title"), Tx.W("crm_f_date"), Tx.W("crm_f_duration"), Tx.W("crm_f_category"), Tx.W("crm_f_location"), Tx.W("crm_col_status") }.Select(ActivityBUi.HeadCell));
         cols.Add(RowSelect.ActionsHead());
         var table = new ActivityBUi.Table(cols.ToArray(), [0.5, 2.2, 1.1, .8, 1, 1.2, .9, 1.4]);
-        var (page, chips, foot) = Start(
+        Box chips = null!, foot = null!;
+        (var page, chips, foot) = Start(
             ActivityBUi.Head("\uF4FD", Tx.W("crm_events"), Tx.W("crm_events_sub"),
                 ActivityBUi.Btn("CSV", "\uF6DD", "ghost", () => ActivityBUi.ExportAsync(_toasts, _data, "events"), emphasis: false),
                 ActivityBUi.AddBtn(Tx.W("crm_add_event"), () => Open("events/new"))),

@@ -69,7 +69,7 @@ internal static class ActivityBUi
     // ------------------------------------------------------------------
 
     /// <summary>Button; kind: primary, pri, ghost, row, or empty for neutral.</summary>
-    public static Button Btn(string label, string? glyph, string kind, Action click, bool regular = false, bool flat = false)
+    public static Button Btn(string label, string? glyph, string kind, Action click, bool regular = false, bool flat = false, bool emphasis = true)
     {
         var box = Box.New(Orientation.Horizontal, 7);
         if (glyph is not null) box.Append(Fa(glyph, 12, regular));
@@ -84,6 +84,9 @@ internal static class ActivityBUi
         button.OnClicked += (_, _) => click();
         return button;
     }
+
+    /// <summary>The page's "add" button: plus glyph, primary.</summary>
+    public static Button AddBtn(string label, Action click) => Btn(label, "\uF067", "primary", click);
 
     /// <summary>A square icon-only button (mail, phone, call, edit, delete).</summary>
     public static Button IconBtn(string glyph, string name, Action click, bool danger = false, bool regular = false)
@@ -346,6 +349,9 @@ internal static class ActivityBUi
     // Table: a fixed proportion grid whose headers line up with the rows
     // ------------------------------------------------------------------
 
+    /// <summary>One column heading of a <see cref="Table"/>.</summary>
+    public static Widget HeadCell(string text) { var l = Ui.Label(text, "ory-b-th", false); l.SetEllipsize(Pango.EllipsizeMode.End); return l; }
+
     public sealed class Table
     {
         private readonly int[] _spans;
@@ -353,11 +359,13 @@ internal static class ActivityBUi
         private readonly Box _rows = Box.New(Orientation.Vertical, 0);
 
         /// <summary>Columns by proportion; each width is scaled by ten into grid columns.</summary>
-        public Table(IReadOnlyList<string> headers, double[] widths)
+        public Table(IReadOnlyList<string> headers, double[] widths) : this(headers.Select(HeadCell).ToArray(), widths) { }
+
+        public Table(Widget[] headers, double[] widths)
         {
             _spans = widths.Select(w => Math.Max(1, (int)Math.Round(w * 10))).ToArray();
             Root.AddCssClass("ory-b-table");
-            var head = Row(headers.Select(h => { var l = Ui.Label(h, "ory-b-th", false); l.SetEllipsize(Pango.EllipsizeMode.End); return (Widget)l; }).ToArray());
+            var head = Row(headers);
             head.AddCssClass("ory-b-thead");
             Root.Append(head);
             Root.Append(_rows);
@@ -393,7 +401,9 @@ internal static class ActivityBUi
             _rows.Append(row);
         }
 
-        public void Empty(string text) { var l = Ui.Label(text, "ory-b-muted", true); l.AddCssClass("ory-b-empty"); _rows.Append(l); }
+        public void Empty(string text) { var l = Ui.Label(text, "ory-b-muted", true); Empty(l); }
+
+        public void Empty(Widget w) { w.AddCssClass("ory-b-empty"); _rows.Append(w); }
     }
 
     // ------------------------------------------------------------------
