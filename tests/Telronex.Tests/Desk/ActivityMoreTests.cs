@@ -28,6 +28,60 @@ public class ActivityMoreTests(DeskProgram desk)
 
     static string Today => DateTime.Today.ToString("yyyy-MM-dd");
 
+    static T InDialog<T>(Func<T, bool> which) where T : Widget
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().SelectMany(DeskApp.All).OfType<T>().FirstOrDefault(which)) is { } hit) return hit;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("no such widget in an open dialog");
+    }
+
+    static void Yes()
+    {
+        var ask = InDialog<Adw.AlertDialog>(d => d.IsPresented);
+        DeskApp.OnLoop(() => ask.Response("yes"));
+    }
+
+    /// <summary>What the server keeps for the account (read under its lock).</summary>
+    static T Stored<T>(string email, Func<Telronex.Server.Account, T> read) { lock (Telronex.Server.Store.Lock) return read(Telronex.Server.Store.ByEmail[email]); }
+
+    static void Until(Func<bool> ok) { for (var i = 0; i < 100 && !ok(); i++) Thread.Sleep(100); Assert.True(ok()); }
+
+    /// <summary>An account whose customer conversations arrive through the server's seed file, signed in.</summary>
+    static async Task<(Telronex.Core.Api.TelronexApi Api, string Email)> SeededAsync(DeskProgram desk, string data)
+    {
+        var email = $"s{Guid.NewGuid():N}@example.com";
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, $$"""{"accounts":[{"email":"{{email}}","password":"secret-pass-1","name":"Ana","data":{{data}}}]}""");
+        lock (Telronex.Server.Store.Lock) Telronex.Server.Store.Seed(file);
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        var onboarding = new Telronex.Core.Auth.OnboardingService(api);
+        Assert.Null(await onboarding.CompleteAsync(await onboarding.StepsAsync(), "Ana", "Ana Lda", true, Lang.En));
+        await onboarding.FinishAsync("services", null, Lang.En);
+        desk.SubmitSignIn(email, "secret-pass-1");
+        DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
+        return (api, email);
+    }
+
+    static string Convs => $$"""
+        {"conversations":[
+          {"phone":"+351912345678","name":"Ana Sousa","channel":"whatsapp","needs":true,"messages":[
+            {"role":"user","content":"Hi, what are your prices?","ts":1765357200},
+            {"role":"user","content":"","kind":"audio","mid":"mseed1","mimetype":"audio/wav","data":"{{Convert.ToBase64String(Telronex.Server.Misc.Wav(1))}}","ts":1765357260}]},
+          {"phone":"+351913333333","name":"Rui Lopes","channel":"web","needs":false,"messages":[{"role":"user","content":"Thanks!","ts":1765357300}]}]}
+        """;
+
+    static void OpenConversation(string name)
+    {
+        Section("conversations");
+        Tap(b => b.HasCssClass("ory-aa-conv") && (b.GetTooltipText() ?? "").StartsWith(name));
+    }
+
+    static List<JsonObject> Messages(string email, string phone) => Stored(email, a => a.Col("conversations").Where(c => Telronex.Server.Req.Str(c["phone"]) == phone)
+        .SelectMany(c => (c["messages"] as JsonArray ?? []).OfType<JsonObject>()).Select(m => (JsonObject)m.DeepClone()).ToList());
+
     /// <summary>The agenda's items in the view on show, by their tooltip ("10:00 Marta").</summary>
     static List<string> Items(string css) => DeskApp.OnLoop(() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All)
         .OfType<Button>().Where(b => b.GetMapped() && b.HasCssClass(css)).Select(b => b.GetTooltipText() ?? "").ToList());
@@ -58,5 +112,54 @@ public class ActivityMoreTests(DeskProgram desk)
         DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetLabel() == "Team lunch");
         Section("agenda");
         Tap(b => Says(b, "act.agenda.agv_list"));                                            // leave the list view for the others
+    }
+
+    [Fact]
+    public async Task J47_PaneSendsFilesAndVoiceNotesAndPlaysMedia()
+    {
+        var (_, email) = await SeededAsync(desk, Convs);
+        OpenConversation("Ana Sousa");
+        Tap(b => b.HasCssClass("ory-aa-media") && Says(b, "🎙️ act.conv.listen"));           // the customer's voice note plays
+        Thread.Sleep(500);
+        Assert.DoesNotContain(DeskApp.OnLoop(() => Window.ListToplevels().SelectMany(DeskApp.All).OfType<Adw.ToastOverlay>().SelectMany(o => o.Toasts).Select(t => t.Title).ToList()), t => t == "act.conv.no_media");
+        var file = Path.Combine(Path.GetTempPath(), $"price-list-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(file, "Cut 19 EUR");
+        Gtk.FileDialog.Answer = (_, _) => [file];
+        Tap(b => b.GetTooltipText() == "act.conv.attach");
+        Until(() => Messages(email, "+351912345678").Any(m => Telronex.Server.Req.Str(m["name"]) == Path.GetFileName(file)));
+        Gtk.FileDialog.Answer = null;
+        Tap(b => b.GetTooltipText() == "act.conv.attach");                                      // dismissed: nothing sent
+        Tap(b => b.GetTooltipText() == "act.conv.vn_mic");                                      // a voice note: record, then stop and send
+        Mapped(b => b.GetTooltipText() == "act.conv.vn_mic" && b.HasCssClass("rec"));
+        Thread.Sleep(2500);                                                                     // past the shortest note kept
+        Tap(b => b.GetTooltipText() == "act.conv.vn_mic");
+        Until(() => Messages(email, "+351912345678").Count(m => Telronex.Server.Req.Str(m["kind"]) == "audio") == 2);
+        Assert.Equal(4, Messages(email, "+351912345678").Count);
+    }
+
+    [Fact]
+    public async Task J47_PaneAiRuleMemoryLeadCardAndDelete()
+    {
+        var (_, email) = await SeededAsync(desk, Convs);
+        OpenConversation("Ana Sousa");
+        var ai = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.conv.ai_label" && w.GetSensitive());
+        DeskApp.OnLoop(() => ai.SetActive(false));                                                // the AI stays quiet with this contact
+        Until(() => Stored(email, a => a.Col("brain_rules").Any(r => Telronex.Server.Req.Str(r["phone"]) == "351912345678" && !Telronex.Server.Req.True(r["ai_enabled"], true))));
+        Tap(b => b.GetTooltipText() == "Brain");                                                 // what the AI is told about this contact
+        var rule = DeskApp.WaitFor<TextView>(t => t.GetMapped() && t.HasCssClass("ory-aa-area"));
+        DeskApp.OnLoop(() => rule.GetBuffer().SetText("Speak Portuguese.", -1));
+        Tap(b => Says(b, "act.conv.save"));
+        Until(() => Stored(email, a => a.Col("brain_rules").Any(r => Telronex.Server.Req.Str(r["instructions"]) == "Speak Portuguese.")));
+        Tap(b => b.GetTooltipText() == "Brain");
+        var learn = DeskApp.WaitFor<ToggleButton>(t => t.GetMapped() && t.GetLabel() == "act.conv.l_tab_l");
+        DeskApp.OnLoop(() => learn.SetActive(true));                                              // contact memory
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.HasCssClass("ory-learn-item") && (l.GetLabel() ?? "").Contains("prices"));
+        Tap(b => b.GetTooltipText() is "act.conv.open_card" or "act.conv.open_lead");             // the lead card: made from the conversation
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-act-item") && b.HasCssClass("active") && b.GetTooltipText() == "cm.n_leads" && b.GetMapped());
+        Assert.True(Stored(email, a => a.Col("leads").Any(l => Telronex.Server.Req.Str(l["name"]) == "Ana Sousa")));
+        OpenConversation("Rui Lopes");
+        Tap(b => b.GetTooltipText() == "act.conv.del_tt");
+        Yes();
+        Until(() => Stored(email, a => a.Col("conversations").Count == 1));
     }
 }
