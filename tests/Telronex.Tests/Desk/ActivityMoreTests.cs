@@ -47,6 +47,14 @@ public class ActivityMoreTests(DeskProgram desk)
     /// <summary>What the server keeps for the account (read under its lock).</summary>
     static T Stored<T>(string email, Func<Telronex.Server.Account, T> read) { lock (Telronex.Server.Store.Lock) return read(Telronex.Server.Store.ByEmail[email]); }
 
+    static List<string> Toasts() => DeskApp.OnLoop(() => Window.ListToplevels().SelectMany(DeskApp.All).OfType<Adw.ToastOverlay>().SelectMany(o => o.Toasts).Select(t => t.Title).ToList());
+
+    static void Toasted(string start)
+    {
+        for (var i = 0; i < 100 && !Toasts().Any(t => t.StartsWith(start)); i++) Thread.Sleep(100);
+        Assert.Contains(Toasts(), t => t.StartsWith(start));
+    }
+
     static void Until(Func<bool> ok) { for (var i = 0; i < 100 && !ok(); i++) Thread.Sleep(100); Assert.True(ok()); }
 
     /// <summary>An account whose customer conversations arrive through the server's seed file, signed in.</summary>
@@ -121,7 +129,7 @@ public class ActivityMoreTests(DeskProgram desk)
         OpenConversation("Ana Sousa");
         Tap(b => b.HasCssClass("ory-aa-media") && Says(b, "🎙️ act.conv.listen"));           // the customer's voice note plays
         Thread.Sleep(500);
-        Assert.DoesNotContain(DeskApp.OnLoop(() => Window.ListToplevels().SelectMany(DeskApp.All).OfType<Adw.ToastOverlay>().SelectMany(o => o.Toasts).Select(t => t.Title).ToList()), t => t == "act.conv.no_media");
+        Assert.DoesNotContain("act.conv.no_media", Toasts());
         var file = Path.Combine(Path.GetTempPath(), $"price-list-{Guid.NewGuid():N}.txt");
         File.WriteAllText(file, "Cut 19 EUR");
         Gtk.FileDialog.Answer = (_, _) => [file];
@@ -161,5 +169,61 @@ public class ActivityMoreTests(DeskProgram desk)
         Tap(b => b.GetTooltipText() == "act.conv.del_tt");
         Yes();
         Until(() => Stored(email, a => a.Col("conversations").Count == 1));
+    }
+
+    [Fact]
+    public async Task J48_NewLeadAiFillThenRecordPhotoMemoryAndMoveToContacts()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Section("leads");
+        Tap(b => Says(b, "act.lead.add_lead"));
+        var ai = DeskApp.WaitFor<Box>(b => b.GetMapped() && b.HasCssClass("ory-aa-ai"));
+        var text = DeskApp.OnLoop(() => DeskApp.All(ai).OfType<TextView>().First());
+        Tap(b => Says(b, "act.lead.ai_fill"));                                                    // nothing written: nothing asked
+        DeskApp.OnLoop(() => text.GetBuffer().SetText("Paula Reis paula@reis.pt +351 910 000 009", -1));
+        Tap(b => Says(b, "act.lead.ai_fill"));
+        Toasted("act.lead.ai_filled");
+        Tap(b => Says(b, "act.lead.create"));
+        Until(() => Stored(email, a => a.Col("leads").Any(l => Telronex.Server.Req.Str(l["email"]) == "paula@reis.pt" && Telronex.Server.Req.Str(l["name"]) == "Paula Reis")));
+        Mapped(b => Says(b, "act.lead.move"));                                                    // made: its record sheet shows
+        var photo = Path.Combine(Path.GetTempPath(), $"paula-{Guid.NewGuid():N}.png");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", "avatar.png"), photo);
+        Gtk.FileDialog.Answer = (_, _) => [photo];
+        Tap(b => b.GetTooltipText() == "act.lead.photo");
+        Until(() => Stored(email, a => Telronex.Server.Req.Str(a.Col("leads")[0]["photo"]) is { Length: > 0 }));
+        Gtk.FileDialog.Answer = null;
+        var memory = DeskApp.OnLoop(() => Window.ListToplevels().SelectMany(DeskApp.All).OfType<Button>().First(b => b.GetMapped() && Says(b, "act.lead.mem_save")));
+        var area = DeskApp.OnLoop(() => { Widget w = memory; while (!DeskApp.All(w).OfType<TextView>().Any()) w = w.GetParent()!; return DeskApp.All(w).OfType<TextView>().First(); });
+        DeskApp.OnLoop(() => area.GetBuffer().SetText("Prefers mornings.", -1));
+        DeskApp.OnLoop(memory.Activate);
+        Until(() => Stored(email, a => Telronex.Server.Req.Str(a.Col("leads")[0]["memory"]) == "Prefers mornings."));
+        Tap(b => Says(b, "act.lead.move"));                                                       // move to contacts
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-act-item") && b.HasCssClass("active") && b.GetTooltipText() == "cm.n_contacts" && b.GetMapped());
+        Until(() => Stored(email, a => Telronex.Server.Req.True(a.Col("leads")[0]["is_contact"], false)));
+    }
+
+    [Fact]
+    public async Task J48_LeadsCsvExportAndEnrichFromTheConversation()
+    {
+        var (api, email) = await SeededAsync(desk, Convs);
+        var crm = new CrmA(api, () => "");
+        var card = await crm.CardOfAsync("+351912345678", create: true);                          // the lead the conversation's card makes
+        await new ActivityBData(api, Lang.En).UpdateAsync("leads", card.Id!.Value, new JsonObject { ["email"] = "ana@sousa-lda.pt" });
+        await new ActivityBData(api, Lang.En).CreateAsync("leads", new JsonObject { ["name"] = "Tiago Neves", ["phone"] = "+351910000002" });
+        Section("leads");
+        var csv = Path.Combine(Path.GetTempPath(), $"leads-{Guid.NewGuid():N}.csv");
+        Gtk.FileDialog.Answer = (_, _) => [csv];
+        Tap(b => Says(b, "CSV"));
+        Until(() => File.Exists(csv) && File.ReadAllText(csv).Contains("Tiago Neves"));
+        Gtk.FileDialog.Answer = null;
+        Assert.Contains("Ana Sousa", File.ReadAllText(csv));
+        var search = DeskApp.WaitFor<SearchEntry>(e => e.GetMapped() && e.GetPlaceholderText() == "act.lead.search_leads");
+        DeskApp.OnLoop(() => search.SetText("Sousa"));
+        DeskApp.WaitFor<CheckButton>(c => c.GetMapped() && c.GetTooltipText() == "Ana Sousa");
+        Until(() => DeskApp.OnLoop(() => Window.ListToplevels().SelectMany(DeskApp.All).OfType<CheckButton>().Count(c => c.GetMapped() && c.GetTooltipText() == "Tiago Neves")) == 0);
+        Tap(b => b.GetTooltipText() == "act.lead.sel_view");
+        Tap(b => Says(b, "act.lead.enrich"));
+        Toasted("act.lead.ai_filled");
+        Assert.True(Stored(email, a => Telronex.Server.Req.Str(a.Col("leads").First(l => Telronex.Server.Req.Str(l["name"]) == "Ana Sousa")["ai_enriched_at"]) is { Length: > 0 }));
     }
 }

@@ -1212,7 +1212,7 @@ internal sealed class ActivityALeads : IActivitySection
                 OpenConversation(_l.ConversationKey ?? _l.SessionKey ?? "");
             Add(ActivityAUi.Btn(ActivityAUi.T("act.lead.enrich"), "\uE2CA", "ghost", false, false)).OnClicked += async (_, _) =>
             {
-                try { var n = await _crm.EnrichAsync(_id); Toast(ActivityAUi.T("act.lead.ai_filled").Replace("{n}", n.ToString(CultureInfo.InvariantCulture))); await ShowCardAsync(_id, false); }
+                try { var n = await _crm.EnrichAsync(_id); await ShowCardAsync(_id, false); Toast(ActivityAUi.T("act.lead.ai_filled").Replace("{n}", n.ToString(CultureInfo.InvariantCulture))); }
                 catch (ApiException e) { Failed(e); }
             };
         }
