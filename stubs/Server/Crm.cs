@@ -253,7 +253,7 @@ public static class Crm
         {
             var day = Now.Date.AddDays(i);
             var ymd = Ymd(day);
-            var wd = ((int)day.DayOfWeek + 6) % 7;
+            var wd = ((int)day.DayOfWeek + 6) % 7 + 1;                     // 1 Monday … 7 Sunday, as the client keys the week
             var off = (cfg["off"] as JsonArray ?? new JsonArray()).Any(o => string.CompareOrdinal(Req.Str(o?["from"]) ?? "", ymd) <= 0 && string.CompareOrdinal(ymd, Req.Str(o?["to"]) ?? Req.Str(o?["from"]) ?? "") <= 0);
             var ranges = (cfg["hours"]?[wd.ToString()] as JsonArray ?? new JsonArray()).OfType<JsonArray>().Where(x => x.Count >= 2)
                 .Select(x => (Min(x[0]!.ToString()), Min(x[1]!.ToString()))).Where(x => x.Item1 >= 0 && x.Item2 > x.Item1).ToList();

@@ -226,4 +226,38 @@ public class ActivityMoreTests(DeskProgram desk)
         Toasted("act.lead.ai_filled");
         Assert.True(Stored(email, a => Telronex.Server.Req.Str(a.Col("leads").First(l => Telronex.Server.Req.Str(l["name"]) == "Ana Sousa")["ai_enriched_at"]) is { Length: > 0 }));
     }
+
+    [Fact]
+    public async Task J49_BookingSheetAiSummaryThenAvailabilityHoursDaysOffPreviewAndLink()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        await new ActivityBData(api, Lang.En).CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Today, ["time"] = "23:00", ["duration"] = 30, ["service"] = "Cut" });
+        await new Telronex.Core.Account.AccountService(api, () => "").SaveHandleAsync("ana" + Guid.NewGuid().ToString("N")[..6], Lang.En);
+        Section("agenda");
+        Tap(b => Says(b, "act.agenda.agv_list"));
+        Tap(b => b.HasCssClass("ory-b-row") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "Marta"));   // the booking sheet
+        Tap(b => DeskApp.All(b).OfType<Label>().Any(l => (l.GetLabel() ?? "").EndsWith("⚡1")));                   // its AI summary
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && (l.GetLabel() ?? "").StartsWith("Marta — Cut"));
+
+        Section("agenda");
+        Tap(b => Says(b, "act.agenda.agx_avail"));
+        var on = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.avail.on");
+        DeskApp.OnLoop(() => on.SetActive(true));
+        var tomorrow = DateTime.Today.AddDays(1);
+        var wd = ((int)tomorrow.DayOfWeek + 6) % 7 + 1;                                            // 1 Monday … 7 Sunday
+        var day = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.avail.days" + wd);
+        DeskApp.OnLoop(() => day.SetActive(true));                                                // 09:00-18:00 that weekday
+        Thread.Sleep(300);
+        var add = Mapped(b => Says(b, "act.avail.add_off"));
+        DeskApp.OnLoop(add.Activate);                                                              // no date yet: refused
+        Toasted("act.avail.off_bad");
+        var from = DeskApp.OnLoop(() => DeskApp.All(add.GetParent()!).OfType<Entry>().First());
+        DeskApp.OnLoop(() => { from.SetText(ActivityBText.Dmy(tomorrow.AddDays(7))); add.Activate(); });   // a week later: off
+        Tap(b => Says(b, "act.avail.save"));
+        Until(() => Stored(email, a => a.Docs.TryGetValue("availability", out var c) && (c["off"] as JsonArray)?.Count == 1 && (c["hours"]?[wd.ToString()] as JsonArray)?.Count == 1));
+        var preview = DeskApp.WaitFor<Label>(l => l.GetMapped() && l.HasCssClass("ory-av-pc") && l.GetLabel() == "09:00–18:00");   // the free slots a booking page offers
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetLabel() == "act.avail.off_day");
+        Tap(b => Says(b, "act.avail.copyl"));                                                     // the public booking link
+        Assert.Matches("^http://[^/]+/book/ana[0-9a-f]{6}$", DeskApp.OnLoop(() => preview.GetClipboard().Text));
+    }
 }
