@@ -260,4 +260,25 @@ public class ActivityMoreTests(DeskProgram desk)
         Tap(b => Says(b, "act.avail.copyl"));                                                     // the public booking link
         Assert.Matches("^http://[^/]+/book/ana[0-9a-f]{6}$", DeskApp.OnLoop(() => preview.GetClipboard().Text));
     }
+
+    [Fact]
+    public async Task J49_EventTypeWithAQuestion()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Section("agenda");
+        Tap(b => Says(b, "act.agenda.agx_avail"));
+        Tap(b => Says(b, "act.avail.et_add"));
+        var save = InDialog<Button>(b => DeskApp.All(b).OfType<Label>().Any(l => (l.GetLabel() ?? "").StartsWith("act.avail.et_save")));
+        DeskApp.OnLoop(save.Activate);                                                            // no name: refused
+        InDialog<Label>(l => l.GetLabel() == "act.avail.et_need");
+        var name = InDialog<Entry>(e => e.GetPlaceholderText() == "act.avail.et_name_ph");
+        DeskApp.OnLoop(() => name.SetText("Consultation"));
+        var addQ = InDialog<Button>(b => Says(b, "act.avail.et_q_add"));
+        DeskApp.OnLoop(addQ.Activate);
+        var q = InDialog<Entry>(e => e.GetPlaceholderText() == "act.avail.et_q_ph");
+        DeskApp.OnLoop(() => { q.SetText("What do you need?"); save.Activate(); });
+        Until(() => Stored(email, a => a.Col("event_types").Any(t => Telronex.Server.Req.Str(t["name"]) == "Consultation"
+            && (t["questions"] as JsonArray)?.OfType<JsonObject>().Any(x => Telronex.Server.Req.Str(x["label"]) == "What do you need?") == true)));
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetLabel() == "Consultation");             // listed among the types
+    }
 }
