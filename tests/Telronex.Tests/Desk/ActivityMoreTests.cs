@@ -281,4 +281,30 @@ public class ActivityMoreTests(DeskProgram desk)
             && (t["questions"] as JsonArray)?.OfType<JsonObject>().Any(x => Telronex.Server.Req.Str(x["label"]) == "What do you need?") == true)));
         DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetLabel() == "Consultation");             // listed among the types
     }
+
+    [Fact]
+    public async Task J51_TasksGroupedThenCheckedAndFromTheSheetDoneAndDeleted()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        var data = new ActivityBData(api, Lang.En);
+        string At(DateTime local) => local.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Old call", ["due_at"] = At(DateTime.Now.AddDays(-2)) });
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Call today", ["due_at"] = At(DateTime.Today.AddHours(23).AddMinutes(59)) });
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Next week", ["due_at"] = At(DateTime.Today.AddDays(3).AddHours(10)) });
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Someday" });
+        await data.CreateAsync("tasks", new JsonObject { ["title"] = "Filed", ["status"] = "done" });
+        Section("tasks");
+        foreach (var g in new[] { "TD_OVERDUE", "TD_TODAY", "TD_NEXT", "TD_NODATE", "TD_DONE" })
+            DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetLabel() == "ACT.TASKS." + g);
+        static bool RowOf(Widget w, string title) => w.GetParent() is Box row && row.HasCssClass("ory-b-td") && DeskApp.All(row).OfType<Label>().Any(l => l.GetLabel() == title);
+        Tap(b => b.HasCssClass("ory-b-check") && RowOf(b, "Someday"));                            // the row's check: done
+        JsonObject Task(string title) => Stored(email, a => (JsonObject)a.Col("tasks").First(t => Telronex.Server.Req.Str(t["title"]) == title).DeepClone());
+        Until(() => Telronex.Server.Req.Str(Task("Someday")["status"]) == "done");
+        Tap(b => b.HasCssClass("ory-b-td-main") && RowOf(b, "Next week"));                         // the task sheet
+        Tap(b => b.HasCssClass("ory-b-btn") && b.HasCssClass("ok"));
+        Until(() => Telronex.Server.Req.Str(Task("Next week")["status"]) == "done");
+        Tap(b => Says(b, "crm_delete"));
+        Yes();
+        Until(() => Stored(email, a => a.Col("tasks").Count == 4));
+    }
 }
