@@ -307,4 +307,38 @@ public class ActivityMoreTests(DeskProgram desk)
         Yes();
         Until(() => Stored(email, a => a.Col("tasks").Count == 4));
     }
+
+    [Fact]
+    public async Task J52_RoutineCreateEditAndTheEmailAutopilotPausedAndResumed()
+    {
+        var (_, email) = await SeededAsync(desk, """
+            {"conversations":[{"phone":"email:joao@example.pt","name":"João","channel":"email","messages":[{"role":"user","content":"Quote please","ts":1765357200}]}],
+             "automations":[{"kind":"email_autopilot","addr":"joao@example.pt","title":"Autopilot joao@example.pt","status":"active"}]}
+            """);
+        Section("automations");
+        Tap(b => Says(b, "crm_au_new"));
+        var create = InDialog<Button>(b => Says(b, "crm_au_create"));
+        DeskApp.OnLoop(create.Activate);                                                          // nothing to do yet: refused
+        InDialog<Label>(l => l.GetLabel() == "crm_au_err_what");
+        var what = InDialog<TextView>(t => t.HasCssClass("ory-b-area"));
+        var name = InDialog<Entry>(e => e.GetPlaceholderText() == "crm_au_f_name_p");
+        DeskApp.OnLoop(() => { what.GetBuffer().SetText("Send me the day's bookings", -1); name.SetText("Morning list"); create.Activate(); });
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetLabel() == "Morning list");
+        Tap(b => b.GetTooltipText() == "crm_au_edit");                                            // only the routine is editable
+        var rename = InDialog<Entry>(e => e.GetPlaceholderText() == "crm_au_f_name_p" && e.GetText() == "Morning list");
+        var save = InDialog<Button>(b => Says(b, "crm_save"));
+        DeskApp.OnLoop(() => { rename.SetText("Morning bookings"); save.Activate(); });
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetLabel() == "Morning bookings");
+        JsonObject Auto(string kind) => Stored(email, a => (JsonObject)a.Col("automations").Single(x => Telronex.Server.Req.Str(x["kind"]) == kind).DeepClone());
+        Assert.Equal("Morning bookings", Telronex.Server.Req.Str(Auto("routine")["title"]));
+
+        var pilot = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetSensitive() && w.GetTooltipText() == "crm_au_toggle"
+            && DeskApp.All(w.GetParent()!.GetParent()!).OfType<Label>().Any(l => l.GetLabel() == "Autopilot joao@example.pt"));
+        DeskApp.OnLoop(() => pilot.SetActive(false));                                            // the e-mail autopilot: paused
+        Until(() => Telronex.Server.Req.Str(Auto("email_autopilot")["status"]) == "paused");
+        OpenConversation("João");                                                                 // the contact's pane shows it off; on again
+        var ai = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.conv.ai_email_label" && w.GetSensitive() && !w.GetActive());
+        DeskApp.OnLoop(() => ai.SetActive(true));
+        Until(() => Telronex.Server.Req.Str(Auto("email_autopilot")["status"]) == "active");
+    }
 }
