@@ -103,12 +103,14 @@ public class ActivityMoreTests(DeskProgram desk)
     [Fact]
     public async Task J49_DayWeekMonthViewsShowTheBookingsAndEvents()
     {
-        var (api, _) = await desk.SignedInAsync();
+        var (api, email) = await desk.SignedInAsync();
         var data = new ActivityBData(api, Lang.En);
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Today, ["time"] = "10:00", ["duration"] = 30, ["service"] = "Cut" });
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Joana", ["date"] = Today, ["time"] = "10:00", ["duration"] = 60, ["service"] = "Colour" });
         await data.CreateAsync("events", new JsonObject { ["title"] = "Team lunch", ["starts_at"] = DateTime.Today.AddHours(13).ToString("yyyy-MM-ddTHH:mm:ss"), ["duration_min"] = 60 });
         Section("agenda");
+        Tap(b => b.HasCssClass("ory-ag-x"));                                                      // the availability tip, dismissed for good
+        Until(() => Stored(email, a => a.Docs.TryGetValue("availability", out var c) && Telronex.Server.Req.True(c["tip_off"], false)));
         Tap(b => Says(b, "act.agenda.agv_day"));
         WaitItems("ory-ag-ev", "10:00 Marta", "10:00 Joana", "13:00 Team lunch");   // two at once: side by side
         Tap(b => Says(b, "act.agenda.agv_week"));
@@ -340,5 +342,20 @@ public class ActivityMoreTests(DeskProgram desk)
         var ai = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.conv.ai_email_label" && w.GetSensitive() && !w.GetActive());
         DeskApp.OnLoop(() => ai.SetActive(true));
         Until(() => Telronex.Server.Req.Str(Auto("email_autopilot")["status"]) == "active");
+    }
+
+    [Fact]
+    public async Task J48_PhoneFieldTakesTheCountryFromTheNumber()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        await new ActivityBData(api, Lang.En).CreateAsync("leads", new JsonObject { ["name"] = "Rita Gomes" });
+        Section("leads");
+        Tap(b => b.GetTooltipText() == "act.lead.sel_view");
+        Tap(b => b.GetParent() is Box row && row.HasCssClass("ory-aa-frow") && DeskApp.All(row).OfType<Label>().Any(l => l.GetLabel() == "act.lead.f_phone"));
+        var number = DeskApp.WaitFor<Entry>(e => e.GetMapped() && e.GetTooltipText() == "phone");
+        DeskApp.OnLoop(() => number.SetText("+55 11 91234 5678"));                                  // the dial code picks Brazil
+        Assert.Equal("11912345678", DeskApp.OnLoop(() => number.GetText()));
+        Tap(b => b.GetTooltipText() == "act.lead.save");
+        Until(() => Stored(email, a => Telronex.Server.Req.Str(a.Col("leads")[0]["phone"])?.Replace(" ", "") == "+5511912345678"));
     }
 }
