@@ -424,6 +424,7 @@ public static class Crm
                 var o = r.B.DeepClone().AsObject();
                 if (kind == "tasks") o["status"] ??= "open";
                 if (kind == "bookings") { o["status"] ??= "confirmed"; o["lido"] ??= 0; }
+                if (kind == "bookings" && Req.When(o["date"]) is { } day) o["date"] = Ymd(day);   // the sheet sends the day as noon ISO; a booking keeps its day
                 if (kind == "sales") o["stage"] ??= "open";
                 return r.Add(kind, o);
             });
@@ -433,6 +434,7 @@ public static class Crm
                 var o = r.Update(kind, r["id"]);
                 if (kind == "tasks" && r.B["done"] is not null) o["status"] = r.Bool("done") ? "done" : "open";
                 if (kind == "sales" && Won(o)) o["closed_at"] ??= Store.Now();
+                if (kind == "bookings" && Req.When(o["date"]) is { } day) o["date"] = Ymd(day);
                 return o;
             });
             Del($"api/crm/{kind}/{{id}}", r => { r.Remove(kind, r["id"]); return null; });

@@ -358,4 +358,37 @@ public class ActivityMoreTests(DeskProgram desk)
         Tap(b => b.GetTooltipText() == "act.lead.save");
         Until(() => Stored(email, a => Telronex.Server.Req.Str(a.Col("leads")[0]["phone"])?.Replace(" ", "") == "+5511912345678"));
     }
+
+    [Fact]
+    public async Task J49_BookingSheetCreateThenRowsSelectedAndDeleted()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        await new ActivityBData(api, Lang.En).CreateAsync("bookings", new JsonObject { ["client_name"] = "Joana", ["date"] = Today, ["time"] = "11:00" });
+        Section("agenda");
+        Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_bookings");
+        Tap(b => Says(b, "crm_add_booking"));
+        Tap(b => Says(b, "act.agenda.sh_create"));                                                 // no client nor date: refused
+        Toasted("act.agenda.sh_need");
+        void Fill<T>(string field, Action<T> set) where T : Widget
+        {
+            Tap(b => b.GetTooltipText() == "act.agenda.sx_edit: " + field);
+            var w = DeskApp.WaitFor<T>(x => x.GetMapped() && x.GetParent()?.GetParent() is Box row && DeskApp.All(row).OfType<Button>().Any(b => b.HasCssClass("ory-b-ok")));
+            DeskApp.OnLoop(() => set(w));
+            Tap(b => b.HasCssClass("ory-b-ok"));
+        }
+        Fill<Entry>("crm_f_date", e => e.SetText(ActivityBText.Dmy(DateTime.Today.AddDays(1))));
+        Fill<TextView>("crm_f_client", t => t.GetBuffer().SetText("Marta Silva", -1));
+        Tap(b => Says(b, "act.agenda.sh_create"));
+        Until(() => Stored(email, a => a.Col("bookings").Any(b => Telronex.Server.Req.Str(b["client_name"]) == "Marta Silva" && Telronex.Server.Req.Str(b["date"]) == DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"))));
+        Section("agenda");
+        Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_bookings");
+        foreach (var who in new[] { "Joana", "Marta Silva" })                                      // both rows picked, then one delete
+        {
+            var check = DeskApp.WaitFor<CheckButton>(c => c.GetMapped() && c.GetTooltipText() == who);
+            DeskApp.OnLoop(() => check.SetActive(true));
+        }
+        Tap(b => Says(b, "act.lead.sel_del"));
+        Yes();
+        Until(() => Stored(email, a => a.Col("bookings").Count == 0));
+    }
 }
