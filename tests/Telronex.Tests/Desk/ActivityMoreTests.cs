@@ -391,4 +391,34 @@ public class ActivityMoreTests(DeskProgram desk)
         Yes();
         Until(() => Stored(email, a => a.Col("bookings").Count == 0));
     }
+
+    [Fact]
+    public async Task J49_EventSheetCreateShowsOnTheDay()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        Section("agenda");
+        Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_events");
+        Tap(b => Says(b, "crm_add_event"));
+        Tap(b => Says(b, "act.agenda.sh_create"));                                                 // no title: refused
+        Toasted("act.agenda.sh_need");
+        List<Widget> Editor(string field)
+        {
+            Tap(b => b.GetTooltipText() == "act.agenda.sx_edit: " + field);
+            var ok = Mapped(b => b.HasCssClass("ory-b-ok"));
+            return DeskApp.OnLoop(() => DeskApp.All(ok.GetParent()!).Where(w => w is Entry or TextView).ToList());
+        }
+        var title = DeskApp.WaitFor<TextView>(t => t.GetMapped() && t.HasCssClass("ory-b-area"));     // a new sheet opens on its title
+        DeskApp.OnLoop(() => title.GetBuffer().SetText("Team lunch", -1));
+        Tap(b => b.HasCssClass("ory-b-ok"));
+        var when = Editor("crm_f_date").OfType<Entry>().ToList();
+        DeskApp.OnLoop(() => { when[0].SetText(ActivityBText.Dmy(DateTime.Today)); when[1].SetText("13:00"); });
+        Tap(b => b.HasCssClass("ory-b-ok"));
+        Tap(b => Says(b, "act.agenda.sh_create"));
+        Until(() => Stored(email, a => a.Col("events").Any(e => Telronex.Server.Req.Str(e["title"]) == "Team lunch")));
+        Section("agenda");
+        Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_ag_upcoming");
+        Tap(b => Says(b, "act.agenda.agv_day"));
+        WaitItems("ory-ag-ev", "13:00 Team lunch");
+        Tap(b => Says(b, "act.agenda.agv_list"));
+    }
 }
