@@ -137,6 +137,10 @@ public class ActivityMoreTests(DeskProgram desk)
         Gtk.FileDialog.Answer = (_, _) => [file];
         Tap(b => b.GetTooltipText() == "act.conv.attach");
         Until(() => Messages(email, "+351912345678").Any(m => Telronex.Server.Req.Str(m["name"]) == Path.GetFileName(file)));
+        var copy = Path.Combine(Path.GetTempPath(), $"copy-{Guid.NewGuid():N}.txt");
+        Gtk.FileDialog.Answer = (_, _) => [copy];
+        Tap(b => b.HasCssClass("ory-aa-media") && DeskApp.All(b).OfType<Label>().Any(l => (l.GetLabel() ?? "").StartsWith(Path.GetFileName(file))));   // the sent file opens (saved)
+        Until(() => File.Exists(copy) && File.ReadAllText(copy) == "Cut 19 EUR");
         Gtk.FileDialog.Answer = null;
         Tap(b => b.GetTooltipText() == "act.conv.attach");                                      // dismissed: nothing sent
         Tap(b => b.GetTooltipText() == "act.conv.vn_mic");                                      // a voice note: record, then stop and send
