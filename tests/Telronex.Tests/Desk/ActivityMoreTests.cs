@@ -163,7 +163,8 @@ public class ActivityMoreTests(DeskProgram desk)
         var rule = DeskApp.WaitFor<TextView>(t => t.GetMapped() && t.HasCssClass("ory-aa-area"));
         DeskApp.OnLoop(() => rule.GetBuffer().SetText("Speak Portuguese.", -1));
         Tap(b => Says(b, "act.conv.save"));
-        Until(() => Stored(email, a => a.Col("brain_rules").Any(r => Telronex.Server.Req.Str(r["instructions"]) == "Speak Portuguese.")));
+        Toasted("act.conv.saved");                                                                // saved, and the box closed
+        Assert.True(Stored(email, a => a.Col("brain_rules").Any(r => Telronex.Server.Req.Str(r["instructions"]) == "Speak Portuguese.")));
         Tap(b => b.GetTooltipText() == "Brain");
         var learn = DeskApp.WaitFor<ToggleButton>(t => t.GetMapped() && t.GetLabel() == "act.conv.l_tab_l");
         DeskApp.OnLoop(() => learn.SetActive(true));                                              // contact memory
