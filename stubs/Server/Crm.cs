@@ -253,7 +253,7 @@ public static class Crm
         {
             var day = Now.Date.AddDays(i);
             var ymd = Ymd(day);
-            var wd = ((int)day.DayOfWeek + 6) % 7;
+            var wd = ((int)day.DayOfWeek + 6) % 7 + 1;                     // 1 Monday … 7 Sunday, as the client keys the week
             var off = (cfg["off"] as JsonArray ?? new JsonArray()).Any(o => string.CompareOrdinal(Req.Str(o?["from"]) ?? "", ymd) <= 0 && string.CompareOrdinal(ymd, Req.Str(o?["to"]) ?? Req.Str(o?["from"]) ?? "") <= 0);
             var ranges = (cfg["hours"]?[wd.ToString()] as JsonArray ?? new JsonArray()).OfType<JsonArray>().Where(x => x.Count >= 2)
                 .Select(x => (Min(x[0]!.ToString()), Min(x[1]!.ToString()))).Where(x => x.Item1 >= 0 && x.Item2 > x.Item1).ToList();
@@ -424,6 +424,7 @@ public static class Crm
                 var o = r.B.DeepClone().AsObject();
                 if (kind == "tasks") o["status"] ??= "open";
                 if (kind == "bookings") { o["status"] ??= "confirmed"; o["lido"] ??= 0; }
+                if (kind == "bookings" && Req.When(o["date"]) is { } day) o["date"] = Ymd(day);   // the sheet sends the day as noon ISO; a booking keeps its day
                 if (kind == "sales") o["stage"] ??= "open";
                 return r.Add(kind, o);
             });
@@ -433,6 +434,7 @@ public static class Crm
                 var o = r.Update(kind, r["id"]);
                 if (kind == "tasks" && r.B["done"] is not null) o["status"] = r.Bool("done") ? "done" : "open";
                 if (kind == "sales" && Won(o)) o["closed_at"] ??= Store.Now();
+                if (kind == "bookings" && Req.When(o["date"]) is { } day) o["date"] = Ymd(day);
                 return o;
             });
             Del($"api/crm/{kind}/{{id}}", r => { r.Remove(kind, r["id"]); return null; });
