@@ -198,6 +198,32 @@ public class AiProfileTests(DeskProgram desk)
         DeskApp.WaitFor<Adw.ToastOverlay>(o => o.Toasts.Any(t => t.GetTitle() == "aix.try.locked"));
     }
 
+    // On a paid plan with spoken replies on, a spoken question (a tone into the null sink, whose monitor is the
+    // microphone) is transcribed, answered, and the answer comes back as a voice note.
+    [Fact]
+    public async Task J54_TryItChatAnswersASpokenQuestionWithAVoiceNote()
+    {
+        var (_, email) = await desk.SignedInAsync();
+        using (var http = new System.Net.Http.HttpClient())
+            (await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, new Uri(TestServer.Url, "__test/plan"), new { email, plan = "pro" })).EnsureSuccessStatusCode();
+        lock (Telronex.Server.Store.Lock) Telronex.Server.Store.ByEmail[email].Profile["audio_ativo"] = true;
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.ai")).Activate);
+        var mic = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "aix.try.mic" && b.GetMapped());
+        DeskApp.OnLoop(mic.Activate);
+        DeskApp.WaitFor<Button>(b => b == mic && b.HasCssClass("ory-rec"));
+        var pcm = new byte[16000 * 2 * 2];
+        for (var i = 0; i < pcm.Length / 2; i++) BitConverter.TryWriteBytes(pcm.AsSpan(i * 2), (short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / 16000)));
+        using (var play = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pacat", ["--playback", "--rate=16000", "--channels=1", "--format=s16le"]) { RedirectStandardInput = true })!)
+        {
+            play.StandardInput.BaseStream.Write(pcm);
+            play.StandardInput.Close();
+            play.WaitForExit(10000);
+        }
+        DeskApp.OnLoop(mic.Activate);
+        DeskApp.WaitFor<Label>(l => (l.GetLabel() ?? "").StartsWith("🎙") && l.GetLabel()!.Length > 3);   // what was heard
+        DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "aix.try.vn" && b.GetMapped());             // the answer, spoken
+    }
+
     // Reached from the account menu's AI row; the route /profile/<section>, as a telronex:// link brings it, opens
     // the AI profile at that section alone.
     [Fact]
