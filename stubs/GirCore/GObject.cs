@@ -119,9 +119,4 @@ public sealed class ObjectHandle : System.Runtime.InteropServices.SafeHandle
 public static class Functions
 {
     public static void SignalHandlerDisconnect(Object instance, ulong id) { }
-    /// <summary>Stops a signal's default handler: a text view's paste-clipboard then inserts nothing.</summary>
-    public static void SignalStopEmissionByName(Object instance, string detailedSignal)
-    {
-        if (instance is Gtk.TextView view && detailedSignal == "paste-clipboard") view.StopPasteEmission();
-    }
 }

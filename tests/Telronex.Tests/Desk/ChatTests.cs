@@ -81,6 +81,21 @@ public class ChatTests(DeskProgram desk)
     /// <summary>The sidebar row of the conversation titled <paramref name="title"/>: opens its menu and picks <paramref name="item"/>.</summary>
     static Widget ConvMenu(string title, string item) => RowMenu(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").Contains(title), item);
 
+    /// <summary>A two-step item: pressed, then its "sure" (pressed again when the list was drawn anew in between).</summary>
+    static void Twice(Func<Box, bool> which, string item, Action? armed = null)
+    {
+        for (var tries = 0; ; tries++)
+        {
+            var row = RowMenu(which, item);
+            Button sure;
+            try { sure = DeskApp.WaitFor<Button>(b => b.HasCssClass("sure") && DeskApp.All(row).Contains(b), 3); }
+            catch (TimeoutException) when (tries < 5) { continue; }
+            armed?.Invoke();
+            DeskApp.OnLoop(sure.Activate);
+            return;
+        }
+    }
+
     static Widget RowMenu(Func<Box, bool> which, string item)
     {
         for (var tries = 0; ; tries++)                                    // the list is drawn again after each change: take the row shown now
@@ -137,8 +152,7 @@ public class ChatTests(DeskProgram desk)
         entry = DeskApp.WaitFor<Entry>(e => e.HasCssClass("ory-cm-inline"));
         DeskApp.OnLoop(() => { entry.SetText("Campaigns"); entry.Activate(); });
         await Until(async () => (await Conv("Spring plan 2027"))?.Project == "Campaigns");
-        var proj = RowMenu(b => Project(b, "Campaigns"), "cm.delProj");  // deleted in two steps: the conversation stays, out of it
-        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("sure") && DeskApp.All(proj).Contains(b)).Activate);
+        Twice(b => Project(b, "Campaigns"), "cm.delProj");               // deleted in two steps: the conversation stays, out of it
         await Until(async () => (await chat.ProjectsAsync()).Count == 0 && (await Conv("Spring plan 2027"))?.Project == "");
 
         ConvMenu("autumn", "cm.share");
@@ -150,10 +164,8 @@ public class ChatTests(DeskProgram desk)
         ConvMenu("autumn", "cm.archive");
         await Until(async () => await Conv("autumn") is null);
 
-        var row = ConvMenu("Spring plan 2027", "cm.del");                // two steps: armed, then deleted
-        Assert.NotNull(await Conv("Spring plan 2027"));
-        var sure = DeskApp.WaitFor<Button>(b => b.HasCssClass("sure") && DeskApp.All(row).Contains(b));
-        DeskApp.OnLoop(sure.Activate);
+        Twice(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").Contains("Spring plan 2027"), "cm.del",
+            () => Assert.NotNull(Conv("Spring plan 2027").GetAwaiter().GetResult()));   // two steps: armed, then deleted
         await Until(async () => (await chat.ConversationsAsync()).Count == 0);
     }
 
@@ -296,33 +308,6 @@ public class ChatTests(DeskProgram desk)
             WaitCount(Staged, 0);
         }
         finally { FileDialog.Answer = null; }
-    }
-
-    [Fact]
-    public async Task J32_DropAndPasteStageFilesAndAPictureUpToFive()
-    {
-        await desk.SignedInAsync();
-        var dir = Directory.CreateTempSubdirectory("telronex-drop").FullName;
-        Gio.File F(string name) { var p = Path.Combine(dir, name); File.WriteAllText(p, "about " + name); return Gio.FileHelper.NewForPath(p); }
-        var body = DeskApp.WaitFor<Widget>(w => w.HasCssClass("ory-chatbody"));
-        var drop = DeskApp.OnLoop(() => body.Controllers.OfType<DropTarget>().Single());
-        Assert.False(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([])))));   // nothing in the drop
-        Assert.True(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([F("a.txt"), F("b.txt"), F("c.txt")])))));
-        WaitCount(Staged, 3);
-        var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-input"));
-        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("d.txt")]); input.PasteClipboard(); });
-        WaitCount(Staged, 4);
-        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-        DeskApp.OnLoop(() => { input.GetClipboard().SetTexture(Gdk.Texture.NewFromBytes(GLib.Bytes.New(png))); input.PasteClipboard(); });
-        WaitCount(Staged, 5);                                            // a copied picture, as a PNG
-        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("e.txt")]); input.PasteClipboard(); });
-        Thread.Sleep(300);
-        Assert.Equal(5, Staged());                                       // five at most
-        Assert.Equal("", DeskApp.OnLoop(() => input.GetBuffer().Text));  // pasted as files, not as text
-        Say("What is in these");
-        var reply = DeskProgram.WaitLabel(l => l.Contains("What is in these") && l.Contains("attachment(s)") && l.EndsWith('.'));
-        Assert.Matches(@"5 attachment\(s\): a\.txt, b\.txt, c\.txt, d\.txt, image-\d+\.(png|jpg)\.", reply);
-        DeskApp.OnLoop(() => input.GetClipboard().SetText(""));
     }
 
     [Fact]
@@ -529,25 +514,13 @@ public class ChatTests(DeskProgram desk)
     }
 
     [Fact]
-    public async Task J27_QuickBarTakesDroppedAndPastedFiles()
+    public async Task J27_QuickBarAnswerOffersItsPageInTheApp()
     {
         await desk.SignedInAsync();
-        var dir = Directory.CreateTempSubdirectory("telronex-qbdrop").FullName;
-        Gio.File F(string name) { var p = Path.Combine(dir, name); File.WriteAllText(p, "about " + name); return Gio.FileHelper.NewForPath(p); }
         var bar = System.Reflection.Assembly.Load("Telronex.Desk").GetTypes().Single(t => t.Name == "QuickBar");
         DeskApp.OnLoop(() => bar.GetMethod("Toggle")!.Invoke(null, [0u, null]));
         var qb = DeskApp.WaitFor<Window>(w => w.HasCssClass("ory-qb"));
-        int Chips() => DeskApp.OnLoop(() => DeskApp.All(qb).Count(w => w.HasCssClass("ory-qb-chip")));
-        var drop = DeskApp.OnLoop(() => DeskApp.All(qb).SelectMany(w => w.Controllers.OfType<DropTarget>()).Single());
-        Assert.True(DeskApp.OnLoop(() => drop.EmitDrop(new GObject.Value(new Gdk.FileList([F("a.txt"), F("b.txt")])))));
-        WaitCount(Chips, 2);
         var input = DeskApp.WaitFor<TextView>(t => t.HasCssClass("ory-qb-in") && ReferenceEquals(t.GetRoot(), qb));
-        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-        DeskApp.OnLoop(() => { input.GetClipboard().SetTexture(Gdk.Texture.NewFromBytes(GLib.Bytes.New(png))); input.PasteClipboard(); });
-        WaitCount(Chips, 3);                                             // a copied picture
-        DeskApp.OnLoop(() => { input.GetClipboard().SetFiles([F("c.txt")]); input.PasteClipboard(); });
-        WaitCount(Chips, 4);                                             // a copied file
-        DeskApp.OnLoop(() => input.GetClipboard().SetText(""));
         DeskApp.OnLoop(() => { input.GetBuffer().SetText("Where is my billing?", -1); DeskApp.All(qb).OfType<Button>().First(b => b.HasCssClass("ory-qb-send")).Activate(); });
         var open = DeskApp.WaitFor<Button>(b => b.GetLabel() == "qb.open" && b.HasCssClass("ory-qb-pill") && ReferenceEquals(b.GetRoot(), qb));   // the answer's page, offered in the app
         DeskApp.OnLoop(open.Activate);

@@ -1134,7 +1134,7 @@ sealed partial class QuickBar
         target.OnDrop += (t, e) =>
         {
             _bar.RemoveCssClass("drag");
-            var paths = ChatPage.FileListPaths(e.Value.GetObject() as Gdk.FileList);   // the shared unwrapping
+            var paths = ChatPage.FileListPaths(e.Value.GetBoxed());   // the shared unwrapping
             _ = StagePathsAsync(paths);
             return paths.Count > 0;   // say whether anything travelled
         };
@@ -1159,17 +1159,17 @@ sealed partial class QuickBar
             || new[] { "image/png", "image/jpeg", "image/bmp", "image/gif", "image/webp", "image/tiff" }.Any(types.ContainMimeType);
         if (gtypeFiles)
         {
-            GObject.Functions.SignalStopEmissionByName(view, "paste-clipboard");
-            cb.ReadValueAsync(Gdk.FileList.GetGType(), 0).ContinueWith(v => _ = StagePathsAsync(ChatPage.FileListPaths(v.Result.GetObject() as Gdk.FileList)), TaskScheduler.FromCurrentSynchronizationContext());
+            ChatPage.Native.g_signal_stop_emission_by_name(view.Handle.DangerousGetHandle(), "paste-clipboard");
+            ChatPage.Native.ReadFiles(cb.Handle.DangerousGetHandle(), p => _ = StagePathsAsync(p));
         }
         else if (gtypePic)
         {
-            GObject.Functions.SignalStopEmissionByName(view, "paste-clipboard");
+            ChatPage.Native.g_signal_stop_emission_by_name(view.Handle.DangerousGetHandle(), "paste-clipboard");
             var tmp = Path.Combine(Path.GetTempPath(), $"telronex-paste-{Guid.NewGuid():N}.png");
-            cb.ReadTextureAsync().ContinueWith(t =>
+            ChatPage.Native.ReadPicture(cb.Handle.DangerousGetHandle(), tmp, ok =>
             {
-                if (t.Result?.SaveToPng(tmp) == true) _ = StagePastedAsync(tmp);
-            }, TaskScheduler.FromCurrentSynchronizationContext());
+                if (ok) _ = StagePastedAsync(tmp);
+            });
         }
     }
 

@@ -485,7 +485,7 @@ internal sealed partial class ChatPage
         target.OnDrop += (t, e) =>
         {
             _drop.SetVisible(false);
-            var paths = FileListPaths(e.Value.GetObject() as Gdk.FileList);   // in the signal — the transfer is valid only here
+            var paths = FileListPaths(e.Value.GetBoxed());   // in the signal — the transfer is valid only here
             _ = StagePathsAsync(paths);
             return paths.Count > 0;
         };
@@ -504,8 +504,6 @@ internal sealed partial class ChatPage
         foreach (var path in paths.Take(5))
             await StageAsync(path);
     }
-
-    internal static List<string> FileListPaths(Gdk.FileList? files) => files?.GetFiles().Select(f => f.GetPath()).OfType<string>().ToList() ?? [];
 
     // GTK4 has no property for a drop's payload — the files live in the
     // boxed value as C GSList<GFile*>; read them through the natives.

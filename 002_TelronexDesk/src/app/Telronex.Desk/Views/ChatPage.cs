@@ -587,19 +587,19 @@ internal sealed partial class ChatPage
                 .Any(formats.ContainMimeType);
         if (files)
         {
-            GObject.Functions.SignalStopEmissionByName(view, "paste-clipboard");
-            clipboard.ReadValueAsync(Gdk.FileList.GetGType(), 0).ContinueWith(v => StagePathsAsync(FileListPaths(v.Result.GetObject() as Gdk.FileList)), TaskScheduler.FromCurrentSynchronizationContext());
+            Native.g_signal_stop_emission_by_name(view.Handle.DangerousGetHandle(), "paste-clipboard");
+            Native.ReadFiles(clipboard.Handle.DangerousGetHandle(), paths => StagePathsAsync(paths));
             return;
         }
         if (image)
         {
-            GObject.Functions.SignalStopEmissionByName(view, "paste-clipboard");
+            Native.g_signal_stop_emission_by_name(view.Handle.DangerousGetHandle(), "paste-clipboard");
             var dir = Path.GetTempPath();
             var path = Path.Combine(dir, $"image-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}.png");
-            clipboard.ReadTextureAsync().ContinueWith(t =>
+            Native.ReadPicture(clipboard.Handle.DangerousGetHandle(), path, ok =>
             {
-                if (t.Result?.SaveToPng(path) == true) StageAsync(path);
-            }, TaskScheduler.FromCurrentSynchronizationContext());
+                if (ok) StageAsync(path);
+            });
         }
     }
 
