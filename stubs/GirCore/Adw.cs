@@ -118,7 +118,7 @@ public class Dialog : Widget
 
     public Widget? Child { get => _child; set => SetChild(value); }
     public Widget? GetChild() => _child;
-    public void SetChild(Widget? child) { if (_child != null) RemoveChild(_child); _child = child; if (child != null) AddChild(child); }
+    public void SetChild(Widget? child) => SetSlot(ref _child, child);
     protected override void ChildRemoved(Widget c) { if (c == _child) _child = null; }
     public string Title { get => _title; set => _title = value; }
     public void SetTitle(string t) => _title = t;
@@ -216,7 +216,7 @@ public class AlertDialog : Dialog
     public void SetBodyUseMarkup(bool m) => _bodyMarkup = m;
     public void SetHeadingUseMarkup(bool m) => _headingMarkup = m;
     public void FormatBody(string format) => _body = format;
-    public void SetExtraChild(Widget? child) { if (_extra != null) RemoveChild(_extra); _extra = child; if (child != null) AddChild(child); }
+    public void SetExtraChild(Widget? child) => SetSlot(ref _extra, child);
     public Widget? GetExtraChild() => _extra;
 
     public void AddResponse(string id, string label) => _responses.Add(new Resp { Id = id, Label = label });
@@ -361,7 +361,7 @@ public class HeaderBar : Widget
     public void PackStart(Widget w) => AddChild(w);
     public void PackEnd(Widget w) => AddChild(w);
     public void Remove(Widget w) => RemoveChild(w);
-    public void SetTitleWidget(Widget? w) { if (_title != null) RemoveChild(_title); _title = w; if (w != null) AddChild(w); }
+    public void SetTitleWidget(Widget? w) => SetSlot(ref _title, w);
     public Widget? GetTitleWidget() => _title;
     public bool ShowTitle { get; set; } = true;
     public void SetShowTitle(bool s) => ShowTitle = s;
@@ -380,9 +380,9 @@ public class ToolbarView : Widget
     public static ToolbarView New() => new();
     public Widget? Content { get => _content; set => SetContent(value); }
     public Widget? GetContent() => _content;
-    public void SetContent(Widget? content) { if (_content != null) RemoveChild(_content); _content = content; if (content != null) AddChild(content); }
-    public void AddTopBar(Widget w) { _top.Add(w); AddChild(w, _top.Count - 1); }
-    public void AddBottomBar(Widget w) { _bottom.Add(w); AddChild(w); }
+    public void SetContent(Widget? content) => SetSlot(ref _content, content);
+    public void AddTopBar(Widget w) { if (AddChild(w, _top.Count)) _top.Add(w); }
+    public void AddBottomBar(Widget w) { if (AddChild(w)) _bottom.Add(w); }
     public void Remove(Widget w) => RemoveChild(w);
     public bool RevealTopBars { get; set; } = true;
     public bool RevealBottomBars { get; set; } = true;
@@ -500,8 +500,8 @@ public class NavigationSplitView : Widget
     NavigationPage? _sidebar, _content;
     bool _collapsed, _showContent;
     public static NavigationSplitView New() => new();
-    public void SetSidebar(NavigationPage? p) { if (_sidebar != null) RemoveChild(_sidebar); _sidebar = p; if (p != null) AddChild(p, 0); }
-    public void SetContent(NavigationPage? p) { if (_content != null) RemoveChild(_content); _content = p; if (p != null) AddChild(p); }
+    public void SetSidebar(NavigationPage? p) { if (p != _sidebar && Refused(p)) return; if (_sidebar != null) RemoveChild(_sidebar); _sidebar = p; if (p != null) AddChild(p, 0); }
+    public void SetContent(NavigationPage? p) { if (p != _content && Refused(p)) return; if (_content != null) RemoveChild(_content); _content = p; if (p != null) AddChild(p); }
     public NavigationPage? GetSidebar() => _sidebar;
     public NavigationPage? GetContent() => _content;
     public bool Collapsed { get => _collapsed; set => SetCollapsed(value); }
@@ -583,8 +583,8 @@ public class ActionRow : PreferencesRow
     public void SetTitleLines(int l) { }
     public void SetSubtitleSelectable(bool s) { }
     public void SetIconName(string? n) { }
-    public void AddPrefix(Widget w) { _prefixes.Add(w); AddChild(w); }
-    public void AddSuffix(Widget w) { _suffixes.Add(w); AddChild(w); }
+    public void AddPrefix(Widget w) { if (AddChild(w)) _prefixes.Add(w); }
+    public void AddSuffix(Widget w) { if (AddChild(w)) _suffixes.Add(w); }
     public void Remove(Widget w) => RemoveChild(w);
     public void SetActivatableWidget(Widget? w) => _activatable = w;
     public Widget? GetActivatableWidget() => _activatable;
@@ -684,7 +684,7 @@ public class StatusPage : Widget
     public void SetDescription(string? d) => Description = d;
     public void SetIconName(string? n) { }
     public void SetPaintable(Gdk.Paintable? p) { }
-    public void SetChild(Widget? c) { if (_child != null) RemoveChild(_child); _child = c; if (c != null) AddChild(c); }
+    public void SetChild(Widget? c) => SetSlot(ref _child, c);
 }
 
 public class ButtonContent : Widget

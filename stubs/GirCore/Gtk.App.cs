@@ -102,12 +102,10 @@ public class Window : Widget, Root, Native
     public void SetChild(Widget? child)
     {
         if (_child == child) return;
-        if (_child != null) RemoveChild(_child);
-        _child = child;
-        if (child != null) AddChild(child);
+        SetSlot(ref _child, child);
         Notify("child");
     }
-    public void SetTitlebar(Widget? titlebar) { if (_titlebar != null) RemoveChild(_titlebar); _titlebar = titlebar; if (titlebar != null) AddChild(titlebar, 0); }
+    public void SetTitlebar(Widget? titlebar) => SetSlot(ref _titlebar, titlebar, 0);
     public Widget? GetTitlebar() => _titlebar;
     protected override void ChildRemoved(Widget c)
     {

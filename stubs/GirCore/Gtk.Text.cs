@@ -74,6 +74,8 @@ public class TextView : Widget
         switch (name)
         {
             case "selection.select-all": _buffer.GetStartIter(out var s); _buffer.GetEndIter(out var e); _buffer.SelectRange(s, e); return true;
+            case "text.undo": if (_editable) _buffer.Undo(); return true;
+            case "text.redo": if (_editable) _buffer.Redo(); return true;
             case "clipboard.copy": _buffer.CopyClipboard(GetClipboard()); return true;
             case "clipboard.cut": _buffer.CutClipboard(GetClipboard(), _editable); return true;
             case "clipboard.paste": if (_editable) PasteClipboard(); return true;
@@ -273,9 +275,11 @@ public class TextBuffer : GObject.Object
     readonly TextMark _insert, _selection;
     readonly List<TextMark> _marks = new();
     bool _modified;
+    readonly TextHistory _history;
 
     TextBuffer(TextTagTable? table)
     {
+        _history = new(InsertAt, DeleteRange);
         _table = table ?? TextTagTable.New();
         _insert = new TextMark("insert", 0, false);
         _selection = new TextMark("selection_bound", 0, false);
@@ -340,12 +344,15 @@ public class TextBuffer : GObject.Object
     public bool GetHasSelection() => _insert.Offset != _selection.Offset;
     public bool HasSelection => GetHasSelection();
 
-    /// <summary>Replaces the whole text: the old is deleted and the new inserted (changed follows each).</summary>
+    /// <summary>Replaces the whole text: the old is deleted and the new inserted (changed follows each); as GTK's,
+    /// an irreversible action.</summary>
     public void SetText(string text, int len)
     {
         if (len >= 0 && len < text.Length) text = text[..len];
+        BeginIrreversibleAction();
         if (_text.Length > 0) DeleteRange(0, _text.Length);
         if (text.Length > 0) InsertAt(0, text);
+        EndIrreversibleAction();
         SetCursor(0, 0);
     }
 
@@ -393,6 +400,7 @@ public class TextBuffer : GObject.Object
     {
         offset = Math.Clamp(offset, 0, _text.Length);
         OnInsertText?.Invoke(this, new InsertTextSignalArgs(new TextIter(this, offset), text, text.Length));
+        _history.Inserted(offset, text);
         _text = _text.Insert(offset, text);
         foreach (var ranges in _tagged.Values)
             for (var i = 0; i < ranges.Count; i++)
@@ -416,6 +424,7 @@ public class TextBuffer : GObject.Object
         if (a == b) return;
         OnDeleteRange?.Invoke(this, new DeleteRangeSignalArgs(new TextIter(this, a), new TextIter(this, b)));
         var n = b - a;
+        _history.Deleted(a, _text[a..b]);
         _text = _text.Remove(a, n);
         foreach (var ranges in _tagged.Values)
         {
@@ -523,12 +532,12 @@ public class TextBuffer : GObject.Object
 
     public void BeginUserAction() => OnBeginUserAction?.Invoke(this, EventArgs.Empty);
     public void EndUserAction() => OnEndUserAction?.Invoke(this, EventArgs.Empty);
-    public void BeginIrreversibleAction() { }
-    public void EndIrreversibleAction() { }
-    public void SetEnableUndo(bool e) { }
-    public void Undo() { }
-    public void Redo() { }
-    public bool GetCanUndo() => false;
+    public void BeginIrreversibleAction() => _history.Irreversible++;
+    public void EndIrreversibleAction() { _history.Irreversible--; _history.Clear(); }
+    public void SetEnableUndo(bool e) => _history.Enabled = e;
+    public void Undo() { _history.Undo(); SetCursor(_insert.Offset, _insert.Offset); }
+    public void Redo() { _history.Redo(); SetCursor(_insert.Offset, _insert.Offset); }
+    public bool GetCanUndo() => _history.CanUndo;
 
     public void PasteClipboard(Gdk.Clipboard clipboard, TextIter? overrideLocation, bool defaultEditable)
     {
@@ -536,4 +545,43 @@ public class TextBuffer : GObject.Object
     }
     public void CopyClipboard(Gdk.Clipboard clipboard) { if (GetSelectionBounds(out var s, out var e)) clipboard.SetText(GetText(s, e, true)); }
     public void CutClipboard(Gdk.Clipboard clipboard, bool defaultEditable) { CopyClipboard(clipboard); DeleteSelection(true, defaultEditable); }
+}
+
+/// <summary>GtkTextHistory, the undo and redo of GtkText and GtkTextBuffer: each change is a step (typing on at the end
+/// of the last insertion joins it); a new change empties redo, an irreversible one (set_text) both.</summary>
+internal sealed class TextHistory(Action<int, string> insert, Action<int, int> delete)
+{
+    readonly List<(bool Insert, int At, string Text)> _undo = new(), _redo = new();
+    bool _replaying;
+    public bool Enabled { get; set; } = true;
+    public int Irreversible { get; set; }
+    public bool CanUndo => _undo.Count > 0;
+
+    public void Clear() { if (!_replaying) { _undo.Clear(); _redo.Clear(); } }
+    public void Inserted(int at, string text) => Record(true, at, text);
+    public void Deleted(int at, string text) => Record(false, at, text);
+
+    void Record(bool inserted, int at, string text)
+    {
+        if (_replaying || text.Length == 0) return;
+        _redo.Clear();
+        if (!Enabled || Irreversible > 0) _undo.Clear();
+        else if (inserted && _undo.Count > 0 && _undo[^1] is { Insert: true } last && last.At + last.Text.Length == at)
+            _undo[^1] = (true, last.At, last.Text + text);
+        else _undo.Add((inserted, at, text));
+    }
+
+    public void Undo() => Replay(_undo, _redo, true);
+    public void Redo() => Replay(_redo, _undo, false);
+
+    void Replay(List<(bool Insert, int At, string Text)> from, List<(bool Insert, int At, string Text)> to, bool undo)
+    {
+        if (from.Count == 0) return;
+        var step = from[^1];
+        from.RemoveAt(from.Count - 1);
+        _replaying = true;
+        try { if (step.Insert == undo) delete(step.At, step.At + step.Text.Length); else insert(step.At, step.Text); }
+        finally { _replaying = false; }
+        to.Add(step);
+    }
 }

@@ -118,21 +118,34 @@ public class Widget : InitiallyUnowned
         return false;
     }
 
-    /// <summary>Adds a child at index (or at the end); a child that has a parent is taken from it first.</summary>
-    protected internal void AddChild(Widget child, int index = -1)
+    /// <summary>Adds a child at index (or at the end); as GTK, a child that has a parent already is refused.</summary>
+    protected internal bool AddChild(Widget child, int index = -1)
     {
         ArgumentNullException.ThrowIfNull(child);
         if (child == this) throw new InvalidOperationException("a widget cannot be its own child");
-        if (child._parent != null)
-        {
-            // GTK warns and refuses; the code should remove first. Keep the tree sane either way.
-            Console.Error.WriteLine($"Gtk-CRITICAL: {child.GetType().Name} already has a parent ({child._parent.GetType().Name})");
-            child._parent.RemoveChild(child);
-        }
+        if (Refused(child)) return false;
         if (index < 0 || index > _children.Count) _children.Add(child);
         else _children.Insert(index, child);
         child._parent = this;
         child.UpdateMapped();
+        return true;
+    }
+
+    /// <summary>GTK's check before it takes a child: one that has a parent already gets the critical, and nothing changes.</summary>
+    protected internal static bool Refused(Widget? child)
+    {
+        if (child?._parent == null) return false;
+        Console.Error.WriteLine($"Gtk-CRITICAL: {child.GetType().Name} already has a parent ({child._parent.GetType().Name})");
+        return true;
+    }
+
+    /// <summary>Puts a widget in a one-child slot (set_child and the like) in place of the one there, unless refused.</summary>
+    protected void SetSlot(ref Widget? slot, Widget? w, int index = -1)
+    {
+        if (w == slot || Refused(w)) return;
+        if (slot != null) RemoveChild(slot);
+        slot = w;
+        if (w != null) AddChild(w, index);
     }
 
     protected internal void RemoveChild(Widget child)
@@ -155,14 +168,14 @@ public class Widget : InitiallyUnowned
 
     public void InsertAfter(Widget parent, Widget? previousSibling)
     {
-        if (_parent != null) _parent.RemoveChild(this);
+        if (_parent == parent) parent.RemoveChild(this);
         var i = previousSibling == null ? 0 : parent._children.IndexOf(previousSibling) + 1;
         parent.AddChild(this, i);
     }
 
     public void InsertBefore(Widget parent, Widget? nextSibling)
     {
-        if (_parent != null) _parent.RemoveChild(this);
+        if (_parent == parent) parent.RemoveChild(this);
         var i = nextSibling == null ? -1 : parent._children.IndexOf(nextSibling);
         parent.AddChild(this, i);
     }

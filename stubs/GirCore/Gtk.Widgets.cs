@@ -14,9 +14,7 @@ public class SingleChild : Widget
     public virtual void SetChild(Widget? child)
     {
         if (_child == child) return;
-        if (_child != null) RemoveChild(_child);
-        _child = child;
-        if (child != null) AddChild(child, 0);
+        SetSlot(ref _child, child, 0);
         Notify("child");
     }
     protected override void ChildRemoved(Widget child) { if (child == _child) _child = null; }
@@ -62,10 +60,9 @@ public class CenterBox : Widget
     public static CenterBox New() => new();
     public Orientation Orientation { get; set; }
     public void SetOrientation(Orientation o) => Orientation = o;
-    void Slot(ref Widget? slot, Widget? w) { if (slot != null) RemoveChild(slot); slot = w; if (w != null) AddChild(w); }
-    public void SetStartWidget(Widget? w) => Slot(ref _start, w);
-    public void SetCenterWidget(Widget? w) => Slot(ref _center, w);
-    public void SetEndWidget(Widget? w) => Slot(ref _end, w);
+    public void SetStartWidget(Widget? w) => SetSlot(ref _start, w);
+    public void SetCenterWidget(Widget? w) => SetSlot(ref _center, w);
+    public void SetEndWidget(Widget? w) => SetSlot(ref _end, w);
     public Widget? GetStartWidget() => _start;
     public Widget? GetCenterWidget() => _center;
     public Widget? GetEndWidget() => _end;
@@ -192,6 +189,7 @@ public class Button : Widget
     public Widget? GetChild() => _child;
     public void SetChild(Widget? child)
     {
+        if (child != _child && Refused(child)) return;
         if (_child != null) RemoveChild(_child);
         _child = child;
         _label = null;
@@ -336,7 +334,7 @@ public class CheckButton : Widget
     public string? GetLabel() => _label;
     public void SetLabel(string? label) => Label = label;
     public Widget? GetChild() => _child;
-    public void SetChild(Widget? child) { if (_child != null) RemoveChild(_child); _child = child; if (child != null) AddChild(child); }
+    public void SetChild(Widget? child) => SetSlot(ref _child, child);
     public bool Inconsistent { get => _inconsistent; set => _inconsistent = value; }
     public void SetInconsistent(bool i) => _inconsistent = i;
     public bool GetInconsistent() => _inconsistent;
@@ -429,6 +427,8 @@ public abstract class EditableWidget : Widget, Editable
     int _maxLength, _maxWidthChars = -1, _widthChars = -1;
 
     public event SignalHandler<Editable>? OnChanged;
+    readonly TextHistory _history;
+    protected EditableWidget() => _history = new((at, t) => Change(_text.Insert(at, t)), (a, b) => Change(_text.Remove(a, b - a)));
 
     public sealed class InsertTextSignalArgs : SignalArgs
     {
@@ -443,8 +443,14 @@ public abstract class EditableWidget : Widget, Editable
     public string Text { get => _text; set => SetText(value); }
     public virtual string GetText() => _text;
 
-    /// <summary>Sets the text (cut to max-length) and raises changed when it differs.</summary>
+    /// <summary>Sets the text (cut to max-length) and raises changed when it differs; as GtkText's, not an undo step.</summary>
     public virtual void SetText(string? text)
+    {
+        _history.Clear();
+        Change(text);
+    }
+
+    void Change(string? text)
     {
         text ??= "";
         if (_maxLength > 0 && text.Length > _maxLength) text = text[.._maxLength];
@@ -466,7 +472,8 @@ public abstract class EditableWidget : Widget, Editable
         if (length >= 0 && length < text.Length) text = text[..length];
         position = Math.Clamp(position, 0, _text.Length);
         OnInsertText?.Invoke(this, new InsertTextSignalArgs(text, text.Length, position));
-        SetText(_text.Insert(position, text));
+        _history.Inserted(position, text);
+        Change(_text.Insert(position, text));
         position += text.Length;
         _pos = position;
     }
@@ -475,7 +482,8 @@ public abstract class EditableWidget : Widget, Editable
     {
         if (endPos < 0 || endPos > _text.Length) endPos = _text.Length;
         startPos = Math.Clamp(startPos, 0, endPos);
-        SetText(_text.Remove(startPos, endPos - startPos));
+        _history.Deleted(startPos, _text[startPos..endPos]);
+        Change(_text.Remove(startPos, endPos - startPos));
     }
 
     public int GetPosition() => _pos;
@@ -507,7 +515,7 @@ public abstract class EditableWidget : Widget, Editable
     public float Alignment { get; set; }
     public float Xalign { get => Alignment; set => Alignment = value; }
     public float GetAlignment() => Alignment;
-    public void SetEnableUndo(bool e) { }
+    public void SetEnableUndo(bool e) => _history.Enabled = e;
     public Editable? GetDelegate() => null;
     public void SetPlaceholderText(string? text) => PlaceholderText = text;
     public string? GetPlaceholderText() => PlaceholderText;
@@ -523,6 +531,8 @@ public abstract class EditableWidget : Widget, Editable
         switch (name)
         {
             case "selection.select-all": SelectRegion(0, -1); return true;
+            case "text.undo": if (_editable) _history.Undo(); return true;
+            case "text.redo": if (_editable) _history.Redo(); return true;
             case "clipboard.copy": if (has) GetClipboard().SetText(_text[s..e]); return true;
             case "clipboard.cut": if (has && _editable) { GetClipboard().SetText(_text[s..e]); DeleteText(s, e); SelectRegion(s, s); } return true;
             case "clipboard.paste":
@@ -924,9 +934,7 @@ public class Overlay : Widget
     public Widget? GetChild() => _child;
     public void SetChild(Widget? child)
     {
-        if (_child != null) RemoveChild(_child);
-        _child = child;
-        if (child != null) AddChild(child, 0);
+        SetSlot(ref _child, child, 0);
     }
     public void AddOverlay(Widget widget) => AddChild(widget);
     public void RemoveOverlay(Widget widget) => RemoveChild(widget);
@@ -1033,8 +1041,8 @@ public class Expander : Widget
     public void SetLabel(string? l) => _label = l;
     public string? GetLabel() => _label;
     public Widget? GetChild() => _child;
-    public void SetChild(Widget? child) { if (_child != null) RemoveChild(_child); _child = child; if (child != null) AddChild(child); }
-    public void SetLabelWidget(Widget? w) { if (_labelWidget != null) RemoveChild(_labelWidget); _labelWidget = w; if (w != null) AddChild(w, 0); }
+    public void SetChild(Widget? child) => SetSlot(ref _child, child);
+    public void SetLabelWidget(Widget? w) => SetSlot(ref _labelWidget, w, 0);
     public void SetUseMarkup(bool u) { }
     public void SetResizeToplevel(bool r) { }
     protected override bool ActivateSelf() { OnActivate?.Invoke(this, EventArgs.Empty); SetExpanded(!_expanded); return true; }
@@ -1246,7 +1254,7 @@ public class ListBox : Widget
     public void SelectAll() { foreach (var r in Rows) SelectRow(r); }
     public bool ActivateOnSingleClick { get => _single; set => _single = value; }
     public void SetActivateOnSingleClick(bool s) => _single = s;
-    public void SetPlaceholder(Widget? p) { if (_placeholder != null) RemoveChild(_placeholder); _placeholder = p; if (p != null) AddChild(p); }
+    public void SetPlaceholder(Widget? p) => SetSlot(ref _placeholder, p);
     public void SetShowSeparators(bool s) { }
     public void SetFilterFunc(Func<ListBoxRow, bool>? f) { }
     public void SetSortFunc(Func<ListBoxRow, ListBoxRow, int>? f) { }
@@ -1339,8 +1347,7 @@ public class Grid : Widget
     public static Grid New() => new();
     public void Attach(Widget child, int column, int row, int width, int height)
     {
-        AddChild(child);
-        _cells[child] = (column, row, width, height);
+        if (AddChild(child)) _cells[child] = (column, row, width, height);
     }
     public void AttachNextTo(Widget child, Widget? sibling, PositionType side, int width, int height)
     {
@@ -1373,7 +1380,7 @@ public class Fixed : Widget
 {
     readonly Dictionary<Widget, (double X, double Y)> _pos = new();
     public static Fixed New() => new();
-    public void Put(Widget w, double x, double y) { AddChild(w); _pos[w] = (x, y); }
+    public void Put(Widget w, double x, double y) { if (AddChild(w)) _pos[w] = (x, y); }
     public void Move(Widget w, double x, double y) { if (_pos.ContainsKey(w)) _pos[w] = (x, y); }
     public void Remove(Widget w) => RemoveChild(w);
     public void GetChildPosition(Widget w, out double x, out double y) { var p = _pos.GetValueOrDefault(w); x = p.X; y = p.Y; }
@@ -1387,8 +1394,8 @@ public class Paned : Widget
     int _position;
     public static Paned New(Orientation o) => new() { Orientation = o };
     public Orientation Orientation { get; set; }
-    public void SetStartChild(Widget? w) { if (_start != null) RemoveChild(_start); _start = w; if (w != null) AddChild(w, 0); }
-    public void SetEndChild(Widget? w) { if (_end != null) RemoveChild(_end); _end = w; if (w != null) AddChild(w); }
+    public void SetStartChild(Widget? w) => SetSlot(ref _start, w, 0);
+    public void SetEndChild(Widget? w) => SetSlot(ref _end, w);
     public Widget? GetStartChild() => _start;
     public Widget? GetEndChild() => _end;
     public int Position { get => _position; set => SetPosition(value); }
@@ -1418,7 +1425,7 @@ public class Stack : Widget
     public StackPage AddNamed(Widget child, string? name) => AddTitled(child, name, null);
     public StackPage AddTitled(Widget child, string? name, string? title)
     {
-        base.AddChild(child);
+        if (!base.AddChild(child)) return null!;
         _pages[child] = (name, title);
         if (_visible == null && child.GetVisible()) SetVisibleChild(child);
         else child.UpdateMapped();
@@ -1565,7 +1572,7 @@ public class Popover : Widget
 
     public Widget? Child { get => _child; set => SetChild(value); }
     public Widget? GetChild() => _child;
-    public void SetChild(Widget? child) { if (_child != null) RemoveChild(_child); _child = child; if (child != null) AddChild(child); }
+    public void SetChild(Widget? child) => SetSlot(ref _child, child);
     protected override void ChildRemoved(Widget c) { if (c == _child) _child = null; }
     protected override bool SelfShown => _popped;
 
@@ -1622,6 +1629,7 @@ public class MenuButton : Widget
     public Popover? GetPopover() => _popover;
     public void SetPopover(Widget? popover)
     {
+        if (popover != _popover && Refused(popover)) return;
         if (_popover != null) RemoveChild(_popover);
         _popover = popover as Popover;
         if (_popover != null) AddChild(_popover);
@@ -1635,7 +1643,7 @@ public class MenuButton : Widget
     public string? IconName { get => _icon; set => _icon = value; }
     public void SetIconName(string? n) => _icon = n;
     public Widget? GetChild() => _child;
-    public void SetChild(Widget? c) { if (_child != null) RemoveChild(_child); _child = c; if (c != null) AddChild(c, 0); }
+    public void SetChild(Widget? c) => SetSlot(ref _child, c, 0);
     public void SetHasFrame(bool f) { }
     public void SetAlwaysShowArrow(bool a) { }
     public void SetDirection(ArrowType d) { }
@@ -1693,7 +1701,7 @@ public class HeaderBar : Widget
     public static HeaderBar New() => new();
     public void PackStart(Widget w) => AddChild(w);
     public void PackEnd(Widget w) => AddChild(w);
-    public void SetTitleWidget(Widget? w) { if (_title != null) RemoveChild(_title); _title = w; if (w != null) AddChild(w); }
+    public void SetTitleWidget(Widget? w) => SetSlot(ref _title, w);
     public void SetShowTitleButtons(bool s) { }
     public void SetDecorationLayout(string? l) { }
     public void Remove(Widget w) => RemoveChild(w);

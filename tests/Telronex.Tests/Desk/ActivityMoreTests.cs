@@ -313,6 +313,7 @@ public class ActivityMoreTests(DeskProgram desk)
         Tap(b => Says(b, "crm_delete"));
         Yes();
         Until(() => Stored(email, a => a.Col("tasks").Count == 4));
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetLabel() == "Old call");                  // back on the list, whole again
     }
 
     [Fact]

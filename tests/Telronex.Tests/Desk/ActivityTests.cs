@@ -143,6 +143,11 @@ public class ActivityTests(DeskProgram desk)
         Section("leads");
         WaitShows("Paula Reis");
         Assert.True(Shows("Tiago Neves"));
+        var search = DeskApp.WaitFor<SearchEntry>(e => e.GetMapped() && e.GetPlaceholderText() == "act.lead.search_leads");
+        DeskApp.OnLoop(() => search.SetText("Tiago"));                    // the list reloads, its select-all still on top
+        for (var i = 0; i < 50 && Shows("Paula Reis"); i++) Thread.Sleep(100);
+        DeskApp.WaitFor<CheckButton>(c => c.GetMapped() && c.GetTooltipText() == "act.lead.sel_all");
+        DeskApp.OnLoop(() => search.SetText(""));
         Tap(b => Says(b, "act.lead.add_lead"));                          // the record sheet: create
         var name = DeskApp.WaitFor<Entry>(e => e.GetMapped() && e.GetNextSibling() is Button);
         Tap(b => Says(b, "act.lead.create"));                            // no name yet: refused

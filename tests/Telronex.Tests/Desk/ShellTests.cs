@@ -424,6 +424,11 @@ public class ShellTests(DeskProgram desk)
         DeskProgram.Action("edit-paste");
         DeskProgram.Action("edit-paste");
         Assert.Equal("copied@example.comcopied@example.com", DeskApp.OnLoop(field.GetText));
+        DeskProgram.Action("edit-undo");                             // the pastes (one run, as typing on is)
+        DeskProgram.Action("edit-undo");                             // the cut
+        Assert.Equal("copied@example.com", DeskApp.OnLoop(field.GetText));
+        DeskProgram.Action("edit-redo");
+        Assert.Equal("", DeskApp.OnLoop(field.GetText));
         DeskApp.OnLoop(() => field.SetText(""));
     }
 
@@ -450,6 +455,11 @@ public class ShellTests(DeskProgram desk)
         var copy = Item("am.copy");
         DeskApp.OnLoop(copy.Activate);
         Assert.Equal("right-click text", DeskApp.OnLoop(() => view.GetClipboard().Text));
+        DeskApp.OnLoop(() => { var b = view.GetBuffer(); view.GrabFocus(); b.GetEndIter(out var end); b.PlaceCursor(end); b.InsertAtCursor(" typed", -1); });
+        DeskProgram.Action("edit-undo");                             // Edit › Undo in the composer
+        Assert.Equal("right-click text", DeskApp.OnLoop(() => view.GetBuffer().Text));
+        DeskProgram.Action("edit-redo");
+        Assert.Equal("right-click text typed", DeskApp.OnLoop(() => view.GetBuffer().Text));
         DeskApp.OnLoop(() => view.GetBuffer().SetText("", -1));
     }
 

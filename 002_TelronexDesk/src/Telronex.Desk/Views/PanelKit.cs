@@ -339,6 +339,7 @@ internal static class PanelKit
         var (_, e) = Input(placeholder, secret);
         var box = VBox(6);
         box.Append(Ui.Label(label, "ory-cmb-label"));
+        e.Unparent();
         box.Append(e);
         return (box, () => e.GetText().Trim(), e.SetText);
     }

@@ -99,6 +99,7 @@ internal sealed class ActivityTasks : IActivitySection
         quick.Append(add);
         content.Append(quick);
 
+        _pills.Unparent(); _list.Unparent(); _askedBox.Unparent(); // kept from the last page shown
         content.Append(_pills);
         content.Append(_list);
         content.Append(_askedBox);

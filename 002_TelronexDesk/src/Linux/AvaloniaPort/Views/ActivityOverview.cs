@@ -196,6 +196,7 @@ namespace Telronex.Desk.Views
             head.SetTooltipText(title);
             head.OnClicked += (_, _) => Go(sec);
             col.Append(head);
+            inner.Unparent(); // the kept lists (recent, suggested) leave the card of the last load
             col.Append(inner);
             var c = Box(col, true);
             c.SetHexpand(true);

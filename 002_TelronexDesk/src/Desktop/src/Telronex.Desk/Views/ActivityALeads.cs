@@ -160,6 +160,7 @@ internal sealed class ActivityALeads : IActivitySection
     private void HeaderRow()
     {
         var first = Box.New(Orientation.Horizontal, 0);
+        _all.Unparent();
         first.Append(_all);
         first.AddCssClass("ory-aa-cell");
         Attach(first, 0, 0);
@@ -487,6 +488,7 @@ internal sealed class ActivityALeads : IActivitySection
             ("interest", ActivityAUi.T("act.lead.f_interest")), ("next_action", ActivityAUi.T("act.lead.f_next")),
             ("created_at", ActivityAUi.T("act.lead.sx_created"))), null));
         left.Append(ActivityAUi.Section(new FaIcon("\uF249", "regular"), ActivityAUi.T("act.lead.f_notes"), Rows(("notes", ActivityAUi.T("act.lead.f_notes"))), null));
+        _ruleBox.Unparent();
         right.Append(_ruleBox);
         SetRuleBox(ActivityAUi.Label("…", "ory-aa-dash"));
         right.Append(MemoryBox());
@@ -1181,6 +1183,7 @@ internal sealed class ActivityALeads : IActivitySection
         };
         row.Append(save);
         _memAt.Valign = Align.Center;
+        _memAt.Unparent();
         row.Append(_memAt);
         body.Append(row);
         return ActivityAUi.Section(new FaIcon("\uF5DC", "solid"), ActivityAUi.T("act.lead.mem_t"), body);
