@@ -154,6 +154,7 @@ public static class Connectors
                 ["logo"] = $"static/connectors/{c.Slug}.svg", ["type"] = c.Type, ["connected"] = On(r, c.Slug), ["brand_color"] = c.Color, ["brand_color_dark"] = null,
             }).ToArray()),
             ["categories"] = new JsonArray(Catalog.Select(c => c.Category).Distinct().Select(k => (JsonNode?)new JsonObject { ["key"] = k, ["label"] = k }).ToArray()),
+            ["meta"] = new JsonObject { ["connected"] = On(r, "whatsapp-business") },   // the Meta (WhatsApp) link's state, polled while it is made
         });
         Get("api/integrations/{slug}", r => Detail(r, r["slug"]));
         Post("api/integrations/{slug}/oauth/start", r => new { oauth_url = OAuthUrl(r, r["slug"]) });

@@ -591,6 +591,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         var qa = PanelKit.VBox(14);
         var tabsBar = Box.New(Orientation.Horizontal, 8);
         var metaHost = PanelKit.VBox(0);
+        _ = WaMetaAsync(metaHost);   // linking through Meta, above the QR
         qa.Append(status);
         qa.Append(tabsBar);
         qa.Append(metaHost);
@@ -601,6 +602,13 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         _ = LoopAsync(() => WaPollStepAsync(status, body, tabsBar, metaHost, help, ct), 3000, ct);
         return PanelKit.Section("\uF1E6", T("integ_detail_connection"),
             PanelKit.Columns((Widget)qa, help), "solid", null);
+    }
+
+    /// <summary>The Meta box (WaMetaBox) from the Meta link's state; a change redraws the detail.</summary>
+    private async Task WaMetaAsync(Box host)
+    {
+        try { if (WaMetaBox(await _svc.MetaEsAsync(), () => _ = ShowDetailAsync("whatsapp", false)) is { } box) host.Append(box); }
+        catch (ApiException e) { Console.Error.WriteLine("wa meta: " + e.Message); }
     }
 
     /// <summary>What the WhatsApp poll last drew: the QR shown, or "open", or "pair" while the code form is up.</summary>

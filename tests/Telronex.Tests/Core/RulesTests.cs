@@ -66,7 +66,8 @@ public class RulesTests
         new Prefs { WelcomeSeen = true, Theme = "dark", StartInTray = false }.SaveTo(Path.Combine(dir, LocalData.PrefsFile));
         File.WriteAllText(Path.Combine(dir, "fs-activity.jsonl"), "{}");
         File.WriteAllText(Path.Combine(dir, "session"), "token");
-        Assert.Equal(2, LocalData.Clear(dir));
+        File.WriteAllText(Path.Combine(dir, "ai-avatar.png"), "png");     // the AI's photo, as the program saves it
+        Assert.Equal(3, LocalData.Clear(dir));
         var prefs = Prefs.Load(Path.Combine(dir, LocalData.PrefsFile));
         Assert.True(prefs.WelcomeSeen);
         Assert.Null(prefs.Theme);

@@ -12,7 +12,7 @@ public class ChatPanelsTests(DeskProgram desk)
     static List<Widget> Shown() => Window.ListToplevels().Where(w => w.GetVisible()).SelectMany(DeskApp.All).ToList();
 
     /// <summary>Types into the composer, presses send and waits for the stand-in AI's reply naming what it opens.</summary>
-    static void Ask(string text, string opens)
+    static void Ask(string text, string? opens)
     {
         DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-send") && b.GetTooltipText() == "cm.send");
         DeskApp.OnLoop(() =>
@@ -20,7 +20,7 @@ public class ChatPanelsTests(DeskProgram desk)
             Shown().OfType<TextView>().First(t => t.HasCssClass("ory-input")).GetBuffer().SetText(text, -1);
             Shown().OfType<Button>().First(b => b.HasCssClass("ory-send")).Activate();
         });
-        DeskProgram.WaitLabel(l => l.Contains(text) && l.EndsWith($"Opening {opens}."));
+        if (opens is not null) DeskProgram.WaitLabel(l => l.Contains(text) && l.EndsWith($"Opening {opens}."));
     }
 
     static bool Dark() => DeskApp.OnLoop(() => Adw.StyleManager.GetDefault().Dark);
@@ -48,5 +48,7 @@ public class ChatPanelsTests(DeskProgram desk)
         Assert.True(Dark());
         Ask("Dark mode off", "dark_off");
         Assert.False(Dark());
+        Ask("Open the gallery screen", null);                           // open=gallery: the library, in a new chat
+        DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-lib"));
     }
 }

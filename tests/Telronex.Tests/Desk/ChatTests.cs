@@ -431,6 +431,8 @@ public class ChatTests(DeskProgram desk)
             var uris = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Skip(n).ToList(); });
             Assert.Contains(uris, u => u.StartsWith("file:///") && u.EndsWith("/doc.pdf"));
             Assert.Contains(uris, u => u.StartsWith("file:///") && u.EndsWith("/notes.txt"));
+            ConvMenu("Keep these files", "cm.files");                   // kept with the conversation: its files menu
+            PopItem("prices.csv");
         }
         finally { FileDialog.Answer = null; }
     }
@@ -461,6 +463,8 @@ public class ChatTests(DeskProgram desk)
             DeskApp.OnLoop(DeskApp.All(lb).OfType<Button>().First(b => b.HasCssClass("ory-lb-cl")).Activate);
             for (var i = 0; i < 50 && DeskApp.OnLoop(() => lb.GetParent()) is not null; i++) Thread.Sleep(100);
             Assert.Null(DeskApp.OnLoop(() => lb.GetParent()));
+            ConvMenu("Two photos", "cm.files");                         // kept on the server: in its files menu
+            DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-cm-pop-item") && DeskApp.All(b).OfType<Label>().Any(l => (l.GetLabel() ?? "").EndsWith("-image.png")));
         }
         finally { FileDialog.Answer = null; }
     }
@@ -696,6 +700,10 @@ public class ChatTests(DeskProgram desk)
         DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.HasCssClass("ory-paneledit")).Activate());
         Assert.Equal("brain", DeskApp.OnLoop(modes.GetVisibleChildName));   // "edit the panel": the full page
         DeskProgram.Action("go-chat");
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-tab") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "nav.kits")).Activate);
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-side-item") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "Services")).Activate);
+        Assert.DoesNotContain("[GO:", DeskProgram.WaitLabel(l => l.Contains("“cm.pg.kits: Services”")));   // a section's intro: its page tag on its button
+        DeskApp.Button("chat.go.kits");
     }
 
     [Fact]

@@ -157,6 +157,13 @@ public class ConnectorsTests(DeskProgram desk)
         var code = Find<Label>(l => l.HasCssClass("ory-cmb-pair-code")).GetLabel();
         var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         Assert.Equal(code, await new ConnectorsService(api).PairingCodeCurrentAsync());
+        var before = Launched();
+        Click(Kit("conn.wa_meta_btn"));                                     // or linked through Meta, granted in the browser
+        using var http = new HttpClient();
+        (await http.PostAsync(LaunchedSince(before), null)).EnsureSuccessStatusCode();
+        Click(Kit("conn.wa_meta_off"));                                     // then unlinked
+        Answer();
+        Kit("conn.wa_meta_btn");
     }
 
     [Fact]
@@ -260,7 +267,8 @@ public class ConnectorsTests(DeskProgram desk)
     [Fact]
     public async Task J62_MessengerLinkAndUnlink()
     {
-        var (_, email) = await desk.SignedInAsync();
+        var svc = new ConnectorsService((await desk.SignedInAsync()).Api);
+        await svc.MsgrAutoSaveAsync(System.Text.Json.Nodes.JsonNode.Parse("""{"rules":[{"words":["price"],"where":"dm","dm":"See the site","on":true}]}""")!.AsObject());
         Open("Instagram");
         Text(l => l == "conn.mm_no");
         var before = Launched();
@@ -269,11 +277,15 @@ public class ConnectorsTests(DeskProgram desk)
         using var http = new HttpClient();
         (await http.PostAsync(url, null)).EnsureSuccessStatusCode();
         Text(l => l == "conn.mm_on", 30);
+        Find<Entry>(e => e.GetText() == "price");                         // the keyword auto-reply rules, loaded: one deleted, saved
+        Click(Kit("conn.mm_au_del"));
+        Click(Kit("conn.mm_au_save"));
+        WaitToast("conn.mm_saved");
+        Assert.Empty((await svc.MsgrAutoAsync())["rules"]!.AsArray());
         Click(Kit("conn.mm_off"));
         Answer();
         Text(l => l == "conn.mm_no");
-        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
-        Assert.False((await new ConnectorsService(api).MsgrStatusAsync()).Connected);
+        Assert.False((await svc.MsgrStatusAsync()).Connected);
     }
 
     [Fact]
@@ -300,5 +312,9 @@ public class ConnectorsTests(DeskProgram desk)
         var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         var flow = Assert.Single((await new ConnectorsService(api).N8nOverviewAsync(7)).Workflows!);
         Assert.False(flow.Active);
+        Click(Kit("conn.n8d_tab_settings"));                                // disconnected from Settings: drawn again, to connect
+        Click(Find<Button>(b => b.GetTooltipText() == "conn.n8n_disconnect"));
+        Answer();
+        Kit("conn.n8d_connect");
     }
 }

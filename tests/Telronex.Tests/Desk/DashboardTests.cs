@@ -172,6 +172,7 @@ public class DashboardTests(DeskProgram desk)
               {"phone":"+351912345678","name":"Ana Sousa","channel":"whatsapp","needs":true,"messages":[{"role":"user","content":"Hi, what are your prices?","ts":1765357200}]},
               {"phone":"+351913333333","name":"Rui Lopes","channel":"web","needs":false,"messages":[{"role":"user","content":"Thanks!","ts":1765357300}]}],
              "leads":[{"name":"Marta","stage":"new"},{"name":"Joana","stage":"new"},{"name":"Rita","stage":"won"}],
+             "bookings":[{"client_name":"Marta"},{"client_name":"Joana"}],
              "integrations":[{"slug":"telegram","connected":true},{"slug":"whatsapp","connected":false}]}
             """, "none", null);                                              // no business kit: the classic dashboard
         DeskProgram.Action("go-dashboard");
@@ -210,6 +211,13 @@ public class DashboardTests(DeskProgram desk)
         Click(InForm<Button>("WhatsApp", b => b.HasCssClass("ory-wa-fold")));
         var qr = InForm<Picture>("WhatsApp", p => p.GetPaintable() != null);
         DeskApp.OnLoop(() => Dialog(qr).Response("close"));
+
+        var book = DeskApp.WaitFor<Button>(b => b.GetMapped() && b.GetTooltipText() == "w.ag_open");   // this week's bookings: one deleted, counted again
+        Click(book);
+        Click(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "brain.ag_remove"));
+        var sure = InDialog<Adw.AlertDialog>(d => d is Adw.AlertDialog a && a.GetBody() == "brain.ag_confirm_delete", _ => true);
+        DeskApp.OnLoop(() => sure.Response("yes"));
+        DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-dash-value") && l.GetText() == "1" && DeskApp.All(book).Contains(l));
     }
 
     [Fact]

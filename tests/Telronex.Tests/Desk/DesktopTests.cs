@@ -302,6 +302,9 @@ public class DesktopTests(DeskProgram desk)
         Until(() => Prefs("lang").GetString() == "es", "the account's language followed");
         DeskProgram.WaitLabel(l => l == "ES");                          // the top bar's language
         Until(() => RegionalFormats.Current?.Prefs.GetValueOrDefault("date") == "ymd", "the account's formats loaded", 40);
+        await api.SetAccountLangAsync("br");                            // changed on the account while the program runs
+        Until(() => Prefs("lang").GetString() == "br", "the account's new language followed", 40);
+        DeskProgram.WaitLabel(l => l == "BR");
 
         var pt = Strings.Languages.First(l => l.Code == "pt");
         var button = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "top.lang" && b.IsVisible());

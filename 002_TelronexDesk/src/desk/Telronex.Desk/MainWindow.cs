@@ -502,7 +502,7 @@ internal sealed class MainWindow {
     }
 
     void ShowChat(ChatThread? thread = null) {
-        TelronexApp.UseAccountLang(Services.Session.Me?.Lang);
+        if (_chat == null) TelronexApp.UseAccountLang(Services.Session.Me?.Lang);   // first shown: the language kept at sign-in
         _chat = new ChatPage(thread);
         _chat.LangPicked += async (lang, current) => {
             await TelronexApp.PickLangAsync(lang);

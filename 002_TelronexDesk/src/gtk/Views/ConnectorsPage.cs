@@ -386,6 +386,7 @@ sealed partial class ConnectorsPage : IPanelPage
                 await _svc.N8nDisconnectAsync();
                 _n8 = new N8nState();
                 Toast(T("n8n_disconnected"));
+                _ = ShowDetailAsync("n8n", false);
             }
             catch (ApiException e) { Toast(ConnectorsService.N8nError(e, L)); }
         });

@@ -1328,6 +1328,8 @@ internal sealed class DashboardPage
                 {
                     await _panel.DeleteBookingAsync(id);
                     list.Remove(card);
+                    bookings.Remove(booking);
+                    _book.SetText(PanelService.BookingsWeek(bookings, DateTimeOffset.Now).ToString(CultureInfo.InvariantCulture));
                 }
                 catch (Exception e) when (e is ApiException or System.Net.Http.HttpRequestException
                                               or TaskCanceledException)

@@ -109,7 +109,12 @@ public sealed class ChatThread
         var shown = nano ? ChatText.Short(reply.Reply) : reply.Reply;
         if (!string.IsNullOrEmpty(shown))
         {
-            this._lines.Add(new ChatMessage("user", text, DateTime.UtcNow.ToString("O"), true));
+            // each attachment leaves its mark; an image kept on the server (not while it is out of reach) opens again
+            var kept = new List<string?>();
+            if (!reply.Nano)
+                foreach (var f in (files ?? []).Where(a => a.IsImage))
+                    kept.Add(await this._chat.KeepImageAsync(f.DataUrl, ct).ConfigureAwait(false));
+            this._lines.Add(new ChatMessage("user", KeptImages(StoredText(text, files ?? []), kept), DateTime.UtcNow.ToString("O"), true));
             this._lines.Add(new ChatMessage("assistant", shown, DateTime.UtcNow.ToString("O"), false));
 
             if (!string.IsNullOrEmpty(reply.Title))

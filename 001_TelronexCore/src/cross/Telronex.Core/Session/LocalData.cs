@@ -6,7 +6,7 @@ public static class LocalData
     public const string PrefsFile = "prefs.json";
 
     /// <summary>Arquivos apagados na limpeza.</summary>
-    public static IReadOnlyList<string> Files { get; } = ["ai-photo.img", "fs-activity.jsonl", "native.log"];
+    public static IReadOnlyList<string> Files { get; } = ["ai-avatar.png", "fs-activity.jsonl", "native.log"];
 
     /// <summary>Arquivos que a limpeza mantém.</summary>
     public static IReadOnlyList<string> Kept { get; } = ["session", "device_id", "code-device.txt", "authorized_folders.json", "file-history", "kit-queue.json", "code.json"];

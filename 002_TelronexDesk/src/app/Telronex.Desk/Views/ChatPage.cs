@@ -114,7 +114,9 @@ internal sealed partial class ChatPage
             var reply = await thread.OpenSectionAsync(title, TabProject());
             _messages.Remove(typing);
             if (seq != _tabSeq || thread != _thread) return;
-            if (!string.IsNullOrWhiteSpace(reply.Reply)) AddBot(reply.Reply, reply.Cost, reply.Images);
+            var (said, go) = ChatText.TakeGo(reply.Reply);   // a [GO:page] tag: off the words, onto its button
+            if (!string.IsNullOrWhiteSpace(reply.Reply)) AddBot(said, reply.Cost, reply.Images);
+            if (go is not null) AddGoButton(go);
             Extras(reply);
             if (reply.Usage is { } u) ShowUsage(u);
             _ = LoadConvsAsync();

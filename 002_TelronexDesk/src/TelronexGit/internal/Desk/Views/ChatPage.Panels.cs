@@ -269,7 +269,7 @@ internal sealed partial class ChatPage
         if (target == "settings")
             SettingsWindow.Open(Widget.GetRoot() as Gtk.Window);
         else if (target == "gallery")
-            OpenMediaGallery();
+            GLib.Functions.IdleAdd(0, () => { OpenMediaGallery(); return false; });   // once the turn that asked is over
         else if (target == "/dashboard")
             EnterTab("dashboard");
         else

@@ -120,7 +120,14 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 		host.AddCssClass("ory-cmb-topline");
 		host.SetMarginTop(4);
 		host.SetMarginBottom(8);
+		_ = LoadAsync();
 		return host;
+
+		async Task LoadAsync()
+		{
+			try { MsgrAutoDraw(host, await _svc.MsgrAutoAsync()); }
+			catch (ApiException e) { Console.Error.WriteLine("msgr auto: " + e.Message); }
+		}
 	}
 
 	private static (Widget, TextView) AutoArea(string text, string placeholder, int height)
