@@ -82,7 +82,7 @@ public static class Billing
         var order = r.Add("orders", new JsonObject
         {
             ["order"] = "o" + Store.Token()[..10], ["kind"] = kind, ["item"] = id, ["size"] = size, ["amount"] = amount,
-            ["currency"] = r.S("currency", "eur"), ["provider"] = provider, ["method"] = r.S("method", provider), ["status"] = "pending",
+            ["currency"] = r.S("currency", "eur"), ["provider"] = provider, ["method"] = r.S("method", provider), ["status"] = "pending", ["country"] = r.S("country"),
         });
         var ord = Req.Str(order["order"])!;
         return new
@@ -213,13 +213,16 @@ public static class Billing
         Post("api/apple/iap/complete", r => new { ok = false, already = false, order_id = r.S("order_id"), product_id = (string?)null, kind = (string?)null, expires = (string?)null });
         Get("api/ui/costs.js", r => new Raw(System.Text.Encoding.UTF8.GetBytes("window.TELRONEX_COSTS = " + System.Text.Json.JsonSerializer.Serialize(Costs) + ";"), "application/javascript"), pub: true);
 
-        // Test-only: POST /__test/paid {email, order} marks a checkout order paid (a plan order also sets the plan).
+        // Test-only: POST /__test/paid {email, order} marks a checkout order paid (a plan order also sets the plan, a
+        // phone number's order provisions the number for a month).
         Post("__test/paid", r =>
         {
             if (!Store.ByEmail.TryGetValue(r.S("email"), out var a)) throw new ApiError(404, "no_account");
             var o = a.Col("orders").FirstOrDefault(o => Req.Str(o["order"]) == r.S("order")) ?? throw new ApiError(404, "no_order");
             o["status"] = "paid";
             if (Req.Str(o["kind"]) == "plan") a.Plan = Req.Str(o["item"])!;
+            r.Signed = a;
+            if (Req.Str(o["kind"]) == "phone") r.SetDoc("phone", new JsonObject { ["enabled"] = true, ["mode"] = "own", ["number"] = o["item"]?.DeepClone(), ["country"] = o["country"]?.DeepClone(), ["paid_until"] = DateTime.UtcNow.AddMonths(1).ToString("yyyy-MM-dd") });
             return o;
         }, pub: true);
     }

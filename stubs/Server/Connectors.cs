@@ -41,7 +41,9 @@ public static class Connectors
         => r.Col("integrations").FirstOrDefault(i => Req.Str(i["slug"]) == slug)
            ?? r.Add("integrations", new JsonObject { ["slug"] = slug, ["connected"] = false, ["credentials"] = new JsonObject(), ["permissions"] = new JsonObject(), ["ai_usage"] = new JsonObject() });
     static bool On(Req r, string slug) => r.Col("integrations").Any(i => Req.Str(i["slug"]) == slug && Req.True(i["connected"]))
-        || (slug == "telronex_code" && Req.True(r.Doc("code")["connected"]));      // the code channel is switched by api/code/activate
+        || (slug == "telronex_code" && Req.True(r.Doc("code")["connected"]))       // the code channel is switched by api/code/activate
+        || (slug == "phone" && Req.True(r.Doc("phone")["enabled"]))                // a number is active
+        || (slug == "widget" && Req.When(r.Acc.Profile["widget_last_seen_at"]) > DateTime.UtcNow.AddDays(-7));   // seen on a site this week
 
     static JsonObject Connect(Req r, string slug, JsonObject creds, string? email = null)
     {
@@ -86,7 +88,7 @@ public static class Connectors
         var list = r.Col("conn_accounts").Where(a => Req.Str(a["slug"]) == slug).ToList();
         return new JsonObject
         {
-            ["allowed"] = r.Acc.Plan != "free" || list.Count < 1, ["mailbox"] = slug is "gmail" or "outlook", ["connected"] = Req.True(s["connected"]),
+            ["allowed"] = Most(r) > 0, ["max"] = Most(r), ["mailbox"] = slug is "gmail" or "outlook", ["connected"] = Req.True(s["connected"]),
             ["accounts"] = new JsonArray(list.Select(a => (JsonNode?)new JsonObject
             {
                 ["id"] = a["id"]!.DeepClone(), ["email"] = a["email"]?.DeepClone() ?? "", ["primary"] = Req.True(a["primary"]),
@@ -94,6 +96,9 @@ public static class Connectors
             }).ToArray()),
         };
     }
+
+    /// <summary>How many mailboxes of one connector, or extra Telegram bots, the account's plan allows.</summary>
+    static int Most(Req r) => r.Acc.Plan == "free" ? 1 : 5;
 
     static JsonObject AddAccount(Req r, string slug, string email)
     {
@@ -114,9 +119,14 @@ public static class Connectors
         d["allowed"] = r.Acc.Plan != "free"; d["default_country"] = "PT";
         d["countries"] = new JsonArray(new[] { ("PT", "Portugal"), ("BR", "Brasil"), ("US", "United States"), ("ES", "España"), ("GB", "United Kingdom") }.Select(c => (JsonNode?)new JsonObject { ["code"] = c.Item1, ["name"] = c.Item2 }).ToArray());
         d["stats"] = new JsonObject { ["calls_30d"] = calls.Count, ["minutes_30d"] = (int)(calls.Sum(c => Req.Num(c["secs"])) / 60) };
-        d["ai_name"] = Req.Str(r.Acc.Profile["nome_job"]) ?? ""; d["price_usd"] = 6.0; d["forwarding"] = Forwards(Req.Str(d["number"]) ?? "", (int)Req.Num(d["ring_secs"])); d["mode"] = "own";
+        d["ai_name"] = Req.Str(r.Acc.Profile["nome_job"]) ?? ""; d["price_usd"] = 6.0; d["forwarding"] = Forwards(Req.Str(d["number"]) ?? "", (int)Req.Num(d["ring_secs"])); d["mode"] ??= "own";
+        // the service's own shared lines, one per country (the caller's prefix picks one), free to use on a paid plan
+        var lines = Dials.Select(c => (JsonNode?)new JsonObject { ["dial"] = "+" + c.Dial, ["number"] = $"+{c.Dial}200000000", ["country"] = c.Country }).ToArray();
+        d["shared_offer"] = r.Acc.Plan == "free" ? null : new JsonObject { ["number"] = lines[0]!["number"]!.DeepClone(), ["country"] = "PT", ["price_usd"] = 0.0, ["prefixes"] = new JsonArray(lines) };
         return d;
     }
+
+    static readonly (string Country, string Dial)[] Dials = [("PT", "351"), ("BR", "55"), ("US", "1"), ("ES", "34"), ("GB", "44")];
 
     // The operator's (GSM) call-forwarding codes to the AI's number, the no-answer one after the ring time.
     static JsonObject Forwards(string number, int secs) => number.Length == 0 ? new JsonObject() : new JsonObject
@@ -204,9 +214,14 @@ public static class Connectors
         Post("api/integrations/wordpress/sync", r => { State(r, "wordpress")["synced_at"] = Store.Now(); return new { ok = On(r, "wordpress") }; });
         Get("api/wordpress/sites", r =>
         {
-            var s = State(r, "wordpress");
-            var site = Req.Str(s["credentials"]?["site_url"]);
-            var sites = site is null ? new JsonArray() : new JsonArray(new JsonObject { ["name"] = Req.Str(s["site_info"]?["host"]) ?? site, ["url"] = site, ["connected"] = Req.True(s["connected"]), ["network"] = null });
+            // the sites the WordPress connection or the WooCommerce one (its keys) hold; WooCommerce where the latter does
+            var woo = State(r, "woocommerce");
+            var sites = new JsonArray(new[] { State(r, "wordpress"), woo }.Where(s => Req.Str(s["credentials"]?["site_url"]) is not null && s["site_info"]?["host"] is not null)
+                .GroupBy(s => Req.Str(s["site_info"]!["host"])).Select(g => (JsonNode?)new JsonObject
+                {
+                    ["name"] = g.Key, ["url"] = Req.Str(g.First()["credentials"]!["site_url"]), ["site"] = Req.Str(g.First()["credentials"]!["site_url"]),
+                    ["connected"] = g.Any(s => Req.True(s["connected"])), ["woo"] = g.Contains(woo), ["network"] = null,
+                }).ToArray());
             return new JsonObject { ["slug"] = "wordpress", ["Slug"] = "wordpress", ["sites"] = sites, ["Sites"] = ToPascal(sites), ["items"] = sites.DeepClone() };
         });
         foreach (var shop in new[] { "shopify", "nuvemshop" })
@@ -249,7 +264,7 @@ public static class Connectors
         Post("api/telegram/disconnect", r => { Disconnect(r, "telegram"); return new { ok = true }; });
         Get("api/integrations/telegram/bots", r => new JsonObject
         {
-            ["allowed"] = r.Acc.Plan != "free" || r.Col("tg_bots").Count < 1, ["max"] = r.Acc.Plan == "free" ? 1 : 5,
+            ["allowed"] = Most(r) > 0, ["max"] = Most(r),
             ["bots"] = new JsonArray(r.Col("tg_bots").Select(b => (JsonNode?)new JsonObject { ["key"] = b["id"]!.ToString(), ["username"] = b["username"]?.DeepClone(), ["label_custom"] = b["label_custom"]?.DeepClone() ?? "", ["label_default"] = "@" + Req.Str(b["username"]) }).ToArray()),
         });
         Post("api/integrations/telegram/bots", r =>
@@ -260,12 +275,12 @@ public static class Connectors
         });
         Del("api/integrations/telegram/bots/{key}", r => { r.Remove("tg_bots", r["key"]); return null; });
 
-        // WhatsApp (never paired here: there is no phone to scan the code)
+        // WhatsApp: the QR or the pairing code is used on the phone (its side is the plain page wa/link below)
         Get("evolution/status", r =>
         {
             var s = State(r, "whatsapp");
             var st = Req.True(s["connected"]) ? "open" : Req.Str(s["pairing"]) is not null ? "connecting" : "close";
-            return new { instance = new { state = st, ownerJid = Req.Str(s["phone"]), owner = Req.Str(s["phone"]) }, phone = Req.Str(s["phone"]), base64 = st == "open" ? null : "data:image/png;base64," + Convert.ToBase64String(Misc.Png), allowed = (bool?)true };
+            return new { instance = new { state = st, ownerJid = Req.Str(s["phone"]), owner = Req.Str(s["phone"]) }, phone = Req.Str(s["phone"]), base64 = st == "open" ? null : WaQr(r, s), allowed = (bool?)true };
         });
         Post("evolution/pairing-code", r =>
         {
@@ -276,7 +291,19 @@ public static class Connectors
             return new { pairingCode = Req.Str(s["pairing"]) };
         });
         Get("evolution/pairing-code-current", r => new { pairingCode = Req.Str(State(r, "whatsapp")["pairing"]) });
-        Post("evolution/disconnect", r => { var s = State(r, "whatsapp"); s.Remove("pairing"); Disconnect(r, "whatsapp"); return new { ok = true }; });
+        Post("evolution/disconnect", r => { var s = State(r, "whatsapp"); s.Remove("pairing"); s.Remove("phone"); Disconnect(r, "whatsapp"); return new { ok = true }; });
+        // The phone's side: the QR's address opened (as the phone that scanned it would), which gives the phone's number,
+        // or the pairing code given (WhatsApp › Linked devices › Link with phone number): either pairs that number.
+        Get("wa/link/{id}", r => Html("<h3>TELRONEX stand-in: the phone that scanned the WhatsApp QR</h3><form method=post><input name=phone placeholder=\"phone number\"> <button>Link</button></form>"), pub: true);
+        Post("wa/link/{id}", r => WaPair(r, Store.Pairs.GetValueOrDefault("wa:" + r["id"]), r.S("phone")), pub: true);
+        Get("wa/link", r => Html("<h3>TELRONEX stand-in: link WhatsApp with a phone number</h3><form method=post><input name=code placeholder=\"pairing code\"> <button>Link</button></form>"), pub: true);
+        Post("wa/link", r =>
+        {
+            var code = r.S("code").Replace("-", "").Trim().ToUpperInvariant();
+            var (a, s) = Store.ByEmail.Values.SelectMany(a => a.Col("integrations").Select(i => (a, i)))
+                .FirstOrDefault(x => code.Length > 0 && Req.Str(x.i["slug"]) == "whatsapp" && Req.Str(x.i["pairing"]) == code);
+            return WaPair(r, a is null ? null : a.Email + "|", Req.Str(s?["phone"]) ?? "");   // the number the code was asked for
+        }, pub: true);
         Get("api/integrations/whatsapp/numbers", r => new JsonObject
         {
             ["allowed"] = r.Acc.Plan != "free", ["max"] = r.Acc.Plan == "free" ? 1 : 5,
@@ -286,9 +313,9 @@ public static class Connectors
         {
             if (r.Acc.Plan == "free" && r.Col("wa_numbers").Count >= 1) throw new ApiError(402, "plan");
             var n = r.Add("wa_numbers", new JsonObject { ["state"] = "connecting", ["phone"] = "" });
-            return new { instance = Req.Str(n["id"]), state = "connecting", qr = "data:image/png;base64," + Convert.ToBase64String(Misc.Png) };
+            return new { instance = Req.Str(n["id"]), state = "connecting", qr = WaQr(r, n, Req.Str(n["id"])!) };
         });
-        Get("api/integrations/whatsapp/numbers/{instance}/qr", r => { var n = r.Item("wa_numbers", r["instance"]); return new { instance = r["instance"], state = Req.Str(n["state"]), qr = "data:image/png;base64," + Convert.ToBase64String(Misc.Png) }; });
+        Get("api/integrations/whatsapp/numbers/{instance}/qr", r => { var n = r.Item("wa_numbers", r["instance"]); return new { instance = r["instance"], state = Req.Str(n["state"]), qr = Req.Str(n["state"]) == "open" ? null : WaQr(r, n, r["instance"]) }; });
         Del("api/integrations/whatsapp/numbers/{instance}", r => { r.Remove("wa_numbers", r["instance"]); return null; });
         Post("api/connector-labels", r =>
         {
@@ -328,7 +355,11 @@ public static class Connectors
         Post("api/integrations/{slug}/credentials/reveal", r => new { value = Req.Str(State(r, r["slug"])["credentials"]?[r.S("field")]) ?? throw new ApiError(404, "not_saved") });
 
         // Meta (Facebook pages, Messenger, WhatsApp Business)
-        Get("api/integrations/meta/pages", r => new JsonObject { ["pages"] = Req.Arr(r.Col("meta_pages")), ["connected"] = On(r, "facebook") });
+        Get("api/integrations/meta/pages", r => new JsonObject   // the Pages (from outside) the AI answers on: every plan chooses them
+        {
+            ["allowed"] = true, ["has_main"] = On(r, "facebook") || On(r, "messenger"), ["connected"] = On(r, "facebook"),
+            ["pages"] = new JsonArray(r.Col("meta_pages").Select(p => { var o = p.DeepClone().AsObject(); o["page_id"] = Req.Str(p["id"]); return (JsonNode?)o; }).ToArray()),
+        });
         Post("api/integrations/meta/pages/{id}/{onoff}", r => { r.Item("meta_pages", r["id"])["on"] = r["onoff"] == "on"; return new { ok = true }; });
         Get("meta/msgr/status", r => new JsonObject
         {
@@ -365,10 +396,13 @@ public static class Connectors
         Put("widget/collect", r => r.SetDoc("widget", new JsonObject { ["collect"] = r.B["collect"] as JsonObject ?? r.B })["collect"]);
         Get("widget/shopify-settings", r => r.Doc("widget_shopify", new JsonObject { ["style"] = Widget(r)["style"]!.DeepClone(), ["collect"] = Widget(r)["collect"]!.DeepClone() }));
         Put("widget/shopify-settings", r => r.SetDoc("widget_shopify"));
+        // the widget's script on a site's page: it reads its token and fetches how the assistant presents itself
+        Get("static/telronex-widget.js", r => new Raw("(s => fetch(new URL('widget/api/' + s.dataset.token + '/info', s.src)))(document.currentScript);"u8.ToArray(), "text/javascript"), pub: true);
         Get("widget/api/{token}/info", r =>
         {
             var a = Store.ByEmail.Values.FirstOrDefault(a => a.Docs.TryGetValue("widget", out var w) && Req.Str(w["token"]) == r["token"])
                 ?? Store.ByEmail.Values.FirstOrDefault(a => "w" + a.Id + "x" + a.Email.GetHashCode().ToString("x") == r["token"]) ?? throw new ApiError(404, "unknown_widget");
+            if (r.Http.Request.Headers.Origin.ToString().Length > 0) a.Profile["widget_last_seen_at"] = Store.Now();   // from a site's page: installed there
             return new { name = Req.Str(a.Profile["nome_job"]) ?? "Telronex", business = Req.Str(a.Profile["company_name"]) ?? "", gender = Req.Str(a.Profile["genero"]) ?? "", avatar = Req.Str(a.Profile["ai_avatar_url"]) ?? "" };
         }, pub: true);
         Get("widget/detect", r =>
@@ -399,7 +433,7 @@ public static class Connectors
         Get("api/phone/available", r =>
         {
             var cc = r.Q("country", "PT").ToUpperInvariant();
-            var dial = cc switch { "PT" => "351", "BR" => "55", "US" => "1", "ES" => "34", "GB" => "44", _ => "351" };
+            var dial = Dials.FirstOrDefault(d => d.Country == cc).Dial ?? "351";
             var seed = (r.Acc.Id + cc).GetHashCode() & 0xffff;
             return new
             {
@@ -428,7 +462,7 @@ public static class Connectors
             r.SetDoc("phone", new JsonObject { ["enabled"] = true, ["mode"] = "shared", ["number"] = line, ["shared"] = new JsonObject { ["number"] = line, ["business_numbers"] = new JsonArray(biz) } });
             return new { ok = true };
         });
-        Post("api/phone/shared/deactivate", r => { r.SetDoc("phone", new JsonObject { ["mode"] = "own", ["shared"] = null }); return new { ok = true }; });
+        Post("api/phone/shared/deactivate", r => { r.SetDoc("phone", new JsonObject { ["mode"] = "own", ["shared"] = null, ["enabled"] = false, ["number"] = "" }); return new { ok = true }; });
 
         // open agents
         Post("api/integrations/openclaw/connect", r =>
@@ -562,6 +596,33 @@ public static class Connectors
         var s = State(r, slug);
         s["connected"] = false; s["credentials"] = new JsonObject(); s.Remove("email");
         r.Col("conn_accounts").RemoveAll(a => Req.Str(a["slug"]) == slug);
+    }
+
+    // WhatsApp's QR: an address on this server (the phone's side, wa/link/{id}), made anew every 20 s as WhatsApp's
+    // are; each is printed, as the headless program shows none (pairing by hand, README).
+    static string WaQr(Req r, JsonObject s, string instance = "")
+    {
+        if (!(Req.When(s["qr_at"]) > DateTime.UtcNow.AddSeconds(-20)))
+        {
+            var id = Store.Token()[..16];
+            Store.Pairs["wa:" + id] = r.Acc.Email + "|" + instance;
+            s["qr"] = r.Base + "wa/link/" + id; s["qr_at"] = Store.Now();
+            Console.WriteLine($"whatsapp QR for {r.Acc.Email}{(instance.Length > 0 ? " (" + instance + ")" : "")}: {s["qr"]}");
+        }
+        return "data:image/png;base64," + Convert.ToBase64String(Misc.Qr(Req.Str(s["qr"])!));
+    }
+
+    /// <summary>Pairs the number <paramref name="phone"/> with what the QR or code was made for ("email|extra number").</summary>
+    static Raw WaPair(Req r, string? made, string phone)
+    {
+        if (made is null || Crm.Digits(phone).Length < 8) return Html("<p>This code is not known (or no longer), or the phone's number is missing.</p>");
+        r.Signed = Store.ByEmail[made.Split('|')[0]];
+        foreach (var k in Store.Pairs.Where(p => p.Key.StartsWith("wa:") && p.Value == made).Select(p => p.Key).ToList()) Store.Pairs.Remove(k);
+        var n = made.Split('|')[1];
+        var s = n.Length > 0 ? r.Item("wa_numbers", n) : Connect(r, "whatsapp", new JsonObject());
+        if (n.Length > 0) s["state"] = "open";
+        s["phone"] = Crm.Digits(phone); s.Remove("pairing"); s.Remove("qr_at");
+        return Html("<p>Linked. You can go back to the app.</p>");
     }
 
     static string BotName(string token)

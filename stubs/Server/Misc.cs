@@ -10,6 +10,9 @@ public static class Misc
     /// <summary>A 1×1 PNG, the stand-in for every image the server would draw.</summary>
     public static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
+    /// <summary>A QR code of <paramref name="text"/> as PNG bytes (QRCoder, no System.Drawing).</summary>
+    public static byte[] Qr(string text) => QRCoder.PngByteQRCodeHelper.GetQRCode(text, QRCoder.QRCodeGenerator.ECCLevel.M, 8);
+
     /// <summary>A silent 8 kHz mono WAV of the given length, the stand-in for recorded or spoken audio.</summary>
     public static byte[] Wav(double secs)
     {

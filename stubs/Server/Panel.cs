@@ -28,7 +28,7 @@ public static class Panel
         {
             ["channels"] = channels,
             ["available"] = new JsonObject(NotifChannels.Select(c => KeyValuePair.Create(c, (JsonNode?)new JsonArray(NotifEvents.Select(e => (JsonNode?)e).ToArray())))),
-            ["connector_events"] = new JsonObject(),
+            ["connector_events"] = r.Doc("connector_events"),   // each connector's events, from outside (the seed)
             ["sms_phone"] = phone, ["sms_consent"] = consent, ["sms_ready"] = phone.Length > 0 && consent, ["sms_us"] = phone.StartsWith("+1"),
             ["email"] = r.Acc.Email, ["push_devices"] = r.Col("devices").Count, ["credit_cost"] = 1,
             ["credits_out"] = Billing.Usage(r.Acc).Remaining <= 0, ["message_gap_min"] = d["message_gap_min"]?.DeepClone() ?? 10,

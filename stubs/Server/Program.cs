@@ -2,7 +2,7 @@
 //   dotnet run --project stubs/Server -- --urls http://127.0.0.1:5123 [--seed data.json]
 // Test-only paths (never called by the client): POST /__test/plan {email, plan} sets an account's plan,
 // POST /__test/paid {order} marks a checkout order paid, POST /__test/down {on} drops every other call while on (the
-// server unreachable). Sign-up codes are printed on the console.
+// server unreachable). Sign-up codes and WhatsApp QR addresses are printed on the console.
 using Telronex.Server;
 
 var seed = args.SkipWhile(a => a != "--seed").Skip(1).FirstOrDefault();

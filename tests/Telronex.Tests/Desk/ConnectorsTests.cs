@@ -125,6 +125,10 @@ public class ConnectorsTests(DeskProgram desk)
         WaitToast("conn.integ_config_saved");
         Kit("conn.x_disconnect");
         Assert.True((await new ConnectorsService(api).DetailAsync("stripe")).Connected);
+        var payment = Find<CheckButton>(c => c.GetLabel() == "payment");   // its notifications: the seed's events, by channel
+        DeskApp.OnLoop(() => payment.SetActive(false));
+        WaitToast("acct.nt.saved");
+        Assert.False((await new ConnectorsService(api).NotifAsync()).Channel("email").Events!["payment"]);
 
         DeskProgram.Action("go-integrations");                             // the active summary names it
         Find<Button>(b => b.HasCssClass("ory-cmb-active-tag"));
@@ -136,6 +140,10 @@ public class ConnectorsTests(DeskProgram desk)
         using var http = new HttpClient();
         Assert.Contains("Connected", await (await http.PostAsync(url, null)).Content.ReadAsStringAsync());
         Text(l => l.StartsWith("conn.integ_detail_connected · " + email), 30);
+        before = Launched();                                                // a mailbox more: the one the free plan allows, listed
+        Click(Kit("conn.ma_add"));
+        Assert.Contains("Connected", await (await http.PostAsync(LaunchedSince(before), null)).Content.ReadAsStringAsync());
+        Find<Label>(l => l.HasCssClass("ory-cmb-row-title") && l.GetLabel() == email, 30);
         Click(Kit("conn.x_disconnect"));
         Answer();
         Kit("conn.x_oauth_btn");
@@ -143,11 +151,25 @@ public class ConnectorsTests(DeskProgram desk)
     }
 
     [Fact]
-    public async Task J57_WhatsAppPairingCodeThenDisconnect()
+    public async Task J57_WhatsAppPairedByQrAiSwitchDisconnectThenByCode()
     {
         var (_, email) = await desk.SignedInAsync();
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         Open("WhatsApp");
         Text(l => l == "conn.wa_disc");
+        Find<Picture>(p => p.GetPaintable() is not null);                   // the QR; the phone that scans it opens its address
+        using var http = new HttpClient();
+        var phone = new FormUrlEncodedContent(new Dictionary<string, string> { ["phone"] = "+351 912 345 678" });
+        Assert.Contains("Linked", await (await http.PostAsync(TestServer.Printed($"whatsapp QR for {email}: "), phone)).Content.ReadAsStringAsync());
+        Text(l => l == "conn.wa_conn · +351 912 345 678");
+        var ai = Find<Switch>(w => w.GetTooltipText() == "conn.wa_ui_off");  // the header's AI switch
+        DeskApp.OnLoop(() => ai.SetActive(true));
+        WaitToast("conn.wa_ui_saved");
+        Assert.True((await new Telronex.Core.Panel.PanelService(api).ProfileAsync()).Profile!.IaWa);
+        Click(Kit("conn.wa_discBtn"));
+        Answer();
+        Text(l => l == "conn.wa_disc");
+        Assert.False((await new ConnectorsService(api).WhatsAppAsync()).Open);
         Click(Kit("conn.wa_pairBtn"));
         Type("912 345 678", "12");
         Click(Kit("conn.wa_pairGen"));
@@ -155,8 +177,9 @@ public class ConnectorsTests(DeskProgram desk)
         Type("912 345 678", "912 345 678");
         Click(Kit("conn.wa_pairGen"));
         var code = Find<Label>(l => l.HasCssClass("ory-cmb-pair-code")).GetLabel();
-        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         Assert.Equal(code, await new ConnectorsService(api).PairingCodeCurrentAsync());
+        (await http.PostAsync(new Uri(TestServer.Url, "wa/link"), new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code! }))).EnsureSuccessStatusCode();
+        Text(l => l == "conn.wa_conn · +351 912 345 678");                 // given on the phone: the number asked for pairs
     }
 
     [Fact]
@@ -172,6 +195,11 @@ public class ConnectorsTests(DeskProgram desk)
         Text(l => l == "conn.integ_detail_connected · @bot123456789");
         var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         Assert.True((await new ConnectorsService(api).TelegramAsync()).Connected);
+        Type("123456789:AA...", "222222222:AAE3xk-q9JdT0o2bG7mZ_WfL1cY8uVn4RpA");   // a bot more: the one the free plan allows
+        Click(Kit("conn.tm_add"));
+        Text(l => l == "@bot222222222");
+        var page = Page();
+        Assert.Empty(DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().Where(e => e.GetPlaceholderText() == "123456789:AA...").ToList()));
         Click(Kit("conn.integ_ch_disconnect"));
         Answer();
         Kit("conn.integ_ch_tg_connect");
@@ -198,6 +226,17 @@ public class ConnectorsTests(DeskProgram desk)
         Type("conn.", "shop.myshopify.com");
         Click(Find<Button>(b => b.GetTooltipText() == "conn." && b.HasCssClass("primary")));
         Kit("conn.x_wgd_turn_on");
+
+        using var http = new HttpClient();                                  // a visitor's browser on the site runs the widget's script
+        var info = new HttpRequestMessage(HttpMethod.Get, new Uri(TestServer.Url, $"widget/api/{await new ConnectorsService(api).WidgetTokenAsync()}/info"));
+        info.Headers.Add("Origin", "https://shop.myshopify.com");
+        (await http.SendAsync(info)).EnsureSuccessStatusCode();
+        Open("Site widget");
+        var on = Find<Switch>(w => w.GetTooltipText() == "conn.x_wgo_t");
+        DeskApp.OnLoop(() => on.SetActive(false));
+        Text(l => l == "conn.x_wgo_off");
+        for (var i = 0; i < 50 && await new ConnectorsService(api).WidgetActiveAsync(); i++) await Task.Delay(100);
+        Assert.False(await new ConnectorsService(api).WidgetActiveAsync());
     }
 
     [Fact]
@@ -216,14 +255,24 @@ public class ConnectorsTests(DeskProgram desk)
         await account.KycPhoneVerifyAsync(TestServer.CodeFor("+351912345678"));
         Open("AI phone number");
         var numbers = Find<CheckButton>(_ => true);
+        Text(l => l == "CONN.PHSH_T");                                      // the shared line on offer
         var page = Page();
         Assert.True(DeskApp.OnLoop(() => DeskApp.All(page).OfType<CheckButton>().Count()) > 1);
         var buy = Find<Button>(b => b.GetTooltipText() == "conn.php_buy");
         Assert.False(DeskApp.OnLoop(buy.GetSensitive));                     // no number picked yet
         DeskApp.OnLoop(() => numbers.SetActive(true));
+        var picked = DeskApp.OnLoop(() => DeskApp.All(numbers).OfType<Label>().First().GetLabel());
+        await new Telronex.Core.Billing.BillingService(api).SaveDetailsAsync(new("individual", "Ana Sousa", "", "123456789", "Rua 1", "1000-001", "Lisboa", "PT"));
         Click(Kit("conn.php_buy"));
         DeskApp.WaitFor<Stack>(s => s.GetVisibleChildName() == "billing");
-        Assert.False((await new ConnectorsService(api).PhoneStatusAsync(Telronex.Core.I18n.Lang.En)).Enabled); // unpaid
+        var before = Launched();                                            // the card's hosted page: unpaid
+        DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetMapped() && b.GetTooltipText() == "bill.x_pay" && b.GetSensitive()).Activate);
+        var url = LaunchedSince(before);
+        Assert.False((await new ConnectorsService(api).PhoneStatusAsync(Telronex.Core.I18n.Lang.En)).Enabled);
+        using var http = new HttpClient();                                  // the test's own call pays it: the number is provisioned
+        (await http.PostAsJsonAsync(new Uri(TestServer.Url, "__test/paid"), new { email, order = url[(url.LastIndexOf('/') + 1)..] })).EnsureSuccessStatusCode();
+        Text(l => l == "● conn.phnum " + picked, 40);                       // the billing page saw it paid and came back
+        Assert.True((await new ConnectorsService(api).DetailAsync("phone")).Connected);
     }
 
     [Fact]
@@ -258,10 +307,33 @@ public class ConnectorsTests(DeskProgram desk)
     }
 
     [Fact]
-    public async Task J62_MessengerLinkAndUnlink()
+    public async Task J61_WordPressPluginSitesAndWooCommerce()
     {
-        var (_, email) = await desk.SignedInAsync();
+        var (api, _) = await desk.SignedInAsync();
+        await new ConnectorsService(api).ConnectAsync("woocommerce", new Dictionary<string, string> { ["site_url"] = "https://shop.ana.example", ["consumer_key"] = "ck_1", ["consumer_secret"] = "cs_1" });
+        Open("WordPress");                                                  // the site's REST connection, from its form
+        Type("https://yoursite.com", "https://blog.ana.example");
+        Type("admin", "ana");
+        Type("xxxx xxxx xxxx xxxx", "abcd efgh ijkl");
+        Click(Kit("conn.integ_detail_btn_connect"));
+        WaitToast("conn.wp_connected_ok");
+        Text(l => l == "https://blog.ana.example");                         // the plugin's sites: both
+        Text(l => l == "https://shop.ana.example");
+        Open("WooCommerce");                                                // WooCommerce's: the store, marked so
+        Text(l => l == "https://shop.ana.example");
+        Find<Label>(l => l.HasCssClass("ory-cmb-pill") && l.GetLabel() == "WooCommerce");
+        var page = Page();
+        Assert.DoesNotContain("https://blog.ana.example", DeskApp.OnLoop(() => DeskApp.All(page).OfType<Label>().Select(l => l.GetLabel()).ToList()));
+    }
+
+    [Fact]
+    public async Task J62_PagesChosenMessengerLinkAndUnlink()
+    {
+        var email = await DashboardTests.AccountAsync(desk, """{"meta_pages":[{"name":"Ana Lda","instagram":"ana.lda"}]}""", "services", null);
         Open("Instagram");
+        Text(l => l == "conn.mp_none");                                     // its Pages (from outside): one chosen
+        Click(Kit("conn.mp_on"));
+        Kit("conn.mp_off");
         Text(l => l == "conn.mm_no");
         var before = Launched();
         Click(Kit("conn.mm_btn"));
@@ -274,6 +346,7 @@ public class ConnectorsTests(DeskProgram desk)
         Text(l => l == "conn.mm_no");
         var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         Assert.False((await new ConnectorsService(api).MsgrStatusAsync()).Connected);
+        Assert.True(Assert.Single((await new ConnectorsService(api).MetaPagesAsync()).Pages!).On);
     }
 
     [Fact]

@@ -35,7 +35,7 @@ public class DashboardTests(DeskProgram desk)
 
     /// <summary>An account given <paramref name="data"/> the way the server's --seed file gives it, onboarded
     /// into <paramref name="segment"/>/<paramref name="subtype"/>, signed in in the program.</summary>
-    static async Task<string> AccountAsync(DeskProgram desk, string data, string segment, string? subtype)
+    internal static async Task<string> AccountAsync(DeskProgram desk, string data, string segment, string? subtype)
     {
         var email = $"d{Guid.NewGuid():N}@example.com";
         var file = Path.GetTempFileName();
@@ -209,7 +209,10 @@ public class DashboardTests(DeskProgram desk)
         Click(DeskApp.WaitFor<Button>(b => b.GetMapped() && b.GetLabel() == "dash.wa.scan"));   // WhatsApp QR pairing
         Click(InForm<Button>("WhatsApp", b => b.HasCssClass("ory-wa-fold")));
         var qr = InForm<Picture>("WhatsApp", p => p.GetPaintable() != null);
-        DeskApp.OnLoop(() => Dialog(qr).Response("close"));
+        using var http = new HttpClient();                                   // the phone that scans it opens its address: paired
+        (await http.PostAsync(TestServer.Printed($"whatsapp QR for {email}: "), new FormUrlEncodedContent(new Dictionary<string, string> { ["phone"] = "351912345678" }))).EnsureSuccessStatusCode();
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.GetText() == "dash.wch.conn · 351912345678");
+        Assert.DoesNotContain(DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs()), d => DeskApp.All(d).Contains(qr));
     }
 
     [Fact]

@@ -66,6 +66,14 @@ public static partial class TestServer
         throw new InvalidOperationException("no code printed for " + email);
     }
 
+    /// <summary>The rest of the newest line the server printed that starts with <paramref name="start"/>.</summary>
+    public static string Printed(string start)
+    {
+        for (var i = 0; i < 50; i++, Thread.Sleep(100))
+            if (Output.Reverse().FirstOrDefault(l => l.StartsWith(start, StringComparison.Ordinal)) is { } line) return line[start.Length..];
+        throw new InvalidOperationException("nothing printed after " + start);
+    }
+
     private sealed class Lines(TextWriter inner) : TextWriter
     {
         private readonly System.Text.StringBuilder _line = new();
