@@ -8,6 +8,17 @@ namespace Telronex.Server;
 public static class AccountRoutes
 {
     static readonly string[] Social = ["google", "apple", "microsoft", "amazon"];
+    const string B32 = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
+
+    /// <summary>The 6-digit code of a base32 secret for a 30-second step (RFC 6238, HMAC-SHA1).</summary>
+    static string Totp(string secret, long step)
+    {
+        var bits = string.Concat(secret.ToUpperInvariant().Where(c => B32.Contains(c)).Select(c => Convert.ToString(B32.IndexOf(c), 2).PadLeft(5, '0')));
+        var key = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();
+        var h = System.Security.Cryptography.HMACSHA1.HashData(key, BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(step)));
+        var o = h[^1] & 15;
+        return ((((h[o] & 0x7f) << 24) | (h[o + 1] << 16) | (h[o + 2] << 8) | h[o + 3]) % 1_000_000).ToString("D6");
+    }
 
     public static JsonObject ProfileMe(Req r)
     {
@@ -160,14 +171,17 @@ public static class AccountRoutes
         Get("auth/2fa/status", r => new { enabled = Req.True(r.Doc("2fa")["enabled"]) });
         Post("auth/2fa/setup", r =>
         {
-            var secret = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(10)).TrimEnd('=').ToUpperInvariant();
+            var secret = string.Concat(System.Security.Cryptography.RandomNumberGenerator.GetBytes(20).Chunk(5)   // base32, as authenticator apps read it
+                .Select(c => { var v = c.Aggregate(0L, (n, b) => n << 8 | b); return string.Concat(Enumerable.Range(0, 8).Select(i => B32[(int)(v >> (35 - 5 * i)) & 31])); }));
             r.SetDoc("2fa", new JsonObject { ["secret"] = secret, ["enabled"] = false });
-            return new { secret, otpauth_url = $"otpauth://totp/TELRONEX:{r.Acc.Email}?secret={secret}", qr_data_uri = "data:image/png;base64," + Convert.ToBase64String(Misc.Png) };
+            var url = $"otpauth://totp/TELRONEX:{Uri.EscapeDataString(r.Acc.Email)}?secret={secret}&issuer=TELRONEX";
+            return new { secret, otpauth_url = url, qr_data_uri = "data:image/png;base64," + Convert.ToBase64String(Auth.Qr(url)) };
         });
         Post("auth/2fa/verify", r =>
         {
             var code = new string(r.S("code").Where(char.IsDigit).ToArray());
-            if (code.Length != 6) throw new ApiError(400, "code_invalid");
+            var step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+            if (code.Length != 6 || !new[] { step - 1, step, step + 1 }.Any(t => Totp(Req.Str(r.Doc("2fa")["secret"]) ?? "", t) == code)) throw new ApiError(400, "code_invalid");
             var backup = Enumerable.Range(0, 8).Select(_ => Store.Token()[..10]).ToList();
             r.SetDoc("2fa", new JsonObject { ["enabled"] = true, ["backup"] = new JsonArray(backup.Select(b => (JsonNode?)b).ToArray()) });
             return new { ok = true, enabled = true, backup_codes = backup };

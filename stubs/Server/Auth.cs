@@ -131,6 +131,7 @@ public static class Auth
             {
                 if (!ce.Contains('@')) throw new ApiError(400, "invalid_email");
                 if (r.S("email_code") != a.Code) throw new ApiError(400, "email_code");
+                a.Profile["contact_email"] = ce.Trim();
             }
             a.Profile["real_name"] = r.S("real_name").Trim();
             a.Profile["company_name"] = r.S("company_name").Trim();
@@ -160,6 +161,9 @@ public static class Auth
         }, pub: true);
         Post("__test/down", r => { Store.Down = r.Bool("on"); return new { ok = true }; }, pub: true);
     }
+
+    /// <summary>A QR code of the text, as PNG bytes.</summary>
+    internal static byte[] Qr(string text) => new QRCoder.PngByteQRCode(QRCoder.QRCodeGenerator.GenerateQrCode(text, QRCoder.QRCodeGenerator.ECCLevel.M)).GetGraphic(6);
 
     static Raw Html(string body) => new(System.Text.Encoding.UTF8.GetBytes("<!doctype html><meta charset=utf-8><body style=\"font-family:sans-serif\">" + body), "text/html; charset=utf-8");
 

@@ -88,6 +88,46 @@ public static class Brain
         };
     }
 
+    /// <summary>The stand-in AI's plan for a local code turn, as the device bridge's folder tasks are planned: look at the
+    /// folder, then each "create/write NAME with TEXT", "change OLD to NEW in NAME", "read NAME", "run COMMAND" and
+    /// "preview [NAME]" the message names, in its order (parts split by ";", a new line or "then").</summary>
+    static List<JsonObject> CodePlan(string message)
+    {
+        static JsonObject Call(string tool, JsonObject args) => new() { ["id"] = "c" + Store.Token()[..8], ["tool"] = tool, ["args"] = args, ["needs_approval"] = false, ["approval_reason"] = null };
+        static string Bare(System.Text.RegularExpressions.Group g) => g.Value.Trim().Trim('"', '“', '”');
+        const System.Text.RegularExpressions.RegexOptions I = System.Text.RegularExpressions.RegexOptions.IgnoreCase;
+        var plan = new List<JsonObject> { Call("list_dir", new JsonObject { ["path"] = "." }) };
+        foreach (var part in System.Text.RegularExpressions.Regex.Split(message.Trim().TrimEnd('.'), @"\s*(?:[;\n]|,?\s+(?:and\s+)?then\b)(?:\s*(?:and\s+)?then\b)?\s*", I))
+        {
+            System.Text.RegularExpressions.Match m;
+            if ((m = System.Text.RegularExpressions.Regex.Match(part, @"^(?:create|write|make)\s+(?<p>[\w./-]+\.\w+)(?:\s+(?:with|containing|saying)\s+(?<c>.+))?$", I)).Success)
+                plan.Add(Call("write_file", new JsonObject { ["path"] = m.Groups["p"].Value, ["content"] = (m.Groups["c"].Success ? Bare(m.Groups["c"]) : $"{m.Groups["p"].Value}, written for {Ai.Quote(message)}") + "\n" }));
+            else if ((m = System.Text.RegularExpressions.Regex.Match(part, @"^(?:change|replace)\s+(?<o>.+?)\s+(?:to|with)\s+(?<n>.+?)\s+in\s+(?<p>[\w./-]+\.\w+)$", I)).Success)
+                plan.Add(Call("edit_file", new JsonObject { ["path"] = m.Groups["p"].Value, ["old_string"] = Bare(m.Groups["o"]), ["new_string"] = Bare(m.Groups["n"]) }));
+            else if ((m = System.Text.RegularExpressions.Regex.Match(part, @"^read\s+(?<p>[\w./-]+\.\w+)$", I)).Success)
+                plan.Add(Call("read_file", new JsonObject { ["path"] = m.Groups["p"].Value }));
+            else if ((m = System.Text.RegularExpressions.Regex.Match(part, @"^run\s+(?<c>.+)$", I)).Success)
+                plan.Add(Call("run_command", new JsonObject { ["command"] = Bare(m.Groups["c"]) }));
+            else if ((m = System.Text.RegularExpressions.Regex.Match(part, @"\bpreview\b(?:\s+(?<p>[\w./-]+\.html?))?", I)).Success)
+                plan.Add(Call("open_preview", new JsonObject { ["path"] = m.Groups["p"].Success ? m.Groups["p"].Value : "." }));
+        }
+        return plan;
+    }
+
+    /// <summary>What one tool's result showed, in the answer's words.</summary>
+    static string Seen(JsonObject x, List<string> listed)
+    {
+        var output = S(x, "output");
+        if (S(x, "tool") != "list_dir") return $"{S(x, "tool")} {(Req.True(x["ok"]) ? "answered" : "failed")}: {Ai.Cut(output.ReplaceLineEndings(" "), 120)}";
+        listed.AddRange(output == "(empty)" ? [] : output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(e => e.Contains(" (") ? e[..e.LastIndexOf(" (")] : e));
+        return listed.Count == 0 ? "the folder is empty"
+            : $"the folder holds {listed.Count} entr{(listed.Count == 1 ? "y" : "ies")}: " + string.Join(", ", listed.Take(12)) + (listed.Count > 12 ? ", …" : "");
+    }
+
+    /// <summary>One step of a local code turn: a message plans the turn and asks for its first tool; each step's results
+    /// are read back, then the plan's next tool is asked for (one a step), until the answer. Writing over a file the
+    /// folder already holds asks the owner first.</summary>
     static JsonObject Step(Req r)
     {
         var chats = r.Col("code_chats");
@@ -104,6 +144,7 @@ public static class Brain
         chat["updated_at"] = Store.Now(); chat["at"] = Store.Now();
         var convId = Req.Str(chat["id"])!;
 
+        string text;
         if (results.Count == 0)
         {
             if (message is not null)
@@ -112,29 +153,27 @@ public static class Brain
                 turns.Add(Turn("user", message));
                 if (S(chat, "title").Length == 0) chat["title"] = Ai.Title(message);
             }
-            var text = $"Stand-in coder: you asked {Ai.Quote(message ?? "")}. First I look at the folder.";
-            turns.Add(Turn("assistant", text));
-            var call = new JsonObject { ["id"] = "c" + Store.Token()[..8], ["tool"] = "list_dir", ["args"] = new JsonObject { ["path"] = "." }, ["needs_approval"] = false, ["approval_reason"] = null };
-            return new JsonObject { ["conversation_id"] = convId, ["text"] = text, ["calls"] = new JsonArray(call), ["done"] = false, ["step_budget"] = message is null ? 0 : 1, ["end"] = null };
+            chat["plan"] = new JsonArray(CodePlan(message ?? "").ToArray<JsonNode?>());
+            chat["step"] = 0; chat["listed"] = new JsonArray();
+            text = $"Stand-in coder: you asked {Ai.Quote(message ?? "")}. First I look at the folder.";
         }
-
-        // The answer: what the tools' results showed.
-        var seen = new List<string>();
-        foreach (var x in results)
+        else
         {
-            var output = S(x, "output");
-            if (S(x, "tool") == "list_dir")
-            {
-                var entries = output == "(empty)" ? [] : output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                    .Select(e => e.Contains(" (") ? e[..e.LastIndexOf(" (")] : e).ToList();
-                seen.Add(entries.Count == 0 ? "the folder is empty"
-                    : $"the folder holds {entries.Count} entr{(entries.Count == 1 ? "y" : "ies")}: " + string.Join(", ", entries.Take(12)) + (entries.Count > 12 ? ", …" : ""));
-            }
-            else seen.Add($"{S(x, "tool")} {(Req.True(x["ok"]) ? "answered" : "failed")}: {Ai.Cut(output.ReplaceLineEndings(" "), 120)}");
+            var listed = (chat["listed"] as JsonArray ?? new JsonArray()).Select(e => Req.Str(e) ?? "").ToList();
+            text = "Stand-in coder: " + string.Join("; ", results.Select(x => Seen(x, listed))) + ".";
+            chat["listed"] = new JsonArray(listed.Select(e => (JsonNode?)e).ToArray());
         }
-        var answer = "Stand-in coder: " + string.Join("; ", seen) + ".";
-        turns.Add(Turn("assistant", answer));
-        return new JsonObject { ["conversation_id"] = convId, ["text"] = answer, ["calls"] = new JsonArray(), ["done"] = true, ["step_budget"] = 0, ["end"] = null };
+        turns.Add(Turn("assistant", text));
+        var plan = chat["plan"] as JsonArray ?? new JsonArray();
+        var at = (int)Req.Num(chat["step"]);
+        if (at >= plan.Count)
+            return new JsonObject { ["conversation_id"] = convId, ["text"] = text, ["calls"] = new JsonArray(), ["done"] = true, ["step_budget"] = 0, ["end"] = null };
+        chat["step"] = at + 1;
+        var call = plan[at]!.DeepClone().AsObject();
+        var path = S(call["args"]!.AsObject(), "path");
+        if (S(call, "tool") == "write_file" && (chat["listed"] as JsonArray ?? new JsonArray()).Any(e => Req.Str(e) == path))
+        { call["needs_approval"] = true; call["approval_reason"] = "replaces " + path; }
+        return new JsonObject { ["conversation_id"] = convId, ["text"] = text, ["calls"] = new JsonArray(call), ["done"] = false, ["step_budget"] = message is null ? 0 : 1, ["end"] = null };
     }
 
     public static void Map()

@@ -16,7 +16,8 @@ public static class Chat
         if (usage.Remaining <= 0)
             return Reply("", null, a, noCredits: true);
         Billing.Use(a, "app", "chat", Ai.Cut(message, 80));
-        var text = Ai.Reply(a, message, history);
+        var card = Req.Str(body["context"]?["card"]) ?? "";             // a card's follow-up: its marker is no question
+        var text = card.Length > 0 ? $"Stand-in assistant: on your {card} card, {Ai.Quote(Req.Str(body["context"]?["card_text"]) ?? "")}." : Ai.Reply(a, message, history);
         if (files.Count > 0) text += $" You sent {files.Count} attachment(s): " + string.Join(", ", files.Select(f => Req.Str(f?["name"]) is { Length: > 0 } n ? n : Req.Str(f?["type"]))) + ".";
         var (panels, app) = Ai.Acts(a, message);
         if (panels.Count + app.Count > 0) text += $" Opening {string.Join(", ", panels.Concat(app))}.";
@@ -110,7 +111,11 @@ public static class Chat
             var unread = r.Col("notifications").Count(x => !Req.True(x["dismissed"]));
             var page = r.Q("page", "/dashboard");
             var text = $"Hello {name}. {open} open task(s), {unread} new notification(s), {r.Col("leads").Count} lead(s).";
-            var last = r.Col("chats").OrderByDescending(c => Req.Str(c["updated_at"])).FirstOrDefault();
+            // a record's page (/<lang>/activity/leads/<id>) brings the conversation kept for it: its contact's, by phone
+            var rec = System.Text.RegularExpressions.Regex.Match(page, @"/activity/(\w+)/(\d+)$");
+            var item = rec.Success && Crm.KindOfPage(rec.Groups[1].Value) is { } kind ? r.Find(kind, rec.Groups[2].Value) : null;
+            var phone = item is null ? "" : Req.Str(item["phone"]) is { Length: > 0 } ph ? ph : Req.Str(item["session_key"]) ?? "";
+            var last = phone.Length > 0 ? Crm.Conv(r, phone) : null;
             return new JsonObject
             {
                 ["text"] = text, ["text_plain"] = text, ["h1"] = $"Hello {name}", ["sub"] = $"{page.Trim('/')}: {open} open task(s), {unread} notification(s)",

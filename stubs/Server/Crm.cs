@@ -159,7 +159,7 @@ public static class Crm
     }
 
     // ---- customer conversations (they arrive from outside: --seed "conversations") ------------------
-    static JsonObject? Conv(Req r, string phone) => r.Col("conversations").FirstOrDefault(c => S(c, "phone") == phone || (Digits(phone).Length > 5 && Digits(S(c, "phone")) == Digits(phone)));
+    internal static JsonObject? Conv(Req r, string phone) => r.Col("conversations").FirstOrDefault(c => S(c, "phone") == phone || (Digits(phone).Length > 5 && Digits(S(c, "phone")) == Digits(phone)));
 
     public static void AddMessage(Req r, string phone, string? name, string text, bool fromMe, JsonObject? extra = null)
     {
@@ -443,7 +443,8 @@ public static class Crm
         {
             var b = r.Item("bookings", r["id"]);
             var sameClient = r.Col("bookings").Count(x => S(x, "client_name") == S(b, "client_name") && S(b, "client_name").Length > 0);
-            var summary = $"{S(b, "client_name")} — {S(b, "service")} on {S(b, "date")} {S(b, "time")} ({S(b, "duration")} min), {S(b, "status")}. {sameClient} booking(s) with this client." + (S(b, "notes").Length > 0 ? " Notes: " + S(b, "notes") : "");
+            var svc = r.Find("services", S(b, "service_id")) ?? new JsonObject();   // a service of the catalogue gives its name and length
+            var summary = $"{S(b, "client_name")} — {(S(b, "service") is { Length: > 0 } sv ? sv : S(svc, "name"))} on {S(b, "date")} {S(b, "time")} ({(S(b, "duration") is { Length: > 0 } d ? d : S(svc, "duration_min"))} min), {S(b, "status")}. {sameClient} booking(s) with this client." + (S(b, "notes").Length > 0 ? " Notes: " + S(b, "notes") : "");
             b["summary"] = summary;
             return new JsonObject { ["summary"] = summary };
         });

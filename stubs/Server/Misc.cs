@@ -312,20 +312,25 @@ public static class Misc
         });
         Get("assistant/collections/{id}", r =>
         {
-            var l = r.Item("lists", r["id"]).DeepClone().AsObject();
+            var kept = r.Item("lists", r["id"]);
+            kept["csv_key"] ??= Store.Token()[..16];                        // the link opens in a browser, which sends no token
+            var l = kept.DeepClone().AsObject();
+            l.Remove("csv_key");
             var rows = l["rows"] as JsonArray ?? new JsonArray();
             l["count"] = rows.Count; l["kind"] ??= "table"; l["meta"] ??= new JsonObject { ["text"] = l["text"]?.DeepClone() };
             l["columns"] ??= new JsonArray(rows.OfType<JsonObject>().SelectMany(o => o.Select(kv => kv.Key)).Distinct().Select(k => (JsonNode?)k).ToArray());
-            l["csv_url"] = $"{r.Base}assistant/collections/{r["id"]}/csv";
+            l["csv_url"] = $"{r.Base}assistant/collections/{r["id"]}/csv?key={kept["csv_key"]}";
             return l;
         });
         Get("assistant/collections/{id}/csv", r =>
         {
-            var rows = (r.Item("lists", r["id"])["rows"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
+            var list = Store.ByEmail.Values.SelectMany(a => a.Col("lists")).FirstOrDefault(l => Req.Str(l["id"]) == r["id"] && r.Q("key").Length > 0 && Req.Str(l["csv_key"]) == r.Q("key"))
+                ?? throw new ApiError(404, "not_found");
+            var rows = (list["rows"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
             var cols = rows.SelectMany(o => o.Select(kv => kv.Key)).Distinct().ToList();
             var csv = string.Join(',', cols) + "\n" + string.Concat(rows.Select(o => string.Join(',', cols.Select(c => "\"" + (Req.Str(o[c]) ?? "").Replace("\"", "\"\"") + "\"")) + "\n"));
             return new Raw(System.Text.Encoding.UTF8.GetBytes(csv), "text/csv");
-        });
+        }, pub: true);
 
         // newsletters: the draft is the stand-in AI's, written from the brief and each change asked for
         Get("api/newsletters", r => new JsonObject { ["items"] = Req.Arr(r.Col("newsletters").Select(n => { var c = n.DeepClone().AsObject(); c.Remove("html"); return (JsonNode)c; })) });

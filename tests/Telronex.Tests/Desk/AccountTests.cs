@@ -23,8 +23,20 @@ public class AccountTests(DeskProgram desk)
         throw new TimeoutException("no confirmation asked");
     }
 
+    /// <summary>The authenticator app's side: the RFC 6238 code (HMAC-SHA1, 30 s steps) of a base32 secret.</summary>
+    static string Totp(string secret)
+    {
+        var bits = string.Concat(secret.Select(c => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c), 2).PadLeft(5, '0')));
+        var key = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();
+        var step = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+        Array.Reverse(step);
+        var h = System.Security.Cryptography.HMACSHA1.HashData(key, step);
+        var o = h[^1] & 15;
+        return ((System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(h.AsSpan(o)) & 0x7fffffff) % 1_000_000).ToString("D6");
+    }
+
     [Fact]
-    public async Task J67_AccountPageSessionsPhoneCheckAndTeam()
+    public async Task J67_AccountPageSessionsPhoneCheckTwoStepAndTeam()
     {
         var (_, email) = await desk.SignedInAsync();
         lock (Telronex.Server.Store.Lock)                                  // a team, as the seed file's "team" document gives it
@@ -71,6 +83,20 @@ public class AccountTests(DeskProgram desk)
         for (var i = 0; i < 50 && prefs.Channels["email"].Events!.Values.All(v => v); i++) { Thread.Sleep(100); prefs = await me.NotificationsAsync(); }
         Assert.Single(prefs.Channels["email"].Events!, e => !e.Value);
         Assert.False(prefs.Channels["sms"].On);
+
+        // two-step sign-in: a QR code and a base32 secret; a wrong code is refused, the authenticator's code turns it on
+        DeskApp.OnLoop(In<Button>(b => b.GetTooltipText() == "acct.m.twofa").Activate);
+        var qr = In<Picture>(p => p.GetParent()!.HasCssClass("ory-acct-qr"));
+        Assert.True(DeskApp.OnLoop(() => qr.GetPaintable()!.GetIntrinsicWidth()) > 100);                // a QR code, not a dot
+        var secret = DeskApp.OnLoop(In<Label>(l => l.HasCssClass("ory-acct-mono")).GetLabel);
+        var c6 = In<Entry>(e => e.GetTooltipText() == "acct.m.code6");
+        var totp = Totp(secret);
+        DeskApp.OnLoop(() => c6.SetText(totp == "000000" ? "111111" : "000000"));
+        Click(page, "acct.m.enable2fa");
+        In<Label>(l => l.GetLabel() == "acct.m.errcode");
+        DeskApp.OnLoop(() => c6.SetText(Totp(secret)));
+        Click(page, "acct.m.enable2fa");
+        In<Label>(l => l.GetLabel() == "acct.m.twofaon");
 
         // the team: an invite link, then the team's checkout opens the hosted page and leaves it unpaid
         DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetTooltipText() == "acct.team.email").SetText("rui@example.com"));

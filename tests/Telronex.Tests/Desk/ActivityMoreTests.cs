@@ -238,13 +238,15 @@ public class ActivityMoreTests(DeskProgram desk)
     public async Task J49_BookingSheetAiSummaryThenAvailabilityHoursDaysOffPreviewAndLink()
     {
         var (api, email) = await desk.SignedInAsync();
-        await new ActivityBData(api, Lang.En).CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Today, ["time"] = "23:00", ["duration"] = 30, ["service"] = "Cut" });
+        var data = new ActivityBData(api, Lang.En);                                              // booked on a service of the catalogue
+        var cut = await data.CreateAsync("services", new JsonObject { ["name"] = "Cut", ["duration_min"] = 45 });
+        await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Today, ["time"] = "23:00", ["service_id"] = cut["id"]!.DeepClone() });
         await new Telronex.Core.Account.AccountService(api, () => "").SaveHandleAsync("ana" + Guid.NewGuid().ToString("N")[..6], Lang.En);
         Section("agenda");
         Tap(b => Says(b, "act.agenda.agv_list"));
         Tap(b => b.HasCssClass("ory-b-row") && DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == "Marta"));   // the booking sheet
         Tap(b => DeskApp.All(b).OfType<Label>().Any(l => (l.GetLabel() ?? "").EndsWith("⚡1")));                   // its AI summary
-        DeskApp.WaitFor<Label>(l => l.GetMapped() && (l.GetLabel() ?? "").StartsWith("Marta — Cut"));
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && (l.GetLabel() ?? "").StartsWith("Marta — Cut") && l.GetLabel()!.Contains("(45 min)"));
 
         Section("agenda");
         Tap(b => Says(b, "act.agenda.agx_avail"));

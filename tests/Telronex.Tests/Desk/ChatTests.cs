@@ -649,7 +649,7 @@ public class ChatTests(DeskProgram desk)
         DeskApp.OnLoop(row.Activate);                                     // the sidebar's Tasks: the open tasks, as a card
         DeskProgram.WaitLabel(l => l == "Call Rui");
         DeskProgram.WaitLabel(l => l == "Send the quote");
-        DeskProgram.WaitLabel(l => l.StartsWith("Stand-in assistant"));   // followed by the AI's comment
+        DeskProgram.WaitLabel(l => l.StartsWith("Stand-in assistant") && l.Contains("Call Rui"));   // followed by the AI's comment on it
         var checks = DeskApp.OnLoop(() => Shown().OfType<Button>().Where(b => b.HasCssClass("ory-cm-chk")).ToList());
         Assert.Equal(2, checks.Count);
         DeskApp.OnLoop(checks[0].Activate);
@@ -696,6 +696,20 @@ public class ChatTests(DeskProgram desk)
         DeskApp.OnLoop(() => Shown().OfType<Button>().First(b => b.HasCssClass("ory-paneledit")).Activate());
         Assert.Equal("brain", DeskApp.OnLoop(modes.GetVisibleChildName));   // "edit the panel": the full page
         DeskProgram.Action("go-chat");
+    }
+
+    [Fact]
+    public async Task J36_ALeadsRouteShowsItsRecordedConversation()
+    {
+        var (api, email) = await desk.SignedInAsync();
+        lock (Telronex.Server.Store.Lock)                                  // the lead's conversation, as it arrives from outside
+            Telronex.Server.Store.ByEmail[email].Col("conversations").Add(new System.Text.Json.Nodes.JsonObject { ["phone"] = "+351914444444", ["name"] = "Eva",
+                ["messages"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["role"] = "user", ["content"] = "Do you open on Sundays?" }) });
+        var lead = (await new Telronex.Core.Crm.CrmA(api, () => "").CreateLeadAsync(new System.Text.Json.Nodes.JsonObject { ["name"] = "Eva", ["phone"] = "+351914444444" })).Id;
+        await Kept(api, "Other", "Newest other words");                  // the account's newest chat, of no page
+        DeskApp.OnLoop(() => Gio.Application.GetDefault()!.Open([Gio.FileHelper.NewForUri("telronex://activity/leads/" + lead)], ""));
+        DeskProgram.WaitLabel(l => l == "Do you open on Sundays?");
+        Assert.DoesNotContain(DeskProgram.Labels(), l => l.Contains("Newest other words"));
     }
 
     [Fact]

@@ -77,15 +77,16 @@ public class CodeTests(DeskProgram desk)
                 w.SetSizeRequest(1400, 900);
             });
             FileDialog.Answer = (_, kind) => kind == FileDialog.Kind.SelectFolder ? [folder] : null;
+            void Send(string text) => DeskApp.OnLoop(() =>
+            {
+                input.GetBuffer().SetText(text, -1);
+                Widget w = input;
+                while (!DeskApp.All(w).OfType<Button>().Any(b => b.HasCssClass("ory-send"))) w = w.GetParent()!;
+                DeskApp.All(w).OfType<Button>().First(b => b.HasCssClass("ory-send")).Activate();
+            });
             try
             {
-                DeskApp.OnLoop(() =>
-                {
-                    input.GetBuffer().SetText("What is in here?", -1);
-                    Widget w = input;
-                    while (!DeskApp.All(w).OfType<Button>().Any(b => b.HasCssClass("ory-send"))) w = w.GetParent()!;
-                    DeskApp.All(w).OfType<Button>().First(b => b.HasCssClass("ory-send")).Activate();
-                });
+                Send("What is in here?");
                 DeskProgram.WaitLabel(l => l.Contains("index.html") && l.Contains("folder holds"));   // the server read what list_dir found here
             }
             finally { FileDialog.Answer = null; }
@@ -93,6 +94,17 @@ public class CodeTests(DeskProgram desk)
             DeskApp.OnLoop(() => { term.SetText("echo made-by-bash > out.txt && cat out.txt"); term.Activate(); });
             DeskApp.WaitFor<Label>(l => l.HasCssClass("ory-code-term-cmd") is false && l.GetLabel() == "made-by-bash");
             Assert.Equal("made-by-bash", File.ReadAllText(Path.Combine(folder, "out.txt")).Trim());
+
+            // steps planned from the request, one a turn: writing over a file asks first, then the edit, the command and the preview
+            Send("create index.html with <p>Store</p>; then change Store to Big Store in index.html; then run wc -c index.html; then preview index.html");
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetLabel() == "code.l_allow" && b.GetMapped()).Activate);
+            var preview = System.Text.RegularExpressions.Regex.Match(DeskProgram.WaitLabel(l => l.Contains("open_preview answered")), @"http://127\.0\.0\.1:\d+/index\.html").Value;
+            Assert.Equal("<p>Big Store</p>\n", File.ReadAllText(Path.Combine(folder, "index.html")));
+            Assert.Contains(DeskProgram.Labels(), l => l.Contains("run_command answered: 17 index.html"));   // each result read back
+            using (var browser = new HttpClient())
+                Assert.Contains("Big Store", await browser.GetStringAsync(preview));
+            DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetLabel() == "code.undo" && b.GetMapped()).Activate);
+            Assert.Equal("<h1>Shop</h1>", File.ReadAllText(Path.Combine(folder, "index.html")));
         }
         finally { Environment.SetEnvironmentVariable("TELRONEX_CODE_LOCAL", null); }
     }

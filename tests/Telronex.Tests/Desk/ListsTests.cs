@@ -22,8 +22,9 @@ public class ListsTests(DeskProgram desk)
         DeskProgram.WaitLabel(l => l == "Bolt");
         Assert.Contains("Braga", DeskProgram.Labels());
         Pages.Click(page, "CSV");
-        Assert.Contains(DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.ToList(); }),
-            u => u.StartsWith(TestServer.Url.ToString()) && u.EndsWith("/csv"));
+        var csv = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Last(u => u.StartsWith(TestServer.Url.ToString()) && u.Contains("/csv")); });
+        using (var browser = new HttpClient())                               // a browser sends no token: the link opens by itself
+            Assert.Contains("\"Bolt\",\"Braga\"", await browser.GetStringAsync(csv));
         Pages.Click(page, "col.copy");
         DeskApp.WaitFor<Button>(b => b.GetLabel() == "col.copied");
         var copied = DeskApp.OnLoop(() => page.GetClipboard().Text);

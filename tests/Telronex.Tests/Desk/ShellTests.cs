@@ -243,6 +243,7 @@ public class ShellTests(DeskProgram desk)
         Next(code);
         DeskProgram.WaitLabel(l => l == "onb.p2_title");
         Assert.Equal("Rui", (await new OnboardingService(api).StepsAsync()).RealName);
+        lock (Telronex.Server.Store.Lock) Assert.Equal(contact, Telronex.Server.Req.Str(Telronex.Server.Store.ByEmail[email].Profile["contact_email"]));   // the address is kept
     }
 
     [Fact]
