@@ -131,6 +131,7 @@ public static class Auth
             {
                 if (!ce.Contains('@')) throw new ApiError(400, "invalid_email");
                 if (r.S("email_code") != a.Code) throw new ApiError(400, "email_code");
+                a.Profile["contact_email"] = ce.Trim();
             }
             a.Profile["real_name"] = r.S("real_name").Trim();
             a.Profile["company_name"] = r.S("company_name").Trim();
