@@ -30,7 +30,7 @@ public static class Chat
         if (panels.Count > 0) reply["panels"] = panels;
         if (app.Count > 0) reply["app"] = app;
         if (drawn is not null) reply["images"] = new JsonArray(drawn);
-        reply["files"] = new JsonArray(files.Where(f => Req.Str(f?["type"]) != "image").Select(f => (JsonNode?)KeepFile(f!)).ToArray());
+        reply["files"] = new JsonArray(files.Where(f => Req.Str(f?["type"]) != "image").Select(f => (JsonNode?)KeepFile(a, f!)).ToArray());
         if (Misc.RemoteFor(a, message) is { } remote)
         {
             reply["remote"] = remote;
@@ -40,13 +40,14 @@ public static class Chat
     }
 
     /// <summary>A document sent with a turn, kept where the chat's files live (api/files/{id}/{name}): the reply hands it back.</summary>
-    static JsonObject KeepFile(JsonNode f)
+    static JsonObject KeepFile(Account a, JsonNode f)
     {
         var dataUrl = Req.Str(f["data_url"]) ?? "";
         var comma = dataUrl.IndexOf(',');
         var name = Req.Safe(Req.Str(f["name"]) is { Length: > 0 } n ? n : "file");
         var path = $"api/files/{Store.Token()[..16]}/{name}";
         lock (Req.Blobs) Req.Blobs[path] = comma > 5 ? new Raw(Convert.FromBase64String(dataUrl[(comma + 1)..]), dataUrl[5..comma].Split(';')[0]) : new Raw([], "application/octet-stream");
+        a.Col("chat_files").Add(new JsonObject { ["name"] = name, ["url"] = "/" + path });   // the conversation's files menu finds it by name
         return new JsonObject { ["name"] = name, ["url"] = "/" + path };
     }
 
@@ -98,7 +99,9 @@ public static class Chat
         ["updated_at"] = c["updated_at"]?.DeepClone() ?? c["created_at"]!.DeepClone(), ["named"] = c["named"]?.DeepClone() ?? false,
     };
 
-    static string FirstUserLine(JsonObject c) => Req.Str((c["messages"] as JsonArray)?.FirstOrDefault(m => Req.Str(m?["role"]) == "user")?["content"]) ?? "";
+    /// <summary>The first line the user wrote, its words only: the marks of files and images sent with it left out.</summary>
+    static string FirstUserLine(JsonObject c) => System.Text.RegularExpressions.Regex.Replace(
+        Req.Str((c["messages"] as JsonArray)?.FirstOrDefault(m => Req.Str(m?["role"]) == "user")?["content"]) ?? "", @"\[(image|file): ?[^\]]*\]", "").Trim();
 
     public static void Map()
     {
@@ -121,7 +124,12 @@ public static class Chat
                 ["text"] = text, ["text_plain"] = text, ["h1"] = $"Hello {name}", ["sub"] = $"{page.Trim('/')}: {open} open task(s), {unread} notification(s)",
                 ["chips"] = new JsonArray(r.Col("conversations").Where(c => Req.True(c["needs"])).Take(3)
                     .Select(c => (JsonNode?)new JsonObject { ["label"] = c["name"]?.DeepClone(), ["kind"] = "conversation", ["phone"] = c["phone"]?.DeepClone() }).ToArray()),
-                ["history"] = (last?["messages"] as JsonArray)?.DeepClone() ?? new JsonArray(),
+                // the conversation's messages in the chat's shape: role, content, ts as ISO text
+                ["history"] = new JsonArray((last?["messages"] as JsonArray ?? new JsonArray()).Select(m => (JsonNode?)new JsonObject
+                {
+                    ["role"] = m?["role"]?.DeepClone(), ["content"] = m?["content"]?.DeepClone(),
+                    ["ts"] = m?["ts"] is JsonValue t && t.TryGetValue<long>(out var secs) ? Crm.Iso(DateTimeOffset.FromUnixTimeSeconds(secs).UtcDateTime) : Req.Str(m?["ts"]),
+                }).ToArray()),
             };
         });
 
@@ -174,7 +182,8 @@ public static class Chat
             var c = r.Item("chats", r["id"]);
             var marks = (c["messages"] as JsonArray ?? new JsonArray()).SelectMany(m =>
                 System.Text.RegularExpressions.Regex.Matches(Req.Str(m?["content"]) ?? "", @"\[(image|file): ?([^\]]+)\]").Select(x => (x.Groups[1].Value, x.Groups[2].Value, Req.Str(m!["ts"]) ?? "")));
-            return new { files = marks.Select(x => new { kind = x.Item1, name = x.Item1 == "image" ? Path.GetFileName(x.Item2) : x.Item2, url = x.Item1 == "image" ? x.Item2 : "", created_at = x.Item3 }) };
+            return new { files = marks.Select(x => new { kind = x.Item1, name = x.Item1 == "image" ? Path.GetFileName(x.Item2) : x.Item2, url = x.Item1 == "image" ? x.Item2
+                : Req.Str(r.Col("chat_files").LastOrDefault(f => Req.Str(f["name"]) == Req.Safe(x.Item2.Trim()))?["url"]) ?? "", created_at = x.Item3 }) };
         });
         Post("assistant/conversations/retitle", r =>
         {

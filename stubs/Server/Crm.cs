@@ -25,7 +25,7 @@ public static class Crm
     public static string? KindOfPage(string page) => PageKinds.GetValueOrDefault(page.ToLowerInvariant());
 
     static DateTime Now => DateTime.UtcNow;
-    static string Iso(DateTime d) => d.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+    internal static string Iso(DateTime d) => d.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
     static string Ymd(DateTime d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     public static string Digits(string? s) => new((s ?? "").Where(char.IsAsciiDigit).ToArray());
     static string S(JsonObject o, string k) => Req.Str(o[k]) ?? "";

@@ -197,7 +197,7 @@ public class ChatTests(DeskProgram desk)
         await Until(async () => (await chat.ProjectsAsync()).Select(p => p.Name).SequenceEqual(["Clients"]));
         // the list, loaded again, holds working titles: they are settled from the first line
         DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").StartsWith("Plan the spring campaign"));
-        Assert.Equal(["Draft the autumn newsletter", "Plan the spring campaign [file: prices.csv]"], (await chat.ConversationsAsync()).Select(c => c.Title).Order());
+        Assert.Equal(["Draft the autumn newsletter", "Plan the spring campaign"], (await chat.ConversationsAsync()).Select(c => c.Title).Order());
 
         ConvMenu("autumn", "cm.share");
         await Until(async () => (await Conv("autumn"))?.Shared == true);
@@ -432,7 +432,11 @@ public class ChatTests(DeskProgram desk)
             Assert.Contains(uris, u => u.StartsWith("file:///") && u.EndsWith("/doc.pdf"));
             Assert.Contains(uris, u => u.StartsWith("file:///") && u.EndsWith("/notes.txt"));
             ConvMenu("Keep these files", "cm.files");                   // kept with the conversation: its files menu
-            PopItem("prices.csv");
+            n = Launched();
+            DeskApp.OnLoop(PopItem("prices.csv").Activate);            // its row opens the kept file
+            for (var i = 0; i < 50 && Launched() == n; i++) Thread.Sleep(100);
+            var opened = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Last(); });
+            Assert.Equal(csv, File.ReadAllBytes(new Uri(opened).LocalPath));
         }
         finally { FileDialog.Answer = null; }
     }
@@ -712,7 +716,7 @@ public class ChatTests(DeskProgram desk)
         var (api, email) = await desk.SignedInAsync();
         lock (Telronex.Server.Store.Lock)                                  // the lead's conversation, as it arrives from outside
             Telronex.Server.Store.ByEmail[email].Col("conversations").Add(new System.Text.Json.Nodes.JsonObject { ["phone"] = "+351914444444", ["name"] = "Eva",
-                ["messages"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["role"] = "user", ["content"] = "Do you open on Sundays?" }) });
+                ["messages"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["role"] = "user", ["content"] = "Do you open on Sundays?", ["ts"] = 1765400000 }) });
         var lead = (await new Telronex.Core.Crm.CrmA(api, () => "").CreateLeadAsync(new System.Text.Json.Nodes.JsonObject { ["name"] = "Eva", ["phone"] = "+351914444444" })).Id;
         await Kept(api, "Other", "Newest other words");                  // the account's newest chat, of no page
         DeskApp.OnLoop(() => Gio.Application.GetDefault()!.Open([Gio.FileHelper.NewForUri("telronex://activity/leads/" + lead)], ""));
