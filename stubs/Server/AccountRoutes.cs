@@ -20,6 +20,14 @@ public static class AccountRoutes
         return ((((h[o] & 0x7f) << 24) | (h[o + 1] << 16) | (h[o + 2] << 8) | h[o + 3]) % 1_000_000).ToString("D6");
     }
 
+    /// <summary>Whether the sent "code" is the account's authenticator code now (a step either side allowed for clock drift).</summary>
+    static bool CodeOk(Req r)
+    {
+        var code = new string(r.S("code").Where(char.IsDigit).ToArray());
+        var step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+        return code.Length == 6 && new[] { step - 1, step, step + 1 }.Any(t => Totp(Req.Str(r.Doc("2fa")["secret"]) ?? "", t) == code);
+    }
+
     public static JsonObject ProfileMe(Req r)
     {
         var a = r.Acc;
@@ -179,16 +187,14 @@ public static class AccountRoutes
         });
         Post("auth/2fa/verify", r =>
         {
-            var code = new string(r.S("code").Where(char.IsDigit).ToArray());
-            var step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
-            if (code.Length != 6 || !new[] { step - 1, step, step + 1 }.Any(t => Totp(Req.Str(r.Doc("2fa")["secret"]) ?? "", t) == code)) throw new ApiError(400, "code_invalid");
+            if (!CodeOk(r)) throw new ApiError(400, "code_invalid");
             var backup = Enumerable.Range(0, 8).Select(_ => Store.Token()[..10]).ToList();
             r.SetDoc("2fa", new JsonObject { ["enabled"] = true, ["backup"] = new JsonArray(backup.Select(b => (JsonNode?)b).ToArray()) });
             return new { ok = true, enabled = true, backup_codes = backup };
         });
         Post("auth/2fa/disable", r =>
         {
-            if (r.S("password") != r.Acc.Password) throw new ApiError(400, "auth_failed");
+            if (r.S("password") != r.Acc.Password && !CodeOk(r)) throw new ApiError(400, "auth_failed");   // the password or the authenticator's code
             r.SetDoc("2fa", new JsonObject { ["enabled"] = false });
             return new { ok = true };
         });

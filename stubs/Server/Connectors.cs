@@ -100,6 +100,12 @@ public static class Connectors
     /// <summary>How many mailboxes of one connector, or extra Telegram bots, the account's plan allows.</summary>
     static int Most(Req r) => r.Acc.Plan == "free" ? 1 : 5;
 
+    /// <summary>A mailbox more only within what the plan allows (<see cref="Most"/>), as the Telegram bots.</summary>
+    static void Room(Req r, string slug)
+    {
+        if (r.Col("conn_accounts").Count(a => Req.Str(a["slug"]) == slug) >= Most(r)) throw new ApiError(402, "plan");
+    }
+
     static JsonObject AddAccount(Req r, string slug, string email)
     {
         var first = !r.Col("conn_accounts").Any(a => Req.Str(a["slug"]) == slug);
@@ -169,7 +175,8 @@ public static class Connectors
         Get("api/integrations/{slug}", r => Detail(r, r["slug"]));
         Post("api/integrations/{slug}/oauth/start", r => new { oauth_url = OAuthUrl(r, r["slug"]) });
         Get("oauth/page/{state}", r => Store.Pairs.TryGetValue("oauth:" + r["state"], out var v) && v is not null
-            ? Html($"<h3>TELRONEX stand-in: allow {System.Net.WebUtility.HtmlEncode(v.Split('|')[1])} for {System.Net.WebUtility.HtmlEncode(v.Split('|')[0])}?</h3><form method=post><button>Allow</button></form>")
+            ? Html($"<h3>TELRONEX stand-in: allow {System.Net.WebUtility.HtmlEncode(v.Split('|')[1])} for {System.Net.WebUtility.HtmlEncode(v.Split('|')[0])}?</h3><form method=post>"
+                + (v.Split('|')[1] == "whatsapp-business" ? "<input name=display_phone placeholder=\"WhatsApp number\"> <input name=business_name placeholder=\"business name\"> " : "") + "<button>Allow</button></form>")
             : throw new ApiError(404, "state_unknown"), pub: true);
         Post("oauth/page/{state}", r =>
         {
@@ -178,7 +185,7 @@ public static class Connectors
             var acc = Store.ByEmail[parts[0]];
             r.Signed = acc;
             if (parts[2] == "add") AddAccount(r, parts[1], acc.Email);
-            else Connect(r, parts[1], new JsonObject(), acc.Email);
+            else Connect(r, parts[1], r.B, acc.Email);   // what the grant page was given (WhatsApp Business: its number and business)
             return Html("<p>Connected. You can go back to the app.</p>");
         }, pub: true);
         Post("api/integrations/{slug}/connect", r =>
@@ -321,7 +328,7 @@ public static class Connectors
         Post("api/connector-labels", r =>
         {
             var kind = r.S("kind");
-            var item = (kind switch { "telegram" or "tg" => r.Find("tg_bots", r.S("id")), "whatsapp" or "wa" => r.Find("wa_numbers", r.S("id")), _ => r.Find("conn_accounts", r.S("id")) })
+            var item = (kind switch { "telegram" or "tg" => r.Find("tg_bots", r.S("id")), "whatsapp" or "wa" => r.Find("wa_numbers", r.S("id")), "meta" => r.Find("meta_pages", r.S("id")), _ => r.Find("conn_accounts", r.S("id")) })
                 ?? throw new ApiError(404, "not_found");
             item["label_custom"] = r.S("label").Trim();
             return new { label_custom = r.S("label").Trim() };
@@ -329,10 +336,11 @@ public static class Connectors
 
         // accounts of one connector (several mailboxes, calendars)
         Get("api/integrations/{slug}/accounts", r => Accounts(r, r["slug"]));
-        Post("api/integrations/{slug}/accounts/add-oauth", r => new { oauth_url = OAuthUrl(r, r["slug"], "add") });
+        Post("api/integrations/{slug}/accounts/add-oauth", r => { Room(r, r["slug"]); return new { oauth_url = OAuthUrl(r, r["slug"], "add") }; });
         Post("api/integrations/{slug}/accounts/add-imap", r =>
         {
             if (!r.S("email").Contains('@')) throw new ApiError(400, "invalid_email");
+            Room(r, r["slug"]);
             AddAccount(r, r["slug"], r.S("email"));
             return Accounts(r, r["slug"]);
         });
@@ -398,7 +406,7 @@ public static class Connectors
         Get("widget/shopify-settings", r => r.Doc("widget_shopify", new JsonObject { ["style"] = Widget(r)["style"]!.DeepClone(), ["collect"] = Widget(r)["collect"]!.DeepClone() }));
         Put("widget/shopify-settings", r => r.SetDoc("widget_shopify"));
         // the widget's script on a site's page: it reads its token and fetches how the assistant presents itself
-        Get("static/telronex-widget.js", r => new Raw("(s => fetch(new URL('widget/api/' + s.dataset.token + '/info', s.src)))(document.currentScript);"u8.ToArray(), "text/javascript"), pub: true);
+        Get("static/telronex-widget.js", r => new Raw("(s => fetch(new URL('/widget/api/' + s.dataset.token + '/info', s.src)))(document.currentScript);"u8.ToArray(), "text/javascript"), pub: true);
         Get("widget/api/{token}/info", r =>
         {
             var a = Store.ByEmail.Values.FirstOrDefault(a => a.Docs.TryGetValue("widget", out var w) && Req.Str(w["token"]) == r["token"])
@@ -459,8 +467,10 @@ public static class Connectors
         {
             var biz = Crm.Digits(r.S("business_phone"));
             if (biz.Length < 8) throw new ApiError(400, "bad_phone");
-            var line = Req.Str(Phone(r)["shared_offer"]?["number"]) ?? throw new ApiError(400, "no_offer");
-            r.SetDoc("phone", new JsonObject { ["enabled"] = true, ["mode"] = "shared", ["number"] = line, ["shared"] = new JsonObject { ["number"] = line, ["business_numbers"] = new JsonArray(biz) } });
+            var offer = Phone(r)["shared_offer"] ?? throw new ApiError(400, "no_offer");
+            var line = Req.Str(offer["number"]) ?? "";
+            // the service's line, free: the country is the line's, and no paid number's renewal stays
+            r.SetDoc("phone", new JsonObject { ["enabled"] = true, ["mode"] = "shared", ["number"] = line, ["country"] = offer["country"]?.DeepClone(), ["paid_until"] = null, ["shared"] = new JsonObject { ["number"] = line, ["business_numbers"] = new JsonArray(biz) } });
             return new { ok = true };
         });
         Post("api/phone/shared/deactivate", r => { r.SetDoc("phone", new JsonObject { ["mode"] = "own", ["shared"] = null, ["enabled"] = false, ["number"] = "" }); return new { ok = true }; });

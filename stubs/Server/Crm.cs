@@ -148,7 +148,14 @@ public static class Crm
         if (dateField != "" && r.Q("when") == "past") items = items.Where(o => Req.When(o[dateField]) < Now.Date);
         var list = items.ToList();
         var page = r.Page(list, 20);
-        page["telronex_tasks"] = new JsonArray();
+        page["telronex_tasks"] = kind == "tasks" ? Req.Arr(r.Col("remote_tasks")) : new JsonArray();   // the tasks asked of the assistant
+        // the chips' counts, of all the account holds: bookings by status, events by when
+        if (kind == "bookings") page["counts"] = Count(r.Col("bookings"), b => S(b, "status"));
+        if (kind == "events") page["counts"] = new JsonObject
+        {
+            ["upcoming"] = r.Col("events").Count(e => Req.When(e["starts_at"]) is not { } d || d >= Now.Date),
+            ["past"] = r.Col("events").Count(e => Req.When(e["starts_at"]) < Now.Date), ["all"] = r.Col("events").Count,
+        };
         if (kind == "sales")
         {
             page["counts"] = Count(r.Col("sales"), s => S(s, "stage"));
@@ -453,7 +460,12 @@ public static class Crm
             var items = AgendaItems(r).Where(a => Req.Is(a, "kind", r.Q("kind")) && Req.Has(a, r.Q("q")));
             if (r.Q("start") != "") items = items.Where(a => string.CompareOrdinal(S(a, "date"), r.Q("start")) >= 0 && string.CompareOrdinal(S(a, "date"), r.Q("end", "9999")) <= 0);
             if (r.Q("when") == "upcoming") items = items.Where(a => string.CompareOrdinal(S(a, "date"), Ymd(Now)) >= 0);
-            return r.Page(items.OrderBy(a => S(a, "date") + S(a, "time")), r.Q("start") != "" ? 500 : 20);
+            var page = r.Page(items.OrderBy(a => S(a, "date") + S(a, "time")), r.Q("start") != "" ? 500 : 20);
+            var all = AgendaItems(r).ToList();                                 // the chips: what the agenda holds, by kind
+            var counts = Count(all, a => S(a, "kind"));
+            counts["all"] = all.Count;
+            page["counts"] = counts;
+            return page;
         });
         Get("api/crm/calendar", r =>
         {

@@ -97,6 +97,13 @@ public class AccountTests(DeskProgram desk)
         DeskApp.OnLoop(() => c6.SetText(Totp(secret)));
         Click(page, "acct.m.enable2fa");
         In<Label>(l => l.GetLabel() == "acct.m.twofaon");
+        var twofa = In<Button>(b => b.GetTooltipText() == "acct.m.twofa");  // closed and opened again: off by the authenticator's code alone
+        DeskApp.OnLoop(() => { twofa.Activate(); twofa.Activate(); });
+        var or6 = In<Entry>(e => e.GetTooltipText() == "acct.m.or6");
+        DeskApp.OnLoop(() => or6.SetText(Totp(secret)));
+        Click(page, "acct.m.disable2fa");
+        for (var i = 0; i < 50 && (await me.TwoFaStatusAsync(default)).Enabled; i++) await Task.Delay(100);
+        Assert.False((await me.TwoFaStatusAsync(default)).Enabled);
 
         // the team: an invite link, then the team's checkout opens the hosted page and leaves it unpaid
         DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetTooltipText() == "acct.team.email").SetText("rui@example.com"));

@@ -374,6 +374,7 @@ public class ActivityMoreTests(DeskProgram desk)
         await new ActivityBData(api, Lang.En).CreateAsync("bookings", new JsonObject { ["client_name"] = "Joana", ["date"] = Today, ["time"] = "11:00" });
         Section("agenda");
         Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_bookings");
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_bst_confirmed · 1");   // the status chips count
         Tap(b => Says(b, "crm_add_booking"));
         Tap(b => Says(b, "act.agenda.sh_create"));                                                 // no client nor date: refused
         Toasted("act.agenda.sh_need");
@@ -423,6 +424,9 @@ public class ActivityMoreTests(DeskProgram desk)
         Tap(b => b.HasCssClass("ory-b-ok"));
         Tap(b => Says(b, "act.agenda.sh_create"));
         Until(() => Stored(email, a => a.Col("events").Any(e => Telronex.Server.Req.Str(e["title"]) == "Team lunch")));
+        Section("agenda");
+        Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_events");
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_ev_upcoming · 1");   // the chips count the events
         Section("agenda");
         Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_ag_upcoming");
         Tap(b => Says(b, "act.agenda.agv_day"));

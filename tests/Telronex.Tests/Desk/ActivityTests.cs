@@ -174,6 +174,7 @@ public class ActivityTests(DeskProgram desk)
         Tap(b => Says(b, "act.agenda.agv_list"));                        // the list view (the day/week/month views draw a grid)
         WaitShows("Marta");
         Assert.True(Shows("Joana"));
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_ag_client · 2");   // its chips count what it holds
         Tap(b => Says(b, "act.agenda.agx_avail"));                       // availability: switched on, then saved
         var on = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.avail.on");
         DeskApp.OnLoop(() => on.SetActive(true));
@@ -219,9 +220,16 @@ public class ActivityTests(DeskProgram desk)
         var data = new ActivityBData(api, Lang.En);
         await data.CreateAsync("tasks", new JsonObject { ["title"] = "Old call", ["due_at"] = DateTime.UtcNow.AddDays(-2).ToString("o") });
         await data.CreateAsync("leads", new JsonObject { ["name"] = "Paula", ["next_action"] = "Follow up", ["next_at"] = DateTime.UtcNow.AddDays(1).ToString("o") });
+        lock (Telronex.Server.Store.Lock)                                   // a task asked of the assistant, as the server keeps it
+        {
+            var a = Telronex.Server.Store.ByEmail[email];
+            a.Col("remote_tasks").Add(Telronex.Server.Store.NewId(a, "remote_tasks", new JsonObject { ["goal"] = "Sort the invoices", ["status"] = "done", ["result"] = "4 files moved" }));
+        }
         Section("tasks");
         WaitShows("Old call");
         WaitShows("ACT.TASKS.TD_OVERDUE");                              // grouped: overdue
+        DeskApp.OnLoop(DeskApp.WaitFor<Expander>(x => x.GetMapped() && DeskApp.All(x).OfType<Label>().Any(l => l.GetLabel() == "CRM_TASKS_TELRONEX")).Activate);
+        WaitShows("4 files moved");                                      // its fold: the goal, the status and the result
         var add = DeskApp.WaitFor<Entry>(e => e.GetMapped() && e.GetPlaceholderText() == "act.tasks.td_add");
         DeskApp.OnLoop(() => { add.SetText("   "); add.Activate(); });      // blank: nothing is made
         DeskApp.OnLoop(() => { add.SetText("Book the van"); add.Activate(); });

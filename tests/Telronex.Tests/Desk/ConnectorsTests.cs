@@ -144,6 +144,8 @@ public class ConnectorsTests(DeskProgram desk)
         Click(Kit("conn.ma_add"));
         Assert.Contains("Connected", await (await http.PostAsync(LaunchedSince(before), null)).Content.ReadAsStringAsync());
         Find<Label>(l => l.HasCssClass("ory-cmb-row-title") && l.GetLabel() == email, 30);
+        Click(Kit("conn.ma_add"));                                          // one more than the plan allows: refused
+        WaitToast("plan");
         Click(Kit("conn.x_disconnect"));
         Answer();
         Kit("conn.x_oauth_btn");
@@ -180,7 +182,9 @@ public class ConnectorsTests(DeskProgram desk)
         Assert.Equal(code, await new ConnectorsService(api).PairingCodeCurrentAsync());
         var before = Launched();
         Click(Kit("conn.wa_meta_btn"));                                     // or linked through Meta, granted in the browser
-        (await http.PostAsync(LaunchedSince(before), null)).EnsureSuccessStatusCode();
+        (await http.PostAsync(LaunchedSince(before), new FormUrlEncodedContent(new Dictionary<string, string> { ["display_phone"] = "+351 913 333 333", ["business_name"] = "Ana Lda" }))).EnsureSuccessStatusCode();
+        Text(l => l == "Ana Lda");                                          // the business and number granted
+        Text(l => l == "+351 913 333 333");
         Click(Kit("conn.wa_meta_off"));                                     // then unlinked
         Answer();
         Kit("conn.wa_meta_btn");
@@ -234,7 +238,9 @@ public class ConnectorsTests(DeskProgram desk)
         Kit("conn.x_wgd_turn_on");
 
         using var http = new HttpClient();                                  // a visitor's browser on the site runs the widget's script
-        var info = new HttpRequestMessage(HttpMethod.Get, new Uri(TestServer.Url, $"widget/api/{await new ConnectorsService(api).WidgetTokenAsync()}/info"));
+        var src = new Uri(System.Text.RegularExpressions.Regex.Match(snippet, "src=\"([^\"]+)\"").Groups[1].Value);
+        var fetched = System.Text.RegularExpressions.Regex.Match(await http.GetStringAsync(src), @"new URL\('([^']*)' \+ s\.dataset\.token \+ '([^']*)', s\.src\)");
+        var info = new HttpRequestMessage(HttpMethod.Get, new Uri(src, fetched.Groups[1].Value + await new ConnectorsService(api).WidgetTokenAsync() + fetched.Groups[2].Value));
         info.Headers.Add("Origin", "https://shop.myshopify.com");
         (await http.SendAsync(info)).EnsureSuccessStatusCode();
         Open("Site widget");
@@ -279,6 +285,14 @@ public class ConnectorsTests(DeskProgram desk)
         (await http.PostAsJsonAsync(new Uri(TestServer.Url, "__test/paid"), new { email, order = url[(url.LastIndexOf('/') + 1)..] })).EnsureSuccessStatusCode();
         Text(l => l == "● conn.phnum " + picked, 40);                       // the billing page saw it paid and came back
         Assert.True((await new ConnectorsService(api).DetailAsync("phone")).Connected);
+        Click(Kit("conn.ph_deactivate"));                                   // given up for the shared line, whose number is on offer
+        Answer();
+        Open("AI phone number");
+        Text(l => l == "+351 200 000 000");
+        Type("+351 912 345 678", "912345678");
+        Click(Kit("conn.phsh_go"));
+        Text(l => l.StartsWith("● conn.phnum") && l.EndsWith("+351 200 000 000"));
+        Assert.Null((await new ConnectorsService(api).PhoneStatusAsync(Telronex.Core.I18n.Lang.En)).PaidUntil);
     }
 
     [Fact]
@@ -342,6 +356,9 @@ public class ConnectorsTests(DeskProgram desk)
         Text(l => l == "conn.mp_none");                                     // its Pages (from outside): one chosen
         Click(Kit("conn.mp_on"));
         Kit("conn.mp_off");
+        var label = Find<Entry>(e => e.GetMaxLength() == 60);              // the page named in its row
+        DeskApp.OnLoop(() => { label.SetText("Ana shop"); label.Activate(); });
+        Text(l => l == "conn.wm_saved");
         Text(l => l == "conn.mm_no");
         var before = Launched();
         Click(Kit("conn.mm_btn"));
@@ -358,7 +375,9 @@ public class ConnectorsTests(DeskProgram desk)
         Answer();
         Text(l => l == "conn.mm_no");
         Assert.False((await svc.MsgrStatusAsync()).Connected);
-        Assert.True(Assert.Single((await svc.MetaPagesAsync()).Pages!).On);
+        var chosen = Assert.Single((await svc.MetaPagesAsync()).Pages!);
+        Assert.True(chosen.On);
+        Assert.Equal("Ana shop", chosen.LabelCustom);
     }
 
     [Fact]

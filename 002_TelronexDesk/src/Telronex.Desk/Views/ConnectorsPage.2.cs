@@ -228,7 +228,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         var price = free ? ShT("price").Replace("{p}", ConnectorsService.Usd(o.PriceUsd)) : ShT("free");
         var body2 = PanelKit.VBox(10);
         body2.Append(PanelKit.Muted(ShT("d"), "ory-cmb-muted"));
-        var numLabel = Ui.Label("", "ory-cmb-text", false);
+        var numLabel = Ui.Label(ConnectorsService.PhoneFormat(num), "ory-cmb-text", false);
         var action = PanelKit.Row(6, Ui.Label(ShT("n") + ":", "ory-cmb-row-title", false), numLabel, Ui.Label("· " + price, "ory-cmb-muted", true));
         body2.Append(action);
         body2.Append(Ui.Label(ShT("b"), "ory-cmb-label", false)); // which business calls it
