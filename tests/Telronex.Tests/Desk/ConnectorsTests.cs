@@ -385,6 +385,7 @@ public class ConnectorsTests(DeskProgram desk)
     {
         var (_, email) = await desk.SignedInAsync();
         Open("n8n");
+        Text(l => l == "conn.n8d_cost_sub");                               // the costs come in and the form is drawn again: typed after
         Type("conn.n8n_f_base_ph", "not a url");
         var page = Page();
         DeskApp.OnLoop(() => DeskApp.All(page).OfType<Entry>().First(e => e.GetVisible() && e.GetVisibility() == false).SetText("n8n-key-1"));
