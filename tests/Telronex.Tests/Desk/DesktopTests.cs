@@ -203,7 +203,7 @@ public class DesktopTests(DeskProgram desk)
         var entry = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "autostart", "com.telronex.desktop.desktop");
         Assert.False(File.Exists(entry));
         await PickAsync("tray.autostartLinux");
-        Until(() => File.Exists(entry), "the autostart entry written");
+        Until(() => File.Exists(entry) && File.ReadAllText(entry).EndsWith("\n"), "the autostart entry written");
         Assert.Contains($"Exec=\"{Environment.ProcessPath}\" --tray\n", File.ReadAllText(entry));
         Assert.Equal(1, (await MenuAsync()).First(e => e.Label == "tray.autostartLinux").Toggle);
         await PickAsync("tray.autostartLinux");
