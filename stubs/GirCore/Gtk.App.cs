@@ -111,7 +111,6 @@ public class Window : Widget, Root, Native
     {
         if (c == _child) _child = null;
         if (c == _titlebar) _titlebar = null;
-        if (_focus != null && (_focus == c || _focus.IsAncestor(c))) SetFocus(null);
     }
 
     public string? Title { get => _title; set => SetTitle(value); }

@@ -151,6 +151,12 @@ public class Widget : InitiallyUnowned
     protected internal void RemoveChild(Widget child)
     {
         if (child._parent != this) return;
+        // as GTK, a window's focus inside what is taken out is unset first (its focus controllers see leave)
+        if (GetRoot() is Window w && w.GetFocus() is { } f && (f == child || f.IsAncestor(child)))
+        {
+            w.SetFocus(null);
+            if (child._parent != this) return;                          // its leave handler took it out already
+        }
         _children.Remove(child);
         child._parent = null;
         child.UpdateMapped();

@@ -102,10 +102,10 @@ public class ActivityTests(DeskProgram desk)
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Day(1), ["time"] = "10:00", ["duration"] = 30, ["service"] = "Cut" });
         await data.CreateAsync("sales", new JsonObject { ["title"] = "Pack", ["amount"] = 120, ["stage"] = "won", ["currency"] = "EUR" });
         Section("dashboard");
+        DeskApp.WaitFor<Label>(l => l.GetMapped() && l.HasCssClass("ory-aa-kpi-v") && (l.GetLabel() ?? "").Contains("120"));   // this account's drawing
         WaitShows("Marta");                                             // upcoming
         WaitShows("Ana Sousa");                                         // recent conversations
         Assert.True(Shows("Rui Lopes"));
-        Assert.Contains(DeskApp.OnLoop(() => Shown().OfType<Label>().Where(l => l.HasCssClass("ory-aa-kpi-v")).Select(l => l.GetLabel()).ToList()), v => v!.Contains("120"));
     }
 
     [Fact]

@@ -414,8 +414,7 @@ public class ChatTests(DeskProgram desk)
             var cells = DeskApp.OnLoop(() => DeskApp.All(sheet.GetExtraChild()!).OfType<Label>().Select(l => l.GetLabel()).ToList());
             Assert.Equal(["item", "eur", "tea", "2", "cake", "3"], cells);
             DeskApp.OnLoop(() => sheet.Response("dl"));                  // downloaded where the save dialog said
-            for (var i = 0; i < 50 && !File.Exists(saved); i++) Thread.Sleep(100);
-            Thread.Sleep(200);
+            for (var i = 0; i < 50 && !(File.Exists(saved) && File.ReadAllBytes(saved).SequenceEqual(csv)); i++) Thread.Sleep(100);
             Assert.Equal(csv, File.ReadAllBytes(saved));
             DeskApp.OnLoop(sheet.ForceClose);
 

@@ -86,7 +86,7 @@ public class MeetingsTests(DeskProgram desk)
         try
         {
             DeskApp.OnLoop(ButtonWith("meet.t_dl").Activate);
-            for (var i = 0; i < 50 && !File.Exists(file); i++) await Task.Delay(100);
+            for (var i = 0; i < 50 && !(File.Exists(file) && File.ReadAllText(file).Contains("Send quote")); i++) await Task.Delay(100);
             Assert.Contains("Send quote", await File.ReadAllTextAsync(file));
         }
         finally { FileDialog.Answer = null; }
