@@ -30,7 +30,7 @@ public static class Chat
         if (panels.Count > 0) reply["panels"] = panels;
         if (app.Count > 0) reply["app"] = app;
         if (drawn is not null) reply["images"] = new JsonArray(drawn);
-        reply["files"] = new JsonArray(files.Where(f => Req.Str(f?["type"]) != "image").Select(f => (JsonNode?)KeepFile(a, f!)).ToArray());
+        reply["files"] = new JsonArray(files.Where(f => Req.Str(f?["type"]) != "image").Select(f => (JsonNode?)KeepFile(a, f!, Req.Str(body["context"]?["conversation_id"]) ?? "")).ToArray());
         if (Misc.RemoteFor(a, message) is { } remote)
         {
             reply["remote"] = remote;
@@ -40,14 +40,14 @@ public static class Chat
     }
 
     /// <summary>A document sent with a turn, kept where the chat's files live (api/files/{id}/{name}): the reply hands it back.</summary>
-    static JsonObject KeepFile(Account a, JsonNode f)
+    static JsonObject KeepFile(Account a, JsonNode f, string chat)
     {
         var dataUrl = Req.Str(f["data_url"]) ?? "";
         var comma = dataUrl.IndexOf(',');
         var name = Req.Safe(Req.Str(f["name"]) is { Length: > 0 } n ? n : "file");
         var path = $"api/files/{Store.Token()[..16]}/{name}";
         lock (Req.Blobs) Req.Blobs[path] = comma > 5 ? new Raw(Convert.FromBase64String(dataUrl[(comma + 1)..]), dataUrl[5..comma].Split(';')[0]) : new Raw([], "application/octet-stream");
-        a.Col("chat_files").Add(new JsonObject { ["name"] = name, ["url"] = "/" + path });   // the conversation's files menu finds it by name
+        a.Col("chat_files").Add(new JsonObject { ["name"] = name, ["url"] = "/" + path, ["chat"] = chat });   // its conversation's files menu finds it by name; a new one's once it is saved
         return new JsonObject { ["name"] = name, ["url"] = "/" + path };
     }
 
@@ -103,6 +103,10 @@ public static class Chat
     static string FirstUserLine(JsonObject c) => System.Text.RegularExpressions.Regex.Replace(
         Req.Str((c["messages"] as JsonArray)?.FirstOrDefault(m => Req.Str(m?["role"]) == "user")?["content"]) ?? "", @"\[(image|file): ?[^\]]*\]", "").Trim();
 
+    /// <summary>The marks of the files and images sent in a conversation: kind, name, when.</summary>
+    static IEnumerable<(string, string, string)> Marks(JsonObject c) => (c["messages"] as JsonArray ?? new JsonArray()).SelectMany(m =>
+        System.Text.RegularExpressions.Regex.Matches(Req.Str(m?["content"]) ?? "", @"\[(image|file): ?([^\]]+)\]").Select(x => (x.Groups[1].Value, x.Groups[2].Value, Req.Str(m!["ts"]) ?? "")));
+
     public static void Map()
     {
         Post("assistant/chat", r => Turn(r.Acc, r.B));
@@ -149,6 +153,8 @@ public static class Chat
                 if (id.Length > 0) c["id"] = id;
             }
             c["messages"] = r.B["messages"]?.DeepClone() ?? new JsonArray();
+            foreach (var f in r.Col("chat_files").Where(f => Req.Str(f["chat"]) == "" && Marks(c).Any(x => Req.Safe(x.Item2.Trim()) == Req.Str(f["name"]))))
+                f["chat"] = Req.Str(c["id"]);
             c["updated_at"] = Store.Now();
             if (!Req.True(c["named"]))
                 c["title"] = r.S("title_auto") is { Length: > 0 } t ? t : Req.Str(c["title"]) is { Length: > 0 } old ? old : Ai.Title(FirstUserLine(c));
@@ -180,10 +186,8 @@ public static class Chat
         Get("assistant/conversations/{id}/files", r =>
         {
             var c = r.Item("chats", r["id"]);
-            var marks = (c["messages"] as JsonArray ?? new JsonArray()).SelectMany(m =>
-                System.Text.RegularExpressions.Regex.Matches(Req.Str(m?["content"]) ?? "", @"\[(image|file): ?([^\]]+)\]").Select(x => (x.Groups[1].Value, x.Groups[2].Value, Req.Str(m!["ts"]) ?? "")));
-            return new { files = marks.Select(x => new { kind = x.Item1, name = x.Item1 == "image" ? Path.GetFileName(x.Item2) : x.Item2, url = x.Item1 == "image" ? x.Item2
-                : Req.Str(r.Col("chat_files").LastOrDefault(f => Req.Str(f["name"]) == Req.Safe(x.Item2.Trim()))?["url"]) ?? "", created_at = x.Item3 }) };
+            return new { files = Marks(c).Select(x => new { kind = x.Item1, name = x.Item1 == "image" ? Path.GetFileName(x.Item2) : x.Item2, url = x.Item1 == "image" ? x.Item2
+                : Req.Str(r.Col("chat_files").LastOrDefault(f => Req.Str(f["chat"]) == Req.Str(c["id"]) && Req.Str(f["name"]) == Req.Safe(x.Item2.Trim()))?["url"]) ?? "", created_at = x.Item3 }) };
         });
         Post("assistant/conversations/retitle", r =>
         {

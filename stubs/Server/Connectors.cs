@@ -176,7 +176,8 @@ public static class Connectors
         Post("api/integrations/{slug}/oauth/start", r => new { oauth_url = OAuthUrl(r, r["slug"]) });
         Get("oauth/page/{state}", r => Store.Pairs.TryGetValue("oauth:" + r["state"], out var v) && v is not null
             ? Html($"<h3>TELRONEX stand-in: allow {System.Net.WebUtility.HtmlEncode(v.Split('|')[1])} for {System.Net.WebUtility.HtmlEncode(v.Split('|')[0])}?</h3><form method=post>"
-                + (v.Split('|')[1] == "whatsapp-business" ? "<input name=display_phone placeholder=\"WhatsApp number\"> <input name=business_name placeholder=\"business name\"> " : "") + "<button>Allow</button></form>")
+                + (v.Split('|')[1] == "whatsapp-business" ? "<input name=display_phone placeholder=\"WhatsApp number\"> <input name=business_name placeholder=\"business name\"> " : "")
+                + (v.Split('|')[2] == "add" ? "<input name=email placeholder=\"mailbox address\"> " : "") + "<button>Allow</button></form>")
             : throw new ApiError(404, "state_unknown"), pub: true);
         Post("oauth/page/{state}", r =>
         {
@@ -184,7 +185,7 @@ public static class Connectors
             var parts = v.Split('|');
             var acc = Store.ByEmail[parts[0]];
             r.Signed = acc;
-            if (parts[2] == "add") AddAccount(r, parts[1], acc.Email);
+            if (parts[2] == "add") AddAccount(r, parts[1], r.S("email") is { Length: > 0 } granted ? granted : acc.Email);   // the mailbox granted
             else Connect(r, parts[1], r.B, acc.Email);   // what the grant page was given (WhatsApp Business: its number and business)
             return Html("<p>Connected. You can go back to the app.</p>");
         }, pub: true);
@@ -410,7 +411,7 @@ public static class Connectors
         Get("widget/api/{token}/info", r =>
         {
             var a = Store.ByEmail.Values.FirstOrDefault(a => a.Docs.TryGetValue("widget", out var w) && Req.Str(w["token"]) == r["token"])
-                ?? Store.ByEmail.Values.FirstOrDefault(a => "w" + a.Id + "x" + a.Email.GetHashCode().ToString("x") == r["token"]) ?? throw new ApiError(404, "unknown_widget");
+                ?? Store.ByEmail.Values.FirstOrDefault(a => !(a.Docs.TryGetValue("widget", out var w) && w["token"] is not null) && "w" + a.Id + "x" + a.Email.GetHashCode().ToString("x") == r["token"]) ?? throw new ApiError(404, "unknown_widget");
             if (r.Http.Request.Headers.Origin.ToString().Length > 0) a.Profile["widget_last_seen_at"] = Store.Now();   // from a site's page: installed there
             return new { name = Req.Str(a.Profile["nome_job"]) ?? "Telronex", business = Req.Str(a.Profile["company_name"]) ?? "", gender = Req.Str(a.Profile["genero"]) ?? "", avatar = Req.Str(a.Profile["ai_avatar_url"]) ?? "" };
         }, pub: true);

@@ -457,11 +457,12 @@ public static class Crm
         });
         Get("api/crm/agenda", r =>
         {
-            var items = AgendaItems(r).Where(a => Req.Is(a, "kind", r.Q("kind")) && Req.Has(a, r.Q("q")));
-            if (r.Q("start") != "") items = items.Where(a => string.CompareOrdinal(S(a, "date"), r.Q("start")) >= 0 && string.CompareOrdinal(S(a, "date"), r.Q("end", "9999")) <= 0);
-            if (r.Q("when") == "upcoming") items = items.Where(a => string.CompareOrdinal(S(a, "date"), Ymd(Now)) >= 0);
+            var window = AgendaItems(r);
+            if (r.Q("start") != "") window = window.Where(a => string.CompareOrdinal(S(a, "date"), r.Q("start")) >= 0 && string.CompareOrdinal(S(a, "date"), r.Q("end", "9999")) <= 0);
+            if (r.Q("when") == "upcoming") window = window.Where(a => string.CompareOrdinal(S(a, "date"), Ymd(Now)) >= 0);
+            var items = window.Where(a => Req.Is(a, "kind", r.Q("kind")) && Req.Has(a, r.Q("q")));
             var page = r.Page(items.OrderBy(a => S(a, "date") + S(a, "time")), r.Q("start") != "" ? 500 : 20);
-            var all = AgendaItems(r).ToList();                                 // the chips: what the agenda holds, by kind
+            var all = window.ToList();                                         // the chips: what the asked window holds, by kind
             var counts = Count(all, a => S(a, "kind"));
             counts["all"] = all.Count;
             page["counts"] = counts;

@@ -159,6 +159,7 @@ public class ActivityMoreTests(DeskProgram desk)
         var ai = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.conv.ai_label" && w.GetSensitive());
         DeskApp.OnLoop(() => ai.SetActive(false));                                                // the AI stays quiet with this contact
         Until(() => Stored(email, a => a.Col("brain_rules").Any(r => Telronex.Server.Req.Str(r["phone"]) == "351912345678" && !Telronex.Server.Req.True(r["ai_enabled"], true))));
+        DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.conv.ai_label" && w.GetSensitive() && !w.GetActive());   // the pane took the answer
         Tap(b => b.GetTooltipText() == "Brain");                                                 // what the AI is told about this contact
         var rule = DeskApp.WaitFor<TextView>(t => t.GetMapped() && t.HasCssClass("ory-aa-area"));
         DeskApp.OnLoop(() => rule.GetBuffer().SetText("Speak Portuguese.", -1));
@@ -389,6 +390,7 @@ public class ActivityMoreTests(DeskProgram desk)
         Fill<TextView>("crm_f_client", t => t.GetBuffer().SetText("Marta Silva", -1));
         Tap(b => Says(b, "act.agenda.sh_create"));
         Until(() => Stored(email, a => a.Col("bookings").Any(b => Telronex.Server.Req.Str(b["client_name"]) == "Marta Silva" && Telronex.Server.Req.Str(b["date"]) == DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"))));
+        Mapped(b => Says(b, "act.agenda.gv_edit"));                                                // the new booking's own page
         Section("agenda");
         Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_bookings");
         foreach (var who in new[] { "Joana", "Marta Silva" })                                      // both rows picked, then one delete
@@ -424,6 +426,7 @@ public class ActivityMoreTests(DeskProgram desk)
         Tap(b => b.HasCssClass("ory-b-ok"));
         Tap(b => Says(b, "act.agenda.sh_create"));
         Until(() => Stored(email, a => a.Col("events").Any(e => Telronex.Server.Req.Str(e["title"]) == "Team lunch")));
+        Mapped(b => Says(b, "act.agenda.gv_edit"));                                                // the new event's own page
         Section("agenda");
         Tap(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_events");
         DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_ev_upcoming · 1");   // the chips count the events

@@ -170,11 +170,12 @@ public class ActivityTests(DeskProgram desk)
         var data = new ActivityBData(api, Lang.En);
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Marta", ["date"] = Day(1), ["time"] = "10:00", ["duration"] = 30, ["service"] = "Cut" });
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Joana", ["date"] = Day(2), ["time"] = "11:00", ["duration"] = 60, ["service"] = "Colour" });
+        await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Rui", ["date"] = Day(-3), ["time"] = "09:00" });   // past: neither listed nor counted
         Section("agenda");
         Tap(b => Says(b, "act.agenda.agv_list"));                        // the list view (the day/week/month views draw a grid)
         WaitShows("Marta");
         Assert.True(Shows("Joana"));
-        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_ag_client · 2");   // its chips count what it holds
+        DeskApp.WaitFor<Button>(b => b.HasCssClass("ory-b-chip") && b.GetLabel() == "crm_ag_client · 2");   // its chips count what it holds: the upcoming
         Tap(b => Says(b, "act.agenda.agx_avail"));                       // availability: switched on, then saved
         var on = DeskApp.WaitFor<Switch>(w => w.GetMapped() && w.GetTooltipText() == "act.avail.on");
         DeskApp.OnLoop(() => on.SetActive(true));

@@ -108,8 +108,10 @@ public class AiProfileTests(DeskProgram desk)
         DeskApp.OnLoop(() => emojis.SetActive(true));
         DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Français").Activate);                 // languages
         await Until(async () => (await svc.ProfileAsync()).Profile?.Languages == "fr,de");
+        DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Français" && b.HasCssClass("on"));       // the page took the answer
         DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Deutsch").Activate);
         await Until(async () => (await svc.ProfileAsync()).Profile?.Languages == "fr");
+        DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Deutsch" && !b.HasCssClass("on"));
         var fr = DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "Français");
         DeskApp.OnLoop(fr.Activate);                                                    // the last one stays
         Assert.True(DeskApp.OnLoop(() => fr.HasCssClass("on")));
@@ -161,7 +163,8 @@ public class AiProfileTests(DeskProgram desk)
             InDialog<Picture>(p => p.HasCssClass("ory-aix-crop") && p.GetPaintable() is not null && p.GetParent()!.GetVisible());
         }
         finally { FileDialog.Answer = null; File.Delete(bad); File.Delete(png); }
-        DeskApp.OnLoop(InDialog<Button>(b => b.GetLabel() == "aix.ph.save").Activate);
+        var save = InDialog<Button>(b => b.GetLabel() == "aix.ph.save");
+        DeskApp.OnLoop(save.Activate);
         string? url = null;
         await Until(() => { lock (Telronex.Server.Store.Lock) url = Telronex.Server.Store.ByEmail[email].Profile["ai_avatar_url"]?.ToString(); return Task.FromResult(url?.StartsWith("uploads/") == true); });
         using var http = new HttpClient { BaseAddress = TestServer.Url };    // the server answers the uploaded JPEG
@@ -170,6 +173,7 @@ public class AiProfileTests(DeskProgram desk)
         var (left, right) = (jpeg.GetPixel(128, 256), jpeg.GetPixel(384, 256));   // the middle of the photo, covering the square
         Assert.True(left.Red > 200 && left.Blue < 60 && right.Blue > 200 && right.Red < 60, $"{left} {right}");
 
+        await Until(() => Task.FromResult(!DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().SelectMany(DeskApp.All).Contains(save))));   // closed once the upload answered
         DeskApp.OnLoop(DeskApp.WaitFor<Button>(b => b.GetTooltipText() == "w.prof_edit_photo_tt").Activate);   // then removed
         DeskApp.OnLoop(InDialog<Button>(b => b.GetLabel() == "aix.ph.rm").Activate);
         await Until(() => { lock (Telronex.Server.Store.Lock) return Task.FromResult(Telronex.Server.Store.ByEmail[email].Profile["ai_avatar_url"]?.ToString() == ""); });

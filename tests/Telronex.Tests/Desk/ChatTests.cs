@@ -430,6 +430,14 @@ public class ChatTests(DeskProgram desk)
             var uris = DeskApp.OnLoop(() => { lock (Gio.AppInfoHelper.Launched) return Gio.AppInfoHelper.Launched.Skip(n).ToList(); });
             Assert.Contains(uris, u => u.StartsWith("file:///") && u.EndsWith("/doc.pdf"));
             Assert.Contains(uris, u => u.StartsWith("file:///") && u.EndsWith("/notes.txt"));
+            DeskProgram.Action("new-chat");                              // another conversation sends a file of the same name
+            picked = [Path.Combine(Directory.CreateTempSubdirectory("telronex-view").FullName, "prices.csv")];
+            File.WriteAllText(picked[0], "item,eur\ntea,9\n");
+            DeskProgram.Action("open-file");
+            WaitCount(Staged, 1);
+            Say("Other prices");
+            DeskProgram.WaitLabel(l => l.Contains("Other prices") && l.Contains("attachment(s)") && l.EndsWith('.'));
+            DeskApp.WaitFor<Box>(b => b.HasCssClass("ory-cm-conv") && (b.GetTooltipText() ?? "").Contains("Other prices"));
             ConvMenu("Keep these files", "cm.files");                   // kept with the conversation: its files menu
             n = Launched();
             DeskApp.OnLoop(PopItem("prices.csv").Activate);            // its row opens the kept file

@@ -142,8 +142,9 @@ public class ConnectorsTests(DeskProgram desk)
         Text(l => l.StartsWith("conn.integ_detail_connected · " + email), 30);
         before = Launched();                                                // a mailbox more: the one the free plan allows, listed
         Click(Kit("conn.ma_add"));
-        Assert.Contains("Connected", await (await http.PostAsync(LaunchedSince(before), null)).Content.ReadAsStringAsync());
-        Find<Label>(l => l.HasCssClass("ory-cmb-row-title") && l.GetLabel() == email, 30);
+        var granted = new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "sales." + email });   // the mailbox granted
+        Assert.Contains("Connected", await (await http.PostAsync(LaunchedSince(before), granted)).Content.ReadAsStringAsync());
+        Find<Label>(l => l.HasCssClass("ory-cmb-row-title") && l.GetLabel() == "sales." + email, 30);
         Click(Kit("conn.ma_add"));                                          // one more than the plan allows: refused
         WaitToast("plan");
         Click(Kit("conn.x_disconnect"));
@@ -240,9 +241,14 @@ public class ConnectorsTests(DeskProgram desk)
         using var http = new HttpClient();                                  // a visitor's browser on the site runs the widget's script
         var src = new Uri(System.Text.RegularExpressions.Regex.Match(snippet, "src=\"([^\"]+)\"").Groups[1].Value);
         var fetched = System.Text.RegularExpressions.Regex.Match(await http.GetStringAsync(src), @"new URL\('([^']*)' \+ s\.dataset\.token \+ '([^']*)', s\.src\)");
-        var info = new HttpRequestMessage(HttpMethod.Get, new Uri(src, fetched.Groups[1].Value + await new ConnectorsService(api).WidgetTokenAsync() + fetched.Groups[2].Value));
-        info.Headers.Add("Origin", "https://shop.myshopify.com");
-        (await http.SendAsync(info)).EnsureSuccessStatusCode();
+        HttpRequestMessage Info(string t)
+        {
+            var info = new HttpRequestMessage(HttpMethod.Get, new Uri(src, fetched.Groups[1].Value + t + fetched.Groups[2].Value));
+            info.Headers.Add("Origin", "https://shop.myshopify.com");
+            return info;
+        }
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.SendAsync(Info(token))).StatusCode);   // the old snippet's line is gone
+        (await http.SendAsync(Info(await new ConnectorsService(api).WidgetTokenAsync()))).EnsureSuccessStatusCode();
         Open("Site widget");
         var on = Find<Switch>(w => w.GetTooltipText() == "conn.x_wgo_t");
         DeskApp.OnLoop(() => on.SetActive(false));
@@ -287,6 +293,7 @@ public class ConnectorsTests(DeskProgram desk)
         Assert.True((await new ConnectorsService(api).DetailAsync("phone")).Connected);
         Click(Kit("conn.ph_deactivate"));                                   // given up for the shared line, whose number is on offer
         Answer();
+        WaitToast("conn.ph_deactivated");
         Open("AI phone number");
         Text(l => l == "+351 200 000 000");
         Type("+351 912 345 678", "912345678");
