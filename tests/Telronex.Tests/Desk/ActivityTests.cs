@@ -172,6 +172,7 @@ public class ActivityTests(DeskProgram desk)
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Joana", ["date"] = Day(2), ["time"] = "11:00", ["duration"] = 60, ["service"] = "Colour" });
         await data.CreateAsync("bookings", new JsonObject { ["client_name"] = "Rui", ["date"] = Day(-3), ["time"] = "09:00" });   // past: neither listed nor counted
         Section("agenda");
+        Mapped(b => b.HasCssClass("ory-b-chip") && (b.GetLabel() ?? "").StartsWith("crm_all · "));   // the view kept drew its window
         Tap(b => Says(b, "act.agenda.agv_list"));                        // the list view (the day/week/month views draw a grid)
         WaitShows("Marta");
         Assert.True(Shows("Joana"));
