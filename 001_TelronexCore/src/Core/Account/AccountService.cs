@@ -428,7 +428,7 @@ public sealed class AccountService {
             using (doc) {
                 string? detail = null;
                 if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("detail", out var d))
-                    detail = d.ValueKind == JsonValueKind.String ? d.GetString() : d.TryGetProperty("message", out var m) ? m.GetString() : null;
+                    detail = d.ValueKind == JsonValueKind.String ? d.GetString() : d.ValueKind == JsonValueKind.Object && d.TryGetProperty("message", out var m) ? m.GetString() : null;
                 throw new ApiException(resp.StatusCode, $"{method} {path}: {(int)resp.StatusCode}", detail);
             }
         }
