@@ -227,6 +227,8 @@ public sealed class DeviceFiles(DeviceFolders folders, ITrash trash)
     private JsonObject Copy(string path, string dst)
     {
         var (from, to) = Pair(path, dst);
+        if (Directory.Exists(from) && to.StartsWith(from.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            throw new DeviceFileException("inside_itself: " + dst);
         if (Directory.Exists(from)) CopyTree(from, to);
         else File.Copy(from, to);
         return new JsonObject { ["path"] = from, ["dst"] = to };
