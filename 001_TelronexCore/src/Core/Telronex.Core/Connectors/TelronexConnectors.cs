@@ -20,7 +20,7 @@ public sealed record CatalogItem(
     [property: JsonPropertyName("brand_color_dark")] string? BrandColorDark)
 {
     // CHANGE_REQ_7 P1 — бэйдж «COMING SOON» (каталожный Coming-Soon, НЕ A2A).
-    public bool ComingSoon { get; private set; }
+    [JsonInclude, JsonPropertyName("coming_soon")] public bool ComingSoon { get; internal set; }
     // SECURITY 2026-05-05 — backend (3688d23) синхронизированно убрал эти поля из
     // публичного catalog response (защита от методички противника). NULL default.
     [System.Text.Json.Serialization.JsonIgnore] public string? ServerDescription { get; set; }
