@@ -163,6 +163,7 @@ public sealed class KitSync
     private async Task<KitSaveResult> SaveObjectAsync(string name, CancellationToken ct)
     {
         _pendingObj[name] = (JsonObject)State.Objects[name].DeepClone();
+        WriteQueue();
         return await SendObjectAsync(name, ct).ConfigureAwait(false);
     }
 
@@ -269,7 +270,7 @@ public sealed class KitSync
         if (_queueFile is null) return;
         try
         {
-            if (_pending.Count == 0)
+            if (_pending.Count == 0 && _pendingObj.Count == 0)
             {
                 File.Delete(_queueFile);
                 return;
@@ -281,6 +282,13 @@ public sealed class KitSync
                     ["data"] = data.DeepClone(),
                     ["rev"] = State.Revs.GetValueOrDefault(collection),
                     ["base"] = (_base.GetValueOrDefault(collection) ?? new JsonArray()).DeepClone(),
+                };
+            foreach (var (name, data) in _pendingObj)
+                doc[name] = new JsonObject
+                {
+                    ["data"] = data.DeepClone(),
+                    ["rev"] = State.Revs.GetValueOrDefault(name),
+                    ["base"] = (_baseObj.GetValueOrDefault(name) ?? new JsonObject()).DeepClone(),
                 };
             Directory.CreateDirectory(Path.GetDirectoryName(_queueFile)!);
             File.WriteAllText(_queueFile, doc.ToJsonString());
@@ -297,7 +305,18 @@ public sealed class KitSync
             foreach (var (collection, entry) in doc)
             {
                 var data = entry?["data"] as JsonArray;
-                if (data is null) continue;
+                if (data is null)
+                {
+                    if (entry?["data"] is JsonObject od)
+                    {
+                        _pendingObj[collection] = (JsonObject)od.DeepClone();
+                        if (entry["base"] is JsonObject ob) _baseObj[collection] = (JsonObject)ob.DeepClone();
+                        if (entry["rev"] is JsonValue orv && orv.TryGetValue<long>(out var or))
+                            State.Revs[collection] = or;
+                        State.Objects[collection] = (JsonObject)od.DeepClone();
+                    }
+                    continue;
+                }
                 _pending[collection] = (JsonArray)data.DeepClone();
                 if (entry!["base"] is JsonArray b) _base[collection] = (JsonArray)b.DeepClone();
                 if (entry["rev"] is JsonValue rv && rv.TryGetValue<long>(out var r))
