@@ -31,7 +31,7 @@ public static partial class ChatText
         ["profile"] = "/profile",
         ["activity"] = "/activity",
         ["dashboard"] = "/dashboard",
-        ["kits"] = "/dashboard",
+        ["kits"] = "/kits",
     };
 
     /// <summary><c>[GO:destination]</c>, matched in any casing.</summary>
