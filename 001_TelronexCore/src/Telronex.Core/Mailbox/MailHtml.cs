@@ -146,6 +146,7 @@ public static partial class MailHtml
                                 if (lists.Count > 0 && lists[^1].Ordered) { lists[^1] = (true, lists[^1].N + 1); bullet = $"{lists[^1].N}."; }
                                 else bullet = "•";
                             }
+                            else { kind = "p"; bullet = null; depth = 0; }
                             break;
                         case "blockquote":
                             quote += closing ? -1 : 1; quote = Math.Max(0, quote); break;
@@ -181,10 +182,12 @@ public static partial class MailHtml
         void Flush()
         {
             if (string.Concat(runs.Select(r => r.Text)).Trim().Length > 0)
+            {
                 blocks.Add(new(quote > 0 && kind == "p" ? "quote" : kind,
                     Trimmed(runs), Depth: kind == "li" ? depth : quote, Bullet: bullet));
+                kind = "p"; bullet = null; depth = 0;
+            }
             runs = [];
-            kind = "p"; bullet = null; depth = 0;
         }
 
         MailRun Run(string text)
