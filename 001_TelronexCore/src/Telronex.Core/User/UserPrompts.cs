@@ -11,7 +11,7 @@ public static partial class UserPrompts
         if (string.IsNullOrWhiteSpace(text)) return null;
         foreach (var line in text.Replace("\r\n", "\n").Split('\n'))
         {
-            if (ImageWords.IsMatch(line)) return line;
+            if (ImageWords.IsMatch(line.ToLowerInvariant())) return line;
         }
         return null;
     }
