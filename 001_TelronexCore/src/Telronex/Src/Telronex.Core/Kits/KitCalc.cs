@@ -26,6 +26,9 @@ public static class KitCalc
         return null;
     }
 
+    private static string? Text(JsonNode? n) =>
+        n is JsonValue jv && jv.GetValueKind() == JsonValueKind.String ? jv.GetValue<string>() : n?.ToJsonString().Trim('"');
+
     public static double? Num(JsonNode r, string field) =>
         double.TryParse(Str(r, field), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
 
@@ -50,9 +53,9 @@ public static class KitCalc
             var have = Str(r, f);
             if (v is JsonArray arr)
             {
-                if (!arr.Any(x => x?.ToJsonString().Trim('"') == have)) return false;
+                if (!arr.Any(x => Text(x) == have)) return false;
             }
-            else if (v?.ToJsonString().Trim('"') != have)
+            else if (Text(v) != have)
             {
                 return false;
             }
