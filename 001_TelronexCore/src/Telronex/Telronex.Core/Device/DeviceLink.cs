@@ -78,8 +78,11 @@ public sealed class DeviceLink(TelronexApi api)
     }
 
     /// <summary>Report a step done. The caller records it only on the strength of this, so reported progress is what the task remembers.</summary>
-    public Task StepDoneAsync(FilesTask task, string action, string say, CancellationToken ct = default)
-        => Post("assistant/remote-task-step", new JsonObject { ["task_id"] = task.Id.DeepClone(), ["step"] = action, ["say"] = say }, ct);
+    public async Task StepDoneAsync(FilesTask task, string action, string say, CancellationToken ct = default)
+    {
+        if (await Post("assistant/remote-task-step", new JsonObject { ["task_id"] = task.Id.DeepClone(), ["step"] = action, ["say"] = say }, ct).ConfigureAwait(false) is null)
+            throw new HttpRequestException("The step could not be reported.");
+    }
 
     /// <summary>Report the finished task. Without this the task stays open on the server and counts as one more thing pending, although the device has nothing left to do.</summary>
     public Task FinishAsync(FilesTask task, string result, CancellationToken ct = default)
