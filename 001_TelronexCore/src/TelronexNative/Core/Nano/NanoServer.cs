@@ -83,7 +83,7 @@ public sealed class NanoServer(string exe, string model, string pidFile) : IDisp
         }
         catch
         {
-            if (!Running) Stop();
+            Stop();
             throw;
         }
         finally { _gate.Release(); }
