@@ -394,7 +394,7 @@ public sealed partial class VoiceSession : IAsyncDisposable
 
         _recording = false;
 
-        if (_speechAcc < 500) { _det.Reset(); return; }
+        if (_speechAcc < 500) { _det.Reset(); Set(VoiceState.Listening); return; }
 
         var pcm = _det.Take(_recSamples + 16000);
         var oneBreath = _peakRms < 0.09 && _peakPer < 0.45 && _talkMs > 600;
