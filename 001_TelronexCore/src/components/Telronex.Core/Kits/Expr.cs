@@ -22,7 +22,8 @@ public static class KitExpr
         Node node;
         try { node = Cache.GetOrAdd(expr, static e => new Parser(e).ParseAll()); }
         catch (FormatException) { return null; }
-        return node.Eval(ctx, new Env(ctx.It ?? ctx.Record));
+        try { return node.Eval(ctx, new Env(ctx.It ?? ctx.Record)); }
+        catch (FormatException) { return null; }
     }
 
     /// <summary>Parse-check an expression for bootstrap validation: returns the parse error message, or null when it
@@ -393,10 +394,15 @@ public static class KitExpr
                     return Arg(0) is JsonArray arrc ? Js.B(arrc.Any(x => Js.LooseEq(x, Arg(1))))
                         : Js.B((Js.Str(Arg(0)) ?? "").Contains(Js.Str(Arg(1)) ?? "\0", StringComparison.Ordinal));
                 case "matches":
-                    return Js.B(System.Text.RegularExpressions.Regex.IsMatch(
-                        Js.Str(Arg(0)) ?? "", Js.Str(Arg(1)) ?? "$^",
-                        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant,
-                        TimeSpan.FromMilliseconds(50)));
+                    try
+                    {
+                        return Js.B(System.Text.RegularExpressions.Regex.IsMatch(
+                            Js.Str(Arg(0)) ?? "", Js.Str(Arg(1)) ?? "$^",
+                            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant,
+                            TimeSpan.FromMilliseconds(50)));
+                    }
+                    catch (ArgumentException) { return null; }
+                    catch (System.Text.RegularExpressions.RegexMatchTimeoutException) { return null; }
                 case "empty":
                 {
                     var v = Arg(0);
