@@ -32,8 +32,10 @@ public sealed partial class Preview
                 End(res, 405, "method not allowed");
                 return;
             }
-            var full = dwc.Resolve(Uri.UnescapeDataString(path.TrimStart('/')));
-            if (full is not null && Directory.Exists(full)) full = Path.Combine(full, "index.html");
+            var rel = Uri.UnescapeDataString(path.TrimStart('/'));
+            var full = dwc.Resolve(rel);
+            if (full is not null && Directory.Exists(full))
+                full = dwc.Resolve(rel.TrimEnd('/') is { Length: > 0 } dir ? dir + "/index.html" : "index.html");
             if (full is null || !File.Exists(full))
             {
                 End(res, 404, "not found");
