@@ -11,7 +11,7 @@ public sealed record ToolCall(string Id, string Tool, JsonElement Args,
 
     public int Int(string name, int fallback) =>
         Args.ValueKind == JsonValueKind.Object && Args.TryGetProperty(name, out var v)
-        && v.TryGetInt32(out var n) ? n : fallback;
+        && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : fallback;
 
     public bool Bool(string name) =>
         Args.ValueKind == JsonValueKind.Object && Args.TryGetProperty(name, out var v)
