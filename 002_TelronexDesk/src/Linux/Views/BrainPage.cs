@@ -992,7 +992,14 @@ internal sealed class BrainPage : IPanelPage
             {
                 var fileName = System.IO.Path.GetFileName(path);
                 if (current.Count + pendingImages.Count >= 3) { Toast(BrainUi.T("brain.brain_max_images").Replace("{n}", 3.ToString(System.Globalization.CultureInfo.InvariantCulture))); break; }
-                var bytes = await File.ReadAllBytesAsync(path);
+                byte[] bytes;
+                try { bytes = await File.ReadAllBytesAsync(path); }
+                catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException)
+                {
+                    System.Console.Error.WriteLine($"brain image read: {e.Message}");
+                    Toast(BrainUi.T("brain.brain_upload_error") + $" ({fileName})");
+                    continue;
+                }
                 if (bytes.LongLength > 3L * 1024 * 1024) { Toast(BrainUi.T("brain.brain_image_too_large").Replace("{mb}", 3.ToString(System.Globalization.CultureInfo.InvariantCulture)) + $" ({fileName})"); continue; }
                 if (editing is null) pendingImages.Add(new Pending(fileName, path, bytes));
                 else
@@ -1070,7 +1077,14 @@ internal sealed class BrainPage : IPanelPage
         {
             var paths = await BrainUi.PickAsync(addVideo, "MP4, WebM, MOV", BrainService.VideoTypes);
             if (paths.FirstOrDefault() is not { } path) return;
-            var bytes = await File.ReadAllBytesAsync(path);
+            byte[] bytes;
+            try { bytes = await File.ReadAllBytesAsync(path); }
+            catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException)
+            {
+                System.Console.Error.WriteLine($"brain video read: {e.Message}");
+                Toast(BrainUi.T("brain.brain_upload_error"));
+                return;
+            }
             if (bytes.LongLength > 16L * 1024 * 1024) { Toast(BrainUi.T("brain.brain_video_too_large").Replace("{mb}", 16.ToString(System.Globalization.CultureInfo.InvariantCulture))); return; }
             // A new product has no id yet - the video is uploaded after save, with the product.
             var fileName = System.IO.Path.GetFileName(path);
@@ -1161,9 +1175,10 @@ internal sealed class BrainPage : IPanelPage
             try
             {
                 var was = await _svc.SaveProductAsync(editing, data);
-                if (editing is null) foreach (var p in pendingImages) await _svc.AddImageAsync(was.Id, p.Name, p.Bytes);
-                if (editing is null && pendingVideo is { } pv)
-                    await _svc.SetVideoAsync(was.Id, pv.Name, pv.Bytes);
+                editing ??= was.Id;
+                while (pendingImages.Count > 0) { var p = pendingImages[0]; await _svc.AddImageAsync(was.Id, p.Name, p.Bytes); pendingImages.RemoveAt(0); }
+                if (pendingVideo is { } pv)
+                { await _svc.SetVideoAsync(was.Id, pv.Name, pv.Bytes); pendingVideo = null; }
                 BrainUi.Clear(_productForm);
                 await LoadProductsAsync();
                 Toast(BrainUi.T("brain.brain_product_saved"));
