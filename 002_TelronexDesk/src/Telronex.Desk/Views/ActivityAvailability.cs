@@ -575,7 +575,8 @@ internal sealed class ActivityAvailability
                     line.Append(Ui.Label("–", "ory-b-muted", false));
                     line.Append(TimeBox(iv.Count > 1 ? iv[1] : "", true, v =>
                     {
-                        iv[1] = v;
+                        if (iv.Count > 1) iv[1] = v;
+                        else iv.Add(v);
                         changed();
                     }));
                     var rm = n;
