@@ -108,8 +108,10 @@ sealed class ApprovalWindow
         _w.AddController(keys);
         _w.OnCloseRequest += (_, _) =>
         {
+            var byUser = !_closed;
             _closed = true;
             if (ReferenceEquals(_open, this)) _open = null;
+            if (byUser) _answer(Decision.Refuse);
             return false;
         };
         _w.Present();
