@@ -73,7 +73,7 @@ internal sealed partial class ChatPage
         topLeft.Init(-65f, -65f);
         GLib.Functions.TimeoutAdd(0, 40u, () =>    // 25 fps só aqui
         {
-            if (card.GetParent() is null) return false;
+            if (card.GetParent()?.GetParent() is null) return false;
             var s = (System.DateTime.UtcNow - t0).TotalSeconds;
             if (moving)
             {
@@ -266,6 +266,10 @@ internal sealed partial class ChatPage
             refill();
         }
         catch (ApiException e) { Console.Error.WriteLine("media upload: " + e.Message); }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        {
+            Console.Error.WriteLine("media upload: " + e.Message);
+        }
     }
 
     /// Bytes as the library's gauge shows them.
