@@ -297,6 +297,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
                 }
                 catch (ApiException ex)
                 {
+                    await N8nReconcileAsync([], p.MakeIds ?? []);
                     go.SetLabel(N8("move"));
                     go.SetSensitive(true);
                     Toast(ConnectorsService.N8nError(ex, L));
