@@ -1219,10 +1219,10 @@ internal sealed partial class KitDashboardView
             foreach (var (k, v) in draft)
                 if (!values.ContainsKey(k) && !s.Form.Any(f => f.Key == k)) values[k] = v?.DeepClone();
         // une case nécessaire laissée vide se nomme, sans jeter la saisie ni aller au réseau
-        if (res == "save" && s.Form.Any(f => res == "save" && f.Required
+        if (res == "save" && s.Form.Any(f => res == "save" && f.Required && values.ContainsKey(f.Key)
             && (values[f.Key] == null || values[f.Key]!.ToString().Trim().Length == 0)))
         {
-            _marked = new HashSet<string>(s.Form.Where(f => f.Required
+            _marked = new HashSet<string>(s.Form.Where(f => f.Required && values.ContainsKey(f.Key)
                 && (values[f.Key] == null || values[f.Key]!.ToString().Trim().Length == 0)).Select(f => f.Key));
             await TellAsync(T("kitd.required"));
             await EditAsync(s, record, Keep(start, values));
@@ -1387,12 +1387,13 @@ internal sealed partial class KitDashboardView
             foreach (var coll in res.Touched.OrderBy(c => c == s.Collection ? 0 : 1))
             {
                 _sync.IdField = coll == s.Collection ? s.IdField : "id";
-                note ??= await _sync.SaveAsync(coll) switch
+                var said = await _sync.SaveAsync(coll) switch
                 {
                     KitSaveResult.Pending => "kitd.offline",
                     KitSaveResult.Merged => "kitd.merged",
                     _ => null,
                 };
+                note ??= said;
             }
             ShowNote(note);
             Again();
