@@ -163,7 +163,7 @@ internal sealed class ListsPage : IPanelPage
             var csvbtn = Button.NewWithLabel("CSV");
             csvbtn.AddCssClass("suggested-action");
             csvbtn.OnClicked += (_, _) =>
-                Ui.OpenUri(new Uri(TelronexApi.BaseUri, l.CsvUrl!).ToString());
+                Ui.OpenUri(new System.Uri(TelronexApi.BaseUri, l.CsvUrl!).ToString());
             actions.Append(csvbtn);
         }
         var copy = Button.NewWithLabel(K("copy"));
