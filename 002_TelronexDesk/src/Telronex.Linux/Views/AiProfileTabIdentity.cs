@@ -224,7 +224,7 @@ internal sealed class AiProfileIdentity(AiExtrasService svc, Action<string> toas
         // The credential and its issuer.
         var cred = new Box { Orientation = Orientation.Horizontal, Spacing = 8 };
         cred.Append(Head("\uF0A3", W("prof_ory_credential")));
-        var cstate = id.CredentialStatus ?? "pending";
+        var cstate = string.IsNullOrEmpty(id.CredentialStatus) ? "pending" : id.CredentialStatus;
         var verified = id.Verification?.Valid == true;
         var cLabel = verified ? X("ory.ocr_verified")
             : Strings.Has(L, "aix.ory.ocr_" + cstate) ? X("ory.ocr_" + cstate)
