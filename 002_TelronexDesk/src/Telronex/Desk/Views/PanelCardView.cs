@@ -328,6 +328,7 @@ internal sealed class PanelCardView
         // Fire no sooner than the person stops typing: three queued
         // keystrokes would otherwise re-render three cards back to back.
         uint timer = 0;
+        int gen = 0;
         box.OnChanged += (_, _) =>
         {
             if (timer != 0) GLib.Functions.SourceRemove(timer);
@@ -340,10 +341,12 @@ internal sealed class PanelCardView
             var path = Regex.Replace(page, "([?&])q=[^&#]*&?", "$1").TrimEnd('?', '&');
             var q = box.GetText().Trim();
             var next = q.Length > 0 ? path + (path.Contains('?') ? "&" : "?") + "q=" + Uri.EscapeDataString(q) : path;
+            var mine = ++gen;
             host.SetOpacity(0.55);
             try
             {
                 var card = await PanelView.CardAsync(Services.Api, TelronexApp.Lang, next);
+                if (mine != gen || timer != 0) return;
                 host.SetChild(Render(card, next, host, true));
             }
             catch (Exception ex) when (ex is ApiException or System.Text.Json.JsonException)
