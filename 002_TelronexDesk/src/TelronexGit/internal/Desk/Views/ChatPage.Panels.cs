@@ -832,7 +832,13 @@ internal sealed partial class ChatPage
             string mime;
             if (isDoc)
             {
-                data = await System.IO.File.ReadAllBytesAsync(path);
+                try { data = await System.IO.File.ReadAllBytesAsync(path); }
+                catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+                {
+                    Console.Error.WriteLine("media panel read: " + e.Message);
+                    Note(T("cp.md.fail"));
+                    return;
+                }
                 mime = Attachments.MimeOf(name);
             }
             else
