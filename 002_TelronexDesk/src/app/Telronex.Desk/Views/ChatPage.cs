@@ -506,6 +506,7 @@ internal sealed partial class ChatPage
             catch (ApiException ex)
             {
                 Console.Error.WriteLine("conversation send: " + ex.Message);
+                if (input.GetText().Length == 0) input.SetText(text);
                 return;
             }
             await Load(true);
