@@ -15,6 +15,7 @@ internal sealed class ActivityConversations : IActivitySection
     uint _live;
     public Gtk.Widget Widget => _toasts;
     uint _searchT;
+    Action? _closeDrawer;
 
     /// <summary>Drawer mode: the right pane is hidden, the list takes the whole area,
     /// and a selected conversation opens in an overlay drawer.</summary>
@@ -263,6 +264,7 @@ internal sealed class ActivityConversations : IActivitySection
     /// </summary>
     void Filter()
     {
+        if (!_consent) return;
         var q = _search.GetText().Trim().ToLowerInvariant();
         if (_searchT != 0) GLib.Functions.SourceRemove(_searchT);
         _searchT = 0;
@@ -421,6 +423,7 @@ internal sealed class ActivityConversations : IActivitySection
         Render();
         // Stop the previous pane so that it does not keep running behind the new one.
         _pane?.Stop();
+        _closeDrawer?.Invoke();
         Action? closeDrawer = null;
         _pane = new ConvPane(_crm, _toasts, _openPage, it,
             () => 
@@ -438,7 +441,7 @@ internal sealed class ActivityConversations : IActivitySection
                 _items = [.. _items.Select(x => x.PhoneRaw == it.PhoneRaw ? x with { Name = name } : x)];
                 Render();
             });
-        if (_drawer) { closeDrawer = OpenDrawer(_pane); return; }
+        if (_drawer) { closeDrawer = _closeDrawer = OpenDrawer(_pane); return; }
         Clear(_right);
         _right.Append(_pane.Widget);
     }
