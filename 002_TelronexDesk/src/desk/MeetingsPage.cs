@@ -133,7 +133,7 @@ sealed partial class MeetingsPage : IPanelPage
                     kez.Toast(kez.G("fail"));
                 }
             }
-            catch (Telronex.Core.Api.ApiException ex)
+            catch (Exception ex)
             {
                 System.Console.Error.WriteLine(("ai google state: " + ex.Message));
             }
