@@ -476,7 +476,10 @@ internal sealed class MainWindow {
                 TelronexApp.UseAccountLang(Services.Session.Me?.Lang);
                 var wizard = new OnboardingPage(steps);
                 wizard.Done += async () => {
-                    await Services.Session.ValidateAsync(Services.Api);
+                    try {
+                        await Services.Session.ValidateAsync(Services.Api);
+                    } catch (Exception e) when (e is HttpRequestException or TaskCanceledException or ApiException)
+                    { Console.Error.WriteLine("onboarding validate: " + e.Message); }
                     ShowChat();
                 };
                 SetPage(wizard.Widget);
@@ -493,9 +496,15 @@ internal sealed class MainWindow {
         var login = new LoginPage();
         login.SignedIn += async token => {
             Services.Session.SignIn(token);
-            await Services.Session.ValidateAsync(Services.Api);
-            Remember();
-            await RegionalFormats.LoadAsync(Services.Api);
+            try {
+                if (!await Services.Session.ValidateAsync(Services.Api)) { ShowLogin(); return; }
+                Remember();
+                await RegionalFormats.LoadAsync(Services.Api);
+            } catch (Exception e) when (e is HttpRequestException or TaskCanceledException or ApiException) {
+                Console.Error.WriteLine("sign in: " + e.Message);
+                ShowLogin();
+                return;
+            }
             await OpenAsync();
         };
         SetPage(login.Widget, login.Breakpoint);
