@@ -516,13 +516,14 @@ internal sealed class DmSection
             var stateChanged = page.Thread.State != _cur.State;
             _cur = page.Thread;
             if (full) _msgs.Clear();
-            _msgs.AddRange(page.Messages);
-            if (page.Messages.Count > 0) _lastId = page.Messages[^1].Id;
+            var fresh = page.Messages.Where(m => full || m.Id > _lastId).ToList();
+            _msgs.AddRange(fresh);
+            if (fresh.Count > 0) _lastId = fresh[^1].Id;
 
             if (full || stateChanged) Paint(full: true);          // 状态变过 → 提示条要换句子
-            else if (_body is not null && page.Messages.Count > 0)
+            else if (_body is not null && fresh.Count > 0)
             {
-                foreach (var m in page.Messages) _body.Append(Message(m));
+                foreach (var m in fresh) _body.Append(Message(m));
                 ScrollToEnd();
             }
 
