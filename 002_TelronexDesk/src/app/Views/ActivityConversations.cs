@@ -87,7 +87,7 @@ internal sealed class ActivityConversations : IActivitySection
         {
             if (_live != 0) GLib.Functions.SourceRemove(_live);
             _live = 0;
-            _pane?.Stop();
+            _pane?.Stop(paused: true);
         };
     }
 

@@ -87,7 +87,7 @@ internal sealed class ConvPane
         _timer = GLib.Functions.TimeoutAdd(0, 2000, () => { Load(silent: true); return true; });
     }
 
-    public void Stop()
+    public void Stop(bool paused = false)
     {
         if (_timer != 0) GLib.Functions.SourceRemove(_timer);
         _timer = 0;
@@ -95,6 +95,9 @@ internal sealed class ConvPane
         _player = null;
         _recPlayer?.SetPlaying(false);
         _recPlayer = null;
+        if (paused) return;                // a voice note being recorded goes on while the view is hidden
+        if (_vnTimer != 0) { GLib.Functions.SourceRemove(_vnTimer); _vnTimer = 0; }
+        if (_vn.Recording) _vn.Stop();
     }
 
     // ---- call recordings
