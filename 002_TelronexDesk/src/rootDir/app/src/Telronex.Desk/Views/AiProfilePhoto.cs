@@ -4,6 +4,7 @@ using GdkPixbuf;
 using Gio;
 using Gtk;
 using HeaderBar = Adw.HeaderBar;
+using Dialog = Adw.Dialog;
 using Telronex.Core.Api;
 using Telronex.Core.I18n;
 using Telronex.Core.Panel;
