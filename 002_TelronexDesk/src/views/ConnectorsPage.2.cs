@@ -586,6 +586,7 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
     private Box WhatsAppSection()
     {
         var ct = NewLive(); // polled by LoopAsync below; cancelled on any other render (STOP_POLL parity)
+        _waShown = null;
         var status = PanelKit.VBox(0);
         var body = PanelKit.VBox(12);
         var qa = PanelKit.VBox(14);
