@@ -42,8 +42,10 @@ internal sealed partial class ConnectorsPage : IPanelPage
 
         PhoneNumber? pick = null;
         var kycOn = false;
+        var seq = 0;
         async Task find()
         {
+            var my = ++seq;
             pick = null;
             buy.Sensitive = false;
             Clear(nums);
@@ -63,11 +65,19 @@ internal sealed partial class ConnectorsPage : IPanelPage
             catch (ApiException ex)
             {
                 Console.Error.WriteLine("phone numbers: " + ex.Message);
+                if (my != seq)
+                {
+                    return;
+                }
                 Clear(nums);
                 nums.Append(Ui.Label(T("php_err"), "ory-cmb-warntext", true));
                 return;
             }
 
+            if (my != seq)
+            {
+                return;
+            }
             Clear(nums);
             var price = Core.Connectors.ConnectorsService.Usd(avail.PriceUsd);
             nums.Append(Ui.Label(T("php_pick"), "ory-cmb-row-title", false));
