@@ -315,7 +315,7 @@ internal sealed partial class MeetingsPage
                     Toast(T("edt_ok"));
                     await UpcomingAsync();
                 }
-                catch (ApiException e)
+                catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException)
                 {
                     Console.Error.WriteLine("meeting update: " + e.Message);
                     ShowError(T("mt_fail"));
@@ -330,9 +330,13 @@ internal sealed partial class MeetingsPage
                 (outcome, created) = await _svc.CreateAsync(title.GetText(), start, minutes, all, text, ai.GetActive(),
                     leadMinutes, platform, withLink);
                 // The assistant switch goes separately, as on an edit.
-                if (outcome == MeetOutcome.Scheduled && created.Id is long made) await _svc.SetAiAsync(made, ai.GetActive());
+                if (outcome == MeetOutcome.Scheduled && created.Id is long made)
+                {
+                    try { await _svc.SetAiAsync(made, ai.GetActive()); }
+                    catch (Exception ae) when (ae is ApiException or HttpRequestException or TaskCanceledException) { Console.Error.WriteLine("meeting ai: " + ae.Message); }
+                }
             }
-            catch (ApiException e)
+            catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException)
             {
                 Console.Error.WriteLine("meeting create: " + e.Message);
                 outcome = MeetOutcome.Failed;
