@@ -255,7 +255,8 @@ internal sealed class VoiceAudio : IVoiceOutput, IDisposable
             _mp3 = m;
             m.OnNotify += (_, e) =>
             {
-                if (e.Pspec.GetName() == "ended" && m.GetEnded())
+                if ((e.Pspec.GetName() == "ended" && m.GetEnded())
+                    || (e.Pspec.GetName() == "error" && m.GetError() is not null))
                     done.TrySetResult();
             };
             m.Play();
