@@ -335,7 +335,7 @@ static class TelronexApp
         _aiPhotoUrl = u;
         try {
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-            var bytes = await http.GetByteArrayAsync(new Uri(TelronexApi.BaseUri, u));
+            var bytes = await http.GetByteArrayAsync(new System.Uri(TelronexApi.BaseUri, u));
             Directory.CreateDirectory(Services.DataDir);
             await System.IO.File.WriteAllBytesAsync(AiPhotoPath, bytes);
             _aiPhoto = AiPhotoPath; // heads-ups afterwards have the photo — until then they keep the app icon

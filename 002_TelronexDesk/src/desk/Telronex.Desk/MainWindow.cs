@@ -356,7 +356,7 @@ internal sealed class MainWindow {
             var box = Box.New(Orientation.Vertical, 6);
             Ui.Margins(box, 24, 24, 24, 24);
             box.Append(ChatMarkdownGtk.Blocks(File.ReadAllText(mdFake), out var media));
-            foreach (var m in media) box.Append(Ui.ReplyPicture(new Uri(TelronexApi.BaseUri, m)));
+            foreach (var m in media) box.Append(Ui.ReplyPicture(new System.Uri(TelronexApi.BaseUri, m)));
             SetPage(box);
             return;
         }
