@@ -319,10 +319,12 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         // A regulated country creates a pending activation — say so before
         // the click, not with a bare ✓.
         var kycOn = false;
+        var seq = 0;
 
         // The country's free numbers, from the server (PhoneBuyForm.LoadNumbersAsync).
         async void Pick()
         {
+            var my = ++seq;
             pick = null;
             buy.SetSensitive(false);
             PanelKit.Clear(nums);
@@ -337,9 +339,11 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
             catch (ApiException e)
             {
                 Console.Error.WriteLine("phone numbers: " + e.Message);
+                if (my != seq) return;
                 nums.Append(Ui.Label(T("php_err"), "ory-cmb-warntext", true));
                 return;
             }
+            if (my != seq) return;
             var price = ConnectorsService.Usd(available.PriceUsd);
             nums.Append(Ui.Label(T("php_pick"), "ory-cmb-row-title", false));
             nums.Append(PanelKit.Muted(T("php_price").Replace("{p}", price), "ory-cmb-muted"));
