@@ -623,7 +623,7 @@ internal sealed class BrainPage : IPanelPage
                 System.Console.Error.WriteLine($"brain doc: {e.Message}");
                 Toast(ErrorText(e, BrainUi.T("brain.brain_upload_error")));
             }
-            catch (System.IO.IOException e)
+            catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException)
             {
                 System.Console.Error.WriteLine($"brain doc read: {e.Message}");
                 Toast(BrainUi.T("brain.brain_upload_error"));

@@ -156,8 +156,15 @@ internal sealed class AiProfileClone
         {
             if (_samples.Count >= 3) break;
             if (new FileInfo(p).Length > 10 << 20) continue; // 10 MB each
-            _samples.Add(new UploadFile(Path.GetFileName(p),
-                await File.ReadAllBytesAsync(p), AiExtrasService.AudioMime(p)));
+            byte[] bytes;
+            try { bytes = await File.ReadAllBytesAsync(p); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Console.Error.WriteLine("voice sample read: " + e.Message);
+                _toast(T("vc.err"));
+                continue;
+            }
+            _samples.Add(new UploadFile(Path.GetFileName(p), bytes, AiExtrasService.AudioMime(p)));
         }
         Count();
     }

@@ -1074,7 +1074,14 @@ internal sealed class ActivityALeads : IActivitySection
     {
         var paths = await ActivityAUi.PickAsync(from, false, true);
         if (paths.Count == 0) return;
-        var bytes = await File.ReadAllBytesAsync(paths[0]);
+        byte[] bytes;
+        try { bytes = await File.ReadAllBytesAsync(paths[0]); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            Console.Error.WriteLine("lead photo read: " + e.Message);
+            Failed();
+            return;
+        }
         if (bytes.Length > 8_388_608) { Failed(); return; } // limite de 8 MB
         var name = await _crm.UploadPhotoAsync(_id, bytes, Path.GetFileName(paths[0]), Attachments.MimeOf(paths[0]));
         if (name is not null) { _l = _l with { Photo = name }; Saved(); await LoadPhotoAsync(); } else Failed();

@@ -1056,7 +1056,14 @@ internal sealed class ConvPane
         for (int i = 0; i < infos.Count; i++)
         {
             var f = infos[i];
-            var bytes = await File.ReadAllBytesAsync(f.FullName);
+            byte[] bytes;
+            try { bytes = await File.ReadAllBytesAsync(f.FullName); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Console.Error.WriteLine("conversation file read: " + e.Message);
+                Toast(ActivityAUi.T("act.conv.send_err"));
+                continue;
+            }
             var mime = Attachments.MimeOf(f.Name);
             try
             {
