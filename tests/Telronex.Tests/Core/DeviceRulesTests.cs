@@ -43,6 +43,16 @@ public class DeviceRulesTests
     }
 
     [Fact]
+    public void AFolderIsNotCopiedIntoItself()
+    {
+        var (_, files, shared, _) = Shared();
+        var dir = Directory.CreateDirectory(Path.Combine(shared, "docs")).FullName;
+        var e = Assert.Throws<DeviceFileException>(() => files.Exec("t1", "copy", new JsonObject { ["path"] = dir, ["dst"] = dir }));
+        Assert.StartsWith("inside_itself", e.Message);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(dir));
+    }
+
+    [Fact]
     public void DeletesGoToTheXdgTrashUnderFreeNames()
     {
         var (_, files, shared, trash) = Shared();

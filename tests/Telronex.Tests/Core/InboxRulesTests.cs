@@ -8,8 +8,8 @@ using Telronex.Tests.Support;
 
 namespace Telronex.Tests.Core;
 
-// The rules J68-J72 rest on: a ticket's form, completing a recipient, a reply's or forward's prefill, a
-// newsletter's file name; and TELRONEX Code switched on only on a paid plan, as its connector says.
+// The rules J68-J72 rest on: a ticket's form, completing a recipient, a reply's or forward's prefill, a mail's
+// list items, a newsletter's file name; and TELRONEX Code switched on only on a paid plan, as its connector says.
 public class InboxRulesTests
 {
     [Theory]
@@ -34,6 +34,12 @@ public class InboxRulesTests
         var m = new MailItem(1, "in", "rui@example.org", "Rui", "ai@x.org", "", "", subject, "inbox", false, false, "2026-01-10T08:00:00Z");
         Assert.Equal((to, newSubject), MailboxService.Prefill(m, mode));
     }
+
+    [Theory]
+    [InlineData("<ul><li><p>One</p></li></ul><p>After</p>", "li • One|p  After")]   // an item's paragraph keeps its bullet
+    [InlineData("<ul><li></li></ul><p>After</p>", "p  After")]                      // an empty item's goes nowhere
+    public void AMailsListItemKeepsItsBullet(string html, string blocks)
+        => Assert.Equal(blocks, string.Join("|", MailHtml.Parse(html).Select(b => $"{b.Kind} {b.Bullet} {b.Text}")));
 
     [Theory]
     [InlineData("Promoção de Verão!", "promocao-de-verao.html")]

@@ -7,7 +7,7 @@ using Telronex.Tests.Support;
 namespace Telronex.Tests.Core;
 
 // J43's rules through the core's kit services against the stand-in server: the kit a new account is given, and
-// two writers of one collection (the second one's stale write merged, not lost).
+// two writers of one collection (the second one's stale write merged, not lost); and the dataview's where and expressions.
 public class KitStateTests
 {
     [Fact]
@@ -37,5 +37,16 @@ public class KitStateTests
         ((JsonObject)b.State.Of("clients")[0]!)["name"] = "Marta Silva";       // b still holds the rev before a's write
         Assert.Equal(KitSaveResult.Merged, await b.SaveAsync("clients"));
         Assert.Equal(["Marta Silva", "Joana"], (await new KitService(api).GetAsync()).Of("clients").Select(c => (string)c!["name"]!));
+    }
+
+    [Fact]
+    public void AWhereMatchesAccentedWordsAndAnExpressionThatCannotRunIsNoValue()
+    {
+        var row = new JsonObject { ["status"] = "Concluído" };
+        Assert.True(KitCalc.Matches(row, new JsonObject { ["status"] = "Concluído" }));
+        Assert.True(KitCalc.Matches(row, new JsonObject { ["status"] = new JsonArray("Pendente", "Concluído") }));
+        var ctx = new KitExprContext(new KitState(), DateTime.Now, row);
+        Assert.Null(KitExpr.Eval("total(status)", ctx));                         // no such function, though it parses
+        Assert.Null(KitExpr.Eval("matches(status, \"[\")", ctx));                // a pattern that is none
     }
 }

@@ -169,6 +169,7 @@ public class ConnectorsTests(DeskProgram desk)
         DeskApp.OnLoop(() => ai.SetActive(true));
         WaitToast("conn.wa_ui_saved");
         Assert.True((await new Telronex.Core.Panel.PanelService(api).ProfileAsync()).Profile!.IaWa);
+        Open("WhatsApp");                                                   // left and opened again: drawn afresh
         Click(Kit("conn.wa_discBtn"));
         Answer();
         Text(l => l == "conn.wa_disc");

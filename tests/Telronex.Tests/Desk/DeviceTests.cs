@@ -85,6 +85,14 @@ public class DeviceTests(DeskProgram desk)
             Assert.Contains("read failed", task.GetProperty("result").GetString());
             Assert.Contains("delete ok", task.GetProperty("result").GetString());
 
+            // the approval window closed from its title bar says no at once: the file stays
+            Say("In my files: delete notes.txt");
+            var ask = DeskApp.WaitFor<Label>(l => l.GetVisible() && l.GetLabel() == Path.Combine(docs, "notes.txt"));
+            DeskApp.OnLoop(() => ((Window)ask.GetRoot()!).Close());
+            var refused = Regex.Match(DeskProgram.WaitLabel(l => l.Contains(" started on ") && !l.Contains($"Task {id} ")), @"Task (\d+) started").Groups[1].Value;
+            Until(() => api.GetAsync("assistant/remote-task/" + refused, Json).Result.GetProperty("status").GetString() == "done", "the refused task done");
+            Assert.True(File.Exists(Path.Combine(docs, "notes.txt")));
+
             // the activity log, as the section shows it again
             DeskApp.OnLoop(() => win.Close());
             Settings("set.thispcLinux");
