@@ -31,8 +31,8 @@ public sealed partial class MeetingsService
     public static bool MeetBlocked(AiGoogleState? google, bool googleMeet) =>
         googleMeet && google is { Connected: false };
 
-    private readonly TelronexApi bov;
-    public MeetingsService(TelronexApi api) => bov = api;
+    private readonly TelronexApi _api;
+    public MeetingsService(TelronexApi api) => _api = api;
 
     /// <summary>Backend "needs google" signal (HTTP 409).</summary>
     public static bool NeedsGoogle(ApiException e) =>
@@ -51,14 +51,14 @@ public sealed partial class MeetingsService
 
     // ---- AI visitor: meetings list + ai-tasks patching ----
     public Task<List<MeetingSummary>> ListAsync(CancellationToken ct = default) =>
-        bov.GetAsync<List<MeetingSummary>>("api/meetings", MeetJson.Default.ListMeetingSummary, ct);
+        _api.GetAsync<List<MeetingSummary>>("api/meetings", MeetJson.Default.ListMeetingSummary, ct);
 
     public Task<Meeting> GetAsync(string id, bool pay = false, CancellationToken ct = default) =>
-        bov.GetAsync<Meeting>("api/meetings/" + Uri.EscapeDataString(id) + (pay ? "?pay=1" : ""),
+        _api.GetAsync<Meeting>("api/meetings/" + Uri.EscapeDataString(id) + (pay ? "?pay=1" : ""),
             MeetJson.Default.Meeting, ct);
 
     public Task<JsonElement> PatchAsync(string id, JsonObject body, CancellationToken ct = default) =>
-        bov.PatchJsonAsync<JsonElement>("api/meetings/" + Uri.EscapeDataString(id), body,
+        _api.PatchJsonAsync<JsonElement>("api/meetings/" + Uri.EscapeDataString(id), body,
             MeetJson.Default.JsonElement, ct);
 
     /// <summary>Build the {"tarefas":[{text,who,due,done},…]} payload.</summary>
@@ -71,21 +71,21 @@ public sealed partial class MeetingsService
     }
 
     public Task DeleteAsync(string id, CancellationToken ct = default) =>
-        bov.DeleteAsync("api/meetings/" + Uri.EscapeDataString(id), ct);
+        _api.DeleteAsync("api/meetings/" + Uri.EscapeDataString(id), ct);
 
     /// <summary>Re-runs the AI summary + tasks from the kept transcript.</summary>
     public Task ResummarizeAsync(string id, CancellationToken ct = default) =>
-        bov.PostJsonAsync<JsonElement>("api/meetings/" + Uri.EscapeDataString(id) + "/resummarize", new JsonObject(),
+        _api.PostJsonAsync<JsonElement>("api/meetings/" + Uri.EscapeDataString(id) + "/resummarize", new JsonObject(),
             MeetJson.Default.JsonElement, ct);
 
     public static string Lf(string s) => s.Replace("\r\n", "\n").Replace('\r', '\n');
 
     public Task<Participants> ParticipantsAsync(string id, CancellationToken ct = default) =>
-        bov.GetAsync<Participants>("api/meetings/" + Uri.EscapeDataString(id) + "/participants",
+        _api.GetAsync<Participants>("api/meetings/" + Uri.EscapeDataString(id) + "/participants",
             MeetJson.Default.Participants, ct);
 
     public async Task<List<PersonHit>> MailContactsAsync(string q, CancellationToken ct = default) =>
-        (await bov.GetAsync<PeopleOut>("api/meetings/mail/contacts?q=" + Uri.EscapeDataString(q),
+        (await _api.GetAsync<PeopleOut>("api/meetings/mail/contacts?q=" + Uri.EscapeDataString(q),
             MeetJson.Default.PeopleOut, ct).ConfigureAwait(false)).Items ?? [];
 
     /// <summary>The mail dialog's look-up: the sender line and the meeting's participants
@@ -131,7 +131,7 @@ public sealed partial class MeetingsService
 
     public async Task<bool> SendMailAsync(string to, string subject, string text,
         CancellationToken ct = default) =>
-        (await bov.PostJsonAsync<OkOut>("api/ai-mail/send",
+        (await _api.PostJsonAsync<OkOut>("api/ai-mail/send",
             new JsonObject { ["to"] = to, ["subject"] = subject, ["text"] = Lf(text) },
             MeetJson.Default.OkOut, ct).ConfigureAwait(false)).Ok;
 
@@ -163,7 +163,7 @@ public sealed partial class MeetingsService
     public async Task<(string Subject, string Text)> TranslateAsync(string id, string lang,
         string subject, string text, CancellationToken ct = default)
     {
-        var el = await bov.PostJsonAsync<JsonElement>(
+        var el = await _api.PostJsonAsync<JsonElement>(
             "api/meetings/" + Uri.EscapeDataString(id) + "/translate",
             new JsonObject { ["lang"] = lang, ["subject"] = subject, ["text"] = text },
             MeetJson.Default.JsonElement, ct).ConfigureAwait(false);
@@ -207,7 +207,7 @@ public sealed partial class MeetingsService
     /// <summary>Whether the assistant is in a live meeting, what it's hearing,
     /// and the transcript so far.</summary>
     public Task<BotLive> LiveAsync(CancellationToken ct = default) =>
-        bov.GetAsync<BotLive>("api/meetings/bot/live", MeetJson.Default.BotLive, ct);
+        _api.GetAsync<BotLive>("api/meetings/bot/live", MeetJson.Default.BotLive, ct);
 
     /// <summary>Sends the meeting link to the bot. An API error gives
     /// (false, false); otherwise Wanted is true and WasBusy tells whether the
@@ -217,7 +217,7 @@ public sealed partial class MeetingsService
         JsonElement r;
         try
         {
-            r = await bov.PostJsonAsync<JsonElement>("api/meetings/bot/start",
+            r = await _api.PostJsonAsync<JsonElement>("api/meetings/bot/start",
                 new JsonObject { ["url"] = url }, MeetJson.Default.JsonElement, ct).ConfigureAwait(false);
         }
         catch (ApiException) { return (false, false); }
@@ -230,7 +230,7 @@ public sealed partial class MeetingsService
 
     /// <summary>Makes the bot leave the call.</summary>
     public Task LeaveAsync(string id, CancellationToken ct = default) =>
-        bov.PostJsonAsync<JsonElement>("api/meetings/bot/leave",
+        _api.PostJsonAsync<JsonElement>("api/meetings/bot/leave",
             new JsonObject { ["id"] = id }, MeetJson.Default.JsonElement, ct);
 
     /// <summary>Lowercased link without scheme, query, fragment or trailing '/',
@@ -281,7 +281,7 @@ public sealed partial class MeetingsService
     /// meetings: end = start + (minutes || 60)min, end >= now.</summary>
     public async Task<List<ScheduledMeeting>> UpcomingAsync(DateTime now, CancellationToken ct = default)
     {
-        var r = await bov.GetAsync<ScheduledOut>("api/crm/meetings?kind=scheduled",
+        var r = await _api.GetAsync<ScheduledOut>("api/crm/meetings?kind=scheduled",
             MeetJson.Default.ScheduledOut, ct).ConfigureAwait(false);
         return (r.Items ?? [])
             .Where(m =>
@@ -296,15 +296,15 @@ public sealed partial class MeetingsService
     }
 
     public Task<ScheduledMeeting> ScheduledAsync(long id, CancellationToken ct = default) =>
-        bov.GetAsync<ScheduledMeeting>($"api/crm/meetings/{id}", MeetJson.Default.ScheduledMeeting, ct);
+        _api.GetAsync<ScheduledMeeting>($"api/crm/meetings/{id}", MeetJson.Default.ScheduledMeeting, ct);
 
     /// <summary>The meeting providers available to the user.</summary>
     public Task<Providers> ProvidersAsync(CancellationToken ct = default) =>
-        bov.GetAsync<Providers>("api/crm/meetings/providers", MeetJson.Default.Providers, ct);
+        _api.GetAsync<Providers>("api/crm/meetings/providers", MeetJson.Default.Providers, ct);
 
     /// <summary>Person-pick search.</summary>
     public async Task<List<PersonHit>> PeopleAsync(string q, CancellationToken ct = default) =>
-        (await bov.GetAsync<PeopleOut>("api/crm/people/search?q=" + Uri.EscapeDataString(q),
+        (await _api.GetAsync<PeopleOut>("api/crm/people/search?q=" + Uri.EscapeDataString(q),
             MeetJson.Default.PeopleOut, ct).ConfigureAwait(false)).Items ?? [];
 
     /// <summary>Create — POST api/crm/meetings, <c>starts_at</c> as UTC
@@ -327,7 +327,7 @@ public sealed partial class MeetingsService
             ["ai_lead_min"] = aiLeadMin
         };
         if (link is not null) body["link"] = link;
-        var created = await bov.PostJsonAsync<MeetCreated>("api/crm/meetings", body,
+        var created = await _api.PostJsonAsync<MeetCreated>("api/crm/meetings", body,
             MeetJson.Default.MeetCreated, ct).ConfigureAwait(false);
         return (MeetOutcome.From(created, "n_scheduled"),
             created with { Id = created.Id is > 0 ? created.Id : created.MeetingId });
@@ -350,20 +350,20 @@ public sealed partial class MeetingsService
             ["ai_lead_min"] = aiLeadMin
         };
         if (link is not null) body["link"] = link;
-        await bov.PutJsonAsync<JsonElement>($"api/crm/meetings/{id}", body,
+        await _api.PutJsonAsync<JsonElement>($"api/crm/meetings/{id}", body,
             MeetJson.Default.JsonElement, ct).ConfigureAwait(false);
         await SetAiAsync(id, aiJoin, ct).ConfigureAwait(false);
     }
 
     public Task SetFieldAsync(long id, string key, JsonNode value, CancellationToken ct = default) =>
-        bov.PutJsonAsync<JsonElement>($"api/crm/meetings/{id}",
+        _api.PutJsonAsync<JsonElement>($"api/crm/meetings/{id}",
             new JsonObject { [key] = value }, MeetJson.Default.JsonElement, ct);
 
     /// <summary>CRM leads that can be attached to a meeting
     /// (GET api/crm/leads/options); a lead without a name shows as "#id".</summary>
     public async Task<List<MeetingLead>> LeadsAsync(CancellationToken ct = default)
     {
-        var r = await bov.GetAsync<JsonElement>("api/crm/leads/options",
+        var r = await _api.GetAsync<JsonElement>("api/crm/leads/options",
             MeetJson.Default.JsonElement, ct).ConfigureAwait(false);
         var list = new List<MeetingLead>();
         if (r.ValueKind == JsonValueKind.Object && r.TryGetProperty("items", out var items)
@@ -410,11 +410,11 @@ public sealed partial class MeetingsService
 
     /// <summary>The per-meeting AI-visitor switch.</summary>
     public Task SetAiAsync(long id, bool on, CancellationToken ct = default) =>
-        bov.PostJsonAsync<JsonElement>($"api/crm/meetings/{id}/ai", new JsonObject { ["on"] = on },
+        _api.PostJsonAsync<JsonElement>($"api/crm/meetings/{id}/ai", new JsonObject { ["on"] = on },
             MeetJson.Default.JsonElement, ct);
 
     public Task DeleteScheduledAsync(long id, CancellationToken ct = default) =>
-        bov.DeleteAsync($"api/crm/meetings/{id}", ct);
+        _api.DeleteAsync($"api/crm/meetings/{id}", ct);
 
     /// <summary>Chrome Web Store link in the UI language.</summary>
     public static string ChromeStore(Telronex.Core.I18n.Lang lang) => lang.Code switch
@@ -432,7 +432,7 @@ public sealed partial class MeetingsService
     /// created (zero when none).</summary>
     public async Task<int> ExtractAsync(long id, CancellationToken ct = default)
     {
-        var res = await bov.PostJsonAsync<ExtractOut>($"api/crm/meetings/{id}/extract",
+        var res = await _api.PostJsonAsync<ExtractOut>($"api/crm/meetings/{id}/extract",
             new JsonObject(), MeetMoreJson.Default.ExtractOut, ct).ConfigureAwait(false);
         return (res.Created is { ValueKind: JsonValueKind.Array } a ? a.GetArrayLength() : 0);
     }
@@ -456,14 +456,14 @@ public sealed partial class MeetingsService
     };
 
     public Task<AiGoogleState> AiGoogleAsync(CancellationToken ct = default) =>
-        bov.GetAsync<AiGoogleState>("api/meetings/ai-google/state", MeetMoreJson.Default.AiGoogleState, ct);
+        _api.GetAsync<AiGoogleState>("api/meetings/ai-google/state", MeetMoreJson.Default.AiGoogleState, ct);
 
     /// <summary>Opens the remote session for signing in the AI Google account;
     /// also returns an embed url when a tunnel is offered.</summary>
     public async Task<(AiGoogleOpen Open, string? EmbedUrl)> AiGoogleOpenAsync(
         Telronex.Core.I18n.Lang lang, CancellationToken ct = default)
     {
-        var o = await bov.PostJsonAsync<ScreenOut>("api/meetings/ai-google/open",
+        var o = await _api.PostJsonAsync<ScreenOut>("api/meetings/ai-google/open",
             new JsonObject { ["lang"] = lang.Code == "br" ? "pt" : lang.Code },
             MeetMoreJson.Default.ScreenOut, ct).ConfigureAwait(false);
         string? url = null;
@@ -477,11 +477,11 @@ public sealed partial class MeetingsService
 
     /// <summary>Finishes the AI Google sign-in and returns the new state.</summary>
     public Task<AiGoogleState> AiGoogleFinishAsync(CancellationToken ct = default) =>
-        bov.PostJsonAsync<AiGoogleState>("api/meetings/ai-google/finish", new JsonObject(),
+        _api.PostJsonAsync<AiGoogleState>("api/meetings/ai-google/finish", new JsonObject(),
             MeetMoreJson.Default.AiGoogleState, ct);
 
     public Task AiGoogleForgetAsync(CancellationToken ct = default) =>
-        bov.PostJsonAsync<JsonElement>("api/meetings/ai-google/forget", new JsonObject(),
+        _api.PostJsonAsync<JsonElement>("api/meetings/ai-google/forget", new JsonObject(),
             MeetMoreJson.Default.JsonElement, ct);
 
     /// <summary>Tunnel URI and password from a screen URL ("…?password=XYZ&amp;path=…").</summary>
@@ -518,7 +518,7 @@ public sealed partial class MeetingsService
     {
         try
         {
-            return await bov.PostJsonAsync<AiGoogleCheck>("api/meetings/ai-google/check", new JsonObject(),
+            return await _api.PostJsonAsync<AiGoogleCheck>("api/meetings/ai-google/check", new JsonObject(),
                 MeetNudgeJson.Default.AiGoogleCheck, ct).ConfigureAwait(false);
         }
         catch (ApiException) { return new AiGoogleCheck(false, null, false); }
@@ -528,7 +528,7 @@ public sealed partial class MeetingsService
     {
         try
         {
-            var o = await bov.PostJsonAsync<NudgeOut>("api/meetings/nudge",
+            var o = await _api.PostJsonAsync<NudgeOut>("api/meetings/nudge",
                 new JsonObject { ["id"] = id, ["via"] = new JsonArray(via) },
                 MeetNudgeJson.Default.NudgeOut, ct).ConfigureAwait(false);
             return string.IsNullOrWhiteSpace(o.Message) ? null : o.Message;

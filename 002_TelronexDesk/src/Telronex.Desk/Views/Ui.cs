@@ -527,16 +527,16 @@ internal sealed class VoicePanel
         _audio = new VoiceAudio();
         var session = new Telronex.Core.Voice.VoiceSession(Services.Api, _audio, L, conversationId, history);
         _session = session;
-        session.StateChanged += st => clx(() => Paint(st));
-        session.Line += (owner, text) => clx(() =>
+        session.StateChanged += st => Idle(() => Paint(st));
+        session.Line += (owner, text) => Idle(() =>
         {
             Caption(owner, text);
             _line(owner, text);
         });
-        session.UsageChanged += u => clx(() => _usage(u));
-        session.Go += p => clx(() => _go?.Invoke(p));
+        session.UsageChanged += u => Idle(() => _usage(u));
+        session.Go += p => Idle(() => _go?.Invoke(p));
         session.Diagnostic += m => Console.Error.WriteLine("voice: " + m);
-        session.Ended += () => clx(() => _ = CloseAsync());
+        session.Ended += () => Idle(() => _ = CloseAsync());
         Paint(Telronex.Core.Voice.VoiceState.Connecting);
 
         await session.StartAsync();
@@ -620,7 +620,7 @@ internal sealed class VoicePanel
     }
 
     /// <summary>Session events arrive off the main thread; GTK is not thread safe.</summary>
-    internal static void clx(Action a) => GLib.Functions.IdleAdd(0, () =>
+    internal static void Idle(Action a) => GLib.Functions.IdleAdd(0, () =>
     {
         a();
         return false;

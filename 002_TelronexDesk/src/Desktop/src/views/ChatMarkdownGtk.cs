@@ -65,12 +65,12 @@ internal static class ChatMarkdownGtk
         return string.Concat(spans.Select(s => s.Kind switch
         {
             ChatSpanKind.Bold when ChatText.PageOf(s.Text) is { } page =>
-                $"<a href=\"{ccx("ory-page:" + page)}\"><b>{ccx(s.Text)}</b></a>",
-            ChatSpanKind.Bold => $"<b>{ccx(s.Text)}</b>",
-            ChatSpanKind.Italic => $"<i>{ccx(s.Text)}</i>",
-            ChatSpanKind.Code => $"<span font_family=\"Consolas, monospace\" size=\"90%\" background=\"{cardD}\">\u2009{ccx(s.Text)}\u2009</span>",
-            ChatSpanKind.Link => $"<a href=\"{ccx(s.Url!)}\">{ccx(s.Text)}</a>",
-            _ => ccx(s.Text),
+                $"<a href=\"{Esc("ory-page:" + page)}\"><b>{Esc(s.Text)}</b></a>",
+            ChatSpanKind.Bold => $"<b>{Esc(s.Text)}</b>",
+            ChatSpanKind.Italic => $"<i>{Esc(s.Text)}</i>",
+            ChatSpanKind.Code => $"<span font_family=\"Consolas, monospace\" size=\"90%\" background=\"{cardD}\">\u2009{Esc(s.Text)}\u2009</span>",
+            ChatSpanKind.Link => $"<a href=\"{Esc(s.Url!)}\">{Esc(s.Text)}</a>",
+            _ => Esc(s.Text),
         }));
     }
 
@@ -138,5 +138,5 @@ internal static class ChatMarkdownGtk
 
     private static readonly DesignTokens Tokens = DesignTokens.Load();
 
-    internal static string ccx(string s) => GLib.Functions.MarkupEscapeText(s, -1);
+    internal static string Esc(string s) => GLib.Functions.MarkupEscapeText(s, -1);
 }

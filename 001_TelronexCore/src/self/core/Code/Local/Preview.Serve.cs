@@ -33,9 +33,9 @@ public sealed partial class Preview
                 return;
             }
             var rel = Uri.UnescapeDataString(path.TrimStart('/'));
-            var full = dwc.Resolve(rel);
+            var full = _workspace.Resolve(rel);
             if (full is not null && Directory.Exists(full))
-                full = dwc.Resolve(rel.TrimEnd('/') is { Length: > 0 } dir ? dir + "/index.html" : "index.html");
+                full = _workspace.Resolve(rel.TrimEnd('/') is { Length: > 0 } dir ? dir + "/index.html" : "index.html");
             if (full is null || !File.Exists(full))
             {
                 End(res, 404, "not found");

@@ -8,9 +8,9 @@ namespace Telronex.Core.Code.Local;
 /// </summary>
 public sealed partial class Preview : IDisposable
 {
-    private Workspace dwc;
+    private Workspace _workspace;
 
-    public Preview(Workspace ws) { dwc = ws; _listeners = []; _page = "/"; }
+    public Preview(Workspace ws) { _workspace = ws; _listeners = []; _page = "/"; }
 
     /// <summary>Loopback origin of the current listener, or null before anything opened.</summary>
     public string? Origin { get; private set; }
@@ -27,7 +27,7 @@ public sealed partial class Preview : IDisposable
         if (html is null) return null;
         Start();
         External = null;
-        _page = "/" + Uri.EscapeDataString(dwc.Relative(html)).Replace("%2F", "/", StringComparison.Ordinal);
+        _page = "/" + Uri.EscapeDataString(_workspace.Relative(html)).Replace("%2F", "/", StringComparison.Ordinal);
         OpenRequested?.Invoke(Url!);
         return Url;
     }
@@ -71,7 +71,7 @@ public sealed partial class Preview : IDisposable
         _ = Task.Run(LoopAsync);
         try
         {
-            _watch = new FileSystemWatcher(dwc.Root)
+            _watch = new FileSystemWatcher(_workspace.Root)
             {
                 IncludeSubdirectories = true,
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite,
@@ -91,7 +91,7 @@ public sealed partial class Preview : IDisposable
     void Seen(string path)
     {
         // The agent's own build would reload the page it watches — feedback loop.
-        if (dwc.Relative(path).Split('/').Any(part => Workspace.Skipped.Contains(part, StringComparer.OrdinalIgnoreCase)
+        if (_workspace.Relative(path).Split('/').Any(part => Workspace.Skipped.Contains(part, StringComparer.OrdinalIgnoreCase)
             && part is not "dist" and not "build"))
             return;
         Bump();

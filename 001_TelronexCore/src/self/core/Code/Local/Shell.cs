@@ -9,9 +9,9 @@ using System.Text;
 /// </summary>
 public sealed class Shell
 {
-    private Workspace dwi;
+    private Workspace _workspace;
 
-    public Shell(Workspace ws) { dwi = ws; Cwd = dwi.Root; }
+    public Shell(Workspace ws) { _workspace = ws; Cwd = _workspace.Root; }
 
     /// <summary>Directory the next command starts in; `cd` in a command leads here.</summary>
     public string Cwd { get; private set; }
@@ -104,9 +104,9 @@ public sealed class Shell
         if (!timedOut && !stopped) process.WaitForExit();   // drains any remaining output
         else stopped |= !timedOut;
 
-        Cwd = dwi.Resolve(cwd) ?? dwi.Root;
+        Cwd = _workspace.Resolve(cwd) ?? _workspace.Root;
         return new Result(process.HasExited ? process.ExitCode : -1, text.ToString(), timedOut, stopped,
-            dwi.Relative(Cwd));
+            _workspace.Relative(Cwd));
     }
 
     const string Mark = "__TELRONEX_CWD__";
