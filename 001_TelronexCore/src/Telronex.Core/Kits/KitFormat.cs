@@ -337,7 +337,7 @@ public sealed class KitFormat(KitLayout layout, KitWords words, Lang lang)
         return hh is >= 0 and <= 24 && mm is >= 0 and < 60 ? hh * 60 + mm : -1;
     }
 
-    /// <summary>Overlapping visits interval-coloring into lanes (S1 §15.3 P1 — coordinator config, not expr).
+    /// <summary>Overlapping visits interval-coloring into lanes (coordinator config, not expr).
     /// Returns (lane per input index, lane count).</summary>
     public static (int[] Lane, int Lanes) Lanes(IReadOnlyList<(int Start, int Len)> visits)
     {

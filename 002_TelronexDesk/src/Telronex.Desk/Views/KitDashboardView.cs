@@ -134,7 +134,7 @@ internal sealed partial class KitDashboardView
     {
         if (!_layout.Sections.TryGetValue(id, out var s)) return;
         _current = id;
-        // l'onglet s'ouvre à son état par défaut, une seule fois. KS28 : le jour, c'est
+        // l'onglet s'ouvre à son état par défaut, une seule fois. Le jour, c'est
         // lui qui l'apprend de l'agenda qu'il ouvrira
         if (_opened.Add(id))
         {
@@ -240,7 +240,7 @@ internal sealed partial class KitDashboardView
             || s.Form.Count == 0) return;
         var draft = View(s);
         draft["day"] = day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        draft["line"] = line;     // la ligne que la case a nommée (KS27–28)
+        draft["line"] = line;     // la ligne que la case a nommée
         _ = EditAsync(s, null, KitWrite.FormStart(s, _state, null, DateTime.Now, draft));
     }
     void OpenFrom(string? section, string? id)
@@ -1089,7 +1089,7 @@ internal sealed partial class KitDashboardView
         var box = Gtk.Box.New(Orientation.Vertical, 8);
         box.SetSizeRequest(380, -1);
         var read = new Dictionary<string, Func<JsonNode?>>();
-        // ce que la carte dit d'avant (KS30) — le rayon, la ligne qu'une case a nommée ;
+        // ce que la carte dit d'avant — le rayon, la ligne qu'une case a nommée ;
         // l'entretien n'ouvre qu'un dossier, il ne l'invente pas
         var start = draft ?? KitWrite.FormStart(s, _state, record, DateTime.Now, View(s));
         var fill = new Dictionary<string, Action<JsonNode?>>();
@@ -1214,7 +1214,7 @@ internal sealed partial class KitDashboardView
         }
         var values = read.ToDictionary(k => k.Key, k => k.Value());
         // ce que la forme a ouvert en dessous (un panier sous sa vente) et qu'elle n'a pas
-        // posé revient comme il est sorti (KS15)
+        // posé revient comme il est sorti
         if (record == null && draft != null)
             foreach (var (k, v) in draft)
                 if (!values.ContainsKey(k) && !s.Form.Any(f => f.Key == k)) values[k] = v?.DeepClone();

@@ -1,4 +1,4 @@
-// Connectors (W2.7 cont.).
+// Connectors.
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -16,12 +16,12 @@ public sealed record CatalogItem(
     [property: JsonPropertyName("type")] string? Type,
     [property: JsonPropertyName("connected")] bool Connected,
     [property: JsonPropertyName("brand_color")] string? BrandColor,
-    // CHANGE#8: второй token бренда для dark (напр. #E1306C). Backend шлёт только при заполнении — Logos фолбэчит на BrandColor.
+    // Второй token бренда для dark (напр. #E1306C). Backend шлёт только при заполнении — Logos фолбэчит на BrandColor.
     [property: JsonPropertyName("brand_color_dark")] string? BrandColorDark)
 {
-    // CHANGE_REQ_7 P1 — бэйдж «COMING SOON» (каталожный Coming-Soon, НЕ A2A).
+    // Бэйдж «COMING SOON» (каталожный Coming-Soon, НЕ A2A).
     [JsonInclude, JsonPropertyName("coming_soon")] public bool ComingSoon { get; internal set; }
-    // SECURITY 2026-05-05 — backend (3688d23) синхронизированно убрал эти поля из
+    // Backend синхронизированно убрал эти поля из
     // публичного catalog response (защита от методички противника). NULL default.
     [System.Text.Json.Serialization.JsonIgnore] public string? ServerDescription { get; set; }
     [System.Text.Json.Serialization.JsonIgnore] public string? ServerName { get; set; }

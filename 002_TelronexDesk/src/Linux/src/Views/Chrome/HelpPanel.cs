@@ -5,12 +5,12 @@ using Telronex.Core.I18n;
 namespace Telronex.Linux.Views;
 
 /// <summary>
-/// The help drawer: every page's 预览 becomes 读懂这一屏 (spec 答应九 [1]). Built on
+/// The help drawer: every page's 预览 becomes 读懂这一屏. Built on
 /// the command-drawer grammar — head of icon + label + close, a dimmed backdrop that
-/// yields when the panel is present, Esc closes — 不新造 chrome (日常 三, spec line 51).
+/// yields when the panel is present, Esc closes — 不新造 chrome.
 ///
-/// The body is the REFERENCE article rendered VERBATIM (spec 答应九 [2]); if it fails
-/// to load, the panel says as much (答应九 [3]) — it never substitutes our own copy
+/// The body is the REFERENCE article rendered VERBATIM; if it fails
+/// to load, the panel says as much — it never substitutes our own copy
 /// for the reference's, because then two sources would have to be held to one truth.
 /// </summary>
 internal sealed class HelpPanel
@@ -25,8 +25,8 @@ internal sealed class HelpPanel
 
     private static string T(string key) => Strings.Get(TelronexApp.Lang, key);
 
-    /// <summary>Toggles the article for <paramref name="slug"/> (spec §二零零 14 — one
-    /// slug per page, 各页可以取自己的 slug). Open panel = close (寿元1.7.2 warm grammar).</summary>
+    /// <summary>Toggles the article for <paramref name="slug"/> (one
+    /// slug per page, 各页可以取自己的 slug). Open panel = close.</summary>
     public void Toggle(string slug = "data-protection")
     {
         if (_panel is not null) { Close(); return; }
@@ -94,7 +94,7 @@ internal sealed class HelpPanel
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            // 答应九 [3]: the panel says so.
+            // The panel says so.
             Console.Error.WriteLine($"help {slug}: {ex.Message}");
             Clear(body);
             body.Append(Ui.Label(T("dp.error"), "ory-error", wrap: true));
@@ -119,7 +119,7 @@ internal sealed class HelpPanel
 
             // Paragraphs and list items both render through Pango markup, so bold
             // sentences and the reference links come through as the reference set
-            // them (答应九 [2] — verbatim).
+            // them (verbatim).
             var p = Label.New(string.Empty);
             p.SetMarkup(Markup(block.Runs));
             p.SetWrap(true);

@@ -10,11 +10,10 @@ namespace Telronex.Desk.Views;
 /// 1.20.9 mandate: "基础框架栏都需先主要配置好AI功能，然后是参数功能区").
 ///
 /// It mirrors 总览's 智能对话 block (master switch 「🌲开启对话.png」 + per-channel
-/// 企微/微信/飞书): v2's prebuilt card sat ABOVE the switches (graphify
-/// v2.vs.v3_menus), so a novice in the record kit was setting 条目标题规则 before
-/// deciding whether AI worked at all (2.9.7-original 87 + 2.9.16 270).
+/// 企微/微信/飞书): v2's prebuilt card sat ABOVE the switches, so a novice in the
+/// record kit was setting 条目标题规则 before deciding whether AI worked at all.
 ///
-/// Runtime NOT WIRED (spec 二百八十五 [2]) stays LOUD: switches greyed, the reason at
+/// Runtime NOT WIRED stays LOUD: switches greyed, the reason at
 /// 「已保存 ✓」, save answered — a greyed switch is not an off switch.
 /// </summary>
 internal sealed class KitAiStrip
@@ -93,17 +92,17 @@ internal sealed class KitAiStrip
         cap.SetValign(Align.Center);
         row.Append(cap);
 
-        foreach (var (field, code, glyph, brand, cls, nameKey) in DashboardPage.ChannelList)
+        foreach (var (field, code, glyph, brand, cls, name) in DashboardPage.ChannelList)
         {
             var cell = Box.New(Orientation.Horizontal, 6);
             var icon = brand ? Ui.FaBrand(glyph, 13) : Ui.Fa(glyph, 13);
             icon.AddCssClass(cls);
             cell.Append(icon);
-            cell.Append(Ui.Label(nameKey, "ory-dash-chname"));
+            cell.Append(Ui.Label(name, "ory-dash-chname"));
 
             var connected = _ai.Connected(code);
             var locked = _ai.Locked(code);
-            var sw = Switch(_ai.On(field) && connected && !locked, nameKey, true, field);
+            var sw = Switch(_ai.On(field) && connected && !locked, name, true, field);
             sw.SetSensitive(connected && !locked);
             if (locked)
             {
@@ -127,8 +126,7 @@ internal sealed class KitAiStrip
         _filling = false;
         sw.AddCssClass(small ? "ory-sw-sm" : "ory-sw");
         sw.SetValign(Align.Center);
-        // The action says what the switch is — a switch with no words is nothing
-        // (spec 答. 十 8 五 / design.md 二十六 C4).
+        // The action says what the switch is — a switch with no words is nothing.
         sw.SetTooltipText(name);
         sw.OnStateSet += (sender, e) =>
         {
