@@ -352,7 +352,7 @@ internal static class AccountGtk
             if (i >= 0 && i < shown.Count) Pick(shown[i]);
         };
         // fresh open: search empty, focus there
-        ((Widget)pop).OnShow += (_, _) => { search.SetText(""); Fill(); ((Widget)search).GrabFocus(); };
+        pop.OnShow += (_, _) => { search.SetText(""); Fill(); search.GrabFocus(); };
 
         return btn;
     }
@@ -384,7 +384,7 @@ internal static class AccountGtk
             changed?.Invoke();
             num.GrabFocus(); // pick it, then fill in the number right away
         }, dial: true);
-        ((Widget)picker).SetHexpand(false);
+        picker.SetHexpand(false);
         row.Append(picker);
         row.Append(num);
 
@@ -486,7 +486,7 @@ internal static class AccountGtk
     {
         EventControllerFocus ecf = EventControllerFocus.New();
         ecf.OnLeave += (_, _) => leave();
-        ((Widget)entry).AddController(ecf);
+        entry.AddController(ecf);
         entry.OnActivate += (_, _) => leave();
     }
 }

@@ -213,7 +213,7 @@ sealed partial class ChatPage
 		else _ = LoadMenuAsync(); // refresh behind the open menu
 		var me = _menu;
 		var col = Gtk.Box.New(Orientation.Vertical, 2);
-		((Widget)col).SetSizeRequest(290, -1);
+		col.SetSizeRequest(290, -1);
 		var pop = Gtk.Popover.New();
 		var accountName = me?.Name ?? Services.Session.Me?.Email ?? "";
 		var initial = Gtk.Label.New(accountName.Length > 0 ? accountName.Substring(0, 1).ToUpperInvariant() : "?");
@@ -350,7 +350,7 @@ sealed partial class ChatPage
 		var pop = reuse ?? Gtk.Popover.New();
 		var list = Gtk.Box.New(Orientation.Vertical, 2);
 		Ui.Margins(list, 8, 8, 8, 8);
-		((Widget)list).SetSizeRequest(360, -1);
+		list.SetSizeRequest(360, -1);
 		list.Append(Ui.Label(T("top.notifs"), "ory-dash-title"));
 		var panel = new PanelService(Services.Api);
 		try
@@ -416,7 +416,7 @@ sealed partial class ChatPage
 			{
 				var actions = Gtk.Box.New(Orientation.Horizontal, 8);
 				actions.SetHomogeneous(true);
-				((Widget)actions).SetMarginTop(8);
+				actions.SetMarginTop(8);
 				if (!full)
 				{
 					var showAll = Gtk.Button.NewWithLabel(T("top.notifsAll"));
@@ -427,7 +427,7 @@ sealed partial class ChatPage
 				clear.OnClicked += async (_, _) =>
 				{
 					await panel.DismissAllAsync();
-					while (((Widget)list).GetFirstChild() is { } child) list.Remove(child);
+					while (list.GetFirstChild() is { } child) list.Remove(child);
 					list.Append(Ui.Label(T("top.notifsNone"), "ory-ai-hint"));
 				};
 				actions.Append(clear);

@@ -34,7 +34,7 @@ internal sealed class Wrap
             _flow.SelectionMode = SelectionMode.None;
             _flow.Homogeneous = false;
             _flow.MaxChildrenPerLine = 30;
-            ((Widget)_flow).Halign = Gtk.Align.Start;
+            _flow.Halign = Gtk.Align.Start;
             Widget = _flow;
         }
     }
