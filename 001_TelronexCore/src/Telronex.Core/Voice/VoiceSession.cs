@@ -389,12 +389,12 @@ public sealed partial class VoiceSession : IAsyncDisposable
         if (d.Loud) { _silenceMs = 0; _speechAcc += d.Ms; }
         else _silenceMs += d.Ms;
 
-        var finished = _silenceMs >= 700 || _talkMs >= 15000;
+        var finished = _silenceMs >= VoiceDetector.SilenceMs || _talkMs >= VoiceDetector.MaxMs;
         if (!finished) return;
 
         _recording = false;
 
-        if (_speechAcc < 500) { _det.Reset(); Set(VoiceState.Listening); return; }
+        if (_speechAcc < VoiceDetector.MinSpeechMs) { _det.Reset(); Set(VoiceState.Listening); return; }
 
         var pcm = _det.Take(_recSamples + 16000);
         var oneBreath = _peakRms < 0.09 && _peakPer < 0.45 && _talkMs > 600;

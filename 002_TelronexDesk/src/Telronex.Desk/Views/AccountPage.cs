@@ -326,7 +326,7 @@ internal sealed class AccountPage : IPanelPage, ISectionedPage
         var path = file?.GetPath();
         if (path == null) return;
         var bytes = await System.IO.File.ReadAllBytesAsync(path);
-        if (bytes.Length > 5 * 1024 * 1024)
+        if (bytes.Length > AvatarMaxBytes)
         {
             await AccountGtk.AlertAsync(anchor, "Max 5MB");
             return;

@@ -589,7 +589,7 @@ internal sealed class ActivityAvailability
                     if (n == 0)
                     {
                         // <summary>One row holds at most six blocks.</summary>
-                        if (ivs.Count < 6)
+                        if (ivs.Count < Availability.MaxIntervals)
                             line.Append(ActivityBUi.IconBtn("\uf067", W("add"), () =>
                             {
                                 Availability.AddInterval(ivs);

@@ -990,7 +990,7 @@ internal sealed class ConvPane
                 var sec = (int)_vn.Elapsed.TotalSeconds;
                 _hint.SetText("🔴 " + ActivityAUi.T("act.conv.vn_rec") + " · "
                               + (sec / 60) + ":" + (sec % 60).ToString("00"));
-                if (sec >= 120) { _ = VoiceNoteAsync(mic); return false; }
+                if (sec >= CrmA.VoiceNoteMaxSeconds) { _ = VoiceNoteAsync(mic); return false; }
                 return true;
             });
             return;
@@ -1000,8 +1000,8 @@ internal sealed class ConvPane
         mic.RemoveCssClass("rec");
         mic.SetChild(Ui.Fa("\uF130", 14));
         _hint.SetText(_hintIdle);
-        if (length.TotalSeconds < 0.8) return;           // yanlış dokunuş
-        if (wav.Length > 8 * 1024 * 1024) { Toast(ActivityAUi.T("act.conv.vn_too_big")); return; }
+        if (length.TotalSeconds < CrmA.VoiceNoteMinSeconds) return;           // yanlış dokunuş
+        if (wav.Length > CrmA.VoiceNoteMaxBytes) { Toast(ActivityAUi.T("act.conv.vn_too_big")); return; }
         var phone = _phone;
         try
         {

@@ -714,7 +714,7 @@ internal sealed class MailboxComposer
         {
             if (files.GetObject(i) is not Gio.File file || file.GetPath() is not { } path) continue;
             var info = new FileInfo(path);
-            if (_att.Sum(a => a.Size) + info.Length > 20L * 1024 * 1024)
+            if (_att.Sum(a => a.Size) + info.Length > MailboxService.MaxAttachments)
             {
                 _err.SetText(X("big"));
                 break;
