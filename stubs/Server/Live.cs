@@ -110,7 +110,12 @@ public static class Live
         {
             var buf = new byte[64 * 1024];
             for (WebSocketReceiveResult r; (r = await ws.ReceiveAsync(buf, ct)).MessageType != WebSocketMessageType.Close; sent += r.Count)
+            {
+                // past the version (12), the security type (1), the VNC answer (16) and ClientInit (1): connected before
+                // the screen answers, so before the program's Done can ask (the socket's close may come after that)
+                if (sent + r.Count >= 30) lock (Store.Lock) if (a.Docs.TryGetValue("ai_google", out var g)) g["connected"] = true;
                 await net.WriteAsync(buf.AsMemory(0, r.Count), ct);
+            }
         });
         var down = Task.Run(async () =>
         {
@@ -120,9 +125,6 @@ public static class Live
         });
         try { await Task.WhenAny(up, down); }
         catch (Exception e) when (e is WebSocketException or IOException or OperationCanceledException) { }
-        // past the version (12), the security type (1), the VNC answer (16) and ClientInit (1)
-        if (Interlocked.Read(ref sent) > 30)
-            lock (Store.Lock) if (a.Docs.TryGetValue("ai_google", out var g)) g["connected"] = true;
         if (ws.State == WebSocketState.Open) await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
     }
 }
