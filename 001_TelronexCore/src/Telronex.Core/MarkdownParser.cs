@@ -61,11 +61,11 @@ public static partial class MarkdownRenderer
 
     // H-1: Bound [CARD:...] content to 3-900 chars so a malformed `[CARD:` with no `]`
     // can't scan to the end of the text.
-    [GeneratedRegex(@"\[CARD:\s*(?<card>[^\]]{3,900})\]|(?:🎮\s*|📎\s*|📷\s*)?\[(?<l>[^\]]{1,90})\]\((?<u1>https://app\.telronex\.com/(?:api/files/[A-Za-z0-9_-]{10,64}/[^\s""<>)]+|static/games/[^\s""<>)]+))\)|(?:🎮\s*|📎\s*|📷\s*)?(?<u2>https://app\.telronex\.com/(?:api/files/[A-Za-z0-9_-]{10,64}/[^\s""<>)]+|static/games/[^\s""<>)]+))")]
+    [GeneratedRegex(@"\[CARD:\s*(?<card>[^\]]{3,900})\]|(?:🎮\s*|📎\s*|📷\s*)?\[(?<l>[^\]]{1,90})\]\((?<u1>https://app\.telronex\.com/(?:api/files/[A-Za-z0-9_-]{10,64}/[^\s""<>)]+|static/games/[^\s""<>)]+|static/gen/[^\s""<>)]+))\)|(?:🎮\s*|📎\s*|📷\s*)?(?<u2>https://app\.telronex\.com/(?:api/files/[A-Za-z0-9_-]{10,64}/[^\s""<>)]+|static/games/[^\s""<>)]+|static/gen/[^\s""<>)]+))")]
     internal static partial Regex CardOrFileRx();
 
     // M-9: Validate generated-doc links against the expected shape.
-    [GeneratedRegex(@"^https://app\.telronex\.com/static/gen/[A-Za-z0-9_-]+/[A-Za-z0-9_.-]+$")]
+    [GeneratedRegex(@"^/static/gen/[A-Za-z0-9_-]+/[A-Za-z0-9_.-]+$")]
     private static partial Regex GenDocUrlValid();
 
     static Func<string?, (string Id, string Title)?>? _resolveCard;
@@ -126,7 +126,7 @@ public static partial class MarkdownRenderer
             var href = WebUtility.HtmlEncode(uri.AbsoluteUri);
             // H-2/H-3: Every file type opens in the in-app /static/play/ viewer in a new window.
             var srcLiteral = isHtmlFile
-                ? "const h = new URL(document.location.href).searchParams.get('name') || '';const u='/static/play/' + h + '?u=' + encodeURIComponent(this.href);window.open(u, '_blank', 'noopener,noreferrer');"
+                ? $"const u='/static/play/{safeLabel}?u=' + encodeURIComponent(this.href);window.open(u, '_blank', 'noopener,noreferrer');"
                 : $"window.open('/static/play/{safeLabel}?u=' + encodeURIComponent(this.href),'_blank','noopener,noreferrer');";
             var attrs = isHtmlFile
                 ? $" onclick=\"{srcLiteral}\""

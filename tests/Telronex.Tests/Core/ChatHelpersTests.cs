@@ -25,8 +25,18 @@ public class ChatHelpersTests
     [InlineData("https://app.telronex.com/static/games/snake/index.html", true)]
     [InlineData("https://app.telronex.com/api/files/abcdefghij12/..%2F..%2Fetc", false)]   // a way out of the folder
     [InlineData("https://elsewhere.example/api/files/abcdefghij12/report.pdf", false)]     // another host
+    [InlineData("https://app.telronex.com/static/gen/abc123/report.pdf", true)]             // a generated document
+    [InlineData("https://app.telronex.com/static/gen/abc123/report.pdf?x=1", false)]
     public void MarkdownRenderer_LinksOnlyTheChatsOwnFiles(string text, bool linked)
         => Assert.Equal(linked, MarkdownRenderer.WithGameCardLinks(text).Contains("class=\"file-link\""));
+
+    [Fact]
+    public void MarkdownRenderer_AnHtmlFileOpensInTheViewerItsLabelNames()
+    {
+        var html = MarkdownRenderer.WithGameCardLinks("[snake](https://app.telronex.com/static/games/snake/index.html)");
+        Assert.Contains("'/static/play/snake?u='", html);
+        Assert.DoesNotContain("document.location", html);   // not where the page's own address points
+    }
 
     [Theory]
     [InlineData("Hello\nplease create an image of a red bicycle\nthanks", "please create an image of a red bicycle")]

@@ -41,6 +41,11 @@ public class InboxRulesTests
     public void AMailsListItemKeepsItsBullet(string html, string blocks)
         => Assert.Equal(blocks, string.Join("|", MailHtml.Parse(html).Select(b => $"{b.Kind} {b.Bullet} {b.Text}")));
 
+    [Fact]
+    public void ASmallLogoFollowsTheTextOfItsLine()
+        => Assert.Equal("p Acme more|img ", string.Join("|", MailHtml.Parse(
+            "<p>Acme <img src=\"https://x.example/logo.png\" width=\"20\" height=\"20\"> more</p>").Select(b => $"{b.Kind} {b.Text}")));
+
     [Theory]
     [InlineData("Promoção de Verão!", "promocao-de-verao.html")]
     [InlineData(null, "newsletter.html")]

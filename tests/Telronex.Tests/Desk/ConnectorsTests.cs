@@ -147,6 +147,12 @@ public class ConnectorsTests(DeskProgram desk)
         Find<Label>(l => l.HasCssClass("ory-cmb-row-title") && l.GetLabel() == "sales." + email, 30);
         Click(Kit("conn.ma_add"));                                          // one more than the plan allows: refused
         WaitToast("plan");
+        await Plan(email, "pro");                                           // room for one more: added with an app password, then listed
+        Click(Find<Button>(b => b.GetTooltipText() == "conn.ma_pw" && b.HasCssClass("secondary")));
+        Type("you@gmail.com", "box." + email);
+        Type("xxxx xxxx xxxx xxxx", "abcd efgh ijkl mnop");
+        Click(Find<Button>(b => b.GetTooltipText() == "conn.ma_pw" && b.HasCssClass("primary")));
+        Find<Label>(l => l.HasCssClass("ory-cmb-row-title") && l.GetLabel() == "box." + email, 30);
         Click(Kit("conn.x_disconnect"));
         Answer();
         Kit("conn.x_oauth_btn");
@@ -238,6 +244,13 @@ public class ConnectorsTests(DeskProgram desk)
         Type("conn.", "shop.myshopify.com");
         Click(Find<Button>(b => b.GetTooltipText() == "conn." && b.HasCssClass("primary")));
         Kit("conn.x_wgd_turn_on");
+        var page = Page();
+        int Lines() => DeskApp.OnLoop(() => DeskApp.All(page).OfType<Label>().Count(l => (l.GetLabel() ?? "").Contains("data-token") || l.GetLabel() == "conn.integ_ch_web_help"));
+        var lines = Lines();
+        Type("conn.", "ana.wixsite.com");                                  // another platform: the help and the line to paste, once
+        Click(Find<Button>(b => b.GetTooltipText() == "conn." && b.HasCssClass("primary")));
+        Text(l => l.StartsWith("conn.x_wgd_other"));
+        Assert.Equal(lines, Lines());
 
         using var http = new HttpClient();                                  // a visitor's browser on the site runs the widget's script
         var src = new Uri(System.Text.RegularExpressions.Regex.Match(snippet, "src=\"([^\"]+)\"").Groups[1].Value);

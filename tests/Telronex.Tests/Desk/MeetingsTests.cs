@@ -90,8 +90,16 @@ public class MeetingsTests(DeskProgram desk)
             Assert.Contains("Send quote", await File.ReadAllTextAsync(file));
         }
         finally { FileDialog.Answer = null; }
-        DeskApp.OnLoop(() => Shown().Last(w => w.HasCssClass("ory-cmb-meet")).Activate());
+        DeskApp.OnLoop(() =>                                                // the summary edited, then another meeting opened before it settles
+        {
+            Shown().OfType<TextView>().First(t => t.HasCssClass("ory-cmb-tr")).GetBuffer().SetText("Plan agreed, quote sent.", -1);
+            Shown().Last(w => w.HasCssClass("ory-cmb-meet")).Activate();
+        });
         DeskApp.WaitFor<Entry>(e => Showing(e) && e.HasCssClass("ory-cmb-titleentry") && e.GetText() == "Review");
+        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
+        for (var i = 0; i < 50 && (await new Telronex.Core.Meetings.MeetingsService(api).ListAsync()).All(m => m.Summary != "Plan agreed, quote sent."); i++) await Task.Delay(100);
+        Assert.Equal(["Kick-off"], (await new Telronex.Core.Meetings.MeetingsService(api).ListAsync())
+            .Where(m => m.Summary == "Plan agreed, quote sent.").Select(m => m.Title));   // saved to its own meeting
         DeskApp.OnLoop(ButtonWith("meet.t_redo").Activate);                  // the failed summary, made again
         DeskProgram.WaitLabel(l => l.StartsWith("We looked at the numbers. Sales grew."));
         DeskApp.OnLoop(ButtonWith("meet.t_del").Activate);
@@ -99,7 +107,6 @@ public class MeetingsTests(DeskProgram desk)
         for (var i = 0; i < 50 && ask is null; i++, Thread.Sleep(100))
             ask = DeskApp.OnLoop(() => Adw.Dialog.OpenDialogs().OfType<Adw.AlertDialog>().LastOrDefault(d => d.HasCssClass("ory-ask-meet")));
         DeskApp.OnLoop(() => ask!.Response("yes"));
-        var api = await DeskProgram.ApiAsAsync(email, "secret-pass-1");
         for (var i = 0; i < 50 && (await new Telronex.Core.Meetings.MeetingsService(api).ListAsync()).Count > 1; i++) await Task.Delay(100);
         Assert.Equal("Kick-off", Assert.Single(await new Telronex.Core.Meetings.MeetingsService(api).ListAsync()).Title);
     }

@@ -55,6 +55,7 @@ public static partial class MailHtml
     {
         var blocks = new List<MailBlock>();
         var runs = new List<MailRun>();
+        var inline = new List<MailBlock>();
         var stack = new List<Frame>();
         var lists = new List<(bool Ordered, int N)>();
         var quote = 0; var pre = 0;
@@ -110,11 +111,11 @@ public static partial class MailHtml
                         !src.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                         !src.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase)) break;
                     var link = stack.LastOrDefault(f => f.Link != null)?.Link;
-                    if (w is > 64 or null || h is > 64 or null ||
-                        !runs.Any(r => r.Text.Trim().Length > 0))
-                        Flush();
-                    // An inline logo belongs to the line it's on; anything bigger is its own block.
-                    blocks.Add(new("img", link == null ? [] : [new MailRun("", Link: link)], Src: src, Width: w ?? 0, Height: h ?? 0, Depth: quote));
+                    var own = w is > 64 or null || h is > 64 or null ||
+                        !runs.Any(r => r.Text.Trim().Length > 0);
+                    if (own) Flush();
+                    // An inline logo belongs to the line it's on, and follows it; anything bigger is its own block.
+                    (own ? blocks : inline).Add(new("img", link == null ? [] : [new MailRun("", Link: link)], Src: src, Width: w ?? 0, Height: h ?? 0, Depth: quote));
                     break;
                 }
 
@@ -187,6 +188,8 @@ public static partial class MailHtml
                     Trimmed(runs), Depth: kind == "li" ? depth : quote, Bullet: bullet));
                 kind = "p"; bullet = null; depth = 0;
             }
+            blocks.AddRange(inline);
+            inline.Clear();
             runs = [];
         }
 

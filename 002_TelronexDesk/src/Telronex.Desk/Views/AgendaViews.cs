@@ -33,6 +33,7 @@ internal sealed class AgendaViews
 
     private DateTime _at = DateTime.Today;
     private JsonObject _last;
+    private int _loads;
     private Popover _pop;
 
     public AgendaViews(Adw.ToastOverlay toasts, Action<string> open)
@@ -138,10 +139,15 @@ internal sealed class AgendaViews
         AskFreeAsync();
 
         (DateTime from, DateTime to) = AgendaRange.Range(View, _at);
+        int load = ++_loads;
 
         try
         {
             var data = await _api.RangeAsync(from, to, kind, q);
+            if (load != _loads)
+            {
+                return null;
+            }
             _last = data;
             Render();
             return data;

@@ -137,6 +137,10 @@ sealed partial class ChatPage
             {
                 Console.Error.WriteLine("media upload: " + e.Message);
             }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Console.Error.WriteLine("media upload: " + e.Message);
+            }
         }
     }
 

@@ -148,7 +148,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
         {
             msg.SetText("");
             go.SetSensitive(false);
-            try { await _svc.AccountPasswordAsync(slug, getEmail(), getPass()); Toast(T("ma_ok")); host.Hide(); }
+            try { await _svc.AccountPasswordAsync(slug, getEmail(), getPass()); Toast(T("ma_ok")); _ = MultiAccAsync(host, slug); }
             catch (ApiException e) { msg.SetText(e.Detail ?? T("maa_bad")); go.SetSensitive(true); }
         };
         pwForm.Append(emailField);

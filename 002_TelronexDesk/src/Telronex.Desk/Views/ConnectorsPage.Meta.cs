@@ -318,7 +318,8 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
 			moff.OnClicked += async (_, __) =>
 			{
 				if (!await AskAsync(T("meta_discon_t"), string.Format(T("meta_discon_m"), meta.DisplayPhone))) return;
-				await _svc.MetaDisconnectAsync(); Toast(T(""));
+				try { await _svc.MetaDisconnectAsync(); Toast(T("")); }
+				catch (ApiException e) { Console.Error.WriteLine("meta off: " + e.Message); Toast(e.Detail ?? T("integ_ch_error")); }
 				reload();
 			};
 			s.Append(moff);

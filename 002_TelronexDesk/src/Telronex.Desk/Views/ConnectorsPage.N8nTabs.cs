@@ -44,7 +44,7 @@ sealed partial class ConnectorsPage : IPanelPage
                 dd.SetSelected((uint)Math.Max(0, opts.FindIndex(o => o.Key == f.DefaultText)));
                 dd.SetHalign(Align.Start);
                 col.Append(dd);
-                Func<string> get = () => opts.Count > (int)dd.GetSelected() ? opts[(int)dd.GetSelected()].Key : "";
+                Func<string> get = () => dd.GetSelected() < opts.Count ? opts[(int)dd.GetSelected()].Key : "";
                 fields.Add((f.Id, get));
                 if (isCalc)
                 {

@@ -163,8 +163,8 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
                 {
                     return;
                 }
-                try { await _svc.PhoneDeactivateAsync(L); } catch (ApiException e) { Console.Error.WriteLine("phone deactivate: " + e.Message); }
-                Toast(PhT("ph_deactivated"));
+                try { await _svc.PhoneDeactivateAsync(L); Toast(PhT("ph_deactivated")); }
+                catch (ApiException e) { Console.Error.WriteLine("phone deactivate: " + e.Message); Toast(ConnectorsService.PhoneError(e, L)); }
                 _ = PhoneAsync(status, body);
             };
             status.Append(PanelKit.Status(true, T("integ_detail_connected"), btn));

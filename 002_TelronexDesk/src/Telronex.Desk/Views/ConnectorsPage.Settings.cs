@@ -431,7 +431,8 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         try
         {
             (style, askFirst, fields) = await _svc.ShopifyLookAsync();
-            token = await _svc.WidgetTokenAsync();
+            try { token = await _svc.WidgetTokenAsync(); }
+            catch (ApiException ex) { Console.Error.WriteLine("widget token: " + ex.Message); }
         }
         catch (ApiException ex)
         {

@@ -280,10 +280,13 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
         {
             find.SetVisible(false);
             hand.SetVisible(false);
+            // Replace the help and the snippet below the card, not just add to them.
+            for (Widget? stale = code.GetFirstChild(), next; stale is not null; stale = next)
+            {
+                next = stale.GetNextSibling();
+                if (stale is Label) code.Remove(stale);
+            }
             code.Prepend(PanelKit.Rich(T("integ_ch_web_help")));
-            // Replace the snippet below the card, not just along with it.
-            if (code.GetLastChild() is Label stale && stale.GetText().Contains("data-token"))
-                code.Remove(stale);
             Label snip = Ui.Label(snippet, "ory-cmb-code", true);
             snip.SetWrapMode(Pango.WrapMode.WordChar);
             snip.SetSelectable(true);

@@ -383,13 +383,13 @@ internal sealed class DashboardPage
         Box card = Card(col);
         card.SetVisible(false);   // mostra só com algo pendente ou com o silêncio ligado
         // Polling de 25s só com a página visível.
-        card.OnMap += (_, _) =>
+        _toasts.OnMap += (_, _) =>
         {
             if (_suggTimer) return;
             _suggTimer = true;
             GLib.Functions.TimeoutAdd(0, 25_000, () =>
             {
-                if (!card.GetMapped()) { _suggTimer = false; return false; }
+                if (!_toasts.GetMapped()) { _suggTimer = false; return false; }
                 _ = Safe(SuggAsync);
                 return true;
             });

@@ -324,7 +324,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         {
             var copy = mail == m.AiReply && tpl == MeetingsService.TranslateTo && tplFu is not null
                 ? tplFu + "\n\n---\n\n" + mail
-                : tpl is null ? mail! : tplFu is not null ? tplFu + "\n\n---\n\n" + tpl : tpl;
+                : tpl is null ? mail! : tplFu is not null ? tplFu + "\n\n---\n\n" + mail : mail!;
             CopyText(copy);
             Toast(T("copied"));
         });

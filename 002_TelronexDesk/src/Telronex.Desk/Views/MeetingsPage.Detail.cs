@@ -345,7 +345,8 @@ internal sealed partial class MeetingsPage : IPanelPage
             {
                 settle = 0;
                 buf.GetBounds(out var start, out var end);
-                _ = PatchAsync(new JsonObject { ["resumo"] = buf.GetText(start, end, false) });
+                var body = new JsonObject { ["resumo"] = buf.GetText(start, end, false) };
+                _ = _cur?.Key == m.Key ? PatchAsync(body) : _svc.PatchAsync(m.Key, body);   // another meeting opened since: saved to its own
                 return false;
             });
         };

@@ -518,14 +518,14 @@ internal sealed partial class MeetingsPage : IPanelPage
 
         Action<byte[]> onFrame = jpeg =>
         {
-            if (pending >= 2)
+            if (Interlocked.Increment(ref pending) > 2)
             {
+                Interlocked.Decrement(ref pending);
                 return;
             }
-            pending++;
             GLib.Functions.IdleAdd(0, delegate
             {
-                pending--;
+                Interlocked.Decrement(ref pending);
                 if (!closing)
                 {
                     try

@@ -71,7 +71,11 @@ internal sealed partial class MeetingsPage
                 card.SetChild(cb);
                 card.AddCssClass("ory-cmb-plat");
                 var k = id;
-                card.OnClicked += (_, _) => NextPlatform(k);
+                card.OnClicked += (_, _) =>
+                {
+                    if (prov.Has(k)) { platform = k; Form(); }
+                    else NextPlatform(k);
+                };
                 platRow.Append(card);
             }
             body.Append(platRow);

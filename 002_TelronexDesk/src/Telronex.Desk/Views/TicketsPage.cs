@@ -125,10 +125,12 @@ namespace Telronex.Desk.Views
 			catch (ApiException ex)
 			{
 				Console.Error.WriteLine("tickets: " + ex.Message);
+				if (wait.GetParent() != _body) return;
 				_body.Remove(wait);
 				_body.Append(BrainUi.Muted(BrainUi.T("chat.sorry")));
 				return;
 			}
+			if (wait.GetParent() != _body) return;   // another page opened while the list loaded
 			_body.Remove(wait);
 
 			if (tickets.Count == 0)

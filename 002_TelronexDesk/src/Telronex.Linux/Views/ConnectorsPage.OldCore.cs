@@ -412,7 +412,7 @@ internal sealed partial class ConnectorsPage : IPanelPage
         var help = Help("whatsapp", "integ_ch_howto_title", null, true);
         var page = NewLive();
         var mode = "qr";
-        int? shownQr = null;
+        (bool, int?)? shown = null;
         PairingMeta? meta = null;
 
         _ = LoopAsync(async () =>
@@ -442,12 +442,12 @@ internal sealed partial class ConnectorsPage : IPanelPage
 
             var showQr = f.Qr?.GetHashCode();
             // Mesmo estado → o laço não refaz o corpo.
-            if (mode != "meta" && f.Connected == (shownQr is not null) && showQr == shownQr) return;
-            shownQr = f.Connected ? null : showQr;
+            if (mode != "meta" && shown == (f.Connected, showQr)) return;
+            shown = (f.Connected, showQr);
             Clear(body);
             if (f.Connected)
             {
-                if (f.Number is not null && mode == "qr" && !f.QrGenerated && f.Qr is null && f.Meta is null)
+                if (f.Number is null && mode == "qr" && !f.QrGenerated && f.Qr is null && f.Meta is null)
                 {
                     body.Append(Ui.Label(T("wa_connectedNoNumber"), "ory-cmb-muted"));
                     body.Append(Button(T("wa_reconnect"),

@@ -744,7 +744,12 @@ internal sealed class DashboardPage
                 else if (shown == null) status.SetText(T("dash.ch.pairWait"));
                 await Task.Delay(3000, stop.Token);
             }
-            catch (ApiException e) { Console.Error.WriteLine("wa qr: " + e.Message); }
+            catch (ApiException e)
+            {
+                Console.Error.WriteLine("wa qr: " + e.Message);
+                try { await Task.Delay(3000, stop.Token); }
+                catch (OperationCanceledException) { break; }
+            }
             catch (OperationCanceledException) { break; }
         }
     }
