@@ -42,9 +42,11 @@ public static partial class MarkdownRenderer
         sb.Append(esc, codeBlockStart, esc.Length - codeBlockStart);
 
         // Inline code, bold, italic, markdown links [text](url) and bare URLs in one pass;
-        // inline code comes first in the alternation so backtick content is protected.
+        // a code block built above, then inline code, come first in the alternation so
+        // their content is protected.
         esc = MarkdownInlineRx().Replace(sb.ToString(), m =>
         {
+            if (m.Value.StartsWith("<pre>", StringComparison.Ordinal)) return m.Value;
             if (m.Groups[1].Success) return $"<code>{m.Groups[1].Value}</code>";
             if (m.Groups[2].Success) return $"<strong>{m.Groups[2].Value}</strong>";
             if (m.Groups[3].Success) return $"<em>{m.Groups[3].Value}</em>";
@@ -56,7 +58,7 @@ public static partial class MarkdownRenderer
         return esc;
     }
 
-    [GeneratedRegex(@"`([^`]+)`|\*\*(.+?)\*\*|(?<=^|[\s(])\*(?!\s)([^*]+?)\*(?=[\s).,!?:;]|$)|\[([^\]]+)\]\((https?://[^\s)<>]+)\)|(?<=^|[\s(])(https?://[^\s<>)]+)")]
+    [GeneratedRegex(@"<pre><code[^>]*>[\s\S]*?</code></pre>|`([^`]+)`|\*\*(.+?)\*\*|(?<=^|[\s(])\*(?!\s)([^*]+?)\*(?=[\s).,!?:;]|$)|\[([^\]]+)\]\((https?://[^\s)<>]+)\)|(?<=^|[\s(])(https?://[^\s<>)]+)")]
     private static partial Regex MarkdownInlineRx();
 
     // H-1: Bound [CARD:...] content to 3-900 chars so a malformed `[CARD:` with no `]`

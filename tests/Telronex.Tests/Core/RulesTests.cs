@@ -54,6 +54,8 @@ public class RulesTests
     {
         Assert.Equal("<strong>a</strong> &lt;b&gt; <code>*x*</code>", MarkdownRenderer.ToHtml("**a** <b> `*x*`"));
         Assert.Equal("<pre><code class=\"language-cs\">var x;\n</code></pre>", MarkdownRenderer.ToHtml("```cs\nvar x;\n```"));
+        Assert.Equal("<pre><code>\n**a** *b* `c` https://x.example\n</code></pre>",
+            MarkdownRenderer.ToHtml("```\n**a** *b* `c` https://x.example\n```"));          // a code block is shown as written
         Assert.Contains("<a href=\"https://x.example/a\" target=\"_blank\" rel=\"noopener\">go</a>",
             MarkdownRenderer.ToHtml("[go](https://x.example/a)"));
         Assert.Equal("", MarkdownRenderer.ToHtml(null));

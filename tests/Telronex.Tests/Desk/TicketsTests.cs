@@ -39,6 +39,16 @@ public class TicketsTests(DeskProgram desk)
         DeskApp.OnLoop(() => DeskApp.All(page).OfType<TextView>().Last().GetBuffer().SetText("Any news?", -1));
         Pages.Click(page, "tk.reply_btn");
         DeskProgram.WaitLabel(l => l == "Any news?");
+        Pages.Click(page, "tk.back");
+        DeskProgram.WaitLabel(l => l == "Invoice copy");
+        DeskApp.OnLoop(() =>                                                   // back again while that ticket still loads
+        {
+            foreach (var text in new[] { "Invoice copy", "tk.back" })
+                DeskApp.All(page).OfType<Button>().Last(b => Pages.Says(b, text)).Activate();
+        });
+        DeskProgram.WaitLabel(l => l == "Printer jams");
+        Thread.Sleep(500);
+        Assert.DoesNotContain("Please resend it.", DeskProgram.Labels());       // the list is drawn alone
 
         var stored = await new TicketsService(await DeskProgram.ApiAsAsync(email, "secret-pass-1")).ListAsync();
         Assert.Equal(2, stored.Count);
@@ -54,7 +64,7 @@ static class Pages
     /// <summary>Whether a user can press it: it and every widget it sits in are sensitive.</summary>
     public static bool Usable(Widget w) => w.GetSensitive() && (w.GetParent() is not { } p || Usable(p));
 
-    static bool Says(Button b, string text) => b.GetLabel() == text || DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == text);
+    public static bool Says(Button b, string text) => b.GetLabel() == text || DeskApp.All(b).OfType<Label>().Any(l => l.GetLabel() == text);
 
     public static void Click(Widget root, string text)
     {

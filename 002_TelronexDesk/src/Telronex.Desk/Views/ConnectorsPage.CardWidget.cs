@@ -166,10 +166,13 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
                 WidgetInstallProgress? p = null;
                 var wait = WidgetInstallProgress.AfterEmpty;
                 try { p = await page._svc.WidgetInstallProgressAsync(); }
-                catch (ApiException e)
+                catch (Exception e) when (e is ApiException or TaskCanceledException)
                 {
                     Console.Error.WriteLine("widget install progress: " + e.Message);
                     wait = WidgetInstallProgress.AfterError;
+                    // With no word from the server the user may close it, which ends the wait.
+                    dialog.SetCanClose(true);
+                    header.SetShowEndTitleButtons(true);
                 }
                 if (p is not null)
                 {

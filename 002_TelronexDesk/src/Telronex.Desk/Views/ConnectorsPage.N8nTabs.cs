@@ -464,6 +464,6 @@ sealed partial class ConnectorsPage : IPanelPage
             _ = ShowDetailAsync("n8n", false);
         }
         else if (section.Length > 0) _ = ShowDetailAsync(section);
-        else ShowList();
+        else { _jump = item; ShowList(); }   // the catalog, scrolled to the item's section
     }
 }

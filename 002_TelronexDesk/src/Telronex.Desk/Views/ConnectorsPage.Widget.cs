@@ -588,10 +588,13 @@ internal sealed partial class ConnectorsPage : IPanelPage, IEmbeddable
                 WidgetInstallProgress? p = null;
                 TimeSpan wait = WidgetInstallProgress.AfterEmpty;
                 try { p = await _svc.WidgetInstallProgressAsync(); }
-                catch (ApiException e)
+                catch (Exception e) when (e is ApiException or TaskCanceledException)
                 {
                     Console.Error.WriteLine("widget install progress: " + e.Message);
                     wait = WidgetInstallProgress.AfterError;
+                    // With no word from the server the user may close it, which ends the wait.
+                    dialog.SetCanClose(true);
+                    header.SetShowEndTitleButtons(true);
                 }
                 if (p is not null)
                 {

@@ -28,7 +28,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         DrawList();
         DrawDetail();
         // Once the bot has the codes, nudge early transcript discovery (best effort).
-        await _svc.ResyncAsync();
+        try { await _svc.ResyncAsync(); } catch (ApiException) { }
     }
 
     void DrawList()
@@ -339,7 +339,7 @@ internal sealed partial class MeetingsPage : IPanelPage
         try
         {
             var (title, text) = await _svc.TranslateAsync(m.Key, code, string.IsNullOrEmpty(m.Title) ? T("t_h1") : m.Title, MeetingsService.MailText(m, k => T("t_" + k)));
-            MailDialog(m, title, text);
+            MailDialog(m, title + "\n\n" + text, null);
         }
         catch (ApiException e) { Console.Error.WriteLine("meeting translate: " + e.Message); Toast(T("tr_err")); }
     }

@@ -256,6 +256,7 @@ namespace Telronex.Desk.Views
 				Console.Error.WriteLine("ticket: " + ex.Message);
 				t = null;
 			}
+			if (wait.GetParent() != _body) return;   // another page opened while the ticket loaded
 			_body.Remove(wait);
 			if (t is null)
 			{
